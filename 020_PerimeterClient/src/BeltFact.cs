@@ -1,0 +1,16 @@
+using Perimeter.Client.Packed;
+using Perimeter.Client.Rendering;
+
+namespace Perimeter.Client
+{
+	/// <summary>
+	/// Value type, so assigning a copy does not share later changes.
+	/// </summary>
+	public struct BeltFact
+	{
+		public int Id;
+		public BeltShape Shape;
+		public int Steps;
+		public bool Unpaired;
+	}
+}
