@@ -46,4 +46,68 @@ public struct Reverb
 
 	/// <summary>Floats of memory the reverb needs at this rate and scale.</summary>
 	public static int Floats(float rate, float scale) => 8 * LineSize(rate, scale) + 2 * DiffuseSize(rate);
+
+	/// <summary>
+	/// memory must hold Floats(rate, scale) floats: eight lines of LineSize, then two diffusers of
+	/// DiffuseSize. decay is the time in seconds for the tail to fall 60 dB; damp the corner in Hz
+	/// of the lowpass inside each feedback path.
+	/// </summary>
+	public unsafe void Init(float* memory, float rate, float scale, float decay, float damp)
+	{
+		var lineSize = LineSize(rate, scale);
+		var diffuseSize = DiffuseSize(rate);
+		_lines = memory;
+		_diffuse = memory + 8 * lineSize;
+		_mask = lineSize - 1;
+		_diffuseMask = diffuseSize - 1;
+		_write = 0;
+		_diffuseA = (int)(142f * rate / 44100);
+		_diffuseB = (int)(379f * rate / 44100);
+		_damp = Dsp.OnePole(damp, rate);
+		for (int i = 0; i < 8; i++)
+		{
+			var length = (int)(BaseLength(i) * scale * rate / 44100);
+			_length[i] = length;
+			// A pass through a line of this length loses length / (decay * rate) of 60 dB.
+			_gain[i] = (float)System.Math.Pow(10, -3d * length / (decay * rate));
+			_low[i] = 0;
+			// Alternate signs decorrelate the two outputs.
+			_mix[i] = (i & 1) == 0 ? 0.35f : -0.35f;
+		}
+	}
+
+	/// <summary>One sample in, one stereo pair of the wet signal out.</summary>
+	public unsafe void Process(float input, out float left, out float right)
+	{
+		// Two allpass diffusers smear the input before it reaches the lines.
+		var a = _diffuse;
+		var b = _diffuse + _diffuseMask + 1;
+		var delayedA = a[(_write - _diffuseA) & _diffuseMask];
+		var x = input - 0.6f * delayedA;
+		a[_write & _diffuseMask] = x + Tiny;
+		x = delayedA + 0.6f * x;
+		var delayedB = b[(_write - _diffuseB) & _diffuseMask];
+		var y = x - 0.6f * delayedB;
+		b[_write & _diffuseMask] = y + Tiny;
+		x = delayedB + 0.6f * y;
+
+		var size = _mask + 1;
+		float sum = 0;
+		left = 0;
+		right = 0;
+		for (int i = 0; i < 8; i++)
+		{
+			var output = _lines[i * size + ((_write - _length[i]) & _mask)];
+			_low[i] += (output - _low[i]) * _damp;
+			sum += _low[i];
+			left += _low[i] * _mix[i];
+			right += _low[i] * _mix[7 - i];
+		}
+		// Householder feedback: each line gets its own output less a quarter of the sum, which
+		// keeps the energy of the loop and mixes every line into every other.
+		var reflect = sum * 0.25f;
+		for (int i = 0; i < 8; i++)
+			_lines[i * size + _write] = x + (_low[i] - reflect) * _gain[i] + Tiny;
+		_write = (_write + 1) & _mask;
+	}
 }
