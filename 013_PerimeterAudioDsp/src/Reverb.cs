@@ -71,8 +71,9 @@ public struct Reverb
 			// A pass through a line of this length loses length / (decay * rate) of 60 dB.
 			_gain[i] = (float)System.Math.Pow(10, -3d * length / (decay * rate));
 			_low[i] = 0;
-			// Alternate signs decorrelate the two outputs.
-			_mix[i] = (i & 1) == 0 ? 0.35f : -0.35f;
+			// Signs in pairs (+ + - - + + - -): read one line apart they are orthogonal, which
+			// decorrelates the two outputs.
+			_mix[i] = (i & 2) == 0 ? 0.35f : -0.35f;
 		}
 	}
 
@@ -101,7 +102,7 @@ public struct Reverb
 			_low[i] += (output - _low[i]) * _damp;
 			sum += _low[i];
 			left += _low[i] * _mix[i];
-			right += _low[i] * _mix[7 - i];
+			right += _low[i] * _mix[(i + 1) & 7];
 		}
 		// Householder feedback: each line gets its own output less a quarter of the sum, which
 		// keeps the energy of the loop and mixes every line into every other.
