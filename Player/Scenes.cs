@@ -10,6 +10,17 @@ namespace Perimeter.Player
 		public static void Register()
 		{
 			SceneManager.RegisterBuilder(Program.FirstScene, BuildBoot);
+			SceneManager.RegisterBuilder(BenchScene, BuildBench);
+		}
+
+		/// <summary>The scene the boot loads for -bench, -benchScene and -reconnectTest.</summary>
+		public const string BenchScene = "Assets/Perimeter/Core/Scenes/Bench.unity";
+
+		/// <summary>The bench scene: a GameObject with the bench's boot, once the bench is built.</summary>
+		static void BuildBench()
+		{
+			Type bench = typeof(Perimeter.Client.MsgPackReader).Assembly.GetType("Perimeter.Client.Bench.BenchMode");
+			if (bench != null) new GameObject("BenchMode", bench);
 		}
 
 		/// <summary>The first scene: a GameObject with the game's boot, once the shell is built; until then nothing runs, so the player quits.</summary>

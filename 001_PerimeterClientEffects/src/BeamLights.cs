@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Perimeter.Core;
 using UnityEngine;
 
 namespace Perimeter.Client.Effects {

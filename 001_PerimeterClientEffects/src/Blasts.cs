@@ -1,4 +1,3 @@
-using Perimeter.Core;
 using UnityEngine;
 
 namespace Perimeter.Client.Effects {

@@ -1,6 +1,5 @@
 using System;
 using Perimeter.Protocol;
-using Perimeter.Structures;
 using Perimeter.Sim;
 using Perimeter.Client;
 using Colyseus;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
 using Perimeter.Client.Effects.Destruction;
-using Perimeter.Client.Reactive;
 using Perimeter.Client.Structures;
 using Perimeter.Protocol;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using Perimeter.Client.Render;
 using UnityEngine;
 
 namespace Perimeter.Client.Effects;

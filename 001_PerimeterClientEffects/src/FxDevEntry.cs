@@ -4,8 +4,6 @@ using System.Globalization;
 using System.IO;
 using Perimeter.Client.Structures;
 using Perimeter.Sim;
-using Perimeter.Sim.Terrain;
-using Perimeter.Structures;
 using UnityEngine;
 
 namespace Perimeter.Client.Effects;

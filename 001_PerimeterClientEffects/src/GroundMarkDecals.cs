@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Perimeter.Client.Structures;
-using Perimeter.Models;
 using UnityEngine;
 
 namespace Perimeter.Client.Effects;

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Colyseus.Schema;
-using Perimeter.Client.BattleData;
-using Perimeter.Client.Bridges;
 using Perimeter.Client.Effects;
-using Perimeter.Generated.Constants;
 using UnityEngine;
 
 namespace Perimeter.Client.Effects;

@@ -1,10 +1,3 @@
-using Perimeter.Core;
-using Perimeter.Client.Combat;
-using Perimeter.Client.Commands;
-using Perimeter.Client.Construction;
-using Perimeter.Client.Selection;
-using Perimeter.Client.UI;
-using Perimeter.Client.World;
 using UnityEngine;
 
 namespace Perimeter.Client.Input

@@ -87,13 +87,13 @@ namespace Perimeter.Client.Input
 
             if (_actions.RotateLeft.WasPressedThisFrame())
             {
-                rig.RotateQuarter(counterClockwise: false);
+                rig.RotateQuarter(clockwise: true);
                 RotatedThisFrame = true;
             }
             // Pressing both rotate keys in one frame turns twice, once each way.
             if (_actions.RotateRight.WasPressedThisFrame())
             {
-                rig.RotateQuarter(counterClockwise: true);
+                rig.RotateQuarter(clockwise: false);
                 RotatedThisFrame = true;
             }
 
@@ -560,7 +560,7 @@ namespace Perimeter.Client.Input
             {
                 Id = id,
                 Slot = slot,
-                Group = ctrl ? GroupAction.Assign : shift ? GroupAction.Add : GroupAction.Select,
+                Group = ctrl ? GroupAction.Replace : shift ? GroupAction.Add : GroupAction.Recall,
                 Shift = shift,
                 Ctrl = ctrl,
                 Alt = alt,
@@ -993,8 +993,7 @@ namespace Perimeter.Client.Input
             for (int j = 0; j < Candidates.Count; j++)
             {
                 ref var e = ref table[Candidates[j]];
-                // Floors are skipped just like structures.
-                if (e.Kind == EntityKind.Structure || e.Kind == EntityKind.Floor) continue;
+                if (e.Kind == EntityKind.Structure) continue;
                 var bounds = BoundsOf(e);
                 float cx = e.X + 0.5f;
                 float cz = e.Y + 0.5f;

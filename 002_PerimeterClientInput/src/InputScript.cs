@@ -36,7 +36,7 @@ namespace Perimeter.Client.Input
 
         public static InputScript FromCommandLine()
         {
-            var args = Environment.GetCommandLineArgs();
+            var args = System.Environment.GetCommandLineArgs();
             var i = Array.IndexOf(args, "-inputScript");
             // Null when the flag is missing or is the last argument with no value after it.
             return i < 0 || i + 1 >= args.Length ? null : new InputScript(args[i + 1]);

@@ -33,7 +33,7 @@ namespace Perimeter.Client.Input
         // '-inputLog' logs every new hotkey and viewport click, with the
         // ground cell under the pointer when there is one, and each change of
         // the camera view.
-        public static bool LogCamera = Array.IndexOf(Environment.GetCommandLineArgs(),
+        public static bool LogCamera = Array.IndexOf(System.Environment.GetCommandLineArgs(),
             "-inputLog") >= 0;
 
         // Last logged focus or view, so the camera line marks change, not time.
@@ -153,7 +153,7 @@ namespace Perimeter.Client.Input
         private static void Register()
         {
             // With "-bench" on the command line, no input system is registered.
-            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-bench") >= 0) return;
+            if (Array.IndexOf(System.Environment.GetCommandLineArgs(), "-bench") >= 0) return;
             FrameSystems.Register(new InputFrameSystem());
         }
     }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Perimeter.Sim.SimTables;
+using static Perimeter.Sim.SimTables;
 
 namespace Perimeter.Client.Hud
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Perimeter.Client.Game;
 using Perimeter.Sim;
-using Perimeter.Sim.SimTables;
+using static Perimeter.Sim.SimTables;
 using CommanderModulesItem = Perimeter.Sim.SimTables.CommanderModules.CommanderModulesItem;
 
 namespace Perimeter.Client.Hud

@@ -1,9 +1,5 @@
 using Perimeter.Client.Hud;
 using Perimeter.Client.Hud.Panels;
-using Perimeter.Colyseus;
-using Perimeter.Core;
-using Perimeter.Input;
-using Perimeter.Net;
 using Perimeter.Sim;
 using UnityEngine.UIElements;
 

@@ -1,7 +1,6 @@
 using Perimeter.Client.Hud;
 using Perimeter.Client.Hud.Panels;
 using Perimeter.Client.Packed;
-using Perimeter.Models;
 using Perimeter.Sim;
 using UnityEngine.UIElements;
 

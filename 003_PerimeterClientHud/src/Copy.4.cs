@@ -2,11 +2,7 @@ namespace Perimeter.Client.Hud {
 
     /// <summary>Role labels and status copy shared by the HUD scripts, so each
     /// of them quotes the same literal.</summary>
-    public static class Copy {
-        public const string RoleCommander = "Commander";
-        public const string RoleBuilder = "Builder";
-
-        private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    public static partial class Copy {
 
         /// <summary>Tech-effect labels, one string each.</summary>
         public const string TechTreePowerOutput = "Power output";

@@ -21,21 +21,10 @@ namespace Perimeter.Client.Hud
     public static readonly string[] CreditsTools = { "Unity", "URP", "UI Toolkit", "Burst", "C#", "ClearScript", "V8", "Colyseus", "TypeScript", "Node.js", "bitECS", "pnpm" };
 
     /// <summary>
-    /// Join result codes gathered from the named members rather than literals. The array copies
-    /// their values when Copy is initialised.
-    /// </summary>
-    public static readonly int[] JoinCodes = { JoinProtocolMismatch, JoinRoomFull, JoinAlreadyStarted, JoinCodeInvalid, JoinNoMatch };
-
-    /// <summary>
     /// Only two choices. The second shares GalleryChoiceB's text, so editing that member changes
     /// this label too.
     /// </summary>
     public static readonly string[] SettingsDomeTierLabels = { "Fast", GalleryChoiceB };
-
-    /// <summary>
-    /// Three choices, with Off last at index 2.
-    /// </summary>
-    public static readonly string[] SettingsGroundMarkLabels = { "Full", "Weapons only", "Off" };
 
     /// <summary>
     /// Three choices, with Off last at index 2 as in the ground-mark list.

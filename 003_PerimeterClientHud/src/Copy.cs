@@ -18,27 +18,6 @@ namespace Perimeter.Client.Hud
         public const string CreditsThanksText = "Inspired by Factorio and Supreme Commander.";
         public const string CreditsOwner = "© 2026 Ron Belrator";
 
-        /// <summary>
-        /// On a static readonly array, only the reference is fixed. Any code can still replace an
-        /// element, and every reader then sees that change. Each row is one finished line of text.
-        /// </summary>
-        public static readonly string[] CreditsDesignRows = { "Ron Belrator - idea, rules, code" };
-        public static readonly string[] CreditsArtRows =
-        {
-            "Ron Belrator - models, decals",
-            "Ron Belrator - audio",
-        };
-
-        /// <summary>Tools named on the credits panel.</summary>
-        public static readonly string[] CreditsTools =
-        {
-            "Unity 6 - engine",
-            "Blender - modelling",
-            "Schedule One - built this game",
-            "Factorio - wish it was all day",
-            "Claude - now he too :)",
-        };
-
         public const string CustomTitle = "Customization";
         public const string CustomBack = "Back to lobby";
         public const string CustomEsc = "ESC";
@@ -312,17 +291,7 @@ namespace Perimeter.Client.Hud
         public const string SettingsDebris = "Destruction debris";
         public const string SettingsDebrisNote =
             "Large pieces cuts flying debris and Off removes it. Applies from your next match.";
-
-        /// <summary>
-        /// The label arrays here are read by index, so the order of the entries is the order of the
-        /// choices; moving an entry changes which choice each index names. Some notes name labels
-        /// by their text: SettingsShieldDomesNote uses "Fast" and "High", SettingsGroundMarksNote
-        /// uses "Weapons only", and SettingsDebrisNote uses "Large" and "Off". Renaming one of
-        /// those labels means rewording its note.
-        /// </summary>
-        public static readonly string[] SettingsDomeTierLabels = { "Fast", "High" };
         public static readonly string[] SettingsGroundMarkLabels = { "Full", "Weapons only", "Off" };
-        public static readonly string[] SettingsDebrisLabels = { "Full", "Large", "Off" };
         public const string SettingsVolume = "Volume";
         public const string SettingsMaster = "Master";
         public const string SettingsMusic = "Music";
@@ -339,11 +308,6 @@ namespace Perimeter.Client.Hud
         public const string SettingsEdgePanNote = "Pans the camera when the cursor touches the screen edge. When locked works only with cursor lock on.";
 
         public const string SettingsKeys = "Keys";
-        /// <summary>
-        /// Read by index: 0 "Windowed", 1 "Always", 2 "Off". Moving an entry changes which choice
-        /// each index names.
-        /// </summary>
-        public static readonly string[] SettingsEdgePanLabels = { "Windowed", "Always", "Off" };
         public const string SettingsKeysResetAll = "Reset all keys";
 
         // Replaces a key button while it waits for the next press.
@@ -361,31 +325,6 @@ namespace Perimeter.Client.Hud
         /// pairs with "Turns the structure being placed a quarter turn".
         /// </summary>
         public const string SettingsFixedKeys = "Fixed keys";
-
-        /// <summary>Labels of the two sections of the Controls tab, one per card.</summary>
-        public static readonly string[] SettingsKeySections = { "Keys", "Fixed keys" };
-
-        /// <summary>Names of the fixed keys.</summary>
-        public static readonly string[] SettingsFixedKeyNames =
-        {
-            "Cancel",
-            "Rotate preview",
-            "Force attack",
-            "Sell",
-            "Toggle range",
-            "Open menu",
-        };
-
-        /// <summary>What each fixed key does.</summary>
-        public static readonly string[] SettingsFixedKeyActions =
-        {
-            "Cancels the current order and clears the selection",
-            "Turns the structure being placed a quarter turn",
-            "Attacks the ground and clears the target",
-            "Sells the structure under the cursor, with a refund",
-            "Shows or hides the selected turret's threat area",
-            "Opens or closes this session menu",
-        };
         public const string SettingsScale = "Scale";
         public const string SettingsUiScale = "Interface scale";
         public const string SettingsUiScaleNote =
@@ -395,10 +334,6 @@ namespace Perimeter.Client.Hud
         public const string SettingsConfirmLeaveNote =
             "Asks before quitting drops you out of a live game. Never asks in the menu or the lobby.";
         public const string SettingsStatusLine = "Status line";
-        /// <summary>
-        /// Read by index: 0 "Full", 1 "Simple", 2 "Off".
-        /// </summary>
-        public static readonly string[] SettingsStatusLineLabels = { "Full", "Simple", "Off" };
         /// <summary>
         /// These loading texts end in three full stops, while DroneSelecting and HarvesterSelecting
         /// use the single ellipsis character. Code that measures or trims text sees 3 characters in
@@ -675,8 +610,6 @@ namespace Perimeter.Client.Hud
 
         public const string SupplyBlockerMagazineRefilling = "Magazine refilling";
 
-        public static readonly string[] SupplySectors = { "MET", "CMP", "ENR", "MOT" };
-
         // Statistics panel.
         public const string SupplyStatsKicker = "SUPPLY STATISTICS";
         public const string SupplyStatsTitle = "Production & consumption";
@@ -737,13 +670,6 @@ namespace Perimeter.Client.Hud
         public const string TutorialChapterCommander = "commander";
 
         /// <summary>
-        /// This field has no initializer. As a static readonly field, only a static constructor of
-        /// Copy can assign it, and it reads as null until then. The same holds for BodAInv,
-        /// BodBInv, InspInv and LogiInv.
-        /// </summary>
-        private static readonly CultureInfo Inv;
-
-        /// <summary>
         /// Same text as StatusDot and the start of LobbyRowYou, but a separate constant. Changing
         /// one leaves the others as they are.
         /// </summary>
@@ -769,23 +695,6 @@ namespace Perimeter.Client.Hud
         public const string NoticeAirSupport = "Air support";
         public const string NoticeNoIntel = "No intel";
 
-        /// <summary>
-        /// The index reads as a three-bit mask of edges: 1 west, 2 east, 4 north, with 0 meaning
-        /// the interior. Example: north and east gives 4 + 2 = 6, "from the north and east". All
-        /// three bits give 7, worded "from all sides". Valid indexes run from 0 to 7; any other
-        /// index is outside the array and throws IndexOutOfRangeException.
-        /// </summary>
-        private static readonly string[] EdgeNames = { "from the interior", "from the west", "from the east", "from the west and east", "from the north", "from the north and west", "from the north and east", "from all sides" };
-
-        /// <summary>Plural forms of the enemy classes.</summary>
-        public static readonly string[] RosterPlurals = {
-            "Beetles", "Cockroaches", "Bombers", "Runners", "Berserkers", "Mist", "Wasps",
-            "Scouts", "Crasher Bugs", "Crushers", "Skimmers", "Viruses", "Spinners", "Javelins",
-            "Fangs", "Scorpions", "Digger Beetles", "Drillers", "Tunnelers", "Leeches", "Sapsuckers",
-            "Motherships", "Siege Engines", "Firebugs", "Jammers", "Vipers", "Brutes", "Motherships",
-            "Riftlords", "Beetles", "Beetles",
-        };
-
         // Design gallery.
         public const string GalleryButton = "Button";
         public const string GalleryButtonLong = "Call wave early";
@@ -802,108 +711,6 @@ namespace Perimeter.Client.Hud
         public const string GalleryChoiceB = "High";
         public const string GalleryEmpty = "Nothing selected.";
         public const string GalleryStripCell = "Iron Bars 12 345";
-
-        // Build menu tabs.
-        public static readonly string[] CategoryLabels =
-        {
-            "Extractors",
-            "Refiners",
-            "Smelters",
-            "Chemical",
-            "Fabricators",
-            "Defense",
-            "Power",
-            "Logistics",
-            "Economy",
-        };
-
-        /// <summary>
-        /// Keys are StructureCatalog ids and must all differ. The collection initializer calls Add,
-        /// which throws on a repeated key, and an exception in a static initializer makes every
-        /// later use of a static field or method of Copy throw TypeInitializationException. Labels
-        /// may repeat: Calciner, Fuser and Reactor all read "Smelter", and Arterial and
-        /// SignalBackbone both read "Backbone", so a label does not lead back to one id. An id that
-        /// is not listed has no entry: the indexer throws KeyNotFoundException for it, while
-        /// TryGetValue returns false.
-        /// </summary>
-        private static readonly Dictionary<int, string> StructureLabels = new Dictionary<int, string>
-        {
-            { StructureCatalog.Generator, "Generator" },
-            { StructureCatalog.Storage, "Machine Chassis" },
-            { StructureCatalog.Factory, "Fabricator" },
-            { StructureCatalog.Forge, "Forge" },
-            { StructureCatalog.Assembler, "Assembler" },
-            { StructureCatalog.Refinery, "Refinery" },
-            { StructureCatalog.Calciner, "Smelter" },
-            { StructureCatalog.Fuser, "Smelter" },
-            { StructureCatalog.Reactor, "Smelter" },
-            { StructureCatalog.Crucible, "Chemical Plant" },
-            { StructureCatalog.Transmuter, "Chemical Plant" },
-            { StructureCatalog.Distiller, "Chemical Plant" },
-            { StructureCatalog.Casters, "Casting Plant" },
-            { StructureCatalog.Press, "Press" },
-            { StructureCatalog.Mill, "Precision Line" },
-            { StructureCatalog.Sediment, "Clay Tank" },
-            { StructureCatalog.IridiumTank, "Iridium Tank" },
-            { StructureCatalog.Retrofit, "Field Tap" },
-            { StructureCatalog.IsotopePool, IsotopePoolName },
-            { StructureCatalog.CoolingTower, GeothermalVentName },
-            { StructureCatalog.GeothermalPlant, "Geothermal Plant" },
-            { StructureCatalog.GeneratorRunoff, "Vent Manifold" },
-            { StructureCatalog.Depot, "Depot" },
-            { StructureCatalog.Garage, "Garage" },
-            { StructureCatalog.Switch, "Power Interconnect" },
-            { StructureCatalog.Collector, "Collector" },
-            { StructureCatalog.Substrate, "Substrate" },
-            { StructureCatalog.Substation, "Substation" },
-            { StructureCatalog.StorageExpansion, "Storage Expansion" },
-            { StructureCatalog.Belt, "Belt" },
-            { StructureCatalog.Splitter, "Splitter" },
-            { StructureCatalog.Bridge, "Bridge Node" },
-            { StructureCatalog.Arterial, "Backbone" },
-            { StructureCatalog.RapidBelt, "Express Belt" },
-            { StructureCatalog.ExpressBridge, "Express Bridge" },
-            { StructureCatalog.FastBelt, "Converyor Belt Mk.4" },
-            { StructureCatalog.FastSplitter, "Advanced Splitter Hub" },
-            { StructureCatalog.FastBridgeLink, "Transfer Node" },
-            { StructureCatalog.SignalBackbone, "Backbone" },
-            { StructureCatalog.MiningDrill, "Mining Drill" },
-            { StructureCatalog.Inserter, "Inserter" },
-            { StructureCatalog.FastInserter, "Fast Inserter" },
-            { StructureCatalog.StackInserter, "Stack Inserter" },
-            { StructureCatalog.PipeStub, "Pipe Connector" },
-            { StructureCatalog.Pipe, "Pipe" },
-            { StructureCatalog.PipeBridge, "Pipe Bridge" },
-            { StructureCatalog.Underground, "Underground Entrance" },
-            { StructureCatalog.Flood, "Flooding Line" },
-            { StructureCatalog.ExpressPipe, "Express Pipe" },
-            { StructureCatalog.FastUnderground, "Fast Underground Entrance" },
-            { StructureCatalog.ExpressPipeBridge, "Express Pipe Bridge" },
-            { StructureCatalog.Defense, "Kinetic Wall" },
-            { StructureCatalog.Shield, "Aegis" },
-            { StructureCatalog.Salvo, "Salvo Emplacement" },
-            { StructureCatalog.Repair, "Repair Bay" },
-            { StructureCatalog.Artillery, "Bluescreen" },
-            { StructureCatalog.Flak, "Flak Emplacement" },
-            { StructureCatalog.Zapper, "Oscillator" },
-            { StructureCatalog.Shotgun, "Dispersion Barrage" },
-            { StructureCatalog.StunningZap, "Phase Disruptor" },
-            { StructureCatalog.Hsm, "HSM" },
-            { StructureCatalog.Rocket, "Rocket Emplacement" },
-            { StructureCatalog.LaserTurret, "Laser Emplacement" },
-            { StructureCatalog.FireSystem, "Fire Control Relay" },
-            { StructureCatalog.FluxRepeater, "Flux Repeater" },
-            { StructureCatalog.ArcBattery, "Arc Battery" },
-        };
-
-        /// <summary>
-        /// These three have no initializer, so they are null while field initializers run. Any
-        /// initializer that reaches them, directly or through a call such as MachineName, sees
-        /// null.
-        /// </summary>
-        private static readonly Dictionary<int, string> UnitLabels;
-        private static readonly Dictionary<int, BlurbSegment[]> Blurbs;
-        private static readonly Dictionary<int, BuildFact[][]> Facts;
 
         // Cards and their stat rows.
         public const string CardLocked = "Locked";
@@ -1016,8 +823,6 @@ namespace Perimeter.Client.Hud
         public const string RefusalNotInLoadout = "Not in your loadout. Pick it in the lobby before the game.";
         public const string BuildLockLoadout = "Not in your loadout";
 
-        private static readonly CultureInfo BodAInv;
-
         public const string CancelSite = "Cancel";
         public const string SitePlanned = "0%";
         public const string RecipeTitle = "Recipe";
@@ -1038,8 +843,6 @@ namespace Perimeter.Client.Hud
         public const string MaxTier = "MAX TIER";
         public const string NoResearchChip = "NO RESEARCH";
 
-        private static readonly CultureInfo BodBInv;
-
         public const string RackFull = "RACK FULL";
         public const string NoParts = "NO PARTS";
         public const string LaunchOrder = "Launch";
@@ -1056,27 +859,9 @@ namespace Perimeter.Client.Hud
         public const string IsotopeLeftTip = "Isotope left in this pool";
         public const string NeverSpent = "NEVER SPENT";
         public const string NeverSpentTip = "Never runs out";
-
-        // Command grid.
-        public static readonly string[] GridCommandNames;
-        /// <summary>
-        /// This array and GridCommandNames above have no initializer. Both stay null until a static
-        /// constructor of Copy assigns them.
-        /// </summary>
-        public static readonly string[] GridCommandHints;
         public const string GridAegisShieldHint = "Switches the Aegis shield on or off.";
         public const string GridProduce = "Produce";
         public const string GridProduceHint = "Opens the produce menu for this Factory.";
-
-        // Inspector.
-        private static readonly CultureInfo InspInv;
-        private static readonly Dictionary<int, string> InspEnemyNames;
-        /// <summary>
-        /// Also used as a value in StructureLabels above, as is GeothermalVentName below. Consts
-        /// are inlined at compile time, so declaring them after that table causes no problem.
-        /// Reading a const never triggers Copy's static initialization. Changing this text renames
-        /// the pool in the table as well.
-        /// </summary>
         public const string IsotopePoolName = "Isotope Pool";
         public const string GeothermalVentName = "Geothermal Vent";
         public const string AlertSwitchedOff = "Switched off";
@@ -1089,13 +874,6 @@ namespace Perimeter.Client.Hud
         public const string AlertOutputFull = "Output full";
         public const string AlertNodeEmpty = "Node empty";
         public const string AlertNoInput = "No input";
-        /// <summary>
-        /// Like the fields above, these have no initializer and read as null until a static
-        /// constructor of Copy sets them.
-        /// </summary>
-        private static readonly string[] InspBrownout;
-        private static readonly Dictionary<int, string> InspNoItem;
-        private static readonly Dictionary<int, string> InspNoItems;
         public const string IntegrityTag = "HP";
         public const string EarnsNoMassTip = "Switched off: earns no Mass";
         public const string SpendsNoMassTip = "Building nothing: spends no Mass";
@@ -1105,12 +883,6 @@ namespace Perimeter.Client.Hud
         public const string TargetTitle = "Target";
         public const string ConverterTitle = "Converter";
         public const string ShieldTitle = "Shield";
-        /// <summary>
-        /// Public, yet null until a static constructor of Copy assigns them. A reader that runs
-        /// during field initialization sees null.
-        /// </summary>
-        public static readonly string[] PowerPriorityNames;
-        public static readonly string[] TargetPriorityNames;
         /// <summary>
         /// The spaces on both sides are U+00A0 no-break spaces, so a line break cannot fall beside
         /// the arrow and leave it split from the figures it joins. Ordinary spaces would allow that
@@ -1126,8 +898,6 @@ namespace Perimeter.Client.Hud
         public const string ConverterNoOverclock = "A Converter cannot be overclocked";
         public const string NeedsMachineOverclocking = "Needs Machine Overclocking";
         public const string OrdersTitle = "Orders";
-
-        private static readonly CultureInfo LogiInv;
 
         public const string PickerClear = "Clear";
         public const string PickerAnything = "Anything";
@@ -1276,11 +1046,6 @@ namespace Perimeter.Client.Hud
         public const string Titanium = "Titanium";
         public const string ExactReserve = "EXACT RESERVE";
         public const string SurveyLocked = "SURVEY LOCKED";
-        /// <summary>
-        /// Kept in step with CorridorLetters: index 0 MIDDLE with M, 1 NORTH WEST with NW, and so
-        /// on through 4 SOUTH EAST with SE. Adding or moving an axis means editing both arrays.
-        /// </summary>
-        public static readonly string[] Corridors = { "MIDDLE", "NORTH WEST", "SOUTH WEST", "NORTH EAST", "SOUTH EAST" };
 
         // Research node states.
         public const string LegendResearched = "Researched";
@@ -1355,304 +1120,12 @@ namespace Perimeter.Client.Hud
         public const string TechTreeIntegrity = "Integrity";
         public const string TechTreeFootprint = "Footprint";
         public const string TechTreePower = "Power";
-        public const string TechTreePowerOutput = "Power output";
-        public const string TechTreePowerDraw = "Power draw";
-        public const string TechTreePowerNone = "none";
         public const string TechTreeRecipes = "Recipes";
         public const string TechTreeFeedsFrom = "Feeds from";
         public const string TechTreeFeedsInto = "Feeds into";
         public const string TechTreeNothingIn = "Nothing feeds this.";
         public const string TechTreeNothingOut = "Nothing takes from this.";
         public const string TechTreeRecipeArrow = "->";
-
-        /// <summary>
-        /// Built once while Copy is initialized, so a later change in what MachineName or
-        /// StructureCatalog.Displays return does not reach this array. Static field initializers
-        /// run top to bottom, before any static constructor body. Anything these calls read must
-        /// therefore already be set by an initializer above this line, as StructureLabels is; a
-        /// field given its value only in a static constructor is still null here. Some ids appear
-        /// more than once, such as FastSplitter and FuserT2, so a name alone does not pick out one
-        /// position.
-        /// </summary>
-        public static readonly string[] TechNodeName =
-        {
-            StructureCatalog.Displays(StructureCatalog.GeneratorT2), StructureCatalog.Displays(StructureCatalog.WeaponT2),
-            StructureCatalog.Displays(StructureCatalog.StorageT2), MachineName(StructureCatalog.FactoryT2), MachineName(StructureCatalog.ForgeT2),
-            MachineName(StructureCatalog.AssemblerT2), MachineName(StructureCatalog.CalcinerT2), MachineName(StructureCatalog.FuserT2), MachineName(StructureCatalog.ReactorT2),
-            MachineName(StructureCatalog.CrucibleT2), MachineName(StructureCatalog.TransmuterT2), MachineName(StructureCatalog.DistillerT2),
-            MachineName(StructureCatalog.CastersT2), MachineName(StructureCatalog.PressT2), MachineName(StructureCatalog.MillT2),
-            StructureCatalog.Displays(StructureCatalog.SedimentT2), StructureCatalog.Displays(StructureCatalog.IridiumTankT2), StructureCatalog.Displays(StructureCatalog.RetrofitT2),
-            MachineName(StructureCatalog.RefineryT2), MachineName(StructureCatalog.CoolingTowerT2), MachineName(StructureCatalog.GeneratorRunoffT2), MachineName(StructureCatalog.GarageT2),
-            MachineName(StructureCatalog.FastBelt), MachineName(StructureCatalog.FastSplitter), MachineName(StructureCatalog.FastBridgeLink), MachineName(StructureCatalog.MiningDrill), MachineName(StructureCatalog.FastInserter), MachineName(StructureCatalog.StackInserter), MachineName(StructureCatalog.Flood), MachineName(StructureCatalog.ExpressPipe), MachineName(StructureCatalog.FastUnderground), MachineName(StructureCatalog.ExpressPipeBridge),
-            MachineName(StructureCatalog.FastSplitter),
-            MachineName(StructureCatalog.FuserT2),
-            StructureCatalog.Displays(StructureCatalog.ProximityFuseT2), MachineName(StructureCatalog.TransmuterT2),
-            MachineName(StructureCatalog.FactoryT2), MachineName(StructureCatalog.CastersT2),
-            StructureCatalog.Displays(StructureCatalog.VentManifoldT2), StructureCatalog.Displays(StructureCatalog.SubstrateT2),
-            MachineName(StructureCatalog.AssemblerT2), MachineName(StructureCatalog.ReactorT2),
-            StructureCatalog.Displays(StructureCatalog.ShieldT2), StructureCatalog.Displays(StructureCatalog.SalvoT2),
-            StructureCatalog.Displays(StructureCatalog.OscillatorT2), StructureCatalog.Displays(StructureCatalog.PhaseDisruptorT2),
-            MachineName(StructureCatalog.ForgeT2), StructureCatalog.Displays(StructureCatalog.FireControlT2),
-            StructureCatalog.Displays(StructureCatalog.GeothermalPlantT2), StructureCatalog.Displays(StructureCatalog.FluxRepeaterT2), StructureCatalog.Displays(StructureCatalog.ArcBatteryT2),
-        };
-
-        /// <summary>Summary line under each building name.</summary>
-        public static readonly string[] TechNodeSummary =
-        {
-            "Raises generator output",
-            "Tougher plating for your weapon units",
-            "Extra storage and spares for the field",
-            "Smelts ore into bars",
-            "Long crafting chains and the research sciences, no effect yet",
-            "Heavier assembly chains, no effect yet",
-            "Smelts and alloys at higher yields, no effect yet",
-            "Burns off impurities, yields up to three Ingots, no effect yet",
-            "Splits a Bar into two Ingots and several byproducts, no effect yet",
-            "Mixed cultures for Empirical Chips, no effect yet",
-            "Factorio names, no timing story",
-            "Breaks Asari flasks back down, no effect yet",
-            "Plants import flasks and works up to four at once, no effect yet",
-            "Bends, folds and stamps plate and rod, no effect yet",
-            "Collects supply clay and City Data Core, no effect yet",
-            "Techniques for the commander's modules, Iridium tank separate",
-            "Refines returned hulls back into Titanium and Energy, no effect yet",
-            "Spin column draws up a mixed batch from an Isotope Pool, no effect yet",
-            "Scrubs Dust from Geothermal Vents before the Plants, no effect yet",
-            "Extra Plants on a vent through a manifold, no effect yet",
-            "Improved return-mode Belt Research Core and Energy rates, no effect yet",
-            "Faster Substrate collectors, no effect yet",
-            "Fast Belt net, no effect yet",
-            "Fast Splitter net, no effect yet",
-            "Long range machine interconnect for the Fast net, no effect yet",
-            "Heavier per tick pump, no effect yet",
-            "Forged cell gauge bonus, no effect yet",
-            "Iridium flask chain, no effect yet",
-            "Sampling range bonus, no effect yet",
-            "Fast assembly, no effect yet",
-            "Fast fused charges for Tier 3 machines, no effect yet",
-            "Iridium isotope separation, no effect yet",
-            "Graded supply lots for advanced machines, no effect yet",
-            "Dual-frequency tracking and tight salvo weapons",
-            "Substrate feed for Forge and Metalmorphosis, no effect yet",
-            "Flask based ingot synthesis, no effect yet",
-            "Iridium tank",
-            "Iridium flask output",
-            "Silicon deposits for nonzero geophase, no effect yet",
-            "Geothermal Plant above Lv4, no effect yet",
-            "Belt Research Core and energy intake power, no effect yet",
-            "Better belt garden, research core bonus and Energy output, no effect yet",
-            "Spare Harvester for the Builder, no effect yet",
-            "Unshipped units: combat harness, Teleport, advanced build range",
-        };
-
-        /// <summary>
-        /// Amounts are typed into the strings rather than formatted from cost data. Each entry must
-        /// be changed by hand along with the real cost.
-        /// </summary>
-        public static readonly string[] TechNodeCost =
-        {
-            "20 bars + 5 ingots",
-            "40 ingots + 5 bars",
-            "8 plates + 4 ingots + 1 rod",
-            "10 bars + 5 ingots",
-            "5 + 4 ingots + 3 aluminium + 1 rod",
-            "8 aluminium + 3 ingots + 5 rods",
-            "12 bars + 4 ingots",
-            "10 ingots + 20 plates",
-            "14 bars + 4 ingots",
-            "5 bars + 3 plates + 1 credits",
-            "20 bars + 5 ingots + 3 credits",
-            "10 bars + 4 ingots + 2 credits",
-            "24 iron + 1 rod + 10 plates",
-            "8 plates + 1 ingots + 1 rod",
-            "24 ingots + 2 aluminium + 34 plates",
-            "8 bars + 4 ingots",
-            "20 copper + 3 casting + 12 plates + 1 credits",
-            "24 copper + 6 plates + 1 credits",
-            "32 casting + 15 plates + 1 credits",
-            "12 ingots + 8 plates + 1 rod",
-            "28 plates + 14 rods",
-            "28 casting + 20 plates + 1 credits",
-            "22 ingots + 4 casting",
-            "32 ingots + 8 plates",
-            "Built at a Smelter, no cost listed",
-            "Built at a Chemical Plant, no cost listed",
-            "Built at a Fabricator, no cost listed",
-            "Built at a Casting Plant, no cost listed",
-            "24 casting + 12 aluminium + 4 credits, needs a Geothermal Vent",
-            "28 casting + 8 aluminium + 4 credits, needs a Geothermal Vent",
-            "Built at a Refinery, no cost listed",
-            "Built at a Geothermal Plant, no cost listed",
-            "Built at a Vent Manifold, no cost listed",
-            "Built at a Forge, no cost listed",
-            "Built at a Fabricator, no cost listed",
-            "Built at a Smelter, no cost listed",
-            "Built at a Chemical Plant, no cost listed",
-            "Built at a Fabricator, no cost listed",
-            "Built at a Casting Plant, no cost listed",
-            "Built at a Smelter, no cost listed",
-            "Built at a Geothermal Plant, no cost listed",
-            "Built at a Fabricator, no cost listed",
-            "Built at a Fabricator, no cost listed",
-            "Built at a Fabricator, no cost listed",
-            "Built at a Machine Chassis, no cost listed",
-            "Wiki pending",
-            "Wiki pending",
-            "Wiki pending",
-            "Built at a Refinery line machine, non wiki structure, no cost listed",
-            "Wiki pending",
-            "Wiki pending",
-            "Built at a Chemical Plant, no cost listed",
-            "Built at a Fabricator, no cost listed",
-            "Wiki pending",
-            "Wiki pending",
-            "Wiki pending",
-            "Wiki pending",
-            "Built at a Forge, no cost listed",
-            "Built at a Fabricator, no cost listed",
-            "Built at a Casting Plant, no cost listed",
-            "Wiki pending",
-            "Built at a Fabricator, no cost listed",
-            "Built at a Geothermal Plant, no cost listed",
-            "Built at a Forge, no cost listed",
-            "Built at a Fabricator, no cost listed",
-            "Built at a Reactor, no cost listed",
-            "Wiki pending",
-            "Wiki pending",
-            "Wiki pending",
-            "Wiki pending",
-            "Built at a Forge, no cost listed",
-            "Wiki pending",
-            "Built at a Geothermal Plant, no cost listed",
-            "Wiki pending",
-            "Wiki pending",
-        };
-
-        /// <summary>
-        /// Read together with TechNodeRangeValue, index by index, and the two arrays have the same
-        /// length. Inserting into one without the other shifts every later row. Example: index 9
-        /// holds StatRange here and "sight +3" there. Entries refer to the StatRange constant, so
-        /// rewording StatRange changes this label too.
-        /// </summary>
-        public static readonly string[] TechNodeRangeLabel =
-        {
-            "", "", "", "", "", "", "", "", "",
-            StatRange, "", "", "", "", "", "", "", "",
-            StatRange, "", "",
-            StatRange, "", StatRange, "", StatRange, "", "", "", "",
-            "", StatRange, "",
-            "", "", "", "", StatRange, "", "", "", "", "",
-            "", "", StatRange, "", "", StatRange, "",
-        };
-
-        /// <summary>
-        /// Typed as written, not computed from game values, so a figure such as "+25%" or "+3" must
-        /// be edited by hand when the effect it describes changes.
-        /// </summary>
-        public static readonly string[] TechNodeRangeValue =
-        {
-            "", "", "", "", "", "", "", "", "",
-            "sight +3", "", "", "", "", "", "", "", "",
-            "shield +25%", "", "",
-            "field range +6", "", "+1 tier above threshold", "", "commander weapon range +2", "", "", "", "",
-            "", "sight +3", "+25 per ingot",
-            "", "", "", "", "output +25%", "", "", "", "", "",
-            "", "", "+1 sector", "drone weapon +25%", "", "reactive repair", "",
-        };
-
-        /// <summary>Item chips per tier node.</summary>
-        public static readonly string[][] TechNodeChipName =
-        {
-            new[] { "Ingot", "Plate", "Tube" }, new[] { "Ingot", "Plate", "Rod" },
-            new[] { "Ingot", "Plate", "Tube" }, new[] { "Ingot", "Plate", "Rod" },
-            new[] { "Plate", "Beam", "Spring" }, new[] { "Rod", "Angle", "Plate" },
-            new[] { "Ingot", "Plate", "Rod" }, new[] { "Ingot", "Plate", "Casting" },
-            new[] { "Ingot", "Plate", "Rod" },
-            new[] { "Beam", "Tube", "Plate" }, new[] { "Rod", "Casting", "Wire" },
-            new[] { "Ingot", "Component", "Casting" },
-            new[] { "Pipe", "Beam", "Plate" }, new[] { "Ingot", "Plate", "Wire" },
-            new[] { "Ingot", "Circuit", "Component" },
-            new[] { "Ingot", "Plate", "Rod" }, new[] { "Ingot", "Frame", "Torque" },
-            new[] { "Valve", "Pipe", "Plate" },
-            new[] { "Ingot", "Plate", "Casting" }, new[] { "Tube", "Plate", "Chip" },
-            new[] { "Pipe", "Plate", "Chip" },
-            new[] { "Plate", "Storage", "Rod" },
-            new[] { "Ingot", "Component", "Storage" },
-            new[] { "Circuit", "Tube", "Rod" },
-            new[] { "Valve", "Storage", "Chip" },
-            new[] { "Ingot", "Plate", "Rod" },
-            new[] { "Ingot", "Beam", "Torque" },
-            new[] { "Chip", "Circuit", "Apparatus" },
-        };
-
-        /// <summary>
-        /// Three levels: one entry per node, then one row per recipe, then a pair with the machine
-        /// name first and the recipe text second. Every row holds exactly two strings. Most nodes
-        /// have one row. Index 4 has two rows, and index 5 has three: Fuser "Plates to Ingots"
-        /// followed by two Caster rows. As with TechNodeName, the MachineName calls run once during
-        /// type initialization and follow the same initializer order.
-        /// </summary>
-        public static readonly string[][][] TechNodeRecipe =
-        {
-            new[] { new[] { MachineName(StructureCatalog.Calciner), "Bars to Ingots" } },
-            new[] { new[] { MachineName(StructureCatalog.Calciner), "Ingots to Bars" } },
-            new[] { new[] { MachineName(StructureCatalog.Calciner), "Plates to Ingots" } },
-            new[] { new[] { MachineName(StructureCatalog.Calciner), "Bars to Ingots" } },
-            new[] { new[] { MachineName(StructureCatalog.Fuser), "Aluminium" }, new[] { MachineName(StructureCatalog.Caster), "Pold Rods" } },
-            new[] { new[] { MachineName(StructureCatalog.Fuser), "Plates to Ingots" }, new[] { MachineName(StructureCatalog.Caster), "One Ingot" }, new[] { MachineName(StructureCatalog.Caster), "Five Rods" } },
-            new[] { new[] { MachineName(StructureCatalog.Reactor), "Ingots to Bars" } },
-            new[] { new[] { MachineName(StructureCatalog.Reactor), "Ingots to Bars" } },
-            new[] { new[] { MachineName(StructureCatalog.Reactor), "Coolant to Ingots" } },
-            new[] { new[] { MachineName(StructureCatalog.Crucible), "Fold" } },
-            new[] { new[] { MachineName(StructureCatalog.Transmuter), "Beams" }, new[] { MachineName(StructureCatalog.Decanter), "Credits" } },
-            new[] { new[] { MachineName(StructureCatalog.Distiller), "Asari" } },
-            new[] { new[] { MachineName(StructureCatalog.Caster), "Null Pointer in Valid Latte" }, new[] { MachineName(StructureCatalog.Casters), "Four at a time" } },
-            new[] { new[] { MachineName(StructureCatalog.Press), "Press" } },
-            new[] { new[] { MachineName(StructureCatalog.Mill), "Mill" } },
-            new[] { new[] { MachineName(StructureCatalog.Sediment), "Sediment" } },
-            new[] { new[] { MachineName(StructureCatalog.IridiumTank), "mixed batch" } },
-            new[] { new[] { MachineName(StructureCatalog.GeneratorRunoff), "Geothermal Vent" } },
-            new[] { new[] { MachineName(StructureCatalog.GeothermalPlant), "remote vent" } },
-            new[] { new[] { MachineName(StructureCatalog.Refinery), "Refinery" } },
-            new[] { new[] { MachineName(StructureCatalog.GeneratorRunoff), "Geothermal Vent" } },
-            new[] { new[] { MachineName(StructureCatalog.CoolingTower), "Vent Manifold" } },
-            new[] { new[] { MachineName(StructureCatalog.Garage), "Garage throughput" } },
-            new[] { new[] { MachineName(StructureCatalog.FastBelt), "Belt" } },
-            new[] { new[] { MachineName(StructureCatalog.FastSplitter), "Splitter" } },
-            new[] { new[] { MachineName(StructureCatalog.FastBridgeLink), "Interconnect span" } },
-            new[] { new[] { MachineName(StructureCatalog.MiningDrill), "Field generator pump" } },
-            new[] { new[] { MachineName(StructureCatalog.FastInserter), "Inserter" } },
-            new[] { new[] { MachineName(StructureCatalog.StackInserter), "Inserter" } },
-            new[] { new[] { MachineName(StructureCatalog.Flood), "Flooding Line" } },
-            new[] { new[] { MachineName(StructureCatalog.ExpressPipe), "Pipe" } },
-            new[] { new[] { MachineName(StructureCatalog.FastUnderground), "Underground reach" } },
-            new[] { new[] { MachineName(StructureCatalog.ExpressPipeBridge), "Pipe Bridge" } },
-            new[] { new[] { MachineName(StructureCatalog.FastSplitter), "Spacing" } },
-            new[] { new[] { MachineName(StructureCatalog.FuserT2), "Ingots to Bars" } },
-            new[] { new[] { MachineName(StructureCatalog.ProximityFuse), "Reach" } },
-            new[] { new[] { MachineName(StructureCatalog.TransmuterT2), "Beams" } },
-            new[] { new[] { MachineName(StructureCatalog.FactoryT2), "Speed" } },
-            new[] { new[] { MachineName(StructureCatalog.CastersT2), "Batch" } },
-            new[] { new[] { MachineName(StructureCatalog.VentManifoldT2), "manifold" } },
-            new[] { new[] { MachineName(StructureCatalog.SubstrateT2), "Substrate" } },
-            new[] { new[] { MachineName(StructureCatalog.AssemblerT2), "Speed" } },
-            new[] { new[] { MachineName(StructureCatalog.ReactorT2), "Ingots to Bars" } },
-            new[] { new[] { MachineName(StructureCatalog.ShieldT2), "capacity" } },
-            new[] { new[] { MachineName(StructureCatalog.SalvoT2), "Speed" } },
-            new[] { new[] { MachineName(StructureCatalog.OscillatorT2), "Zero Energy" } },
-            new[] { new[] { MachineName(StructureCatalog.PhaseDisruptorT2), "Zero Energy" } },
-            new[] { new[] { MachineName(StructureCatalog.ForgeT2), "Forge" } },
-            new[] { new[] { MachineName(StructureCatalog.ArtilleryT2), "Range" } },
-            new[] { new[] { MachineName(StructureCatalog.GeothermalPlantT2), "Plant" } },
-            new[] { new[] { MachineName(StructureCatalog.FluxRepeaterT2), "relay" } },
-            new[] { new[] { MachineName(StructureCatalog.ArcBattery), "Power" } },
-        };
-
-        /// <summary>Edge labels between connected tier nodes.</summary>
-        public static readonly string[] TechEdgeLabel =
-        {
-            "PROVIDES POWER", "AUGMENTS", "GETS MATERIAL", "FEEDS LATER", "SUPPORTS", "BUILDS",
-        };
 
         // Wave console.
         public const string WaveTag = "Wave";
@@ -1670,9 +1143,6 @@ namespace Perimeter.Client.Hud
         public const string WaveReadoutNextWave = "Next wave";
         public const string WaveReadoutInbound = "Inbound";
         public const string WaveReadoutOnField = "On map";
-
-        /// <summary>Editor row names, indexed by the same five axes as <see cref="Corridors"/>.</summary>
-        public static readonly string[] CorridorLetters = { "M", "NW", "SW", "NE", "SE" };
 
         public const string CorridorClear = "clear";
 

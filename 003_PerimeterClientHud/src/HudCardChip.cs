@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UIElements;
-using Perimeter.Content;
 
 namespace Perimeter.Client.Hud
 {

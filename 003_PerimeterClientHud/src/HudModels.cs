@@ -125,7 +125,6 @@ namespace Perimeter.Client.Hud
         public string Status;
     }
 
-    public enum TutorialTargetKind { Tile, Produce, Element }
     public enum WaveNoticeKind { Next, Start }
     public enum WaveSpecial { None, Boss, Final }
 }

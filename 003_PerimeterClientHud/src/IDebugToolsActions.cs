@@ -1,10 +1,7 @@
 using Perimeter.Client.Hud;
 using Perimeter.Client.Hud.Panels;
 using Perimeter.Client.Packed;
-using Perimeter.Input;
-using Perimeter.Net;
 using Perimeter.Sim;
-using Perimeter.Models;
 using Perimeter.Client;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -1,7 +1,4 @@
-using Perimeter.Colyseus;
-using Perimeter.Core;
 using Perimeter.Client.Hud.Panels;
-using Perimeter.Net;
 using Perimeter.Sim;
 using UnityEngine;
 using UnityEngine.UIElements;

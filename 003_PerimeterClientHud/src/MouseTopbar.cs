@@ -1,4 +1,3 @@
-using Perimeter.Colyseus;
 
 namespace Perimeter.Client.Hud
 {
@@ -6,9 +5,4 @@ namespace Perimeter.Client.Hud
 
     public enum StatusDetail { Compact, Detailed, Off }
     public enum CorridorLevel { Clear, Light, Heavy }
-
-    /// <summary>
-    /// Four fixed slot positions in the top bar.
-    /// </summary>
-    public enum TopbarSlot { Supply, Menu, Wave, Spend }
 }

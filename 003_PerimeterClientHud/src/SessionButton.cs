@@ -3,8 +3,6 @@ using UnityEngine.UIElements;
 
 namespace Perimeter.Client.Hud
 {
-    public enum SessionButtonKind { Normal, Primary, Quiet, Danger }
-
     /// One choice entry of the dialog family: a label over an optional side note.
     public sealed class SessionButton : HudButton
     {

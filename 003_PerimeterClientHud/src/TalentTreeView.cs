@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Perimeter.Generated;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,5 +1,4 @@
 using System;
-using Perimeter.Game.Session;
 using Perimeter.Client.Game;
 using Perimeter.Client.Input;
 using Perimeter.Client.Packed;

@@ -416,7 +416,7 @@ namespace Perimeter.Client.Environment
             for (int i = 0; i < entities.Count; i++)
             {
                 ref EntityRecord r = ref entities[i];
-                if (r.Kind != EntityKind.Building || r.Type != StationKind) continue;
+                if (r.Kind != EntityKind.Structure || r.Type != StationKind) continue;
                 // This uses the same packing as the hatch lookup in UpdateFeatures: X and Y are
                 // truncated to int, X is shifted by TexelsPerTile, and Y goes in as the unsigned
                 // low word.

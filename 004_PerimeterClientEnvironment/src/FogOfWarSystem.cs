@@ -325,14 +325,14 @@ namespace Perimeter.Client.Environment
                 if (radius <= 0) continue;
 
                 float x, y;
-                if (row.Kind == SourceKind.Offscreen)
+                if (row.Kind == SourceKind.Unit)
                 {
                     x = e.X;
                     y = e.Y;
                 }
                 else
                 {
-                    // Entities in state 2 or 3 cast no sight here; offscreen sources skip this
+                    // Entities in state 2 or 3 cast no sight here; unit sources skip this
                     // test.
                     if (e.State == 2 || e.State == 3) continue;
                     // Towers place their centre by the base rotation, and everything else by the

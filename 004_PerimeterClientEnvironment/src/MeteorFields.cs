@@ -180,7 +180,7 @@ namespace Perimeter.Client.Environment
         {
             if (_cratered.Add(id))
             {
-                TerrainSystem.Active?.DeformCrater(x, y, outer: 1.75f, depth: 0.34f);
+                TerrainSystem.Active?.DeformCrater(x, y, radius: 1.75f, depth: 0.34f);
             }
 
             if (_fields.TryGetValue(id, out var existing))

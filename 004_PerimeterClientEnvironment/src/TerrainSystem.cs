@@ -226,8 +226,7 @@ namespace Perimeter.Client.Environment
             }
 
             Debug.Log(FormattableString.Invariant(
-                $"Environment: web ground on, heights {(heightsChanged ? "replaced" : "unchanged")}, " +
-                $"upload {sw.Elapsed.TotalMilliseconds:F1} ms"));
+                $"Environment: web ground on, heights {(heightsChanged ? "replaced" : "unchanged")}, upload {sw.Elapsed.TotalMilliseconds:F1} ms"));
             LoadMarks.Mark("groundUpgraded");
         }
 

@@ -76,13 +76,6 @@ namespace Perimeter.Client.Overlays
         public System.Collections.Generic.List<UnityEngine.Vector2Int> BranchTips;
     }
 
-    public struct CoverageDisc
-    {
-        public float X;
-        public float Y;
-        public float Radius;
-    }
-
     public struct MapNodeCell
     {
         public int X;

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using ColyseusSDK;
 using Perimeter.Client.Game;
 using Perimeter.Protocol;
 using UnityEngine;

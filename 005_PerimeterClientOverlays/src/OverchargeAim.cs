@@ -1,7 +1,6 @@
 using System;
 using Perimeter.Client.Game;
 using Perimeter.Client.Input;
-using Perimeter.Models;
 using Perimeter.Sim;
 using UnityEngine;
 using UnityEngine.Rendering;

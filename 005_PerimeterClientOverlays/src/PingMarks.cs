@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ColyseusSDK;
 using Perimeter.Client.Game;
 using Perimeter.Protocol;
 using UnityEngine;

@@ -78,7 +78,7 @@ namespace Perimeter.Client.Hud.Gallery
                     return;
                 // "coal" falls through to plain ground.
                 default:
-                    s.Kind = SelectionKind.Ground;
+                    s.Kind = SelectionKind.Coal;
                     return;
             }
         }

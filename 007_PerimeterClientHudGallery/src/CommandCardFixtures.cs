@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using Perimeter.Client.Hud.Panels;
-using Perimeter.Models;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Types = Perimeter.Sim.TypeTables;

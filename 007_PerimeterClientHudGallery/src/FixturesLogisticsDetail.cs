@@ -1,7 +1,24 @@
 using Perimeter.Client.Hud.Panels;
 using Perimeter.Sim;
+using UnityEngine;
 
 namespace Perimeter.Client.Hud.Gallery;
+
+public static class LogisticsFixtures {
+	[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+	static void Register() {
+		GalleryFixtures.Register("logistics-refinery", () => new LogisticsRefineryFixture());
+		GalleryFixtures.Register("logistics-substrate", () => new LogisticsSubstrateFixture());
+	}
+}
+
+// The inspector-bodies-A harness with the logistics bodies registered over it.
+abstract class LogisticsFixture : BodiesAFixture {
+	public override void Build(GalleryStage stage, string state) {
+		LogisticsBodies.Register();
+		base.Build(stage, state);
+	}
+}
 
 internal sealed class LogisticsRefineryFixture : LogisticsFixture {
 	public override string Name => "logistics-refinery";

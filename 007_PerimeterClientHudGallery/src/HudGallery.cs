@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Perimeter.Client.Hud.Actions;
 using Perimeter.Client.Hud.Panels;
 using Unity.Profiling;
 using UnityEngine;

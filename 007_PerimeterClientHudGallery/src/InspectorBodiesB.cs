@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Perimeter.Client.Hud.Panels;
-using Perimeter.Models;
 using Perimeter.Sim;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -514,70 +513,6 @@ namespace Perimeter.Client.Hud.Gallery
             bool asked = state != "paired";
             if (Shown(body.PlaceExit.Root) != asked) { report.Fail(asked ? "Place exit is missing" : "a paired entrance offers Place exit"); }
             if (asked) { ExpectStat(Copy.TunnelMaxText(10), report); }
-        }
-    }
-
-    /// <summary>The wreck head: resources, then the noun alone.</summary>
-    internal sealed class BodiesBWreckFixture : BodiesBFixture
-    {
-        public override string Name
-        {
-            get { return "inspector-bodies-b-wreck"; }
-        }
-
-        public override string[] States
-        {
-            get { return new[] { "wreck" }; }
-        }
-
-        protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
-        {
-            s.Kind = SelectionKind.Wreck;
-            s.Uid = 17;
-            s.Id = 400017;
-            s.Type = 1;
-            s.Own = false;
-            s.Mark = 2;
-            s.Amount = 50;
-            s.Extra = 120;
-        }
-
-        protected override void BodyCheck(string state, GalleryCaseReport report)
-        {
-            if (Panel.Frame.TitleText != Copy.Wreckage) { report.Fail("the head says " + Panel.Frame.TitleText); }
-            if (Panel.Frame.ModeZone.resolvedStyle.display != DisplayStyle.None) { report.Fail("a wreck's mode zone is not closed"); }
-        }
-    }
-
-    /// <summary>The ground body: target type, coordinates, no alert.</summary>
-    internal sealed class BodiesBGroundFixture : BodiesBFixture
-    {
-        public override string Name
-        {
-            get { return "inspector-bodies-b-ground"; }
-        }
-
-        public override string[] States
-        {
-            get { return new[] { "ground" }; }
-        }
-
-        protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
-        {
-            s.Kind = SelectionKind.Ground;
-            // X is 3,528,000 and Y is 3,088,000. The head must print them as "16 14".
-            s.WorldX = (16 * 220 + 8) * 1000;
-            s.WorldY = (14 * 220 + 8) * 1000;
-            // Intensity carries the target type, so the stat line must show Copy.Air.
-            s.Intensity = (int)TargetType.Air;
-        }
-
-        protected override void BodyCheck(string state, GalleryCaseReport report)
-        {
-            if (Panel.Frame.TitleText != Copy.Ground) { report.Fail("the head says " + Panel.Frame.TitleText); }
-            ExpectStat(Copy.Air, report);
-            ExpectStat(string.Format("{0} {1}", 16, 14), report);
-            if (Panel.Frame.AlertText != null) { report.Fail("the ground body raised an alert"); }
         }
     }
 }

@@ -309,4 +309,51 @@ namespace Perimeter.Client.Hud.Gallery
                 panel.SetEnabled(false);
         }
     }
+
+    // Cells: tiles (plain, armed, locked), command cells with and without a cooldown, and list
+    // rows, all in the forced state.
+    internal sealed class KitCellsFixture : GalleryFixture
+    {
+        public override string Name { get { return "kit-cells"; } }
+        public override string[] States { get
+        {
+            return new[] { "normal", "hover", "focus", "selected", "disabled" };
+        } }
+
+        public override void Build(GalleryStage stage, string state)
+        {
+            VisualElement tiles = KitFixtures.Row(stage.Root, 60, 60);
+            for (int i = 0; i < 3; i++)
+            {
+                HudTile t = new HudTile { name = "tile-" + i, Armed = i == 1, Locked = i == 2 };
+                t.SetTitle("Extractor");
+                t.SetCost("120", "40");
+                if (i == 0) t.Keycap.SetLiteral("Q");
+                if (i > 0) KitFixtures.Gap(t);
+                KitFixtures.ApplyState(t, state);
+                tiles.Add(t);
+            }
+            VisualElement cells = KitFixtures.Row(stage.Root, 60, 260);
+            for (int i = 0; i < 3; i++)
+            {
+                HudCommandCell c = new HudCommandCell { name = "command-" + i };
+                c.SetGlyph("glyph-build");
+                c.SetTitle("Call wave early");
+                c.Keycap.SetLiteral(i == 0 ? "F" : "");
+                // The middle cell wears a cooldown sweep at 40%.
+                c.SetCooldown(i == 1 ? 0.4f : 0f);
+                if (i > 0) KitFixtures.Gap(c);
+                KitFixtures.ApplyState(c, state);
+                cells.Add(c);
+            }
+            for (int i = 0; i < 2; i++)
+            {
+                HudListRow row = new HudListRow { name = "row-" + i };
+                row.SetTitle("Call wave early");
+                row.SetNote(i == 0 ? "Calls the next wave now." : "");
+                KitFixtures.ApplyState(row, state);
+                KitFixtures.Place(stage.Root, row, 60, 400 + i * 64, 420);
+            }
+        }
+    }
 }

@@ -108,7 +108,7 @@ namespace Perimeter.Client
             {
                 // derived once here - KindOf runs per entity per frame.
                 t.entityKind  = t.kind switch { "structure" => EntityKind.Structure, "unit" => EntityKind.Unit,
-                                                "enemy" => EntityKind.Enemy, _ => EntityKind.Ground };
+                                                "enemy" => EntityKind.Enemy, _ => EntityKind.Unknown };
                 t.isCorpse    = t.kind == "corpse";
                 // When two records share a type id, the later one wins the lookup.
                 if (t.type >= 0 && t.type < byType.Length) byType[t.type] = t;
@@ -124,9 +124,9 @@ namespace Perimeter.Client
             return simType >= 0 && simType < byType.Length ? byType[simType] : null;
         }
 
-        /// <summary>What this type's body is - Ground if unknown.</summary>
+        /// <summary>What this type's body is - Unknown if unlisted.</summary>
         public static EntityKind KindOf(int simType)
-            => Get(simType)?.entityKind ?? EntityKind.Ground;
+            => Get(simType)?.entityKind ?? EntityKind.Unknown;
 
         /// <summary>The model stem for a type id, or "" when it has none.</summary>
         public static string ModelKey(int simType) => Get(simType)?.model ?? "";

@@ -154,12 +154,12 @@ namespace Perimeter.Client
             return byNeed.TryGetValue((int)need, out var c) ? c.sprite : null;
         }
 
-        /// <summary>NeedIcon.Want shows the wanted item's icon when there is one.</summary>
+        /// <summary>NeedIcon.Item shows the wanted item's icon when there is one.</summary>
         public static Sprite NeedSymbol(NeedIcon need, int itemType)
         {
             // Item ids of zero or below never get an item icon. Those, and items with no sprite,
-            // fall back to the Want glyph.
-            if (need == NeedIcon.Want && itemType > 0)
+            // fall back to the Item glyph.
+            if (need == NeedIcon.Item && itemType > 0)
             {
                 var s = Item(itemType);
                 if (s != null) return s;

@@ -45,6 +45,7 @@ namespace Perimeter.Client
         Rotor = 8,
         Leg = 9,
         WalkerPiece = 10,
+        PowerNode = 11, // a power node's own part: structures made only of these keep their lamps lit unpowered
     }
 
     /// <summary>One packed model mesh with its matrix.</summary>

@@ -193,7 +193,7 @@ namespace Perimeter.Client.Units
             for (int i = 0; i < entities.Count; i++)
             {
                 ref EntityRecord rec = ref entities[i];
-                if (rec.Kind != EntityKind.Building || !TypeTables.IsDepotType(rec.Type)) continue;
+                if (rec.Kind != EntityKind.Structure || !TypeTables.IsDepotType(rec.Type)) continue;
                 int rot = TypeTables.FootprintRotOf(rec.Type, rec.Rot, rec.BaseRot);
                 int minX, maxX, minY, maxY;
                 TypeTables.FootprintRect(rec.Type, (int)rec.X, (int)rec.Y, rot, out minX, out maxX, out minY, out maxY);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Perimeter.Client.Packed;
-using Perimeter.Models;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;
@@ -34,33 +33,6 @@ namespace Perimeter.Client.Units {
         public Matrix4x4 ToMatrix() => new Matrix4x4(
             new Vector4(m00, m10, m20, 0f), new Vector4(m01, m11, m21, 0f),
             new Vector4(m02, m12, m22, 0f), new Vector4(m03, m13, m23, 1f));
-    }
-
-    /// Type-static facts: shared by every unit of one type.
-    public struct FoundryTypeData {
-        public int PartStart;
-        public int PartCount;
-        public float Scale;
-        public bool Airborne;
-        public float TurretRate;
-        public float Suspension;
-        public float DefaultAltitude;
-    }
-
-    public struct FoundryPartData {
-        public int Parent;
-        public FoundryDrive Drive;
-        public float Rest;
-        public float Min;
-        public float Max;
-        /// Parent-local axis the drive rotates about.
-        public float3 Axis;
-        public Affine Bind;
-        public float OpenAngle;
-        public int Missile;
-        public bool Rotor;
-        /// >= 0: hidden while the unit carries fewer bombs.
-        public int Bomb;
     }
 
     /// Burst-readable table of foundry type and part data, appended to as
@@ -450,7 +422,7 @@ namespace Perimeter.Client.Units {
                 }
                 Angles[baseIndex + p] = angle;
 
-                if (drive != FoundryDrive.None) {
+                if (drive != FoundryDrive.Fixed) {
                     var offset = RigBurst.Compose(float3.zero, RigBurst.Axis(part.Axis, angle));
                     bind = RigBurst.Mul(bind, offset);
                 }

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Perimeter.Client.Buildings;
 using Perimeter.Client.Packed;
-using Perimeter.Models;
 using Perimeter.Sim;
-using Perimeter.Wire;
 namespace Perimeter.Client.Units{public static class RepairDrones{
   /// <summary>
   /// Looked up once per session by Draw; a miss is remembered until Clear resets modelTried.
@@ -37,7 +34,7 @@ namespace Perimeter.Client.Units{public static class RepairDrones{
   public static string DevContents{get{
     if(devRead)return devContents;
     devRead=true;
-    string[]a=Environment.GetCommandLineArgs();
+    string[]a=System.Environment.GetCommandLineArgs();
     int i=Array.IndexOf(a,"-devCommanderContents");
     // A flag given as the last argument, with no value after it, reads as null.
     devContents=i>=0&&i+1<a.Length?a[i+1]:null;
@@ -128,7 +125,7 @@ namespace Perimeter.Client.Units{public static class RepairDrones{
       if(u.Type!=150||u.Hidden||u.Unbuilt||u.SeenFrame!=frame)continue;
       if(!Record(u.Id,out var rec))continue;
       var contents=DevContents??rec.Raw?.contents;
-      if(!CommanderContents.TryGetRepairLathe(contents,ref lathe))continue;
+      if(!CommanderContents.TryGetRepairLathe(contents,out lathe))continue;
       // Truncated and clamped: 3.7 gives 3, 12 gives 8, negative gives 0.
       int count=Mathf.Clamp(Mathf.FloorToInt((float)lathe.Drones),0,MaxDronesPerHero);
       if(!Flights.TryGetValue(u.Id,out var flight)){flight=new Flight();Flights[u.Id]=flight;}
@@ -228,7 +225,7 @@ namespace Perimeter.Client.Units{public static class RepairDrones{
         // Docked drones are not drawn here; their dock part state was set in Fly.
         if(d.Docked||!d.Placed)continue;
         var m=Matrix4x4.TRS(new Vector3(-d.At.x,d.At.y,d.At.z),Quaternion.AngleAxis(-d.Yaw*Mathf.Rad2Deg,Vector3.up),Vector3.one);
-        batcher.AddModel(model,ref m,ref tint,ref state);
+        batcher.AddModel(model,in m,in tint,in state);
       }
     }
   }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Perimeter.Client.Buildings;
 namespace Perimeter.Client.Units{
   /// Wires a rigged unit's engine beam tips and build-aim frame into the building-emitter and
   /// build-draw systems, both of which are mesh-only otherwise: every `CraneEmitters` caller

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Perimeter.Client.Buildings;
-using Perimeter.Models;
 namespace Perimeter.Client.Units{
   /// Unit identity icons, the overview radar dish in 3D:
   /// two shapes per side, circle=recon (Firestorm wedges), square=combat (LS rectangles).
@@ -45,6 +43,37 @@ namespace Perimeter.Client.Units{
       // Bounds are 4 units wide, four times the quad's ±0.5 corners, which leaves a margin for
       // culling.
       quad.bounds=new Bounds(Vector3.zero,Vector3.one*4);
+    }
+    /// This frame's icons (UnitsState.Icons), camera-facing, sized in screen pixels: the frame
+    /// picks the shape, enemies take the hostile fill and dark line, players their colour on a plate.
+    public static void Draw(){
+      var cam=World.Camera;
+      if(material==null||cam==null||UnitsState.IconCount==0)return;
+      // World units per screen pixel of the orthographic view.
+      float px=2f*cam.orthographicSize/Mathf.Max(1,Screen.height);
+      var face=cam.transform.rotation;
+      int n=0;
+      for(int i=0;i<UnitsState.IconCount;i++){
+        var e=UnitsState.Icons[i];
+        int frame=UnitTypes.IconFrame(e.Type);
+        float size=IconPx*px*(frame>0?BigScale:1f);
+        Matrices[n]=Matrix4x4.TRS(Coords.WorldToUnity(e.X,Ground.Cell(e.X,e.Y)+Lift,e.Y),face,new Vector3(size,size,1f));
+        Color fill=e.Enemy?Hostile:World.OwnerColor(e.OwnerSlot);
+        Color line=e.Enemy?EnemyLine:PlayerPlate;
+        Shape[n]=new Vector4(fill.linear.r,fill.linear.g,fill.linear.b,e.Fade);
+        Line[n]=new Vector4(line.linear.r,line.linear.g,line.linear.b,frame);
+        Plate[n]=e.Enemy?Vector4.zero:new Vector4(PlayerPlate.linear.r,PlayerPlate.linear.g,PlayerPlate.linear.b,PlayerPlateAlpha*e.Fade);
+        Dots[n]=new Vector4(UnitTypes.IconPips(e.Type),0f,0f,0f);
+        if(++n==MaxPerCall){Flush(cam,n);n=0;}
+      }
+      if(n>0)Flush(cam,n);
+    }
+    static void Flush(Camera cam,int n){
+      block.SetVectorArray("_Shape",Shape);block.SetVectorArray("_Line",Line);
+      block.SetVectorArray("_Plate",Plate);block.SetVectorArray("_Dots",Dots);
+      var rp=new RenderParams(material){camera=cam,matProps=block,worldBounds=new Bounds(Vector3.zero,Vector3.one*100000f),
+        shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off,receiveShadows=false};
+      Graphics.RenderMeshInstanced(in rp,quad,0,Matrices,n);
     }
     public static void Shutdown(){
       if(material!=null)Object.Destroy(material);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Unity.Mathematics;
 using UnityEngine;
-using Perimeter.Client.Graphics;
 
 namespace Perimeter.Client.Units
 {

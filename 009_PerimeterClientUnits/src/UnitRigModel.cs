@@ -1,7 +1,6 @@
 using System.Linq;
 using Unity.Mathematics;
 using UnityEngine;
-using Perimeter.Client.Graphics;
 
 namespace Perimeter.Client.Units
 {

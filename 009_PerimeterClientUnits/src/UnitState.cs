@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Perimeter.Client.Graphics;
 
 namespace Perimeter.Client.Units
 {

@@ -136,7 +136,7 @@ namespace Perimeter.Client.Units
             for (int i = 0; i < entities.Count; i++)
             {
                 ref var r = ref entities[i];
-                if (r.Kind != EntityKind.Walker && r.Kind != EntityKind.Unit) continue;
+                if (r.Kind != EntityKind.Enemy && r.Kind != EntityKind.Unit) continue;
 
                 string raw = r.Raw?.mountAims;
                 if (string.IsNullOrEmpty(raw))
@@ -156,7 +156,7 @@ namespace Perimeter.Client.Units
                     if (aim.Mount.Length == 0 || !aim.TryGetTargetId(out int tid) || !entities.TryGetIndex(tid, out int ti)) continue;
                     ref var target = ref entities[ti];
 
-                    if (r.Kind == EntityKind.Walker)
+                    if (r.Kind == EntityKind.Enemy)
                     {
                         bool gun = aim.Mount == "gun";
                         // A "gun" aim goes to the walker if one exists. Otherwise the foundry

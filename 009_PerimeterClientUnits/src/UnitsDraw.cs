@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Perimeter.Core;
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
@@ -235,7 +234,7 @@ namespace Perimeter.Client.Units
                 var pool = body.Pools[p];
                 // Fallback boxes and GPU-resident pools are left out. A unit drawn only by boxes
                 // therefore reports no bounds.
-                if (pool.mesh == null || pool.kind == PoolKind.GpuResident || FallbackPools.Contains(pool)) continue;
+                if (pool.mesh == null || pool.kind == PoolKind.Band || FallbackPools.Contains(pool)) continue;
                 var b = pool.mesh.bounds;
                 for (var c = 0; c < 8; c++)
                 {
@@ -327,12 +326,12 @@ namespace Perimeter.Client.Units
             // never retinted.
             return enemyMaterial == null
                 ? piece
-                : Retint(piece, pool => pool.kind != PoolKind.GpuResident ? enemyMaterial : null);
+                : Retint(piece, pool => pool.kind != PoolKind.Band ? enemyMaterial : null);
         }
 
         /// <summary>The warden's cannon, retinted by its charge range.</summary>
         static DrawPiece WardenPiece(DrawPiece piece, WardenChargeRange range) =>
-            Retint(piece, pool => pool.kind == PoolKind.Soft
+            Retint(piece, pool => pool.kind == PoolKind.Glow
                 ? WardenMaterial(pool.material, range)
                 : null);
 
@@ -376,7 +375,7 @@ namespace Perimeter.Client.Units
                 {
                     // Pools, offsets and identity flags are filtered together so their indices
                     // stay aligned.
-                    if (piece.Pools[q].kind == PoolKind.GpuResident) continue;
+                    if (piece.Pools[q].kind == PoolKind.Band) continue;
                     pools.Add(piece.Pools[q]);
                     offsets.Add(piece.Offsets[q]);
                     identity.Add(piece.Identity[q]);
@@ -638,7 +637,7 @@ namespace Perimeter.Client.Units
                 for (var p = 0; p < piece.Pools.Length; p++)
                 {
                     var pool = piece.Pools[p];
-                    if (pool.mesh == null || pool.kind == PoolKind.GpuResident) continue;
+                    if (pool.mesh == null || pool.kind == PoolKind.Band) continue;
                     // Only pools with a CPU mesh pose, the same rule AddLanes keeps for live
                     // entities.
                     var world = piece.Identity[p] ? c.World : RigMath.Mul(in c.World, in piece.Offsets[p]);
@@ -659,7 +658,7 @@ namespace Perimeter.Client.Units
             {
                 // Pools without a CPU mesh pose nothing.
                 var pool = lane.Pool;
-                if (pool.mesh == null || pool.kind == PoolKind.GpuResident) continue;
+                if (pool.mesh == null || pool.kind == PoolKind.Band) continue;
                 var part = partsBase + lane.Slot;
                 // Only variable slots are gated by visibility.
                 if (type.VarIndex[lane.Slot] >= 0 &&

@@ -68,7 +68,7 @@ namespace Perimeter.Client.Units
                 r.ReadStringSpan(out int off, out int len);
                 var k = r.PeekKind();
                 // Only integer values are read; anything else is skipped.
-                if (k != MsgPackKind.Int && k != MsgPackKind.UInt) { r.Skip(); continue; }
+                if (k != MsgPackKind.Int) { r.Skip(); continue; }
                 // "enemyId" and "unit" both set the id; if both are present, the later key wins.
                 if (KeyIs(b, off, len, "enemyId") || KeyIs(b, off, len, "unit")) id = r.ReadInt();
                 else if (KeyIs(b, off, len, "tube")) tube = r.ReadInt();

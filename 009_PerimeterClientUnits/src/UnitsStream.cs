@@ -1,6 +1,4 @@
 using Perimeter.Client.Packed;
-using Perimeter.Generated;
-using Perimeter.Models;
 using Perimeter.Protocol;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System;
-using Perimeter.Models;
 using UnityEngine;
 
 namespace Perimeter.Client.Units

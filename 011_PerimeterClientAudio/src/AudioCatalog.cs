@@ -15,7 +15,7 @@ namespace Perimeter.Client.Audio
         /// <summary>
         /// Looks up a sound's position in Sounds by exact, case-sensitive id. The result is an
         /// array index, so inserting or reordering entries shifts the index of every later sound.
-        /// Body layers are named by id in bodyId and resolve through here, so renaming a body entry
+        /// Body layers are named by id in layer and resolve through here, so renaming a body entry
         /// orphans every sound that points at it. Count is a separate constant that has to be kept
         /// equal to Sounds.Length by hand; it is 48 now.
         /// </summary>
@@ -37,7 +37,7 @@ namespace Perimeter.Client.Audio
         {
             new SoundDef("turret.light.fire",
                 new[] { "cc-by-40/blaster1-contrib-a.ogg", "cc-by-40/blaster2-contrib-a.ogg", "cc-by-40/blaster3-contrib-a.ogg" },
-                AudioBus.Sfx, 0.16f, maxAudibleDistanceMeters: 90f, maxVoices: 3, enabled: true, pitchSpread: 1f, bodyId: "turret.light.body"),
+                AudioBus.Sfx, 0.16f, cooldownMs: 90f, maxVoices: 3, positional: true, pitch: 1f, layer: "turret.light.body"),
             new SoundDef("turret.missile.fire",
                 new[] { "pd/rocketlaunch03.ogg" },
                 AudioBus.Sfx, 0.17f, 90f, 3),
@@ -98,36 +98,36 @@ namespace Perimeter.Client.Audio
                 AudioBus.Sfx, 0.30f, 400f, 2),
             new SoundDef("enemy.death.small",
                 new[] { "pd/explosion02.ogg" },
-                AudioBus.Sfx, 0.30f, 110f, 4, bodyId: "explosion.small.body"),
+                AudioBus.Sfx, 0.30f, 110f, 4, layer: "explosion.small.body"),
             new SoundDef("enemy.death.large",
                 new[] { "pd/explosion07.ogg" },
-                AudioBus.Sfx, 0.55f, 110f, 3, bodyId: "explosion.large.body"),
+                AudioBus.Sfx, 0.55f, 110f, 3, layer: "explosion.large.body"),
             new SoundDef("structure.death",
                 new[] { "pd/explosion07.ogg" },
-                AudioBus.Sfx, 0.60f, 100f, 3, bodyId: "explosion.large.body"),
+                AudioBus.Sfx, 0.60f, 100f, 3, layer: "explosion.large.body"),
 
             new SoundDef("nuke.commander",
                 new[] { "cc-by-30/big_explosion_contrib-g.ogg" },
                 AudioBus.Sfx, 0.9f, 0f, 2),
             new SoundDef("nuke.hq",
                 new[] { "cc-by-40/nuke_explosion_contrib-h.ogg" },
-                AudioBus.Sfx, 1f, 0f, 2, enabled: false),
+                AudioBus.Sfx, 1f, 0f, 2, positional: false),
 
             new SoundDef("build.place",
                 new[] { "cc0/weld1.ogg", "cc0/weld2.ogg", "cc0/weld3.ogg", "cc0/weld4.ogg" },
-                AudioBus.Ui, 0.5f, 60f, 3, enabled: false),
+                AudioBus.Ui, 0.5f, 60f, 3, positional: false),
             new SoundDef("reclaim.start",
                 new[] { "cc0/contrib-i_teleportation-barrier-sell.ogg" },
-                AudioBus.Ui, 0.45f, 500f, 2, enabled: false),
+                AudioBus.Ui, 0.45f, 500f, 2, positional: false),
             new SoundDef("wave.announce",
                 new[] { "cc0/radar_reveal_contrib-j.ogg" },
-                AudioBus.Ui, 0.6f, 1000f, 1, enabled: false),
+                AudioBus.Ui, 0.6f, 1000f, 1, positional: false),
             new SoundDef("ui.click",
                 new[] { "cc0/beep_contrib-k.ogg" },
-                AudioBus.Ui, 0.35f, 40f, 3, enabled: false),
+                AudioBus.Ui, 0.35f, 40f, 3, positional: false),
             new SoundDef("ui.reject",
                 new[] { "cc0/radaroff.ogg" },
-                AudioBus.Ui, 0.4f, 200f, 2, enabled: false),
+                AudioBus.Ui, 0.4f, 200f, 2, positional: false),
 
             new SoundDef("turret.railgun.fire",
                 new[] { "synth/railgun_fire.wav" }, AudioBus.Sfx, 0.16f, 90f, 2),
@@ -140,13 +140,13 @@ namespace Perimeter.Client.Audio
             new SoundDef("enemy.pulse.impact",
                 new[] { "synth/pulse_impact.wav" }, AudioBus.Sfx, 0.08f, 120f, 2),
             new SoundDef("meteor.announce",
-                new[] { "synth/meteor_announce.wav" }, AudioBus.Ui, 0.5f, 1000f, 1, enabled: false),
+                new[] { "synth/meteor_announce.wav" }, AudioBus.Ui, 0.5f, 1000f, 1, positional: false),
             new SoundDef("meteor.impact",
                 new[] { "synth/meteor_impact.wav" }, AudioBus.Sfx, 0.6f, 200f, 2),
 
             new SoundDef("turret.heavylaser.fire",
                 new[] { "cc-by-40/blaster1-contrib-a.ogg", "cc-by-40/blaster2-contrib-a.ogg", "cc-by-40/blaster3-contrib-a.ogg" },
-                AudioBus.Sfx, 0.20f, 90f, 2, pitchSpread: 0.62f, bodyId: "turret.heavylaser.body"),
+                AudioBus.Sfx, 0.20f, 90f, 2, pitch: 0.62f, layer: "turret.heavylaser.body"),
             new SoundDef("turret.light.body",
                 new[] { "synth/light_turret_body.wav" }, AudioBus.Sfx, 0.07f, 180f, 2),
             new SoundDef("explosion.small.body",
@@ -158,15 +158,15 @@ namespace Perimeter.Client.Audio
             new SoundDef("tower.ammo.empty",
                 new[] { "synth/ammo_empty.wav" }, AudioBus.Sfx, 0.10f, 1500f, 2),
             new SoundDef("power.down",
-                new[] { "synth/power_down.wav" }, AudioBus.Ui, 0.35f, 8000f, 1, enabled: false),
+                new[] { "synth/power_down.wav" }, AudioBus.Ui, 0.35f, 8000f, 1, positional: false),
             new SoundDef("power.up",
-                new[] { "synth/power_up.wav" }, AudioBus.Ui, 0.25f, 8000f, 1, enabled: false),
+                new[] { "synth/power_up.wav" }, AudioBus.Ui, 0.25f, 8000f, 1, positional: false),
             new SoundDef("wave.countdown",
-                new[] { "synth/countdown_tick.wav" }, AudioBus.Ui, 0.12f, 500f, 2, enabled: false),
+                new[] { "synth/countdown_tick.wav" }, AudioBus.Ui, 0.12f, 500f, 2, positional: false),
             new SoundDef("wave.subwave",
-                new[] { "synth/subwave_horn.wav" }, AudioBus.Ui, 0.35f, 3000f, 1, enabled: false),
+                new[] { "synth/subwave_horn.wav" }, AudioBus.Ui, 0.35f, 3000f, 1, positional: false),
             new SoundDef("alert.hq",
-                new[] { "synth/hq_alarm.wav" }, AudioBus.Ui, 0.3f, 15000f, 1, enabled: false),
+                new[] { "synth/hq_alarm.wav" }, AudioBus.Ui, 0.3f, 15000f, 1, positional: false),
         };
 
         /// <summary>All distinct clip files of <see cref="Sounds"/>, in order of first use.</summary>

@@ -1,4 +1,3 @@
-using Perimeter.Generated;
 using Perimeter.Protocol;
 using UnityEngine;
 using UnityEngine.Profiling;

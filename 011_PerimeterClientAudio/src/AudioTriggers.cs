@@ -25,6 +25,11 @@ namespace Perimeter.Client.Audio
         public const float DeathJoinSeconds = 2f;
         /// <summary>Bound on pending death-pairing entries; the oldest is dropped beyond it.</summary>
         private const int MaxDeathEntries = 256;
+        /// <summary>
+        /// Emitters of an enemy roster that Perimeter.Sim.EnemyType does not hold: no type is
+        /// one of them.
+        /// </summary>
+        private const int TypeProwler = -1, TypeSentinel = -1, TypeSwatter = -1, TypeHellborer = -1;
 
         private readonly ICueSink _sink;
         private readonly IAudioWorld _world;
@@ -144,7 +149,7 @@ namespace Perimeter.Client.Audio
                 int type; float x, y;
                 EntityKind kind;
                 if (!_world.TryGet(id, out kind, out type, out x, out y)) continue;
-                if (type == TypeTables.TurretHeavyLaser)
+                if (type == (int)StructureType.HeavyLaserTurret)
                 {
                     _sink.Play(Cues.TurretHeavyLaserFire, x, y);
                     continue;
@@ -251,7 +256,7 @@ namespace Perimeter.Client.Audio
                 int di = _deathOrder.IndexOf(e.Id);
                 if (di >= 0) DropDeath(di, e.Id);
             }
-            else if (e.Kind == EntityKind.Unit && e.Type == TypeTables.TypeWarden)
+            else if (e.Kind == EntityKind.Unit && e.Type == (int)UnitType.Warden)
             {
                 _wardens.Add(e.Id);
             }
@@ -308,7 +313,7 @@ namespace Perimeter.Client.Audio
                     // Only damaged units play a death cue; a unit removed at full health (Hp equal
                     // to MaxHp) is silent, and a zero or negative MaxHp never plays.
                     if (e.MaxHp <= 0f || e.Hp >= e.MaxHp) return;
-                    _sink.Play(e.Type == TypeTables.TypeNukeCommander ? Cues.NukeCommander : Cues.UnitDeath,
+                    _sink.Play(e.Type == (int)UnitType.Commander ? Cues.NukeCommander : Cues.UnitDeath,
                         e.X, e.Y);
                     return;
                 case EntityKind.Structure:
@@ -395,7 +400,7 @@ namespace Perimeter.Client.Audio
             // The entry is not recycled here. It stays marked Played until it ages out or its id
             // is re-added, so a repeated half inside the window plays nothing more.
             d.HasRemoval = false;
-            if (d.Type == TypeTables.HqType) _sink.PlayFlat(Cues.NukeHq); // command center: the strobe, not the grunt
+            if (d.Type == (int)StructureType.HQ) _sink.PlayFlat(Cues.NukeHq); // command center: the strobe, not the grunt
             else
             {
                 float cx, cy;
@@ -480,17 +485,17 @@ namespace Perimeter.Client.Audio
             float x, y;
             EntityKind kind; int type;
             bool found = _world.TryGet((int)s.Turret, out kind, out type, out x, out y);
-            if (!found) TargetOr((int)s.Target, s.X, s.Y, out x, out y); // unknown turret: play at the target, else the event's position
+            if (!found) TargetOr((int)s.Target, (float)s.X, (float)s.Y, out x, out y); // unknown turret: play at the target, else the event's position
             // The type is meaningful only when the turret was found; otherwise the light fire cue
             // plays.
-            _sink.Play(found && type == TypeTables.TurretAutocannon ? Cues.TurretAutocannonFire : Cues.TurretLightFire, x, y);
+            _sink.Play(found && type == (int)StructureType.AutocannonBattery ? Cues.TurretAutocannonFire : Cues.TurretLightFire, x, y);
         }
 
         public void OnAutocannonShot(in AutocannonShotEventMessage s)
         {
             float x, y;
             EntityKind kind; int type;
-            if (!_world.TryGet((int)s.Tower, out kind, out type, out x, out y)) TargetOr((int)s.Target, s.X, s.Y, out x, out y); // unknown tower: play at the target, else the event's position
+            if (!_world.TryGet((int)s.Tower, out kind, out type, out x, out y)) TargetOr((int)s.Target, (float)s.X, (float)s.Y, out x, out y); // unknown tower: play at the target, else the event's position
             // Autocannon tower shots always play the light fire cue.
             _sink.Play(Cues.TurretLightFire, x, y);
         }
@@ -499,29 +504,29 @@ namespace Perimeter.Client.Audio
         {
             float x, y;
             EntityKind kind; int type;
-            if (!_world.TryGet((int)s.Railgun, out kind, out type, out x, out y)) { x = s.ToX; y = s.ToY; } // unknown railgun: play at the bolt's endpoint
+            if (!_world.TryGet((int)s.Railgun, out kind, out type, out x, out y)) { x = (float)s.ToX; y = (float)s.ToY; } // unknown railgun: play at the bolt's endpoint
             _sink.Play(Cues.TurretRailgunFire, x, y);
         }
 
         public void OnOverchargeShot(in OverchargeShotEventMessage s)
         {
-            _sink.Play(Cues.TurretOverchargeFire, s.X, s.Y);
+            _sink.Play(Cues.TurretOverchargeFire, (float)s.X, (float)s.Y);
         }
 
         public void OnShieldHit(in ShieldHitEventMessage h)
         {
-            _sink.Play(Cues.ShieldHit, h.X, h.Y);
+            _sink.Play(Cues.ShieldHit, (float)h.X, (float)h.Y);
         }
 
         public void OnShieldCollapse(in ShieldCollapseEventMessage c)
         {
-            _sink.Play(Cues.ShieldCollapse, c.X, c.Y);
+            _sink.Play(Cues.ShieldCollapse, (float)c.X, (float)c.Y);
         }
 
         /// <summary>A runner's pulse impact plays only where the player can see.</summary>
         public void OnRunnerPulseImpact(in RunnerPulseImpactEventMessage p)
         {
-            if (_world.Visible(p.X, p.Y)) _sink.Play(Cues.EnemyPulseImpact, p.X, p.Y);
+            if (_world.Visible((float)p.X, (float)p.Y)) _sink.Play(Cues.EnemyPulseImpact, (float)p.X, (float)p.Y);
         }
 
         public void OnMeteorAnnounce(in MeteorAnnounceMessage m)
@@ -531,14 +536,14 @@ namespace Perimeter.Client.Audio
 
         public void OnMeteorImpact(in MeteorImpactMessage m)
         {
-            _sink.Play(Cues.MeteorImpact, m.X, m.Y);
+            _sink.Play(Cues.MeteorImpact, (float)m.X, (float)m.Y);
         }
 
         // Launch cues play at the launcher position carried by the event, or at the
         // launcher's position in the view when only its id is carried.
         public void OnMissileTowerShot(in MissileTowerShotEventMessage s)
         {
-            _sink.Play(Cues.TurretMissileFire, s.FromX, s.FromY);
+            _sink.Play(Cues.TurretMissileFire, (float)s.FromX, (float)s.FromY);
         }
 
         public void OnMortarShot(in MortarShotEventMessage s)
@@ -552,7 +557,7 @@ namespace Perimeter.Client.Audio
 
         public void OnMortarImpact(in MortarImpactEventMessage m)
         {
-            _sink.Play(Cues.MortarImpact, m.X, m.Y);
+            _sink.Play(Cues.MortarImpact, (float)m.X, (float)m.Y);
         }
 
         public void OnInterceptorLaunch(in InterceptorLaunchMessage m)
@@ -565,21 +570,21 @@ namespace Perimeter.Client.Audio
 
         public void OnStrategicLaunch(in StrategicLaunchEventMessage m)
         {
-            _sink.Play(Cues.TurretMissileFire, m.FromX, m.FromY);
+            _sink.Play(Cues.TurretMissileFire, (float)m.FromX, (float)m.FromY);
         }
 
         public void OnStrategicImpact(in StrategicImpactEventMessage m)
         {
             // A strategic impact from the nuke launcher type plays the nuke commander blast.
-            bool vaporizer = (int)m.LauncherType == TypeTables.TypeNuke;
-            _sink.Play(vaporizer ? Cues.NukeCommander : Cues.MissileImpact, m.X, m.Y);
+            bool vaporizer = (int)m.LauncherType == (int)StructureType.NuclearMissileLauncher;
+            _sink.Play(vaporizer ? Cues.NukeCommander : Cues.MissileImpact, (float)m.X, (float)m.Y);
         }
 
         // Death blast at the structure's cell center.
         public void OnStructureDeathBlast(in StructureDeathBlastEventMessage m)
         {
             // Cell (3, 7) plays at (3.5, 7.5).
-            _sink.Play(Cues.StructureDeath, m.X + 0.5f, m.Y + 0.5f);
+            _sink.Play(Cues.StructureDeath, (float)m.X + 0.5f, (float)m.Y + 0.5f);
         }
 
         public void OnUnitShot(in UnitShotEventMessage s)
@@ -590,12 +595,12 @@ namespace Perimeter.Client.Audio
             EntityKind kind;
             if (!_world.TryGet(id, out kind, out type, out x, out y))
                 return;
-            if (type == TypeTables.TypeWarden) _wardenCharge.Remove(id); // the burst ends the charge: next first charged frame re-cues
+            if (type == (int)UnitType.Warden) _wardenCharge.Remove(id); // the burst ends the charge: next first charged frame re-cues
             int cue;
-            if (type == TypeTables.TypeEngineer) cue = Cues.TurretLightFire;
-            else if (type == TypeTables.TypeDragoon) cue = Cues.UnitDragoonFire;
-            else if (type == TypeTables.TypeLancer) cue = Cues.TurretMissileFire;
-            else if (type == TypeTables.TypeWarden) cue = Cues.UnitWardenFire;
+            if (type == (int)UnitType.EngineerT1) cue = Cues.TurretLightFire;
+            else if (type == (int)UnitType.Dragoon) cue = Cues.UnitDragoonFire;
+            else if (type == (int)UnitType.Lancer) cue = Cues.TurretMissileFire;
+            else if (type == (int)UnitType.Warden) cue = Cues.UnitWardenFire;
             else cue = Cues.UnitFire;
             _sink.Play(cue, x, y);
         }
@@ -606,23 +611,23 @@ namespace Perimeter.Client.Audio
         }
         public void OnSpitterShell(in SpitterShellEventMessage s)
         {
-            _sink.Play(Cues.EnemySpitterFire, s.FromX, s.FromY);
+            _sink.Play(Cues.EnemySpitterFire, (float)s.FromX, (float)s.FromY);
         }
 
         public void OnStingerMissile(in StingerMissileEventMessage s)
         {
-            _sink.Play(Cues.EnemyStingerLaunch, s.FromX, s.FromY);
+            _sink.Play(Cues.EnemyStingerLaunch, (float)s.FromX, (float)s.FromY);
         }
 
         public void OnLancerMissile(in LancerMissileEventMessage s)
         {
-            _sink.Play(Cues.EnemyLancerLaunch, s.FromX, s.FromY);
+            _sink.Play(Cues.EnemyLancerLaunch, (float)s.FromX, (float)s.FromY);
         }
 
         public void OnAircraftShot(in AircraftShotMessageShot s)
         {
             // Only the "gun" shot has a cue.
-            if (s.Kind == "gun") _sink.Play(Cues.EnemyBruteGatling, s.FromX, s.FromY);
+            if (s.Kind == "gun") _sink.Play(Cues.EnemyBruteGatling, (float)s.FromX, (float)s.FromY);
         }
 
         /// <summary>An enemy's charge-up, played at its position in the view. An id the view
@@ -647,7 +652,7 @@ namespace Perimeter.Client.Audio
 
         public void OnRunnerPulse(in RunnerPulseEventMessage e)
         {
-            float x = e.FromX, y = e.FromY;
+            float x = (float)e.FromX, y = (float)e.FromY;
             if (!_sink.InRange(x, y)) return;
             // Squared radius, 16, so distances compare without a square root. It is also the
             // starting best distance, so nothing at or beyond 4 tiles can match.
@@ -677,7 +682,7 @@ namespace Perimeter.Client.Audio
                 {
                     Mover m = _movers[i];
                     // Accepts the exact colossus type or any type in the colossus family.
-                    if (m.Type != TypeTables.TypeColossus
+                    if (m.Type != (int)EnemyType.ColossusPyre
                         && !TypeTables.IsColossusType(m.Type)) continue;
                     float ddx = m.X - x, ddy = m.Y - y;
                     float d = ddx * ddx + ddy * ddy;
@@ -694,15 +699,15 @@ namespace Perimeter.Client.Audio
             for (int i = 0; i < _movers.Count; i++)
             {
                 Mover m = _movers[i];
-                if (m.Type != TypeTables.TypeRunner && m.Type != TypeTables.TypeBrute
-                    && m.Type != TypeTables.TypeHarvester
-                    && m.Type != TypeTables.TypeProwler
-                    && m.Type != TypeTables.TypeSentinel) continue;
+                if (m.Type != (int)EnemyType.Runner && m.Type != (int)EnemyType.Brute
+                    && m.Type != (int)EnemyType.SpiderExperimental
+                    && m.Type != TypeProwler
+                    && m.Type != TypeSentinel) continue;
                 float dx = m.X - x, dy = m.Y - y;
                 // Harvesters may match anywhere inside the 4-tile radius; every other emitter must
                 // also lie within 2 tiles (4 is RunnerMatchTiles squared). A harvester 3 tiles
                 // away (distance squared 9) can win, but a runner at that distance cannot.
-                if (m.Type != TypeTables.TypeHarvester && dx * dx + dy * dy > 4f) continue;
+                if (m.Type != (int)EnemyType.SpiderExperimental && dx * dx + dy * dy > 4f) continue;
                 if (dx * dx + dy * dy >= bestDist) continue; // strict < keeps the earliest emitter on ties
                 bestDist = dx * dx + dy * dy;
                 bestType = m.Type;
@@ -711,8 +716,8 @@ namespace Perimeter.Client.Audio
             int cue;
             switch (bestType)
             {
-                case TypeTables.TypeHarvester: cue = Cues.EnemySpiderHardpoint; break;
-                case TypeTables.TypeBrute: cue = Cues.EnemyBruteGatling; break;
+                case (int)EnemyType.SpiderExperimental: cue = Cues.EnemySpiderHardpoint; break;
+                case (int)EnemyType.Brute: cue = Cues.EnemyBruteGatling; break;
                 // Runners, prowlers and sentinels all fall through to the runner pulse cue.
                 default: cue = Cues.EnemyRunnerPulse; break;
             }
@@ -747,14 +752,14 @@ namespace Perimeter.Client.Audio
             int t = (int)TypeTables.EnemyCombatType(type);
             if (mount >= 0)
             {
-                if (t == TypeTables.TypeColossus) return Weapon.Gun;
+                if (t == (int)EnemyType.ColossusPyre) return Weapon.Gun;
                 // Hellborer mounts 0 and 1 fire lasers; mount 2 and above fire the gun.
-                if (t == TypeTables.TypeHellborer && mount >= 2) return Weapon.Gun;
-                return type == TypeTables.TypeSwatter ? Weapon.MediumLaser : Weapon.LightLaser;
+                if (t == TypeHellborer && mount >= 2) return Weapon.Gun;
+                return type == TypeSwatter ? Weapon.MediumLaser : Weapon.LightLaser;
             }
-            if (t == TypeTables.TypeBrute || type == TypeTables.TypeSentinel) return Weapon.Gun;
-            if (t == TypeTables.TypeHarvester) return Weapon.HeavyLaser;
-            if (type == TypeTables.TypeSwatter) return Weapon.MediumLaser;
+            if (t == (int)EnemyType.Brute || type == TypeSentinel) return Weapon.Gun;
+            if (t == (int)EnemyType.SpiderExperimental) return Weapon.HeavyLaser;
+            if (type == TypeSwatter) return Weapon.MediumLaser;
             return Weapon.LightLaser;
         }
 
@@ -771,21 +776,22 @@ namespace Perimeter.Client.Audio
 
 
         /// <summary>
-        /// Projectile impacts: the heavy slam plays the spitter impact, the missile and
-        /// payload kinds the missile impact; other kinds play nothing.
+        /// Projectile impacts: the heavy shells slam with the spitter impact, the missile,
+        /// rocket and bomb kinds play the missile impact.
         /// </summary>
         public void OnProjectileImpact(in ProjectileImpact p)
         {
             switch (p.Kind)
             {
-                case ProjectileImpactKind.HeavySlam:
+                case ProjectileImpactKind.SpitterShell:
+                case ProjectileImpactKind.HowitzerShell:
                     _sink.Play(Cues.EnemySpitterImpact, p.X, p.Y);
                     return;
-                case ProjectileImpactKind.HomingMissile:
-                case ProjectileImpactKind.LighterBomb:
-                case ProjectileImpactKind.MissileSalvo:
-                case ProjectileImpactKind.VolcanoPayload:
-                case ProjectileImpactKind.AntimatterPayload:
+                case ProjectileImpactKind.StingerMissile:
+                case ProjectileImpactKind.LancerMissile:
+                case ProjectileImpactKind.MissileTowerRocket:
+                case ProjectileImpactKind.RangerRocket:
+                case ProjectileImpactKind.AircraftBomb:
                     _sink.Play(Cues.MissileImpact, p.X, p.Y);
                     return;
             }

@@ -1,9 +1,4 @@
 namespace Perimeter.Client.Audio {
-    public struct LoopLevel {
-        public float Gain;
-        public float Intensity;
-    }
-
     public interface ILoopSink {
         void LoopAdd(int loop, float x, float y, float strength);
         void LoopClear(int loop);

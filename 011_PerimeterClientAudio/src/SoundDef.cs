@@ -22,7 +22,7 @@ namespace Perimeter.Client.Audio
         /// cooldown of any value, including negative, is kept.
         /// </summary>
         public SoundDef(string id, string[] files, AudioBus bus, float gain,
-            double cooldownMs, int maxVoices, bool positional, float pitch, string layer)
+            double cooldownMs, int maxVoices, bool positional = true, float pitch = 1f, string layer = null)
         {
             Id = id; Files = files; Bus = bus; Gain = gain;
             CooldownMs = cooldownMs; MaxVoices = maxVoices; Positional = positional;

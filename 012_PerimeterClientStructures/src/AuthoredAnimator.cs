@@ -75,7 +75,7 @@ namespace Perimeter.Client.Structures
             _set = set;
             What = KindOf(type, set);
             // Starting on barrel 1 makes the first Fire flip to 0 and play FireLeft.
-            if ((StructureType)type == StructureType.InterceptorLaser) _barrel = 1;
+            if ((StructureType)type == StructureType.AntiMissileBattery) _barrel = 1;
             Play("Idle", false);
             // Each cell plays its own clip; the body holds no clip of its own.
             if (What == Kind.Cells) _clip = null;
@@ -91,23 +91,23 @@ namespace Perimeter.Client.Structures
             if (set.Cells != null) return Kind.Cells;
             return (StructureType)type switch
             {
-                StructureType.LaserTurret or StructureType.MassDriver
-                or StructureType.Teleport or StructureType.ThorHammer
-                or StructureType.Torpedo or StructureType.InterceptorLaser
-                or StructureType.Flak or StructureType.Howitzer
-                or StructureType.HeavyLaser or StructureType.RocketTurret
+                StructureType.BeamTurret or StructureType.Railgun
+                or StructureType.GunTurret or StructureType.Mortar
+                or StructureType.LightTurret or StructureType.AntiMissileBattery
+                or StructureType.AutocannonBattery or StructureType.SuperMortar
+                or StructureType.HeavyLaserTurret or StructureType.MissileTower
                     => Kind.Turret,
-                StructureType.Converter or StructureType.LightConverter
+                StructureType.MassFabricatorT2 or StructureType.MassFabricator
                     => Kind.Converter,
-                StructureType.Miner or StructureType.DeepMiner
+                StructureType.Mine or StructureType.CrystalExtractor
                     => Kind.Miner,
-                StructureType.Hq => Kind.Hq,
-                StructureType.Connector or StructureType.Cable
-                or StructureType.Tunnel
+                StructureType.HQ => Kind.Hq,
+                StructureType.SubstrateCollector or StructureType.SubstrateCollectorT2
+                or StructureType.SubstrateCollectorT3
                     => Kind.Collector,
-                StructureType.TankTrap or StructureType.CrabFactory or StructureType.TankFactory
+                StructureType.FactoryT1 or StructureType.FactoryT2 or StructureType.FactoryT3
                     => Kind.Factory,
-                StructureType.Interceptors or StructureType.Bombers
+                StructureType.StrategicMissileLauncher or StructureType.NuclearMissileLauncher
                     => Kind.Launcher,
                 _ => Kind.Other,
             };
@@ -115,9 +115,9 @@ namespace Perimeter.Client.Structures
 
         /// <summary>The three plasma emplacements.</summary>
         public static bool IsPlasma(int type) =>
-            type == (int)StructureType.Plasma
-            || type == (int)StructureType.PlasmaCannon
-            || type == (int)StructureType.PlasmaBlast;
+            type == (int)StructureType.PlasmaT1
+            || type == (int)StructureType.PlasmaT2
+            || type == (int)StructureType.PlasmaT3;
 
         bool Has(string name) => _set.Find(name) != null;
 
@@ -185,7 +185,7 @@ namespace Perimeter.Client.Structures
             }
             _clipName = "";
             // The twin interceptor lasers alternate barrels.
-            bool twin = Type == (int)StructureType.InterceptorLaser;
+            bool twin = Type == (int)StructureType.AntiMissileBattery;
             if (twin) _barrel = (_barrel + 1) % 2;
             FireTime = twin || What == Kind.Turret || What == Kind.Launcher
                 ? Mathf.Max(0.08f, reload)
@@ -221,7 +221,7 @@ namespace Perimeter.Client.Structures
         public void Aim(Vector3 pivot, Vector3 target)
         {
             // These two are fixed mounts and never turn to a target.
-            if (Type == (int)StructureType.ThorHammer || Type == (int)StructureType.Howitzer) return;
+            if (Type == (int)StructureType.Mortar || Type == (int)StructureType.SuperMortar) return;
             float dx = target.x - pivot.x, dz = target.z - pivot.z;
             if (IsPlasma(Type))
             {

@@ -327,6 +327,59 @@ namespace Perimeter.Client.Structures
             }
         }
 
+        /// <summary>
+        /// The frame's fill: places the crates on their decks (ground height where a cell has no
+        /// deck), counts every slot's pieces and crates, reserves the pools' instance space, and
+        /// schedules the write job, registered as a writer of the shared instance store.
+        /// </summary>
+        public void Schedule(PoolSlots slots, Plane[] planes, int fallbackSlot,
+            System.Func<float, float, float> ground, JobHandle? dependsOn)
+        {
+            Complete();
+            _crates.ResizeUninitialized(_input.Length);
+            _missing.Clear();
+            new PlaceJob
+            {
+                Input = _input.AsArray(), Claimed = _claimed.AsArray(), MessageItems = _messageItems,
+                Mouths = _mouths, Deck = _deck, HasDeck = _hasDeck, MapSize = _mapSize,
+                Crates = _crates.AsArray(), Missing = _missing,
+            }.Schedule(dependsOn ?? default).Complete();
+            for (var i = 0; i < _missing.Length; i++)
+            {
+                var c = _crates[_missing[i]];
+                c.BaseY = ground(c.X, c.Z) + 0.086f + c.Drop;
+                _crates[_missing[i]] = c;
+            }
+            if (planes != null)
+                for (var i = 0; i < 6; i++)
+                    _planes[i] = new float4(planes[i].normal.x, planes[i].normal.y, planes[i].normal.z, planes[i].distance);
+
+            // Piece segments take their slots' first ranges, in segment order; the crates follow.
+            slots.ClearCounts();
+            var counts = slots.Counts;
+            for (var s = 0; s < _segments.Length; s++)
+            {
+                var seg = _segments[s];
+                seg.Dst = counts[seg.Slot];
+                counts[seg.Slot] += seg.Count;
+                _segments[s] = seg;
+            }
+            new CountJob
+            {
+                Crates = _crates.AsArray(), Planes = _planes, Cull = planes != null,
+                TypeSlot = _typeSlot, TypeHeight = _typeHeight, FallbackSlot = fallbackSlot, Counts = counts,
+            }.Schedule().Complete();
+            slots.ReserveAll();
+            var write = new WriteJob
+            {
+                Segments = _segments.AsArray(), Chunks = _chunks.AsArray(), Pieces = _pieces.AsArray(),
+                Owners = _owners.AsArray(), Tints = _tints.AsArray(), Crates = _crates.AsArray(),
+                Targets = slots.Targets, ChunkCount = _chunks.Length,
+            };
+            _handle = write.Schedule(_chunks.Length + _crates.Length, BatchSize);
+            InstanceStore.Shared.AddWriter(_handle);
+        }
+
         public NativeArray<Crate> Crates => _crates.AsArray();
 
         public void SetType(int type, int slot, float height)

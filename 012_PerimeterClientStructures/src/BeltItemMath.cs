@@ -1,4 +1,3 @@
-using Perimeter.Models;
 using UnityEngine;
 
 namespace Perimeter.Client.Structures

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Perimeter.Models;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;

@@ -1,5 +1,5 @@
-using Perimeter.Models;
 using UnityEngine;
+using Perimeter.Sim;
 
 namespace Perimeter.Client.Structures
 {
@@ -147,7 +147,7 @@ namespace Perimeter.Client.Structures
             if (rig != null) return rig;
             // The catalog is the source of truth: the model's pool composition
             // rides every placed instance, so nothing here names a material.
-            rig = ModelRigs.Get(StructureCatalogAdapter.VariantKey((int)StructureTypes.Belt, ShapeNames[shape]),
+            rig = ModelRigs.Get(StructureCatalogAdapter.VariantKey((int)StructureType.Belt, ShapeNames[shape]),
                 tier == 1 ? StructureAssets.BandT2 : null);
             if (rig == null)
             {
@@ -155,7 +155,7 @@ namespace Perimeter.Client.Structures
                 var mesh = BeltMeshes.Build(FallbackShape(shape));
                 var mat = tier == 1 ? StructureAssets.BandT2 : StructureAssets.Band;
                 rig = ModelRigs.FromMesh("BeltFallback-" + ShapeNames[shape] + (tier == 1 ? "-T2" : ""), mesh,
-                    new[] { StructureAssets.Kit, mat }, singleSided: true);
+                    new[] { StructureAssets.Kit, mat }, castShadows: true);
             }
             _rigs[tier, shape] = rig;
             return rig;
@@ -223,7 +223,7 @@ namespace Perimeter.Client.Structures
             QueueItems();
 
             }
-            finally { StructureTimings.Stop((int)StructureSlot.Belts, prof); }
+            finally { StructureTimings.Stop(StructureTimings.Belts, prof); }
         }
 
         // ---- belt runs ---------------------------------------------------
@@ -314,7 +314,7 @@ namespace Perimeter.Client.Structures
                 RunPlane.Fit(b.X, b.Y, out float broot, out float dydx, out float dydz);
                 _fill.SetDeck(b.X, b.Y, broot, dydx, dydz);
                 // Every type other than BeltT2 draws as tier 0.
-                int tier = b.Type == (int)StructureKind.BeltT2 ? 1 : 0;
+                int tier = b.Type == (int)StructureType.BeltT2 ? 1 : 0;
                 var owner = (Vector4)World.OwnerColor(b.OwnerSlot).linear;
                 if (b.Site)
                 {
@@ -333,8 +333,8 @@ namespace Perimeter.Client.Structures
                 // A shape outside the table falls back to straight rather than indexing out of
                 // range.
                 if (shape < 0 || shape >= ShapeNames.Length) shape = 0;
-                if (b.Type == (int)StructureKind.MaterialIntake || b.Type == (int)StructureKind.MaterialOutlet)
-                    _fill.SetMouth(b.X, b.Y, b.Type == (int)StructureKind.MaterialIntake, shape != 9 && shape != 10, b.Rot);
+                if (b.Type == (int)StructureType.BeltDive || b.Type == (int)StructureType.BeltRise)
+                    _fill.SetMouth(b.X, b.Y, b.Type == (int)StructureType.BeltDive, shape != 9 && shape != 10, b.Rot);
                 _matrices[tier, shape].Add(RunPlane.PieceMatrix(b.X, b.Y, rot, broot, dydx, dydz));
                 _owners[tier, shape].Add(owner);
                 _tints[tier, shape].Add(unpaired ? UnpairedTint : 0f);

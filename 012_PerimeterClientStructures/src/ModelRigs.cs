@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Perimeter.Models;
 using UnityEngine;
 
 namespace Perimeter.Client.Structures
@@ -240,7 +239,7 @@ namespace Perimeter.Client.Structures
             if (ItemPools.TryGetValue(key, out var existing)) return existing;
             foreach (var mp in model.pools)
             {
-                if (mp.mesh == null || mp.kind != PoolKind.Base) continue;
+                if (mp.mesh == null || mp.kind != PoolKind.Opaque) continue;
                 existing = PoolRegistry.Add(new DrawPool(key + "/" + mp.node, mp.mesh, mp.submesh,
                     StructureAssets.KitFor(mp.material), false, true, true));
                 break;

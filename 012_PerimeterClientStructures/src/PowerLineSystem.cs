@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Perimeter.Client.Coords;
-using Perimeter.Models;
 using Perimeter.Protocol;
 using Perimeter.Sim;
 using UnityEngine;
@@ -117,15 +115,15 @@ namespace Perimeter.Client.Structures
             // Flat line quads in three tones, each drawn in two passes: back faces culled on the
             // first, front faces on the second.
             _blue = PoolRegistry.Add(new DrawPool("PowerHookup", StructureAssets.Quad, 0,
-                LineMaterial("PowerHookup", 3001), blend: false, fromOriginTop: false, twoPass: true));
+                LineMaterial("PowerHookup", 3001), false, false, true));
             _orange = PoolRegistry.Add(new DrawPool("PowerTrunk", StructureAssets.Quad, 0,
-                LineMaterial("PowerTrunk", 3000), blend: false, fromOriginTop: false, twoPass: true));
+                LineMaterial("PowerTrunk", 3000), false, false, true));
             _grey = PoolRegistry.Add(new DrawPool("PowerDead", StructureAssets.Quad, 0,
-                LineMaterial("PowerDead", 3000), blend: false, fromOriginTop: false, twoPass: true));
+                LineMaterial("PowerDead", 3000), false, false, true));
             _supply = PoolRegistry.Add(new DrawPool("PowerHookupSupply", StructureAssets.Quad, 0,
-                LineMaterial("PowerHookupSupply", 3001), blend: false, fromOriginTop: false, twoPass: true));
+                LineMaterial("PowerHookupSupply", 3001), false, false, true));
             _deadLine = PoolRegistry.Add(new DrawPool("PowerDeadHookup", StructureAssets.Quad, 0,
-                LineMaterial("PowerDeadHookup", 3001), blend: false, fromOriginTop: false, twoPass: true));
+                LineMaterial("PowerDeadHookup", 3001), false, false, true));
             // Must run after the pools are created, because each back material copies its pool's
             // material name and queue. Hook-up pools at queue 3001 come after the trunk pools at
             // 3000.
@@ -139,20 +137,20 @@ namespace Perimeter.Client.Structures
             // Glow at queue 3002 and core at 3003, so the core is drawn over its glow.
             _beamGlow = PoolRegistry.Add(new DrawPool("PowerBeamGlow",
                 StructureAssets.Cylinder, 0,
-                StructureAssets.OverlayMaterial("PowerBeamGlow", 3002, blend: true, cull),
-                blend: false, fromOriginTop: false, twoPass: true));
+                StructureAssets.OverlayMaterial("PowerBeamGlow", 3002, additive: true, cull),
+                false, false, true));
             _beamCore = PoolRegistry.Add(new DrawPool("PowerBeamCore",
                 StructureAssets.Cylinder, 0,
-                StructureAssets.OverlayMaterial("PowerBeamCore", 3003, blend: true, cull),
-                blend: false, fromOriginTop: false, twoPass: true));
+                StructureAssets.OverlayMaterial("PowerBeamCore", 3003, additive: true, cull),
+                false, false, true));
             _deadBeamGlow = PoolRegistry.Add(new DrawPool("PowerDeadBeamGlow",
                 StructureAssets.Cylinder, 0,
-                StructureAssets.OverlayMaterial("PowerDeadBeamGlow", 3002, blend: true, cull),
-                blend: false, fromOriginTop: false, twoPass: true));
+                StructureAssets.OverlayMaterial("PowerDeadBeamGlow", 3002, additive: true, cull),
+                false, false, true));
             _deadBeamCore = PoolRegistry.Add(new DrawPool("PowerDeadBeamCore",
                 StructureAssets.Cylinder, 0,
-                StructureAssets.OverlayMaterial("PowerDeadBeamCore", 3003, blend: true, cull),
-                blend: false, fromOriginTop: false, twoPass: true));
+                StructureAssets.OverlayMaterial("PowerDeadBeamCore", 3003, additive: true, cull),
+                false, false, true));
             // colors: blue/orange/grey 0x4fb4ff/0xff9a33/0x6a737d, glow/core 0xff9a33/0xffd9a8,
             // dead core/glow 0x9aa3ad/0x6a737d, stored in linear space.
             _blueColor = Linear(0x4fb4ff, LineOpacity);
@@ -166,7 +164,7 @@ namespace Perimeter.Client.Structures
 
         private static Material LineMaterial(string name, int queue, CullMode cull = CullMode.Back)
         {
-            return StructureAssets.OverlayMaterial(name, queue, blend: false, cull: cull);
+            return StructureAssets.OverlayMaterial(name, queue, additive: false, cull: cull);
         }
 
         /// <summary>
@@ -570,7 +568,7 @@ namespace Perimeter.Client.Structures
             }
             float x = centre.x + 0.5f, z = centre.y + 0.5f;
             // Ground is sampled at the tile centre, and the tip height is measured above it.
-            return Coords.Coords.WorldToUnity(x, RunPlane.GroundAtWorld(x, z) + h, z);
+            return Coords.WorldToUnity(x, RunPlane.GroundAtWorld(x, z) + h, z);
         }
 
         /// <summary>
@@ -619,7 +617,7 @@ namespace Perimeter.Client.Structures
 
         private static Vector3 Point(float wx, float wz, float lift)
         {
-            return Coords.Coords.WorldToUnity(wx, RunPlane.GroundAtWorld(wx, wz) + lift, wz);
+            return Coords.WorldToUnity(wx, RunPlane.GroundAtWorld(wx, wz) + lift, wz);
         }
 
         private static Matrix4x4 Segment(Vector3 a, Vector3 b, float width)

@@ -57,7 +57,7 @@ namespace Perimeter.Client.Structures {
         // Structures beyond the eighth in entity order are skipped this frame.
         for (int i = 0; i < count && drawn < Capacity; i++) {
           ref EntityRecord e = ref items[i];
-          if (e.Kind != EntityKind.Structure || e.State != StructureState.Refit) continue;
+          if (e.Kind != EntityKind.Structure || e.State != (int)StructureState.Refit) continue;
           ModelEntry model = ModelLibrary.ForType(e.Type);
           // A missing model or a height of zero or less falls back to 1.
           float modelHeight = model != null && model.height > 0f ? model.height : 1f;
@@ -83,7 +83,7 @@ namespace Perimeter.Client.Structures {
                    Tint(PadOpacity), tint);
           drawn++;
         }
-      } finally { StructureTimings.Stop(StructureTimings.Stages.ExpansionDomes, started); }
+      } finally { StructureTimings.Stop(StructureTimings.Overlays, started); }
     }
 
     private Vector4 Tint(float opacity) => new Vector4(_color.r, _color.g, _color.b, opacity);

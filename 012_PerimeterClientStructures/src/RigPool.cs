@@ -1,5 +1,4 @@
 using System;
-using Perimeter.Core;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;

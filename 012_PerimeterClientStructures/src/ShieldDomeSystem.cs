@@ -57,7 +57,7 @@ namespace Perimeter.Client.Structures
             _fieldBlock = new MaterialPropertyBlock();
             _emitters.Init();
             // `-shieldDomeTier <tier>` overrides the tier from the preferences.
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             // The bound stops one short, so the flag always has a value after it. A trailing flag
             // with nothing after it is ignored, and if the flag is repeated the last value wins.
             for (int i = 0; i + 1 < args.Length; i++)

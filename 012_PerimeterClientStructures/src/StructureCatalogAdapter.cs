@@ -9,10 +9,10 @@ namespace Perimeter.Client.Structures
         public static void Fill(StructureTypeInfo info)
         {
             // An unknown type leaves the info exactly as it came in.
-            var type = Perimeter.Models.Catalog.Get(info.Type);
+            var type = Catalog.Get(info.Type);
             if (type == null) return;
             if (string.IsNullOrEmpty(info.Name)) info.Name = type.name ?? "";
-            if (info.Kind == EntityKind.None) info.Kind = type.entityKind;
+            if (info.Kind == EntityKind.Unknown) info.Kind = type.entityKind;
             // A zero or negative catalog height keeps the runtime height.
             if (type.height > 0) info.Height = type.height;
             // Unlike the fields above, the model key always takes the catalog's value.
@@ -20,7 +20,7 @@ namespace Perimeter.Client.Structures
         }
         public static string VariantKey(int type, string shape)
         {
-            var t = Perimeter.Models.Catalog.Get(type);
+            var t = Catalog.Get(type);
             // An unknown type gives an empty key.
             return t == null ? "" : t.Variant(shape);
         }

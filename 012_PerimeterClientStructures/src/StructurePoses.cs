@@ -1,5 +1,3 @@
-using Perimeter.Core;
-using Perimeter.Models;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;

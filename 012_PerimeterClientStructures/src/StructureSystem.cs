@@ -80,7 +80,7 @@ namespace Perimeter.Client.Structures
         public void Init()
         {
             // The type table is built once, the first time the HQ type is missing.
-            if (StructureTypes.Get((int)GenStructureType.Hq) == null) StructureTypes.Build();
+            if (StructureTypes.Get((int)GenStructureType.HQ) == null) StructureTypes.Build();
             _floor = PoolRegistry.Add(new DrawPool("FloorTile", StructureAssets.FloorTile, 0, StructureAssets.Kit, false, true, true));
             _pedestal = PoolRegistry.Add(new DrawPool("Pedestal", StructureAssets.Pedestal, 0, StructureAssets.Kit, true, true, true));
             _pad = PoolRegistry.Add(new DrawPool("BuildPad", StructureAssets.PadFrame, 0, StructureAssets.PadMaterial, false, true, true));
@@ -164,7 +164,7 @@ namespace Perimeter.Client.Structures
             {
                 ref var er = ref entities[i];
                 if (er.Kind != EntityKind.Structure) continue;
-                if (er.Type == (int)GenStructureType.Factory)
+                if (er.Type == (int)GenStructureType.FactoryT1)
                 {
                     // Folds each factory in entity order as key * 31 + id * 2 + (powered and
                     // standing ? 1 : 0). From 17, a powered standing factory with id 5 gives 17 *
@@ -236,7 +236,7 @@ namespace Perimeter.Client.Structures
 
         static ModelRig RigFor(StructureTypeInfo info, string key)
         {
-            var band = info.Type == (int)GenStructureType.CashReactT2 ? StructureAssets.BandT2 : null;
+            var band = info.Type == (int)GenStructureType.MassFabricatorT2 ? StructureAssets.BandT2 : null;
             var rig = ModelRigs.Get(key, band);
             // A placeable without a shipped model falls back to the
             // placeable cube.
@@ -386,7 +386,7 @@ namespace Perimeter.Client.Structures
                 }
             }
             // The collector turns toward its mine target.
-            if (inst.Type == (int)GenStructureType.Collector && rig.YawPart >= 0)
+            if (inst.Type == (int)GenStructureType.CrystalExtractor && rig.YawPart >= 0)
                 AimExtractor(inst, rig, ref rec, dt, visible);
             // Plasma towers keep their elevation on the held target.
             if (inst.Anim != null && AuthoredAnimator.IsPlasma(inst.Type))
@@ -430,7 +430,7 @@ namespace Perimeter.Client.Structures
                 switch (part.Role)
                 {
                     case RigRole.Yaw:
-                        if (info.Tower || inst.Type == (int)GenStructureType.Collector)
+                        if (info.Tower || inst.Type == (int)GenStructureType.CrystalExtractor)
                             motionTRS = Matrix4x4.Rotate(Quaternion.AngleAxis(
                                 inst.Yaw * Mathf.Rad2Deg, part.Axis));
                         break;
@@ -489,7 +489,7 @@ namespace Perimeter.Client.Structures
             if (!_byId.TryGetValue(id, out inst) || inst.MuzzleTip == null
                 || inst.MuzzleFrame != _frame || inst.Site) return false;
             int slot;
-            if (barrel < 0 && inst.Type == (int)GenStructureType.HeavyAcidTurret)
+            if (barrel < 0 && inst.Type == (int)GenStructureType.MissileTower)
             {
                 // The top tube carries the exit point.
                 slot = StructureMuzzles.Top(inst.MuzzleTip);
@@ -510,12 +510,12 @@ namespace Perimeter.Client.Structures
         {
             var state = rec.Raw;
             // The reactor paints dark when unpowered or switched off.
-            if (inst.Type == (int)GenStructureType.CashReactor)
+            if (inst.Type == (int)GenStructureType.MassFabricator)
             {
                 if (!rec.Powered || (state != null && !state.machineEnabled)) return 0;
                 return 1f;
             }
-            if (inst.Type != (int)GenStructureType.HarvesterPad) return 1f;
+            if (inst.Type != (int)GenStructureType.HarvesterGarage) return 1f;
 
             // A missing record reads as the empty word.
             string word = state?.harvesters ?? "";
@@ -729,8 +729,8 @@ namespace Perimeter.Client.Structures
         // Plasma towers' reload by type.
         static float PlasmaReload(int type)
         {
-            if (type == (int)GenStructureType.PlasmaHeavy) return 1.5f;
-            if (type == (int)GenStructureType.PlasmaRapid) return 1f;
+            if (type == (int)GenStructureType.PlasmaT1) return 1.5f;
+            if (type == (int)GenStructureType.PlasmaT2) return 1f;
             return 1.25f;
         }
 
@@ -803,7 +803,7 @@ namespace Perimeter.Client.Structures
                     }
                     else
                     {
-                        bool heavy = inst.Type == (int)GenStructureType.Howitzer;
+                        bool heavy = inst.Type == (int)GenStructureType.SuperMortar;
                         inst.Anim.Fire(heavy ? 8f : 3f, -1);
                     }
                 }
@@ -822,7 +822,7 @@ namespace Perimeter.Client.Structures
                     if (source < 0 || target < 0 || !_byId.TryGetValue(source, out inst) || inst.Anim == null) continue;
                     // The heavy laser counts as a shot with a reload and a barrel cursor; other
                     // beam structures take the beam's value and aim only.
-                    if (inst.Type == (int)GenStructureType.HeavyLaser)
+                    if (inst.Type == (int)GenStructureType.HeavyLaserTurret)
                         Shot(source, target, float.NaN, float.NaN, AimHeight, HeavyLaserReload);
                     else
                     {
@@ -1175,7 +1175,7 @@ namespace Perimeter.Client.Structures
             switch (info.Gate)
             {
                 case WorkGate.Machine:
-                    return RulesSession.StatusOf(rec.Id) == MachineStatus.Running;
+                    return RulesSession.StatusOf(rec.Id) == MachineStatus.Working;
                 case WorkGate.Powered:
                     return rec.Powered;
                 case WorkGate.Shield:
@@ -1195,7 +1195,7 @@ namespace Perimeter.Client.Structures
             float glow;
             if (info.TurretGlow)
                 glow = rec.Powered & enabled ? 1f : 0f;
-            else if (info.Type == (int)GenStructureType.Beacon)
+            else if (info.Type == (int)GenStructureType.Radar)
                 glow = rec.Powered ? 0.2f : 0f;
             else
                 glow = working ? 1f : 0f;
@@ -1205,7 +1205,7 @@ namespace Perimeter.Client.Structures
             // Ammo-dim types in state 1 draw almost dark.
             if (info.AmmoDim && rec.State == 1)
                 dim = 0.006f;
-            else if (info.Type == (int)GenStructureType.Floodlight && !rec.Powered)
+            else if (info.Type == (int)GenStructureType.Watchtower && !rec.Powered)
                 dim = 0.102f;
             return new Vector4(glow, level, dim, 0f);
         }
@@ -1238,7 +1238,7 @@ namespace Perimeter.Client.Structures
                 if (er.Kind != EntityKind.Structure || StructureTypes.IsSite(er.State)) continue;
                 if (er.Type == (int)GenStructureType.Conduit)
                     conduits[CellKey(Mathf.RoundToInt(er.X), Mathf.RoundToInt(er.Y))] = er.Id;
-                else if (er.Type == (int)GenStructureType.Factory && er.Powered)
+                else if (er.Type == (int)GenStructureType.FactoryT1 && er.Powered)
                     suppliers.Add(StructureTypes.Centre(in er));
             }
             if (conduits.Count == 0 || suppliers.Count == 0) return;
@@ -1546,7 +1546,7 @@ namespace Perimeter.Client.Structures
         /// <summary>
         /// The -structureLog command-line flag turns on the build log.
         /// </summary>
-        static readonly bool LogBuilds = Array.IndexOf(Environment.GetCommandLineArgs(), "-structureLog") >= 0;
+        static readonly bool LogBuilds = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-structureLog") >= 0;
         sealed class Inst
         {
             public int Id;

@@ -1,5 +1,3 @@
-using Perimeter.Generated;
-using Perimeter.Models;
 using Perimeter.Sim;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using Perimeter.Client.Packed;
-using Perimeter.Client.Stations;
 using Perimeter.Sim;
 
 namespace Perimeter.Client.Structures

@@ -409,4 +409,164 @@ public struct Conductor
 		if (next > LeadHigh) next = LeadHigh - 1;
 		return next;
 	}
+
+	/// <summary>Riff note on a step, in semitones above the tonic, or Rest.</summary>
+	public unsafe int Riff(int step) => _riff[step & 15];
+	/// <summary>Lead note starting on a step, as a scale degree, or Rest where the line holds.</summary>
+	public unsafe int LeadNote(int step) => _leadNotes[step & 15];
+	/// <summary>Pluck note on a step, in semitones above the tonic, or Rest.</summary>
+	public unsafe int PluckNote(int step) => _pluck[step & 15];
+	/// <summary>Stinger chord on a step, in semitones above the tonic, or Rest.</summary>
+	public unsafe int StingerNote(int step) => step >= 0 && step < _stingLength ? _sting[step] : Rest;
+	public unsafe bool StingerSnare(int step) => step >= 0 && step < _stingLength && _stingSnare[step] != 0;
+
+	/// <summary>
+	/// Starts the next bar and draws what it plays. A new section, or a restart, picks its
+	/// progression and its pools; each bar then takes its chord, riff, fills, lead line and
+	/// pluck line from them. <paramref name="intensity"/> is the music's level for the bar.
+	/// </summary>
+	public unsafe void NextBar(float intensity)
+	{
+		if (_restart)
+		{
+			_restart = false;
+			_bar = -1;
+		}
+		_bar++;
+		var inSection = BarInSection;
+		if (inSection == 0)
+		{
+			// A new section never repeats the last progression; the boss keeps its own.
+			var last = _progression;
+			_progression = _boss ? BossProgression : Next(Progressions);
+			if (!_boss && _progression == last) _progression = (_progression + 1) % Progressions;
+			_rhythmA = DrawRhythm();
+			_rhythmB = DrawRhythm();
+			_leadRhythm = DrawRhythm();
+			_fillA = Next(9);
+			_fillB = Next(8);
+			_kick = Next(5);
+			_ghost = Next(4);
+			_pluckRhythm = Next(4);
+			for (var i = 0; i < 8; i++) _pluckShape[i] = (sbyte)Next(6);
+			// The lead takes every other section, and every section once the fight is hot.
+			_lead = Section % 2 == 1 || intensity > 0.8f;
+		}
+		// The first two bars of every third section strip down.
+		_breakdown = !_boss && Section % 3 == 2 && inSection < 2;
+		_root = ChordRoot(ProgressionRoot(_progression, inSection));
+		var third = MusicScore.Third(_root);
+		// The low kick and the open hat sit on the last sixteenth and the off-beat eighth of a beat.
+		_kickBusy = 4 * Next(4) + 3;
+		_hatOpen = 4 * Next(4) + 2;
+
+		// The section's two rhythms alternate; its second half changes one beat of them.
+		var rhythm = (inSection & 1) == 0 ? _rhythmA : _rhythmB;
+		if (inSection >= SectionBars / 2) rhythm = Redraw(rhythm, 1 + Next(3));
+		// The last bar of a section, and its middle when the fight is hot, walk to the next chord.
+		_fillMask = 0;
+		var shape = 0;
+		if (inSection == SectionBars - 1)
+		{
+			_fillMask = DrawCell(false) << 12;
+			shape = _fillA;
+		}
+		else if (inSection == SectionBars / 2 - 1 && intensity > 0.6f)
+		{
+			_fillMask = DrawCell(false) << 12;
+			shape = _fillB;
+		}
+		var next = ChordRoot(ProgressionRoot(_progression, inSection + 1));
+		var position = 0;
+		var played = 0;
+		for (var s = 0; s < Steps; s++)
+		{
+			var bit = 1 << s;
+			if ((_fillMask & bit) != 0) _riff[s] = (sbyte)FillNote(shape, next, position++);
+			// One hit in six, never the downbeat, jumps the octave.
+			else if ((rhythm & bit) != 0) _riff[s] = (sbyte)(_root + (s > 0 && Next(6) == 0 ? 12 : 0));
+			else _riff[s] = Rest;
+			if (_riff[s] != Rest) played |= bit;
+		}
+		// A hit followed by a rest rings open; one followed by another hit is muted.
+		_openMask = played & ~(played >> 1);
+
+		// The lead lands on a chord tone on each beat and walks between, on eighths (quarters in the menu).
+		var onsets = Lead ? _leadRhythm & (_menu ? 0x1111 : 0x5555) | 1 : 0;
+		var rootDegree = DegreeOf(_root % 12);
+		for (var s = 0; s < Steps; s++)
+		{
+			_leadNotes[s] = Rest;
+			if ((onsets >> s & 1) == 0) continue;
+			_leadPos = (s & 3) == 0 ? ChordDegree(_leadPos, rootDegree, s > 0) : Walk();
+			_leadNotes[s] = (sbyte)_leadPos;
+		}
+
+		// The pluck arpeggiates the chord in the section's shape.
+		var pattern = PluckPattern(_pluckRhythm);
+		var n = 0;
+		for (var s = 0; s < Steps; s++)
+			_pluck[s] = (pattern >> s & 1) != 0 ? (sbyte)(_root + ChordTone(_pluckShape[n++ & 7], third)) : (sbyte)Rest;
+	}
+
+	/// <summary>
+	/// Builds the stinger of a kind (MusicScore.Stinger*): chord hits on a rhythm, a snare build
+	/// and crashes, ending on a chord that rings. Its variations come from the stinger's own stream.
+	/// </summary>
+	public unsafe void BuildStinger(int kind)
+	{
+		for (var i = 0; i < StingerSteps; i++)
+		{
+			_sting[i] = Rest;
+			_stingSnare[i] = 0;
+		}
+		_stingCrash = 1u;
+		switch (kind)
+		{
+			case MusicScore.StingerVictory:
+				// Dotted eighths climbing from VI or iv over two bars, a snare roll, then the
+				// octave tonic rings through the third bar.
+				var start = Pick(2) == 0 ? 8 : 5;
+				for (var s = 0; s < 32; s += 3) _sting[s] = (sbyte)(s < 16 ? start : start + 2);
+				for (var s = 24 + 2 * Pick(3); s < 32; s++) _stingSnare[s] = 1;
+				_stingCrash |= 1u << 16;
+				_stingLast = 32;
+				_sting[_stingLast] = 12;
+				_stingLength = StingerSteps;
+				break;
+			case MusicScore.StingerDefeat:
+				// Falling a chord a half bar down to the tonic.
+				for (var i = 0; i < 4; i++) _sting[8 * i] = (sbyte)(i switch { 0 => 7, 1 => 5, 2 => 3, _ => 0 });
+				_stingLast = 24;
+				_stingLength = 32;
+				break;
+			case MusicScore.StingerWaveStart:
+				// Three hits on the tonic, then a snare roll into the band.
+				_sting[0] = _sting[3] = _sting[6] = 0;
+				for (var s = 8; s < 16; s++) _stingSnare[s] = 1;
+				_stingLast = 6;
+				_stingLength = 16;
+				break;
+			case MusicScore.StingerWaveCleared:
+				// One chord on III or VI, left to ring.
+				_sting[0] = (sbyte)(Pick(2) == 0 ? 3 : 8);
+				_stingLast = 0;
+				_stingLength = 16;
+				break;
+			case MusicScore.StingerBoss:
+				// Eighths hammered on the tonic, a roll, then VI rings.
+				for (var s = 0; s < 12; s += 2) _sting[s] = 0;
+				for (var s = 12; s < 16; s++) _stingSnare[s] = 1;
+				_stingCrash |= 1u << 16;
+				_stingLast = 16;
+				_sting[_stingLast] = 8;
+				_stingLength = 32;
+				break;
+			default:
+				_stingCrash = 0;
+				_stingLast = -1;
+				_stingLength = 0;
+				break;
+		}
+	}
 }

@@ -295,4 +295,370 @@ public unsafe struct MusicSynth
         // Reapplies the sign, keeping the curve symmetric for negative input.
         return x < 0f ? -limited : limited;
     }
+
+    /// <summary>
+    /// One stereo sample of the music. The arrangement moves a sixteenth at a time; levels, glides
+    /// and the duck follow their targets every ControlRate samples.
+    /// </summary>
+    public void Next(ref float left, ref float right)
+    {
+        if (!_started)
+            Start();
+        if (--_control <= 0)
+        {
+            _control = ControlRate;
+            Control();
+        }
+        _stepPos += _stepInc;
+        if (_stepPos >= 1f)
+        {
+            _stepPos -= 1f;
+            Step();
+        }
+
+        float noise = Dsp.Noise(ref _rng);
+
+        // Drums. The six square waves of the metal bank feed the hat and the crash.
+        _kickPhase += (45f + 110f * _kickPitch) / _rate;
+        if (_kickPhase >= 1f)
+            _kickPhase -= 1f;
+        // The click is softened by the plucks' 5.2 kHz low-pass.
+        _kickLow += (noise - _kickLow) * _pluckCoef;
+        float kick = (Dsp.Sin(_kickPhase) * _kickEnv + 0.4f * _kickLow * _kickClick) * _kickLevel;
+        _kickEnv *= _kickDecay;
+        _kickPitch *= _kickPitchDecay;
+        _kickClick *= _kickClickDecay;
+
+        _snarePhaseA += 180f / _rate;
+        if (_snarePhaseA >= 1f)
+            _snarePhaseA -= 1f;
+        _snarePhaseB += 330f / _rate;
+        if (_snarePhaseB >= 1f)
+            _snarePhaseB -= 1f;
+        _snareSvf.Process(noise, _snareG, 0.8f);
+        float snare = ((Dsp.Sin(_snarePhaseA) + 0.6f * Dsp.Sin(_snarePhaseB)) * 0.5f * _snareBody
+            + 0.8f * _snareSvf.Band * _snareNoise) * _snareLevel;
+        _snareBody *= _snareBodyDecay;
+        _snareNoise *= _snareNoiseDecay;
+
+        float metal = 0f;
+        for (int i = 0; i < 6; i++)
+        {
+            _metal[i] += MetalHz(i) / _rate;
+            if (_metal[i] >= 1f)
+                _metal[i] -= 1f;
+            metal += _metal[i] < 0.5f ? 1f : -1f;
+        }
+        _hatSvf.Process(0.15f * metal + 0.5f * noise, _hatG, 0.7f);
+        float hat = 0.5f * _hatSvf.High * _hatEnv * _hatLevel;
+        _hatEnv *= _hatDecay;
+        _crashSvf.Process(0.1f * metal + 0.7f * noise, _crashG, 0.5f);
+        float crash = 0.35f * _crashSvf.High * _crashEnv;
+        _crashEnv *= _crashDecay;
+
+        // Bass: saw and square through a filter that closes after each note, over a sine an
+        // octave down.
+        float bassEnv = _bassEnv.Next(_bassAttack, _bassDecay, 0.6f, _bassRelease);
+        float bassDt = _bassHz / _rate;
+        float bassTone = 0.6f * Dsp.Saw(ref _bassSaw, bassDt) + 0.4f * Dsp.Square(ref _bassSquare, bassDt, 0.5f);
+        _bassSub += 0.5f * bassDt;
+        if (_bassSub >= 1f)
+            _bassSub -= 1f;
+        _bassSvf.Process(bassTone, _bassG, 0.9f);
+        float bass = (_bassSvf.Low + 0.5f * Dsp.Sin(_bassSub)) * bassEnv * _bassLevel * _bassGain;
+        _bassFilter *= _bassFilterDecay;
+
+        // Lead.
+        float leadEnv = _leadEnv.Next(_leadAttack, _leadDecay, 0.7f, _leadRelease);
+        // A pulse of width 0.3 averages -0.4; adding that back keeps the lead free of DC.
+        float leadTone = 0.6f * Dsp.Saw(ref _leadSaw, _leadDt) + 0.4f * (Dsp.Square(ref _leadSquare, _leadDt, 0.3f) + 0.4f);
+        _leadSvf.Process(leadTone, _leadG, 0.6f);
+        float lead = _leadSvf.Low * leadEnv * _leadGain;
+
+        // Pad: three chord tones, each a pair of saws detuned apart, one to each side.
+        float padL = 0f, padR = 0f;
+        for (int v = 0; v < 3; v++)
+        {
+            padL += Dsp.Saw(ref _padPhase[2 * v], _padHz[v] * 0.997f / _rate);
+            padR += Dsp.Saw(ref _padPhase[2 * v + 1], _padHz[v] * 1.003f / _rate);
+        }
+        _padLeft.Process(padL, _padG, 0.8f);
+        _padRight.Process(padR, _padG, 0.8f);
+        float padGain = 0.12f * _padBreath;
+        padL = _padLeft.Low * padGain;
+        padR = _padRight.Low * padGain;
+
+        _pluckLowA += (_pluckA.Next(ref _rng) - _pluckLowA) * _pluckCoef;
+        _pluckLowB += (_pluckB.Next(ref _rng) - _pluckLowB) * _pluckCoef;
+        float pluckL = (0.7f * _pluckLowA + 0.3f * _pluckLowB) * _pluckGain;
+        float pluckR = (0.3f * _pluckLowA + 0.7f * _pluckLowB) * _pluckGain;
+
+        // Guitars: a chord on each side, double-tracked, through the amp; the stinger has its own.
+        float drive = 2f + 10f * _gtrOpen;
+        float gtrL = _ampLeft.Process(_gtrL0.Next(ref _rng) + _gtrL1.Next(ref _rng) + _gtrL2.Next(ref _rng),
+            drive, _ampPre, _ampCabG, _ampTop, _ampLow) * _gtrGain;
+        float gtrR = _ampRight.Process(_gtrR0.Next(ref _rng) + _gtrR1.Next(ref _rng) + _gtrR2.Next(ref _rng),
+            drive, _ampPre, _ampCabG, _ampTop, _ampLow) * _gtrGain;
+        float sting = _ampStinger.Process(_st0.Next(ref _rng) + _st1.Next(ref _rng) + _st2.Next(ref _rng),
+            8f, _ampPre, _ampCabG, _ampTop, _ampLow) * _stGain;
+
+        // Spaces: the hall takes the bed, the lead and the stinger above 180 Hz; the room the
+        // snare, hat and guitars; the echo the lead and plucks.
+        float pluck = 0.5f * (pluckL + pluckR);
+        float hallIn = 0.25f * (padL + padR) + 0.4f * lead + 0.4f * pluck + 0.3f * sting;
+        _hallLow += (hallIn - _hallLow) * _hallCoef;
+        _hall.Process(hallIn - _hallLow, out float hallL, out float hallR);
+        _room.Process(0.5f * snare + 0.1f * (gtrL + gtrR) + 0.2f * hat, out float roomL, out float roomR);
+        _echo.Process(0.5f * lead + 0.3f * pluck, 0.35f, out float echoL, out float echoR);
+
+        float centre = kick + bass + 0.9f * snare + crash + lead + sting;
+        float l = centre + 0.4f * hat + 0.8f * gtrL + 0.2f * gtrR + padL + pluckL
+            + 0.35f * hallL + 0.25f * roomL + 0.3f * echoL;
+        float r = centre + 0.6f * hat + 0.2f * gtrL + 0.8f * gtrR + padR + pluckR
+            + 0.35f * hallR + 0.25f * roomR + 0.3f * echoR;
+
+        // The duck lowers the music and cuts its mids around 2.2 kHz, where effects speak.
+        _duckLeft.Process(l, _duckG, DuckK);
+        _duckRight.Process(r, _duckG, DuckK);
+        float duck = 1f - (1f - DuckGain) * _duck;
+        l = (l - DuckMidCut * _duck * DuckK * _duckLeft.Band) * duck;
+        r = (r - DuckMidCut * _duck * DuckK * _duckRight.Band) * duck;
+
+        l = _dipLeft.Process(l);
+        r = _dipRight.Process(r);
+        // Below 200 Hz the mix is mono.
+        float mid = 0.5f * (l + r), side = 0.5f * (l - r);
+        _sideLow += (side - _sideLow) * _sideCoef;
+        side -= _sideLow;
+        l = 0.6f * (mid + side);
+        r = 0.6f * (mid - side);
+
+        // Bus compressor: 4:1 above 0.5, then the ceiling.
+        float peak = Math.Max(Math.Abs(l), Math.Abs(r));
+        _compEnv += (peak - _compEnv) * (peak > _compEnv ? _compAttack : _compRelease);
+        float gain = _compEnv > 0.5f ? (0.5f + 0.25f * (_compEnv - 0.5f)) / _compEnv : 1f;
+        left = Ceiling(l * gain);
+        right = Ceiling(r * gain);
+    }
+
+    /// <summary>Inharmonic square-wave frequencies of the metal bank.</summary>
+    private static float MetalHz(int i) => i switch
+    {
+        0 => 205.3f,
+        1 => 304.4f,
+        2 => 369.6f,
+        3 => 522.7f,
+        4 => 540f,
+        _ => 800f,
+    };
+
+    /// <summary>First sample after Init: the arrangement starts from the seed at the given intensity.</summary>
+    private void Start()
+    {
+        _started = true;
+        _conductor.Init(Seed);
+        _conductor.SetMenu(Menu);
+        _conductor.SetBoss(Boss);
+        _rng ^= Seed * 2654435761u;
+        if (_rng == 0)
+            _rng = 625341585u;
+        _intensity = _barIntensity = Dsp.Clamp01(TargetIntensity);
+        _step = -1;
+        _bar = -1;
+        // The first sample starts step 0.
+        _stepPos = 1f;
+        _control = 0;
+        _stingKind = 0;
+        _ended = false;
+        _break = false;
+    }
+
+    private void Slew(ref float value, float target) => value += (target - value) * _gainSlew;
+
+    private void Control()
+    {
+        _intensity += (Dsp.Clamp01(TargetIntensity) - _intensity) * _intensitySlew;
+        float duck = Dsp.Clamp01(TargetDuck);
+        _duck += (duck - _duck) * (duck > _duck ? _duckAttack : _duckRelease);
+        _conductor.SetBoss(Boss);
+
+        // The layers follow the bar's intensity, so they come and go on the bar line. The pad and
+        // plucks are the bed and play on when the band is silenced.
+        float level = _barIntensity;
+        bool band = !BandSilenced;
+        Slew(ref _bassGain, band ? Dsp.Gate(level, 0.12f, 0.3f) : 0f);
+        Slew(ref _gtrGain, band ? 0.5f * Dsp.Gate(level, 0.35f, 0.55f) : 0f);
+        Slew(ref _gtrOpen, Dsp.Gate(level, 0.55f, 0.9f));
+        Slew(ref _leadGain, band && _conductor.Lead ? (Menu ? 0.35f : 0.4f * Dsp.Gate(level, 0.5f, 0.7f)) : 0f);
+        Slew(ref _pluckGain, 0.5f - 0.25f * Dsp.Gate(level, 0.5f, 0.9f));
+
+        for (int v = 0; v < 3; v++)
+            _padHz[v] += (_padTarget[v] - _padHz[v]) * 0.05f;
+        _padLfo += 0.07f * ControlRate / _rate;
+        if (_padLfo >= 1f)
+            _padLfo -= 1f;
+        _padBreath = 0.8f + 0.2f * Dsp.Sin(_padLfo);
+        _padG = Dsp.FilterG(350f + 1500f * _intensity + 300f * Dsp.Sin(_padLfo), _rate);
+
+        _bassHz += (_bassTarget - _bassHz) * 0.5f;
+        _bassG = Dsp.FilterG(140f + 2200f * _bassFilter * (0.3f + 0.7f * _gtrOpen), _rate);
+        _leadHz += (_leadTarget - _leadHz) * 0.25f;
+        _leadVibrato += 5.5f * ControlRate / _rate;
+        if (_leadVibrato >= 1f)
+            _leadVibrato -= 1f;
+        _leadDt = _leadHz * (1f + 0.006f * Dsp.Sin(_leadVibrato)) / _rate;
+        _leadG = Dsp.FilterG(800f + 3500f * _leadEnv.Value, _rate);
+    }
+
+    private void Bar()
+    {
+        _bar++;
+        _barIntensity = _intensity;
+        _conductor.NextBar(_barIntensity);
+        // The pad holds the bar's chord an octave over the low string: root, third and fifth.
+        int root = _conductor.Root;
+        _padTarget[0] = Dsp.Hz(LowE + 12 + root);
+        _padTarget[1] = Dsp.Hz(LowE + 12 + root + MusicScore.Third(root));
+        _padTarget[2] = Dsp.Hz(LowE + 12 + root + 7);
+        if (_bar == 0)
+            for (int v = 0; v < 3; v++)
+                _padHz[v] = _padTarget[v];
+    }
+
+    private void Step()
+    {
+        _step = (_step + 1) % StepsPerBar;
+        if (_step == 0)
+            Bar();
+        bool wasSilenced = BandSilenced;
+        if (_break && --_breakSteps <= 0)
+            _break = false;
+        // A stinger waits for the next beat.
+        if (PendingStinger != 0 && (_step & 3) == 0)
+        {
+            StartStinger(PendingStinger);
+            PendingStinger = 0;
+        }
+        if (_stingKind != 0)
+            StingerStep();
+
+        float level = _barIntensity;
+        int pluck = _conductor.PluckNote(_step);
+        if (pluck != MusicScore.Rest)
+        {
+            float hz = Dsp.Hz(LowE + 24 + pluck);
+            if (_pluckFlip)
+                _pluckB.Pluck(hz, _rate, 0.6f * Human(), 1.6f, 0.5f, _pluckCoef);
+            else
+                _pluckA.Pluck(hz, _rate, 0.6f * Human(), 1.6f, 0.5f, _pluckCoef);
+            _pluckFlip = !_pluckFlip;
+        }
+
+        if (BandSilenced)
+        {
+            _bassEnv.Off();
+            _leadEnv.Off();
+            return;
+        }
+        int bit = 1 << _step;
+        float drums = Dsp.Gate(level, 0.2f, 0.4f);
+        if (drums > 0f)
+        {
+            if ((_conductor.KickMask & bit) != 0)
+                Kick(drums * Human());
+            if ((_conductor.KickBusyMask & bit) != 0)
+                Kick(2f * (level - 0.6f) * Human());
+            float snare = Dsp.Gate(level, 0.3f, 0.5f);
+            if ((_conductor.SnareMask & bit) != 0)
+                Snare(snare * Human());
+            else if ((_conductor.FillMask & bit) != 0)
+                Snare(0.7f * snare * Human());
+            else if ((_conductor.GhostMask & bit) != 0)
+                Snare(0.5f * (level - 0.5f) * Human());
+            // Eighths on the hat, sixteenths once the fight is hot.
+            if ((_step & 1) == 0 || level > 0.7f)
+                Hat(drums * ((_step & 3) == 0 ? 0.8f : 0.5f) * Human(), _step == _conductor.HatOpenStep);
+            // A crash opens each section, and the band's return after a break.
+            if (_step == 0 && (_conductor.BarInSection == 0 || wasSilenced) && level > 0.45f)
+                _crashEnv = 0.8f * Human();
+        }
+
+        int riff = _conductor.Riff(_step);
+        if (riff != MusicScore.Rest)
+        {
+            if (_bassGain > 0.001f)
+            {
+                _bassTarget = Dsp.Hz(LowE - 12 + riff);
+                if (!_bassEnv.Active)
+                    _bassHz = _bassTarget;
+                _bassEnv.On();
+                _bassFilter = 1f;
+                _bassLevel = Human();
+            }
+            if (_gtrGain > 0.001f)
+            {
+                // Open steps ring; the others are muted.
+                float open = _conductor.RiffOpen(_step) ? _gtrOpen : 0.15f * _gtrOpen;
+                Chord(ref _gtrL0, ref _gtrL1, ref _gtrL2, riff, 1f, 0.5f, open);
+                Chord(ref _gtrR0, ref _gtrR1, ref _gtrR2, riff, 1.003f, 0.5f, open);
+            }
+        }
+        else
+            _bassEnv.Off();
+
+        int note = _conductor.LeadNote(_step);
+        if (note != MusicScore.Rest)
+        {
+            _leadTarget = Dsp.Hz(LowE + 24 + Conductor.Scale(note));
+            if (!_leadEnv.Active)
+                _leadHz = _leadTarget;
+            _leadEnv.On();
+        }
+        else if (_conductor.LeadNote(_step + 15) == MusicScore.Rest)
+            _leadEnv.Off();
+    }
+
+    /// <summary>
+    /// Queues the stinger's steps from the next one. The band drops out for at least a bar and
+    /// comes back on a bar line; victory and defeat end it. A new wave or a boss brings it back
+    /// from the top of the arrangement.
+    /// </summary>
+    private void StartStinger(int kind)
+    {
+        if (kind < MusicScore.StingerWaveStart || kind > MusicScore.StingerBoss)
+            return;
+        _conductor.BuildStinger(kind);
+        _stingKind = kind;
+        _stingStep = 0;
+        _stGain = kind == MusicScore.StingerDefeat ? 0.35f : 0.5f;
+        if (kind == MusicScore.StingerVictory || kind == MusicScore.StingerDefeat)
+            _ended = true;
+        else if (kind == MusicScore.StingerWaveStart || kind == MusicScore.StingerBoss)
+        {
+            _ended = false;
+            _conductor.Restart();
+        }
+        _break = true;
+        _breakSteps = BreakSteps + ((StepsPerBar - _step) & (StepsPerBar - 1));
+    }
+
+    private void StingerStep()
+    {
+        int s = _stingStep++;
+        int note = _conductor.StingerNote(s);
+        if (note != MusicScore.Rest)
+        {
+            bool last = _conductor.StingerFinal(s);
+            Chord(ref _st0, ref _st1, ref _st2, note, 1f, 0.8f, last ? 1f : 0.5f);
+            Kick(0.8f * Human());
+            if (last)
+                _crashEnv = 0.9f;
+        }
+        if (_conductor.StingerSnare(s))
+            Snare(0.6f * Human());
+        if (_conductor.StingerCrash(s))
+            _crashEnv = 0.9f * Human();
+        if (_stingStep >= _conductor.StingerLength)
+            _stingKind = 0;
+    }
 }

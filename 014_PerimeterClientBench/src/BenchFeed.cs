@@ -80,13 +80,13 @@ namespace Perimeter.Client.Bench
             int sOff = 0, sLen = 0;
             for (int i = 0; i < n; i++)
             {
-                r.ReadStringSpan(ref sOff, ref sLen);
+                r.ReadStringSpan(out sOff, out sLen);
                 // Keys are compared as ASCII, and unknown keys are skipped so extra fields do not
                 // stop the parse.
                 switch (Encoding.ASCII.GetString(b, sOff, sLen))
                 {
                     case "ready":
-                        ready = r.PeekKind() == MsgPackKind.True ? r.ReadBool() : false;
+                        ready = r.PeekKind() == MsgPackKind.Bool ? r.ReadBool() : false;
                         break;
                     case "seed": BenchSeed = r.ReadDouble(); break;
                     case "scale": BenchScale = r.ReadDouble(); break;

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using Perimeter.Effects.Effects;
-using Perimeter.Generated;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;

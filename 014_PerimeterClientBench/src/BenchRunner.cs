@@ -9,8 +9,6 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.Rendering;
-using Shared.Resources;
-using Shared.Techs;
 
 namespace Perimeter.Client.Bench {
     // Plays the committed camera path against the same authored feed the web bench replays, with the same settle/

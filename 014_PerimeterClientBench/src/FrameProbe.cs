@@ -71,6 +71,12 @@ namespace Perimeter.Client.Bench
         /// </summary>
         private static readonly FrameTiming[] Timings = new FrameTiming[1];
 
+        // Player-loop system types that name the inserted brackets.
+        private struct NetBegin { }
+        private struct NetEnd { }
+        private struct RenderBegin { }
+        private struct RenderEnd { }
+
         private static ProfilerRecorder _drawCalls;
         private static ProfilerRecorder _triangles;
         private static ProfilerRecorder _gcAlloc;

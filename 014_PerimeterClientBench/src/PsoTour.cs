@@ -136,7 +136,7 @@ namespace Perimeter.Client.Bench
             // still reads as a shield is on whoever looked at both at ship time: the tour shows
             // them back to back.
             string tierBefore = Preferences.Active.ShieldDomeTier;
-            bool builder = GameSession.BootRole == (int)BenchRole.Builder;
+            bool builder = GameSession.BootRole == GameSession.RoleBuilder;
             try
             {
                 // Forced to fast before any dome is built, so the tour always starts from the same
@@ -157,15 +157,15 @@ namespace Perimeter.Client.Bench
                     });
                     await Step("unit in production", async () =>
                     {
-                        // Produce the conductor's own three facings so that a spike here is the
-                        // lift's fault, not the mesh's.
+                        // Produce three of the plainest unit so that a spike here is the lift's
+                        // fault, not the mesh's.
                         if (factory >= 0)
                         {
                             foreach (UnitType t in new[]
                             {
-                                UnitType.TrainingConductorForward,
-                                UnitType.TrainingConductorLeft,
-                                UnitType.TrainingConductorRight,
+                                UnitType.EngineerT1,
+                                UnitType.EngineerT1,
+                                UnitType.EngineerT1,
                             })
                             {
                                 // Every command in this tour is sent right after stamping the
@@ -217,7 +217,7 @@ namespace Perimeter.Client.Bench
 
                 await Step("sites: turrets and walls", async () =>
                 {
-                    foreach (var t in new[] { StructureType.LightTurret, StructureType.HeavyTurret, StructureType.BasicWall })
+                    foreach (var t in new[] { StructureType.LightTurret, StructureType.HeavyLaserTurret, StructureType.Wall })
                     {
                         await Place(session, t, hqX, hqZ, used);
                     }
@@ -374,10 +374,10 @@ namespace Perimeter.Client.Bench
                 {
                     if (table[i].Id == id)
                     {
-                        byte s = table[i].State;
-                        // Any state other than under construction or deconstructing ends the wait.
+                        int s = table[i].State;
+                        // Any state other than under construction or planned ends the wait.
                         // An id missing from the table keeps waiting until the timeout.
-                        if (s != (int)BuildState.UnderConstruction && s != (int)BuildState.Deconstructing) return;
+                        if (s != SimConstants.ENTITY_STATE_UNDER_CONSTRUCTION && s != SimConstants.ENTITY_STATE_PLANNED) return;
                         break;
                     }
                 }

@@ -61,7 +61,7 @@ namespace Perimeter.Client.Game
         /// BindFeed polls this every frame. A different client object replaces the feed, and null
         /// drops it.
         /// </summary>
-        public static Func<RulesClient> ClientSource = () => Core.Interop.RulesSession.Client;
+        public static Func<RulesClient> ClientSource = () => RulesSession.Client;
 
         /// <summary>
         /// Handed to the build tool when the tool is created. Changing it later does not reach a
@@ -221,9 +221,9 @@ namespace Perimeter.Client.Game
 
             // Cleared only while it still points at this feed, so a feed registered elsewhere is
             // left in place.
-            if (Core.Interop.RulesSession.Feed == Feed)
+            if (RulesSession.Feed == Feed)
             {
-                Core.Interop.RulesSession.Feed = null;
+                RulesSession.Feed = null;
             }
 
             Feed = null;
@@ -249,9 +249,9 @@ namespace Perimeter.Client.Game
             Tool?.Detach();
             Tool = null;
 
-            if (Feed != null && Core.Interop.RulesSession.Feed == Feed)
+            if (Feed != null && RulesSession.Feed == Feed)
             {
-                Core.Interop.RulesSession.Feed = null;
+                RulesSession.Feed = null;
             }
 
             Feed = null;
@@ -264,7 +264,7 @@ namespace Perimeter.Client.Game
 
             Feed = new PlacementSessionFeed(client);
 
-            Core.Interop.RulesSession.Feed = Feed;
+            RulesSession.Feed = Feed;
         }
 
         private static void ForgetSeed()
@@ -638,7 +638,7 @@ namespace Perimeter.Client.Game
             Tool = null;
 
             Mirror = new WorldBuildMirror();
-            ClientSource = () => Core.Interop.RulesSession.Client;
+            ClientSource = () => RulesSession.Client;
 
             _reseedRequested = false;
             _frames = 0L;

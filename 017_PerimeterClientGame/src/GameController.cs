@@ -297,7 +297,7 @@ namespace Perimeter.Client.Game
             {
             switch (key.Id)
                 {
-                case HotkeyId.Chat:
+                case HotkeyId.EnterChat:
                     if (!ChatHotkeyAllowed()) return false;
                     State.RaiseChatOpen();
                     return true;
@@ -321,7 +321,7 @@ namespace Perimeter.Client.Game
             if (State.Role == SpectatorRole) return false;
             switch (key.Id)
                 {
-                case HotkeyId.ResearchOverlay:
+                case HotkeyId.Upgrades:
                     SetResearchOpen(!State.ResearchOpen);
                     return true;
                 case HotkeyId.PowerOverlay:
@@ -330,7 +330,7 @@ namespace Perimeter.Client.Game
                 case HotkeyId.Demolish:
                     ToggleDemolish();
                     return true;
-                case HotkeyId.RotateBuild:
+                case HotkeyId.Rotate:
                     // The rotate key goes to an active drag first. Build rotation only runs when
                     // no active drag consumes the key.
                     for (int i = 0; i < _drags.Count; i++)
@@ -340,7 +340,7 @@ namespace Perimeter.Client.Game
                     if (ControlGroupsBlocked()) return false;
                     State.RaiseBuildCategory(key.Slot);
                     return true;
-                case HotkeyId.ActiveGroup:
+                case HotkeyId.CycleGroup:
                     if (ControlGroupsBlocked()) return false;
                     return CycleActiveGroup(key.Shift);
                 case HotkeyId.IdleEngineer:

@@ -135,7 +135,7 @@ namespace Perimeter.Client.Game
                 if (ev.Phase == WorldPointerPhase.Down && ev.Alt)
                 {
                     var rig = CameraRig.Active;
-                    if (rig != null && Perimeter.Client.Input.GroundPicker.PickCell(rig, ev.Screen, ref cell))
+                    if (rig != null && Perimeter.Client.Input.GroundPicker.PickCell(rig, ev.Screen, out cell))
                     {
                         controller.BeginPing(cell.x, cell.y, ev.Screen.x, ev.Screen.y, false);
                     }

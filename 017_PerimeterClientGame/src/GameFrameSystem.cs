@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using Perimeter.Client.Game;
-using Perimeter.Client.Tiles;
 using Perimeter.Sim;
 
 namespace Perimeter.Client.Game
@@ -21,7 +20,7 @@ namespace Perimeter.Client.Game
 
             // Dev / harness only (-powerOverlayAt <seconds>): raise the power overlay that
             // many seconds in.
-            var args = Environment.GetCommandLineArgs();
+            var args = System.Environment.GetCommandLineArgs();
             int powerIdx = Array.IndexOf(args, "-powerOverlayAt");
             // InvariantCulture keeps "2.5" parsing the same in every locale; a malformed value
             // throws. -1 means the hook is off.
@@ -123,15 +122,15 @@ namespace Perimeter.Client.Game
                 }
 
                 // Stage 1 below fires on an own Factory1 whose state is neither Complete nor Idle.
-                bool alive = rec.State == (int)EntityState.Complete || rec.State == (int)EntityState.Idle;
+                bool alive = EntityMirror.IsOperationalState(rec.State);
 
                 if (m_plantStage == 1 && rec.Kind == EntityKind.Structure
-                    && rec.Type == (int)StructureType.Factory1 && !alive)
+                    && rec.Type == (int)StructureType.FactoryT1 && !alive)
                 {
                     // Queue an Engineer from the factory.
                     session.Sender.ViewTick = World.Tick;
                     // Each send here first sets ViewTick to the current world tick.
-                    session.Sender.SendProduceUnit(rec.Id, (int)UnitType.Engineer1);
+                    session.Sender.SendProduceUnit(rec.Id, (int)UnitType.EngineerT1);
                     UnityEngine.Debug.Log($"[perimeter] zone build: Engineer T1 ordered from factory {rec.Id}");
                     // Stage 2 then waits for an own Engineer1 to show up in World.Entities.
                     m_plantStage = 2;
@@ -139,7 +138,7 @@ namespace Perimeter.Client.Game
                 }
 
                 if (m_plantStage == 2 && rec.Kind == EntityKind.Unit
-                    && rec.Type == (int)UnitType.Engineer1)
+                    && rec.Type == (int)UnitType.EngineerT1)
                 {
                     // Validate the cells around the vent first; the first valid one is sent
                     // with the engineer as builder.
@@ -227,7 +226,7 @@ namespace Perimeter.Client.Game
                         // The bounds are inclusive; Tiles and the Barracks area check rely on
                         // that.
                         Perimeter.Sim.TypeTables.FootprintRect(typeIdx, x, y, 0,
-                            ref minX, ref maxX, ref minY, ref maxY);
+                            out minX, out maxX, out minY, out maxY);
                         if (!fits(minX, maxX, minY, maxY, x, y))
                         {
                             continue;
@@ -266,18 +265,18 @@ namespace Perimeter.Client.Game
                 Math.Abs(x - cx) + Math.Abs(y - cy) <= 8 && Math.Abs(x - cx) + Math.Abs(y - cy) >= 4;
 
             // Foundry first, anywhere it validates.
-            Place(StructureType.Foundry, (x0, x1, y0, y1, x, y) => true);
+            Place(StructureType.AlloyFoundry, (x0, x1, y0, y1, x, y) => true);
 
             // Plant flow: a factory near the spawn to produce the engineer.
             if (m_plantStage > 0)
             {
-                Place(StructureType.Factory1, nearSpawn);
+                Place(StructureType.FactoryT1, nearSpawn);
             }
 
             // Turret on a ring 3.5..5 tiles around the vent, outside its cut-out.
             if (zone.HasVent)
             {
-                Place(StructureType.Turret1Column1Row, (x0, x1, y0, y1, x, y) =>
+                Place(StructureType.GunTurret, (x0, x1, y0, y1, x, y) =>
                 {
                     // Manhattan distance from the cell centre (x+0.5, y+0.5) to the shifted vent
                     // point.
@@ -288,11 +287,11 @@ namespace Perimeter.Client.Game
 
             // Barracks: whole footprint on floor, 3..6 tiles from the spawn point.
             // Robotics: at least partly on floor, reaching outside the zone, within 10 tiles.
-            Place(StructureType.Barracks1, (x0, x1, y0, y1, x, y) =>
+            Place(StructureType.FactoryT2, (x0, x1, y0, y1, x, y) =>
                 Tiles(x0, x1, y0, y1) == (x1 - x0 + 1) * (y1 - y0 + 1)
                 && Math.Abs(x - cx) + Math.Abs(y - cy) <= 6
                 && Math.Abs(x - cx) + Math.Abs(y - cy) >= 3);
-            Place(StructureType.Robotics1, (x0, x1, y0, y1, x, y) =>
+            Place(StructureType.FactoryT3, (x0, x1, y0, y1, x, y) =>
             {
                 int t = Tiles(x0, x1, y0, y1);
                 // True only when the whole footprint lies inside the zone rectangle; Robotics
@@ -340,7 +339,7 @@ namespace Perimeter.Client.Game
         {
             // With -bench the system is never registered, so GameCore is never initialized or
             // framed.
-            foreach (var arg in Environment.GetCommandLineArgs())
+            foreach (var arg in System.Environment.GetCommandLineArgs())
             {
                 if (arg == "-bench")
                 {

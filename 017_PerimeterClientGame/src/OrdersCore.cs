@@ -488,15 +488,15 @@ namespace Perimeter.Client.Game
             }
             if (!defeated && (mode.Kind == ModeKind.PickDroneStop || mode.Kind == ModeKind.PickHarvesterRoute))
             {
-                SetHover(CursorKind.RouteStop, hover);
+                SetHover(CursorKind.Route, hover);
                 if (mode.Kind == ModeKind.PickHarvesterRoute && mode.HarvesterStop == HarvesterStop.Primary)
                 {
                     int field = hasCell ? _world.TitaniumFieldAt(cellX, cellY) : -1;
-                    Routes.SetHover(field >= 0 ? RouteHoverKind.Field : RouteHoverKind.None, field);
+                    Routes.SetHover(field >= 0 ? RouteHoverKind.Titanium : RouteHoverKind.None, field);
                     return;
                 }
                 int stop = hasCell ? _world.StructureAt(cellX, cellY) : -1;
-                Routes.SetHover(stop >= 0 && Routes.IsCandidate(stop) ? RouteHoverKind.Target : RouteHoverKind.None, stop);
+                Routes.SetHover(stop >= 0 && Routes.IsCandidate(stop) ? RouteHoverKind.Entity : RouteHoverKind.None, stop);
                 return;
             }
             if (defeated || mode.Kind != ModeKind.Idle)
@@ -521,7 +521,7 @@ namespace Perimeter.Client.Game
                 return;
             }
             bool selectable = PickSelectable(screen) >= 0 || (hasCell && (_world.NodeAt(cellX, cellY) || _world.PoolAt(cellX, cellY) >= 0));
-            SetHover(selectable ? CursorKind.Pointer : CursorKind.Default, hover);
+            SetHover(selectable ? CursorKind.Select : CursorKind.Default, hover);
         }
 
         public static CursorKind CursorOf(ContextAction action) => action switch
@@ -530,7 +530,7 @@ namespace Perimeter.Client.Game
             ContextAction.Build => CursorKind.Build,
             ContextAction.Repair => CursorKind.Repair,
             ContextAction.Reclaim => CursorKind.Reclaim,
-            ContextAction.Dock => CursorKind.Pointer,
+            ContextAction.Dock => CursorKind.Select,
             _ => CursorKind.Move,
         };
 
@@ -713,7 +713,7 @@ namespace Perimeter.Client.Game
             }
             if (now - _poolCheckAt >= SlowRefreshMs) { _poolCheckAt = now; input.CheckSelectedPool(); }
             Vector2Int routeCell = default;
-            bool place = PerimeterInput.PointerCell(ref routeCell);
+            bool place = PerimeterInput.PointerCell(out routeCell);
             if (input.RouteModeActive)
             {
                 // Off the world the cell becomes (MinValue, MinValue), the same sentinel
@@ -783,7 +783,7 @@ namespace Perimeter.Client.Game
         {
             // When launched with -bench, the order system is never registered, so no order input
             // runs at all.
-            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-bench") >= 0) return;
+            if (Array.IndexOf(System.Environment.GetCommandLineArgs(), "-bench") >= 0) return;
             FrameSystems.Register(new OrdersFrameSystem());
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Perimeter.Client.Core.Interop;
 using Perimeter.Protocol;
 using Perimeter.Sim;
 

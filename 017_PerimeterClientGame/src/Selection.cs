@@ -67,7 +67,7 @@ namespace Perimeter.Client.Game
             }
             // An empty input leaves Kind None, but Version still bumps so surfaces redraw as
             // cleared.
-            Kind = _entities.Count > 0 ? SelectionKind.Entity : SelectionKind.None;
+            Kind = _entities.Count > 0 ? SelectionKind.Entities : SelectionKind.None;
             Version++;
         }
 

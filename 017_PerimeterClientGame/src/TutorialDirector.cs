@@ -110,7 +110,7 @@ namespace Perimeter.Client.Game
 
             // The +0.5 aims at the cell centre. Focus (10,4) flies to (10.5,4.5) at height 44 over
             // 1.1 s.
-            rig.FlyTo(view.FocusX + 0.5f, view.FocusY + 0.5f, FocusViewHeight, FlySeconds);
+            rig.FlyTo((float)view.FocusX + 0.5f, (float)view.FocusY + 0.5f, FocusViewHeight, FlySeconds);
             return true;
         }
 

@@ -50,16 +50,16 @@ namespace Perimeter.Client.Game
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Register()
         {
-            string dir = DirFromArgs(Environment.GetCommandLineArgs());
+            string dir = DirFromArgs(System.Environment.GetCommandLineArgs());
             if (dir == "") return;
 
             // Made up front so the first capture has somewhere to write. An existing directory is
             // left as is.
             Directory.CreateDirectory(dir);
-            bool quit = Array.IndexOf(Environment.GetCommandLineArgs(), "-tutorialShotsQuit") >= 0;
-            bool pressContinue = Array.IndexOf(Environment.GetCommandLineArgs(), "-tutorialContinue") >= 0;
-            bool restart = Array.IndexOf(Environment.GetCommandLineArgs(), "-tutorialRestart") >= 0;
-            bool select = Array.IndexOf(Environment.GetCommandLineArgs(), "-tutorialSelect") >= 0;
+            bool quit = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-tutorialShotsQuit") >= 0;
+            bool pressContinue = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-tutorialContinue") >= 0;
+            bool restart = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-tutorialRestart") >= 0;
+            bool select = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-tutorialSelect") >= 0;
             FrameSystems.Register(new TutorialShots(dir, quit, pressContinue, restart, select));
         }
 

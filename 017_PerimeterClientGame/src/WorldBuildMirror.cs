@@ -333,7 +333,7 @@ namespace Perimeter.Client.Game
                 // An empty slot list still leaves one Occupied tile at the anchor as a cursor
                 // marker.
                 if (_preview.Count == 0) // out of bounds - still say where the cursor is
-                    _preview.Add(new PreviewTile { X = ax, Y = ay, Rot = shown, Verdict = PlacementVerdict.Occupied });
+                    _preview.Add(new PreviewTile { X = ax, Y = ay, Rot = shown, Verdict = PlacementVerdict.Invalid });
                 Preview.Set(PreviewKind.WallRun, type, shown, _preview);
                 return;
             }
@@ -342,7 +342,7 @@ namespace Perimeter.Client.Game
             {
                 bool free = s.Validate(type, ax, ay, _belt.SingleRot) < 0;
                 _preview.Add(new PreviewTile { X = ax, Y = ay, Rot = _belt.SingleRot,
-                    Verdict = free ? PlacementVerdict.Valid : PlacementVerdict.Occupied });
+                    Verdict = free ? PlacementVerdict.Valid : PlacementVerdict.Invalid });
                 Preview.Set(PreviewKind.BeltRun, type, _belt.SingleRot, _preview);
                 return;
             }
@@ -351,7 +351,7 @@ namespace Perimeter.Client.Game
             {
                 DragTile t = _tiles[i];
                 _preview.Add(new PreviewTile { X = t.X, Y = t.Y, Rot = t.Rot,
-                    Verdict = t.Valid ? PlacementVerdict.Valid : PlacementVerdict.Occupied });
+                    Verdict = t.Valid ? PlacementVerdict.Valid : PlacementVerdict.Invalid });
             }
             // The preview's rotation is the first tile's, or SingleRot when the path came back
             // empty.
@@ -364,7 +364,7 @@ namespace Perimeter.Client.Game
             {
                 DragTile t = _tiles[i];
                 _preview.Add(new PreviewTile { X = t.X, Y = t.Y, Rot = rot,
-                    Verdict = t.Valid ? PlacementVerdict.Valid : PlacementVerdict.Occupied });
+                    Verdict = t.Valid ? PlacementVerdict.Valid : PlacementVerdict.Invalid });
             }
         }
         void AddSlots(int rot)
@@ -408,7 +408,7 @@ namespace Perimeter.Client.Game
                 for (int i = 0; i < _slots.Count; i++)
                 {
                     RowSlot t = _slots[i];
-                    if (t.Verdict == PlacementVerdict.Occupied) continue;
+                    if (t.Verdict == PlacementVerdict.Invalid) continue;
                     if (SendPlace(s, type, t.X, t.Y, facing, queue)) queue = true;
                 }
                 return;
@@ -503,7 +503,7 @@ namespace Perimeter.Client.Game
             for (int i = 0; i < _slots.Count; i++)
             {
                 RowSlot t = _slots[i];
-                if (t.Verdict == PlacementVerdict.Occupied) continue;
+                if (t.Verdict == PlacementVerdict.Invalid) continue;
                 // Every row slot is queued regardless of shift, and a rejected slot does not stop
                 // the rest.
                 SendPlace(s, _row.Type, t.X, t.Y, _row.Rot, queue: true);
@@ -559,7 +559,7 @@ namespace Perimeter.Client.Game
                     if (!_hasCell) { st.Ghost.Hide(); break; }
                     GhostAnswer relocate = new GhostAnswer
                     {
-                        Verdict = s.RelocateValid(_cellX, _cellY) ? PlacementVerdict.Valid : PlacementVerdict.Occupied,
+                        Verdict = s.RelocateValid(_cellX, _cellY) ? PlacementVerdict.Valid : PlacementVerdict.Invalid,
                         Reason = GhostReason.None,
                         Reject = -1,
                         FeederId = -1,

@@ -1,5 +1,4 @@
 using Perimeter.Client.Packed;
-using Perimeter.Client.Rendering;
 
 namespace Perimeter.Client
 {

@@ -1,6 +1,6 @@
 using System;
-using Perimeter.Core;
-using Perimeter.Core.Packed;
+using Perimeter.Client;
+using Perimeter.Client.Packed;
 using UnityEngine;
 
 namespace Perimeter.Client

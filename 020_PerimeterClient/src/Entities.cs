@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Perimeter.Core;
-using Perimeter.Core.Packed;
+using Perimeter.Client;
+using Perimeter.Client.Packed;
 
 namespace Perimeter.Client
 {

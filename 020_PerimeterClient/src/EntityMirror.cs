@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Perimeter.Protocol;
-using Perimeter.Reader;
 using Perimeter.Sim;
 
 namespace Perimeter.Client

@@ -1,4 +1,4 @@
-using Perimeter.Core;
+using Perimeter.Client;
 
 namespace Perimeter.Client
 {

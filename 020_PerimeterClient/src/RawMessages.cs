@@ -60,10 +60,10 @@ namespace Perimeter.Client
             int keyLen;
             if ((head & 0xE0) == 0xA0) keyLen = head & 0x1F;                      // fixstr
             else if (head == 0xD9 && frame.Length > p) { keyLen = frame[p++]; }   // str8
-            else if (head == 0xDA && frame.Length > p + 1) { keyLen = frame[p] | (frame[p + 1] << 8); p += 2; }
+            else if (head == 0xDA && frame.Length > p + 1) { keyLen = (frame[p] << 8) | frame[p + 1]; p += 2; }
             else if (head == 0xDB && frame.Length > p + 3)
             {
-                keyLen = frame[p] | (frame[p + 1] << 8) | (frame[p + 2] << 16) | (frame[p + 3] << 24);
+                keyLen = (frame[p] << 24) | (frame[p + 1] << 16) | (frame[p + 2] << 8) | frame[p + 3];
                 p += 4;
             }
             else return false;

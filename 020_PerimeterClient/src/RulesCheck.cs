@@ -23,7 +23,7 @@ namespace Perimeter.Client
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void RunFromCommandLine()
         {
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             int index = Array.IndexOf(args, Flag);
             // Without the flag, or with the flag as the last argument, this returns before
             // anything else, so ordinary runs are unaffected.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Perimeter.Core;
-using Perimeter.Core.Packed;
+using Perimeter.Client;
+using Perimeter.Client.Packed;
 using Perimeter.Sim;
 using UnityEngine;
 using Stopwatch = System.Diagnostics.Stopwatch;

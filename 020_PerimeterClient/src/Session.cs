@@ -6,7 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Colyseus;
 using Colyseus.Schema.Utils;
-using Perimeter.Core;
+using Perimeter.Client;
 using Perimeter.Protocol;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -23,7 +23,7 @@ namespace Perimeter.Client
 
         static int ReadBootRole()
         {
-            var args = Environment.GetCommandLineArgs();
+            var args = System.Environment.GetCommandLineArgs();
             int i = System.Array.IndexOf(args, "-lobbyRole");
             // A missing flag, or any value other than "builder", means commander.
             return i >= 0 && i + 1 < args.Length && args[i + 1] == "builder" ? RoleBuilder : RoleCommander;

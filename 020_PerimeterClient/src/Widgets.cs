@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Perimeter.Generated;
+using Perimeter.Sim;
 using Perimeter.Protocol;
 using UnityEngine;
 using Vector2 = UnityEngine.Vector2;

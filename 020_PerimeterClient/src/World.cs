@@ -1,5 +1,5 @@
-using Perimeter.Core;
-using Perimeter.Core.Packed;
+using Perimeter.Client;
+using Perimeter.Client.Packed;
 using UnityEngine;
 
 namespace Perimeter.Client

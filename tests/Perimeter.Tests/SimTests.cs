@@ -32,6 +32,24 @@ namespace Perimeter.Tests
 		}
 
 		[Fact]
+		public void EveryShippedTableLoadsWithContent()
+		{
+			SimTables.Reset();
+			foreach (string name in SimTables.Names)
+			{
+				object table = typeof(SimTables).GetProperty(name).GetValue(null);
+				Assert.NotNull(table);
+				var list = (table.GetType().GetField("entries") ?? table.GetType().GetField("items"))?.GetValue(table) as System.Array;
+				// A single-object table is filled when some field differs from its default.
+				bool filled = list != null ? list.Length > 0 : System.Array.Exists(table.GetType().GetFields(), f =>
+					!Equals(f.GetValue(table), f.FieldType.IsValueType ? System.Activator.CreateInstance(f.FieldType) : null));
+				Assert.True(filled, name + " is empty");
+			}
+			Assert.Equal(3, SimTables.COMMANDER_BAYS.items.Length);
+			Assert.True(SimTables.PERSONAL_RESEARCH.TryGet("supply-drones", out _));
+		}
+
+		[Fact]
 		public void FootprintsTurnWithRotation()
 		{
 			TypeTables.StructureFootprint(43, 0, out int w, out int h);

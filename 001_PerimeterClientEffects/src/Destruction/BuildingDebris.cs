@@ -2,7 +2,6 @@ namespace Perimeter.Client.Effects.Destruction;
 
 using System.Collections.Generic;
 using System.Diagnostics;
-using Perimeter.Generated.Models;
 using Perimeter.Client.Effects;
 using Perimeter.Client.Structures;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Perimeter.Client.Packed;
-using Perimeter.Generated;
 using Perimeter.Sim;
 
 namespace Perimeter.Client.Hud.Panels

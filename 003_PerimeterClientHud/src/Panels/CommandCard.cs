@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Perimeter.Client.Game;
 using Perimeter.Client.Input;
 using Perimeter.Client.Packed;
-using Perimeter.Models;
 using Perimeter.Protocol;
 using Perimeter.Sim;
 using UnityEngine;

@@ -1,12 +1,9 @@
 using System;
-using Perimeter.Sim.SimTables;
+using static Perimeter.Sim.SimTables;
 using Perimeter.Client.Hud;
 using Perimeter.Client.Hud.Panels;
 using Perimeter.Client.Packed;
-using Perimeter.Input;
-using Perimeter.Net;
 using Perimeter.Sim;
-using Perimeter.Models;
 using Perimeter.Client;
 
 

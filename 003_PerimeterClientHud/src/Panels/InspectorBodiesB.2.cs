@@ -1,7 +1,6 @@
 using System;
 using Perimeter.Client.Input;
 using Perimeter.Client.Packed;
-using Perimeter.Models;
 using Perimeter.Protocol;
 using Perimeter.Sim;
 using UnityEngine;

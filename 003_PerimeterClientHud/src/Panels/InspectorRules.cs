@@ -76,7 +76,7 @@ namespace Perimeter.Client.Hud.Panels
 
         public static ChipState IntegrityState(int now, int top)
         {
-            if (now >= top) return ChipState.Plain;
+            if (now >= top) return ChipState.Ok;
             // Full or over is plain. Under half is critical, so 49/100 is critical and 50/100 is
             // hurt. A zero or negative top below now counts as hurt.
             return top > 0 && now / (double)top < CriticalIntegrity ? ChipState.Crit : ChipState.Hurt;

@@ -2,16 +2,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Perimeter.Client.App;
 using Perimeter.Client.Game;
 using Perimeter.Client.Hud;
-using Perimeter.Client.Hud.Console;
 using Perimeter.Client.Packed;
-using Perimeter.Commands;
-using Perimeter.Input;
-using Perimeter.Models.Match;
 using Perimeter.Sim;
-using Cmd = Perimeter.Input.OrderCommandFactory;
 
 namespace Perimeter.Client.Hud.Panels
 {

@@ -3,10 +3,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using Perimeter.Client.Game;
 using Perimeter.Client.Packed;
-using Perimeter.Input;
-using Perimeter.Models.Match;
 using Perimeter.Sim;
-using Cmd = Perimeter.Input.OrderCommandFactory;
 
 namespace Perimeter.Client.Hud.Panels
 {

@@ -2,12 +2,8 @@ using System;
 using Perimeter.Client.Hud;
 using Perimeter.Client.Hud.Panels;
 using Perimeter.Client.Packed;
-using Perimeter.Input;
-using Perimeter.Net;
 using Perimeter.Sim;
-using Perimeter.Models;
 using Perimeter.Client;
-using Perimeter.Input.Commands;
 
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -1,4 +1,4 @@
-using Perimeter.Core;
+using Perimeter.Client;
 using Perimeter.Sim;
 
 namespace Perimeter.Client.Packed

@@ -55,6 +55,8 @@ namespace UnityEngine
 
 		public Component AddComponent(Type type)
 		{
+			foreach (RequireComponentAttribute r in type.GetCustomAttributes(typeof(RequireComponentAttribute), true))
+				foreach (Type t in r.Types) if (t != null && GetComponent(t) == null) AddComponent(t);
 			var c = (Component)Activator.CreateInstance(type, true);
 			c.gameObject = this;
 			c.name = name;
@@ -93,13 +95,15 @@ namespace UnityEngine
 			return null;
 		}
 
-		public static GameObject CreatePrimitive(PrimitiveType type) => new GameObject(type.ToString());
+		public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
 
 		internal void DestroyAll()
 		{
 			foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyAll();
-			foreach (Component c in components.ToArray()) c.DestroyComponent();
+			// The Transform goes last: the others read the hierarchy while they are destroyed.
+			for (int i = components.Count - 1; i > 0; i--) components[i].DestroyComponent();
 			transform.SetParent(null);
+			transform.DestroyComponent();
 			destroyed = true;
 			all.Remove(this);
 		}

@@ -21,6 +21,9 @@ namespace UnityEngine
 		public override int GetHashCode() => GetInstanceID();
 		public override string ToString() => name;
 
+		/// <summary>Called on a copy made by Instantiate: a type holding mutable data gives the copy its own.</summary>
+		internal virtual void AfterClone() { }
+
 		public static void Destroy(Object obj) => DestroyImmediate(obj);
 		public static void Destroy(Object obj, float t) => DestroyImmediate(obj);
 
@@ -47,6 +50,7 @@ namespace UnityEngine
 			if (original is Component c) return c.gameObject.Clone().GetComponent(c.GetType()) as T;
 			var copy = (T)original.MemberwiseClone();
 			copy.destroyed = false;
+			copy.AfterClone();
 			return copy;
 		}
 

@@ -71,6 +71,7 @@ namespace UnityEngine
 		public void Translate(Vector3 d) => position += d;
 		public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
 		public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
+		public void LookAt(Vector3 target, Vector3 worldUp) => rotation = Quaternion.LookRotation(target - position, worldUp);
 		public void LookAt(Transform target) => LookAt(target.position);
 
 		public Transform Find(string n)

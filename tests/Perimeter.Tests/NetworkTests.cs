@@ -1,0 +1,145 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Perimeter.Client;
+using Perimeter.Player;
+using UnityEngine;
+using Xunit;
+
+namespace Perimeter.Tests
+{
+	/// <summary>The stand-in server on a free local port, for the whole class.</summary>
+	public sealed class LocalServer : IDisposable
+	{
+		public readonly string Endpoint;
+		readonly WebApplication _app;
+
+		public LocalServer()
+		{
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			_app = Perimeter.Server.Program.Build(port, Directory.CreateTempSubdirectory("perimeter-server").FullName);
+			_app.StartAsync().GetAwaiter().GetResult();
+			Endpoint = "ws://127.0.0.1:" + port;
+		}
+
+		public void Dispose() => _app.StopAsync().GetAwaiter().GetResult();
+	}
+
+	[CollectionDefinition("network", DisableParallelization = true)]
+	public sealed class NetworkCollection { }
+
+	[Collection("network")]
+	public class NetworkTests : IClassFixture<LocalServer>, IDisposable
+	{
+		readonly string _endpoint;
+		readonly SynchronizationContext _outer = SynchronizationContext.Current;
+		readonly MainThreadContext _main = new MainThreadContext();
+
+		public NetworkTests(LocalServer server)
+		{
+			_endpoint = server.Endpoint;
+			SynchronizationContext.SetSynchronizationContext(_main);
+		}
+
+		public void Dispose() => SynchronizationContext.SetSynchronizationContext(_outer);
+
+		/// <summary>Frames as the player runs them (the main-thread context pumped, the engine stepped) until done.</summary>
+		void Until(Func<bool> done, string what)
+		{
+			var clock = Stopwatch.StartNew();
+			while (!done())
+			{
+				if (clock.Elapsed > TimeSpan.FromSeconds(10)) throw new TimeoutException(what);
+				_main.Pump();
+				PlayerHost.Step(0.016f);
+				Thread.Sleep(5);
+			}
+		}
+
+		T Await<T>(Task<T> task)
+		{
+			Until(() => task.IsCompleted, "the task");
+			return task.GetAwaiter().GetResult();
+		}
+
+		void Await(Task task) => Await(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return 0; }));
+
+		GameSession Hosted(string visibility = "private")
+		{
+			var session = new GameSession(_endpoint);
+			Await(session.Host("Ada", visibility));
+			Until(() => session.State?.session?.phase == GameSession.PhaseLobby, "the lobby");
+			return session;
+		}
+
+		[Fact]
+		public void HostReachesTheLobbyWithARoomCode()
+		{
+			GameSession host = Hosted();
+			string code = host.State.session.code;
+			Assert.Equal(GameSession.RoomCodeLength, code.Length);
+			Assert.All(code, c => Assert.Contains(c, GameSession.RoomCodeAlphabet));
+			Until(() => host.State.members.ContainsKey(host.SessionId), "the host as a member");
+			Assert.Equal(host.SessionId, host.State.session.hostId);
+			Await(host.Leave());
+		}
+
+		[Fact]
+		public void JoinByCodeSeatsASecondMemberThatBothSee()
+		{
+			GameSession host = Hosted();
+			var guest = new GameSession(_endpoint);
+			Await(guest.JoinByCode(host.State.session.code.ToLowerInvariant(), "Bob"));
+			Until(() => host.State.members.Count == 2 && guest.State?.members?.Count == 2, "two members on both sides");
+			Assert.Equal(host.Room.RoomId, guest.Room.RoomId);
+			Assert.Equal("Bob", host.State.members[guest.SessionId].name);
+			Await(guest.Leave());
+			Await(host.Leave());
+		}
+
+		[Fact]
+		public void AWrongCodeIsRefusedAsNoRoom()
+		{
+			var guest = new GameSession(_endpoint);
+			Task join = guest.JoinByCode("AAAAA", "Bob");
+			Until(() => join.IsCompleted, "the refusal");
+			JoinException refusal = Assert.IsType<JoinException>(join.Exception?.InnerException);
+			Assert.Equal(JoinRefusal.NoRoom, refusal.Refusal);
+			Assert.True(refusal.IsServerRejection);
+		}
+
+		[Fact]
+		public void ProfileIsCreatedThenFetchedAndAnUnknownOneIsNull()
+		{
+			ProfileData made = Await(ProfileApi.Create(_endpoint));
+			Assert.False(string.IsNullOrEmpty(made.id));
+			ProfileData fetched = Await(ProfileApi.Fetch(_endpoint, made.id));
+			Assert.Equal(made.id, fetched.id);
+			Assert.Equal(made.recoveryCode, fetched.recoveryCode);
+			Assert.Null(Await(ProfileApi.Fetch(_endpoint, "no-such-profile")));
+		}
+
+		[Fact]
+		public void ListRoomsShowsThePublicRoomOnly()
+		{
+			GameSession open = Hosted("public");
+			GameSession closed = Hosted("private");
+			RoomListing[] rooms = Await(ServerApi.ListRooms(_endpoint));
+			RoomListing listed = Assert.Single(rooms, r => r.code == open.State.session.code);
+			Assert.Equal("Ada", listed.hostName);
+			Assert.Equal(1, listed.players);
+			Assert.DoesNotContain(rooms, r => r.code == closed.State.session.code);
+			Await(open.Leave());
+			Await(closed.Leave());
+		}
+	}
+}
