@@ -386,7 +386,7 @@ namespace Perimeter.Client.Effects
             // On a miss `stop` is still set, to `to`, so the out value is always defined.
             stop = to;
             ShieldDomeSystem shields = ShieldDomeSystem.Active;
-            if (shields is null || !shields.StopAt(from, to, ref stop))
+            if (shields is null || !shields.StopAt(from, to, out stop))
                 return false;
             // The dome takes damage only on a hit.
             shields.MarkImpact(stop, damage);
@@ -410,7 +410,7 @@ namespace Perimeter.Client.Effects
                     // The Spitter's area is fixed at 1.6, but the event below still carries
                     // a.Radius.
                     area = 1.6f;
-                    impactKind = ProjectileImpactKind.Spitter;
+                    impactKind = ProjectileImpactKind.SpitterShell;
                     break;
                 case ArcKind.Howitzer:
                     // Half the radius, with a floor of 0.6: a radius of 3 gives 1.5, and a radius
@@ -422,13 +422,13 @@ namespace Perimeter.Client.Effects
                     // A radius of zero or less falls back to 1.5 for the ledger only; the event
                     // keeps the raw radius.
                     area = a.Radius > 0f ? a.Radius : 1.5f;
-                    impactKind = ProjectileImpactKind.Howitzer;
+                    impactKind = ProjectileImpactKind.HowitzerShell;
                     break;
                 default:
                     Missiles.Impact(fx, at, a.Radius);
                     GroundMarks.Scorch(fx, at, a.Radius * 0.5f);
                     area = a.Radius > 0f ? a.Radius : 1.5f;
-                    impactKind = ProjectileImpactKind.Mortar;
+                    impactKind = ProjectileImpactKind.AircraftBomb;
                     break;
             }
 

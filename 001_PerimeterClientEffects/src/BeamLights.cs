@@ -19,7 +19,7 @@ public sealed class BeamLights {
     /// the last argument, or any other value leaves them enabled.
     /// </summary>
     private static bool ReadSwitch() {
-        var a = Environment.GetCommandLineArgs();
+        var a = System.Environment.GetCommandLineArgs();
         int i = Array.IndexOf(a, "-beamLight");
         return i < 0 || i + 1 >= a.Length || a[i + 1] != "0";
     }

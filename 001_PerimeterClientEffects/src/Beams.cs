@@ -51,7 +51,7 @@ namespace Perimeter.Client.Effects
             b.Phase = Fx.Rand() * 10f;
             b.NextHit = fx.Time; b.Contact = default;
             // Fixed at creation. It selects the heavy or medium laser impact graph.
-            b.Heavy = CoreBridge.TryEntity(turret, out _, out _, out var kind) && kind == (uint)EntityKind.ProtectorHeavy;
+            b.Heavy = CoreBridge.TryEntity(turret, out _, out _, out var kind) && kind == (int)Perimeter.Sim.StructureType.HeavyLaserTurret;
             Live++;
             if (Live > PeakLive) PeakLive = Live;
         }

@@ -320,7 +320,7 @@ namespace Perimeter.Client.Effects
             // record is a tank.
             GroundMarks.Impact(fx, at, 0.3f * size,
                 CoreBridge.TryRecord(b.Shooter, out var shooterRecord)
-                && shooterRecord.Kind == EntityKind.Tank);
+                && shooterRecord.Kind == EntityKind.Unit);
         }
 
         private ref Bolt Spawn(Calibre calibre, int shooter, Vector3 from, Vector3 dir, float distance,

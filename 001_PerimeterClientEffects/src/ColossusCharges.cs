@@ -413,7 +413,7 @@ namespace Perimeter.Client.Effects
                 if (LaserLook.Enabled)
                 {
                     LaserLook.Beam(fx, LaserClass.Siege, mz, spot, HaloPacked, 1f, s.Id * 0.37f,
-                                   BeamLightKind.SiegeBeam, overbrightness: 1f, strength: 1f);
+                                   BeamLightKind.SiegeBeam, widthScale: 1f, flareScale: 1f);
                     LaserLook.ShedHeld(fx, LaserClass.Siege, mz, spot, HaloPacked, dt, ref s.ShedBank);
                     //a new muzzle ring every 0.20 s
                     if (s.Elapsed >= s.NextMuzzle)
@@ -428,7 +428,7 @@ namespace Perimeter.Client.Effects
                     fx.Streaks.Add(mz, spot, 1.6f, 0.2f, HaloPacked, 0.6f, 1f, 1f);
                     //the bright white-warm core; length-locked like the Ranger laser
                     fx.Streaks.Add(mz, spot, 0.76f, 0.36842105f, CorePacked, 2.6f, 1f, 1f);
-                    fx.BeamLights.Add(mz, spot, HaloPacked, BeamLightKind.SiegeBeam);
+                    fx.BeamLights.Add(mz, spot, HaloPacked, BeamLightKind.SiegeBeam, 1f);
                 }
 
                 if (s.GroundLight < 0) s.GroundLight = fx.Lights.Hold(GroundGlow, spot);

@@ -52,22 +52,18 @@ namespace Perimeter.Client.Effects
         {
             switch ((EnemyType)TypeInfo.CombatType(type))
             {
-                case EnemyType.SCOUT: case EnemyType.TICK:
-                case EnemyType.POISON_TICK: case EnemyType.LURKER:
-                case EnemyType.CENTIPEDE:
+                case EnemyType.Outrider: case EnemyType.Runner:
                     return BlastKind.EnemyDeathSmall;
 
-                case EnemyType.ARMORED_CRAWLER: case EnemyType.SAPPER:
-                case EnemyType.SAPPER_BOMBER: case EnemyType.MORTAR_BUG:
-                case EnemyType.BEETLE: case EnemyType.GHOST:
-                case EnemyType.QUEEN_BEETLE: case EnemyType.ORACLE:
+                case EnemyType.Ironclad: case EnemyType.Burster:
+                case EnemyType.Howitzer: case EnemyType.Brute:
                     return BlastKind.EnemyDeathMedium;
 
-                case EnemyType.DRONE: case EnemyType.CARRIER:
-                case EnemyType.SPITTER: case EnemyType.PHASER:
+                case EnemyType.Salvo:
+                case EnemyType.Spitter: case EnemyType.Lancer:
                     return BlastKind.EnemyDeathLarge;
 
-                case EnemyType.TYRANT: case EnemyType.HORROR:
+                case EnemyType.ColossusPyre: case EnemyType.SpiderExperimental:
                     return BlastKind.EnemyDeathBoss;
 
                 // Any enemy type not listed gets the swarm burst.
@@ -81,12 +77,12 @@ namespace Perimeter.Client.Effects
         {
             switch ((UnitType)type)
             {
-                case UnitType.COLOSSUS:
+                case UnitType.Bastion:
                     return BlastKind.EnemyDeathLarge;
 
-                case UnitType.RANGER: case UnitType.SNIPER:
-                case UnitType.HEAVY_TRUCK: case UnitType.ROCKET_JEEP:
-                case UnitType.COMMANDO:
+                case UnitType.Ranger: case UnitType.Lancer:
+                case UnitType.Harvester: case UnitType.Skyguard:
+                case UnitType.Aegis:
                     return BlastKind.EnemyDeathMedium;
 
                 // Any unit type not listed keeps the plain unit burst.
@@ -156,14 +152,14 @@ namespace Perimeter.Client.Effects
 
         /// <summary>
         /// Whether a destroyed structure's tile detonates instead of merely
-        /// blowing a crater: the turret mounts (MACHINE_GUN, MISSILE_LAUNCHER,
-        /// ANTI_AIR, LASER) carry the blast.
+        /// blowing a crater: the turret mounts (GunTurret, MissileTower,
+        /// AntiMissileBattery, BeamTurret) carry the blast.
         /// </summary>
         public static bool DetonatesOnDeath(int type)
         {
             var s = (StructureType)type;
-            return s == StructureType.MACHINE_GUN || s == StructureType.MISSILE_LAUNCHER
-                || s == StructureType.ANTI_AIR || s == StructureType.LASER;
+            return s == StructureType.GunTurret || s == StructureType.MissileTower
+                || s == StructureType.AntiMissileBattery || s == StructureType.BeamTurret;
         }
 
         /// <summary>

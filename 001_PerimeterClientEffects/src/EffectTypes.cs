@@ -296,6 +296,7 @@ namespace Perimeter.Client.Effects {
 		Lancer = 1,
 		MissileTower = 2,
 		Ranger = 3,
+		Guardian = 4,
 	}
 
 	/// <summary>

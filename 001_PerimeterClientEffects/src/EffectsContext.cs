@@ -10,12 +10,12 @@ namespace Perimeter.Client.Effects
     {
         /// One buffer then draws per effect class (RENDERING_WORKBENCH.md §1).
         public static readonly bool Batched =
-            Array.IndexOf(Environment.GetCommandLineArgs(), "-batchedEffects") >= 0;
+            Array.IndexOf(System.Environment.GetCommandLineArgs(), "-batchedEffects") >= 0;
 
         /// Capture switch: keep record and state, emit no VFX geometry or
         /// materials — both outputs should then stop changing.
         public static readonly bool NoVfxDraw =
-            Array.IndexOf(Environment.GetCommandLineArgs(), "-noVfxDraw") >= 0;
+            Array.IndexOf(System.Environment.GetCommandLineArgs(), "-noVfxDraw") >= 0;
 
         /// <summary>
         /// Always allocated, in both modes. Under -batchedEffects it is the one particle buffer
@@ -96,9 +96,9 @@ namespace Perimeter.Client.Effects
             Tracers.Init();
             SpitterGlow = new StreakList(256, "spitter glow", StreakDraw.Batched);
             SpitterGlow.Init();
-            Flames = new ParticleRing(2048, "barFlames", sparks: true);
+            Flames = new ParticleRing(2048, "barFlames", twoSided: true);
             Flames.Init();
-            Decals = new ParticleRing(1024, "barDecals", sparks: true);
+            Decals = new ParticleRing(1024, "barDecals", twoSided: true);
             Decals.Init();
             // One batch per BodyPool value 0..6, indexed by the enum's integer value. A pool value
             // outside that range would make Body throw.

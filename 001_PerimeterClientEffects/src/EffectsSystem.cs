@@ -75,8 +75,8 @@ namespace Perimeter.Client.Effects {
       KillLedger.Clear();
       work.Clear();
       // The stats log and the demo ring are each enabled only by their command-line flag.
-      logStats = Array.IndexOf(Environment.GetCommandLineArgs(), "-effectsStats") >= 0;
-      demo = Array.IndexOf(Environment.GetCommandLineArgs(), "-effectsDemo") >= 0;
+      logStats = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-effectsStats") >= 0;
+      demo = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-effectsDemo") >= 0;
     }
 
     public void Shutdown() {
@@ -500,7 +500,7 @@ namespace Perimeter.Client.Effects {
             || !VisibleAt(muzzle)) continue;
           interceptors++;
           Blasts.EmitAlong(fx, Blasts.Ignition, muzzle, Vector3.up, 0.25f, 1f, 0);
-          for (int p = 0; p < 3; p++) Blasts.Emit(fx, Blasts.MissileTrail, muzzle);
+          for (int p = 0; p < 3; p++) Blasts.Emit(fx, Blasts.MissileTrail, muzzle, 1f);
           fx.Lights.Flash(Flashes.MissileLaunch, muzzle);
         }
       }
@@ -608,7 +608,7 @@ namespace Perimeter.Client.Effects {
       if (unit <= 0 || structure <= 0) return;
       if (repair) DemoFeed(GameEvents.RepairBeams, 1, unit, structure);
       else {
-        int resource = Nearest(focus, EntityKind.Resource, 0);
+        int resource = Nearest(focus, EntityKind.Corpse, 0);
         // Reclaim prefers the nearest resource and falls back to the structure.
         DemoFeed(GameEvents.ReclaimBeams, 1, unit, resource > 0 ? resource : structure);
       }
@@ -689,7 +689,7 @@ namespace Perimeter.Client.Effects {
       int experimental = Nearest(focus, EntityKind.Enemy, enemy);
       int unit = Nearest(focus, EntityKind.Unit, 0);
       int structure = Nearest(focus, EntityKind.Structure, 0);
-      int resource = Nearest(focus, EntityKind.Resource, 0);
+      int resource = Nearest(focus, EntityKind.Corpse, 0);
       if (enemy > 0) {
         ref var message = ref GameEvents.ColossusCharges.Next();
         message.Charges = Fresh(message.Charges);
@@ -857,7 +857,7 @@ namespace Perimeter.Client.Effects {
         float y = cy + Mathf.Sin(angle) * 4f;
         var p = CoreBridge.AboveGround(x, y, 1.5f);
         fx.Projectiles.Add(Matrix4x4.TRS(p, Quaternion.Euler(0, 0, 90f), new Vector3(0.3f, 1.2f, 0.3f)));
-        fx.Streaks.Add(CoreBridge.AboveGround(cx, cy, 0.5f), p, 0.2f, 0.4f, DemoStreak);
+        fx.Streaks.Add(CoreBridge.AboveGround(cx, cy, 0.5f), p, 0.2f, 0.4f, DemoStreak, 1f, 1f, 1f);
       }
       if (fx.Time >= nextDemoBlast) {
         // A mortar blast every 0.5 s, placed at random within ±2 tiles of the focus.

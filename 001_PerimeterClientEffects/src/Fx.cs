@@ -62,8 +62,8 @@ public static class Fx
         return new Vector3(r * Mathf.Cos(a), y, r * Mathf.Sin(a));
     }
 
-    /// <summary>Packs an sRGB colour, linearised, and an alpha into RGBA bytes.</summary>
-    public static uint Pack(uint rgb, float alpha)
+    /// <summary>Packs an sRGB colour, linearised, and an alpha (opaque when left out) into RGBA bytes.</summary>
+    public static uint Pack(uint rgb, float alpha = 1f)
     {
         float r = Mathf.GammaToLinearSpace((rgb >> 16 & 0xFF) / 255f);
         float g = Mathf.GammaToLinearSpace((rgb >> 8 & 0xFF) / 255f);

@@ -55,7 +55,7 @@ public sealed partial class FxDevEntry : IFrameSystem
 
     public void Init()
     {
-        string[] args = Environment.GetCommandLineArgs();
+        string[] args = System.Environment.GetCommandLineArgs();
         entries.Clear();
         active = false;
         int at = Array.IndexOf(args, "-fx");

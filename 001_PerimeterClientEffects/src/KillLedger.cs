@@ -116,11 +116,11 @@ namespace Perimeter.Client.Effects
 
         /// <summary>
         /// Whether a config type dies in its own self-destruct rather than by a
-        /// shot's mapping — Sapper and Sapper Bomber.
+        /// shot's mapping — Burster and Detonator.
         /// </summary>
         public static bool SelfDestructs(int type) =>
-            TypeInfo.IsEnemy(type) && TypeInfo.CombatType(type) == (int)EnemyType.SAPPER
-            || type == (int)UnitType.SAPPER_BOMBER;
+            TypeInfo.IsEnemy(type) && TypeInfo.CombatType(type) == (int)EnemyType.Burster
+            || type == (int)EnemyType.Detonator;
 
         /// <summary>
         /// The class an entity's death should read as, judged by the hits

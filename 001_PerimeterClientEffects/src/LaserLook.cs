@@ -68,7 +68,7 @@ namespace Perimeter.Client.Effects
 
         private static bool ReadSwitch()
         {
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             int i = Array.IndexOf(args, "-laserFx");
             // Beams are on unless "-laserFx" is followed by "0". A missing value leaves them on.
             return i < 0 || i + 1 >= args.Length || args[i + 1] != "0";

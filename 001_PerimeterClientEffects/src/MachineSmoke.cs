@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Perimeter.Client.Effects
 {
     /// Smoke from the stacks of type 3 structures and vapour from the head of
-    /// type 31 structures, emitted while the machine is constructed. A placement is
+    /// type 31 structures, emitted while the machine is working. A placement is
     /// recomputed whenever the machine's type, cell or rotation changes. Rates are
     /// per second, with a fractional debt carrying the remainder between frames.
     public sealed class MachineSmoke
@@ -62,7 +62,7 @@ namespace Perimeter.Client.Effects
                 // The stamp is set before the status check, so a placement made during
                 // construction is kept.
                 p.Seen = pass;
-                if (RulesSession.StatusOf(rec.Id) != MachineStatus.Constructed) continue;
+                if (RulesSession.StatusOf(rec.Id) != MachineStatus.Working) continue;
 
                 for (int e = 0; e < p.Emitters.Length; e++)
                 {

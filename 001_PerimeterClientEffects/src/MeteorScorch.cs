@@ -36,7 +36,7 @@ namespace Perimeter.Client.Effects
                 if (!marked.Contains((int)impact.MeteorId))
                 {
                     Blasts.Fire(fx, BlastKind.MeteorImpact,
-                        CoreBridge.AboveGround(impact.X + 0.5f, impact.Y + 0.5f, 0.05f), 1f);
+                        CoreBridge.AboveGround((float)impact.X + 0.5f, (float)impact.Y + 0.5f, 0.05f), 1f);
                 }
                 // This runs even when the blast was skipped. Marking the id here stops the field
                 // poll below from scorching the same ground again.

@@ -139,14 +139,14 @@ namespace Perimeter.Client.Effects
             if (LaserLook.Enabled)
             {
                 LaserLook.Beam(fx, LaserClass.Medium, from, to, Color, 1f, rig.Phase,
-                    BeamLightKind.MediumLaser, beamAlpha: 1f, shed: 1f);
+                    BeamLightKind.MediumLaser, widthScale: 1f, flareScale: 1f);
                 LaserLook.ShedHeld(fx, LaserClass.Medium, from, to, Color, dt, ref rig.ShedBank);
             }
             else
             {
                 // With the shared look off: a medium-width beam through the plain streaks and its light.
-                fx.Streaks.Add(from, to, 0.10f, 0.40f, Color, intensity: 2f, beamAlpha: 1f, shed: 1f);
-                fx.BeamLights.Add(from, to, Color, kind: BeamLightKind.MediumLaser, shed: 1f);
+                fx.Streaks.Add(from, to, 0.10f, 0.40f, Color, intensity: 2f, alphaA: 1f, alphaB: 1f);
+                fx.BeamLights.Add(from, to, Color, kind: BeamLightKind.MediumLaser, level: 1f);
             }
 
             // Sparks are thrown at most once every SparkInterval per emitter.

@@ -60,17 +60,17 @@ namespace Perimeter.Client.Effects
         }
 
         /// <summary>
-        /// A Stinger reports a line splash, and the Guardian reports a Lancer impact.
+        /// A Stinger reports a Stinger impact, and the Guardian reports a Lancer impact.
         /// </summary>
         static ProjectileImpactKind ImpactOf(MissileKind kind)
         {
             switch (kind)
             {
-                case MissileKind.Stinger: return ProjectileImpactKind.LineSplash;
+                case MissileKind.Stinger: return ProjectileImpactKind.StingerMissile;
                 case MissileKind.MissileTower:
-                    return ProjectileImpactKind.MissileTower;
-                case MissileKind.Ranger: return ProjectileImpactKind.Ranger;
-                default: return ProjectileImpactKind.Lancer;
+                    return ProjectileImpactKind.MissileTowerRocket;
+                case MissileKind.Ranger: return ProjectileImpactKind.RangerRocket;
+                default: return ProjectileImpactKind.LancerMissile;
             }
         }
 

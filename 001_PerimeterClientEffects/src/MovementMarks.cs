@@ -161,9 +161,9 @@ namespace Perimeter.Client.Effects
             var m = new Mover { Type = type, Contact = ContactOf(type, out float strength), Strength = strength };
 
             // Everything below is sized from the body's radius.
-            float half = TypeInfo.IsEnemy(type)
+            float half = (float)(TypeInfo.IsEnemy(type)
                 ? TypeTables.EnemyBodyRadiusOf(type)
-                : TypeTables.UnitBodyRadius(type);
+                : TypeTables.UnitBodyRadius(type));
             // This is the fallback when the type tables give no radius.
             if (half <= 0f) half = 0.40f;
 

@@ -120,7 +120,7 @@ namespace Perimeter.Client.Effects
 
             foreach (var pool in model.pools)
             {
-                if (pool.mesh == null || !pool.visibleAtRest || pool.kind == PoolKind.Hardpoint) continue;
+                if (pool.mesh == null || !pool.visibleAtRest || pool.kind == PoolKind.Glow) continue;
                 into.Add(new SurfacePart
                 {
                     Mesh = pool.mesh, Submesh = pool.submesh,

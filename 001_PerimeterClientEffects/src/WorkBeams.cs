@@ -286,7 +286,7 @@ namespace Perimeter.Client.Effects
             {
                 // Only the first strand actually drawn gets a light; hidden or degenerate strands
                 // don't use it up.
-                if (RigPoses.Emitter(beam.Link.Unit, i, ref emitter) && Strand(fx, emitter, point, halo, core, dim, light))
+                if (RigPoses.Emitter(beam.Link.Unit, i, out emitter) && Strand(fx, emitter, point, halo, core, dim, light))
                     light = false;
             }
         }
@@ -313,7 +313,7 @@ namespace Perimeter.Client.Effects
                 float dim = StalledDim + 0.75f * Mathf.Clamp01(weldBeam.Rate);
                 fx.Streaks.Add(weldBeam.From, weldBeam.To, 0.09f, 0.26666665f, WeldHalo, 1.6f, HaloOpacity * dim, HaloOpacity * dim);
                 fx.Streaks.Add(weldBeam.From, weldBeam.To, 0.024f, 0.8f, WeldCore, 2.2f, CoreOpacity * dim, CoreOpacity * dim);
-                fx.BeamLights.Add(weldBeam.From, weldBeam.To, WeldHalo, BeamLightKind.Repair, dim);
+                fx.BeamLights.Add(weldBeam.From, weldBeam.To, WeldHalo, BeamLightKind.Weld, dim);
             }
         }
 
@@ -328,7 +328,7 @@ namespace Perimeter.Client.Effects
             Aim(beam.Link.Unit, site);
 
             Vector3 emitter = default(Vector3);
-            Vector3 mouth = RigPoses.Emitter != null && RigPoses.Emitter(beam.Link.Unit, 0, ref emitter)
+            Vector3 mouth = RigPoses.Emitter != null && RigPoses.Emitter(beam.Link.Unit, 0, out emitter)
                 ? emitter
                 : CoreBridge.AboveGround(unit.X, unit.Y, 0.5f);
             if (!CoreBridge.VisibleAt(site)) return;
@@ -361,7 +361,7 @@ namespace Perimeter.Client.Effects
             if (!CoreBridge.TryRecord(beam.Link.Target, out EntityRecord target)) return;
 
             Vector3 emitter = default(Vector3);
-            Vector3 muzzle = RigPoses.Emitter != null && RigPoses.Emitter(beam.Link.Unit, 0, ref emitter)
+            Vector3 muzzle = RigPoses.Emitter != null && RigPoses.Emitter(beam.Link.Unit, 0, out emitter)
                 ? emitter
                 : CoreBridge.AboveGround(unit.X, unit.Y, 0.5f);
             Vector3 centre = TargetCentre(ref target);
@@ -378,7 +378,7 @@ namespace Perimeter.Client.Effects
             if (!CoreBridge.VisibleAt(muzzle)) return;
 
             float dim = StalledDim + 0.75f * Mathf.Clamp01(beam.Link.Rate);
-            fx.BeamLights.Add(muzzle, point, WeldHalo, BeamLightKind.Repair, dim);
+            fx.BeamLights.Add(muzzle, point, WeldHalo, BeamLightKind.Weld, dim);
 
             // Rates scale with dim, so a stalled repair still emits 0.25 of full: 1.5 chunks and
             // 6.5 stream particles per second.

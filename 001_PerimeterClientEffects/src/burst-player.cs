@@ -119,7 +119,7 @@ namespace Perimeter.Client.Effects
         {
             // False before Init and for unknown kinds.
             if (library == null || !library.Events.TryGetValue(kind, out var entry)) return false;
-            Fire(entry.Name, pos, BurstFire.Blast(entry.Scale * scale));
+            Fire(entry.name, pos, BurstFire.Blast(entry.scale * scale));
             return true;
         }
 

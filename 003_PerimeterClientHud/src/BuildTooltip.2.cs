@@ -420,7 +420,7 @@ namespace Perimeter.Client.Hud
             var footer = Box("build-tip-power");
             Text(footer, "build-tip-power-cap", HudTone.Muted).SetUpper("Power");
             // One tone for production, another for a draw, muted for neither.
-            var verdictTone = supply > 0 ? HudTone.Ok : (draw > 0 ? HudTone.Energy : HudTone.Muted);
+            var verdictTone = supply > 0 ? HudTone.Good : (draw > 0 ? HudTone.Caution : HudTone.Muted);
             // Supply is checked first, so a structure that both supplies and draws shows only its
             // supply.
             Text(footer, "build-tip-power-val", verdictTone)

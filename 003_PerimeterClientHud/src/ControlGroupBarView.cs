@@ -96,9 +96,9 @@ namespace Perimeter.Client.Hud {
             if (e.button != 0) return;
             SetEditing(-1);
             TooltipTarget.Current?.HideNow();
-            // Ctrl or Command wins over Shift, so Ctrl+Shift adds.
-            GroupClick click = e.ctrlKey || e.commandKey ? GroupClick.Add
-                              : e.shiftKey ? GroupClick.Replace : GroupClick.Select;
+            // Ctrl or Command wins over Shift, so Ctrl+Shift sets, as Ctrl+group key does.
+            GroupClick click = e.ctrlKey || e.commandKey ? GroupClick.Replace
+                              : e.shiftKey ? GroupClick.Add : GroupClick.Recall;
             actions.Group(slot, click);
         }
 
@@ -214,10 +214,10 @@ namespace Perimeter.Client.Hud {
             GameController controller = ctx.Controller;
             if (controller == null) return;
             ControlGroupAction action = click switch {
-                GroupClick.Select  => ControlGroupAction.Select,
+                GroupClick.Recall  => ControlGroupAction.Recall,
                 GroupClick.Add     => ControlGroupAction.Add,
                 GroupClick.Replace => ControlGroupAction.Replace,
-                _                  => ControlGroupAction.Select,
+                _                  => ControlGroupAction.Recall,
             };
             controller.HandleControlGroup(slot, action);
         }

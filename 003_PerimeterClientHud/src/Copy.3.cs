@@ -60,7 +60,7 @@ namespace Perimeter.Client.Hud
 
                     // Only facts tied to neither a purse nor an item qualify, so cost-like facts
                     // never stand in for range or damage.
-                    if (f.Purse == PurseType.None)
+                    if (f.Purse == FactPurse.None)
                     {
                         if (f.Item == 0)
                         {

@@ -91,17 +91,17 @@ namespace Perimeter.Client.Hud
         // The single cross-slice commit edge (so panels read matching fields); the throttle calls it with the dirty mask.
         private void Commit(int slices)
         {
-            if ((slices & HudSlice.Resources) != 0) Store.Resources.Commit(resources);
-            if ((slices & HudSlice.Wave) != 0) Store.Wave.Commit(wave);
-            if ((slices & HudSlice.Hq) != 0) Store.Hq.Commit(hq);
-            if ((slices & HudSlice.Local) != 0) Store.Local.Commit(local);
-            if ((slices & HudSlice.Status) != 0) Store.Status.Commit(status);
-            if ((slices & HudSlice.Intel) != 0) Store.Intel.Commit(intel);
-            if ((slices & HudSlice.Selection) != 0) Store.Selection.Commit(selection);
-            if ((slices & HudSlice.Debug) != 0) Store.Debug.Commit(debug);
-            if ((slices & HudSlice.Team) != 0) Store.Team.Commit(team);
-            if ((slices & HudSlice.Notice) != 0) Store.Notice.Commit(notice);
-            if ((slices & HudSlice.Tutorial) != 0) Store.Tutorial.Commit(tutorial);
+            if ((slices & HudStore.SliceResources) != 0) Store.Resources.Commit(resources);
+            if ((slices & HudStore.SliceWave) != 0) Store.Wave.Commit(wave);
+            if ((slices & HudStore.SliceHq) != 0) Store.Hq.Commit(hq);
+            if ((slices & HudStore.SliceLocal) != 0) Store.Local.Commit(local);
+            if ((slices & HudStore.SliceStatus) != 0) Store.Status.Commit(status);
+            if ((slices & HudStore.SliceIntel) != 0) Store.Intel.Commit(intel);
+            if ((slices & HudStore.SliceSelection) != 0) Store.Selection.Commit(selection);
+            if ((slices & HudStore.SliceDebug) != 0) Store.Debug.Commit(debug);
+            if ((slices & HudStore.SliceTeam) != 0) Store.Team.Commit(team);
+            if ((slices & HudStore.SliceNotice) != 0) Store.Notice.Commit(notice);
+            if ((slices & HudStore.SliceTutorial) != 0) Store.Tutorial.Commit(tutorial);
             // Called after every slice commit, so it sees the whole mask at once.
             Store.NoteCommit(slices);
         }
@@ -130,7 +130,7 @@ namespace Perimeter.Client.Hud
             // A NaN never compares equal, so repeated NaN reports mark the slice on each call.
             if (field == value) return;
             field = value;
-            MarkDirty(HudSlice.Resources);
+            MarkDirty(HudStore.SliceResources);
         }
 
         public void OnIronBarsStored(double v) => SetResource(ref resources.IronBars, v);
@@ -170,7 +170,7 @@ namespace Perimeter.Client.Hud
             unlocks ??= "";
             if (resources.TeamUnlocks == unlocks) return;
             resources.TeamUnlocks = unlocks;
-            MarkDirty(HudSlice.Resources);
+            MarkDirty(HudStore.SliceResources);
         }
 
         public void OnResearch(string active, string queue, string available, string progress)
@@ -187,14 +187,14 @@ namespace Perimeter.Client.Hud
             resources.ResearchQueue = queue;
             resources.ResearchAvailable = available;
             resources.ResearchProgress = progress;
-            MarkDirty(HudSlice.Resources);
+            MarkDirty(HudStore.SliceResources);
         }
 
         public void OnTechTier(int tier)
         {
             if (resources.TechTier == tier) return;
             resources.TechTier = tier;
-            MarkDirty(HudSlice.Resources);
+            MarkDirty(HudStore.SliceResources);
         }
 
         // Value-based per-item replacement; rows stay item-id sorted so the panel can tag-match without rebuilding or searching.
@@ -223,7 +223,7 @@ namespace Perimeter.Client.Hud
             for (int i = 0; i < rows.Count; i++) { req += rows[i].Required; dlv += rows[i].Delivered; }
             resources.ResearchRequired = req;
             resources.ResearchDelivered = dlv;
-            MarkDirty(HudSlice.Resources);
+            MarkDirty(HudStore.SliceResources);
         }
         // Compare before clearing so an unchanged list does not mark the slice dirty.
         public void SetTitaniumFieldsRemaining(System.Collections.Generic.IReadOnlyList<int> fields)
@@ -246,7 +246,7 @@ namespace Perimeter.Client.Hud
             }
             target.Clear();
             for (int i = 0; i < fields.Count; i++) target.Add(fields[i]);
-            MarkDirty(HudSlice.Resources);
+            MarkDirty(HudStore.SliceResources);
         }
 
         // Team-wide live generator/fabricator counts.
@@ -255,21 +255,21 @@ namespace Perimeter.Client.Hud
             if (resources.GeneratorsBuilt == generators && resources.FabricatorsBuilt == fabricators) return;
             resources.GeneratorsBuilt = generators;
             resources.FabricatorsBuilt = fabricators;
-            MarkDirty(HudSlice.Resources);
+            MarkDirty(HudStore.SliceResources);
         }
 
         public void SetEngineerRating(int rating)
         {
             if (resources.EngineerRating == rating) return;
             resources.EngineerRating = rating;
-            MarkDirty(HudSlice.Resources);
+            MarkDirty(HudStore.SliceResources);
         }
 
         public void OnEnemiesAlive(int count)
         {
             if (wave.EnemiesAlive == count) return;
             wave.EnemiesAlive = count;
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
         }
 
         public void OnWavePhase(string phase)
@@ -279,7 +279,7 @@ namespace Perimeter.Client.Hud
             // The transition check keeps the wave number fixed, so only the phase edge is tested.
             var previous = wave.Phase;
             wave.Phase = phase;
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
             if (HudWave.DetectTransition(wave.WaveNumber, previous, wave.WaveNumber, phase,
                     out var phaseKind))
                 QueueNotice(phaseKind);
@@ -289,14 +289,14 @@ namespace Perimeter.Client.Hud
         {
             if (wave.SubWaveIndex == index) return;
             wave.SubWaveIndex = index;
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
         }
 
         public void OnSubWaveCount(int count)
         {
             if (wave.SubWaveCount == count) return;
             wave.SubWaveCount = count;
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
         }
 
         public void OnCorridorThreat(string packed)
@@ -308,7 +308,7 @@ namespace Perimeter.Client.Hud
             lastCorridorThreat = packed;
             // Parses into the slice's existing collection.
             HudWave.ParseCorridorThreat(packed, wave.CorridorThreat);
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
         }
 
         public void OnInboundEdges(string packed)
@@ -317,14 +317,14 @@ namespace Perimeter.Client.Hud
             if (lastInboundEdges == packed) return;
             lastInboundEdges = packed;
             HudWave.ParseInboundEdges(packed, wave.InboundEdges);
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
         }
 
         public void OnWaveFaction(int faction)
         {
             if (wave.Faction == faction) return;
             wave.Faction = faction;
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
         }
 
         public void OnAirForecast(string packed)
@@ -333,7 +333,7 @@ namespace Perimeter.Client.Hud
             if (lastAirForecast == packed) return;
             lastAirForecast = packed;
             HudWave.ParseAirForecast(packed, wave.AirWaves);
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
         }
 
         public void OnWaveNumber(int waveNumber)
@@ -341,7 +341,7 @@ namespace Perimeter.Client.Hud
             if (wave.WaveNumber == waveNumber) return;
             int previousNumber = wave.WaveNumber;
             wave.WaveNumber = waveNumber;
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
             // The phase is held fixed here, so only the number edge is tested. Intel is re-pruned
             // against the new number afterwards.
             if (HudWave.DetectTransition(previousNumber, wave.Phase, waveNumber, wave.Phase,
@@ -357,7 +357,7 @@ namespace Perimeter.Client.Hud
             if (string.IsNullOrEmpty(packed) || packed == lastMatchStatus) return;
             if (!MatchStatusJson.TryRead(packed, wave.Match)) return;
             lastMatchStatus = packed;
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
             // A match result ends notices; MaterializeNotice also refuses to build one while the
             // result stands.
             if (wave.Match.HasResult) ClearNotice();
@@ -368,7 +368,7 @@ namespace Perimeter.Client.Hud
             packed ??= "";
             if (wave.Supply == packed) return;
             wave.Supply = packed;
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
         }
 
         public void OnDefeated(bool defeated)
@@ -377,7 +377,7 @@ namespace Perimeter.Client.Hud
             wave.Defeated = defeated;
             // The timestamp comes from the match clock and is 0 while not defeated.
             wave.DefeatedAtMs = defeated ? clock.NowMs : 0d;
-            MarkDirty(HudSlice.Wave);
+            MarkDirty(HudStore.SliceWave);
             RepruneIntel();
             // Defeat clears notices. Becoming undefeated does not bring one back.
             if (defeated) ClearNotice();
@@ -387,7 +387,7 @@ namespace Perimeter.Client.Hud
         {
             if (debug.Active == active) return;
             debug.Active = active;
-            MarkDirty(HudSlice.Debug);
+            MarkDirty(HudStore.SliceDebug);
             // Entering debug mode clears notices, and none are built while it stays on.
             if (active) ClearNotice();
         }
@@ -406,7 +406,7 @@ namespace Perimeter.Client.Hud
             if (view != null)
                 for (int i = 0; i < view.Ack.Count; i++)
                     if (TutorialFeed.WasSent(view.Ack[i])) tutorial.Sent.Add(view.Ack[i]);
-            MarkDirty(HudSlice.Tutorial);
+            MarkDirty(HudStore.SliceTutorial);
             // A non-empty chapter clears any notice.
             if (tutorial.Chapter != "") ClearNotice();
         }
@@ -417,7 +417,7 @@ namespace Perimeter.Client.Hud
             // HP is divided by 5000 and clamped to 0..1. For example, 2500 gives 0.5, 6000 gives 1
             // and -10 gives 0.
             hq.Fraction = (float)Math.Max(0.0, Math.Min(1.0, hp / 5000.0));
-            MarkDirty(HudSlice.Hq);
+            MarkDirty(HudStore.SliceHq);
         }
 
         /// <summary>
@@ -453,7 +453,7 @@ namespace Perimeter.Client.Hud
                 var row = new TeamResearchRow { PlayerId = playerId, Role = role, Unlocks = unlocks };
                 if (index < 0) team.Rows.Add(row);
                 else team.Rows[index] = row;
-                MarkDirty(HudSlice.Team);
+                MarkDirty(HudStore.SliceTeam);
             }
             // Only the local player's update reaches the local slice. Role 2 is the one treated as
             // commander.
@@ -467,7 +467,7 @@ namespace Perimeter.Client.Hud
             local.Role = role;
             local.IsCommander = isCommander;
             local.Unlocks = unlocks;
-            MarkDirty(HudSlice.Local);
+            MarkDirty(HudStore.SliceLocal);
         }
 
         public void OnPlayerCards(string playerId, string cards)
@@ -476,7 +476,7 @@ namespace Perimeter.Client.Hud
             cards = string.IsNullOrEmpty(cards) ? "*" : cards;
             if (playerId != localPlayerId() || local.Cards == cards) return;
             local.Cards = cards;
-            MarkDirty(HudSlice.Local);
+            MarkDirty(HudStore.SliceLocal);
         }
 
         public void SetLocalRefit(string modules, string fitting, double progress)
@@ -488,7 +488,7 @@ namespace Perimeter.Client.Hud
             local.RefitModules = modules;
             local.RefitFitting = fitting;
             local.RefitProgress = progress;
-            MarkDirty(HudSlice.Local);
+            MarkDirty(HudStore.SliceLocal);
         }
 
         public void OnEconomyCaps(int generators, int fabricators, int engineerRating)
@@ -498,7 +498,7 @@ namespace Perimeter.Client.Hud
             local.GeneratorCap = generators;
             local.FabricatorCap = fabricators;
             local.EngineerRatingCap = engineerRating;
-            MarkDirty(HudSlice.Local);
+            MarkDirty(HudStore.SliceLocal);
         }
 
         public void OnStatus(string connection)
@@ -506,14 +506,14 @@ namespace Perimeter.Client.Hud
             connection ??= "";
             if (status.Connection == connection) return;
             status.Connection = connection;
-            MarkDirty(HudSlice.Status);
+            MarkDirty(HudStore.SliceStatus);
         }
 
         public void SetEntityCount(int count)
         {
             if (status.EntityCount == count) return;
             status.EntityCount = count;
-            MarkDirty(HudSlice.Status);
+            MarkDirty(HudStore.SliceStatus);
         }
 
         public void SetLastReject(string line)
@@ -521,7 +521,7 @@ namespace Perimeter.Client.Hud
             line ??= "";
             if (status.LastReject == line) return;
             status.LastReject = line;
-            MarkDirty(HudSlice.Status);
+            MarkDirty(HudStore.SliceStatus);
         }
 
         // The latest announcement per radar kind replaces the prior line; remembered edges persist once known.
@@ -609,7 +609,7 @@ namespace Perimeter.Client.Hud
             // Copies into the slice's own list, because next is the reused scratch list.
             target.Clear();
             target.AddRange(next);
-            MarkDirty(HudSlice.Intel);
+            MarkDirty(HudStore.SliceIntel);
         }
 
         // Re-derive visible intel after the wave number or defeat state changes.
@@ -634,7 +634,7 @@ namespace Perimeter.Client.Hud
             if (notice.HasCurrent)
             {
                 notice.HasCurrent = false;
-                MarkDirty(HudSlice.Notice);
+                MarkDirty(HudStore.SliceNotice);
             }
         }
 
@@ -683,7 +683,7 @@ namespace Perimeter.Client.Hud
             noticeSeq++;
             HudWave.BuildNotice(notice.Current, kind, wave, hasIntel, intel, noticeSeq);
             notice.HasCurrent = true;
-            MarkDirty(HudSlice.Notice);
+            MarkDirty(HudStore.SliceNotice);
         }
 
         // Watched selection inputs, copied into the selection draft on each poll.
@@ -739,7 +739,7 @@ namespace Perimeter.Client.Hud
             // it to the throttle as a change; otherwise polling is started so later entity changes
             // are picked up.
             CopyWatchedIntoDraft();
-            if ((throttle.Dirty & HudSlice.Selection) != 0) MarkDirty(HudSlice.Selection);
+            if ((throttle.Dirty & HudStore.SliceSelection) != 0) MarkDirty(HudStore.SliceSelection);
             else throttle.EnsurePoll();
         }
 
@@ -787,7 +787,7 @@ namespace Perimeter.Client.Hud
         private void CopyAndMarkMapSelection()
         {
             CopyWatchedIntoDraft();
-            if ((throttle.Dirty & HudSlice.Selection) != 0) MarkDirty(HudSlice.Selection);
+            if ((throttle.Dirty & HudStore.SliceSelection) != 0) MarkDirty(HudStore.SliceSelection);
         }
 
         private void ClearSelectionDraft()
@@ -799,7 +799,7 @@ namespace Perimeter.Client.Hud
             selection.Id = 0;
             selection.Count = 0;
             selection.Own = false;
-            MarkDirty(HudSlice.Selection);
+            MarkDirty(HudStore.SliceSelection);
         }
 
         // Copy latest Entity fields into draft under an equality guard so unchanged polling marks nothing.
@@ -816,7 +816,7 @@ namespace Perimeter.Client.Hud
                 s.Count = 0;
                 s.X = watchedX;
                 s.Y = watchedY;
-                throttle.AddDirty(HudSlice.Selection);
+                throttle.AddDirty(HudStore.SliceSelection);
                 return;
             }
             if (hasWatchedField)
@@ -832,7 +832,7 @@ namespace Perimeter.Client.Hud
                 s.Y = watchedY;
                 s.FieldReserve = watchedFieldReserve;
                 s.FieldTapped = watchedFieldTapped;
-                throttle.AddDirty(HudSlice.Selection);
+                throttle.AddDirty(HudStore.SliceSelection);
                 return;
             }
             if (hasWatchedNode)
@@ -849,7 +849,7 @@ namespace Perimeter.Client.Hud
                 s.NodeRemaining = watchedNodeRemaining;
                 s.X = watchedX;
                 s.Y = watchedY;
-                throttle.AddDirty(HudSlice.Selection);
+                throttle.AddDirty(HudStore.SliceSelection);
                 return;
             }
             // Nothing to copy when no entity is watched.
@@ -954,7 +954,7 @@ namespace Perimeter.Client.Hud
             s.Harvesters = e.harvesters ?? "";
             s.Drones = e.drones ?? "";
             s.DroneStops = watchedDroneStops;
-            throttle.AddDirty(HudSlice.Selection);
+            throttle.AddDirty(HudStore.SliceSelection);
         }
     }
 }

@@ -204,7 +204,7 @@ namespace Perimeter.Client.Hud
 
             HudText.SetClass(this, "locked", card != null && !owned);
             kind.SetUpper(card == null ? "" : Copy.CardKind(card.Kind));
-            kind.Tone = card == null ? HudKitTone.Neutral : card.IsCommander ? HudKitTone.Commander : HudKitTone.Cyan;
+            kind.Tone = card == null ? HudKitTone.Neutral : card.IsCommander ? HudKitTone.Accent : HudKitTone.Good;
             source.text = Copy.CardSource(card).ToUpperInvariant();
             title.text = (card == null ? "" : card.Name).ToUpperInvariant();
             tagLine.text = (card?.Tag ?? "").ToUpperInvariant();

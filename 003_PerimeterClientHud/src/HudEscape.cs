@@ -58,7 +58,7 @@ namespace Perimeter.Client.Hud
         static void Register()
         {
             // Simulation only never builds an overlay, so this would only ever poll an empty list.
-            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-bench") >= 0) return;
+            if (Array.IndexOf(System.Environment.GetCommandLineArgs(), "-bench") >= 0) return;
             FrameSystems.Register(new EscapeSystem());
         }
 

@@ -122,22 +122,22 @@ namespace Perimeter.Client.Hud
             selectionVersion = selection.Version;
             switch (selection.Kind)
             {
-                case SelectionKind.Entity:
+                case Game.SelectionKind.Entities:
                     WatchPrimary(state, selection, changed);
                     break;
-                case SelectionKind.Field:
+                case Game.SelectionKind.Pool:
                     // Leaving entity selection forgets the watched entity, so coming back to the
                     // same one is treated as a new watch and re-sent.
                     watchedId = -1;
                     watchedRow = null;
                     FeedPool(selection.PoolId, gameState);
                     break;
-                case SelectionKind.CoalSpot:
+                case Game.SelectionKind.CoalSpot:
                     watchedId = -1;
                     watchedRow = null;
                     if (changed) bridge.SetWatchedCoalSpot(selection.CoalX, selection.CoalY);
                     break;
-                case SelectionKind.Node:
+                case Game.SelectionKind.Node:
                     watchedId = -1;
                     watchedRow = null;
                     // A known node is re-sent every frame because its remaining amount falls as it
@@ -165,7 +165,7 @@ namespace Perimeter.Client.Hud
         {
             SelectedEntity sel = default;
             // With no primary nothing is sent, and the previous watch stays as it was.
-            if (!selection.TryPrimary(ref sel)) return;
+            if (!selection.TryPrimary(out sel)) return;
             int focus = state.InspectedId;   // Tab's buffered gaze: outranks the query's own primary
             // The buffered focus counts only while it is still part of the selection.
             if (focus >= 0 && focus != sel.Id && selection.Contains(focus)) sel.Id = focus;

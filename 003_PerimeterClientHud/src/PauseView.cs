@@ -108,7 +108,7 @@ namespace Perimeter.Client.Hud
                 swatch.style.backgroundColor = World.OwnerColor(player.ColorIndex);
                 HudTree.Label(name, HudTone.Hi, "pause-row-player").Set(player.Name);
 
-                HudTree.Label(row, player.Connected ? HudTone.Text : HudTone.Danger, "pause-row-state")
+                HudTree.Label(row, player.Connected ? HudTone.Text : HudTone.Warn, "pause-row-state")
                     .Set(PauseRules.WaitState(player));
             }
         }

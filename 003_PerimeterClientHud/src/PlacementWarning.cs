@@ -87,26 +87,26 @@ namespace Perimeter.Client.Hud
         public static string LineFor(PlacementVerdict verdict, GhostReason reason, int missingItem, int structureType)
         {
             // An Ok verdict never shows a line, whatever the reason says.
-            if (verdict == PlacementVerdict.Ok) return null;
+            if (verdict == PlacementVerdict.Valid) return null;
 
             // Why something cannot be built where it stands outranks what the build costs.
             switch (reason)
             {
-                case GhostReason.OutsideReach:
+                case GhostReason.ExitOutOfReach:
                     return "Outside the entrance's reach";
-                case GhostReason.NotOverIsotope:
+                case GhostReason.TapOffField:
                     return "Centre the Tap on the isotope field";
-                case GhostReason.NotOverVent:
+                case GhostReason.PlantOffCoal:
                     return "Geothermal Plants only stand on a Geothermal Vent";
-                case GhostReason.NotOverSubstrate:
-                case GhostReason.NoRevealedEndpoint:
+                case GhostReason.SubstrateSource:
+                case GhostReason.SubstrateSubstation:
                     return structureType == 71
                         ? "Needs a revealed endpoint with your Collector"
                         : "Needs a large Substrate source";
-                case GhostReason.CascadeFailed:
+                case GhostReason.OnWater:
                     return Copy.Refusal(59);
-                case GhostReason.NoResources:
-                    // NoResources without a specific missing item falls through to the generic
+                case GhostReason.MissingItem:
+                    // MissingItem without a specific missing item falls through to the generic
                     // verdict line.
                     if (missingItem > 0) return Copy.MissingItem(missingItem);
                     break;
@@ -116,9 +116,9 @@ namespace Perimeter.Client.Hud
             // not Ok.
             switch (verdict)
             {
-                case PlacementVerdict.OutOfRange: return "No Depot in range";
-                case PlacementVerdict.NoResources: return "Depot is missing materials";
-                case PlacementVerdict.NoPower: return "No power coverage";
+                case PlacementVerdict.StalledDepot: return "No Depot in range";
+                case PlacementVerdict.StalledStock: return "Depot is missing materials";
+                case PlacementVerdict.StalledPower: return "No power coverage";
                 default: return null;
             }
         }

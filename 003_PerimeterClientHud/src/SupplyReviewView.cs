@@ -275,7 +275,7 @@ namespace Perimeter.Client.Hud
             row.AddToClassList(e.Recovered ? "recovered" : "warning");
             HudTree.Label(row, HudTone.Muted, "supply-time").Set(Copy.SupplyTime(e.Tick));
             VisualElement content = HudTree.Box(row, "supply-event-content");
-            HudTree.Label(content, e.Recovered ? HudTone.Good : HudTone.Warning,
+            HudTree.Label(content, e.Recovered ? HudTone.Good : HudTone.Warn,
                 "supply-event-message").Set(e.Message);
             HudTree.Label(content, HudTone.Muted, "supply-event-where")
                 .Set(SessionLabels.Type(e.Type) + " · " + Copy.SupplySector(e.Sector));
@@ -375,11 +375,11 @@ namespace Perimeter.Client.Hud
         static void Bar(VisualElement parent, string name, double value, double scale, bool usage)
         {
             VisualElement row = HudTree.Box(parent, "supply-bar-row" + (usage ? " usage" : ""));
-            HudTree.Label(row, usage ? HudTone.Warning : HudTone.Good, "supply-bar-name").Set(name);
+            HudTree.Label(row, usage ? HudTone.Warn : HudTone.Good, "supply-bar-name").Set(name);
             VisualElement track = HudTree.Box(row, "supply-track");
             VisualElement fill = HudTree.Box(track, "supply-track-fill");
             fill.style.width = Length.Percent((float)(value / scale * 100d));
-            HudTree.Label(row, usage ? HudTone.Warning : HudTone.Good, "supply-bar-value").Set(Copy.SupplyRate(value));
+            HudTree.Label(row, usage ? HudTone.Warn : HudTone.Good, "supply-bar-value").Set(Copy.SupplyRate(value));
         }
     }
 }

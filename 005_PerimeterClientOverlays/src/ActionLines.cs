@@ -50,11 +50,11 @@ namespace Perimeter.Client.Overlays
                 case CommanderOrderKind.Attack:
                 case CommanderOrderKind.AttackMove:
                     return new Color(1f, 0.45f, 0.45f);
-                case CommanderOrderKind.Follow:
+                case CommanderOrderKind.Build:
                     return new Color(0.6f, 1f, 1f);
                 case CommanderOrderKind.Repair:
                     return new Color(0.75f, 1f, 0.75f);
-                case CommanderOrderKind.Guard:
+                case CommanderOrderKind.Reclaim:
                     return new Color(1f, 0.75f, 1f);
                 default:
                     return Color.white;
@@ -62,8 +62,8 @@ namespace Perimeter.Client.Overlays
         }
 
         public static bool IsEntityOrder(int kind)
-            => kind == (int)CommanderOrderKind.Attack || kind == (int)CommanderOrderKind.Follow
-               || kind == (int)CommanderOrderKind.Repair || kind == (int)CommanderOrderKind.Guard;
+            => kind == (int)CommanderOrderKind.Attack || kind == (int)CommanderOrderKind.Build
+               || kind == (int)CommanderOrderKind.Repair || kind == (int)CommanderOrderKind.Reclaim;
 
         public void Init()
         {
@@ -97,7 +97,7 @@ namespace Perimeter.Client.Overlays
             // Both batches begin and end every frame, so deselecting leaves them empty.
             _active.Begin(); _queued.Begin();
             GameUiState state = f.State;
-            if (state != null && state.Selection.Kind == SelectionKind.Unit)
+            if (state != null && state.Selection.Kind == SelectionKind.Entities)
             {
                 EntityTable ents = World.Entities;
                 int unitsDrawn = 0, flagsDrawn = 0;
@@ -114,7 +114,7 @@ namespace Perimeter.Client.Overlays
                         if (flagsDrawn < MaxRallyFlags && Rally(ref rec)) flagsDrawn++;
                         continue;
                     }
-                    if (rec.Kind != EntityKind.Agent || rec.Raw == null
+                    if (rec.Kind != EntityKind.Unit || rec.Raw == null
                         || string.IsNullOrEmpty(rec.Raw.orders)) continue;
                     // Parse refills the shared _orders list, which Orders reads next.
                     if (PackedOrders.Parse(rec.Raw.orders, _orders) == 0) continue;

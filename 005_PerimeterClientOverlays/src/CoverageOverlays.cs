@@ -149,7 +149,7 @@ namespace Perimeter.Client.Overlays
                 bool building = ui.Mode.Kind == ModeKind.Build;
                 bool suppliedSource = false, selectedPower = false;
                 SelectedEntity primary = default;
-                if (ui.Selection.TryPrimary(ref primary) && World.Entities.TryGetIndex(primary.Id, out int i))
+                if (ui.Selection.TryPrimary(out primary) && World.Entities.TryGetIndex(primary.Id, out int i))
                 {
                     ref var e = ref World.Entities[i];
                     suppliedSource = e.Kind == EntityKind.Structure && IsSupplySource(e.Type, e.State);

@@ -82,20 +82,18 @@ namespace Perimeter.Client.Overlays
         {
             switch ((StructureType)type)
             {
-                case StructureType.HuntingPost:
-                case StructureType.AlarmPost:
-                case StructureType.CrystalLaser:
+                case StructureType.CrystalExtractor:
                     return 4f;
                 case StructureType.Mortar:
-                case StructureType.ScoutTower:
+                case StructureType.Watchtower:
                     return 6f;
-                case StructureType.Quarry:
+                case StructureType.ExcavationHub:
                     return 7f;
-                case StructureType.IronHarvester:
+                case StructureType.HarvesterGarage:
                     return 11f;
-                case StructureType.Radome:
+                case StructureType.Radar:
                     return 20f;
-                case StructureType.Relay:
+                case StructureType.LongRangePylon:
                     return 51f;
                 default:
                     return 0f;

@@ -81,9 +81,9 @@ namespace Perimeter.Client.Overlays
             _boxes = new ModelDraws("DemolishBox", OverlayDraw.Vertex("DemolishBox", 3011, true,
                 CullMode.Off, false, 0f, false));
             _frames = new MeshBatch("GhostFrames", OverlayDraw.Vertex("GhostFrames", 3011,
-                alphaBlend: true, CullMode.Off, ground: true), MeshTopology.Triangles);
-            _hover = new MeshBatch("HoverPatch", OverlayDraw.Vertex("HoverPatch", 3011, alphaBlend: true,
-                CullMode.Off, ground: true), MeshTopology.Triangles);
+                depthTest: true, CullMode.Off, vertexColor: true), MeshTopology.Triangles);
+            _hover = new MeshBatch("HoverPatch", OverlayDraw.Vertex("HoverPatch", 3011, depthTest: true,
+                CullMode.Off, vertexColor: true), MeshTopology.Triangles);
             _arrows = new MarkPool("GhostArrows", OverlayMeshes.Arrow,
                 OverlayDraw.Mark("GhostArrows", 3011, true));
             _ports = new MarkPool("GhostPorts", DockMarks.Mark,
@@ -181,7 +181,7 @@ namespace Perimeter.Client.Overlays
             // ghost draws range rings.
             if (preview != null && preview.Kind != PreviewKind.None && preview.Tiles.Count > 0)
                 Preview(preview);
-            else if (ghost.Visible && state.Mode.Kind == ModeKind.Place)
+            else if (ghost.Visible && state.Mode.Kind == ModeKind.Build)
             {
                 Ghost(ghost);
                 rings = Rings(ghost);
@@ -242,7 +242,7 @@ namespace Perimeter.Client.Overlays
                 _cellList.Add(Matrix4x4.Translate(
                     OverlayDraw.W(x + 0.5f, h + MiningCellLift, y + 0.5f)));
             // CrystalLaser — every crystal deposit in its reach, lit.
-            if (type == (int)StructureType.CrystalLaser) CrystalsInRange(centre);
+            if (type == (int)StructureType.CrystalExtractor) CrystalsInRange(centre);
             if (TypeTables.IsBeltTileType(type))
             {
                 Arrow(centre.x, h + ArrowFloatY, centre.y, rot);
@@ -373,8 +373,8 @@ namespace Perimeter.Client.Overlays
         private void Preview(BuildPreview preview)
         {
             IReadOnlyList<PreviewTile> tiles = preview.Tiles;
-            bool isWall    = preview.Kind == PreviewKind.Wall;
-            bool isBridge  = preview.Kind == PreviewKind.Bridge;
+            bool isWall    = preview.Kind == PreviewKind.WallRun;
+            bool isBridge  = preview.Kind == PreviewKind.Underground;
             bool oneArrow  = isWall || isBridge;
             // The arrow of a wall run: its last valid tile.
             int arrowTile = -1;
@@ -413,7 +413,7 @@ namespace Perimeter.Client.Overlays
                         variant = i == 0 ? "dive" : i == tiles.Count - 1 ? "rise" : null;
                         // Bridge end models always come from BridgeAccess, whatever the preview's
                         // structure type.
-                        kind = (int)StructureType.BridgeAccess;
+                        kind = (int)StructureType.BeltDive;
                     }
                     float h = World.HeightAt(tile.X, tile.Y);
                     if (variant != null)
@@ -473,15 +473,15 @@ namespace Perimeter.Client.Overlays
             Vector2Int probe = default;
             // The patch is hidden in the editor, after defeat, with no pointer, with the pointer
             // off the world, or when no cell resolves.
-            if (state.Mode.Kind == ModeKind.Editor || state.Defeated ||
+            if (state.Defeated ||
                 PerimeterInput.Pointer == null || !PerimeterInput.Pointer.OverWorld ||
-                !PerimeterInput.PointerCell(ref probe))
+                !PerimeterInput.PointerCell(out probe))
             {
                 _hover.Visible = false;
                 return;
             }
             Vector2Int cell = default;
-            PerimeterInput.PointerCell(ref cell);
+            PerimeterInput.PointerCell(out cell);
             _hover.Visible = true;
             // The visibility flag is set every frame, but the mesh is rebuilt only when the cell
             // changes.
@@ -568,7 +568,7 @@ namespace Perimeter.Client.Overlays
         /// belt, splitter or depot ghost is in hand.</summary>
         public static bool ShownFor(in GameMode mode)
         {
-            if (mode.Kind != ModeKind.Place) return false;
+            if (mode.Kind != ModeKind.Build) return false;
             int t = mode.StructureType;
             return TypeTables.IsBeltTileType(t) ||
                    TypeTables.IsSplitterType(t) ||

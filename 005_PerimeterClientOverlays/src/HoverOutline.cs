@@ -32,12 +32,12 @@ namespace Perimeter.Client.Overlays
             if (input == null || f.State == null) return;
             var hover = input.Hover;
             // Only model and node hovers get a rim; other hover kinds draw nothing.
-            if (hover.Kind != HoverKind.Model && hover.Kind != HoverKind.Node) return;
+            if (hover.Kind != HoverKind.Entity && hover.Kind != HoverKind.Node) return;
             int ix;
             if (!World.Entities.TryGetIndex(hover.Id, out ix)) return;
             ref var r = ref World.Entities[ix];
             // A chopper always takes the enemy rim colour, whatever hover.Enemy says.
-            var rim = OverlayDraw.Hex(RimHex(hover.Kind, hover.Enemy || r.Kind == EntityKind.Chopper), Opacity);
+            var rim = OverlayDraw.Hex(RimHex(hover.Kind, hover.Enemy || r.Kind == EntityKind.Enemy), Opacity);
             switch (r.Kind)
             {
                 case EntityKind.Structure:
@@ -45,9 +45,9 @@ namespace Perimeter.Client.Overlays
                     _shells.AddEntity(r.Id, ModelLibrary.ForType(r.Type), ModelDraws.StructureRoot(r.Type, anchor.x, anchor.y, OverlayGeometry.FootRot(in r), 0f), rim);
                     break;
                 case EntityKind.Unit:
-                case EntityKind.Chopper:
+                case EntityKind.Enemy:
                     if (f.IconMode) break; // icon mode: movers get no rim
-                    if (r.Kind == EntityKind.Chopper && !World.VisibleAt(r.X, r.Y)) break; // a hidden chopper gets no rim
+                    if (r.Kind == EntityKind.Enemy && !World.VisibleAt(r.X, r.Y)) break; // a hidden chopper gets no rim
                     _shells.AddEntity(r.Id, ModelLibrary.ForType(r.Type), ModelDraws.MoverRoot(in r), rim);
                     break;
                 // Other kinds use the mover root and, unlike units and choppers, keep their rim in

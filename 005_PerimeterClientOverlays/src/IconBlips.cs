@@ -36,9 +36,9 @@ namespace Perimeter.Client.Overlays
             // the halo spans 0.1325 to 0.3475.
             float hw = Line / 2f, hc = hw + Halo;
             _halo = new MarkPool("IconBlipHalo", OverlayMeshes.BillboardRing(
-                    "OverlayBlipHalo", Radius - hc, Radius + hc), OverlayDraw.Mark("IconBlipHalo", 3200, true, false, false));
+                    "OverlayBlipHalo", Radius - hc, Radius + hc, 32), OverlayDraw.Mark("IconBlipHalo", 3200, true, false, false));
             _ring = new MarkPool("IconBlip", OverlayMeshes.BillboardRing(
-                    "OverlayBlipRing", Radius - hw, Radius + hw), OverlayDraw.Mark("IconBlip", 3201, true, false, false));
+                    "OverlayBlipRing", Radius - hw, Radius + hw, 32), OverlayDraw.Mark("IconBlip", 3201, true, false, false));
         }
 
         public void Frame(in OverlayFrame f)

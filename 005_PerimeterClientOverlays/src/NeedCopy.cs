@@ -10,26 +10,26 @@ namespace Perimeter.Client.Overlays
     public static class NeedCopy
     {
         /// <summary>
-        /// WrongPowerSource deliberately shares NoPower's text. Codes without a case return null.
+        /// SiteNoPower deliberately shares NoPower's text. Codes without a case return null.
         /// </summary>
         public static string Text(NeedCode code, int item)
         {
             switch (code)
             {
-                case NeedCode.Off: return "Switched off";
+                case NeedCode.SwitchedOff: return "Switched off";
                 case NeedCode.NoPower: return "No power";
-                case NeedCode.EnergyEmpty: return "Out of Mass";
-                case NeedCode.PoolShort: return "Not enough " + ItemLabel(item) + " in Depot range";
+                case NeedCode.OutOfMass: return "Out of Mass";
+                case NeedCode.AmmoShort: return "Not enough " + ItemLabel(item) + " in Depot range";
                 case NeedCode.OutputFull: return "Output full";
                 case NeedCode.InputShort: return "Not enough " + ItemLabel(item);
-                case NeedCode.InputEmpty: return "No input";
-                case NeedCode.Depleted: return "Node spent, trickling";
-                case NeedCode.NoBuilder: return "No builder";
-                case NeedCode.WrongPowerSource: return "No power";
-                case NeedCode.NoDepot: return "No Depot in range";
-                case NeedCode.DepotEmpty: return "Depots in range are empty";
-                case NeedCode.EnergyShort: return "Not enough Mass";
-                case NeedCode.Brownout: return "Brownout";
+                case NeedCode.NoInput: return "No input";
+                case NeedCode.NodeSpent: return "Node spent, trickling";
+                case NeedCode.SiteNoBuilder: return "No builder";
+                case NeedCode.SiteNoPower: return "No power";
+                case NeedCode.SiteNoDepot: return "No Depot in range";
+                case NeedCode.SiteDepotsEmpty: return "Depots in range are empty";
+                case NeedCode.SiteMassShort: return "Not enough Mass";
+                case NeedCode.SiteBrownout: return "Brownout";
                 default: return null;
             }
         }

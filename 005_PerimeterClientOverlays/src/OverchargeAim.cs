@@ -63,7 +63,7 @@ namespace Perimeter.Client.Overlays
         public void Init()
         {
             _band = new MeshBatch("OverchargeAim",
-                OverlayDraw.Vertex("OverchargeAim", 3008, false, CullMode.Off, zTest: true), MeshTopology.Triangles);
+                OverlayDraw.Vertex("OverchargeAim", 3008, false, CullMode.Off, vertexColor: true), MeshTopology.Triangles);
             // Hidden until a frame finds the command armed with an own ACU and a pointer cell.
             _band.Visible = false;
         }
@@ -72,7 +72,7 @@ namespace Perimeter.Client.Overlays
         {
             GameUiState s = f.State;
 
-            if (s == null || s.Defeated || s.Mode.Kind != ModeKind.CastTarget ||
+            if (s == null || s.Defeated || s.Mode.Kind != ModeKind.UnitOrder ||
                 s.Mode.UnitCommand != ArmedUnitCommand.Overcharge || !OwnAcu(s, f.LocalPlayer, out Vector2 from) ||
                 !PerimeterInput.PointerCell(out Vector2Int cell))
             {
@@ -109,7 +109,7 @@ namespace Perimeter.Client.Overlays
         private static bool OwnAcu(GameUiState state, string localPlayer, out Vector2 at)
         {
             at = default;
-            if (state.Selection.Kind != SelectionKind.Unit || string.IsNullOrEmpty(localPlayer))
+            if (state.Selection.Kind != SelectionKind.Entities || string.IsNullOrEmpty(localPlayer))
             {
                 return false;
             }

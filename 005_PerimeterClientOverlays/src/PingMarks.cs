@@ -84,9 +84,9 @@ namespace Perimeter.Client.Overlays
         {
             switch (kind)
             {
-                case (int)PingKind.Help: return 0xD7452F;
-                case (int)PingKind.Attack: return 0xE6C832;
-                case (int)PingKind.Detection: return 0x7CE0BD;
+                case (int)PingKind.Danger: return 0xD7452F;
+                case (int)PingKind.Attention: return 0xE6C832;
+                case (int)PingKind.Resources: return 0x7CE0BD;
                 default: return 0xEEF6F9;
             }
         }

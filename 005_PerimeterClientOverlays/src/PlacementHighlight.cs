@@ -108,7 +108,7 @@ namespace Perimeter.Client.Overlays
         static bool Valid(RulesClient client, int type, int x, int y)
         {
             // A negative result means the origin is legal.
-            return client.Validate(type, x, y) < 0;
+            return client.Validate(type, x, y, 0) < 0;
         }
 
         // The footprint cells an origin of this type would occupy, kept only

@@ -118,7 +118,7 @@ namespace Perimeter.Client.Overlays
             for (int i = 0; i < ents.Count; i++)
             {
                 ref EntityRecord rec = ref ents[i];
-                if (rec.Kind != EntityKind.Struct) continue;
+                if (rec.Kind != EntityKind.Structure) continue;
                 bool producer = PowerWarningRules.NeedsDisconnected(rec.Type, rec.State);
                 // The producer check wins: a producer that also draws power gets only the
                 // unplugged mark.

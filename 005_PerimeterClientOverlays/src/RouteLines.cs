@@ -108,10 +108,10 @@ namespace Perimeter.Client.Overlays
         public void Init()
         {
             _drone = new MeshBatch("DroneRoutes",
-                OverlayDraw.Vertex("DroneRoutes", 3009, false, CullMode.Off, zTest: true), MeshTopology.Lines);
+                OverlayDraw.Vertex("DroneRoutes", 3009, false, CullMode.Off, vertexColor: true), MeshTopology.Lines);
 
             _harvester = new MeshBatch("HarvesterRoutes",
-                OverlayDraw.Vertex("HarvesterRoutes", 3009, true, CullMode.Off, zTest: true), MeshTopology.Lines);
+                OverlayDraw.Vertex("HarvesterRoutes", 3009, true, CullMode.Off, vertexColor: true), MeshTopology.Lines);
             _iconPool = new MarkPool("DroneRouteIcons", OverlayMeshes.Quad,
                 OverlayDraw.Mark("DroneRouteIcons", 3010, false, false, true));
             _selectionVersion = -1;
@@ -330,7 +330,7 @@ namespace Perimeter.Client.Overlays
                 return;
             }
 
-            Vector2 corner = new Vector2(h.Route.X + 1f, h.Route.Y + 1f);
+            Vector2 corner = new Vector2((float)h.Route.X + 1f, (float)h.Route.Y + 1f);
             // Colours cycle every three harvesters, at 0.8 alpha.
             Color color = OverlayDraw.Hex(HarvesterColors[index % HarvesterColors.Length], 0.8f);
             Dashed(start, corner, color);

@@ -47,7 +47,7 @@ namespace Perimeter.Client.Overlays
                     // A node cell is bracketed as a 1x1 box centred on the cell (+0.5).
                     case SelectionKind.Node: Box(sel.NodeX + 0.5f, sel.NodeY + 0.5f, 1f, 1f); break;
                     // The coal origin is a corner cell; +1 centres the 2x2 box on the strip.
-                    case SelectionKind.Coal: Box(sel.CoalX + 1f, sel.CoalY + 1f, 2f, 2f); break;
+                    case SelectionKind.CoalSpot: Box(sel.CoalX + 1f, sel.CoalY + 1f, 2f, 2f); break;
                     case SelectionKind.Pool: Pool(sel.PoolId); break;
                 }
             }
@@ -73,13 +73,13 @@ namespace Perimeter.Client.Overlays
                         break;
                     }
                     case EntityKind.Unit:
-                    case EntityKind.Chopper:
-                        if (iconMode || (r.Kind == EntityKind.Chopper && !World.VisibleAt(r.X, r.Y))) break; // iconMode: no footprints; hidden: no icon, no brackets
+                    case EntityKind.Enemy:
+                        if (iconMode || (r.Kind == EntityKind.Enemy && !World.VisibleAt(r.X, r.Y))) break; // iconMode: no footprints; hidden: no icon, no brackets
                         var span = OverlayGeometry.ModelSpan(r.Type);
                         Box(r.X, r.Y, span.x, span.y);
                         break;
                     // Nodes are bracketed by model span even in icon mode.
-                    case EntityKind.Node:
+                    case EntityKind.Corpse:
                     {
                         var nodeSpan = OverlayGeometry.ModelSpan(r.Type);
                         Box(r.X, r.Y, nodeSpan.x, nodeSpan.y);
@@ -98,7 +98,7 @@ namespace Perimeter.Client.Overlays
             // A missing or null field draws no box.
             if (!state.meteorFields.TryGetValue(_poolKey, out pool) || pool == null) return;
             // The 2.32 square is centred on the field's origin cell.
-            Box(pool.x + 0.5f, pool.y + 0.5f, 2.32f, 2.32f);
+            Box((float)pool.x + 0.5f, (float)pool.y + 0.5f, 2.32f, 2.32f);
         }
 
         /// <summary>One footprint bracket: at each of the 8 corners (4 on the ground, 4 lifted <see cref="BracketRules.Height"/>) one stub along each horizontal edge, the stubs at BracketRules.Stub of their edge, plus a vertical stub toward the other level. One 2-index line per segment: 24 lines per box.</summary>

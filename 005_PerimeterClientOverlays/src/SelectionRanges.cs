@@ -62,7 +62,7 @@ namespace Perimeter.Client.Overlays
                     if (range > 0f) _band.Ring(c.x, c.z, range, true);
                     // Spans need a rules client; without one only rings are drawn. The +0.5 puts
                     // span ends at cell centres.
-                    if (rules != null && TypeTables.IsUndergroundBeltType(r.Type) && rules.TryUndergroundSpan(r.Id, ref span))
+                    if (rules != null && TypeTables.IsUndergroundBeltType(r.Type) && rules.TryUndergroundSpan(r.Id, out span))
                         _band.Span(span.X0 + 0.5f, span.Y0 + 0.5f, span.X1 + 0.5f, span.Y1 + 0.5f);
                 }
             }

@@ -84,7 +84,7 @@ namespace Perimeter.Client.Overlays
                 if (m.Code != NeedCode.None)
                 {
                     Color nc = m.Severity == NeedSeverity.None ? NeedOff
-                        : m.Severity == NeedSeverity.Warning ? NeedWarn : NeedStop;
+                        : m.Severity == NeedSeverity.Warn ? NeedWarn : NeedStop;
                     nc.a = NeedOpacity * breathe;
                     _plates.Add(Matrix4x4.TRS(m.Need, camRot, plate), nc);
                     NeedIcon icon = IconOf(m.Code);
@@ -104,7 +104,7 @@ namespace Perimeter.Client.Overlays
                         _plates.Add(Matrix4x4.TRS(m.Need, camRot,
                             new Vector3(symbolSize * 1.1f, symbolSize * 1.1f, 1f)), chipColour);
                     }
-                    else if (icon == NeedIcon.None && m.Item > 0)
+                    else if (icon == NeedIcon.Item && m.Item > 0)
                     {
                         symbolColor = Icons.ItemColor(m.Item).linear;
                     }
@@ -144,7 +144,7 @@ namespace Perimeter.Client.Overlays
                 float needY = below + GlyphSize * 0.5f + NeedGap + NeedSize * 0.5f;
                 _markers.Add(new Marker {
                     Id = ms.Id, Glyph = OverlayDraw.W(c.x, below, c.z), Need = OverlayDraw.W(c.x, needY, c.z),
-                    Status = product ? ms.Status : MachineStatus.Unknown, Code = ms.Need,
+                    Status = product ? ms.Status : MachineStatus.None, Code = ms.Need,
                     Item = ms.NeedItem, Severity = ms.Severity });
             }
         }
@@ -152,23 +152,26 @@ namespace Perimeter.Client.Overlays
         private static bool IsSite(int state) => state == 2 || state == 3;
 
         /// <summary>
-        /// Codes not listed map to None. Frame then tints a mask symbol with the item colour when
+        /// Codes not listed map to Item. Frame then tints a mask symbol with the item colour when
         /// there is an item.
         /// </summary>
         public static NeedIcon IconOf(NeedCode code)
         {
             switch (code)
             {
-                case NeedCode.InputCrystalEmpty: return NeedIcon.Crystal;
-                case NeedCode.InputBufferFull:
-                case NeedCode.MachineJammed:
-                case NeedCode.ResourceRace: return NeedIcon.Cycle;
-                case NeedCode.ExitCrystalFull:
-                case NeedCode.RouteBlocked: return NeedIcon.Export;
-                case NeedCode.IoWrongSide: return NeedIcon.PortSide;
-                case NeedCode.PipeStackCapacity: return NeedIcon.PipeCapacity;
-                case NeedCode.PipeRefused: return NeedIcon.PipeItem;
-                default: return NeedIcon.None;
+                case NeedCode.SwitchedOff: return NeedIcon.Off;
+                case NeedCode.NoPower:
+                case NeedCode.SiteNoPower:
+                case NeedCode.SiteBrownout: return NeedIcon.Power;
+                case NeedCode.OutOfMass:
+                case NeedCode.SiteMassShort: return NeedIcon.Mass;
+                case NeedCode.AmmoShort:
+                case NeedCode.SiteNoDepot:
+                case NeedCode.SiteDepotsEmpty: return NeedIcon.Depot;
+                case NeedCode.OutputFull: return NeedIcon.Output;
+                case NeedCode.NodeSpent: return NeedIcon.Node;
+                case NeedCode.SiteNoBuilder: return NeedIcon.Builder;
+                default: return NeedIcon.Item;
             }
         }
 

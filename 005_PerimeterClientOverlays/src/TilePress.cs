@@ -70,7 +70,7 @@ namespace Perimeter.Client.Overlays
         public void Init()
         {
             _batch = new MeshBatch("TilePress",
-                OverlayDraw.Vertex("TilePress", 3011, true, CullMode.Off, zTest: true), MeshTopology.Triangles);
+                OverlayDraw.Vertex("TilePress", 3011, true, CullMode.Off, vertexColor: true), MeshTopology.Triangles);
         }
 
         /// <summary>Starts a patch at the cell, filling the next slot round-robin.</summary>

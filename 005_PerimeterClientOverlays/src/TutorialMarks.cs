@@ -98,23 +98,23 @@ namespace Perimeter.Client.Overlays
 
                 switch (m.Kind)
                 {
-                    case TutorialMarkerKind.Rect:
+                    case TutorialMarkerKind.Entity:
                         // Scale runs from 1.9 to 1.0 as eased rises; at 0.875 it is 1.1125. The
                         // pad is scaled too, so the brackets settle 0.35 outside the rect.
                         Brackets(cx, y, cz, sx / 2f + BracketPad,
                             sz / 2f + BracketPad, LockOnFrom + (1f - LockOnFrom) * eased,
                             WithAlpha(color, BracketOpacity * alive));
                         break;
-                    case TutorialMarkerKind.Structure:
+                    case TutorialMarkerKind.Ghost:
                         Brackets(cx, y, cz, sx / 2f + BracketPad, sz / 2f + BracketPad,
                             LockOnFrom + (1f - LockOnFrom) * eased, WithAlpha(color, BracketOpacity * alive));
-                        if (m.Kind == TutorialMarkerKind.Structure)
+                        if (m.Kind == TutorialMarkerKind.Ghost)
                         {
                             Fill(cx, y, cz, sx / 2f, sz / 2f, WithAlpha(color, GhostOpacity * alive));
                             if (m.HasStructureType) Ports(m, color, alive);
                         }
                         break;
-                    case TutorialMarkerKind.Radius:
+                    case TutorialMarkerKind.Ring:
                         Ring(cx, y, cz, (float)m.Radius, RingWidth, WithAlpha(color, RingOpacity * alive));
                         break;
                     default: // Spot

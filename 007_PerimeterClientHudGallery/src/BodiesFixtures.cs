@@ -27,7 +27,7 @@ namespace Perimeter.Client.Hud.Gallery
 
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
-            Structure(s, StructureType.Extractor);
+            Structure(s, StructureType.Mine);
             s.Amount = 1800;
             s.Output = 4;
             Rich(r);
@@ -95,7 +95,7 @@ namespace Perimeter.Client.Hud.Gallery
             }
             else if (state == "installing")
             {
-                if (rungs[1].State == RetrofitRungState.Building) { return; }
+                if (rungs[1].State == RetrofitRungState.Installing) { return; }
                 report.Fail("the rung being installed is not marked");
             }
             else if (state == "spent")
@@ -138,7 +138,7 @@ namespace Perimeter.Client.Hud.Gallery
                     break;
                 case "medium-expanded":
                     // The expanded tier holds twenty slots.
-                    Structure(s, StructureType.MediumExpandedDepot);
+                    Structure(s, StructureType.MediumDepot);
                     r.TeamUnlocks = "belt-mk2,expanded-depots";
                     s.Contents = "1:95,2:30,4:12,5:40";
                     // 95 + 30 + 12 + 40 = 177.
@@ -146,7 +146,7 @@ namespace Perimeter.Client.Hud.Gallery
                     break;
                 case "hq":
                     // HQ → 10 slots; more hauled volume.
-                    Structure(s, StructureType.Hq);
+                    Structure(s, StructureType.HQ);
                     s.Contents = "2:640,3:180,4:90";
                     // 640 + 180 + 90 = 910. The HQ still expects the ten-slot grid.
                     s.Amount = 910;
@@ -216,7 +216,7 @@ namespace Perimeter.Client.Hud.Gallery
 
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
-            Structure(s, StructureType.Factory);
+            Structure(s, StructureType.FactoryT1);
             // Nine entries fall into six runs of equal neighbours: 157×2, 152, 163, 159×3, 160 and
             // 157. The check expects four drawn.
             s.FactoryQueue = "157,157,152,163,159,159,159,160,157";
@@ -309,11 +309,11 @@ namespace Perimeter.Client.Hud.Gallery
 
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
-            Structure(s, StructureType.FusionReactor);
+            Structure(s, StructureType.FusionReactorT2);
             s.Amount = state == "empty" ? 0 : 3;
             // Only the empty reactor is stalled, and only that state expects the warn ring and an
             // alert.
-            if (state == "empty") { s.State = (int)EntityWorkState.Stalled; }
+            if (state == "empty") { s.State = (int)StructureState.OutOfAmmo; }
         }
 
         protected override void BodyCheck(string state, GalleryCaseReport report)

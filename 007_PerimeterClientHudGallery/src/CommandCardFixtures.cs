@@ -110,7 +110,7 @@ namespace Perimeter.Client.Hud.Gallery
 
             SelectionSlice selection = new SelectionSlice
             {
-                Kind = SelectionKind.OwnUnit, Id = 7, Own = true, Mark = 1, Count = 1
+                Kind = SelectionKind.Entity, Id = 7, Own = true, Mark = 1, Count = 1
             };
             // Factory and launcher leave this empty; they are structures and keep Count 1.
             int[] selected = Array.Empty<int>();
@@ -299,7 +299,7 @@ namespace Perimeter.Client.Hud.Gallery
             {
                 report.Fail("Refit shown without the local ACU as the active group, or hidden with it");
             }
-            if (baseState == "mixed-tab" && grid.CellOf(GridCommand.BuildStructures).Shown)
+            if (baseState == "mixed-tab" && grid.CellOf(GridCommand.Build).Shown)
             {
                 report.Fail("the builder orders show for an active group that cannot build");
             }
@@ -330,14 +330,14 @@ namespace Perimeter.Client.Hud.Gallery
             }
             if (baseState == "factory")
             {
-                if (!grid.CellOf(GridCommand.Build).Shown || !grid.CellOf(GridCommand.RallyPoint).Shown)
+                if (!grid.CellOf(GridCommand.Build).Shown || !grid.CellOf(GridCommand.Rally).Shown)
                 {
                     report.Fail("a Factory shows no Produce or Rally Point");
                 }
             }
             if (baseState == "launcher")
             {
-                if (!grid.CellOf(GridCommand.LaunchMissile).Shown || grid.CellOf(GridCommand.LaunchMissile).Disabled)
+                if (!grid.CellOf(GridCommand.Launch).Shown || grid.CellOf(GridCommand.Launch).Disabled)
                 {
                     report.Fail("a launcher with a round shows no live Launch");
                 }

@@ -147,22 +147,22 @@ namespace Perimeter.Client.Hud.Gallery
                 // In the header state every label goes inside the band, not the panel.
                 body = header;
             }
-            Add(body, HudTone.Ink, "Mass 1 240", "font-mono-700");
-            Add(body, HudTone.Info, "Smelts Iron Ore into Iron Bars.", "font-body");
-            Add(body, HudTone.Cream, "Smelts Iron Ore into Iron Bars.", "font-body");
-            Add(body, HudTone.Warning, "Needs power", "font-body");
-            Add(body, HudTone.Ruby, "Selected", "font-display");
-            Add(body, HudTone.Done, "Output full", "font-mono");
-            Add(body, HudTone.Danger, "Output full", "font-mono");
-            Add(body, HudTone.Interactive, "Selected", "font-mono");
-            HudLabel empty = Add(body, HudTone.Warning, "Nothing selected.", "font-body");
-            // The second Warning label would otherwise share the name "tone-warning" with the
+            Add(body, HudTone.Hi, "Mass 1 240", "font-mono-700");
+            Add(body, HudTone.Body, "Smelts Iron Ore into Iron Bars.", "font-body");
+            Add(body, HudTone.Text, "Smelts Iron Ore into Iron Bars.", "font-body");
+            Add(body, HudTone.Caution, "Needs power", "font-body");
+            Add(body, HudTone.Accent, "Selected", "font-display");
+            Add(body, HudTone.Good, "Output full", "font-mono");
+            Add(body, HudTone.Warn, "Output full", "font-mono");
+            Add(body, HudTone.Dim, "Selected", "font-mono");
+            HudLabel empty = Add(body, HudTone.Caution, "Nothing selected.", "font-body");
+            // The second Caution label would otherwise share the name "tone-caution" with the
             // first. Renaming it keeps every name unique so each can be looked up.
             empty.name = "empty-state";
             if (state != "header")
             {
                 // Left out under the header band.
-                Add(body, HudTone.Meta, "Idle", "font-mono");
+                Add(body, HudTone.Muted, "Idle", "font-mono");
             }
             if (state == "disabled")
             {
@@ -174,8 +174,8 @@ namespace Perimeter.Client.Hud.Gallery
         private static HudLabel Add(VisualElement host, HudTone tone, string text, string font)
         {
             HudLabel label = new HudLabel(tone);
-            // The name comes from the tone, lower-cased without culture rules: HudTone.Interactive
-            // becomes "tone-interactive".
+            // The name comes from the tone, lower-cased without culture rules: HudTone.Dim
+            // becomes "tone-dim".
             string name = "tone-" + tone.ToString().ToLowerInvariant();
             label.name = name;
             label.AddToClassList(font);
@@ -233,7 +233,7 @@ namespace Perimeter.Client.Hud.Gallery
             well.style.marginTop = 10f;
             for (int i = 0; i < 12; ++i)
             {
-                HudLabel line = new HudLabel(HudTone.Cream) { name = "scroll-line-" + i };
+                HudLabel line = new HudLabel(HudTone.Text) { name = "scroll-line-" + i };
                 line.Set("Smelts Iron Ore into Iron Bars.");
                 well.Add(line);
             }
@@ -354,8 +354,8 @@ namespace Perimeter.Client.Hud.Gallery
                     // Only cell 0 carries "first".
                     cell.AddToClassList("first");
                 }
-                // Every third cell (0, 3, 6, 9, 12) uses Ink; the rest use Cream.
-                HudLabel label = new HudLabel(i % 3 == 0 ? HudTone.Ink : HudTone.Cream);
+                // Every third cell (0, 3, 6, 9, 12) uses Hi; the rest use Text.
+                HudLabel label = new HudLabel(i % 3 == 0 ? HudTone.Hi : HudTone.Text);
                 label.AddToClassList("font-mono");
                 label.style.fontSize = 15f;
                 label.Set("Iron Bars 12 345");
@@ -387,7 +387,7 @@ namespace Perimeter.Client.Hud.Gallery
             VisualElement panel = CoreFixtures.Panel(stage.Root, 40f, 600f, 520f, "hud-panel-translucent");
             for (int i = 0; i < 4; ++i)
             {
-                HudLabel label = new HudLabel(i == 0 ? HudTone.Ink : HudTone.Info);
+                HudLabel label = new HudLabel(i == 0 ? HudTone.Hi : HudTone.Body);
                 label.name = "line-" + i;
                 label.AddToClassList("font-body");
                 label.style.fontSize = 15f;

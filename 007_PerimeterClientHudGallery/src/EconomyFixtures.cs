@@ -123,9 +123,9 @@ namespace Perimeter.Client.Hud.Gallery
             panel.Mount(EconomyFixtures.On(stage));
 
             // the panel paints nothing; stand in what the original left, menu and right did
-            Slot(stage, TopbarSlot.Left, 58);
+            Slot(stage, TopbarSlot.Supply, 58);
             Slot(stage, TopbarSlot.Menu, 543);
-            Slot(stage, TopbarSlot.Right, 294);
+            Slot(stage, TopbarSlot.Wave, 294);
 
             // First frame before layout; AfterLayout frames again once world bounds are resolved,
             // and the tray and tooltip checks read those bounds.
@@ -259,7 +259,7 @@ namespace Perimeter.Client.Hud.Gallery
                     break;
                 case "commander-defense-armed":
                     ui.BuildCategory = Category("defense");
-                    input.ArmedType = (int)Perimeter.Sim.StructureType.Turret;
+                    input.ArmedType = (int)Perimeter.Sim.StructureType.GunTurret;
                     input.BuildUnitType = 150;
                     break;
                 case "locked-tier-research":
@@ -270,7 +270,7 @@ namespace Perimeter.Client.Hud.Gallery
                     break;
                 case "produce":
                     input.FactoryId = 4242;
-                    input.FactoryType = (int)Perimeter.Sim.StructureType.Factory;
+                    input.FactoryType = (int)Perimeter.Sim.StructureType.FactoryT1;
                     break;
             }
             if (state == "builder-logistics")
@@ -328,7 +328,7 @@ namespace Perimeter.Client.Hud.Gallery
             if (state == "produce")
             {
                 // a factory's tab builds units: the Warden carries the queued count
-                var warden = panel.Root.Q<HudButton>("produce-" + (int)Perimeter.Sim.StructureType.Warden);
+                var warden = panel.Root.Q<HudButton>("produce-" + (int)Perimeter.Sim.UnitType.Warden);
                 var queued = warden?.Q<HudLabel>(null, "build-tile-count");
                 if (queued == null || queued.text != "2")
                 {
@@ -344,7 +344,7 @@ namespace Perimeter.Client.Hud.Gallery
             }
             if (state == "commander-defense-armed")
             {
-                var wall = panel.Root.Q<HudButton>("tile-" + (int)Perimeter.Sim.StructureType.Turret);
+                var wall = panel.Root.Q<HudButton>("tile-" + (int)Perimeter.Sim.StructureType.GunTurret);
                 if (!wall.Selected)
                 {
                     report.Fail("armed tile is not selected");
@@ -353,7 +353,7 @@ namespace Perimeter.Client.Hud.Gallery
             if (state == "builder-logistics")
             {
                 // the unit pad needs the upgraded factory, not the initial logistics acquisition
-                var pad = panel.Root.Q<HudButton>("tile-" + (int)Perimeter.Sim.StructureType.DroneDocker);
+                var pad = panel.Root.Q<HudButton>("tile-" + (int)Perimeter.Sim.StructureType.SupplyDronePad);
                 if (pad == null || !pad.ClassListContains("locked"))
                 {
                     report.Fail("Supply Drone Pad is not research-locked");
@@ -397,7 +397,7 @@ namespace Perimeter.Client.Hud.Gallery
         }
 
         // one of each kind, including the extractor the walk did not cover
-        static readonly int[] Types = { (int)Perimeter.Sim.StructureType.Mex, (int)Perimeter.Sim.StructureType.Crafter, (int)Perimeter.Sim.StructureType.DroneDepot, (int)Perimeter.Sim.StructureType.Power, (int)Perimeter.Sim.StructureType.Spinner };
+        static readonly int[] Types = { (int)Perimeter.Sim.StructureType.Mine, (int)Perimeter.Sim.StructureType.Smelter, (int)Perimeter.Sim.StructureType.Depot, (int)Perimeter.Sim.StructureType.SolarGeneratorT1, (int)Perimeter.Sim.StructureType.Splitter };
 
         public override void Build(GalleryStage stage, string state)
         {
@@ -477,13 +477,13 @@ namespace Perimeter.Client.Hud.Gallery
             switch (state)
             {
                 case "missing-item":
-                    line = PlacementWarning.LineFor(PlacementVerdict.Missing, GhostReason.OutOfRange, 9, 30);
+                    line = PlacementWarning.LineFor(PlacementVerdict.Invalid, GhostReason.MissingItem, 9, 30);
                     break;
                 case "stalled-power":
-                    line = PlacementWarning.LineFor(PlacementVerdict.Ok, GhostReason.None, 0, 3);
+                    line = PlacementWarning.LineFor(PlacementVerdict.StalledPower, GhostReason.None, 0, 3);
                     break;
                 case "exit-out-of-reach":
-                    line = PlacementWarning.LineFor(PlacementVerdict.Blocked, GhostReason.Blocked, 0, 55);
+                    line = PlacementWarning.LineFor(PlacementVerdict.Invalid, GhostReason.ExitOutOfReach, 0, 55);
                     break;
                 default:
                     // demolish uses a literal line rather than one from LineFor.

@@ -47,7 +47,7 @@ namespace Perimeter.Client.Hud.Gallery
             TechNodeData[] nodes = TechTreeGraph.Nodes;
 
             for (int index = 0; index < nodes.Length; index++)
-                if (nodes[index].RecipeCount > 0 && nodes[index].Kind == TechNodeKind.Utility)
+                if (nodes[index].RecipeCount > 0 && nodes[index].Kind == TechNodeKind.Structure)
                     return index;
             return 0;
         }

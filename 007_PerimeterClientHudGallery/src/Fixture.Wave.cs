@@ -265,7 +265,7 @@ namespace Perimeter.Client.Hud.Gallery
             {
                 // The kind follows the phase, so "final" and "air" build wave-clear notices while
                 // "start" and "boss" build wave-start notices.
-                WaveNoticeKind kind = wave.Phase == "betweenWaves" ? WaveNoticeKind.WaveClear : WaveNoticeKind.WaveStart;
+                WaveNoticeKind kind = wave.Phase == "betweenWaves" ? WaveNoticeKind.Next : WaveNoticeKind.Start;
                 HudWave.BuildNotice(notices.Current, kind, wave, sandbox, intel, 7);
                 // HasCurrent is set only after BuildNotice has filled Current, and before the
                 // notice slice is committed.

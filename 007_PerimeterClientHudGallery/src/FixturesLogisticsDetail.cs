@@ -26,7 +26,7 @@ internal sealed class LogisticsRefineryFixture : LogisticsFixture {
 
 	protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local) {
 		// Each state changes one field from this baseline; "ready" keeps it unchanged and is
-		// expected to read Running.
+		// expected to read Ready.
 		Structure(s, StructureType.Refinery);
 		s.Output = 4;
 		switch (state) {
@@ -35,7 +35,7 @@ internal sealed class LogisticsRefineryFixture : LogisticsFixture {
 				break;
 			case "blocked":
 				// Only "blocked" raises Output from 4 to 10, and only that state is expected to
-				// read OutputFull.
+				// read Blocked.
 				s.Output = 10;
 				break;
 			case "disabled":
@@ -49,8 +49,8 @@ internal sealed class LogisticsRefineryFixture : LogisticsFixture {
 		if (body is null) {
 			return;
 		}
-		// Any state name not listed here, "ready" included, expects Running.
-		var expected = state == "unpowered" ? RefineryStatus.Unpowered : state == "blocked" ? RefineryStatus.OutputFull : state == "disabled" ? RefineryStatus.Disabled : RefineryStatus.Running;
+		// Any state name not listed here, "ready" included, expects Ready.
+		var expected = state == "unpowered" ? RefineryStatus.NoPower : state == "blocked" ? RefineryStatus.Blocked : state == "disabled" ? RefineryStatus.Paused : RefineryStatus.Ready;
 		if (body.Status != expected) {
 			report.Fail($"the refinery reads {body.Status}, expected {expected}");
 		}
@@ -63,13 +63,13 @@ internal sealed class LogisticsSubstrateFixture : LogisticsFixture {
 
 	protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local) {
 		if (state == "substation-waiting") {
-			Structure(s, StructureType.Substation);
+			Structure(s, StructureType.SubstrateSubstation);
 			// This state builds a Substation and returns early, so its JSON has none of the
 			// collector fields such as excavation or income.
 			s.SubstrateState = "{\"site\":2,\"branch\":1,\"parent\":0,\"progress\":3,\"length\":10,\"readyTick\":0,\"status\":\"waiting\",\"investedMass\":0,\"investedEnergy\":0,\"energyWant\":0,\"energyScale\":1,\"level\":1,\"upgrade\":0,\"upgradeWork\":0,\"income\":0}";
 			return;
 		}
-		Structure(s, StructureType.Collector);
+		Structure(s, StructureType.SubstrateCollector);
 		var status = state == "upgrading" ? "upgrading" : state == "paused" ? "paused" : "active";
 		// The upgrade level 2 written here for "upgrading" must match the
 		// Copy.SubstrateUpgrading(2) text the check expects. pauseReason appears only in "paused".

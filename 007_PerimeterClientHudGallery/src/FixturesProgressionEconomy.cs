@@ -5,6 +5,16 @@ using UnityEngine.UIElements;
 
 namespace Perimeter.Client.Hud.Gallery;
 
+// The research and module ids the progression states name.
+public static class UpgradeIds {
+	public const string EfficientExtraction = "efficient-extraction";
+	public const string DeepExtraction = "deep-extraction";
+	public const string BeltMk2 = "belt-mk2";
+	public const string ExpandedDepots = "expanded-depots";
+	public const string SupplyDrones = "supply-drones";
+	public const string RepairLathe = "repair-lathe";
+}
+
 public static class ProgressionFixtures {
 	public const string Local = "gallery";
 	public const string Mate = "mate";
@@ -58,7 +68,7 @@ public static class ProgressionFixtures {
 		store.Local.Commit(new LocalSlice {
 			EngineerRatingCap = engineerCap,
 			Role = role,
-			IsCommander = role == CommandCard.Commander,
+			IsCommander = role == (int)Role.Commander,
 			Unlocks = unlocks,
 			Cards = cards,
 			RefitModules = modules,
@@ -71,7 +81,7 @@ public static class ProgressionFixtures {
 		var r = new ResourceSlice { TechTier = techTier };
 		r.ResearchActive = "tier-2";
 		r.ResearchItems.Add(new ResearchItemRow {
-			Item = (int)ResearchItem.Mass,
+			Item = (int)ItemType.ResearchCoreI,
 			Required = 60,
 			Delivered = fresh ? 0 : 24,
 		});
@@ -109,7 +119,7 @@ internal sealed class SpendFixture : GalleryFixture {
 		var bridge = (HudBridge)stage.Context.Bridge;
 		// Every state but "commander" builds the economy as Builder. "unassigned" sets role None
 		// only in the local slice below.
-		var role = state == "commander" ? CommandCard.Commander : CommandCard.Builder;
+		var role = state == "commander" ? (int)Role.Commander : (int)Role.Builder;
 		EconomyFixtures.Economy(bridge, role);
 		var ctx = EconomyFixtures.On(stage);
 		topbar = new TopbarPanel();
@@ -118,7 +128,7 @@ internal sealed class SpendFixture : GalleryFixture {
 		// The hooks' open flag and the Bind argument below both come from the "open" state and
 		// must agree.
 		view = new SpendGroupView(slot, ProgressionFixtures.Hooks(open: state == "open"), stage.Context.Store);
-		ProgressionFixtures.SetLocal(stage.Context.Store, state == "unassigned" ? CommandCard.None : role, "");
+		ProgressionFixtures.SetLocal(stage.Context.Store, state == "unassigned" ? (int)Role.Unassigned : role, "");
 		topbar.Frame(0);
 		view.Bind(state == "open");
 		view.Button.ForceHover = state == "hover";
@@ -157,7 +167,7 @@ internal sealed class ResearchGroupFixture : GalleryFixture {
 		var store = stage.Context.Store;
 		// Only "builder" and "upgrades-tip" use Builder. Every other state is Commander, with an
 		// engineer cap of 20 below.
-		var role = state == "builder" || state == "upgrades-tip" ? CommandCard.Builder : CommandCard.Commander;
+		var role = state == "builder" || state == "upgrades-tip" ? (int)Role.Builder : (int)Role.Commander;
 		var bridge = (HudBridge)stage.Context.Bridge;
 		EconomyFixtures.Economy(bridge, role);
 		WaveFixtures.BuildState(stage, "between");
@@ -168,16 +178,16 @@ internal sealed class ResearchGroupFixture : GalleryFixture {
 		wave.Mount(ctx);
 		var idle = state == "idle";
 		bridge.OnTechTier(1);
-		bridge.OnResearchItemChange((int)ResearchItem.Mass, idle ? 0 : 60, idle ? 0 : 24);
+		bridge.OnResearchItemChange((int)ItemType.ResearchCoreI, idle ? 0 : 60, idle ? 0 : 24);
 		// Idle blanks the active, queue and progress strings but keeps the available list, so only
 		// the readout changes between states.
 		bridge.OnResearch(idle ? "" : "tier-2", idle ? "" : "tier-2," + UpgradeIds.BeltMk2, "tier-2:60," + UpgradeIds.BeltMk2 + ":20", idle ? "" : "tier-2:24");
 		bridge.Flush();
-		ProgressionFixtures.SetLocal(store, role, "", engineerCap: role == CommandCard.Commander ? 20 : 0);
+		ProgressionFixtures.SetLocal(store, role, "", engineerCap: role == (int)Role.Commander ? 20 : 0);
 		// Fixed-width boxes of 44 and 58 px take the economy and status slots, leaving the spend
 		// group the width it would share. They ignore picking so they never take clicks.
-		StandIn(stage, TopbarSlot.Economy, 44);
-		StandIn(stage, TopbarSlot.Status, 58);
+		StandIn(stage, TopbarSlot.Menu, 44);
+		StandIn(stage, TopbarSlot.Supply, 58);
 		view = new SpendGroupView(TopbarSlots.Get(stage.Root, TopbarSlot.Spend), ProgressionFixtures.Hooks(open: false), store);
 		topbar.Frame(0);
 		wave.Frame(0);
@@ -187,7 +197,7 @@ internal sealed class ResearchGroupFixture : GalleryFixture {
 		// flushes, so the bridge carries no research into the next case.
 		stage.Cleanup = () => {
 			TooltipTarget.Current?.HideNow();
-			bridge.OnResearchItemChange((int)ResearchItem.Mass, 0, 0);
+			bridge.OnResearchItemChange((int)ItemType.ResearchCoreI, 0, 0);
 			bridge.OnResearch("", "", "", "");
 			bridge.Flush();
 		};
@@ -246,11 +256,11 @@ internal sealed class UpgradesFixture : GalleryFixture {
 
 	public override void Build(GalleryStage stage, string state) {
 		var store = stage.Context.Store;
-		var role = state == "no-role" ? CommandCard.None : state == "commander" ? CommandCard.Commander : CommandCard.Builder;
+		var role = state == "no-role" ? (int)Role.Unassigned : state == "commander" ? (int)Role.Commander : (int)Role.Builder;
 		ProgressionFixtures.SetLocal(store, role, "");
 		ProgressionFixtures.Research(store, fresh: state == "start" || state == "no-role");
 		view = new UpgradesView(stage.Root, ProgressionFixtures.Hooks());
-		view.Bind(store, open: true);
+		view.Bind(store, isOpen: true);
 	}
 
 	public override void AfterLayout(GalleryStage stage, string state) {
@@ -274,7 +284,7 @@ internal sealed class UpgradesFixture : GalleryFixture {
 		// second in the queue after tier-2, so it needs a First button.
 		if (state == "queue" || state == "commander") {
 			Expect(report, UpgradeIds.BeltMk2, TreeNodeKind.Queued);
-			Expect(report, UpgradeIds.EfficientExtraction, TreeNodeKind.Researched);
+			Expect(report, UpgradeIds.EfficientExtraction, TreeNodeKind.Owned);
 			Expect(report, UpgradeIds.SupplyDrones, TreeNodeKind.Available);
 			Expect(report, UpgradeIds.ExpandedDepots, TreeNodeKind.Locked);
 			if (view.Dialog.Q<HudButton>("first-" + UpgradeIds.BeltMk2) is null) {
@@ -313,20 +323,20 @@ internal sealed class RefitFixture : GalleryFixture {
 		inspector = new Panels.InspectorPanel { PollGame = false };
 		((IHudPanel)inspector).Mount(ctx);
 		const int id = 7;
-		var slice = new SelectionSlice { Kind = SelectionKind.Structure, Id = id, Own = true, Type = (int)StructureType.Engineering, Hp = 1000, Mark = 1, Count = 1 };
+		var slice = new SelectionSlice { Kind = SelectionKind.Entity, Id = id, Own = true, Type = (int)UnitType.Commander, Hp = 1000, Mark = 1, Count = 1 };
 		store.Selection.Commit(slice);
 		// Tech tier 1 is used only in "tier-locked"; all other states run at tier 2.
 		store.Resources.Commit(new ResourceSlice { TechTier = state == "tier-locked" ? 1 : 2 });
 		switch (state) {
 			case "none-in-loadout":
 				// No modules and a single card, so the loadout offers nothing to refit.
-				ProgressionFixtures.SetLocal(store, CommandCard.Commander, "", modules: "", fitting: "", cards: "light-turret");
+				ProgressionFixtures.SetLocal(store, (int)Role.Commander, "", modules: "", fitting: "", cards: "light-turret");
 				break;
 			case "fitting":
-				ProgressionFixtures.SetLocal(store, CommandCard.Commander, "", modules: "engineering-suite,*heavy-cannon", fitting: "repair-lathe", progress: 42);
+				ProgressionFixtures.SetLocal(store, (int)Role.Commander, "", modules: "engineering-suite,*heavy-cannon", fitting: "repair-lathe", progress: 42);
 				break;
 			default:
-				ProgressionFixtures.SetLocal(store, CommandCard.Commander, "", modules: "engineering-suite,*heavy-cannon");
+				ProgressionFixtures.SetLocal(store, (int)Role.Commander, "", modules: "engineering-suite,*heavy-cannon");
 				break;
 		}
 		// Rebind runs after the selection, resources and local slices are committed, so it reads

@@ -223,7 +223,7 @@ internal sealed class StatusLineFixture : GalleryFixture {
 
 	public override void Build(GalleryStage stage, string state) {
 		var view = new StatusLineView(stage.Root);
-		var probe = new SelectionSlice { Kind = SelectionKind.Structure, Id = 412, X = 240, Y = 255, Hp = 820, Count = 3 };
+		var probe = new SelectionSlice { Kind = SelectionKind.Entity, Id = 412, X = 240, Y = 255, Hp = 820, Count = 3 };
 		switch (state) {
 			case "detailed":
 				view.Bind(StatusDetail.Detailed, "connected K7XQ", 4211, Copy.StatusSelection(probe, "Smelter"), Copy.Refusal(1));

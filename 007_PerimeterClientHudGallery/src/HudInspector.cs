@@ -57,11 +57,11 @@ namespace Perimeter.Client.Hud.Gallery
             // The stage root takes the pointer, while Check still requires the dock and the panel
             // to report Ignore.
             stage.Root.pickingMode = PickingMode.Position;
-            // Priority 0 and a predicate matching entity selections in the Rows or Wide shape.
+            // Priority 0 and a predicate matching entity selections in the Crafter or Extractor shape.
             // This lets the demo body serve any structure whose own body is not registered.
             InspectorBodies.Register(
                 DemoBody, 0, v => v.Kind == SelectionKind.Entity
-                && (v.Shape == InspectorShape.Rows || v.Shape == InspectorShape.Wide),
+                && (v.Shape == InspectorShape.Crafter || v.Shape == InspectorShape.Extractor),
                 () => new RowsBody());
             stage.Cleanup = () => InspectorBodies.Unregister(DemoBody);
             // Polling is turned off before Mount. The panel is then fed by hand: the slices are
@@ -88,7 +88,7 @@ namespace Perimeter.Client.Hud.Gallery
                     Entity(sel, StructureType.Depot);
                     break;
                 case "menu-open":
-                    Entity(sel, StructureType.Extractor);
+                    Entity(sel, StructureType.Mine);
                     // The extractor's own body is removed so the demo body takes this selection.
                     // The cleanup below therefore has to put the A bodies back as well as drop the
                     // demo body.
@@ -151,7 +151,7 @@ namespace Perimeter.Client.Hud.Gallery
                     sel.Input = 10;
                     break;
                 case "brownout":
-                    Entity(sel, StructureType.BeamTower);
+                    Entity(sel, StructureType.BeamTurret);
                     // Must match the percentage in the expected "BROWNOUT 62%" alert.
                     sel.PowerLevel = 62;
                     // Scales the full Hp set by Entity, so Entity has to run first. The same holds
@@ -168,7 +168,7 @@ namespace Perimeter.Client.Hud.Gallery
                     sel.Hp *= 0.3;
                     break;
                 case "tower-dry":
-                    Entity(sel, StructureType.Tower);
+                    Entity(sel, StructureType.GunTurret);
                     sel.State = 1;
                     // Check expects "NO AMMO" for this state.
                     sel.TowerPriority = 3;
@@ -228,7 +228,7 @@ namespace Perimeter.Client.Hud.Gallery
                 && !panel.Card.Grid.ButtonOf(GridCommand.Move).ClassListContains("on"))
                 report.Fail("the armed Move cell is not lit");
             if (state == "disabled"
-                && panel.Card.Grid.ButtonOf(GridCommand.Reactivate).enabledSelf)
+                && panel.Card.Grid.ButtonOf(GridCommand.Shield).enabledSelf)
                 report.Fail("the module that is not fitted is not dead");
             if (state == "menu-open" && !panel.Settings.Efficiency.IsOpen)
                 report.Fail("the efficiency menu did not open");

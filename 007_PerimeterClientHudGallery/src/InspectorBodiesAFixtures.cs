@@ -48,7 +48,7 @@ namespace Perimeter.Client.Hud.Gallery
             // only what its state needs.
             var s = new SelectionSlice
             {
-                Kind = SelectionKind.Structure, Id = 77, Own = true,
+                Kind = SelectionKind.Entity, Id = 77, Own = true,
                 Mark = 1, Powered = true, PowerFeederId = 3, PowerLevel = 100,
                 MachineEnabled = true, MachineOverclock = 1, MachinePriority = 1, MachineLevel = 1,
                 Status = "working", Count = 1,
@@ -68,7 +68,7 @@ namespace Perimeter.Client.Hud.Gallery
             ctx.Store.Resources.Commit(r);
             ctx.Store.Local.Commit(local);
             // No units selected.
-            Panel.Units.SetByHand(Array.Empty<int>(), 0);
+            Panel.Units.SetByHand(Array.Empty<int>(), 0, false);
             Panel.Rebind();
         }
 
@@ -143,7 +143,7 @@ namespace Perimeter.Client.Hud.Gallery
 
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
-            Structure(s, StructureType.Silo);
+            Structure(s, StructureType.StrategicMissileLauncher);
             s.State = 2;
             // 42% of the table HP; Amount 42 is what the readout prints, e.g. "42% · 1.5/s".
             s.Hp *= 0.42;
@@ -231,7 +231,7 @@ namespace Perimeter.Client.Hud.Gallery
             {
                 case "two-input":
                     // Structure resets Type and HP but keeps Input 6 and Output 3 from above.
-                    Structure(s, StructureType.Foundry);
+                    Structure(s, StructureType.AlloyFoundry);
                     s.Input2 = 4;
                     break;
                 case "single-recipe":

@@ -70,7 +70,7 @@ namespace Perimeter.Client.Hud.Gallery
             // enabled and working. Fill changes only what its state needs.
             SelectionSlice sel = new SelectionSlice
             {
-                Kind = SelectionKind.Structure, Id = 88, Own = true, Mark = 1,
+                Kind = SelectionKind.Entity, Id = 88, Own = true, Mark = 1,
                 Powered = true, PowerFeederId = 3, PowerLevel = 100,
                 MachineEnabled = true, MachineOverclock = 1, MachinePriority = 1,
                 MachineLevel = 1, Status = "working", Count = 1
@@ -84,7 +84,7 @@ namespace Perimeter.Client.Hud.Gallery
             // A fixture that sets Type without Structure can leave Hp at zero. A known structure
             // type then takes its table hp, a unit type its max hp, and anything else 1. Wreck and
             // ground selections skip this because their Kind is not Structure.
-            if (sel.Kind == SelectionKind.Structure && sel.Hp <= 0)
+            if (sel.Kind == SelectionKind.Entity && sel.Hp <= 0)
             {
                 sel.Hp = TypeTables.IsKnownStructureType(sel.Type) ? TypeTables.StructureHp(sel.Type)
                     : TypeTables.IsUnitType(sel.Type) ? TypeTables.UnitMaxHp(sel.Type) : 1;
@@ -210,21 +210,21 @@ namespace Perimeter.Client.Hud.Gallery
 
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
-            Structure(s, StructureType.Tower);
+            Structure(s, StructureType.Mortar);
             s.Magazine = 7;
             s.TowerPriority = (int)TypeTables.DefaultTowerPriority(s.Type);
             switch (state)
             {
                 case "out-of-ammo":
-                    s.State = (int)EntityWorkState.Stalled;
+                    s.State = (int)StructureState.OutOfAmmo;
                     s.Magazine = 0;
                     break;
                 case "no-item":
-                    // The Aegis type burns no item, so this state expects no magazine slot.
-                    Structure(s, StructureType.Aegis);
+                    // The Light Turret burns no item, so this state expects no magazine slot.
+                    Structure(s, StructureType.LightTurret);
                     break;
                 case "unpowered":
-                    Structure(s, StructureType.BeamTower);
+                    Structure(s, StructureType.BeamTurret);
                     s.Magazine = 0;
                     s.Powered = false;
                     s.PowerFeederId = 0;
@@ -272,12 +272,12 @@ namespace Perimeter.Client.Hud.Gallery
 
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
-            Structure(s, StructureType.MissileLauncher);
+            Structure(s, StructureType.StrategicMissileLauncher);
             s.Amount = 1;
             s.ChargeValue = 42;
             // Two item lines here, yet the check expects three bill slots in every state,
             // including no-parts with one line and the nuclear silo.
-            s.Contents = ((int)Item.MissileBody) + ":6," + ((int)Item.Guidance) + ":2";
+            s.Contents = ((int)ItemType.FluxCell) + ":6," + ((int)ItemType.ControlModule) + ":2";
             switch (state)
             {
                 case "rack-full":
@@ -288,11 +288,11 @@ namespace Perimeter.Client.Hud.Gallery
                 case "no-parts":
                     s.Amount = 0;
                     s.ChargeValue = 0;
-                    s.Contents = ((int)Item.MissileBody) + ":2";
+                    s.Contents = ((int)ItemType.FluxCell) + ":2";
                     break;
                 case "nuclear":
-                    Structure(s, StructureType.NuclearSilo);
-                    s.Contents = ((int)Item.NuclearMissileBody) + ":8," + ((int)Item.WarheadKit) + ":1";
+                    Structure(s, StructureType.NuclearMissileLauncher);
+                    s.Contents = ((int)ItemType.TitaniumLattice) + ":8," + ((int)ItemType.ControlModule) + ":1";
                     break;
                 case "unpowered":
                     s.Powered = false;
@@ -384,7 +384,7 @@ namespace Perimeter.Client.Hud.Gallery
 
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
-            Structure(s, StructureType.ShieldGenerator);
+            Structure(s, StructureType.ShieldGeneratorT2);
             s.Amount = 4;
             // Sixty percent of the level-1 maximum, so the configured pool line has a value and a
             // maximum split by "/".
@@ -396,7 +396,7 @@ namespace Perimeter.Client.Hud.Gallery
                     s.ShieldPool = 0;
                     break;
                 case "t3":
-                    Structure(s, StructureType.AegisShieldGenerator);
+                    Structure(s, StructureType.ShieldGeneratorT3);
                     s.Amount = 9;
                     s.ShieldPool = BodiesARules.ShieldMaxPool(s.Type, 1);
                     break;
@@ -408,12 +408,12 @@ namespace Perimeter.Client.Hud.Gallery
                 case "aegis":
                     // The Aegis is a unit type on a structure selection. Hp is set by hand because
                     // Structure looks hp up as a structure.
-                    s.Type = (int)UnitType.Titan;
+                    s.Type = (int)UnitType.Aegis;
                     s.Hp = TypeTables.UnitMaxHp(s.Type);
                     s.ShieldPool = BodiesBRules.AegisPool() * 0.75;
                     break;
                 case "aegis-off":
-                    s.Type = (int)UnitType.Titan;
+                    s.Type = (int)UnitType.Aegis;
                     s.Hp = TypeTables.UnitMaxHp(s.Type);
                     s.ShieldPool = 0;
                     s.MachineEnabled = false;
@@ -457,9 +457,9 @@ namespace Perimeter.Client.Hud.Gallery
 
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
-            s.Type = (int)UnitType.AdvancedConstructionUnit;
+            s.Type = (int)UnitType.Commander;
             s.Hp = TypeTables.UnitMaxHp(s.Type);
-            s.State = (int)EntityWorkState.PerformingWork;
+            s.State = (int)StructureState.Refit;
             s.Amount = 42;
             // Exports carries the module id here. An empty one must give the line FittingLine
             // builds from null.
@@ -492,7 +492,7 @@ namespace Perimeter.Client.Hud.Gallery
 
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
-            Structure(s, StructureType.UndergroundBelt);
+            Structure(s, StructureType.BeltDive);
             // The allied mouth is still unpaired, so it also expects NO EXIT and the Place exit
             // button.
             s.TunnelUnpaired = state != "paired";

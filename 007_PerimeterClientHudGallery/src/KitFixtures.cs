@@ -90,8 +90,8 @@ namespace Perimeter.Client.Hud.Gallery
         /// </summary>
         internal static readonly HudKitTone[] Tones =
         {
-            HudKitTone.Plain, HudKitTone.Warm, HudKitTone.Production,
-            HudKitTone.Energy, HudKitTone.Ruby, HudKitTone.Defense
+            HudKitTone.Neutral, HudKitTone.Accent, HudKitTone.Good,
+            HudKitTone.Caution, HudKitTone.Warn, HudKitTone.Bad
         };
     }
 
@@ -111,9 +111,9 @@ namespace Perimeter.Client.Hud.Gallery
                     // Frames are 300 wide on a 340 step, leaving a 40 px gap: x = 60, 400, 740 and
                     // 1080.
                     HudFrame f = KitFixtures.Frame(stage.Root, 60 + i * 340, 60, 300, 160, variants[i]);
-                    KitFixtures.Line(f, HudTone.Warm, "Mass 1 240");
-                    KitFixtures.Line(f, HudTone.Plain, "Smelts Iron Ore into Iron Bars.");
-                    KitFixtures.Line(f, HudTone.Energy, "Needs power");
+                    KitFixtures.Line(f, HudTone.Accent, "Mass 1 240");
+                    KitFixtures.Line(f, HudTone.Body, "Smelts Iron Ore into Iron Bars.");
+                    KitFixtures.Line(f, HudTone.Caution, "Needs power");
                 }
                 // The header rail and title.
                 VisualElement headed = KitFixtures.Frame(stage.Root, 60, 280, 300, 200, "floating");
@@ -132,7 +132,7 @@ namespace Perimeter.Client.Hud.Gallery
                 VisualElement wrap = new VisualElement { name = "body" };
                 wrap.style.paddingLeft = 14;
                 wrap.style.paddingTop = 10;
-                KitFixtures.Line(wrap, HudTone.Plain, "Smelts Iron Ore into Iron Bars.");
+                KitFixtures.Line(wrap, HudTone.Body, "Smelts Iron Ore into Iron Bars.");
                 headed.Add(wrap);
             }
             else if (state == "toasts")
@@ -152,7 +152,7 @@ namespace Perimeter.Client.Hud.Gallery
             {
                 HudModal modal = new HudModal { name = "modal" };
                 modal.SetTitle("Call wave early");
-                KitFixtures.Line(modal.Body, HudTone.Plain, "Calls the next wave now.");
+                KitFixtures.Line(modal.Body, HudTone.Body, "Calls the next wave now.");
                 modal.AddButton("Low", null, "ghost");
                 modal.AddButton("Button", null, "primary");
                 // Opened before it is added, so it renders open on the first frame.
@@ -191,8 +191,8 @@ namespace Perimeter.Client.Hud.Gallery
                 row.Add(b);
             }
             // The plates, the last two small, in the same state.
-            HudKitTone[] plates = { HudKitTone.Warm, HudKitTone.Ruby, HudKitTone.Production,
-                HudKitTone.Plain };
+            HudKitTone[] plates = { HudKitTone.Accent, HudKitTone.Warn, HudKitTone.Good,
+                HudKitTone.Neutral };
             for (int i = 0; i < plates.Length; i++)
             {
                 HudPlate p = new HudPlate { name = "plate-" + i, Tone = plates[i] };
@@ -268,7 +268,7 @@ namespace Perimeter.Client.Hud.Gallery
             KitFixtures.Place(panel, seg, 20, 204, 260);
             HudSegments segBad = new HudSegments { name = "segments-bad", Count = 12 };
             // The tone is applied as a class on this readout rather than through a Tone property.
-            segBad.AddToClassList(HudKit.ToneClass(HudKitTone.Defense));
+            segBad.AddToClassList(HudKit.ToneClass(HudKitTone.Bad));
             segBad.SetValue(0.2f);
             KitFixtures.Place(panel, segBad, 300, 204, 260);
 
@@ -290,7 +290,7 @@ namespace Perimeter.Client.Hud.Gallery
                 cell.Cap.Set(i == 0 ? "/ 1 500" : "/ 2 000");
                 cell.Income.Set(i == 0 ? "+24.0" : "+61.5");
                 cell.Spend.Set(i == 0 ? "-18.5" : "-40.0");
-                cell.Meter.Tone = i == 0 ? HudKitTone.Production : HudKitTone.Energy;
+                cell.Meter.Tone = i == 0 ? HudKitTone.Good : HudKitTone.Caution;
                 // Matches value over cap: 644 / 1 500 ≈ 0.43 and 827 / 2 000 ≈ 0.41.
                 cell.Meter.SetValue(i == 0 ? 0.43f : 0.41f);
                 productionRow.Add(cell);

@@ -346,7 +346,7 @@ namespace Perimeter.Client.Shell.Backdrop
             // With no shell flow there is no screen to test, so the backdrop always shows.
             if (flow == null) return true;
             AppState state = flow.State;
-            return state.Screen == AppScreen.Menu && state.View == MenuView.Main;
+            return state.Screen == AppScreen.Menu && state.View == MenuView.Home;
         }
 
         /// <summary>

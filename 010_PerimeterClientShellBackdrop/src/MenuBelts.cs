@@ -252,7 +252,7 @@ namespace Perimeter.Client.Shell.Backdrop
             for (int i = 0; i < pools.Length; i++)
             {
                 ModelPool pool = source.pools[i];
-                pools[i] = pool.kind == PoolKind.Transparent
+                pools[i] = pool.kind == PoolKind.Band
                     ? twin(pool, Structures.StructureAssets.Band) : pool;
             }
             return new ModelEntry

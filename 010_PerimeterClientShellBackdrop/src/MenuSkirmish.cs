@@ -140,7 +140,7 @@ namespace Perimeter.Client.Shell.Backdrop
 			// The HQ goes where the map's own spot sits, without the placement
 			// rule, like the map's pre-placed bases. Everything around it falls
 			// back to nearby spots that satisfy the rule.
-			int hqType = (int)StructureType.MainBase;
+			int hqType = (int)StructureType.HQ;
 			// The HQ is null when its type has no model, and the centre then falls back to the
 			// map's spot.
 			Building hqBuilding = Add(hqType, map.HqX, map.HqY, owner, false, default);
@@ -173,12 +173,12 @@ namespace Perimeter.Client.Shell.Backdrop
 		/// </summary>
 		void LayBelts()
 		{
-			Building core = Find(StructureType.Core, Vector2.zero);
-			Building crystals = Find(StructureType.ResourceUnits, Vector2.zero);
+			Building core = Find(StructureType.Smelter, Vector2.zero);
+			Building crystals = Find(StructureType.CrystalExtractor, Vector2.zero);
 			Building metal = Find(StructureType.Mine, Vector2.zero);
 			// Here field is the building, not the terrain field. Of the field power towers, the
 			// one nearest the crystals is used.
-			Building field = crystals != null ? Find(StructureType.FieldPower, crystals.Point) : null;
+			Building field = crystals != null ? Find(StructureType.BeamTurret, crystals.Point) : null;
 			var hqCell = new Vector2Int((int)Math.Floor(hq.x), (int)Math.Floor(hq.y));
 			if (core != null && crystals != null) belts.Lay(core.Cells, crystals.Cells, hqCell, 2);
 			if (crystals != null && field != null) belts.Lay(crystals.Cells, field.Cells, hqCell, 3);
@@ -376,15 +376,15 @@ namespace Perimeter.Client.Shell.Backdrop
 			foreach (var building in buildings)
 			{
 				building.Body.Pose(time);
-				batcher.AddPosed(building.Body.Model, ref building.Body.Root,
-					building.Body.Parts, ref building.Body.Owner, ref InstanceBatcher.DefaultState);
+				batcher.AddPosed(building.Body.Model, in building.Body.Root,
+					building.Body.Parts, in building.Body.Owner, in InstanceBatcher.DefaultState);
 			}
 			foreach (var enemy in enemies)
 			{
 				if (!enemy.Live || time < enemy.SpawnAt) continue;
 				enemy.Body.Pose(time);
-				batcher.AddPosed(enemy.Body.Model, ref enemy.Body.Root,
-					enemy.Body.Parts, ref enemy.Body.Owner, ref InstanceBatcher.DefaultState);
+				batcher.AddPosed(enemy.Body.Model, in enemy.Body.Root,
+					enemy.Body.Parts, in enemy.Body.Owner, in InstanceBatcher.DefaultState);
 			}
 			belts.Frame(dt, batcher);
 			batcher.Draw();
@@ -580,7 +580,7 @@ namespace Perimeter.Client.Shell.Backdrop
 			enemy.Live = false;
 			Vector3 at = Ground(enemy.Point) + Vector3.up * (0.3f + enemy.Altitude);
 			fx.Bursts.Event(enemy.Kind.Death, at, 1f);
-			fx.Lights.Flash(ref Flashes.Blast, at);
+			fx.Lights.Flash(in Flashes.Blast, at);
 		}
 
 		Building Nearest(Vector2 p)
@@ -700,7 +700,7 @@ namespace Perimeter.Client.Shell.Backdrop
 					ModelPool pool = entry.pools[i];
 					// Shadow pools keep their own material. The rest are twinned onto the
 					// instanced enemy material.
-					pools[i] = enemyMaterial == null || pool.kind == PoolKind.Shadow ? pool : Twin(pool, enemyMaterial);
+					pools[i] = enemyMaterial == null || pool.kind == PoolKind.Glow ? pool : Twin(pool, enemyMaterial);
 				}
 				// This is a copy of the entry, so the library's own entry keeps its original
 				// pools.
@@ -798,8 +798,8 @@ namespace Perimeter.Client.Shell.Backdrop
 				Owner = owner;
 				Motion = new Matrix4x4[model.parts.Length];
 				Parts = new Matrix4x4[model.parts.Length];
-				Yaw = model.PartIndex(PartRole.Turret);
-				Pitch = model.PartIndex(PartRole.Barrel);
+				Yaw = model.PartIndex(PartRole.Yaw);
+				Pitch = model.PartIndex(PartRole.Pitch);
 				// The barrel carries the muzzle when there is one; otherwise the turret does.
 				Carrier = Pitch >= 0 ? Pitch : Yaw;
 				if (Carrier >= 0) CarrierFromModel = model.parts[Carrier].restToModel.inverse;
@@ -825,11 +825,11 @@ namespace Perimeter.Client.Shell.Backdrop
 					ModelPart part = parts[i];
 					switch (part.role)
 					{
-						case PartRole.Clip:
-						case PartRole.Rotating:
+						case PartRole.Stroke:
+						case PartRole.Spin:
 							Motion[i] = part.MotionAt(time);
 							break;
-						case PartRole.Turret:
+						case PartRole.Yaw:
 							// Only the yaw part turns with the turret angle.
 							Motion[i] = i == Yaw ? Matrix4x4.Rotate(Quaternion.AngleAxis(-TurretAngle * Mathf.Rad2Deg, part.axis)) : Matrix4x4.identity;
 							break;
@@ -911,10 +911,10 @@ namespace Perimeter.Client.Shell.Backdrop
 		// The enemy roster; the heavier kinds join from later waves.
 		static readonly EnemyKind[] Kinds = new[]
 		{
-			new EnemyKind { Type = EnemyType.TracksAutogun, Hits = 4, Speed = 3.2f, Range = 6f, Reload = 0.9f, Gun = Calibre.Cannon76, Death = "enemyDeathSmall", Weight = 0.35f },
-			new EnemyKind { Type = EnemyType.GroundAutogun, Hits = 5, Speed = 2.6f, Range = 5f, Reload = 0.3f, Gun = Calibre.Gatling, Death = "enemyDeathSmall", Weight = 0.35f },
-			new EnemyKind { Type = EnemyType.M310MRL, Hits = 7, Speed = 2.2f, Range = 6f, Reload = 1.2f, Gun = Calibre.Gun203, Death = "enemyDeathMedium", Weight = 0.2f, FirstWave = 1 },
-			new EnemyKind { Type = EnemyType.CrawlerAutogun, Hits = 16, Speed = 1.4f, Range = 7f, Reload = 0.22f, Gun = Calibre.Gatling, Death = "enemyDeathLarge", Weight = 0.1f, FirstWave = 2 },
+			new EnemyKind { Type = EnemyType.Runner, Hits = 4, Speed = 3.2f, Range = 6f, Reload = 0.9f, Gun = Calibre.LightLaser, Death = "enemyDeathSmall", Weight = 0.35f },
+			new EnemyKind { Type = EnemyType.Brute, Hits = 5, Speed = 2.6f, Range = 5f, Reload = 0.3f, Gun = Calibre.Gun, Death = "enemyDeathSmall", Weight = 0.35f },
+			new EnemyKind { Type = EnemyType.Salvo, Hits = 7, Speed = 2.2f, Range = 6f, Reload = 1.2f, Gun = Calibre.Cannon, Death = "enemyDeathMedium", Weight = 0.2f, FirstWave = 1 },
+			new EnemyKind { Type = EnemyType.Ironclad, Hits = 16, Speed = 1.4f, Range = 7f, Reload = 0.22f, Gun = Calibre.Gun, Death = "enemyDeathLarge", Weight = 0.1f, FirstWave = 2 },
 		};
 
 		/// <summary>
@@ -922,17 +922,17 @@ namespace Perimeter.Client.Shell.Backdrop
 		/// </summary>
 		static readonly TowerKind[] TowerKinds = new[]
 		{
-			new TowerKind { Type = StructureType.FieldPower, Gun = Calibre.Gatling, Reload = 0.16f, Damage = 1 },
-			new TowerKind { Type = StructureType.Mortar, Gun = Calibre.Cannon57, Reload = 0.6f, Damage = 2 },
-			new TowerKind { Type = StructureType.Gauss, Gun = Calibre.Gun203, Reload = 0.45f, Damage = 2 },
-			new TowerKind { Type = StructureType.AntiAir, Gun = Calibre.Missile, Reload = 1.4f, Damage = 6 },
+			new TowerKind { Type = StructureType.BeamTurret, Gun = Calibre.MediumLaser, Reload = 0.16f, Damage = 1 },
+			new TowerKind { Type = StructureType.Mortar, Gun = Calibre.Cannon, Reload = 0.6f, Damage = 2 },
+			new TowerKind { Type = StructureType.HeavyLaserTurret, Gun = Calibre.HeavyLaser, Reload = 0.45f, Damage = 2 },
+			new TowerKind { Type = StructureType.MissileTower, Gun = Calibre.Cannon, Reload = 1.4f, Damage = 6 },
 		};
 
 		// The inner ring, placed in this order around the HQ.
 		static readonly StructureType[] Inner = new[]
 		{
-			StructureType.Core, StructureType.PowerUnit, StructureType.ResourceUnits, StructureType.PowerRelay,
-			StructureType.OreCollector, StructureType.PowerUnit, StructureType.Mine, StructureType.PowerRelay,
+			StructureType.Smelter, StructureType.SolarGeneratorT1, StructureType.CrystalExtractor, StructureType.Pylon,
+			StructureType.Depot, StructureType.SolarGeneratorT1, StructureType.Mine, StructureType.Pylon,
 		};
 
 		[Serializable]

@@ -232,7 +232,7 @@ namespace Perimeter.Client.Audio
                 if (_musicMode != MusicOff)
                 {
                     // The low bit is forced on, so the seed is never zero.
-                    _musicGenerator.Seed = (uint)(Environment.TickCount | 1);
+                    _musicGenerator.Seed = (uint)(System.Environment.TickCount | 1);
                     _musicGenerator.Menu = _musicMode == MusicMenu;
                     _musicGenerator.StartIntensity = _musicMode == MusicMenu ? AudioPolicy.MenuMusicIntensity : 0.08f;
                     _music.volume = 0f;

@@ -118,7 +118,7 @@ namespace Perimeter.Client.Bench
                 + $"vertex buffer inputs "
                 + $"{SystemInfo.maxComputeBufferInputsVertex}, "
                 + $"instancing {SystemInfo.supportsInstancing}");
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             int i = Array.IndexOf(args, "-requireGpu");
             // Without -requireGpu or its value, any adapter is accepted.
             if (i < 0 || i + 1 >= args.Length) return;
@@ -255,7 +255,7 @@ namespace Perimeter.Client.Bench
         /// </summary>
         private async Task DevLoop()
         {
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             int shotArg = Array.IndexOf(args, "-shot");
             string shot = shotArg >= 0 && shotArg + 1 < args.Length ? args[shotArg + 1] : null;
             var sw = Stopwatch.StartNew();
@@ -300,7 +300,7 @@ namespace Perimeter.Client.Bench
         /// <summary>-view flag: "x,y,zoom,rotDeg", "vAXIS,zoom,rotDeg" or "zAXIS,zoom,rotDeg"</summary>
         private void ApplyDevView(string flag = "-view")
         {
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             int v = Array.IndexOf(args, flag);
             if (v < 0 || v + 1 >= args.Length) return;
             string[] p = args[v + 1].Split(',');

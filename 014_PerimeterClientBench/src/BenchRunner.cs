@@ -69,7 +69,7 @@ namespace Perimeter.Client.Bench {
 
             // -psoTour replaces the whole bench run. No stations are measured and no result is
             // posted here.
-            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-psoTour") >= 0) return await PsoTour.Run(boot);
+            if (Array.IndexOf(System.Environment.GetCommandLineArgs(), "-psoTour") >= 0) return await PsoTour.Run(boot);
 
             var pathBody = await Get($"{o.HttpOrigin}/bench/results/camera-path");
             var path = JObject.Parse(pathBody);
@@ -99,7 +99,7 @@ namespace Perimeter.Client.Bench {
 
             // -benchDelay waits the given number of seconds before the first station; it extends the run without
             // disturbing the tick schedule, which is measured from the feed either way.
-            var argv = Environment.GetCommandLineArgs();
+            var argv = System.Environment.GetCommandLineArgs();
             // The argument is ignored when -benchDelay is last or its value does not parse in
             // invariant culture.
             var di = Array.IndexOf(argv, "-benchDelay");
@@ -166,7 +166,7 @@ namespace Perimeter.Client.Bench {
                     ["run"] = o.Run,
                     ["label"] = o.Label,
                     ["gpuTimestamps"] = true,
-                    ["batchedEffects"] = Array.IndexOf(Environment.GetCommandLineArgs(), "-batchedEffects") >= 0,
+                    ["batchedEffects"] = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-batchedEffects") >= 0,
                 },
                 ["build"] = new JObject {
                     ["mode"] = Debug.isDebugBuild ? "development" : "release",

@@ -125,7 +125,7 @@ namespace Perimeter.Client.Shell
                 Debug.Log("[shell] server override from " + _args.ServerOverrideSource + ": " + _args.ServerOverride);
             if (!string.IsNullOrEmpty(_options.Name))
                 _flow.SetPlayerName(CleanName(_options.Name));
-            VideoSettings.Apply(_flow.Prefs, first: true);
+            VideoSettings.Apply(_flow.Prefs, atBoot: true);
             _progress = new LoadProgress(OnLoadProgress, () => Clock.NowMs, LoadProgress.DefaultPath());
             _mirrorStep = () => _gameSession?.UpdateMirror(Clock.NowMs);
             _prepStep = FeedGameFlags;
@@ -204,7 +204,7 @@ namespace Perimeter.Client.Shell
             // The frame loop runs only between Enter's systems init and Exit, and only while
             // systems are ready.
             if (!_running || !FrameSystems.Ready) return;
-            FrameLoop.Run(Time.unscaledDeltaTime, _mirrorStep, loadReady: null);
+            FrameLoop.Run(Time.unscaledDeltaTime, _mirrorStep, hud: null);
         }
 
         /// The scene is loaded and logged in; drive the session into a running game.
@@ -278,7 +278,7 @@ namespace Perimeter.Client.Shell
                 FrameSystems.Register(Placeholders.CreateSystem());
             }
             FrameSystems.InitAll();
-            VideoSettings.ApplyGame(Preferences.Active, first: true);
+            VideoSettings.ApplyGame(Preferences.Active, gameStart: true);
             _rig.Apply();
             if (RulesSession.Client == null) Debug.LogWarning("[shell] no rules session after Init");
             // Set before props load so LateUpdate already runs the frame systems that do the
@@ -377,15 +377,15 @@ namespace Perimeter.Client.Shell
         {
             switch (Environment.PropScatter.StageOf(seed, players, out var done))
             {
-                case Environment.PropScatter.Stage.Ready:
+                case Environment.PropScatter.Stage.Done:
                     // The scatter is already done, so only the upload remains.
                     return PropsUploadMs;        // cache already holding it: apply only
-                case Environment.PropScatter.Stage.Scattering:
+                case Environment.PropScatter.Stage.ReadingCache:
                     // Only what is left of the cache estimate counts, floored at zero when it has
                     // already overrun.
                     return Math.Max(0, _progress.Estimate("propsCache", PropsCacheDefaultMs) - done)
                         + PropsUploadMs;         // in flight: the rest, then apply
-                case Environment.PropScatter.Stage.Instances:
+                case Environment.PropScatter.Stage.Running:
                     // Here the remainder is floored at one second instead of zero.
                     return Math.Max(1000, _progress.Estimate("propsRun", PropsRunDefaultMs) - done)
                         + PropsUploadMs;

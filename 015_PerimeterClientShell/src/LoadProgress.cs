@@ -9,6 +9,19 @@ using Perimeter.Client.Packed;
 namespace Perimeter.Client.Shell
 {
     /// <summary>
+    /// The stages of a game load, in the order they run; LoadProgress weights and keys them in
+    /// this order.
+    /// </summary>
+    public enum LoadPhase
+    {
+        Map,
+        Scene,
+        Systems,
+        Props,
+        Shaders,
+    }
+
+    /// <summary>
     /// Drives the loading bar from per-phase time weights taken from earlier runs and saves this
     /// run's measured timings when loading completes.
     /// </summary>

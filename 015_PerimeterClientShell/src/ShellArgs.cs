@@ -42,7 +42,7 @@ namespace Perimeter.Client.Shell
         {
             var args = new ShellArgs();
             // The command line wins over the environment.
-            var fromEnvironment = Environment.GetEnvironmentVariable("PERIMETER_SERVER");
+            var fromEnvironment = System.Environment.GetEnvironmentVariable("PERIMETER_SERVER");
             if (!string.IsNullOrEmpty(fromEnvironment))
             {
                 args.ServerOverride = fromEnvironment.TrimEnd('/');

@@ -614,7 +614,7 @@ namespace Perimeter.Client.Shell
                 Debug.LogWarning($"[shell] {(resume ? "resume" : "connect")} failed ({e.Code}): {e.Message}");
                 // A failed resume returns to the menu with no message; other failures show the
                 // refusal text.
-                Set(AppTransitions.ConnectFailed(State, resume ? "" : Copy.JoinRefusal(e.Refusal, e.Message)));
+                Set(AppTransitions.ConnectFailed(State, resume ? "" : e.Line));
                 return;
             }
             catch (Exception e)
@@ -663,7 +663,7 @@ namespace Perimeter.Client.Shell
                 if (State.Screen == AppScreen.Loading || State.Screen == AppScreen.Game || State.Screen == AppScreen.TechTree)
                 {
                     // The loaded game scene is unloaded before the lobby state is shown.
-                    _game.Exit(unload: true);
+                    _game.Exit(toShell: true);
                     Set(AppTransitions.ReturnedToLobby(State));
                     RefreshProfile(); // the server settled the mission when the session returned to lobby
                 }
@@ -792,7 +792,7 @@ namespace Perimeter.Client.Shell
             {
                 return;
             }
-            _game.Exit(unload: true);
+            _game.Exit(toShell: true);
             session.Dispose();
             Session = null;
             _phase = null;

@@ -98,7 +98,7 @@ namespace Perimeter.Client.Shell
             {
                 case "always": return EdgePanMode.Always;
                 case "off": return EdgePanMode.Off;
-                case "confined": return EdgePanMode.Confined;
+                case "confined": return EdgePanMode.WhenConfined;
                 default: return EdgePanMode.Always;
             }
         }
@@ -109,7 +109,7 @@ namespace Perimeter.Client.Shell
             {
                 case "detailed": return StatusDetail.Detailed;
                 case "off": return StatusDetail.Off;
-                default: return StatusDetail.Minimal;
+                default: return StatusDetail.Compact;
             }
         }
 
@@ -164,7 +164,7 @@ namespace Perimeter.Client.Shell
 
         static bool WindowModeOnCommandLine()
         {
-            foreach (var arg in Environment.GetCommandLineArgs())
+            foreach (var arg in System.Environment.GetCommandLineArgs())
             {
                 if (arg == "-screen-fullscreen" || arg == "-window-mode" || arg == "-popupwindow" ||
                     arg == "-screen-width" || arg == "-screen-height") return true;

@@ -49,29 +49,29 @@ public abstract class CardOverlay
         Flow = flow;
         State = state;
 
-        Root = ShellUi.El(screen, $"shell-modal.card-overlay.{classes}", interactive: true);
+        Root = ShellUi.El(screen, $"shell-modal.card-overlay.{classes}", pickable: true);
         HudPanelStyles.Apply(Root, Sheet);
 
-        var scrim = ShellUi.El(Root, "shell-modal-scrim.card-scrim", interactive: true);
+        var scrim = ShellUi.El(Root, "shell-modal-scrim.card-scrim", pickable: true);
         // The scrim routes through Back rather than Close, so a subclass's Back override also
         // governs scrim clicks.
         scrim.RegisterCallback<ClickEvent>(_ => { if (ScrimCloses) Back(); });
 
-        Dialog = ShellUi.Frame(Root, "shell-modal-dialog.card-dialog.floating", interactive: true);
+        Dialog = ShellUi.Frame(Root, "shell-modal-dialog.card-dialog.floating", pickable: true);
 
         // A title row - the mark, the title, and the close on the right -
         // rather than a flat header strip.
-        var header = ShellUi.Frame(Dialog, "shell-modal-head", interactive: true);
+        var header = ShellUi.Frame(Dialog, "shell-modal-head", pickable: true);
         var titleBox = ShellUi.El(header, "shell-modal-title");
         ShellUi.El(titleBox, "shell-modal-mark");
-        TitleText = ShellUi.Text(titleBox, "shell-modal-title-text", title, interactive: true);
+        TitleText = ShellUi.Text(titleBox, "shell-modal-title-text", title, upper: true);
 
-        HeadRight = ShellUi.El(header, "card-head-right", interactive: true);
-        var close = ShellUi.El(HeadRight, "shell-modal-close", interactive: true);
+        HeadRight = ShellUi.El(header, "card-head-right", pickable: true);
+        var close = ShellUi.El(HeadRight, "shell-modal-close", pickable: true);
         ShellUi.Text(close, "shell-modal-esc", "ESC");
         ShellUi.Button(close, "shell-modal-x", () => Back(), "x").SetTooltip("Close");
 
-        Body = ShellUi.El(Dialog, "shell-modal-body.card-body", interactive: true);
+        Body = ShellUi.El(Dialog, "shell-modal-body.card-body", pickable: true);
 
         // Starts hidden, so IsOpen is false and Close is a no-op until Show runs.
         Root.style.display = DisplayStyle.None;

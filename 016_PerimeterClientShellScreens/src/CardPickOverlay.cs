@@ -60,14 +60,14 @@ public sealed class CardPickOverlay : CardOverlay
         top.Add(roleChip);
         note = ShellUi.Text(Body, "pick-note");
 
-        var stage = ShellUi.El(Body, "pick-stage", interactive: true);
-        row = ShellUi.El(stage, "pick-row", interactive: true);
+        var stage = ShellUi.El(Body, "pick-stage", pickable: true);
+        row = ShellUi.El(stage, "pick-row", pickable: true);
 
         banner = ShellUi.El(Body, "pick-banner");
         ShellUi.El(banner, "pick-banner-mark");
         bannerText = ShellUi.Text(banner, "pick-banner-text");
 
-        var actions = ShellUi.El(Body, "pick-actions", interactive: true);
+        var actions = ShellUi.El(Body, "pick-actions", pickable: true);
         later = ShellUi.Button(actions, "shell-action.pick-later", Later, "Later");
         keep = new HudPlate(Keep) { name = "pick-keep" };
         keep.AddToClassList("pick-keep");
@@ -209,7 +209,7 @@ public sealed class CardPickOverlay : CardOverlay
         TitleText.SetUpper("Choose a card");
         eyebrow.SetUpper(Copy.PickCount(index, total));
         roleChip.SetUpper(Copy.PickRole(offer.role));
-        roleChip.Tone = offer.role == "commander" ? HudKitTone.Caution : HudKitTone.Normal;
+        roleChip.Tone = offer.role == "commander" ? HudKitTone.Caution : HudKitTone.Neutral;
         ShellUi.Show(roleChip, true);
         note.Set("Keep one card. It joins your collection for good.");
 
@@ -248,7 +248,7 @@ public sealed class CardPickOverlay : CardOverlay
             card.Interactive = false;
             if (!has) continue;
             // Big is the ceremony's own size, facing down until it turns.
-            card.Bind(list[i], big: true);
+            card.Bind(list[i], owned: true);
             card.SetSlotted(false);
             // Clears any earlier select or dismiss left from a previous deal on this reused card.
             card.Restore();

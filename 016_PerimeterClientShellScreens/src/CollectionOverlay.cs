@@ -273,7 +273,7 @@ namespace Perimeter.Client.Shell.Screens
                     groups[card.Kind] = row;
                 }
 
-                HudCard hud = NewCard(row, "medium");
+                HudCard hud = NewCard(row, "medium", null);
                 hud.Bind(card, false);
                 HudCard captured = hud;
                 // Evaluated on hover, so the tip reflects the ownership bound after the tile was

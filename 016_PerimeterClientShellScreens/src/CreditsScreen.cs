@@ -18,7 +18,7 @@ namespace Perimeter.Client.Shell.Screens
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Register() =>
-            ShellScreens.Register(ShellSlot.Stage, () => new CreditsScreen(), order: 10);
+            ShellScreens.Register(ShellSlot.Credits, () => new CreditsScreen(), priority: 10);
 
         protected override VisualElement Create()
         {
@@ -51,10 +51,10 @@ namespace Perimeter.Client.Shell.Screens
                 ShellUi.Text(tools, "shell-credit-chip", tool);
             ShellUi.Text(Block(rest, "Thanks", first: false), "shell-credit-prose", "Inspired by Factorio and Supreme Commander.");
 
-            var footer = ShellUi.El(root, "shell-credits-footer", show: true);
+            var footer = ShellUi.El(root, "shell-credits-footer", pickable: true);
             var back = ShellUi.Button(footer, "shell-minor.shell-page-back",
                 () => Flow?.ShowView(MenuView.Home));
-            ShellUi.Text(back, "shell-minor-text", "Back", uppercase: true);
+            ShellUi.Text(back, "shell-minor-text", "Back", upper: true);
             ShellUi.Text(footer, "shell-credits-meta",
                 Copy.CreditsMeta(ClientUpdater.Running.Build, ClientUpdater.Running.Commit));
 

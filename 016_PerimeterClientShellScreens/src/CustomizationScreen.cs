@@ -62,7 +62,7 @@ namespace Perimeter.Client.Shell.Screens
             // Starts on the first unit of the first group, so UnitGroups and its first group must
             // not be empty or construction throws.
             openType = ShellRules.UnitGroups[0][0];
-            Root = ShellUi.El(parent, "custom-screen", show: true);
+            Root = ShellUi.El(parent, "custom-screen", pickable: true);
             Root.name = "customization-screen";
             var sheet = Resources.Load<StyleSheet>("CustomizationScreen");
             // A missing sheet leaves the overlay unstyled rather than failing.
@@ -71,7 +71,7 @@ namespace Perimeter.Client.Shell.Screens
             ShellUi.Fill(Root, "custom-wash");
 
             // Head: the mark and the name, and on the right the Back to lobby control.
-            var head = ShellUi.El(Root, "custom-head", show: true);
+            var head = ShellUi.El(Root, "custom-head", pickable: true);
             ShellUi.Fill(head, "custom-head-fill");
             var title = ShellUi.El(head, "custom-head-title");
             ShellUi.El(title, "custom-head-mark");
@@ -79,14 +79,14 @@ namespace Perimeter.Client.Shell.Screens
             var badge = ShellUi.El(title, "custom-head-badge");
             badgeChip = ShellUi.El(badge, "custom-head-chip");
             badgeName = ShellUi.Text(badge, "custom-head-name");
-            var close2 = ShellUi.El(head, "custom-head-close", show: true);
+            var close2 = ShellUi.El(head, "custom-head-close", pickable: true);
             ShellUi.Text(close2, "custom-esc", "ESC");
             ShellUi.Button(close2, "custom-back", () => this.close?.Invoke(), "Back to lobby");
 
-            var body = ShellUi.El(Root, "custom-body", show: true);
+            var body = ShellUi.El(Root, "custom-body", pickable: true);
 
             // Left: the unit rail, by group.
-            var rail = ShellUi.El(body, "custom-rail", show: true);
+            var rail = ShellUi.El(body, "custom-rail", pickable: true);
             var unitsHead = ShellUi.El(rail, "custom-section-head");
             ShellUi.Text(unitsHead, "custom-section-title", "Units", true);
             unitsCount = ShellUi.Text(unitsHead, "custom-section-count");
@@ -99,7 +99,7 @@ namespace Perimeter.Client.Shell.Screens
             var shown = 0;
             for (var g = 0; g < ShellRules.UnitGroups.Length; g++)
             {
-                var group = ShellUi.El(scroll, g == 0 ? "custom-group.first" : "custom-group", show: true);
+                var group = ShellUi.El(scroll, g == 0 ? "custom-group.first" : "custom-group", pickable: true);
                 ShellUi.Text(group, "custom-group-label", ShellRules.UnitGroupName(g), true);
                 foreach (var type in ShellRules.UnitGroups[g])
                 {
@@ -114,7 +114,7 @@ namespace Perimeter.Client.Shell.Screens
             unitsCount.Set(Copy.CustomFraction(withChoice, shown));
 
             // Middle: the rendered stage under its head.
-            var stageColumn = ShellUi.El(body, "custom-stage-column", show: true);
+            var stageColumn = ShellUi.El(body, "custom-stage-column", pickable: true);
             var stageHead = ShellUi.El(stageColumn, "custom-section-head");
             stageTitle = ShellUi.Text(stageHead, "custom-section-title");
             stageModel = ShellUi.Text(stageHead, "custom-section-count");
@@ -125,9 +125,9 @@ namespace Perimeter.Client.Shell.Screens
             stageImage = ShellUi.El(stage, "custom-stage-image");
 
             // Right: the unit's model panel with its select above the detail panel.
-            var choice = ShellUi.El(body, "custom-choice", show: true);
-            var modelBody = ShellUi.El(Panel(choice, "Model", "custom-model-panel.first"), "custom-panel-body", show: true);
-            var controls = ShellUi.El(modelBody, "custom-picker", show: true);
+            var choice = ShellUi.El(body, "custom-choice", pickable: true);
+            var modelBody = ShellUi.El(Panel(choice, "Model", "custom-model-panel.first"), "custom-panel-body", pickable: true);
+            var controls = ShellUi.El(modelBody, "custom-picker", pickable: true);
             select = ShellUi.Button(controls, "custom-select", ToggleList);
             selectWell = ShellUi.El(select, "custom-well.custom-select-well");
             var selectText = ShellUi.El(select, "custom-select-who");
@@ -141,13 +141,13 @@ namespace Perimeter.Client.Shell.Screens
             note = ShellUi.Text(modelBody, "custom-note", "Models are per player. Everyone sees the hulls you picked, in your colour.");
 
             detail = Panel(choice, null, "custom-detail-panel", out detailHead);
-            var body2 = ShellUi.El(detail, "custom-panel-body", show: true);
+            var body2 = ShellUi.El(detail, "custom-panel-body", pickable: true);
             blurb = ShellUi.Text(body2, "custom-blurb");
             statUnit = Stat(body2, "Unit", false);
             statModels = Stat(body2, "Models", true);
             promise = ShellUi.Text(choice, "custom-promise", "Cosmetic only. Every model has the same stats.");
 
-            var footer = ShellUi.El(choice, "custom-footer", show: true);
+            var footer = ShellUi.El(choice, "custom-footer", pickable: true);
             var saved = ShellUi.El(footer, "custom-saved");
             ShellUi.El(saved, "custom-saved-dot");
             ShellUi.Text(saved, "custom-saved-text", "Saved for every game you join.");
@@ -159,7 +159,7 @@ namespace Perimeter.Client.Shell.Screens
             ShellUi.Show(done.Keycap, false);
             footer.Add(done);
 
-            optionList = ShellUi.El(choice, "custom-options", show: true);
+            optionList = ShellUi.El(choice, "custom-options", pickable: true);
             ShellUi.Show(optionList, false);
             // The options come out of the flow so that they float above the detail panel; the open
             // list keeps its pinned place 8px under the select control.

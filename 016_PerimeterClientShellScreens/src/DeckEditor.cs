@@ -117,7 +117,7 @@ namespace Perimeter.Client.Shell.Screens
         {
             if (!IsOpen) return;
             // The panel only lives on the Loadout screen. Any other screen closes it.
-            if (s.Screen != AppScreen.Loadout) { Close(); return; }
+            if (s.Screen != AppScreen.Lobby) { Close(); return; }
 
             bool isMember = ShellRules.TryMember(s.Members, s.LocalId, out LobbyMember member);
             string newRole = isMember ? CardCatalog.RoleOf(member.Role) : "";

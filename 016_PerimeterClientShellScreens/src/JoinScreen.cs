@@ -52,7 +52,7 @@ namespace Perimeter.Client.Shell.Screens
             ShellUi.El(title, "shell-page-mark.shell-page-mark-warn");
             ShellUi.Text(title, "shell-page-title-text", "Join game", true);
             ShellUi.Text(ShellUi.Button(head, "shell-minor.shell-page-back",
-                () => Flow?.ShowView(MenuView.Root)), "shell-minor-text", "Back", true);
+                () => Flow?.ShowView(MenuView.Home)), "shell-minor-text", "Back", true);
             VisualElement body = ShellUi.El(screen, "join-body");
             VisualElement left = ShellUi.El(body, "join-left", true);
             BuildCodeCard(left);

@@ -55,7 +55,7 @@ namespace Perimeter.Client.Shell.Screens
             rowsBox = ShellUi.El(left, "lobby-rows", true);
             ChatSlot = ShellUi.El(left, "lobby-chat-slot", true);
             sessionFeed = new SessionFeed(sessionView);
-            chat = new ChatView(ChatSlot, ChatVariant.Panel, chatStore, chatClock,
+            chat = new ChatView(ChatSlot, ChatVariant.Lobby, chatStore, chatClock,
                 text => { Flow?.SendChat(text); }, sessionView);
             // Current is set only when a Flow is attached.
             if (Flow != null) Current = this;
@@ -97,7 +97,7 @@ namespace Perimeter.Client.Shell.Screens
             VisualElement code = ShellUi.El(head, "lobby-head-code", true);
             ShellUi.Text(code, "lobby-code-label", "Join code", true);
             this.code = ShellUi.Text(code, "lobby-code");
-            copy = ShellUi.Button(code, "shell-action.lobby-copy", onClick: CopyCode, label: "Copy");
+            copy = ShellUi.Button(code, "shell-action.lobby-copy", onClick: CopyCode, upperText: "Copy");
         }
 
         private void BuildOperatorPanel(VisualElement right)
@@ -116,7 +116,7 @@ namespace Perimeter.Client.Shell.Screens
 
             VisualElement operatorButtons = ShellUi.El(operatorPanel, "lobby-operator-buttons", true);
             ShellUi.Button(operatorButtons, "shell-action.lobby-customize",
-                onClick: () => modals.OpenModels(), label: "Customization");
+                onClick: () => modals.OpenModels(), upperText: "Customization");
             deckEdit = ShellUi.Button(operatorButtons,
                 "shell-action.lobby-customize.lobby-deck",
                 onClick: () => deck.Open());
@@ -191,7 +191,7 @@ namespace Perimeter.Client.Shell.Screens
             launchText = ShellUi.Text(launchStatus, "lobby-launch-text");
 
             ShellUi.Button(launch, "shell-action.lobby-abort",
-                onClick: () => Flow?.LeaveRoom(), label: "Abort");
+                onClick: () => Flow?.LeaveRoom(), upperText: "Abort");
             VisualElement launchActions = ShellUi.El(launch, "lobby-launch-actions", true);
             ready = ShellUi.Button(launchActions, "lobby-ready-button.first",
                 onClick: ToggleReady);
@@ -224,10 +224,10 @@ namespace Perimeter.Client.Shell.Screens
         {
             VisualElement stat = Stat(body, label, tip, false);
             var stepper = new Stepper { Root = ShellUi.El(stat, "lobby-stepper", true) };
-            stepper.Less = ShellUi.Button(stepper.Root, "lobby-step.first", onClick: less, label: "−");
+            stepper.Less = ShellUi.Button(stepper.Root, "lobby-step.first", onClick: less, upperText: "−");
             VisualElement valueBox = ShellUi.El(stepper.Root, "lobby-step-value", true);
             stepper.Value = ShellUi.Text(valueBox, "lobby-stat-value.lobby-stat-text");
-            stepper.More = ShellUi.Button(stepper.Root, "lobby-step", onClick: more, label: "+");
+            stepper.More = ShellUi.Button(stepper.Root, "lobby-step", onClick: more, upperText: "+");
             return stepper;
         }
 
@@ -412,7 +412,7 @@ namespace Perimeter.Client.Shell.Screens
                 LobbyMember m = members[i];
                 bool local = m.Id == s.LocalId;
                 // The Commander role adds the "commander" style to the whole row.
-                bool commander = m.Role == (int)LobbyRole.Commander;
+                bool commander = m.Role == GameSession.RoleCommander;
                 ShellUi.SetClass(row.Root, "commander", commander);
                 ShellUi.SetClass(row.Root, "first", i == 0);
                 ShellUi.SetSwatch(row.Mark, World.OwnerColor(m.ColorIndex));
@@ -422,7 +422,7 @@ namespace Perimeter.Client.Shell.Screens
                 row.Name.SetUpper(m.Name ?? "");
                 row.Sub.Set((m.Id == s.HostId ? "host" : "joined") + (local ? " · you" : ""));
                 BindPill(row.Commander, local, commander);
-                BindPill(row.Builder, local, m.Role == (int)LobbyRole.Builder);
+                BindPill(row.Builder, local, m.Role == GameSession.RoleBuilder);
                 row.Ready.SetUpper(m.Ready ? "Ready" : "Not ready");
                 ShellUi.SetClass(row.Ready, "on", m.Ready);
                 BindCards(row, m);
@@ -482,9 +482,9 @@ namespace Perimeter.Client.Shell.Screens
 
             VisualElement roles = ShellUi.El(row.Root, "lobby-row-roles", true);
             row.Commander = ShellUi.Button(roles, "lobby-role-pill.commander.first",
-                onClick: () => Flow?.SetRole((int)LobbyRole.Commander), label: "Commander");
+                onClick: () => Flow?.SetRole(GameSession.RoleCommander), upperText: "Commander");
             row.Builder = ShellUi.Button(roles, "lobby-role-pill",
-                onClick: () => Flow?.SetRole((int)LobbyRole.Builder), label: "Builder");
+                onClick: () => Flow?.SetRole(GameSession.RoleBuilder), upperText: "Builder");
 
             row.Ready = ShellUi.Text(row.Root, "lobby-ready");
             return row;

@@ -21,9 +21,9 @@ namespace Perimeter.Client.Shell.Screens
             // menu screens register at one level.
             const int Priority = 10;
             ShellScreens.Register(ShellSlot.Loading, () => new LoadingScreen(), Priority);
-            ShellScreens.Register(ShellSlot.Resume, () => new ResumeScreen(), Priority);
+            ShellScreens.Register(ShellSlot.ResumePrompt, () => new ResumeScreen(), Priority);
             ShellScreens.Register(ShellSlot.Reconnecting, () => new ReconnectingScreen(), Priority);
-            ShellScreens.Register(ShellSlot.Leave, () => new LeaveScreen(), Priority);
+            ShellScreens.Register(ShellSlot.LeaveConfirm, () => new LeaveScreen(), Priority);
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace Perimeter.Client.Shell.Screens
             dialog.AddStatus().Set("A game in progress was found. Do you want to reconnect?");
             reconnect = dialog.AddButton(SessionButtonKind.Primary, () => Flow?.AnswerResume(true));
             reconnect.Set("Reconnect", "");
-            leave = dialog.AddButton(SessionButtonKind.Secondary, () => Flow?.AnswerResume(false));
+            leave = dialog.AddButton(SessionButtonKind.Normal, () => Flow?.AnswerResume(false));
             leave.Set("Leave game", "base goes to a teammate");
             leave.SideIsNote = true;
             return root;
@@ -246,7 +246,7 @@ namespace Perimeter.Client.Shell.Screens
             var dialog = new SessionDialog(root, "shell-session-dialog", () => Flow?.ConfirmQuit(false));
             dialog.SetTitle("Leave the game?");
             dialog.AddStatus().Set("Your base stays until a teammate drops you. You can reconnect from the menu.");
-            stay = dialog.AddButton(SessionButtonKind.Cancel, () => Flow?.ConfirmQuit(false));
+            stay = dialog.AddButton(SessionButtonKind.Normal, () => Flow?.ConfirmQuit(false));
             stay.Set("Stay", "");
             dialog.AddButton(SessionButtonKind.Danger, () => Flow?.ConfirmQuit(true))
                 .Set("Leave", "");

@@ -367,7 +367,7 @@ namespace Perimeter.Client.Shell.Screens
             // earlier note.
             noteText = plan.Kind switch
             {
-                KeyPlanKind.Unbind => Copy.SettingsKeyTaken(KeyBindings.LabelOfPath(plan.Path), Copy.KeyActionName(plan.OtherId)),
+                KeyPlanKind.Refused => Copy.SettingsKeyTaken(KeyBindings.LabelOfPath(plan.Path), Copy.KeyActionName(plan.OtherId)),
                 KeyPlanKind.Swap => Copy.SettingsKeySwapped(Copy.KeyActionName(plan.Other.Id), KeyBindings.LabelOfPath(plan.OldPath)),
                 _ => null
             };
@@ -612,7 +612,7 @@ namespace Perimeter.Client.Shell.Screens
         {
             if (draft == null) return;
             change(draft);
-            if (Flow != null) { VideoSettings.Apply(draft.Clone(), initial: false); Rebind(); }
+            if (Flow != null) { VideoSettings.Apply(draft.Clone(), atBoot: false); Rebind(); }
             else if (lastState != null) Bind(lastState, lastData);
         }
 
@@ -671,7 +671,7 @@ namespace Perimeter.Client.Shell.Screens
         {
             StopListening();
             // The rollback runs only while a draft is open and a flow holds the saved settings.
-            if (draft != null && Flow != null) VideoSettings.Apply(Flow.Prefs, initial: false);
+            if (draft != null && Flow != null) VideoSettings.Apply(Flow.Prefs, atBoot: false);
             draft = null;
             // This clears Open only if it still points here, leaving another instance's
             // registration alone.

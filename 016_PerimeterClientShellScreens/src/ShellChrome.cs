@@ -24,7 +24,7 @@ namespace Perimeter.Client.Shell.Screens
         private static void Register()
         {
             ShellScreens.Register(ShellSlot.Home, () => new HomeScreen(), ScreensPriority);
-            ShellScreens.Register(ShellSlot.SectorPicker, () => new JoinScreen(), ScreensPriority);
+            ShellScreens.Register(ShellSlot.Join, () => new JoinScreen(), ScreensPriority);
             ShellScreens.Register(ShellSlot.Lobby, () => new LobbyScreen(), ScreensPriority);
             ShellScreens.Register(ShellSlot.Settings, () => new SettingsScreen(), ScreensPriority);
 
@@ -123,7 +123,7 @@ namespace Perimeter.Client.Shell.Screens
 
             var s = flow.State;
             if (KeyBindings.WasPressed("Ui/Settings")
-                && s.Screen == AppScreen.Menu && s.View == MenuView.Welcome && !s.SettingsOpen
+                && s.Screen == AppScreen.Menu && s.View == MenuView.Home && !s.SettingsOpen
                 && !s.ResumePrompt && CardOverlay.Active == null)
             {
                 flow.OpenSettings();
@@ -132,7 +132,7 @@ namespace Perimeter.Client.Shell.Screens
             // Enter hosts a game only on the welcome view, with nothing focused and nothing busy,
             // so Enter in a field or on a button is left alone.
             if ((keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame)
-                && s.Screen == AppScreen.Menu && s.View == MenuView.Welcome && !s.SettingsOpen
+                && s.Screen == AppScreen.Menu && s.View == MenuView.Home && !s.SettingsOpen
                 && !s.ResumePrompt && !s.Busy && HomeScreen.Current != null
                 && HomeScreen.Current.NothingFocused && CardOverlay.Active == null)
             {

@@ -225,12 +225,12 @@ namespace Perimeter.Client.Shell.Screens
         /// <summary>Unit types by loadout group (hero/builders/combat).</summary>
         public static readonly int[][] UnitGroups =
         {
-            new[] { (int)UnitType.Harvester },
-            new[] { (int)UnitType.Engineer, (int)UnitType.Beacon, (int)UnitType.Mech },
+            new[] { (int)UnitType.Commander },
+            new[] { (int)UnitType.EngineerT1, (int)UnitType.EngineerT2, (int)UnitType.EngineerT3 },
             new[]
             {
-                (int)UnitType.Tank, (int)UnitType.Artillery, (int)UnitType.Factory, (int)UnitType.LaserTower,
-                (int)UnitType.AutoCannon, (int)UnitType.ArmorPlate, (int)UnitType.Runner, (int)UnitType.Hangar,
+                (int)UnitType.Picket, (int)UnitType.Dragoon, (int)UnitType.Ranger, (int)UnitType.Warden,
+                (int)UnitType.Skyguard, (int)UnitType.Lancer, (int)UnitType.Aegis, (int)UnitType.Bastion,
             },
         };
 

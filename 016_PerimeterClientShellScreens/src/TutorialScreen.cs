@@ -62,7 +62,7 @@ public sealed class TutorialScreen : ShellScreen
         error = ShellUi.Text(body, "shell-error.shell-tutorial-error");
 
         var footer = ShellUi.El(root, "shell-tutorial-footer", true);
-        back = ShellUi.Button(footer, "shell-minor.shell-page-back", () => Flow?.ShowView(MenuView.Pilots));
+        back = ShellUi.Button(footer, "shell-minor.shell-page-back", () => Flow?.ShowView(MenuView.Home));
         ShellUi.Text(back, "shell-minor-text", "Back", true);
 
         LoadingVisuals.Page(root);

@@ -110,7 +110,7 @@ namespace Perimeter.Client.Shell.PlayScript
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Boot()
         {
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             string file = Arg(args, "-playScript");
             if (file == null)
             {
@@ -796,7 +796,7 @@ namespace Perimeter.Client.Shell.PlayScript
             for (int step = 0; step < 8; step++)
             {
                 Vector2Int picked = default;
-                if (!GroundPicker.PickCell(rig, screen, ref picked))
+                if (!GroundPicker.PickCell(rig, screen, out picked))
                 {
                     break;
                 }
@@ -818,7 +818,7 @@ namespace Perimeter.Client.Shell.PlayScript
                 {
                     float angle = spoke * Mathf.PI / 8f;
                     Vector2 at = screen + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * radius;
-                    if (GroundPicker.PickCell(rig, at, ref spiralPicked) && spiralPicked == cell)
+                    if (GroundPicker.PickCell(rig, at, out spiralPicked) && spiralPicked == cell)
                     {
                         screen = at;
                         return true;

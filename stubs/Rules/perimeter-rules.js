@@ -131,7 +131,7 @@ var PerimeterRules = (function () {
       for (var p = 0; p < size; p++) { var f = p / cell, t = f - Math.floor(f); ix.push(Math.floor(f)); tx.push(t * t * (3 - 2 * t)); }
       return { m: m, lat: lat, ix: ix, tx: tx, row: [] };
     });
-    var near = 72 * 72, far = 112 * 112, o0 = octaves[0], o1 = octaves[1];
+    var inner2 = 72 * 72, outer2 = 112 * 112, o0 = octaves[0], o1 = octaves[1];
     for (y = 0; y < size; y++) {
       octaves.forEach(function (o) {
         var r0 = o.ix[y] * o.m, ty = o.tx[y];
@@ -143,8 +143,8 @@ var PerimeterRules = (function () {
         var val = a0[p0] + (a0[p0 + 1] - a0[p0]) * o0.tx[x] + a1[p1] + (a1[p1 + 1] - a1[p1]) * o1.tx[x];
         var dx = x - hq.x, d2 = dx * dx + dy * dy, ridge = val - 0.68;
         k = y * size + x;
-        if (ridge > 0 && d2 > near) {
-          ridge *= d2 >= far ? 1 : (d2 - near) / (far - near);
+        if (ridge > 0 && d2 > inner2) {
+          ridge *= d2 >= outer2 ? 1 : (d2 - inner2) / (outer2 - inner2);
           val += ridge * 7.5;
           if (ridge > 0.025) classification[k] = ridge > 0.07 ? 2 : 1;
         }
@@ -220,12 +220,12 @@ var PerimeterRules = (function () {
         used[ny * size + nx] = 1; placed++;
       }
     }
-    var extra = Math.max(0, Math.ceil(players / 2) - 1), i2;
-    for (i2 = 0; i2 < 4; i2++) cluster('ore', between(rand, 3, 4), 2, false, spot(16, 64));
-    for (i2 = 0; i2 < 2; i2++) cluster('crystal', between(rand, 10, 12), 3, false, spot(16, 64));
-    for (i2 = 0; i2 < extra; i2++) { cluster('ore', 4, 2, false, spot(64, 112)); cluster('crystal', 10, 3, false, spot(64, 112)); }
+    var extra = Math.max(0, Math.ceil(players / 2) - 1), i;
+    for (i = 0; i < 4; i++) cluster('ore', between(rand, 3, 4), 2, false, spot(16, 64));
+    for (i = 0; i < 2; i++) cluster('crystal', between(rand, 10, 12), 3, false, spot(16, 64));
+    for (i = 0; i < extra; i++) { cluster('ore', 4, 2, false, spot(64, 112)); cluster('crystal', 10, 3, false, spot(64, 112)); }
     var titaniumFields = [];
-    DIR.forEach(function (arm, a) {
+    DIR.forEach(function (arm) {
       for (var c = 0; c < 2 + extra; c++) cluster(c % 2 ? 'crystal' : 'ore', c % 2 ? 10 : 4, c % 2 ? 3 : 2, false, spot(124, 160, arm, 85));
       for (var r = between(rand, 1, 2); r > 0; r--) cluster(r % 2 ? 'ore' : 'crystal', 6, 3, true, spot(170, 230, arm, 60));
       var f = spot(90, 120, arm, 40), field = { cells: [] };
@@ -236,12 +236,12 @@ var PerimeterRules = (function () {
       }
       if (field.cells.length) titaniumFields.push(field);
     });
-    for (i2 = 0; i2 < 2; i2++) {
+    for (i = 0; i < 2; i++) {
       var coal = spot(20, 40);
       if (coal && freeRect(coal.x, coal.y, 2, 2)) { coalSpots.push(coal); reserve(coal.x, coal.y, 2, 2); }
     }
     var meteorCandidates = [];
-    for (i2 = 0; i2 < 12; i2++) { var m = spot(40, 200); if (m) { meteorCandidates.push(m); used[m.y * size + m.x] = 1; } }
+    for (i = 0; i < 12; i++) { var m = spot(40, 200); if (m) { meteorCandidates.push(m); used[m.y * size + m.x] = 1; } }
 
     // Ponds keep clear of the HQ, the edges, the reserved features and each other.
     var ponds = [];

@@ -80,9 +80,9 @@ namespace Perimeter.Client.Effects.Destruction
                     // or an enemy.
                     if (e.Kind == EntityKind.Corpse || TypeTables.IsCorpseType(e.Type))
                         Foundry.AddCorpse(e.Id, e.Type, e.X, e.Y);
-                    else if (e.Kind == EntityKind.Walker || TypeInfo.IsEnemy(e.Type))
+                    else if (e.Kind == EntityKind.Enemy || TypeInfo.IsEnemy(e.Type))
                         Foundry.TrackSpawn(e.Id);
-                    else if (e.Kind == EntityKind.Building) Warm(e.Type);
+                    else if (e.Kind == EntityKind.Structure) Warm(e.Type);
                 }
                 var removed = WorldEvents.EntityRemoved;
                 for (int i = 0; i < removed.Count; i++)
@@ -90,7 +90,7 @@ namespace Perimeter.Client.Effects.Destruction
                     ref readonly var e = ref removed[i];
                     if (e.Kind == EntityKind.Corpse || TypeTables.IsCorpseType(e.Type))
                         Foundry.RemoveCorpse(e.Id);
-                    else if (e.Kind == EntityKind.Walker || TypeInfo.IsEnemy(e.Type))
+                    else if (e.Kind == EntityKind.Enemy || TypeInfo.IsEnemy(e.Type))
                         Foundry.Forget(e.Id);
                 }
 
@@ -506,7 +506,7 @@ namespace Perimeter.Client.Effects.Destruction
             for (int i = 0; i < entities.Count; i++)
             {
                 ref readonly var e = ref entities[i];
-                if (e.Kind != EntityKind.Walker || !byType.ContainsKey(e.Type)) continue;
+                if (e.Kind != EntityKind.Enemy || !byType.ContainsKey(e.Type)) continue;
                 // Velocity is measured over the dt since the previous Track call. The first
                 // sighting records zero.
                 if (motion.TryGetValue(e.Id, out var last))

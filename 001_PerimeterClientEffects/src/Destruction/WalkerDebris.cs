@@ -58,7 +58,7 @@ namespace Perimeter.Client.Effects.Destruction {
 			foreach (var row in parsed.walkers ?? Array.Empty<WalkerRow>()) {
 				// Rows with no legs or no model are skipped; a later row with the same type
 				// replaces an earlier one.
-				if (row.legCount == 0 || row.legs == null || !ModelLibrary.TryGet("Walker-" + row.name, ref model)) continue;
+				if (row.legCount == 0 || row.legs == null || !ModelLibrary.TryGet("Walker-" + row.name, out model)) continue;
 				byType[row.type] = new TypePools {
 					Spec = row,
 					Body = MakePool(model, "body", PoolBody),
@@ -76,7 +76,7 @@ namespace Perimeter.Client.Effects.Destruction {
 			// A part name the model lacks yields no pool.
 			if (node != "body" && part < 0) return null;
 			foreach (var p in model.pools) {
-				if (p.part != part || !p.visibleAtRest || p.kind != PoolKind.Static || p.mesh == null) continue;
+				if (p.part != part || !p.visibleAtRest || p.kind != PoolKind.Opaque || p.mesh == null) continue;
 				var mesh = Resting(p.mesh, p.submesh);
 				draws.Add(PoolRegistry.Add(new DrawPool("Debris " + model.key + " " + node, mesh, 0, StructureAssets.Kit, false, true, true)));
 				// Body pieces use the model rest matrix and limbs their part-local one; Update

@@ -51,8 +51,8 @@ namespace Perimeter.Client.Hud.Panels
         /// Maps an extractor to its output item.
         public static int ExtractorOutputItem(int type)
         {
-            if (type == (int)StructureType.Extractor) return (int)ItemType.Bullion;
-            if (type == (int)StructureType.AdvancedExtractor) return (int)ItemType.Crystal;
+            if (type == (int)StructureType.Mine) return (int)ItemType.IronOre;
+            if (type == (int)StructureType.CrystalExtractor) return (int)ItemType.CrystaliteOre;
             // -1 marks a non-extractor, and callers test for < 0.
             return -1;
         }
@@ -103,7 +103,7 @@ namespace Perimeter.Client.Hud.Panels
                 if (item < 0) return 0d;
                 // Crystal runs at half base. Example at 50% power, overclock 1, level multiplier
                 // m, rich node: 0.5 × 0.5 × m × 2 = 0.5m per second.
-                return (item == (int)ItemType.Crystal ? 0.5d : 1d) * overclock * LevelSpeed(s.MachineLevel)
+                return (item == (int)ItemType.CrystaliteOre ? 0.5d : 1d) * overclock * LevelSpeed(s.MachineLevel)
                     * (s.NodeRich ? 2d : 1d);
             }
             // Zero or negative craft times are rejected here to avoid dividing by zero.
@@ -119,25 +119,25 @@ namespace Perimeter.Client.Hud.Panels
             return s.ReserveCapacity > 0d ? s.ReserveCapacity : NodeCapacityFor(item, s.NodeRich);
         }
 
-        public static bool WorksField(int type) => type == (int)StructureType.AdvancedExtractor;
+        public static bool WorksField(int type) => type == (int)StructureType.CrystalExtractor;
 
         public static double NodeCapacityFor(int item, bool rich) =>
-            (item == (int)ItemType.Crystal ? 200d : 3000d) * (rich ? 2d : 1d);
+            (item == (int)ItemType.CrystaliteOre ? 200d : 3000d) * (rich ? 2d : 1d);
 
         /// The effective slot size the depot's capacity divides by — every depot but the
         /// earthworks pile follows the team's expanded-depots upgrade.
         public static int SlotSizeFor(int type, string teamUnlocks) =>
-            type != (int)StructureType.EarthworksDepot && InspectorView.HasUnlock(teamUnlocks, "expanded-depots")
+            type != (int)StructureType.HQ && InspectorView.HasUnlock(teamUnlocks, "expanded-depots")
                 ? 30 : (int)TypeTables.DepotSlotSize(type);
 
         /// A depot's capacity — the earthworks pile is a flat 2000 units.
         public static int DepotCapacityFor(int type, string teamUnlocks)
         {
-            if (type == (int)StructureType.EarthworksDepot) return 2000;
+            if (type == (int)StructureType.HQ) return 2000;
             if (!TypeTables.IsDepotType(type)) return 0;
             // Divides by 20 first, giving 10 slots (or 20 for the naval yard), then multiplies by
             // slot size. At size 30 that is 300 or 600 units.
-            return (type == (int)StructureType.NavalYard ? 400 : 200) / 20 * SlotSizeFor(type, teamUnlocks);
+            return (type == (int)StructureType.MediumDepot ? 400 : 200) / 20 * SlotSizeFor(type, teamUnlocks);
         }
 
         public static int DepotSlotsFor(int type, string teamUnlocks)
@@ -228,7 +228,7 @@ namespace Perimeter.Client.Hud.Panels
             var max = 3;
             var level = s.MachineLevel;
             var ascending = s.UpgradeEndTick > 0d;
-            var shield = type == (int)StructureType.ShieldGenerator;
+            var shield = type == (int)StructureType.ShieldGeneratorT2;
             EnsureStats(max);
             into.HeadA = shield ? "Pool" : "Rate";
             into.HeadB = shield ? "Dome" : "";
@@ -241,8 +241,8 @@ namespace Perimeter.Client.Hud.Panels
                 var bought = k <= level;
                 // Idle at level 2, the rungs read Bought, Owned, Next. Upgrading at level 2, they
                 // read Bought, Active, Locked, and no rung is Next while an upgrade runs.
-                var state = ascending && k == level ? RetrofitRungState.Active
-                    : bought ? (k == level ? RetrofitRungState.Owned : RetrofitRungState.Bought)
+                var state = ascending && k == level ? RetrofitRungState.Installing
+                    : bought ? (k == level ? RetrofitRungState.Current : RetrofitRungState.Done)
                     : (k == level + 1 && !ascending ? RetrofitRungState.Next : RetrofitRungState.Locked);
                 var rung = new RetrofitRung
                 {
@@ -269,7 +269,7 @@ namespace Perimeter.Client.Hud.Panels
             var speed = new string[max + 1];
             var pool = new string[max + 1];
             var dome = new string[max + 1];
-            var shield = (int)StructureType.ShieldGenerator;
+            var shield = (int)StructureType.ShieldGeneratorT2;
             for (var k = 1; k <= max; k++)
             {
                 speed[k] = Copy.RetrofitSpeedStat(LevelSpeed(k));
@@ -292,17 +292,17 @@ namespace Perimeter.Client.Hud.Panels
             // lines.
             if (!TypeTables.IsRetrofittableType(type) || fromLevel < 1 || fromLevel >= 3) return 0;
             // The shield generator's invoice is the same at both levels.
-            if (type == (int)StructureType.ShieldGenerator)
+            if (type == (int)StructureType.ShieldGeneratorT2)
             {
-                item0 = (int)ItemType.Steel; count0 = 45; item1 = (int)ItemType.Metamaterial; count1 = 15;
+                item0 = (int)ItemType.IronBar; count0 = 45; item1 = (int)ItemType.AlloyBar; count1 = 15;
             }
             else if (fromLevel == 1)
             {
-                item0 = (int)ItemType.Steel; count0 = 15; item1 = (int)ItemType.SyntheticComposite; count1 = 5;
+                item0 = (int)ItemType.IronBar; count0 = 15; item1 = (int)ItemType.CrystaliteCharge; count1 = 5;
             }
             else
             {
-                item0 = (int)ItemType.Metamaterial; count0 = 10; item1 = (int)ItemType.SuperAlloy; count1 = 5;
+                item0 = (int)ItemType.AlloyBar; count0 = 10; item1 = (int)ItemType.ControlModule; count1 = 5;
             }
             return 2;
         }
@@ -310,7 +310,7 @@ namespace Perimeter.Client.Hud.Panels
         public static double ShieldMaxPool(int type, int level)
         {
             // The diversion shield has a flat pool that ignores level.
-            if (type == (int)StructureType.EarthworksDiversionShield) return 10000d;
+            if (type == (int)StructureType.ShieldGeneratorT3) return 10000d;
             var mult = SimTables.SHIELD_GENERATOR_LEVEL_MULTIPLIER.items;
             var m = level >= 0 && level < mult.Length ? mult[level] : 1d;
             return 1500d * m;
@@ -318,7 +318,7 @@ namespace Perimeter.Client.Hud.Panels
 
         public static double ShieldRadius(int type, int level)
         {
-            if (type == (int)StructureType.EarthworksDiversionShield) return 11d;
+            if (type == (int)StructureType.ShieldGeneratorT3) return 11d;
             var bonus = SimTables.SHIELD_GENERATOR_LEVEL_RADIUS_BONUS_TILES.items;
             var b = level >= 0 && level < bonus.Length ? bonus[level] : 0d;
             // Base 7 tiles plus the level bonus. A level outside the table adds 0.

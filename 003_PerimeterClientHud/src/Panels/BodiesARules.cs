@@ -12,9 +12,9 @@ namespace Perimeter.Client.Hud.Panels
         {
             switch ((StructureType)type)
             {
-                case StructureType.BasicFactory: return 10;
-                case StructureType.AdvancedFactory: return 20;
-                case StructureType.AssemblyPlant: return 40;
+                case StructureType.FactoryT1: return 10;
+                case StructureType.FactoryT2: return 20;
+                case StructureType.FactoryT3: return 40;
                 // Power 0 marks a non-factory, and callers fall back to unscaled times.
                 default: return 0;
             }

@@ -25,10 +25,10 @@ namespace Perimeter.Client.Hud.Panels
             {
                 // Every tower here has a one-cell magazine except the rocket tower, which holds
                 // 10. Types without a magazine return false with both outs zeroed.
-                case StructureType.MachineGunTower: item = ItemGunAmmo;         capacity = 1;  return true;
-                case StructureType.PlasmaTower:     item = ItemBeamPods;        capacity = 1;  return true;
-                case StructureType.PlasmaBattery:   item = ItemBeamPods;        capacity = 1;  return true;
-                case StructureType.RocketTower:     item = ItemRocketMunitions; capacity = 10; return true;
+                case StructureType.GunTurret: item = ItemGunAmmo;         capacity = 1;  return true;
+                case StructureType.BeamTurret:     item = ItemBeamPods;        capacity = 1;  return true;
+                case StructureType.HeavyLaserTurret:   item = ItemBeamPods;        capacity = 1;  return true;
+                case StructureType.Mortar:     item = ItemRocketMunitions; capacity = 10; return true;
                 default: item = 0; capacity = 0; return false;
             }
         }
@@ -50,22 +50,22 @@ namespace Perimeter.Client.Hud.Panels
         {
             switch ((StructureType)type)
             {
-                case StructureType.MachineGunTower: return 80;
-                case StructureType.PlasmaTower: return 30;
-                case StructureType.PlasmaBattery: return 90;
-                case StructureType.ParticleCannon: return 20;
-                case StructureType.IonPulsarCannon: return 70;
-                case StructureType.AcceleratorCannon: return 144;
-                case StructureType.RocketTower: return 20;
+                case StructureType.GunTurret: return 80;
+                case StructureType.BeamTurret: return 30;
+                case StructureType.HeavyLaserTurret: return 90;
+                case StructureType.PlasmaT1: return 20;
+                case StructureType.PlasmaT2: return 70;
+                case StructureType.PlasmaT3: return 144;
+                case StructureType.Mortar: return 20;
                 // 130 / 4.0 = 32.5 per second.
-                case StructureType.HeavyArtillery: return 130 / 4.0;
-                case StructureType.LightAAGun: return 25;
+                case StructureType.SuperMortar: return 130 / 4.0;
+                case StructureType.LightTurret: return 25;
                 // This equals 320 / 7.
-                case StructureType.HeavyAAGun: return 45.71428571428571;
-                case StructureType.MissileSilo: return 120 / 5.0;
+                case StructureType.AutocannonBattery: return 45.71428571428571;
+                case StructureType.MissileTower: return 120 / 5.0;
                 // Sharing RailgunBoltsPerS with TowerBurn keeps damage and ammo use in step: 250 ×
                 // 2/9 ≈ 55.6 per second.
-                case StructureType.RailgunArray: return 250 * RailgunBoltsPerS();
+                case StructureType.Railgun: return 250 * RailgunBoltsPerS();
                 default: return 0;
             }
         }
@@ -81,12 +81,12 @@ namespace Perimeter.Client.Hud.Panels
             switch ((StructureType)type)
             {
                 // 4/15 ≈ 0.267 rounds per second. Heavy artillery's 3/8 works out to 0.375.
-                case StructureType.MachineGunTower: perS = (4.0 / 15.0); break;
-                case StructureType.RocketTower: perS = (1.0 / 3.0); break;
-                case StructureType.HeavyArtillery: perS = (3.0 / 8.0); break;
-                case StructureType.PlasmaTower: perS = (1.0 / 10.0); break;
-                case StructureType.PlasmaBattery: perS = (1.0 / 10.0); break;
-                case StructureType.RailgunArray: perS = RailgunBoltsPerS(); break;
+                case StructureType.GunTurret: perS = (4.0 / 15.0); break;
+                case StructureType.Mortar: perS = (1.0 / 3.0); break;
+                case StructureType.SuperMortar: perS = (3.0 / 8.0); break;
+                case StructureType.BeamTurret: perS = (1.0 / 10.0); break;
+                case StructureType.HeavyLaserTurret: perS = (1.0 / 10.0); break;
+                case StructureType.Railgun: perS = RailgunBoltsPerS(); break;
                 default: perS = 0; item = 0; return false;
             }
             // A type that has a rate here but no ammo item in the turret table still reports
@@ -103,8 +103,8 @@ namespace Perimeter.Client.Hud.Panels
         /// <summary>The launcher profile for a type; false for a non-launcher.</summary>
         public static bool TryLauncher(int type, out BodiesBLauncherProfile profile)
         {
-            if (type == (int)StructureType.StrategicLauncher) { profile = Strategic; return true; }
-            if (type == (int)StructureType.NuclearLauncher) { profile = Nuclear; return true; }
+            if (type == (int)StructureType.StrategicMissileLauncher) { profile = Strategic; return true; }
+            if (type == (int)StructureType.NuclearMissileLauncher) { profile = Nuclear; return true; }
             profile = default;
             return false;
         }
@@ -162,14 +162,14 @@ namespace Perimeter.Client.Hud.Panels
         public static int ShieldCellCapacity(int type)
         {
             // Every type other than the aegis gets 6, including types that are not shields.
-            return type == (int)StructureType.AegisShield ? 10 : 6;
+            return type == (int)StructureType.ShieldGeneratorT3 ? 10 : 6;
         }
 
         public static bool IsShieldType(int type)
         {
-            return type == (int)StructureType.ShieldPylon
-                || type == (int)StructureType.ShieldGenerator
-                || type == (int)StructureType.AegisShield;
+            return type == (int)UnitType.Aegis
+                || type == (int)StructureType.ShieldGeneratorT2
+                || type == (int)StructureType.ShieldGeneratorT3;
         }
 
         // --- fitting and nodes ----------------------------------------------

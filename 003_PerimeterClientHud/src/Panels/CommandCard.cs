@@ -185,7 +185,7 @@ namespace Perimeter.Client.Hud.Panels
                 ref HotkeyEvent e = ref hotkeys[i];
                 // The uint cast rejects negative slots and slots past the last command in one
                 // test.
-                if (e.Consumed || e.Id != HotkeyId.GridCommand || (uint)e.Slot >= CommandGridLayout.CommandCount) continue;
+                if (e.Consumed || e.Id != HotkeyId.Command || (uint)e.Slot >= CommandGridLayout.CommandCount) continue;
                 GridCommand command = (GridCommand)e.Slot;
                 // When the grid refuses the key, the event stays unconsumed.
                 if (!Grid.TryKey(command)) continue;
@@ -210,10 +210,10 @@ namespace Perimeter.Client.Hud.Panels
                     controller?.UnitCommandPressed(UnitCommand.Stop);
                     break;
                 case GridCommand.HoldPosition:
-                    controller?.UnitCommandPressed(UnitCommand.Hold);
+                    controller?.UnitCommandPressed(UnitCommand.HoldPosition);
                     break;
                 case GridCommand.AttackMove:
-                    controller?.UnitCommandPressed(UnitCommand.Attack);
+                    controller?.UnitCommandPressed(UnitCommand.AttackMove);
                     break;
                 case GridCommand.Repair:
                     controller?.UnitCommandPressed(UnitCommand.Repair);
@@ -367,6 +367,14 @@ namespace Perimeter.Client.Hud.Panels
         /// Overcharge must run after Modules.
         /// </summary>
         private static readonly CommanderLoadout Loadout = new CommanderLoadout();
+
+        /// <summary>Marks a command's cell shown and hands it back for its state.</summary>
+        private static ref GridCell Show(GridCell[] cells, GridCommand command)
+        {
+            ref GridCell cell = ref cells[(int)command];
+            cell.Shown = true;
+            return ref cell;
+        }
 
         /// <summary>Fills <paramref name="cells"/> for the selection.</summary>
         public static void Fill(GridSelection s, GridCell[] cells)

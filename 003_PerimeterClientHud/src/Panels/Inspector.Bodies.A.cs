@@ -126,7 +126,7 @@ namespace Perimeter.Client.Hud.Panels
             // Amount is a percentage here, and the column takes a fraction: 45 becomes 0.45.
             column.SetFill(s.Amount / 100.0);
             // A planned site that has not started shows 0% instead of its progress text.
-            bool planned = s.State == (byte)EntityState.Planned;
+            bool planned = s.State == (byte)StructureState.Ghost;
             if (planned != lastPlanned || !s.Amount.Equals(lastAmount) || !s.BuildRatePerS.Equals(lastRate))
             {
                 lastPlanned = planned;

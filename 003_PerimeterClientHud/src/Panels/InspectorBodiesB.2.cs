@@ -97,7 +97,7 @@ namespace Perimeter.Client.Hud.Panels
             // A pool of 0.4 rounds to 0 and counts as empty, which dims the bar and the radius.
             double pool = Math.Round(s.ShieldPool, MidpointRounding.AwayFromZero);
             bool empty = pool <= 0;
-            column.SetLook(BarLook.Run, empty ? BarHalt.NoPower : BarHalt.None);
+            column.SetLook(BarLook.Run, empty ? BarHalt.Stop : BarHalt.None);
             // A zero max gives a fill of 0 instead of dividing by zero. For example, pool 30 of
             // max 120 fills 0.25.
             column.SetFill(maxPool > 0 ? pool / maxPool : 0);

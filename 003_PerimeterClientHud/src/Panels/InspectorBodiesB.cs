@@ -47,7 +47,7 @@ namespace Perimeter.Client.Hud.Panels
         {
             // The first five bodies match through predicates. Launcher and Shield also exclude
             // unbuilt selections; Tower, Wreck and AcuFitting do not.
-            InspectorBodies.Register(AcuFitting, 0, view => view.Kind == SelectionKind.Entity && view.IsUnit && view.State == (int)SimState.AcuFitting,
+            InspectorBodies.Register(AcuFitting, 0, view => view.Kind == SelectionKind.Entity && view.IsUnit && view.State == (int)StructureState.Refit,
                 () => new AcuFittingBody());
             InspectorBodies.Register(Tower, 200, view => view.Kind == SelectionKind.Entity && view.Shape == InspectorShape.Tower,
                 () => new TowerBody());
@@ -60,9 +60,9 @@ namespace Perimeter.Client.Hud.Panels
             InspectorBodies.Register(Wreck, 200, view => view.Kind == SelectionKind.Entity && view.IsCorpse,
                 () => new WreckBody());
             // These bodies match on selection kind and structure type instead of a predicate.
-            InspectorBodies.Register(AntiMissile, SelectionKind.Entity, (int)StructureType.AntiMissile,
+            InspectorBodies.Register(AntiMissile, SelectionKind.Entity, (int)StructureType.AntiMissileBattery,
                 () => new AntiMissileBody());
-            InspectorBodies.Register(UndergroundMouth, SelectionKind.Entity, (int)StructureType.MagmaTap,
+            InspectorBodies.Register(UndergroundMouth, SelectionKind.Entity, (int)StructureType.BeltDive,
                 () => new UndergroundMouthBody());
             InspectorBodies.Register(ResourceNode, SelectionKind.Node, -1, () => new ResourceNodeBody());
             InspectorBodies.Register(IsotopePool, SelectionKind.Field, -1, () => new IsotopePoolBody());

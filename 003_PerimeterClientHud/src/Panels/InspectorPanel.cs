@@ -109,7 +109,7 @@ namespace Perimeter.Client.Hud.Panels
 
             // A true result means the unit bar's contents changed, so the card and zone visibility
             // are rebound. Otherwise the card only refreshes in place.
-            if (UnitBar.Bind(Units, selectionConflict: false))
+            if (UnitBar.Bind(Units, force: false))
             {
                 Card.Bind(Units, store.Selection.Value, store.Local.Value);
                 Frame.UpdateZones();
@@ -197,9 +197,9 @@ namespace Perimeter.Client.Hud.Panels
             Frame.SetAlert(view.Kind == SelectionKind.Entity ? InspectorRules.AlertFor(selection) : null, bad: false);
             Settings.Bind(view);
             Body?.Bind(view);
-            // The bar is bound here with selectionConflict true. The per-frame pass in Tick binds
+            // The bar is bound here with force true. The per-frame pass in Tick binds
             // it with false.
-            UnitBar.Bind(Units, selectionConflict: true);
+            UnitBar.Bind(Units, force: true);
             Card.Bind(Units, selection, store.Local.Value);
             Frame.UpdateZones();
         }
@@ -343,9 +343,9 @@ namespace Perimeter.Client.Hud.Panels
         {
             if (RulesSession.TryMachineState(id, out var state))
             {
-                need = state.Need;
+                need = (int)state.Need;
                 item = state.NeedItem;
-                severity = state.Severity;
+                severity = (int)state.Severity;
             }
             else
             {

@@ -20,7 +20,7 @@ namespace Perimeter.Client.Hud.Panels
         public static readonly double[] OverclockSteps = { 1.0, 1.25, 1.5 };
 
         // The order the tower-target menu lists its choices in.
-        public static readonly int[] TargetPriorityOrder = { (int)TowerPriority.NearestEnemy, (int)TowerPriority.LowestHpEnemy, (int)TowerPriority.Unpowered, (int)TowerPriority.LowestIntegrityExtractor, (int)TowerPriority.Damaged };
+        public static readonly int[] TargetPriorityOrder = { (int)TowerPriority.First, (int)TowerPriority.Closest, (int)TowerPriority.Furthest, (int)TowerPriority.Strongest, (int)TowerPriority.Weakest };
 
         public static string StatusText(MachineStatus status)
         {
@@ -49,7 +49,7 @@ namespace Perimeter.Client.Hud.Panels
             if (IsUnbuilt(state)) return InspectorShape.Construction;
             // Drone bases are checked before the recipe test, so they show as a drone pad even if
             // the catalog lists recipes for them.
-            if (type == (int)StructureType.DroneBase) return InspectorShape.DronePad;
+            if (type == (int)StructureType.SupplyDronePad) return InspectorShape.DronePad;
             if (IsCrafter(type)) return InspectorShape.Crafter;
             if (TypeTables.IsExtractorType(type)) return InspectorShape.Extractor;
             if (TypeTables.IsDepotType(type)) return InspectorShape.Depot;
@@ -93,7 +93,7 @@ namespace Perimeter.Client.Hud.Panels
             var reading = new PowerReadout();
             // This pad reports a fixed global supply of 10 and returns before any draw, coverage
             // or mass income is set.
-            if (type == (int)StructureType.ProtodroneMultiPad) { reading.Supply = 10; reading.Global = true; return reading; }
+            if (type == (int)UnitType.Commander) { reading.Supply = 10; reading.Global = true; return reading; }
             reading.Supply = TypeTables.StructurePowerSupply(type);
             reading.Coverage = TypeTables.StructurePowerCoverage(type);
             reading.Draw = EffectivePowerDraw(type, overclock, enabled);
@@ -102,7 +102,7 @@ namespace Perimeter.Client.Hud.Panels
             if (TypeTables.IsConverterType(type))
             {
                 reading.HasMassIncome = true;
-                reading.MassIncomeFull = type == (int)StructureType.FusionReactor ? 24 : 5;
+                reading.MassIncomeFull = type == (int)StructureType.MassFabricatorT2 ? 24 : 5;
                 reading.MassIncome = reading.MassIncomeFull * scale;
             }
             // Checks the base draw, not the effective draw, so a switched-off machine still counts
@@ -206,7 +206,7 @@ namespace Perimeter.Client.Hud.Panels
                 return fuel > 0 ? Copy.AlertNoItem((int)fuel) : "No fuel";
             }
             if (s.TunnelUnpaired) return "No exit";
-            if ((s.Type == (int)StructureType.BasicShield || s.Type == (int)StructureType.AdvancedShield) && s.ShieldPool <= 0) return "Dome down";
+            if ((s.Type == (int)StructureType.ShieldGeneratorT2 || s.Type == (int)StructureType.ShieldGeneratorT3) && s.ShieldPool <= 0) return "Dome down";
             return CauseLine(s.Status, s.NeedCode, s.NeedItem, s.Type);
         }
 

@@ -76,7 +76,7 @@ namespace Perimeter.Client.Hud.Panels
             Armed = state.ArmedUnitCommand;
             Holding = state.HoldPositionEngaged;
             ActiveType = state.ActiveUnitType;
-            RallyArmed = state.Mode.Kind == ModeKind.SetRally;
+            RallyArmed = state.Mode.Kind == ModeKind.Rally;
             LaunchArmed = state.Mode.Kind == ModeKind.Launch;
             FactoryId = state.FactoryId;
             Version++;

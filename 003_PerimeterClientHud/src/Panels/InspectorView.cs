@@ -44,7 +44,7 @@ namespace Perimeter.Client.Hud.Panels
             Local = local;
 
             Kind = s.Kind;
-            // Outside an entity selection, id, type and state read 0, shape Full, look Pending and
+            // Outside an entity selection, id, type and state read 0, shape Basic, look Run and
             // halt None, so bodies need not check the kind first.
             bool entity = s.Kind == SelectionKind.Entity;
             Id = entity ? s.Id : 0;
@@ -52,8 +52,8 @@ namespace Perimeter.Client.Hud.Panels
             State = entity ? s.State : 0;
             Own = entity && s.Own;
             Unbuilt = entity && InspectorRules.IsUnbuilt(s.State);
-            Shape = entity ? InspectorRules.ShapeFor(s.Type, s.State) : InspectorShape.Full;
-            Look = entity ? InspectorRules.LookFor(s) : BarLook.Pending;
+            Shape = entity ? InspectorRules.ShapeFor(s.Type, s.State) : InspectorShape.Basic;
+            Look = entity ? InspectorRules.LookFor(s) : BarLook.Run;
             Halt = entity ? InspectorRules.HaltFor(s) : BarHalt.None;
             // Enemy types count as units here too.
             IsUnit = entity && (TypeTables.IsUnitType(s.Type) || TypeTables.IsEnemyType(s.Type));

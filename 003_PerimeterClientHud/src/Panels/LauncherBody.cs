@@ -74,7 +74,7 @@ namespace Perimeter.Client.Hud.Panels
             bool full = s.Amount >= profile.Store;
             bool ready = percent > 0;
             // The column idles only when the rack is neither full nor charging.
-            column.SetLook(BarLook.Run, full || ready ? BarHalt.None : BarHalt.Idle);
+            column.SetLook(BarLook.Run, full || ready ? BarHalt.None : BarHalt.Warn);
             // A full rack forces the column to 1.0 whatever the charge; otherwise a 37% charge
             // fills it to 0.37.
             column.SetFill(full ? 1.0 : percent / 100.0);

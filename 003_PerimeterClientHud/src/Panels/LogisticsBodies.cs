@@ -246,7 +246,7 @@ namespace Perimeter.Client.Hud.Panels
             body.Add(Attribution("Harvester unloading"));
             var out_ = InspectorUi.Box("logistics-output");
             var swatch = InspectorUi.Box("logistics-item-icon");
-            Icons.ApplyItemSwatch(swatch, (int)ItemType.Ferrite);
+            Icons.ApplyItemSwatch(swatch, (int)ItemType.TitaniteOre);
             out_.Add(swatch);
             output = new LogisticsMeter(Copy.RefineryOutputLabel);
             out_.Add(output.Root);

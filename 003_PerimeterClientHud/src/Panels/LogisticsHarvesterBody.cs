@@ -299,7 +299,7 @@ namespace Perimeter.Client.Hud.Panels
 
                 // Without a stored draft, the live route fills in, so an unedited card shows
                 // exactly what is wired.
-                if (drafts == null || !drafts.TryGet(id, ref draft)) draft = LogisticsRules.DraftFromHarvester(h);
+                if (drafts == null || !drafts.TryGet(id, out draft)) draft = LogisticsRules.DraftFromHarvester(h);
                 // Dirty means the draft differs from the live route. It drives the Draft label,
                 // Apply and Discard.
                 var dirty = LogisticsRules.RouteChanged(draft, h);

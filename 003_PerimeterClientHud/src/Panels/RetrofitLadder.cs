@@ -144,7 +144,7 @@ namespace Perimeter.Client.Hud.Panels
             // upgrade.
             if (!r.Takeable) return C.RetrofitShortTip(r.Level);
             return C.RetrofitNextTip(r.Level, view.DurationS,
-                                     inspector != null && inspector.Type == (int)StructureType.ShieldGenerator);
+                                     inspector != null && inspector.Type == (int)StructureType.ShieldGeneratorT2);
         }
 
         /// <summary>One rung of the ladder. Track is the per-rung WorkColumn

@@ -107,7 +107,13 @@ namespace UnityEngine.UIElements
 		bool hidePlaceholderOnFocus { get; set; }
 	}
 
-	public class TextField : BaseField<string>, ITextEdition
+	/// <summary>The base of the text fields: what the game tests for to know a text input has focus.</summary>
+	public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>
+	{
+		protected TextInputBaseField(string label, VisualElement visualInput) : base(label, visualInput) { }
+	}
+
+	public class TextField : TextInputBaseField<string>, ITextEdition
 	{
 		public new static readonly string ussClassName = "unity-text-field";
 		public new static readonly string inputUssClassName = ussClassName + "__input";

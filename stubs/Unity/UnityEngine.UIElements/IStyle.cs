@@ -1,4 +1,4 @@
-// Stand-in for the engine's UI styles: inline style values stored and read back, resolved values from them (no style sheet cascade, no layout engine).
+// Stand-in for the engine's UI styles: inline style values stored and read back, resolved values from them (no style sheet cascade; sizes from Layout.cs).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -23,9 +23,11 @@ namespace UnityEngine.UIElements
 		StyleColor color { get; set; }
 		StyleEnum<DisplayStyle> display { get; set; }
 		StyleEnum<FlexDirection> flexDirection { get; set; }
+		StyleFloat flexGrow { get; set; }
 		StyleEnum<Wrap> flexWrap { get; set; }
 		StyleLength fontSize { get; set; }
 		StyleLength height { get; set; }
+		StyleEnum<Justify> justifyContent { get; set; }
 		StyleLength left { get; set; }
 		StyleLength marginBottom { get; set; }
 		StyleLength marginLeft { get; set; }
@@ -99,9 +101,11 @@ namespace UnityEngine.UIElements
 		public StyleColor color { get => Get<StyleColor>(); set => Put(value, value.keyword, nameof(color)); }
 		public StyleEnum<DisplayStyle> display { get => Get<StyleEnum<DisplayStyle>>(); set => Put(value, value.keyword, nameof(display)); }
 		public StyleEnum<FlexDirection> flexDirection { get => Get<StyleEnum<FlexDirection>>(); set => Put(value, value.keyword, nameof(flexDirection)); }
+		public StyleFloat flexGrow { get => Get<StyleFloat>(); set => Put(value, value.keyword, nameof(flexGrow)); }
 		public StyleEnum<Wrap> flexWrap { get => Get<StyleEnum<Wrap>>(); set => Put(value, value.keyword, nameof(flexWrap)); }
 		public StyleLength fontSize { get => Get<StyleLength>(); set => Put(value, value.keyword, nameof(fontSize)); }
 		public StyleLength height { get => Get<StyleLength>(); set => Put(value, value.keyword, nameof(height)); }
+		public StyleEnum<Justify> justifyContent { get => Get<StyleEnum<Justify>>(); set => Put(value, value.keyword, nameof(justifyContent)); }
 		public StyleLength left { get => Get<StyleLength>(); set => Put(value, value.keyword, nameof(left)); }
 		public StyleLength marginBottom { get => Get<StyleLength>(); set => Put(value, value.keyword, nameof(marginBottom)); }
 		public StyleLength marginLeft { get => Get<StyleLength>(); set => Put(value, value.keyword, nameof(marginLeft)); }

@@ -80,9 +80,10 @@ namespace UnityEngine.UIElements
 				if (kv.Value == e) Capture(kv.Key, null);
 		}
 
-		/// <summary>After the scripts' Update: mouse input becomes pointer events, due scheduled items run, then new elements get their styles resolved and each element whose rectangle changed gets a GeometryChangedEvent.</summary>
+		/// <summary>After the scripts' Update: the trees are laid out, mouse input becomes pointer events, due scheduled items run, then new elements get their styles resolved and each element whose rectangle changed gets a GeometryChangedEvent.</summary>
 		static void Frame()
 		{
+			foreach (Panel p in s_Panels.ToArray()) Layout.Run(p);
 			PanelInput.Update(s_Panels.ToArray());
 			Scheduler.Run();
 			foreach (Panel p in s_Panels.ToArray()) p.Resolve();
@@ -90,8 +91,10 @@ namespace UnityEngine.UIElements
 
 		void Resolve()
 		{
-			for (int round = 0; round < 8 && _pending.Count > 0; round++)
+			for (int round = 0; round < 8; round++)
 			{
+				Layout.Run(this);
+				if (_pending.Count == 0) break;
 				var batch = new List<VisualElement>(_pending);
 				var fresh = new HashSet<VisualElement>(_fresh);
 				_pending.Clear();

@@ -15,6 +15,7 @@ namespace UnityEngine.UIElements
 	public enum FlexDirection { Column = 0, ColumnReverse = 1, Row = 2, RowReverse = 3 }
 	public enum Wrap { NoWrap = 0, Wrap = 1, WrapReverse = 2 }
 	public enum Align { Auto = 0, FlexStart = 1, Center = 2, FlexEnd = 3, Stretch = 4 }
+	public enum Justify { FlexStart = 0, Center = 1, FlexEnd = 2, SpaceBetween = 3, SpaceAround = 4, SpaceEvenly = 5 }
 	public enum WhiteSpace { Normal = 0, NoWrap = 1, Pre = 2, PreWrap = 3 }
 	public enum Repeat { NoRepeat = 0, Space = 1, Round = 2, RepeatX = 3, RepeatY = 4, Repeat = 5 }
 	public enum BackgroundSizeType { Length = 0, Cover = 1, Contain = 2 }

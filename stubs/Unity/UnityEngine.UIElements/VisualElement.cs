@@ -1,4 +1,4 @@
-// Stand-in for the engine's VisualElement: a real element tree with names, classes, styles, events, focus and scheduling; layout comes from the inline style alone.
+// Stand-in for the engine's VisualElement: a real element tree with names, classes, styles, events, focus and scheduling; layout from the panel's flex pass (Layout.cs), or the inline style before it.
 using System;
 using System.Collections.Generic;
 
@@ -21,6 +21,8 @@ namespace UnityEngine.UIElements
 		Scheduler _scheduler;
 		VisualElementStyleSheetSet _sheets;
 		internal Rect? reportedLayout;
+		/// <summary>The rectangle that the panel's last layout pass gave this element.</summary>
+		internal Rect? laidOut;
 
 		public string name { get; set; }
 		public string tooltip { get; set; }
@@ -174,6 +176,7 @@ namespace UnityEngine.UIElements
 			foreach (VisualElement c in _children.ToArray()) c.Detach();
 			_panel = null;
 			reportedLayout = null;
+			laidOut = null;
 			p.ReleaseCaptures(this);
 		}
 
@@ -211,15 +214,16 @@ namespace UnityEngine.UIElements
 			set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
 		}
 
-		// ---- layout (from the inline style; no flexbox engine)
+		// ---- layout (from the panel's layout pass; before it, from the inline style)
 		internal void GeometryDirty() { _panel?.Pending(this, false); }
 
-		/// <summary>The rectangle in the parent's space: the inline left/top/width/height (pixels or percent of the parent), insets from the right/bottom, or the parent's full size for a panel's or document's root.</summary>
+		/// <summary>The rectangle in the parent's space: the panel's full size for its root, else what the panel's last layout pass gave; before that pass, the inline left/top/width/height (pixels or percent of the parent) or insets from the right/bottom.</summary>
 		public Rect layout
 		{
 			get
 			{
 				if (_panel != null && _panel.visualTree == this) return new Rect(Vector2.zero, _panel.size);
+				if (laidOut.HasValue) return laidOut.Value;
 				VisualElement p = _parent;
 				float pw = p?.layout.width ?? 0f, ph = p?.layout.height ?? 0f;
 				if (style.display == DisplayStyle.None) return new Rect(Px(style.left, pw), Px(style.top, ph), 0f, 0f);

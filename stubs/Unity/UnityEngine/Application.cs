@@ -18,7 +18,7 @@ namespace UnityEngine
 		public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
 		public static bool isEditor => false;
 		public static bool isPlaying => true;
-		public static bool isBatchMode { get; set; } = true;
+		public static bool isBatchMode { get; set; } = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-batchmode") >= 0;
 		public static bool isFocused { get; set; } = true;
 		public static bool runInBackground { get; set; }
 		public static int targetFrameRate { get; set; } = -1;
