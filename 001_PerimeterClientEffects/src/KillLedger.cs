@@ -7,7 +7,7 @@ namespace Perimeter.Client.Effects
     /// <summary>
     /// Which shots a unit or enemy has been struck by recently — the renderer
     /// keeps the history, since a hit is a readback like any other. A
-    /// self-destructing body (Sapper, Sapper Bomber) keeps no history: its own
+    /// self-destructing body (Burster, Detonator) keeps no history: its own
     /// blast is the death.
     /// </summary>
     public static class KillLedger

@@ -359,14 +359,14 @@ namespace Perimeter.Client.Hud
                 case "b.pad":
                     return new TutorialStepCopy("Supply Drone Pad",
                         string.Format("Place a Supply Drone Pad at the marker. It needs {0} Crystalite Charge in reach.",
-                            Cost(StructureType.BasicSatellite, ItemType.CrystaliteCharge)), "");
+                            Cost(StructureType.SupplyDronePad, ItemType.CrystaliteCharge)), "");
                 case "b.drone":
                     return new TutorialStepCopy("Cargo Drones",
                         string.Format("Your Commander builds Cargo Drones and docks one on your pad. Select the pad and route Crystalite Charge from the Crystalite Depot to the HQ. Keep {0} at the HQ.", 30), "");
                 case "b.garage":
                     return new TutorialStepCopy("Harvester Garage",
                         string.Format("Titanite Ore only comes from Harvesters. Place a Harvester Garage. It needs {0} Crystalite Charge, which your drone now brings to the HQ.",
-                            Cost(StructureType.DepotGarage, ItemType.CrystaliteCharge)), "");
+                            Cost(StructureType.HarvesterGarage, ItemType.CrystaliteCharge)), "");
                 case "b.harvester":
                     return new TutorialStepCopy("Route the Harvester",
                         "Your Commander built a Harvester and assigned it to your Garage. Select it and route it to the titanium field and the Titanium Refinery.", "");
@@ -769,6 +769,281 @@ namespace Perimeter.Client.Hud
                     break;
             }
             return stats;
+        }
+
+        // ---- HUD panels: counts, tips and status lines -------------------------
+
+        private static string Int(int value) { return value.ToString(CultureInfo.InvariantCulture); }
+
+        // The produce price of a unit or a module: "240 Mass · 60 Energy", free when both are zero.
+        private static string ProduceCost(double mass, double energy)
+        {
+            string line = mass > 0 ? StatNum(mass) + " " + MassName : "";
+            if (energy > 0) line += (line.Length > 0 ? " · " : "") + StatNum(energy) + " Energy";
+            return line.Length > 0 ? line : CostFree;
+        }
+
+        // Build panel.
+        public static string CategoryHotkey(string key) { return string.IsNullOrEmpty(key) ? "" : "Alt+" + key; }
+        public static string Tier(int tier) { return "T" + Int(tier); }
+        public static string NeedsResearch(string researchId) { return "Needs " + SimName(researchId); }
+        public static string CapBuilt(int have, int max) { return CapCount(have, max) + " built"; }
+        public static string CapCount(int have, int max) { return Int(have) + "/" + Int(max); }
+        public static string ProduceTip(int type, double mass, double energy, int queued)
+        {
+            return UnitLabel(type) + " · " + ProduceCost(mass, energy) + (queued > 0 ? " · " + Int(queued) + " queued" : "");
+        }
+
+        // Build tooltip.
+        public static string TipMeta(int tier, string category, int width, int height)
+        {
+            return Tier(tier) + (string.IsNullOrEmpty(category) ? "" : " · " + category) + " · " + Int(width) + "x" + Int(height);
+        }
+        public static string TipCraftTime(double seconds) { return HudFormat.Trim(seconds) + " s"; }
+        public static string TipPerMinute(int outputCount, double craftSeconds)
+        {
+            return craftSeconds > 0 ? HudFormat.Trim(outputCount * 60d / craftSeconds) + " / min" : "";
+        }
+        public static string TipCount(int count) { return "x" + Int(count); }
+        public static string TipSupply(double supply) { return "+" + HudFormat.Trim(supply) + " PWR"; }
+        public static string TipDraw(double draw) { return HudFormat.Minus + HudFormat.Trim(draw) + " PWR"; }
+
+        // Top bar and the team stock tray.
+        public static string MeterCap(double capacity) { return "/" + HudFormat.Compact(capacity); }
+        public static string TrayCap(double capacity) { return "/" + HudFormat.Compact(capacity); }
+        public static string MeterTip(string name, double stored, double capacity, double income, double expense, bool stalled, double secondsOfCover)
+        {
+            string tip = name + ": " + HudFormat.Large(stored) + " / " + HudFormat.Large(capacity)
+                + "\nIncome " + HudFormat.Trim(income) + "/s · Spending " + HudFormat.Trim(expense) + "/s";
+            if (stalled) return tip + "\nStalled: spending more than comes in";
+            return secondsOfCover >= 0 ? tip + "\nEmpty in " + HudFormat.Clock(secondsOfCover) : tip;
+        }
+        public static string ResourceTip(string name, double amount, double income, double expense)
+        {
+            return name + ": " + HudFormat.Large(amount) + "\nIncome " + HudFormat.Trim(income) + "/s · Spending " + HudFormat.Trim(expense) + "/s";
+        }
+        public static string EngineerRating(int rating, int cap) { return Int(rating) + "/" + Int(cap); }
+        public static string EngineerRatingTip(int rating, int cap)
+        {
+            return "Engineer rating " + Int(rating) + " of " + Int(cap) + ". Each Engineer counts by its tier; the cap limits how many you field.";
+        }
+        public static string StockClosed(int kinds) { return "STOCK " + Int(kinds) + " +"; }
+        public static string TrayKinds(int kinds) { return Int(kinds) + " kinds"; }
+        public static string TrayResearch(int techTier, double delivered, double required)
+        {
+            return "Team tech " + Tier(techTier) + (required > 0 ? " · research " + QuotaValue(delivered, required) : "");
+        }
+
+        // Chat, control groups and the idle-engineer button.
+        public static string ChatName(string name) { return name + ":"; }
+        public static string GroupCount(int count, string name) { return Int(count) + " " + name; }
+        public static string GroupMenuTitle(int slot) { return "Group " + Int(slot); }
+        public static string GroupHint(int slot, string key, string composition)
+        {
+            return GroupMenuTitle(slot) + (key.Length > 0 ? " (" + key + ")" : "") + ": "
+                + (composition.Length > 0 ? composition : GroupEmpty)
+                + "\nClick selects · Ctrl+click sets · Shift+click adds · Right-click edits";
+        }
+        public static string IdleEngineersTip(int count, string key)
+        {
+            return (count == 1 ? "1 idle Engineer" : Int(count) + " idle Engineers")
+                + (string.IsNullOrEmpty(key) ? "" : ". " + key + " selects the next one.");
+        }
+
+        // Session menu, pause overlay and match result.
+        public static string MenuWave(int wave) { return wave > 0 ? "Wave " + Int(wave) : ""; }
+        public static string PauseLoading(int percent) { return "Loading " + Int(percent) + "%"; }
+        public static string PausedBy(string name) { return "Paused by " + name + "."; }
+        public static string ResumingIn(int seconds) { return "Resuming in " + Int(seconds); }
+        public static string DropBody(string name) { return "Drop " + name + " from the game? Their base goes to a teammate."; }
+        public static string MinutesSeconds(int seconds) { return HudFormat.Clock(seconds); }
+        public static string DefeatHp(double hp) { return HudFormat.Large(Math.Max(0, hp)) + " HP"; }
+        public static string EnemySetting(string faction) { return EnemyFactionName(faction); }
+
+        // Placement warnings and server refusals, by RejectReason.
+        public static string MissingItem(int item) { return "Depot is missing " + ItemLabel(item); }
+        public static string Refusal(int reason)
+        {
+            switch ((RejectReason)reason)
+            {
+                case RejectReason.OutOfBounds: return "Outside the map";
+                case RejectReason.Occupied: return "Something is already there";
+                case RejectReason.NotEnoughIronBars: return "Not enough Iron Bars";
+                case RejectReason.NeedsOreNode: return "Needs an ore node";
+                case RejectReason.NotDemolishable: return "Cannot be demolished";
+                case RejectReason.NoSuchEntity: return "That is gone";
+                case RejectReason.GameOver: return "The game is over";
+                case RejectReason.NotBuildable: return "Cannot be built here";
+                case RejectReason.NoWavePending: return "No wave to call";
+                case RejectReason.RoleLocked: return "Roles are locked";
+                case RejectReason.WrongRole: return "Your role cannot do that";
+                case RejectReason.NeedsCrystalNode: return "Needs a crystal node";
+                case RejectReason.NoCommanderUnit: return "No Commander on the field";
+                case RejectReason.WrongBuildUnit: return "That unit cannot build this";
+                case RejectReason.TechLocked: return "Needs a higher team tier";
+                case RejectReason.NotEnoughResearchPoints: return "Not enough research";
+                case RejectReason.MeteorUnavailable: return "No meteor ready";
+                case RejectReason.NoHubInRange: return StallDepot;
+                case RejectReason.MachineOutputNotEmpty: return "Clear the output first";
+                case RejectReason.FactoryQueueFull: return "The queue is full";
+                case RejectReason.SandboxSoloOnly: return MenuSandboxSoloTooltip;
+                case RejectReason.DepotNotEmpty: return DepotNotEmpty;
+                case RejectReason.NeedsMeteorField: return "Needs a meteor field";
+                case RejectReason.NeedsCoalSpot: return PlantOffVent;
+                case RejectReason.ResearchLocked: return "Needs research first";
+                case RejectReason.EconomyCapReached: return "Build limit reached";
+                case RejectReason.EngineerRatingReached: return "Engineer rating cap reached";
+                case RejectReason.GamePaused: return "The game is paused";
+                case RejectReason.OnWater: return "Cannot build on water";
+                case RejectReason.NeedsSubstrateSpot: return SubstrateSource;
+                case RejectReason.OverchargeNotFitted: return "Overcharge is not fitted";
+                case RejectReason.OverchargeCoolingDown: return "Overcharge is cooling down";
+                case RejectReason.NotEnoughEnergy: return "Not enough Energy";
+                case RejectReason.TutorialLocked: return "Not yet in this tutorial";
+                case RejectReason.NotInLoadout: return RefusalNotInLoadout;
+                default: return RefusalUnknown;
+            }
+        }
+        // The status line's last refusal: a local one first, else the server's reason.
+        public static string Reject(Perimeter.Client.Game.RejectNote note)
+        {
+            switch (note.Local)
+            {
+                case Perimeter.Client.Game.LocalReject.SelectTitaniumField: return "Pick a titanium field";
+                case Perimeter.Client.Game.LocalReject.SelectCompletedRefinery: return "Pick a finished Refinery";
+                case Perimeter.Client.Game.LocalReject.SelectCompletedDepot: return "Pick a finished Depot";
+                case Perimeter.Client.Game.LocalReject.DroneStopOutOfRange: return "That Depot is out of the drones' range";
+                case Perimeter.Client.Game.LocalReject.DroneStopSameDepot: return "Pick a different Depot";
+                case Perimeter.Client.Game.LocalReject.ExitOutOfReach: return ExitOutOfReach;
+            }
+            return note.Reason > 0 ? Refusal(note.Reason) : "";
+        }
+
+        // Status line.
+        public static string StatusEntities(int count) { return Int(count) + " entities"; }
+        public static string StatusLastReject(string line) { return "refused: " + line; }
+        public static string StatusZoom(double ratio) { return "zoom " + Int((int)Math.Round(ratio * 100)) + "%"; }
+        public static string StatusSelection(SelectionSlice sel, string typeName)
+        {
+            string at = " @" + Int(sel.X) + "," + Int(sel.Y);
+            switch (sel.Kind)
+            {
+                case SelectionKind.Entity:
+                    return typeName + " #" + Int(sel.Id) + at + (sel.Count > 1 ? " +" + Int(sel.Count - 1) : "");
+                case SelectionKind.Node: return "node" + at;
+                case SelectionKind.Field: return "field #" + Int(sel.Id);
+                case SelectionKind.Coal: return "vent" + at;
+                default: return "";
+            }
+        }
+        public static string ServerStatsLines(in Perimeter.Protocol.ServerStatsMessage m, double ageMs, double staleAfterMs)
+        {
+            string text = "server: " + m.TickState + " " + Num(m.TickRateHz) + "/" + Num(m.TickTargetHz) + " Hz · tick "
+                + Num(m.TickAvgMs) + " ms avg, " + Num(m.TickMaxMs) + " ms max · " + Num(m.LateTicks) + " late"
+                + "\nserver: cpu " + Num(m.CpuPercent) + "% · " + Num(m.RssMib) + " MiB · "
+                + Num(m.Rooms) + " rooms · " + Num(m.Clients) + " clients";
+            return ageMs > staleAfterMs ? text + " · stale " + Int((int)Math.Round(ageMs / 1000)) + "s" : text;
+        }
+
+        // ---- shell screens ------------------------------------------------------
+
+        public static string EnemyFactionName(string mode)
+        {
+            switch (mode)
+            {
+                case "weave": return FactionLabel(0);
+                case "foundry": return FactionLabel(1);
+                default: return "Random";
+            }
+        }
+        public static string EnemyFactionHint(string mode)
+        {
+            switch (mode)
+            {
+                case "weave": return "Every wave comes from " + FactionTitle(0) + ".";
+                case "foundry": return "Every wave comes from " + FactionTitle(1) + ".";
+                default: return "The enemy army is picked at launch: " + FactionTitle(0) + " or " + FactionTitle(1) + ".";
+            }
+        }
+        public static string CreditsMeta(int build, string commit)
+        {
+            return "Build " + Int(build) + (string.IsNullOrEmpty(commit) ? "" : " · " + commit) + " · " + CreditsOwner;
+        }
+        public static string CustomCount(int models) { return models == 1 ? "1 model" : Int(models) + " models"; }
+        public static string CustomFraction(int part, int whole) { return Int(part) + " / " + Int(whole); }
+        public static string CustomModelOf(int chosen, int count) { return "model " + Int(chosen + 1) + " of " + Int(count); }
+        public static string DisconnectedCode(int code) { return "Disconnected from the room (code " + Int(code) + ")."; }
+        public static string JoinRefusal(JoinRefusal refusal, string raw) { return JoinRefusals.Line(refusal, raw); }
+        public static string JoinRefusal(int code, string raw) { return JoinRefusals.Line(JoinRefusals.Of(code), raw); }
+        public static string JoinCodeNote(int length) { return "Type the " + Int(length) + "-character code from the host's lobby."; }
+        public static string JoinCodeRemaining(int left)
+        {
+            return left <= 0 ? JoinCodeComplete : left == 1 ? "1 character left" : Int(left) + " characters left";
+        }
+        public static string JoinOperators(int players, int max) { return Int(players) + "/" + Int(max); }
+        public static string JoinSeed(double seed) { return seed == 0d ? "--" : "seed " + seed.ToString("0", CultureInfo.InvariantCulture); }
+        public static string JoinSessionCount(int count) { return count == 1 ? "1 session" : Int(count) + " sessions"; }
+        public static string JoinStatusWave(int wave) { return "Wave " + Int(wave); }
+        public static string LoadMemberPercent(int percent) { return Int(percent) + "%"; }
+        public static string LoadSeedValue(double seed) { return seed.ToString("0", CultureInfo.InvariantCulture); }
+        public static string LoadWaitingCount(int loaded, int total) { return Int(loaded) + "/" + Int(total) + " loaded"; }
+        public static string LobbyCount(int players, int max) { return Int(players) + "/" + Int(max); }
+        public static string LobbyOperatorCount(int players) { return players == 1 ? "1 player" : Int(players) + " players"; }
+        public static string LobbyGridSize(int tiles) { return Int(tiles) + " x " + Int(tiles); }
+        public static string LobbyMinutes(double seconds) { return HudFormat.Clock(seconds); }
+        public static string LobbyEarlier(int seconds) { return Int(seconds) + " seconds earlier"; }
+        public static string LobbyLater(int seconds) { return Int(seconds) + " seconds later"; }
+        public static string LobbyCapLess(string label) { return "Lower the " + label + " cap"; }
+        public static string LobbyCapMore(string label) { return "Raise the " + label + " cap"; }
+        public static string LobbyCapHint(string label, int cap) { return label + ": at most " + Int(cap) + " per player."; }
+        public static string LobbyOpenListed(string code) { return "Open · listed in the session browser as " + code; }
+        public static string LobbyOpenWaiting(string code) { return "Open · joins with code " + code; }
+        public static string LobbyUnassigned(int count) { return count == 1 ? "1 player has no role" : Int(count) + " players have no role"; }
+        public static string LobbyNotReadyCount(int count) { return count == 1 ? "1 player not ready" : Int(count) + " players not ready"; }
+        public static string FrameCap(int hz) { return hz <= 0 ? SettingsUncapped : Int(hz) + " fps"; }
+        public static string Level(int value) { return Int(value); }
+        public static string Resolution(int width, int height)
+        {
+            return width <= 0 || height <= 0 ? SettingsResolutionDesktop : Int(width) + " x " + Int(height);
+        }
+        public static string SettingsKeyTip(string defaultKey)
+        {
+            return "Click, then press the new key." + (defaultKey.Length > 0 ? " Default: " + defaultKey + "." : "");
+        }
+        public static string SettingsKeyResetTip(string defaultKey)
+        {
+            return defaultKey.Length > 0 ? "Back to the default key, " + defaultKey + "." : "Back to the default key.";
+        }
+        public static string SettingsKeyTaken(string key, string otherAction) { return key + " was on " + otherAction + ", which now has no key."; }
+        public static string SettingsKeySwapped(string otherAction, string oldKey) { return otherAction + " moved to " + oldKey + "."; }
+        public static string SettingsStatusLineNote(string key)
+        {
+            return "What the line at the bottom of the screen shows." + (string.IsNullOrEmpty(key) ? "" : " " + key + " cycles it in game.");
+        }
+
+        // A key row's action name, from its binding id ("Camera/Pan/up", "Hotkeys/Group3", "Hotkeys/CmdMove").
+        public static string KeyActionName(string id)
+        {
+            if (id == null) return "";
+            if (id.StartsWith("Camera/Pan/", StringComparison.Ordinal)) return "Pan " + id.Substring(11);
+            if (id.StartsWith("Hotkeys/Group", StringComparison.Ordinal)) return "Control group " + id.Substring(13);
+            int command = Array.IndexOf(PerimeterActions.CommandActionNames, id.Substring(id.IndexOf('/') + 1));
+            if (command >= 0) return GridCommandNames[command];
+            switch (id)
+            {
+                case "Camera/RotateLeft": return "Rotate camera left";
+                case "Camera/RotateRight": return "Rotate camera right";
+                case "Hotkeys/CycleGroup": return "Cycle control groups";
+                case "Hotkeys/IdleEngineer": return "Select an idle Engineer";
+                case "Hotkeys/SelectArmy": return "Select all combat units";
+                case "Hotkeys/Rotate": return "Rotate structure";
+                case "Hotkeys/Demolish": return Demolish;
+                case "Hotkeys/PowerOverlay": return "Power overlay";
+                case "Hotkeys/Upgrades": return "Research";
+                case "Hotkeys/StatusLine": return "Cycle status line";
+                case "Ui/Settings": return SettingsTitle;
+                default: return id;
+            }
         }
     }
 }

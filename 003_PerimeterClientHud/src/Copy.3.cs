@@ -471,7 +471,7 @@ namespace Perimeter.Client.Hud
                     return "Alloy Plates";
                 case ItemType.TitaniumLattice:
                     return "Titanium Lattices";
-                case ItemType.CrystalliteBar:
+                case ItemType.CrystaliteBar:
                     return "Crystalite Bars";
                 // Items without a listed plural fall back to the sim's item name unchanged.
                 default:

@@ -54,7 +54,7 @@ namespace Perimeter.Client.Hud
 
             // chip stays 0 when nothing is armed. DebugToolsView ignores it in that case.
             int chip = 0;
-            bool armed = game != null && game.Mode.TryDebugSpawnChip(ref chip);
+            bool armed = game != null && game.Mode.TryDebugSpawnChip(out chip);
             tools.Bind(active, armed, chip);
         }
 

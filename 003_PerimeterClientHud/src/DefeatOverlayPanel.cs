@@ -55,7 +55,7 @@ namespace Perimeter.Client.Hud
                 HqHp = r.HqHp,
                 Seed = r.Seed,
                 Faction = r.Faction,
-                Participant = ctx.Store.Local.Value.Role != PlayerRole.Observer,
+                Participant = ctx.Store.Local.Value.Role != (int)Perimeter.Sim.Role.Unassigned,
             });
         }
     }

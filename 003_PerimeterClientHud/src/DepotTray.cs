@@ -22,7 +22,7 @@ namespace Perimeter.Client.Hud
         {
             (int)ItemType.IronBar, (int)ItemType.IronOre, (int)ItemType.CrystaliteOre,
             (int)ItemType.TitaniteOre, (int)ItemType.IronPlate, (int)ItemType.TitaniumBar,
-            (int)ItemType.TitaniumPlate, (int)ItemType.Alloy, (int)ItemType.AlloyPlate,
+            (int)ItemType.TitaniumPlate, (int)ItemType.AlloyBar, (int)ItemType.AlloyPlate,
             (int)ItemType.TitaniumLattice, (int)ItemType.CrystaliteBar, (int)ItemType.Ferrolite,
             (int)ItemType.Shell, (int)ItemType.ControlModule,
             (int)ItemType.FluxCell, (int)ItemType.ShieldCore,
@@ -38,11 +38,11 @@ namespace Perimeter.Client.Hud
                 case ItemType.IronOre:     return r.IronOre;
                 case ItemType.IronBar:     return r.IronBars;
                 case ItemType.Ammo:        return r.Ammo;
-                case ItemType.Charge:      return r.Charge;
+                case ItemType.CrystaliteCharge: return r.Charge;
                 case ItemType.CrystaliteOre: return r.CrystaliteOre;
                 case ItemType.Shell:       return r.Shell;
                 case ItemType.TitaniteOre: return r.TitaniteOre;
-                case ItemType.Alloy:       return r.Alloy;
+                case ItemType.AlloyBar:    return r.Alloy;
                 case ItemType.ControlModule: return r.ControlModules;
                 case ItemType.FluxCell:    return r.FluxCells;
                 case ItemType.ShieldCore:  return r.ShieldCores;

@@ -6,7 +6,7 @@ namespace Perimeter.Client.Hud
     /// <summary>The common list-menu row: a HudButton with a title over a
     /// muted note and a trailing marker slot.</summary>
     [UxmlElement]
-    public class HudListRow : HudButton
+    public partial class HudListRow : HudButton
     {
         public const string RowClass = "hud-list-row";
 

@@ -8,7 +8,7 @@ namespace Perimeter.Client.Hud
     /// an inset action keycap and a chevron glyph shown by the
     /// <see cref="Chevron"/> class toggle. Tint it with <see cref="Tone"/>.</summary>
     [UxmlElement]
-    public class HudPlate : HudButton
+    public partial class HudPlate : HudButton
     {
         public const string PlateClass = "hud-plate";
         public const string ChevronClass = "chevron";

@@ -8,7 +8,7 @@ namespace Perimeter.Client.Hud
     /// two-part cost footer (mass in the good tone, energy in the caution
     /// tone). Armed and locked are class toggles, no re-render.</summary>
     [UxmlElement]
-    public class HudTile : HudButton
+    public partial class HudTile : HudButton
     {
         public const string TileClass = "hud-tile";
         public const string LockedClass = "locked";

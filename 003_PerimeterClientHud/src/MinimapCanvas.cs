@@ -924,7 +924,7 @@ namespace Perimeter.Client.Hud
             for (int i = 0; i < entities.Count; i++)
             {
                 ref EntityRecord e = ref items[i];
-                if (e.Kind == EntityKind.Soldier)
+                if (e.Kind == EntityKind.Enemy)
                 {
                     // Visible soldiers are hostiles; detected but unseen ones are blips.
                     if (World.VisibleAt(e.X, e.Y))

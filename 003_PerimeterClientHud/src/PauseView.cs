@@ -29,7 +29,7 @@ namespace Perimeter.Client.Hud
         public PauseView(VisualElement parent, IPauseActions actions)
         {
             this.actions = actions;
-            Frame = new SessionDialog(parent, "pause-dialog");
+            Frame = new SessionDialog(parent, "pause-dialog", null);
             Frame.Layer.name = "pause-modal";
             HudPanelStyles.Apply(Frame.Layer, "Pause");
             Frame.Scrim.AddToClassList("light");

@@ -145,7 +145,7 @@ namespace Perimeter.Client.Hud
             drawnOpen = open;
 
             LocalSlice local = localSlice.Value;
-            HudText.SetDisplay(Root, local.Role != PlayerRole.Spectator);
+            HudText.SetDisplay(Root, local.Role != (int)Perimeter.Sim.Role.Unassigned);
             Button.Selected = open;
 
             if (resourceTick)

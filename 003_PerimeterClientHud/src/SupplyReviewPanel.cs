@@ -95,7 +95,7 @@ namespace Perimeter.Client.Hud
             if (c == null) return;
             EntityFacts f = default;
             // The serial check keeps a reused id from selecting a different entity.
-            if (c.Lookup.TryGet(e.Id, ref f) && f.Serial == e.Serial) {
+            if (c.Lookup.TryGet(e.Id, out f) && f.Serial == e.Serial) {
                 c.SelectEntity(e.Id);
                 c.PanTo?.Invoke(f.X, f.Y);
             } else {

@@ -93,7 +93,7 @@ namespace Perimeter.Client.Hud
                 {
                     Id = entry.key,
                     Name = Copy.SimName(entry.key),
-                    Effect = Perimeter.Sim.SimCopy.TryGet(entry.key, ref line) ? line.Text : value.effect,
+                    Effect = Perimeter.Sim.SimCopy.TryGet(entry.key, out line) ? line.Text : value.effect,
                     Tier = (int)value.rank,
                     Cost = (int)value.cost,
                     Column = value.track,

@@ -81,14 +81,14 @@ namespace Perimeter.Client.Hud
             element.text = value.ToUpperInvariant();
         }
 
-        public static void SetClass(VisualElement element, string className, bool on)
+        public static void SetClass(this VisualElement element, string className, bool on)
         {
             // Toggling only on a mismatch leaves an unchanged class list untouched.
             if (element.ClassListContains(className) != on)
                 element.EnableInClassList(className, on);
         }
 
-        public static void SetDisplay(VisualElement element, bool visible)
+        public static void SetDisplay(this VisualElement element, bool visible)
         {
             var value = visible ? DisplayStyle.Flex : DisplayStyle.None;
             var style = element.style.display;

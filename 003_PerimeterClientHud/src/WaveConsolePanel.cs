@@ -251,8 +251,8 @@ namespace Perimeter.Client.Hud
                 readout = measure;
                 readoutCountdown.Reset();
                 lastEnemies = int.MinValue;
-                // Idle and Sandbox never tick, so the placeholder is written once here.
-                if (measure == WaveView.Readout.Idle || measure == WaveView.Readout.Sandbox)
+                // HqLost and Sandbox never tick, so the placeholder is written once here.
+                if (measure == WaveView.Readout.HqLost || measure == WaveView.Readout.Sandbox)
                     readoutValue.text = "--:--";
             }
             if (readout == WaveView.Readout.OnField && wave.EnemiesAlive != lastEnemies)

@@ -98,7 +98,7 @@ namespace Perimeter.Client.Overlays
             _count = 0;
             SelectedEntity focus = default;
             // Only the primary selection gets marks.
-            if (f.State == null || !f.State.Selection.TryPrimary(ref focus)) return;
+            if (f.State == null || !f.State.Selection.TryPrimary(out focus)) return;
             int ix;
             if (!World.Entities.TryGetIndex(focus.Id, out ix)) return;
             ref var r = ref World.Entities[ix];

@@ -4,20 +4,14 @@ using UnityEngine.Rendering;
 namespace Perimeter.Client.Overlays
 {
     /// <summary>
-    /// A coloured band laid on the ground: rings around a centre (filled
-    /// ones with a faint interior) and straight spans between two points,
-    /// rebuilt between Begin and End. World (sim) coordinates, lifted
-    /// FloatY above the surface.
+    /// A coloured band laid on the ground, rebuilt between Begin and End:
+    /// rings around a centre (solid, or dashed when not filled) and straight
+    /// spans between two points, cut into flat quads no longer than
+    /// <see cref="BandRules.SpanArc"/> so they follow the relief. World (sim)
+    /// coordinates, lifted FloatY above the surface.
     /// </summary>
     public sealed class GroundBand
     {
-        /// <summary>Band width, world units.</summary>
-        const float Width = 0.25f;
-        /// <summary>The interior of a filled ring, as a share of the band's alpha.</summary>
-        const float FillShare = 0.15f;
-        /// <summary>About one ring segment per half unit of circumference.</summary>
-        const float SegmentLength = 0.5f;
-
         readonly MeshBatch _batch;
         readonly float _floatY;
         readonly int _maxVertices;
@@ -45,54 +39,44 @@ namespace Perimeter.Client.Overlays
 
         Vector3 At(float x, float z) => OverlayDraw.W(x, OverlayDraw.Surface(x, z) + _floatY, z);
 
-        /// <summary>A ring of the band's width inside <paramref name="radius"/>; skipped whole when
-        /// it would pass the vertex budget.</summary>
+        /// <summary>A ring of <see cref="BandRules.Width"/> centred on <paramref name="radius"/>,
+        /// solid when filled and dashed otherwise; skipped whole when its cost would pass the
+        /// vertex budget.</summary>
         public void Ring(float x, float z, float radius, bool filled)
         {
-            if (radius <= 0f) return;
-            int segments = Mathf.Clamp(Mathf.CeilToInt(2f * Mathf.PI * radius / SegmentLength), 24, 512);
-            int needed = (segments + 1) * (filled ? 3 : 2) + 1;
-            if (_batch.VertexCount + needed > _maxVertices) return;
-            float inner = Mathf.Max(0f, radius - Width);
-            Color fill = OverlayDraw.WithAlpha(_color, _color.a * FillShare);
-            int centre = filled ? _batch.Vertex(At(x, z), fill) : -1;
-            int first = -1;
-            for (int k = 0; k <= segments; k++)
-            {
-                float a = k * Mathf.PI * 2f / segments;
-                float cos = Mathf.Cos(a), sin = Mathf.Sin(a);
-                int i = _batch.Vertex(At(x + cos * inner, z + sin * inner), _color);
-                _batch.Vertex(At(x + cos * radius, z + sin * radius), _color);
-                if (filled) _batch.Vertex(At(x + cos * inner, z + sin * inner), fill);
-                if (first < 0) { first = i; continue; }
-                int stride = filled ? 3 : 2;
-                int p = i - stride;
-                _batch.Triangle(p, p + 1, i + 1);
-                _batch.Triangle(p, i + 1, i);
-                if (filled) _batch.Triangle(centre, p + 2, i + 2);
-            }
+            bool dashed = !filled;
+            int cost = BandRules.RingVertexCost(radius, dashed);
+            if (cost == 0 || _batch.VertexCount + cost > _maxVertices) return;
+            int dashes = BandRules.RingDashes(radius, dashed);
+            float step = 2f * Mathf.PI / dashes;
+            float sweep = dashed ? step * BandRules.DashDuty : step;
+            int spans = Mathf.Max(1, Mathf.CeilToInt(sweep * radius / BandRules.SpanArc));
+            float inner = Mathf.Max(0f, radius - BandRules.Width * 0.5f), outer = radius + BandRules.Width * 0.5f;
+            for (int d = 0; d < dashes; d++)
+                for (int s = 0; s < spans; s++)
+                {
+                    float a0 = d * step + sweep * s / spans, a1 = d * step + sweep * (s + 1) / spans;
+                    float c0 = Mathf.Cos(a0), s0 = Mathf.Sin(a0), c1 = Mathf.Cos(a1), s1 = Mathf.Sin(a1);
+                    _batch.Quad(At(x + c0 * inner, z + s0 * inner), At(x + c0 * outer, z + s0 * outer),
+                        At(x + c1 * outer, z + s1 * outer), At(x + c1 * inner, z + s1 * inner), _color);
+                }
         }
 
-        /// <summary>A straight band from (x0, z0) to (x1, z1), one quad per unit of length so it
-        /// follows the relief.</summary>
+        /// <summary>A solid straight band from (x0, z0) to (x1, z1).</summary>
         public void Span(float x0, float z0, float x1, float z1)
         {
             float dx = x1 - x0, dz = z1 - z0;
             float length = Mathf.Sqrt(dx * dx + dz * dz);
             if (length <= 0f) return;
-            int steps = Mathf.Max(1, Mathf.CeilToInt(length));
-            if (_batch.VertexCount + (steps + 1) * 2 > _maxVertices) return;
+            int spans = Mathf.Max(1, Mathf.CeilToInt(length / BandRules.SpanArc));
+            if (_batch.VertexCount + spans * 6 > _maxVertices) return;
             // The half-width across the span.
-            float px = -dz / length * Width * 0.5f, pz = dx / length * Width * 0.5f;
-            for (int s = 0; s <= steps; s++)
+            float px = -dz / length * BandRules.Width * 0.5f, pz = dx / length * BandRules.Width * 0.5f;
+            for (int s = 0; s < spans; s++)
             {
-                float t = (float)s / steps;
-                float cx = x0 + dx * t, cz = z0 + dz * t;
-                int i = _batch.Vertex(At(cx + px, cz + pz), _color);
-                _batch.Vertex(At(cx - px, cz - pz), _color);
-                if (s == 0) continue;
-                _batch.Triangle(i - 2, i - 1, i + 1);
-                _batch.Triangle(i - 2, i + 1, i);
+                float ax = x0 + dx * s / spans, az = z0 + dz * s / spans;
+                float bx = x0 + dx * (s + 1) / spans, bz = z0 + dz * (s + 1) / spans;
+                _batch.Quad(At(ax + px, az + pz), At(bx + px, bz + pz), At(bx - px, bz - pz), At(ax - px, az - pz), _color);
             }
         }
 

@@ -259,7 +259,7 @@ namespace Perimeter.Client.Hud.Gallery
                     break;
                 case "commander-defense-armed":
                     ui.BuildCategory = Category("defense");
-                    input.ArmedType = (int)Perimeter.Sim.StructureType.GunTurret;
+                    input.ArmedType = (int)Perimeter.Sim.StructureType.LightTurret;
                     input.BuildUnitType = 150;
                     break;
                 case "locked-tier-research":
@@ -344,7 +344,7 @@ namespace Perimeter.Client.Hud.Gallery
             }
             if (state == "commander-defense-armed")
             {
-                var wall = panel.Root.Q<HudButton>("tile-" + (int)Perimeter.Sim.StructureType.GunTurret);
+                var wall = panel.Root.Q<HudButton>("tile-" + (int)Perimeter.Sim.StructureType.LightTurret);
                 if (!wall.Selected)
                 {
                     report.Fail("armed tile is not selected");

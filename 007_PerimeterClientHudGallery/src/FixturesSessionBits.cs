@@ -120,13 +120,13 @@ internal sealed class PauseFixture : GalleryFixture {
 		var session = SessionFixtures.Members(3, state == "waiting" || state == "drop-confirm");
 		switch (state) {
 			case "manual":
-				session.SetPause("manual", "Ana");
+				session.SetPause("manual", "Ana", 0);
 				break;
 			case "resuming":
 				session.SetPause("", "", 3);
 				break;
 			default:
-				session.SetPause("waiting", "");
+				session.SetPause("waiting", "", 0);
 				break;
 		}
 		view.Bind(session);
@@ -159,7 +159,7 @@ internal sealed class ChatFixture : GalleryFixture {
 		if (lobby) {
 			stage.Root.Add(host);
 		}
-		view = new ChatView(host, lobby ? ChatVariant.Lobby : ChatVariant.InGame, store, clock, null, SessionFixtures.Members(3, false));
+		view = new ChatView(host, lobby ? ChatVariant.Lobby : ChatVariant.Game, store, clock, null, SessionFixtures.Members(3, false));
 		// Only the in-game chat is opened with a draft; the lobby variant is left as built.
 		if (!lobby) {
 			store.SetOpen(true);
@@ -207,7 +207,7 @@ internal sealed class ChatFeedFixture : GalleryFixture {
 	public override void Build(GalleryStage stage, string state) {
 		var store = new ChatStore();
 		Fill(store, stage.Context.Clock.NowMs);
-		view = new ChatView(stage.Root, ChatVariant.InGame, store, stage.Context.Clock, null, SessionFixtures.Members(3, false));
+		view = new ChatView(stage.Root, ChatVariant.Game, store, stage.Context.Clock, null, SessionFixtures.Members(3, false));
 		view.Frame();
 	}
 
@@ -229,7 +229,7 @@ internal sealed class StatusLineFixture : GalleryFixture {
 				view.Bind(StatusDetail.Detailed, "connected K7XQ", 4211, Copy.StatusSelection(probe, "Smelter"), Copy.Refusal(1));
 				break;
 			case "problem":
-				view.Bind(StatusDetail.Problem, "disconnected (code 1006)", 0, "", "");
+				view.Bind(StatusDetail.Off, "disconnected (code 1006)", 0, "", "");
 				break;
 			default:
 				view.Bind(StatusDetail.Compact, "", 0, "", "");

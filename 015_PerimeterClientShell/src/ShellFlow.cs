@@ -614,7 +614,7 @@ namespace Perimeter.Client.Shell
                 Debug.LogWarning($"[shell] {(resume ? "resume" : "connect")} failed ({e.Code}): {e.Message}");
                 // A failed resume returns to the menu with no message; other failures show the
                 // refusal text.
-                Set(AppTransitions.ConnectFailed(State, resume ? "" : e.Line));
+                Set(AppTransitions.ConnectFailed(State, resume ? "" : Copy.JoinRefusal(e.Refusal, e.Message)));
                 return;
             }
             catch (Exception e)

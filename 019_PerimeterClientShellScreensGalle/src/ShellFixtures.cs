@@ -102,7 +102,7 @@ namespace Perimeter.Client.Shell.Screens.Gallery
             if (state == "busy-error")
             {
                 app.Busy = true;
-                app.Error = JoinRefusals.Line(JoinRefusals.Of(4001), null);
+                app.Error = Copy.JoinRefusal(4001, null);
                 data.FeedFailed = true;
                 data.Feed.fieldLog = new FieldLogEntry[0];
             }
@@ -156,7 +156,7 @@ namespace Perimeter.Client.Shell.Screens.Gallery
                     // four-character code typed.
                     data.RoomsFailed = true;
                     app.CodeInput = "KX7P";
-                    app.Error = JoinRefusals.Line(JoinRefusals.Of(4003), null);
+                    app.Error = Copy.JoinRefusal(4003, null);
                     break;
                 case "connecting":
                     data.Rooms = new RoomListing[0];

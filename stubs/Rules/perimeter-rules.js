@@ -228,7 +228,7 @@ var PerimeterRules = (function () {
     DIR.forEach(function (arm) {
       for (var c = 0; c < 2 + extra; c++) cluster(c % 2 ? 'crystal' : 'ore', c % 2 ? 10 : 4, c % 2 ? 3 : 2, false, spot(124, 160, arm, 85));
       for (var r = between(rand, 1, 2); r > 0; r--) cluster(r % 2 ? 'ore' : 'crystal', 6, 3, true, spot(170, 230, arm, 60));
-      var f = spot(90, 120, arm, 40), field = { cells: [] };
+      var f = spot(90, 120, arm, 40), field = { cells: [], primary: f ? { x: f.x, y: f.y } : null };
       if (f) for (var j = -3; j <= 3; j++) for (var i = -3; i <= 3; i++) {
         if (i * i + j * j > 9 || !free(f.x + i, f.y + j)) continue;
         field.cells.push({ x: f.x + i, y: f.y + j, amount: between(rand, 300, 800) });

@@ -1,8 +1,7 @@
-// Stand-in for the engine's KeyControl: a keyboard button that knows its key.
+// Stand-in for the engine's KeyControl: the button of one keyboard key.
 namespace UnityEngine.InputSystem.Controls
 {
 	public class KeyControl : ButtonControl
 	{
-		public Key keyCode { get; internal set; }
 	}
 }

@@ -11,8 +11,6 @@ namespace UnityEngine.InputSystem
 		internal InputBinding[] _bindings = new InputBinding[0];
 
 		public string name { get; internal set; }
-		public string type { get; internal set; }
-		public string expectedControlType { get; internal set; }
 		public InputActionMap actionMap { get; internal set; }
 		public IReadOnlyList<InputBinding> bindings => _bindings;
 		public bool enabled { get; private set; }
@@ -30,7 +28,6 @@ namespace UnityEngine.InputSystem
 
 		public bool WasPressedThisFrame() => enabled && AnyControl(c => c.PressedThisFrame);
 		public bool WasReleasedThisFrame() => enabled && !IsPressed() && AnyControl(c => c.ReleasedThisFrame);
-		public bool triggered => WasPressedThisFrame();
 
 		/// <summary>The value of the most actuated binding: a float, a Vector2, or a button as 0 or 1.</summary>
 		public TValue ReadValue<TValue>() where TValue : struct

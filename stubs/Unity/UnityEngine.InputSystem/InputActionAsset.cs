@@ -15,7 +15,6 @@ namespace UnityEngine.InputSystem
 		InputActionAsset _mapsOf;
 
 		public IReadOnlyList<InputActionMap> actionMaps => Maps;
-		public bool enabled => Maps.Exists(m => m.enabled);
 
 		public static InputActionAsset FromJson(string json)
 		{
@@ -41,13 +40,11 @@ namespace UnityEngine.InputSystem
 			if (string.IsNullOrEmpty(_json)) return;
 			foreach (JToken m in (JArray)JObject.Parse(_json)["maps"] ?? new JArray())
 			{
-				var map = new InputActionMap { name = (string)m["name"], asset = this };
+				var map = new InputActionMap { name = (string)m["name"] };
 				foreach (JToken a in (JArray)m["actions"] ?? new JArray())
 					map._actions.Add(new InputAction
 					{
 						name = (string)a["name"],
-						type = (string)a["type"],
-						expectedControlType = (string)a["expectedControlType"],
 						actionMap = map,
 					});
 				var byAction = new Dictionary<InputAction, List<InputBinding>>();
@@ -66,7 +63,6 @@ namespace UnityEngine.InputSystem
 						name = (string)b["name"] ?? "",
 						id = (string)b["id"] ?? map.name + "/" + action.name + "#" + list.Count,
 						path = (string)b["path"] ?? "",
-						action = action.name,
 						isComposite = (bool?)b["isComposite"] ?? false,
 						isPartOfComposite = part,
 					});

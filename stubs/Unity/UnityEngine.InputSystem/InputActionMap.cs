@@ -9,7 +9,6 @@ namespace UnityEngine.InputSystem
 		internal readonly List<InputAction> _actions = new List<InputAction>();
 
 		public string name { get; internal set; }
-		public InputActionAsset asset { get; internal set; }
 		public IReadOnlyList<InputAction> actions => _actions;
 		public bool enabled => _actions.Exists(a => a.enabled);
 

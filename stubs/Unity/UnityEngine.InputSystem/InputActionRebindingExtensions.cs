@@ -64,12 +64,6 @@ namespace UnityEngine.InputSystem
 			Action<RebindingOperation, string> _apply;
 			Action<RebindingOperation> _complete, _canceled;
 
-			public InputAction action => _action;
-			public bool started { get; private set; }
-			public bool completed { get; private set; }
-			public bool canceled { get; private set; }
-			public InputControl selectedControl { get; private set; }
-
 			public RebindingOperation WithExpectedControlType(string layoutName) { _expected = layoutName; return this; }
 			public RebindingOperation WithControlsHavingToMatchPath(string path) { _match.Add(path); return this; }
 			public RebindingOperation WithControlsExcluding(string path) { _excluded.Add(path); return this; }
@@ -80,7 +74,6 @@ namespace UnityEngine.InputSystem
 
 			public RebindingOperation Start()
 			{
-				started = true;
 				if (!s_running.Contains(this)) s_running.Add(this);
 				return this;
 			}
@@ -88,7 +81,6 @@ namespace UnityEngine.InputSystem
 			public void Cancel()
 			{
 				if (!s_running.Remove(this)) return;
-				canceled = true;
 				_canceled?.Invoke(this);
 			}
 
@@ -121,11 +113,9 @@ namespace UnityEngine.InputSystem
 			void Finish(InputControl control)
 			{
 				s_running.Remove(this);
-				selectedControl = control;
 				string path = "<" + control.device.GetType().Name + ">/" + control.name;
 				if (_apply != null) _apply(this, path);
 				else if (_index >= 0) _action.ApplyBindingOverride(_index, path);
-				completed = true;
 				_complete?.Invoke(this);
 			}
 		}

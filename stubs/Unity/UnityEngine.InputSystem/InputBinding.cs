@@ -7,7 +7,6 @@ namespace UnityEngine.InputSystem
 		public string id { get; set; }
 		public string path { get; set; }
 		public string overridePath { get; set; }
-		public string action { get; set; }
 		public bool isComposite { get; set; }
 		public bool isPartOfComposite { get; set; }
 		public string effectivePath => overridePath ?? path;

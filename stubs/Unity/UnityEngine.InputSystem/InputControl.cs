@@ -5,8 +5,6 @@ namespace UnityEngine.InputSystem
 	{
 		public string name { get; internal set; }
 		public InputDevice device { get; internal set; }
-		public string path => device == null || device == this ? "/" + name : device.path + "/" + name;
-		public string displayName => InputControlPath.DisplayName(name);
 
 		/// <summary>How far the control is actuated: 0 at rest.</summary>
 		internal virtual float Magnitude => 0f;

@@ -8,7 +8,7 @@ namespace UnityEngine.InputSystem
 	public static class InputControlPath
 	{
 		[Flags]
-		public enum HumanReadableStringOptions { None = 0, OmitDevice = 2, UseShortNames = 4 }
+		public enum HumanReadableStringOptions { None = 0, OmitDevice = 2 }
 
 		/// <summary>"Up Arrow" for "&lt;Keyboard&gt;/upArrow", with " [Keyboard]" unless the device is omitted.</summary>
 		public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None)

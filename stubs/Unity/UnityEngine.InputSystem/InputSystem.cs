@@ -36,7 +36,6 @@ namespace UnityEngine.InputSystem
 		}
 
 		public static void DisableDevice(InputDevice device, bool keepSendingEvents = false) => device.enabled = false;
-		public static void EnableDevice(InputDevice device) => device.enabled = true;
 
 		/// <summary>Queues a whole device state; it is applied at the start of the next frame.</summary>
 		public static void QueueStateEvent<TState>(InputDevice device, TState state) where TState : struct

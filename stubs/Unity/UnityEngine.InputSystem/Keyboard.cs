@@ -17,7 +17,7 @@ namespace UnityEngine.InputSystem
 		{
 			name = "Keyboard";
 			foreach (Key k in Enum.GetValues(typeof(Key)))
-				if (k != Key.None) _keys[(int)k] = Add(ControlName(k), new KeyControl { keyCode = k });
+				if (k != Key.None) _keys[(int)k] = Add(ControlName(k), new KeyControl());
 			shiftKey = Add("shift", new ButtonControl());
 			ctrlKey = Add("ctrl", new ButtonControl());
 			altKey = Add("alt", new ButtonControl());
@@ -34,7 +34,7 @@ namespace UnityEngine.InputSystem
 		public KeyControl escapeKey => this[Key.Escape];
 
 		/// <summary>The control name of a key: "upArrow" for UpArrow, "1" for Digit1.</summary>
-		public static string ControlName(Key key)
+		internal static string ControlName(Key key)
 		{
 			string n = key.ToString();
 			if (n.StartsWith("Digit", StringComparison.Ordinal)) return n.Substring(5);

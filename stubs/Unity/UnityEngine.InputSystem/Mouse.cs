@@ -28,9 +28,6 @@ namespace UnityEngine.InputSystem
 		public ButtonControl middleButton { get; }
 		public Vector2Control scroll { get; }
 
-		/// <summary>Turns the wheel for this frame: positive is forward.</summary>
-		public void Scroll(float notches) => scroll.y.value += notches;
-
 		/// <summary>A whole mouse state: position, scroll and buttons (bit 0 left, 1 right, 2 middle).</summary>
 		internal void Apply(MouseState state)
 		{

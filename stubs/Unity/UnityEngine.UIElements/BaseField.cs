@@ -133,7 +133,12 @@ namespace UnityEngine.UIElements
 		public bool isDelayed { get; set; }
 		public bool multiline { get; set; }
 		/// <summary>The text being edited; a delayed field takes it as its value on Return or when focus leaves.</summary>
-		public string text { get; private set; } = string.Empty;
+		public string text
+		{
+			get => _text;
+			private set { if (_text == value) return; _text = value; visualInput.GeometryDirty(); }
+		}
+		string _text = string.Empty;
 		public ITextEdition textEdition => this;
 		string ITextEdition.placeholder { get; set; }
 		bool ITextEdition.hidePlaceholderOnFocus { get; set; }

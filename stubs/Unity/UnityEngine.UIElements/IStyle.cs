@@ -69,7 +69,9 @@ namespace UnityEngine.UIElements
 			}
 		}
 
-		static readonly HashSet<string> Geometry = new HashSet<string> { "left", "top", "right", "bottom", "width", "height", "minWidth", "minHeight", "maxWidth", "maxHeight", "position", "display", "translate", "scale" };
+		static readonly HashSet<string> Geometry = new HashSet<string> { "left", "top", "right", "bottom", "width", "height", "minWidth", "minHeight", "maxWidth", "maxHeight", "position", "display", "translate", "scale",
+			"marginLeft", "marginTop", "marginRight", "marginBottom", "paddingLeft", "paddingTop", "paddingRight", "paddingBottom",
+			"borderLeftWidth", "borderTopWidth", "borderRightWidth", "borderBottomWidth", "flexDirection", "flexGrow", "alignItems", "justifyContent", "fontSize" };
 
 		readonly VisualElement _owner;
 		readonly Dictionary<string, object> _values = new Dictionary<string, object>();

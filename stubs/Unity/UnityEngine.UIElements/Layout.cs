@@ -17,11 +17,28 @@ namespace UnityEngine.UIElements
 			public float v => t + b;
 		}
 
+		/// <summary>A length as pixels plus a percent of what it refers to; unset (auto, none) when not given.</summary>
+		readonly struct Len
+		{
+			readonly float px, pc;
+			public readonly bool set;
+			public Len(StyleLength v)
+			{
+				set = v.keyword == StyleKeyword.Undefined;
+				bool percent = set && v.value.unit == LengthUnit.Percent;
+				px = set && !percent ? v.value.value : 0f;
+				pc = percent ? v.value.value / 100f : 0f;
+			}
+			/// <summary>Pixels, or NaN when unset (or a percent of an unknown size).</summary>
+			public float Size(float of) => !set ? float.NaN : pc == 0f ? px : of * pc;
+			public float Px(float of) { float v = Size(of); return float.IsNaN(v) ? 0f : v; }
+		}
+
 		/// <summary>The inline values that the layout reads, taken once an element in a pass.</summary>
 		sealed class Spec
 		{
-			public StyleLength width, height, minWidth, maxWidth, minHeight, maxHeight, left, top, right, bottom;
-			public StyleLength marginLeft, marginTop, marginRight, marginBottom, paddingLeft, paddingTop, paddingRight, paddingBottom;
+			public Len width, height, minWidth, maxWidth, minHeight, maxHeight, left, top, right, bottom, fontSize;
+			public Len marginLeft, marginTop, marginRight, marginBottom, paddingLeft, paddingTop, paddingRight, paddingBottom;
 			public float borderLeft, borderTop, borderRight, borderBottom, grow;
 			public bool row, none, absolute;
 			public Align align;
@@ -36,10 +53,10 @@ namespace UnityEngine.UIElements
 			k = new Spec { none = display.keyword == StyleKeyword.Undefined && display.value == DisplayStyle.None };
 			s_Specs[e] = k;
 			if (k.none) return k;
-			k.width = s.width; k.height = s.height; k.minWidth = s.minWidth; k.maxWidth = s.maxWidth; k.minHeight = s.minHeight; k.maxHeight = s.maxHeight;
-			k.left = s.left; k.top = s.top; k.right = s.right; k.bottom = s.bottom;
-			k.marginLeft = s.marginLeft; k.marginTop = s.marginTop; k.marginRight = s.marginRight; k.marginBottom = s.marginBottom;
-			k.paddingLeft = s.paddingLeft; k.paddingTop = s.paddingTop; k.paddingRight = s.paddingRight; k.paddingBottom = s.paddingBottom;
+			k.width = new Len(s.width); k.height = new Len(s.height); k.minWidth = new Len(s.minWidth); k.maxWidth = new Len(s.maxWidth); k.minHeight = new Len(s.minHeight); k.maxHeight = new Len(s.maxHeight);
+			k.left = new Len(s.left); k.top = new Len(s.top); k.right = new Len(s.right); k.bottom = new Len(s.bottom); k.fontSize = new Len(s.fontSize);
+			k.marginLeft = new Len(s.marginLeft); k.marginTop = new Len(s.marginTop); k.marginRight = new Len(s.marginRight); k.marginBottom = new Len(s.marginBottom);
+			k.paddingLeft = new Len(s.paddingLeft); k.paddingTop = new Len(s.paddingTop); k.paddingRight = new Len(s.paddingRight); k.paddingBottom = new Len(s.paddingBottom);
 			k.borderLeft = W(s.borderLeftWidth); k.borderTop = W(s.borderTopWidth); k.borderRight = W(s.borderRightWidth); k.borderBottom = W(s.borderBottomWidth);
 			k.grow = Math.Max(0f, W(s.flexGrow));
 			StyleEnum<FlexDirection> dir = s.flexDirection;
@@ -52,32 +69,31 @@ namespace UnityEngine.UIElements
 			return k;
 		}
 
-		/// <summary>Lays out the panel's tree from its root, the size of the panel; each element whose rectangle changed is handed to the panel for its GeometryChangedEvent.</summary>
+		/// <summary>When something changed: lays out the panel's tree from its root, the size of the panel; each element whose rectangle changed is handed to the panel for its GeometryChangedEvent.</summary>
 		internal static void Run(Panel panel)
 		{
+			if (!panel.layoutDirty && panel.laidSize == panel.size) return;
+			panel.laidSize = panel.size;
 			var changed = new List<VisualElement>();
 			Place(panel.visualTree, new Rect(Vector2.zero, panel.size), panel.size.x, changed);
 			s_Measured.Clear();
-			//s_Specs.Clear();
+			s_Specs.Clear();
 			foreach (VisualElement e in changed) panel.Pending(e, false);
+			panel.layoutDirty = false;
 		}
 
-		static bool Set(StyleLength v) => v.keyword == StyleKeyword.Undefined;
-		/// <summary>A length in pixels, a percent of <paramref name="of"/>, or NaN for auto (or a percent of an unknown size).</summary>
-		static float Size(StyleLength v, float of) => !Set(v) ? float.NaN : v.value.unit == LengthUnit.Percent ? of * v.value.value / 100f : v.value.value;
-		static float Px(StyleLength v, float of) { float s = Size(v, of); return float.IsNaN(s) ? 0f : s; }
 		static float W(StyleFloat v) => v.keyword == StyleKeyword.Undefined ? v.value : 0f;
 
-		static float Clamp(float v, StyleLength min, StyleLength max, float of)
+		static float Clamp(float v, Len min, Len max, float of)
 		{
-			float hi = Size(max, of), lo = Size(min, of);
+			float hi = max.Size(of), lo = min.Size(of);
 			if (!float.IsNaN(hi)) v = Math.Min(v, hi);
 			if (!float.IsNaN(lo)) v = Math.Max(v, lo);
 			return Math.Max(0f, v);
 		}
 
-		static Box Margin(Spec s, float of) => new Box { l = Px(s.marginLeft, of), t = Px(s.marginTop, of), r = Px(s.marginRight, of), b = Px(s.marginBottom, of) };
-		static Box Inset(Spec s, float of) => new Box { l = Px(s.paddingLeft, of) + s.borderLeft, t = Px(s.paddingTop, of) + s.borderTop, r = Px(s.paddingRight, of) + s.borderRight, b = Px(s.paddingBottom, of) + s.borderBottom };
+		static Box Margin(Spec s, float of) => new Box { l = s.marginLeft.Px(of), t = s.marginTop.Px(of), r = s.marginRight.Px(of), b = s.marginBottom.Px(of) };
+		static Box Inset(Spec s, float of) => new Box { l = s.paddingLeft.Px(of) + s.borderLeft, t = s.paddingTop.Px(of) + s.borderTop, r = s.paddingRight.Px(of) + s.borderRight, b = s.paddingBottom.Px(of) + s.borderBottom };
 
 		/// <summary>The border-box size that the element takes by itself: its width/height, else its content (text, flow children) with padding and border, within min/max. w, h: the parent's content size that percents refer to (NaN where not known).</summary>
 		static Vector2 Measure(VisualElement e, float w, float h)
@@ -85,7 +101,7 @@ namespace UnityEngine.UIElements
 			if (s_Measured.TryGetValue((e, w, h), out Vector2 known)) return known;
 			Spec s = Of(e);
 			Box inset = Inset(s, w);
-			float ew = Size(s.width, w), eh = Size(s.height, h);
+			float ew = s.width.Size(w), eh = s.height.Size(h);
 			if (float.IsNaN(ew) || float.IsNaN(eh))
 			{
 				Vector2 c = Content(e, ew - inset.h, eh - inset.v);
@@ -133,8 +149,8 @@ namespace UnityEngine.UIElements
 		{
 			for (VisualElement a = e; a != null; a = a.hierarchy.parent)
 			{
-				StyleLength f = a.style.fontSize;
-				if (Set(f)) return f.value.unit == LengthUnit.Percent ? FontSize(a.hierarchy.parent) * f.value.value / 100f : f.value.value;
+				Len f = Of(a).fontSize;
+				if (f.set) return f.Size(FontSize(a.hierarchy.parent));
 			}
 			return DefaultFontSize;
 		}
@@ -175,7 +191,7 @@ namespace UnityEngine.UIElements
 				Box m = Margin(cs, iw);
 				Vector2 size = Measure(c, iw, ih);
 				float main = row ? size.x : size.y, cross = row ? size.y : size.x;
-				if (align == Align.Stretch && float.IsNaN(row ? Size(cs.height, ih) : Size(cs.width, iw)))
+				if (align == Align.Stretch && !(row ? cs.height : cs.width).set)
 					cross = row ? Clamp(crossSize - m.v, cs.minHeight, cs.maxHeight, ih) : Clamp(crossSize - m.h, cs.minWidth, cs.maxWidth, iw);
 				used += main + (row ? m.h : m.v);
 				grow += cs.grow;
@@ -216,8 +232,8 @@ namespace UnityEngine.UIElements
 				float along = pos + (row ? m.l : m.t);
 				Rect cr = row ? new Rect(inset.l + along, inset.t + across, main, cross) : new Rect(inset.l + across, inset.t + along, cross, main);
 				Spec cs = Of(c);
-				cr.x += Set(cs.left) ? Px(cs.left, iw) : -Px(cs.right, iw);
-				cr.y += Set(cs.top) ? Px(cs.top, ih) : -Px(cs.bottom, ih);
+				cr.x += cs.left.set ? cs.left.Px(iw) : -cs.right.Px(iw);
+				cr.y += cs.top.set ? cs.top.Px(ih) : -cs.bottom.Px(ih);
 				Place(c, cr, iw, changed);
 				pos += main + (row ? m.h : m.v) + gap;
 			}
@@ -239,12 +255,12 @@ namespace UnityEngine.UIElements
 		}
 
 		/// <summary>One axis of an absolute element: its position in the padding box (start inset, else from the end inset, else after the padding) and its length.</summary>
-		static float Edge(StyleLength start, StyleLength end, StyleLength size, StyleLength min, StyleLength max, float m0, float m1, float box, float padding, float measured, out float len)
+		static float Edge(Len start, Len end, Len size, Len min, Len max, float m0, float m1, float box, float padding, float measured, out float len)
 		{
-			len = Size(size, box);
-			if (float.IsNaN(len)) len = Set(start) && Set(end) ? box - Px(start, box) - Px(end, box) - m0 - m1 : measured;
+			len = size.Size(box);
+			if (float.IsNaN(len)) len = start.set && end.set ? box - start.Px(box) - end.Px(box) - m0 - m1 : measured;
 			len = Clamp(len, min, max, box);
-			return Set(start) ? Px(start, box) + m0 : Set(end) ? box - Px(end, box) - m1 - len : padding + m0;
+			return start.set ? start.Px(box) + m0 : end.set ? box - end.Px(box) - m1 - len : padding + m0;
 		}
 	}
 }

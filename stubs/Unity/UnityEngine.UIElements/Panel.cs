@@ -20,6 +20,9 @@ namespace UnityEngine.UIElements
 		readonly HashSet<VisualElement> _fresh = new HashSet<VisualElement>();
 		readonly Dictionary<int, VisualElement> _captures = new Dictionary<int, VisualElement>();
 		internal readonly PanelSettings settings;
+		/// <summary>Set when an element's geometry style, text or place in the tree changed since the last layout pass; the size that pass had.</summary>
+		internal bool layoutDirty = true;
+		internal Vector2 laidSize;
 
 		static Panel() { PlayerHost.AfterUpdate += Frame; }
 
@@ -61,6 +64,7 @@ namespace UnityEngine.UIElements
 		{
 			if (attached) _fresh.Add(e);
 			_pending.Add(e);
+			layoutDirty = true;
 		}
 
 		internal VisualElement CapturedElement(int pointerId) => _captures.TryGetValue(pointerId, out VisualElement e) ? e : null;

@@ -20,7 +20,13 @@ namespace UnityEngine.UIElements
 		public virtual string text
 		{
 			get => _text;
-			set => _text = value ?? string.Empty;
+			set
+			{
+				value ??= string.Empty;
+				if (_text == value) return;
+				_text = value;
+				GeometryDirty();
+			}
 		}
 
 		public bool enableRichText { get; set; } = true;

@@ -89,6 +89,7 @@ namespace UnityEngine.UIElements
 			if (_parent == null) return;
 			_parent._children.Remove(this);
 			_parent._children.Add(this);
+			GeometryDirty();
 		}
 
 		public bool Contains(VisualElement child)
@@ -126,6 +127,7 @@ namespace UnityEngine.UIElements
 					_owner._children.RemoveAt(at);
 					if (at < index) index--;
 					_owner._children.Insert(Math.Min(index, _owner._children.Count), child);
+					_owner.GeometryDirty();
 					return;
 				}
 				child._parent?.hierarchy.Remove(child);
@@ -171,6 +173,7 @@ namespace UnityEngine.UIElements
 		{
 			Panel p = _panel;
 			if (p == null) return;
+			p.layoutDirty = true;
 			if (p.focusController.focusedElement == this) p.focusController.SwitchFocus(null);
 			using (var e = DetachFromPanelEvent.GetPooled(p, null)) { e.target = this; SendEvent(e); }
 			foreach (VisualElement c in _children.ToArray()) c.Detach();
