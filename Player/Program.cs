@@ -24,7 +24,7 @@ namespace Perimeter.Player
 			Scenes.Register();
 			RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
 				RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
-			SceneManager.LoadScene(FirstScene);
+			SceneManager.LoadScene(Array.IndexOf(args, "-hudGalleryOut") >= 0 ? Scenes.GalleryScene : FirstScene);
 			RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
 			return Run(context);
 		}

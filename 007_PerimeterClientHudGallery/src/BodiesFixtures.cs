@@ -216,7 +216,7 @@ namespace Perimeter.Client.Hud.Gallery
 
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
-            Structure(s, StructureType.FactoryT1);
+            Structure(s, StructureType.FactoryT2);
             // Nine entries fall into six runs of equal neighbours: 157×2, 152, 163, 159×3, 160 and
             // 157. The check expects four drawn.
             s.FactoryQueue = "157,157,152,163,159,159,159,160,157";

@@ -323,7 +323,7 @@ namespace Perimeter.Client.Hud.Gallery
                 {
                     report.Fail("the Shield Bubble that is not fitted is not a dead cell");
                 }
-                if (!grid.CellOf(GridCommand.Repair).On)
+                if (!grid.CellOf(GridCommand.RepairLathe).On)
                 {
                     report.Fail("the running Repair Lathe is not lit");
                 }
@@ -347,7 +347,7 @@ namespace Perimeter.Client.Hud.Gallery
             {
                 Label tipLabel = HudTooltip.For(stage.Root.panel)?.Label;
                 // The overlap is only tested when a tooltip label exists for this panel.
-                if (tipLabel != null && tipLabel.worldBound.Overlaps(grid.Root.Q("cmd-grid").worldBound))
+                if (tipLabel != null && tipLabel.worldBound.Overlaps(grid.Root.Q(null, "cmd-grid").worldBound))
                 {
                     report.Fail("the tooltip covers the grid");
                 }

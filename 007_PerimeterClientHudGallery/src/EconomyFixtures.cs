@@ -270,7 +270,7 @@ namespace Perimeter.Client.Hud.Gallery
                     break;
                 case "produce":
                     input.FactoryId = 4242;
-                    input.FactoryType = (int)Perimeter.Sim.StructureType.FactoryT1;
+                    input.FactoryType = (int)Perimeter.Sim.StructureType.FactoryT2;
                     break;
             }
             if (state == "builder-logistics")

@@ -27,7 +27,7 @@ internal sealed class LogisticsRefineryFixture : LogisticsFixture {
 	protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local) {
 		// Each state changes one field from this baseline; "ready" keeps it unchanged and is
 		// expected to read Ready.
-		Structure(s, StructureType.Refinery);
+		Structure(s, StructureType.TitaniumRefinery);
 		s.Output = 4;
 		switch (state) {
 			case "unpowered":

@@ -235,7 +235,7 @@ namespace Perimeter.Client.Hud.Gallery
                     s.Input2 = 4;
                     break;
                 case "single-recipe":
-                    Structure(s, StructureType.Assembler);
+                    Structure(s, StructureType.MunitionsPlant);
                     break;
                 case "starved":
                     s.Status = "starved"; s.Input = 0; s.Output = 0;
@@ -288,7 +288,7 @@ namespace Perimeter.Client.Hud.Gallery
                 return;
             }
             var selectShown = body.Select.Anchor.resolvedStyle.display != DisplayStyle.None;
-            // The select is hidden only in single-recipe, the Assembler state.
+            // The select is hidden only in single-recipe, the Munitions Plant state.
             if (selectShown != (state != "single-recipe"))
             {
                 report.Fail(state == "single-recipe" ? "a single recipe shows a select" : "the recipe select is missing");

@@ -15,18 +15,22 @@ using Xunit;
 namespace Perimeter.Tests
 {
 	/// <summary>The stand-in server on a free local port, for the whole class.</summary>
-	public sealed class LocalServer : IDisposable
+	public class LocalServer : IDisposable
 	{
 		public readonly string Endpoint;
+		public readonly string DataDir = Directory.CreateTempSubdirectory("perimeter-server").FullName;
 		readonly WebApplication _app;
 
-		public LocalServer()
+		public LocalServer() : this(0) { }
+
+		/// <summary>A bench server (as with PERIMETER_BENCH_SCALE) when benchScale is above 0.</summary>
+		protected LocalServer(double benchScale)
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
-			_app = Perimeter.Server.Program.Build(port, Directory.CreateTempSubdirectory("perimeter-server").FullName);
+			_app = Perimeter.Server.Program.Build(port, DataDir, benchScale);
 			_app.StartAsync().GetAwaiter().GetResult();
 			Endpoint = "ws://127.0.0.1:" + port;
 		}

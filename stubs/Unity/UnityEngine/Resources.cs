@@ -13,6 +13,9 @@ namespace UnityEngine
 
 		internal static string Root => Path.Combine(Application.dataPath, "Resources");
 
+		/// <summary>As in the engine, loading the same path as the same type again gives the same object while it lives.</summary>
+		static readonly System.Collections.Generic.Dictionary<(string, Type), Object> Loaded = new System.Collections.Generic.Dictionary<(string, Type), Object>();
+
 		public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
 		public static Object Load(string path) => Load(path, typeof(Object));
@@ -23,6 +26,14 @@ namespace UnityEngine
 		/// from a JSON file; art is a blank placeholder; anything else missing is null, as in the engine.
 		/// </summary>
 		public static Object Load(string path, Type type)
+		{
+			if (Loaded.TryGetValue((path, type), out Object known) && known != null) return known;
+			Object result = LoadFile(path, type);
+			if (result != null) Loaded[(path, type)] = result;
+			return result;
+		}
+
+		static Object LoadFile(string path, Type type)
 		{
 			string file = Find(path);
 			if (file != null)
