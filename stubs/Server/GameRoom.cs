@@ -27,6 +27,8 @@ namespace Perimeter.Server
 		const int ChatKept = 50;
 		/// <summary>How long a seat waits for its socket: first after the reservation, then after a drop.</summary>
 		static readonly TimeSpan SeatGrace = TimeSpan.FromSeconds(30);
+		/// <summary>The reconnect test's chat line: the sender goes dark, and its newest structure goes while it is away.</summary>
+		const string Blackhole = "rt:blackhole";
 
 		sealed class Seat
 		{
@@ -37,6 +39,8 @@ namespace Perimeter.Server
 			public bool Joined;
 			public Peer Peer;
 			public DateTime Since;
+			/// <summary>Sent nothing until its next socket (the reconnect test's blackhole).</summary>
+			public bool Blackhole;
 		}
 
 		readonly object _gate = new object();
@@ -45,6 +49,9 @@ namespace Perimeter.Server
 		readonly List<Dictionary<string, object>> _chat = new List<Dictionary<string, object>>();
 		readonly GameState _state;
 		readonly Timer _timer;
+		readonly TickStats _stats = new TickStats();
+		BenchFixture _bench;
+		volatile int _connected;
 		JObject _sent = new JObject();
 		int _chatId;
 		int _entityId;
@@ -53,6 +60,8 @@ namespace Perimeter.Server
 		public readonly string Id;
 		public readonly string Code;
 		public readonly bool IsTutorial;
+		/// <summary>The members whose socket is open.</summary>
+		public int Connected => _connected;
 
 		public GameRoom(Matchmaker owner, string id, string code, JObject options)
 		{
@@ -80,7 +89,7 @@ namespace Perimeter.Server
 					phase = "lobby",
 					code = code,
 					hostId = "",
-					plannedSeed = NewSeed(),
+					plannedSeed = PlannedSeed(),
 					visibility = IsTutorial ? "private" : options.Value<string>("visibility") == "public" ? "public" : "private",
 					firstWaveSeconds = Balance.FIRST_WAVE_WARMUP_S,
 					engineerRatingCap = Balance.ENGINEER_RATING_MAX_DEFAULT,
@@ -156,6 +165,7 @@ namespace Perimeter.Server
 		{
 			seat.Peer?.Abort();
 			seat.Peer = peer;
+			seat.Blackhole = false;
 			if (!seat.Joined)
 			{
 				seat.Joined = true;
@@ -219,23 +229,38 @@ namespace Perimeter.Server
 			lock (_gate)
 			{
 				if (_closed) return;
+				double start = _stats.NowMs;
 				foreach (Seat seat in _seats.Values.ToList())
 					if (seat.Peer == null && DateTime.UtcNow - seat.Since > SeatGrace) Remove(seat, "left");
 				if (_closed) return;
-				if (Playing && !Session.waitingForPlayers && Session.pauseReason == "") _state.tick++;
+				bool advance = Playing && !Session.waitingForPlayers && Session.pauseReason == "";
+				if (advance) _state.tick++;
 				Flush();
+				_stats.Tick(start, advance);
+				if (_stats.NowMs < 1000) return;
+				_owner.Count(out int rooms, out int clients);
+				var report = _stats.Take(Session.pauseReason != "" ? "paused" : Session.waitingForPlayers ? "waiting" : "running", rooms, clients);
+				if (!Playing) return;
+				Broadcast(Data("serverStats", report));
+				if (_bench != null) Broadcast(BenchStatus());
 			}
 		}
+
+		byte[] BenchStatus() => Data("benchStatus", _bench.Status(_state.mapSeed, _state.tick,
+			_state.entities.Items.Values.Count(e => TypeTables.IsEnemyType((int)e.type))));
 
 		/// <summary>Sends every member what changed since the last send.</summary>
 		void Flush()
 		{
+			_connected = _seats.Values.Count(s => s.Peer != null);
+			double start = _stats.NowMs;
 			JObject now = StateJson.Encode(_state);
 			JObject changes = StateJson.Diff(_sent, now);
 			_sent = now;
 			if (changes.Count == 0) return;
 			byte[] frame = Frame(Colyseus.Protocol.ROOM_STATE_PATCH, changes);
-			foreach (Seat s in _seats.Values) s.Peer?.Send(frame);
+			_stats.Patch(_stats.NowMs - start);
+			Broadcast(frame);
 		}
 
 		void OnFrame(Seat seat, Peer peer, byte[] frame)
@@ -355,7 +380,7 @@ namespace Perimeter.Server
 					return Ok;
 				case "pause":
 					if (!Playing || Session.pauseReason != "") return Fail();
-					Session.pauseReason = "paused";
+					Session.pauseReason = "manual";
 					Session.pausedBy = seat.SessionId;
 					return Ok;
 				case "resume":
@@ -380,6 +405,13 @@ namespace Perimeter.Server
 					string text = (p.TryGetValue("text", out object xv) ? xv as string : null)?.Trim() ?? "";
 					if (text == "") return Fail();
 					Post(seat, null, text.Length > ChatLength ? text.Substring(0, ChatLength) : text);
+					if (text == Blackhole)
+					{
+						seat.Blackhole = true;
+						string newest = _state.entities.Items.Where(kv => kv.Value.owner == seat.SessionId && TypeTables.IsPlayerPlaceableType((int)kv.Value.type))
+							.OrderByDescending(kv => kv.Value.id).Select(kv => kv.Key).FirstOrDefault();
+						if (newest != null) _state.entities.Remove(newest);
+					}
 					return Ok;
 				case "chatHistoryRequest":
 					seat.Peer?.Send(Data("chatHistory", new Dictionary<string, object> { ["lines"] = _chat.ToList() }));
@@ -396,6 +428,13 @@ namespace Perimeter.Server
 				case "debugMode":
 					if (!Playing || !(p.TryGetValue("enabled", out object dv) && dv is bool enabled)) return Fail(RejectReason.InvalidDebugMode);
 					_state.debugMode = enabled;
+					// A bench server's sandbox hands its fixture over: the bases go down at once, owned by the one who asked.
+					if (enabled && _bench == null && _owner.BenchScale > 0)
+					{
+						_bench = new BenchFixture(_owner.BenchScale);
+						_bench.Lay((type, x, y) => Build(seat.SessionId, type, x, y, 0).Reason, _state.tick);
+						Broadcast(BenchStatus());
+					}
 					return Ok;
 				case "demolish":
 					if (!Playing) return Fail(RejectReason.GameOver);
@@ -421,8 +460,12 @@ namespace Perimeter.Server
 			if (Session.pauseReason != "") return Fail(RejectReason.GamePaused);
 			int type = (int)Number(p, "structureType");
 			if (!TypeTables.IsPlayerPlaceableType(type)) return Fail(RejectReason.UnknownStructure);
-			int x = (int)Math.Floor(Number(p, "x")), y = (int)Math.Floor(Number(p, "y"));
-			double rot = TypeTables.NormalizeRotSteps(Number(p, "rot"));
+			return Build(seat.SessionId, type, (int)Math.Floor(Number(p, "x")), (int)Math.Floor(Number(p, "y")), TypeTables.NormalizeRotSteps(Number(p, "rot")));
+		}
+
+		/// <summary>A structure inside the grid, on tiles no other structure covers, becomes an entity.</summary>
+		Result Build(string owner, int type, int x, int y, double rot)
+		{
 			TypeTables.FootprintRect(type, x, y, (int)rot, out int minX, out int maxX, out int minY, out int maxY);
 			if (minX < 0 || minY < 0 || maxX >= Balance.GRID_SIZE || maxY >= Balance.GRID_SIZE) return Fail(RejectReason.OutOfBounds);
 			foreach (EntityState other in _state.entities.Items.Values)
@@ -435,7 +478,7 @@ namespace Perimeter.Server
 			int id = ++_entityId;
 			_state.entities.Add(id.ToString(System.Globalization.CultureInfo.InvariantCulture), new EntityState
 			{
-				id = id, type = type, owner = seat.SessionId, x = x, y = y, rot = rot, baseRot = rot,
+				id = id, type = type, owner = owner, x = x, y = y, rot = rot, baseRot = rot,
 				hp = TypeTables.StructureHp(type), state = SimConstants.ENTITY_STATE_NORMAL, machineEnabled = true,
 			});
 			return new Result { Ok = true, EntityId = id };
@@ -449,6 +492,14 @@ namespace Perimeter.Server
 			_state.mapPlayers = _state.members.Count;
 			_state.mapType = IsTutorial ? "tutorial" : "";
 			_state.tick = 0;
+			// The team's HQ, at the middle of the map where the rules' generator reserves it.
+			int hq = ++_entityId;
+			_state.entities.Add(hq.ToString(System.Globalization.CultureInfo.InvariantCulture), new EntityState
+			{
+				id = hq, type = (int)StructureType.HQ, owner = "", x = Balance.HQ_CELL_X, y = Balance.HQ_CELL_Y,
+				hp = Balance.HQ_HP, state = SimConstants.ENTITY_STATE_NORMAL, machineEnabled = true,
+			});
+			_state.hqHp = Balance.HQ_HP;
 			int seatIndex = 0;
 			foreach (KeyValuePair<string, MemberState> kv in _state.members.Items)
 			{
@@ -464,8 +515,10 @@ namespace Perimeter.Server
 			Session.waitingForPlayers = false;
 			Session.pauseReason = "";
 			Session.pausedBy = "";
-			Session.plannedSeed = NewSeed();
+			Session.plannedSeed = PlannedSeed();
 			_state.tick = 0;
+			_state.hqHp = 0;
+			_bench = null;
 			_state.mapSeed = 0;
 			_state.mapPlayers = 0;
 			_state.entities.Clear();
@@ -493,7 +546,7 @@ namespace Perimeter.Server
 
 		void Broadcast(byte[] frame)
 		{
-			foreach (Seat s in _seats.Values) s.Peer?.Send(frame);
+			foreach (Seat s in _seats.Values) if (!s.Blackhole) s.Peer?.Send(frame);
 		}
 
 		/// <summary>The name as others see it: control characters dropped, runs of spaces made one, at most 20 characters.</summary>
@@ -511,7 +564,7 @@ namespace Perimeter.Server
 			return name == "" ? "Operator" : name;
 		}
 
-		static double NewSeed() => RandomNumberGenerator.GetInt32(1, int.MaxValue);
+		double PlannedSeed() => _owner.BenchSeed > 0 ? _owner.BenchSeed : RandomNumberGenerator.GetInt32(1, int.MaxValue);
 
 		static double Number(Dictionary<string, object> p, string key) => p.TryGetValue(key, out object v) && v is double d ? d : double.NaN;
 

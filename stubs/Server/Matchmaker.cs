@@ -19,6 +19,9 @@ namespace Perimeter.Server
 
 		readonly Dictionary<string, GameRoom> _rooms = new Dictionary<string, GameRoom>();
 
+		/// <summary>A bench server's scale (0 on any other server) and the seed its rooms play, that of the committed camera path.</summary>
+		public double BenchScale, BenchSeed;
+
 		public JObject Create(JObject options, Profiles profiles)
 		{
 			CheckClient(options);
@@ -60,6 +63,16 @@ namespace Perimeter.Server
 			lock (_rooms) _rooms.TryGetValue(roomId, out room);
 			if (room == null || !await room.Serve(token, ws))
 				await ws.CloseOutputAsync((WebSocketCloseStatus)Refusal.NoRoom, "no such seat", CancellationToken.None);
+		}
+
+		/// <summary>The open rooms and their connected members, for the rooms' `serverStats`.</summary>
+		internal void Count(out int rooms, out int clients)
+		{
+			lock (_rooms)
+			{
+				rooms = _rooms.Count;
+				clients = _rooms.Values.Sum(r => r.Connected);
+			}
 		}
 
 		internal void Remove(GameRoom room)

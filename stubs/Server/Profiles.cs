@@ -1,6 +1,8 @@
-// Stand-in server's player profiles, kept in memory: created with the start cards of the progression table.
+// Stand-in server's player profiles, kept in memory: created with the start cards of the progression table, or read at
+// start from DATA_DIR/profiles.json (a JSON array of profiles, e.g. one holding a card pick offer).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 using Perimeter.Sim;
@@ -12,6 +14,12 @@ namespace Perimeter.Server
 		const string RecoveryAlphabet = "ACDEFGHJKMNPQRTUVWXY34679";
 
 		readonly Dictionary<string, JObject> _byId = new Dictionary<string, JObject>();
+
+		public Profiles(string file = null)
+		{
+			if (file != null && File.Exists(file))
+				foreach (JObject p in JArray.Parse(File.ReadAllText(file))) _byId[(string)p["id"]] = p;
+		}
 
 		public JObject Create()
 		{

@@ -1,5 +1,6 @@
 // Stand-in for the game's server: `dotnet run --project stubs/Server -- PORT [DATA_DIR]` listens on
-// 127.0.0.1:PORT; DATA_DIR (default ./server-data) holds shell.json, bench/camera-path.json and the posted bench results.
+// 127.0.0.1:PORT; DATA_DIR (default ./server-data) holds shell.json, profiles.json, bench/camera-path.json (else the one shipped beside
+// the server) and the posted bench results. With PERIMETER_BENCH_SCALE set it is a bench server (BenchFixture).
 using System;
 using System.IO;
 using System.Net;
@@ -23,14 +24,16 @@ namespace Perimeter.Server
 				Console.Error.WriteLine("usage: Perimeter.Server PORT [DATA_DIR]");
 				return 2;
 			}
-			WebApplication app = Build(port, args.Length > 1 ? args[1] : "server-data");
+			double.TryParse(System.Environment.GetEnvironmentVariable("PERIMETER_BENCH_SCALE"), System.Globalization.NumberStyles.Float,
+				System.Globalization.CultureInfo.InvariantCulture, out double benchScale);
+			WebApplication app = Build(port, args.Length > 1 ? args[1] : "server-data", benchScale);
 			Console.WriteLine($"[server] listening on http://127.0.0.1:{port}");
 			app.Run();
 			return 0;
 		}
 
-		/// <summary>The server, not yet started: the routes and the game room on 127.0.0.1:port.</summary>
-		public static WebApplication Build(int port, string dataDir)
+		/// <summary>The server, not yet started: the routes and the game room on 127.0.0.1:port; a bench server when benchScale &gt; 0.</summary>
+		public static WebApplication Build(int port, string dataDir, double benchScale = 0)
 		{
 			WebApplicationBuilder builder = WebApplication.CreateBuilder();
 			builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
@@ -38,9 +41,11 @@ namespace Perimeter.Server
 			WebApplication app = builder.Build();
 			app.UseWebSockets();
 
-			var rooms = new Matchmaker();
-			var profiles = new Profiles();
 			string bench = Path.Combine(dataDir, "bench");
+			string cameraPath = Path.Combine(bench, "camera-path.json");
+			if (!File.Exists(cameraPath)) cameraPath = Path.Combine(AppContext.BaseDirectory, "camera-path.json");
+			var rooms = new Matchmaker { BenchScale = benchScale, BenchSeed = benchScale > 0 ? JObject.Parse(File.ReadAllText(cameraPath)).Value<double>("seed") : 0 };
+			var profiles = new Profiles(Path.Combine(dataDir, "profiles.json"));
 
 			app.MapPost("/matchmake/create/game", async (HttpRequest c) => await Seat(c, o => rooms.Create(o, profiles)));
 			app.MapPost("/matchmake/join/game", async (HttpRequest c) => await Seat(c, o => rooms.Join(o, profiles)));
@@ -65,10 +70,7 @@ namespace Perimeter.Server
 			});
 
 			app.MapGet("/bench/results/camera-path", () =>
-			{
-				string file = Path.Combine(bench, "camera-path.json");
-				return File.Exists(file) ? Results.Text(File.ReadAllText(file), "application/json") : Results.NotFound();
-			});
+				File.Exists(cameraPath) ? Results.Text(File.ReadAllText(cameraPath), "application/json") : Results.NotFound());
 			app.MapPost("/bench/results/{runId}/{file}", async (HttpRequest c, string runId, string file) =>
 			{
 				string dir = Path.Combine(bench, Path.GetFileName(runId));
