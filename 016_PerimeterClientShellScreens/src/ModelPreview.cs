@@ -29,7 +29,7 @@ namespace Perimeter.Client.Shell.Screens
             var key = (unitType, model, colour);
             if (!stills.TryGetValue(key, out var still))
             {
-                still = Render(ModelLibrary.Get(UnitTypes.UnitModelKey(unitType, model, 0)) ?? ModelLibrary.ForType(unitType), colour);
+                still = Render(ModelLibrary.TryGet(UnitTypes.UnitModelKey(unitType, model, 0), out ModelEntry entry) ? entry : ModelLibrary.ForType(unitType), colour);
                 still.name = "unit-" + unitType + "-" + model;
                 stills[key] = still;
             }

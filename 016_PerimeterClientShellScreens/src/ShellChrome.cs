@@ -140,7 +140,7 @@ namespace Perimeter.Client.Shell.Screens
             }
 
             // Escape closes one layer per press, topmost first: settings, then the card overlay,
-            // then the lobby modal.
+            // then the lobby modal, then the tech tree.
             if (keyboard.escapeKey.wasPressedThisFrame)
             {
                 if (s.SettingsOpen && SettingsScreen.Open != null)
@@ -154,6 +154,10 @@ namespace Perimeter.Client.Shell.Screens
                 else if (LobbyModals.Active != null)
                 {
                     LobbyModals.Active.Back();
+                }
+                else if (s.Screen == AppScreen.TechTree && TechTreeScreen.Current != null)
+                {
+                    TechTreeScreen.Current.Escape();
                 }
             }
         }

@@ -53,7 +53,7 @@ namespace Perimeter.Client.Shell.PlayScript
     ///   hover SELECTOR                    put the mouse on the element
     ///   hovercell CELL                    put the mouse on the ground cell
     ///   mouse X Y                         move the mouse to a screen point
-    ///   clickcell CELL [right] [shift]    click the ground cell
+    ///   clickcell CELL [right] [shift|alt]  click the ground cell (alt+click pings)
     ///   dragcell CELL CELL                drag with the left button from one cell to another
     ///   waitcount FILTER OP N [SECONDS]   until the number of matching entities compares to N (30 s)
     ///   expectcount FILTER OP N           fail unless it does now
@@ -234,13 +234,13 @@ namespace Perimeter.Client.Shell.PlayScript
             InputSystem.QueueStateEvent(_mouse, new MouseState { position = position, buttons = (ushort)buttons });
         }
 
-        private IEnumerator Click(Vector2 at, int button = 0, bool shift = false)
+        private IEnumerator Click(Vector2 at, int button = 0, bool shift = false, bool alt = false)
         {
-            if (shift)
+            if (shift || alt)
             {
                 // A keyboard state event replaces every key, so this also releases any other key
                 // held. The release below clears them all.
-                InputSystem.QueueStateEvent(_keyboard, new KeyboardState(Key.LeftShift));
+                InputSystem.QueueStateEvent(_keyboard, new KeyboardState(shift ? Key.LeftShift : Key.LeftAlt));
             }
             SetMouse(at);
             yield return Frames(3);
@@ -251,7 +251,7 @@ namespace Perimeter.Client.Shell.PlayScript
             yield return Frames(3);
             SetMouse(at);
             yield return Frames(3);
-            if (shift)
+            if (shift || alt)
             {
                 InputSystem.QueueStateEvent(_keyboard, default(KeyboardState));
             }
@@ -1192,10 +1192,11 @@ namespace Perimeter.Client.Shell.PlayScript
                     }
                     bool right = Array.IndexOf(w, "right") > 0;
                     bool shift = Array.IndexOf(w, "shift") > 0;
+                    bool alt = Array.IndexOf(w, "alt") > 0;
                     Note($"clickcell {w[1]} {pick} at ({screen.x:F0}, {screen.y:F0})" +
                          (right ? " right" : "") +
                          (PerimeterInput.Pointer != null && PerimeterInput.Pointer.OverUi ? " (over UI)" : ""));
-                    yield return Click(screen, right ? 1 : 0, shift);
+                    yield return Click(screen, right ? 1 : 0, shift, alt);
                     break;
                 }
 

@@ -55,11 +55,14 @@ namespace Perimeter.Server
 		JObject _sent = new JObject();
 		int _chatId;
 		int _entityId;
+		/// <summary>Where each unit under a move order is walking to.</summary>
+		readonly Dictionary<string, (double X, double Y)> _moves = new Dictionary<string, (double X, double Y)>();
 		bool _closed;
 
 		public readonly string Id;
 		public readonly string Code;
 		public readonly bool IsTutorial;
+		readonly string _tutorialSection;
 		/// <summary>The members whose socket is open.</summary>
 		public int Connected => _connected;
 
@@ -70,6 +73,7 @@ namespace Perimeter.Server
 			Code = code;
 			string tutorial = options.Value<string>("tutorial");
 			IsTutorial = tutorial != null;
+			_tutorialSection = options.Value<string>("tutorialSection") ?? "";
 			_state = new GameState
 			{
 				members = new MapSchema<MemberState>(),
@@ -177,6 +181,7 @@ namespace Perimeter.Server
 				});
 				if (Session.hostId == "") SetHost(seat.SessionId);
 				Post(seat, "joined", null);
+				if (IsTutorial && !Playing) StartTutorial(seat.SessionId);
 			}
 			else
 			{
@@ -234,7 +239,13 @@ namespace Perimeter.Server
 					if (seat.Peer == null && DateTime.UtcNow - seat.Since > SeatGrace) Remove(seat, "left");
 				if (_closed) return;
 				bool advance = Playing && !Session.waitingForPlayers && Session.pauseReason == "";
-				if (advance) _state.tick++;
+				if (advance)
+				{
+					_state.tick++;
+					// The team's base mass income, a tick's share at a time.
+					_state.economy.massStoredTenths += _state.economy.massIncome * 10 / Balance.TICK_RATE_HZ;
+					Walk();
+				}
 				Flush();
 				_stats.Tick(start, advance);
 				if (_stats.NowMs < 1000) return;
@@ -381,7 +392,8 @@ namespace Perimeter.Server
 				case "pause":
 					if (!Playing || Session.pauseReason != "") return Fail();
 					Session.pauseReason = "manual";
-					Session.pausedBy = seat.SessionId;
+					// The name, as the pause dialog shows it.
+					Session.pausedBy = me.name;
 					return Ok;
 				case "resume":
 					if (Session.pauseReason == "") return Fail();
@@ -435,6 +447,23 @@ namespace Perimeter.Server
 						_bench.Lay((type, x, y) => Build(seat.SessionId, type, x, y, 0).Reason, _state.tick);
 						Broadcast(BenchStatus());
 					}
+					return Ok;
+				case "commanderOrder":
+				case "stopUnit":
+					// A move order walks the unit to its point over the ticks; any other order of the unit ends the walk.
+					string unit = Number(p, "unitId").ToString(System.Globalization.CultureInfo.InvariantCulture);
+					_moves.Remove(unit);
+					double order = type == "commanderOrder" ? Number(p, "order") : 0;
+					if (Playing && _state.entities.ContainsKey(unit) && (order == (int)CommanderOrderKind.Move || order == (int)CommanderOrderKind.AttackMove))
+						_moves[unit] = (Number(p, "x"), Number(p, "y"));
+					goto default;
+				case "fitModule":
+					// The stand-in fits at once: the module joins the own commander's contents as its bay's active one; an empty id aborts nothing.
+					string module = p.TryGetValue("moduleId", out object mv) ? mv as string ?? "" : "";
+					EntityState acu = _state.entities.Items.Values.FirstOrDefault(u => u.owner == seat.SessionId && u.type == (int)UnitType.Commander);
+					if (!Playing || acu == null) return Fail();
+					if (module == "") return Ok;
+					acu.contents = string.Join(",", (acu.contents ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Where(t => t.TrimStart('*', '-') != module).Append("*" + module));
 					return Ok;
 				case "demolish":
 					if (!Playing) return Fail(RejectReason.GameOver);
@@ -500,13 +529,62 @@ namespace Perimeter.Server
 				hp = Balance.HQ_HP, state = SimConstants.ENTITY_STATE_NORMAL, machineEnabled = true,
 			});
 			_state.hqHp = Balance.HQ_HP;
+			// The team starts on the first tech tier.
+			_state.techTier = 1;
+			// The first wave is due when the lobby's warm-up runs out.
+			_state.waveHud.wavePhase = "betweenWaves";
+			_state.waveHud.nextWaveAtTick = Session.firstWaveSeconds * Balance.TICK_RATE_HZ;
+			_state.economy.massStoredTenths = Balance.MASS_START * 10;
+			_state.economy.massIncome = Balance.MASS_BASE_INCOME_PER_S;
+			_state.economy.energyStoredTenths = Balance.ENERGY_START * 10;
+			_state.economy.energyCapacityTenths = Balance.ENERGY_STORAGE_BASE_HQ * 10;
 			int seatIndex = 0;
 			foreach (KeyValuePair<string, MemberState> kv in _state.members.Items)
 			{
 				kv.Value.loaded = false;
 				kv.Value.loadPercent = 0;
-				_state.players.Add(kv.Key, new PlayerState { role = kv.Value.role, spawnSeat = seatIndex++, unlocks = "", cards = kv.Value.loadout ?? "" });
+				_state.players.Add(kv.Key, new PlayerState { role = kv.Value.role, spawnSeat = seatIndex, unlocks = "", cards = kv.Value.loadout ?? "" });
+				// Each commander's own unit, beside the HQ, one seat apart.
+				if (kv.Value.role == (int)Role.Commander)
+				{
+					int unit = ++_entityId;
+					_state.entities.Add(unit.ToString(System.Globalization.CultureInfo.InvariantCulture), new EntityState
+					{
+						id = unit, type = (int)UnitType.Commander, owner = kv.Key, x = Balance.HQ_CELL_X + 6.5 + 2 * seatIndex, y = Balance.HQ_CELL_Y + 6.5,
+						hp = Balance.COMMANDER_UNIT_HP, state = SimConstants.ENTITY_STATE_NORMAL,
+					});
+				}
+				seatIndex++;
 			}
+		}
+
+		/// <summary>Units under a move order step toward its point at the commander's speed, and stop there.</summary>
+		void Walk()
+		{
+			const double step = (double)Balance.COMMANDER_UNIT_SPEED_TILES_PER_S / Balance.TICK_RATE_HZ;
+			foreach (KeyValuePair<string, (double X, double Y)> kv in _moves.ToList())
+			{
+				if (!_state.entities.TryGetValue(kv.Key, out EntityState u)) { _moves.Remove(kv.Key); continue; }
+				double dx = kv.Value.X - u.x, dy = kv.Value.Y - u.y, d = Math.Sqrt(dx * dx + dy * dy);
+				if (d <= step) { u.x = kv.Value.X; u.y = kv.Value.Y; _moves.Remove(kv.Key); }
+				else { u.x += dx / d * step; u.y += dy / d * step; }
+			}
+		}
+
+		/// <summary>A tutorial room seats its one player in the chapter's role and starts at once, on the chapter's first step, the
+		/// camera step (the stand-in runs no tutorial script past it).</summary>
+		void StartTutorial(string sessionId)
+		{
+			bool builder = Session.tutorialChapter == "builder";
+			_state.members[sessionId].role = builder ? 1 : 2;
+			Start();
+			Session.tutorial = new JObject
+			{
+				["chapter"] = Session.tutorialChapter, ["playerId"] = sessionId, ["stepIndex"] = 0, ["stepCount"] = 1,
+				["stepId"] = builder ? "b.camera" : "c.camera", ["section"] = _tutorialSection, ["sectionIndex"] = 0,
+				["sections"] = _tutorialSection == "" ? new JArray() : new JArray(_tutorialSection),
+				["ack"] = new JArray("pan", "zoom", "rotate"), ["acks"] = new JArray(), ["complete"] = false,
+			}.ToString(Newtonsoft.Json.Formatting.None);
 		}
 
 		void ToLobby()
@@ -522,6 +600,7 @@ namespace Perimeter.Server
 			_state.mapSeed = 0;
 			_state.mapPlayers = 0;
 			_state.entities.Clear();
+			_moves.Clear();
 			_state.players.Clear();
 			foreach (MemberState m in _state.members.Items.Values) { m.ready = false; m.loaded = false; m.loadPercent = 0; }
 		}

@@ -152,6 +152,8 @@ namespace UnityEngine.UIElements
 		}
 
 		public override void Focus() { if (visualInput.canGrabFocus) visualInput.Focus(); else base.Focus(); }
+		/// <summary>The field counts as focused while its input holds the focus it delegated, so blurring it blurs the input.</summary>
+		public override void Blur() { if (focusController?.focusedElement == visualInput) visualInput.Blur(); else base.Blur(); }
 
 		/// <summary>Typing edits the text at its end: printable characters, Backspace, Return (a new line when multiline, else the end of the edit).</summary>
 		void OnKeyDown(KeyDownEvent evt)

@@ -41,8 +41,10 @@ namespace UnityEngine
 				foreach (Func<bool> f in wantsToQuit.GetInvocationList())
 					if (!f()) return;
 			Application.exitCode = exitCode;
-			quitting?.Invoke();
 		}
+
+		/// <summary>Raised by the player once the frame loop has ended, as the engine raises quitting when it exits.</summary>
+		internal static void RaiseQuitting() => quitting?.Invoke();
 
 		internal static void RaiseLog(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
 

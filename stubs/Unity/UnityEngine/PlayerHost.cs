@@ -74,10 +74,11 @@ namespace UnityEngine
 			else if (type == typeof(PlayerLoop.PostLateUpdate.InputEndFrame)) EndFrame?.Invoke();
 		}
 
-		/// <summary>Sends OnApplicationQuit to every live behaviour, as the engine does before it exits.</summary>
+		/// <summary>Sends OnApplicationQuit to every live behaviour, then raises Application.quitting, as the engine does before it exits.</summary>
 		public static void Shutdown()
 		{
 			foreach (MonoBehaviour b in MonoBehaviour.live.ToArray()) if (b != null) b.Call("OnApplicationQuit");
+			Application.RaiseQuitting();
 		}
 
 		static void Guard(Action a)
