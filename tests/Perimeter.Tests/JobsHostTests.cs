@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -16,8 +17,8 @@ namespace Perimeter.Tests
 	public class JobsHostTestsCollection { }
 
 	/// <summary>
-	/// The scripted host and join runs and the resume after a kill, each from the player's own start against the
-	/// stand-in server.
+	/// The scripted host and join runs, the rules check, the effects and backdrop shots and the resume after a kill,
+	/// each from the player's own start against the stand-in server.
 	/// </summary>
 	[Collection(nameof(JobsHostTests))]
 	public class JobsHostTests : IClassFixture<LocalServer>, IDisposable
@@ -43,12 +44,12 @@ namespace Perimeter.Tests
 
 		public void Dispose() => SynchronizationContext.SetSynchronizationContext(_outer);
 
-		/// <summary>The player with the game's flags, its persistent data in a folder of its own.</summary>
-		Process Player(string data, params string[] args)
+		/// <summary>The player with the game's flags against the endpoint, its persistent data in the folder.</summary>
+		internal static Process Start(string endpoint, string data, params string[] args)
 		{
 			var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-			start.Environment["PERIMETER_DATA"] = Path.Combine(_dir, data);
-			foreach (string arg in new[] { typeof(Program).Assembly.Location, "-noBackdrop", "-server", _endpoint })
+			start.Environment["PERIMETER_DATA"] = data;
+			foreach (string arg in new[] { typeof(Program).Assembly.Location, "-server", endpoint })
 				start.ArgumentList.Add(arg);
 			foreach (string arg in args) start.ArgumentList.Add(arg);
 			Process player = Process.Start(start);
@@ -57,15 +58,18 @@ namespace Perimeter.Tests
 			return player;
 		}
 
+		/// <summary>The player without the menu's backdrop.</summary>
+		Process Player(string data, params string[] args) => Start(_endpoint, Path.Combine(_dir, data), args.Prepend("-noBackdrop").ToArray());
+
 		/// <summary>Waits for the player to quit; one still running after the time is killed and the test fails.</summary>
-		static void Quits(Process player, int seconds)
+		internal static void Quits(Process player, int seconds)
 		{
 			if (player.WaitForExit(seconds * 1000)) return;
 			player.Kill();
 			Assert.Fail("the player did not quit");
 		}
 
-		static void Until(Func<bool> done, int seconds, string what, Action frame)
+		internal static void Until(Func<bool> done, int seconds, string what, Action frame)
 		{
 			var clock = Stopwatch.StartNew();
 			while (!done())
@@ -77,29 +81,73 @@ namespace Perimeter.Tests
 		}
 
 		[Fact]
-		public void TheScriptedHostStartsPlacesAStructureAndWritesItsSmokePass()
+		public void TheScriptedHostPlacesAStructureAndAJoinByItsCodeSeesIt()
 		{
-			string smoke = Path.Combine(_dir, "host.json"), code = Path.Combine(_dir, "code.txt");
-			using Process host = Player("host", "-host", "-smoke", smoke, "-codeFile", code);
-			Quits(host, 120);
-			JObject result = JObject.Parse(File.ReadAllText(smoke));
+			string code = Path.Combine(_dir, "code.txt"), hosted = Path.Combine(_dir, "host.json"), joined = Path.Combine(_dir, "join.json");
+			using Process host = Player("host", "-host", "-players", "2", "-smoke", hosted, "-codeFile", code);
+			Until(() => File.Exists(code) && new FileInfo(code).Length > 0, 90, "the room code", () => { });
+			using Process join = Player("join", "-join", File.ReadAllText(code), "-smoke", joined);
+			Quits(join, 150);
+			Quits(host, 30);
+
+			JObject result = JObject.Parse(File.ReadAllText(hosted));
 			Assert.Equal(0, host.ExitCode);
 			Assert.True(result.Value<bool>("pass"), result.ToString());
 			Assert.Equal(File.ReadAllText(code), result.Value<string>("roomCode"));
 			Assert.True(result.Value<int>("frameSystems") > 0 && result.Value<bool>("inputReady"));
 			Assert.True(result.Value<int>("ownRow") > 0);
+
+			JObject seen = JObject.Parse(File.ReadAllText(joined));
+			Assert.Equal(0, join.ExitCode);
+			Assert.True(seen.Value<bool>("pass"), seen.ToString());
+			Assert.Equal(result["placed"]["x"], seen["seen"]["x"]);
+			Assert.Equal(result.Value<string>("sessionId"), seen.Value<string>("seenOwner"));
 		}
 
 		[Fact]
 		public void AJoinWithAWrongCodeEndsInTheRefusalAndExitsWithOne()
 		{
-			string smoke = Path.Combine(_dir, "join.json");
-			using Process join = Player("join", "-join", "AAAAA", "-smoke", smoke);
+			string smoke = Path.Combine(_dir, "bad.json");
+			using Process join = Player("bad", "-join", "AAAAA", "-smoke", smoke);
 			Quits(join, 60);
 			JObject result = JObject.Parse(File.ReadAllText(smoke));
 			Assert.Equal(1, join.ExitCode);
 			Assert.False(result.Value<bool>("pass"));
 			Assert.Equal("no room: No room with that code.", result.Value<string>("error"));
+		}
+
+		[Fact]
+		public void TheRulesCheckFindsTheSameVerdictsAndGridsInCSharpAndInTheBundle()
+		{
+			string report = Path.Combine(_dir, "rc.json");
+			using Process check = Player("rc", "-rules-check", report);
+			Quits(check, 120);
+			JObject result = JObject.Parse(File.ReadAllText(report));
+			Assert.Equal(0, check.ExitCode);
+			Assert.True(result.Value<bool>("done"));
+			Assert.Equal(result.Value<string>("placementVerdicts"), result.Value<string>("placementInJs"));
+			Assert.DoesNotContain("DIFFER", result.Value<string>("grids"));
+		}
+
+		[Fact]
+		public void TheEffectsRunShootsEachEffectAndQuits()
+		{
+			string shots = Path.Combine(_dir, "fx");
+			using Process fx = Player("fx", "-host", "-fx", "shockwave,commander@1.5", "-fxShots", shots, "-fxDelay", "1", "-fxGap", "2");
+			Quits(fx, 150);
+			Assert.Equal(0, fx.ExitCode);
+			Assert.True(File.Exists(Path.Combine(shots, "shockwave.png")) && File.Exists(Path.Combine(shots, "commander.png")));
+		}
+
+		[Fact]
+		public void TheBackdropShotsAreTakenAndTheRunQuits()
+		{
+			string shots = Path.Combine(_dir, "backdrop");
+			using Process menu = Start(_endpoint, Path.Combine(_dir, "menu"), "-backdropShots", shots);
+			Quits(menu, 150);
+			Assert.Equal(0, menu.ExitCode);
+			Assert.Equal(new[] { "backdrop-04s.png", "backdrop-12s.png", "backdrop-20s.png", "backdrop-30s.png", "backdrop-45s.png" },
+				Directory.GetFiles(shots).Select(Path.GetFileName).Order());
 		}
 
 		[Fact]

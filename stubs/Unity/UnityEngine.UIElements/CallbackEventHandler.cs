@@ -42,7 +42,7 @@ namespace UnityEngine.UIElements
 
 		int Find(Type type, Delegate callback, TrickleDown phase) => _callbacks == null ? -1 : _callbacks.FindIndex(e => e.type == type && e.callback.Equals(callback) && e.phase == phase);
 
-		/// <summary>Runs this handler's callbacks for the event's type that were registered for the phase.</summary>
+		/// <summary>Runs this handler's callbacks for the event's type that were registered for the phase; a callback's exception is logged, as the engine does.</summary>
 		void Invoke(EventBase evt, TrickleDown phase)
 		{
 			if (_callbacks == null) return;
@@ -51,7 +51,8 @@ namespace UnityEngine.UIElements
 			{
 				if (e.phase != phase || e.type != type || !_callbacks.Contains(e)) continue;
 				evt.currentTarget = this;
-				e.invoke(evt);
+				try { e.invoke(evt); }
+				catch (Exception x) { Debug.LogException(x); }
 				if (evt.isImmediatePropagationStopped) return;
 			}
 		}
