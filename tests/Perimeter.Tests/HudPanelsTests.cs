@@ -104,14 +104,9 @@ namespace Perimeter.Tests
 		public void TheGalleryRunWritesItsPicturesAndReport()
 		{
 			string dir = Directory.CreateTempSubdirectory("perimeter-gallery").FullName;
-			var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-			foreach (string arg in new[] { typeof(Program).Assembly.Location, "-hudGalleryOut", dir, "-hudGalleryFilter", "kit-cells",
-				"-hudGalleryWidth", "320", "-hudGalleryHeight", "180" })
-				start.ArgumentList.Add(arg);
-			using Process player = Process.Start(start);
-			player.StandardOutput.ReadToEndAsync();
-			player.StandardError.ReadToEndAsync();
-			Assert.True(player.WaitForExit(60000), "the gallery did not quit");
+			using Process player = PlayerProcess.Start(null, dir, "-hudGalleryOut", dir, "-hudGalleryFilter", "kit-cells",
+				"-hudGalleryWidth", "320", "-hudGalleryHeight", "180");
+			PlayerProcess.Quits(player, 60);
 			Assert.Equal(0, player.ExitCode);
 
 			JObject report = JObject.Parse(File.ReadAllText(Path.Combine(dir, "report.json")));

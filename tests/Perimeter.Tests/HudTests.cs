@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Perimeter.Client;
 using Perimeter.Client.Game;
@@ -31,8 +29,7 @@ namespace Perimeter.Tests
 		readonly List<(string Type, Dictionary<string, object> Fields)> _sent = new List<(string, Dictionary<string, object>)>();
 		readonly EntityMirror _mirror = new EntityMirror(owner => owner == Me ? 0 : 1);
 		readonly IFrameSystem _game = new GameFrameSystem();
-		readonly SynchronizationContext _outer = SynchronizationContext.Current;
-		readonly MainThreadContext _main = new MainThreadContext();
+		readonly PlayerFrames _frames = new PlayerFrames(dt: 1f / 60f);
 		readonly GameObject _loop, _document;
 		readonly HudHost _hud;
 
@@ -71,7 +68,6 @@ namespace Perimeter.Tests
 		public HudTests(LocalServer server)
 		{
 			_endpoint = server.Endpoint;
-			SynchronizationContext.SetSynchronizationContext(_main);
 			Program.RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration);
 			World.Map = new MapInfo { Size = 64 };
 			World.SessionId = Me;
@@ -85,39 +81,19 @@ namespace Perimeter.Tests
 			_loop = new GameObject("loop", typeof(Loop));
 			_document = new GameObject("Hud", typeof(UIDocument), typeof(HudHost));
 			_hud = _document.GetComponent<HudHost>();
-			Step(2);
+			_frames.Step(2);
 		}
 
 		public void Dispose()
 		{
 			UnityEngine.Object.Destroy(_document);
 			UnityEngine.Object.Destroy(_loop);
-			Step();
+			_frames.Step();
 			FrameSystems.ShutdownAll();
 			FrameSystems.Unregister(_game);
 			_mirror.Clear();
 			World.Map = null;
-			SynchronizationContext.SetSynchronizationContext(_outer);
-		}
-
-		void Step(int frames = 1)
-		{
-			for (int i = 0; i < frames; i++)
-			{
-				_main.Pump();
-				PlayerHost.Step(1f / 60f);
-			}
-		}
-
-		void Until(Func<bool> done, string what)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!done())
-			{
-				if (clock.Elapsed > TimeSpan.FromSeconds(10)) throw new TimeoutException(what);
-				Step();
-				Thread.Sleep(5);
-			}
+			_frames.Dispose();
 		}
 
 		void Add(int id, int type, int x, int y)
@@ -153,7 +129,7 @@ namespace Perimeter.Tests
 				enter.target = input;
 				input.SendEvent(enter);
 			}
-			Step();
+			_frames.Step();
 		}
 
 		List<string> Chats() => _sent.Where(m => m.Type == "chat").Select(m => (string)m.Fields["text"]).ToList();
@@ -170,7 +146,7 @@ namespace Perimeter.Tests
 		public void ChatSendsUpToFiveLinesInFiveSecondsOfAtMost200Characters()
 		{
 			Game.State.RaiseChatOpen();
-			Step(2);
+			_frames.Step(2);
 			var input = Root.Q<TextField>("chat-input");
 			Assert.True(Shown(input));
 			Type(input, new string('x', 250));
@@ -180,7 +156,7 @@ namespace Perimeter.Tests
 			for (int i = 2; i <= 6; i++)
 			{
 				Game.State.RaiseChatOpen();
-				Step();
+				_frames.Step();
 				Type(input, "line " + i);
 			}
 			Assert.Equal(5, Chats().Count);
@@ -195,23 +171,23 @@ namespace Perimeter.Tests
 			try
 			{
 				Task host = session.Host("Ada", "private");
-				Until(() => host.IsCompleted && session.State?.session?.phase == GameSession.PhaseLobby, "the lobby");
+				_frames.Until(() => host.IsCompleted && session.State?.session?.phase == GameSession.PhaseLobby, "the lobby");
 				session.Sender.SendStartGame();
-				Until(() => session.State.session.phase == GameSession.PhasePlaying, "the game");
+				_frames.Until(() => session.State.session.phase == GameSession.PhasePlaying, "the game");
 				GameCore.Attach(session);
 
 				Game.SetMenuOpen(true);
-				Step();
+				_frames.Step();
 				Click(Choice(Root.Q("session-modal"), "Pause game"));
-				Until(() => HudSession.View.Paused, "the pause");
+				_frames.Until(() => HudSession.View.Paused, "the pause");
 				Assert.False(Game.State.MenuOpen);
 				VisualElement dialog = Root.Q("pause-modal");
-				Until(() => Shown(dialog), "the pause dialog");
+				_frames.Until(() => Shown(dialog), "the pause dialog");
 				Assert.Equal("manual", session.State.session.pauseReason);
 
 				Click(Choice(dialog, "Resume"));
-				Until(() => !HudSession.View.Paused, "the resume");
-				Step();
+				_frames.Until(() => !HudSession.View.Paused, "the resume");
+				_frames.Step();
 				Assert.False(Shown(dialog));
 			}
 			finally
@@ -225,7 +201,7 @@ namespace Perimeter.Tests
 		{
 			Add(1, (int)UnitType.Dragoon, 30, 30);
 			Add(2, (int)UnitType.Ranger, 34, 30);
-			Step();
+			_frames.Step();
 			var slot = Root.Q<HudButton>("control-group-3");
 
 			Game.SelectEntity(1);
@@ -256,7 +232,7 @@ namespace Perimeter.Tests
 			_hud.Bridge.Flush();
 			_hud.Ui.BuildCategory = Array.IndexOf(BuildCatalog.CategoryIds, "power");
 			_hud.Ui.BuildPanelOpen = true;
-			Step(2);
+			_frames.Step(2);
 
 			HudButton Tile(int type) => Root.Q<HudButton>("tile-" + type);
 			string Lock(int type) => Tile(type).Q<HudLabel>(null, "build-tile-lock-text")?.text;
@@ -268,7 +244,7 @@ namespace Perimeter.Tests
 
 			_hud.Bridge.SetEconomyCounts(1, 0);
 			_hud.Bridge.Flush();
-			Step();
+			_frames.Step();
 			Assert.False(solar.ClassListContains("locked"));
 			Click(solar);
 			Assert.Equal(ModeKind.Build, Game.State.Mode.Kind);
@@ -276,12 +252,12 @@ namespace Perimeter.Tests
 
 			Game.SetLocalRole(1);
 			_hud.Ui.BuildCategory = Array.IndexOf(BuildCatalog.CategoryIds, "logistics");
-			Step(2);
+			_frames.Step(2);
 			Assert.Equal("LOCKED", Lock((int)StructureType.BeltT2));
 			Assert.Equal(Copy.NeedsResearch("supply-drones"), Lock((int)StructureType.SupplyDronePad));
 			_hud.Bridge.OnTeamUnlocks("supply-drones");
 			_hud.Bridge.Flush();
-			Step();
+			_frames.Step();
 			Assert.False(Tile((int)StructureType.SupplyDronePad).ClassListContains("locked"));
 		}
 

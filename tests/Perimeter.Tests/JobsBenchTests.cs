@@ -18,8 +18,8 @@ namespace Perimeter.Tests
 		[Fact]
 		public void TheBenchPostsItsResultWithAPictureAStation()
 		{
-			using Process bench = JobsHostTests.Start(_server.Endpoint, Path.Combine(_dir, "bench"), "-bench", "-runId", "r1");
-			JobsHostTests.Quits(bench, 300);
+			using Process bench = PlayerProcess.Start(_server.Endpoint, Path.Combine(_dir, "bench"), "-bench", "-runId", "r1");
+			PlayerProcess.Quits(bench, 300);
 			Assert.Equal(0, bench.ExitCode);
 			string run = Path.Combine(_server.DataDir, "bench", "r1");
 			JObject result = JObject.Parse(File.ReadAllText(Path.Combine(run, "result.json")));
@@ -32,8 +32,8 @@ namespace Perimeter.Tests
 		public void TheReconnectTestDropsAndResumesAndPassesItsChecks()
 		{
 			string report = Path.Combine(_dir, "rt.json");
-			using Process test = JobsHostTests.Start(_server.Endpoint, Path.Combine(_dir, "rt"), "-reconnectTest", report, "-sandbox");
-			JobsHostTests.Quits(test, 180);
+			using Process test = PlayerProcess.Start(_server.Endpoint, Path.Combine(_dir, "rt"), "-reconnectTest", report, "-sandbox");
+			PlayerProcess.Quits(test, 180);
 			JObject result = JObject.Parse(File.ReadAllText(report));
 			Assert.Equal(0, test.ExitCode);
 			Assert.True(result.Value<bool>("ok"), result.ToString());
@@ -58,8 +58,8 @@ namespace Perimeter.Tests
 		public void TheStructuresShotWaitsForTheLargeMapThenShootsEveryStation()
 		{
 			string shots = Directory.CreateTempSubdirectory("perimeter-structures").FullName;
-			using Process shot = JobsHostTests.Start(_server.Endpoint, Path.Combine(shots, "data"), "-benchScene", "-sandbox", "-structuresShot", shots);
-			JobsHostTests.Quits(shot, 240);
+			using Process shot = PlayerProcess.Start(_server.Endpoint, Path.Combine(shots, "data"), "-benchScene", "-sandbox", "-structuresShot", shots);
+			PlayerProcess.Quits(shot, 240);
 			Assert.Equal(0, shot.ExitCode);
 			string[] lines = File.ReadAllLines(Path.Combine(shots, "structures-shot.txt"));
 			string[] stations = lines.Where(l => l.Contains(": entities=")).ToArray();

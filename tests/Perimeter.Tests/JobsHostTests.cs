@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Perimeter.Client;
 using Perimeter.Client.Shell;
-using Perimeter.Player;
-using UnityEngine;
 using Xunit;
 
 namespace Perimeter.Tests
@@ -25,8 +23,8 @@ namespace Perimeter.Tests
 	{
 		readonly string _endpoint;
 		readonly string _dir = Directory.CreateTempSubdirectory("perimeter-jobs").FullName;
-		readonly SynchronizationContext _outer = SynchronizationContext.Current;
-		readonly MainThreadContext _main = new MainThreadContext();
+		readonly PlayerFrames _frames;
+		ShellFlow _resumed;
 
 		sealed class NoGame : IGameScene
 		{
@@ -39,43 +37,21 @@ namespace Perimeter.Tests
 		public JobsHostTests(LocalServer server)
 		{
 			_endpoint = server.Endpoint;
-			SynchronizationContext.SetSynchronizationContext(_main);
+			_frames = new PlayerFrames(() => _resumed?.Tick(Clock.NowMs));
 		}
 
-		public void Dispose() => SynchronizationContext.SetSynchronizationContext(_outer);
-
-		/// <summary>The player with the game's flags against the endpoint, its persistent data in the folder.</summary>
-		internal static Process Start(string endpoint, string data, params string[] args)
-		{
-			var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-			start.Environment["PERIMETER_DATA"] = data;
-			foreach (string arg in new[] { typeof(Program).Assembly.Location, "-server", endpoint })
-				start.ArgumentList.Add(arg);
-			foreach (string arg in args) start.ArgumentList.Add(arg);
-			Process player = Process.Start(start);
-			player.StandardOutput.ReadToEndAsync();
-			player.StandardError.ReadToEndAsync();
-			return player;
-		}
+		public void Dispose() => _frames.Dispose();
 
 		/// <summary>The player without the menu's backdrop.</summary>
-		Process Player(string data, params string[] args) => Start(_endpoint, Path.Combine(_dir, data), args.Prepend("-noBackdrop").ToArray());
+		Process Player(string data, params string[] args) => PlayerProcess.Start(_endpoint, Path.Combine(_dir, data), args.Prepend("-noBackdrop").ToArray());
 
-		/// <summary>Waits for the player to quit; one still running after the time is killed and the test fails.</summary>
-		internal static void Quits(Process player, int seconds)
-		{
-			if (player.WaitForExit(seconds * 1000)) return;
-			player.Kill();
-			Assert.Fail("the player did not quit");
-		}
-
-		internal static void Until(Func<bool> done, int seconds, string what, Action frame)
+		/// <summary>Polls what a player writes until done; a TimeoutException naming what after the seconds.</summary>
+		static void Until(Func<bool> done, int seconds, string what)
 		{
 			var clock = Stopwatch.StartNew();
 			while (!done())
 			{
 				if (clock.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException(what);
-				frame();
 				Thread.Sleep(5);
 			}
 		}
@@ -85,10 +61,10 @@ namespace Perimeter.Tests
 		{
 			string code = Path.Combine(_dir, "code.txt"), hosted = Path.Combine(_dir, "host.json"), joined = Path.Combine(_dir, "join.json");
 			using Process host = Player("host", "-host", "-players", "2", "-smoke", hosted, "-codeFile", code);
-			Until(() => File.Exists(code) && new FileInfo(code).Length > 0, 90, "the room code", () => { });
+			Until(() => File.Exists(code) && new FileInfo(code).Length > 0, 90, "the room code");
 			using Process join = Player("join", "-join", File.ReadAllText(code), "-smoke", joined);
-			Quits(join, 150);
-			Quits(host, 30);
+			PlayerProcess.Quits(join, 150);
+			PlayerProcess.Quits(host, 30);
 
 			JObject result = JObject.Parse(File.ReadAllText(hosted));
 			Assert.Equal(0, host.ExitCode);
@@ -109,7 +85,7 @@ namespace Perimeter.Tests
 		{
 			string smoke = Path.Combine(_dir, "bad.json");
 			using Process join = Player("bad", "-join", "AAAAA", "-smoke", smoke);
-			Quits(join, 60);
+			PlayerProcess.Quits(join, 60);
 			JObject result = JObject.Parse(File.ReadAllText(smoke));
 			Assert.Equal(1, join.ExitCode);
 			Assert.False(result.Value<bool>("pass"));
@@ -121,7 +97,7 @@ namespace Perimeter.Tests
 		{
 			string report = Path.Combine(_dir, "rc.json");
 			using Process check = Player("rc", "-rules-check", report);
-			Quits(check, 120);
+			PlayerProcess.Quits(check, 120);
 			JObject result = JObject.Parse(File.ReadAllText(report));
 			Assert.Equal(0, check.ExitCode);
 			Assert.True(result.Value<bool>("done"));
@@ -134,7 +110,7 @@ namespace Perimeter.Tests
 		{
 			string shots = Path.Combine(_dir, "fx");
 			using Process fx = Player("fx", "-host", "-fx", "shockwave,commander@1.5", "-fxShots", shots, "-fxDelay", "1", "-fxGap", "2");
-			Quits(fx, 150);
+			PlayerProcess.Quits(fx, 150);
 			Assert.Equal(0, fx.ExitCode);
 			Assert.True(File.Exists(Path.Combine(shots, "shockwave.png")) && File.Exists(Path.Combine(shots, "commander.png")));
 		}
@@ -143,8 +119,8 @@ namespace Perimeter.Tests
 		public void TheBackdropShotsAreTakenAndTheRunQuits()
 		{
 			string shots = Path.Combine(_dir, "backdrop");
-			using Process menu = Start(_endpoint, Path.Combine(_dir, "menu"), "-backdropShots", shots);
-			Quits(menu, 150);
+			using Process menu = PlayerProcess.Start(_endpoint, Path.Combine(_dir, "menu"), "-backdropShots", shots);
+			PlayerProcess.Quits(menu, 150);
 			Assert.Equal(0, menu.ExitCode);
 			Assert.Equal(new[] { "backdrop-04s.png", "backdrop-12s.png", "backdrop-20s.png", "backdrop-30s.png", "backdrop-45s.png" },
 				Directory.GetFiles(shots).Select(Path.GetFileName).Order());
@@ -156,31 +132,25 @@ namespace Perimeter.Tests
 			var seat = new SeatStore(Path.Combine(_dir, "killed", "seat.json"));
 			using (Process killed = Player("killed", "-host"))
 			{
-				try { Until(() => File.Exists(seat.FilePath), 60, "the seat claimed in game", () => { }); }
+				try { Until(() => File.Exists(seat.FilePath), 60, "the seat claimed in game"); }
 				finally { killed.Kill(); }
 				killed.WaitForExit();
 			}
 			string token = seat.Peek(out _);
 			// The record counts as another running instance's until its heartbeat is SeatStore.AliveMs old.
-			Until(() => seat.Load(SeatStore.NowMs) != "", 10, "the heartbeat gone stale", () => { });
+			Until(() => seat.Load(SeatStore.NowMs) != "", 10, "the heartbeat gone stale");
 
-			var flow = new ShellFlow(new PreferencesStore(Path.Combine(_dir, "prefs.json")), seat, new NoGame(), _endpoint, null);
+			var flow = _resumed = new ShellFlow(new PreferencesStore(Path.Combine(_dir, "prefs.json")), seat, new NoGame(), _endpoint, null);
 			flow.Start();
 			Assert.True(flow.State.ResumePrompt);
 			flow.AnswerResume(true);
-			void Frame()
-			{
-				_main.Pump();
-				flow.Tick(Clock.NowMs);
-				PlayerHost.Step(0.016f);
-			}
-			Until(() => flow.Session?.State?.session?.phase == "playing", 10, "the resumed game", Frame);
+			_frames.Until(() => flow.Session?.State?.session?.phase == "playing", "the resumed game");
 			Assert.Equal(token.Split(':')[0], flow.Session.Room.RoomId);
 			// The seat taken back, not a second member beside it.
 			Assert.Equal(1, flow.Session.State.members.Count);
 			Assert.True(flow.Session.State.members.ContainsKey(flow.Session.SessionId));
 			Task leave = flow.Session.Leave();
-			Until(() => leave.IsCompleted, 10, "the leave", Frame);
+			_frames.Until(() => leave.IsCompleted, "the leave");
 			flow.Dispose();
 		}
 	}

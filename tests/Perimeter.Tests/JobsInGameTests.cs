@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using Perimeter.Player;
 using Xunit;
 
 namespace Perimeter.Tests
@@ -25,13 +24,7 @@ namespace Perimeter.Tests
 				"offset $look hero -8 -8", "pan $look", "clickcell hero", "waittext #inspector-panel > #title | commander | 5",
 				"find cell $site 11 _ hero 3 10", "offset $look $site -14 -14", "pan $look", "arm Pylon", "clickcell $site",
 				"waitcount struct:11:mine == 1 10", "key Escape", "key x", "clickcell $site", "waitcount struct:11:mine == 0 10", "quit" });
-			var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-			start.Environment["PERIMETER_DATA"] = Path.Combine(_dir, "data");
-			foreach (string arg in new[] { typeof(Program).Assembly.Location, "-noBackdrop", "-server", _endpoint, "-host", "-playScript", script })
-				start.ArgumentList.Add(arg);
-			using Process player = Process.Start(start);
-			player.StandardOutput.ReadToEndAsync();
-			player.StandardError.ReadToEndAsync();
+			using Process player = PlayerProcess.Start(_endpoint, Path.Combine(_dir, "data"), "-noBackdrop", "-host", "-playScript", script);
 			if (!player.WaitForExit(90000)) player.Kill();
 			string log = File.ReadAllText(Path.Combine(_dir, "build.play.txt"));
 			Assert.True(player.HasExited && player.ExitCode == 0, log);

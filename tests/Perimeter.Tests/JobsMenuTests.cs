@@ -2,13 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Threading;
-using Microsoft.AspNetCore.Builder;
 using Perimeter.Client;
-using Perimeter.Player;
 using Xunit;
 
 namespace Perimeter.Tests
@@ -16,61 +11,38 @@ namespace Perimeter.Tests
 	[CollectionDefinition(nameof(JobsMenuTests), DisableParallelization = true)]
 	public class JobsMenuTestsCollection { }
 
+	/// <summary>The stand-in server started on examples/menus-data, as the README starts it for the menus.</summary>
+	public sealed class MenusServer : LocalServer
+	{
+		public MenusServer() : base(0, Path.Combine(JobsMenuTests.Examples, "menus-data")) { }
+	}
+
 	/// <summary>
 	/// The README's play scripts for the menus and the tutorial (examples/), run by the player against the stand-in server
 	/// started on examples/menus-data, as the README runs them.
 	/// </summary>
 	[Collection(nameof(JobsMenuTests))]
-	public class JobsMenuTests : IDisposable
+	public class JobsMenuTests : IClassFixture<MenusServer>, IDisposable
 	{
-		static readonly string Examples = Path.GetFullPath(Path.Combine(SourceDir(), "..", "..", "examples"));
+		internal static readonly string Examples = Path.GetFullPath(Path.Combine(SourceDir(), "..", "..", "examples"));
 		static string SourceDir([CallerFilePath] string file = "") => Path.GetDirectoryName(file);
 
 		readonly string _dir = Directory.CreateTempSubdirectory("perimeter-menus").FullName;
-		readonly SynchronizationContext _outer = SynchronizationContext.Current;
-		readonly MainThreadContext _main = new MainThreadContext();
-		readonly WebApplication _server;
+		readonly PlayerFrames _frames = new PlayerFrames(dt: 1f / 60f);
 		readonly string _endpoint;
 
-		public JobsMenuTests()
-		{
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			_server = Perimeter.Server.Program.Build(port, Path.Combine(Examples, "menus-data"));
-			_server.StartAsync().GetAwaiter().GetResult();
-			_endpoint = "ws://127.0.0.1:" + port;
-			SynchronizationContext.SetSynchronizationContext(_main);
-		}
+		public JobsMenuTests(MenusServer server) => _endpoint = server.Endpoint;
 
-		public void Dispose()
-		{
-			SynchronizationContext.SetSynchronizationContext(_outer);
-			_server.StopAsync().GetAwaiter().GetResult();
-		}
+		public void Dispose() => _frames.Dispose();
 
 		/// <summary>The player run with the script and flags until it quits, this thread's sessions pumped meanwhile; its exit code and log.</summary>
 		(int code, string log) Play(string script, params string[] flags)
 		{
-			using Process player = JobsHostTests.Start(_endpoint, Path.Combine(_dir, "data"), new[] { "-noBackdrop", "-prefs", Path.Combine(_dir, "prefs.json"),
+			using Process player = PlayerProcess.Start(_endpoint, Path.Combine(_dir, "data"), new[] { "-noBackdrop", "-prefs", Path.Combine(_dir, "prefs.json"),
 				"-playScript", Path.Combine(Examples, script), "-playOut", _dir }.Concat(flags).ToArray());
-			if (!Until(() => player.WaitForExit(10), 120)) player.Kill();
+			if (!_frames.Within(() => player.WaitForExit(10), 120)) player.Kill();
 			player.WaitForExit();
 			return (player.ExitCode, File.ReadAllText(Path.Combine(_dir, Path.GetFileNameWithoutExtension(script) + ".play.txt")));
-		}
-
-		/// <summary>Frames of this thread's player loop until done or the seconds are up.</summary>
-		bool Until(Func<bool> done, double seconds)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!done())
-			{
-				if (clock.Elapsed > TimeSpan.FromSeconds(seconds)) return false;
-				_main.Pump();
-				UnityEngine.PlayerHost.Step(1f / 60f);
-			}
-			return true;
 		}
 
 		[Fact]
@@ -79,7 +51,7 @@ namespace Perimeter.Tests
 			// The public room menus.play finds on the join screen, hosted here as menus-host.play hosts it in a second player.
 			var host = new GameSession(_endpoint);
 			var hosting = host.Host("Bea", "public");
-			Assert.True(Until(() => hosting.IsCompleted, 10), "the host's room");
+			Assert.True(_frames.Within(() => hosting.IsCompleted, 10), "the host's room");
 			try
 			{
 				(int code, string log) = Play("menus.play");
@@ -90,7 +62,7 @@ namespace Perimeter.Tests
 			finally
 			{
 				var leaving = host.Leave();
-				Until(() => leaving.IsCompleted, 5);
+				_frames.Within(() => leaving.IsCompleted, 5);
 				host.Dispose();
 			}
 		}

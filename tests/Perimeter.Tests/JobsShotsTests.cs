@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Perimeter.Player;
 using Xunit;
 
 namespace Perimeter.Tests
@@ -14,15 +13,9 @@ namespace Perimeter.Tests
 		public void TheShellGalleryFixturesRenderEveryStateOfTheirScreen()
 		{
 			string dir = Directory.CreateTempSubdirectory("perimeter-shell-gallery").FullName;
-			var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-			foreach (string arg in new[] { typeof(Program).Assembly.Location, "-hudGalleryOut", dir, "-hudGalleryFilter", "shell-lobby",
-				"-hudGalleryWidth", "320", "-hudGalleryHeight", "180" })
-				start.ArgumentList.Add(arg);
-			start.Environment["PERIMETER_DATA"] = dir;
-			using Process player = Process.Start(start);
-			player.StandardOutput.ReadToEndAsync();
-			player.StandardError.ReadToEndAsync();
-			Assert.True(player.WaitForExit(60000), "the gallery did not quit");
+			using Process player = PlayerProcess.Start(null, dir, "-hudGalleryOut", dir, "-hudGalleryFilter", "shell-lobby",
+				"-hudGalleryWidth", "320", "-hudGalleryHeight", "180");
+			PlayerProcess.Quits(player, 60);
 			Assert.Equal(0, player.ExitCode);
 
 			// One case per lobby state, the colour and model modals included, each with its picture.

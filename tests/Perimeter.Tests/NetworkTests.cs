@@ -1,15 +1,11 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Perimeter.Client;
-using Perimeter.Player;
-using UnityEngine;
 using Xunit;
 
 namespace Perimeter.Tests
@@ -18,14 +14,15 @@ namespace Perimeter.Tests
 	public class LocalServer : IDisposable
 	{
 		public readonly string Endpoint;
-		public readonly string DataDir = Directory.CreateTempSubdirectory("perimeter-server").FullName;
+		public readonly string DataDir;
 		readonly WebApplication _app;
 
 		public LocalServer() : this(0) { }
 
-		/// <summary>A bench server (as with PERIMETER_BENCH_SCALE) when benchScale is above 0.</summary>
-		protected LocalServer(double benchScale)
+		/// <summary>A bench server (as with PERIMETER_BENCH_SCALE) when benchScale is above 0; its data in a folder of its own unless one is given.</summary>
+		protected LocalServer(double benchScale, string dataDir = null)
 		{
+			DataDir = dataDir ?? Directory.CreateTempSubdirectory("perimeter-server").FullName;
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -45,43 +42,17 @@ namespace Perimeter.Tests
 	public class NetworkTests : IClassFixture<LocalServer>, IDisposable
 	{
 		readonly string _endpoint;
-		readonly SynchronizationContext _outer = SynchronizationContext.Current;
-		readonly MainThreadContext _main = new MainThreadContext();
+		readonly PlayerFrames _frames = new PlayerFrames();
 
-		public NetworkTests(LocalServer server)
-		{
-			_endpoint = server.Endpoint;
-			SynchronizationContext.SetSynchronizationContext(_main);
-		}
+		public NetworkTests(LocalServer server) => _endpoint = server.Endpoint;
 
-		public void Dispose() => SynchronizationContext.SetSynchronizationContext(_outer);
-
-		/// <summary>Frames as the player runs them (the main-thread context pumped, the engine stepped) until done.</summary>
-		void Until(Func<bool> done, string what)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!done())
-			{
-				if (clock.Elapsed > TimeSpan.FromSeconds(10)) throw new TimeoutException(what);
-				_main.Pump();
-				PlayerHost.Step(0.016f);
-				Thread.Sleep(5);
-			}
-		}
-
-		T Await<T>(Task<T> task)
-		{
-			Until(() => task.IsCompleted, "the task");
-			return task.GetAwaiter().GetResult();
-		}
-
-		void Await(Task task) => Await(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return 0; }));
+		public void Dispose() => _frames.Dispose();
 
 		GameSession Hosted(string visibility = "private")
 		{
 			var session = new GameSession(_endpoint);
-			Await(session.Host("Ada", visibility));
-			Until(() => session.State?.session?.phase == GameSession.PhaseLobby, "the lobby");
+			_frames.Await(session.Host("Ada", visibility));
+			_frames.Until(() => session.State?.session?.phase == GameSession.PhaseLobby, "the lobby");
 			return session;
 		}
 
@@ -92,9 +63,9 @@ namespace Perimeter.Tests
 			string code = host.State.session.code;
 			Assert.Equal(GameSession.RoomCodeLength, code.Length);
 			Assert.All(code, c => Assert.Contains(c, GameSession.RoomCodeAlphabet));
-			Until(() => host.State.members.ContainsKey(host.SessionId), "the host as a member");
+			_frames.Until(() => host.State.members.ContainsKey(host.SessionId), "the host as a member");
 			Assert.Equal(host.SessionId, host.State.session.hostId);
-			Await(host.Leave());
+			_frames.Await(host.Leave());
 		}
 
 		[Fact]
@@ -102,12 +73,12 @@ namespace Perimeter.Tests
 		{
 			GameSession host = Hosted();
 			var guest = new GameSession(_endpoint);
-			Await(guest.JoinByCode(host.State.session.code.ToLowerInvariant(), "Bob"));
-			Until(() => host.State.members.Count == 2 && guest.State?.members?.Count == 2, "two members on both sides");
+			_frames.Await(guest.JoinByCode(host.State.session.code.ToLowerInvariant(), "Bob"));
+			_frames.Until(() => host.State.members.Count == 2 && guest.State?.members?.Count == 2, "two members on both sides");
 			Assert.Equal(host.Room.RoomId, guest.Room.RoomId);
 			Assert.Equal("Bob", host.State.members[guest.SessionId].name);
-			Await(guest.Leave());
-			Await(host.Leave());
+			_frames.Await(guest.Leave());
+			_frames.Await(host.Leave());
 		}
 
 		[Fact]
@@ -115,7 +86,7 @@ namespace Perimeter.Tests
 		{
 			var guest = new GameSession(_endpoint);
 			Task join = guest.JoinByCode("AAAAA", "Bob");
-			Until(() => join.IsCompleted, "the refusal");
+			_frames.Until(() => join.IsCompleted, "the refusal");
 			JoinException refusal = Assert.IsType<JoinException>(join.Exception?.InnerException);
 			Assert.Equal(JoinRefusal.NoRoom, refusal.Refusal);
 			Assert.True(refusal.IsServerRejection);
@@ -124,12 +95,12 @@ namespace Perimeter.Tests
 		[Fact]
 		public void ProfileIsCreatedThenFetchedAndAnUnknownOneIsNull()
 		{
-			ProfileData made = Await(ProfileApi.Create(_endpoint));
+			ProfileData made = _frames.Await(ProfileApi.Create(_endpoint));
 			Assert.False(string.IsNullOrEmpty(made.id));
-			ProfileData fetched = Await(ProfileApi.Fetch(_endpoint, made.id));
+			ProfileData fetched = _frames.Await(ProfileApi.Fetch(_endpoint, made.id));
 			Assert.Equal(made.id, fetched.id);
 			Assert.Equal(made.recoveryCode, fetched.recoveryCode);
-			Assert.Null(Await(ProfileApi.Fetch(_endpoint, "no-such-profile")));
+			Assert.Null(_frames.Await(ProfileApi.Fetch(_endpoint, "no-such-profile")));
 		}
 
 		[Fact]
@@ -137,13 +108,13 @@ namespace Perimeter.Tests
 		{
 			GameSession open = Hosted("public");
 			GameSession closed = Hosted("private");
-			RoomListing[] rooms = Await(ServerApi.ListRooms(_endpoint));
+			RoomListing[] rooms = _frames.Await(ServerApi.ListRooms(_endpoint));
 			RoomListing listed = Assert.Single(rooms, r => r.code == open.State.session.code);
 			Assert.Equal("Ada", listed.hostName);
 			Assert.Equal(1, listed.players);
 			Assert.DoesNotContain(rooms, r => r.code == closed.State.session.code);
-			Await(open.Leave());
-			Await(closed.Leave());
+			_frames.Await(open.Leave());
+			_frames.Await(closed.Leave());
 		}
 	}
 }

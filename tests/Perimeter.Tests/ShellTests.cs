@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Perimeter.Client;
 using Perimeter.Client.Hud;
 using Perimeter.Client.Shell;
 using Perimeter.Client.Shell.Screens;
-using Perimeter.Player;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
@@ -28,9 +26,8 @@ namespace Perimeter.Tests
 	{
 		readonly string _endpoint;
 		readonly string _dir = Directory.CreateTempSubdirectory("perimeter-shell").FullName;
-		readonly SynchronizationContext _outer = SynchronizationContext.Current;
-		readonly MainThreadContext _main = new MainThreadContext();
 		readonly List<ShellFlow> _flows = new List<ShellFlow>();
+		readonly PlayerFrames _frames;
 		readonly List<GameObject> _objects = new List<GameObject>();
 
 		sealed class NoGame : IGameScene
@@ -44,14 +41,15 @@ namespace Perimeter.Tests
 		public ShellTests(LocalServer server)
 		{
 			_endpoint = server.Endpoint;
-			SynchronizationContext.SetSynchronizationContext(_main);
+			// Each frame ticks every flow, as the shell's host does.
+			_frames = new PlayerFrames(() => { foreach (ShellFlow flow in _flows) flow.Tick(Clock.NowMs); });
 		}
 
 		public void Dispose()
 		{
 			foreach (ShellFlow flow in _flows) flow.Dispose();
 			foreach (GameObject go in _objects) UnityEngine.Object.Destroy(go);
-			SynchronizationContext.SetSynchronizationContext(_outer);
+			_frames.Dispose();
 		}
 
 		ShellFlow Flow(string name)
@@ -61,30 +59,6 @@ namespace Perimeter.Tests
 			_flows.Add(flow);
 			return flow;
 		}
-
-		/// <summary>Frames as the player runs them, each flow ticked, until done.</summary>
-		void Until(Func<bool> done, string what)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!done())
-			{
-				if (clock.Elapsed > TimeSpan.FromSeconds(10)) throw new TimeoutException(what);
-				Frames(1);
-				Thread.Sleep(5);
-			}
-		}
-
-		void Frames(int n)
-		{
-			for (int i = 0; i < n; i++)
-			{
-				_main.Pump();
-				foreach (ShellFlow flow in _flows) flow.Tick(Clock.NowMs);
-				PlayerHost.Step(0.016f);
-			}
-		}
-
-		void Await(Task task) => Until(() => task.IsCompleted, "the task");
 
 		static void Click(VisualElement e)
 		{
@@ -125,19 +99,19 @@ namespace Perimeter.Tests
 			var shell = new GameObject("Shell", typeof(UIDocument));
 			_objects.Add(shell);
 			shell.AddComponent<ShellScreenHost>().Slots = (ShellSlot[])Enum.GetValues(typeof(ShellSlot));
-			Frames(2);
+			_frames.Step(2);
 			VisualElement root = shell.GetComponent<UIDocument>().rootVisualElement;
 			bool Shown(ShellSlot slot) => root.Q("slot-" + slot).resolvedStyle.display == DisplayStyle.Flex;
 
 			Assert.True(Shown(ShellSlot.Home));
 			Click(root.Q("home-join"));
-			Frames(2);
+			_frames.Step(2);
 			Assert.Equal(MenuView.Join, flow.State.View);
 			Assert.True(Shown(ShellSlot.Join));
 			Assert.False(Shown(ShellSlot.Home));
 
 			Click(root.Q("slot-Join").Q(className: "shell-page-back"));
-			Frames(2);
+			_frames.Step(2);
 			Assert.Equal(MenuView.Home, flow.State.View);
 			Assert.True(Shown(ShellSlot.Home));
 			Assert.False(Shown(ShellSlot.Join));
@@ -147,10 +121,10 @@ namespace Perimeter.Tests
 		public void TheLobbysHostSettingsAreRefusedToAGuest()
 		{
 			ShellFlow host = Flow("host"), guest = Flow("guest");
-			Await(host.Host("public"));
-			Until(() => host.State.RoomCode != "", "the room code");
-			Await(guest.Join(host.State.RoomCode));
-			Until(() => host.State.Members.Length == 2 && guest.State.Members.Length == 2, "both seated");
+			_frames.Await(host.Host("public"));
+			_frames.Until(() => host.State.RoomCode != "", "the room code");
+			_frames.Await(guest.Join(host.State.RoomCode));
+			_frames.Until(() => host.State.Members.Length == 2 && guest.State.Members.Length == 2, "both seated");
 			VisualElement Lobby(ShellFlow flow)
 			{
 				var screen = new LobbyScreen();
@@ -168,9 +142,9 @@ namespace Perimeter.Tests
 			Click(steps[0]);
 			Click(steps[3]);
 			Click(guestLobby.Q(className: "lobby-visibility"));
-			Frames(20);
+			_frames.Step(20);
 			Click(hostLobby.Query<HudButton>(className: "lobby-step").ToList()[1]);
-			Until(() => host.State.FirstWaveSeconds == 210 && guest.State.FirstWaveSeconds == 210, "the host's first wave on both");
+			_frames.Until(() => host.State.FirstWaveSeconds == 210 && guest.State.FirstWaveSeconds == 210, "the host's first wave on both");
 			Assert.Equal(faction, host.State.EnemyFaction);
 			Assert.Equal("public", host.State.RoomVisibility);
 		}
@@ -218,14 +192,9 @@ namespace Perimeter.Tests
 		{
 			string script = Path.Combine(_dir, "menu.play");
 			File.WriteAllLines(script, new[] { "waitui #home-join 20", "click #home-join", "waitui #slot-Join 10", "expectui #no-such-element" });
-			var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-			foreach (string arg in new[] { typeof(Program).Assembly.Location, "-noBackdrop", "-server", _endpoint,
-				"-prefs", Path.Combine(_dir, "play-prefs.json"), "-playScript", script })
-				start.ArgumentList.Add(arg);
-			using Process player = Process.Start(start);
-			player.StandardOutput.ReadToEndAsync();
-			player.StandardError.ReadToEndAsync();
-			Assert.True(player.WaitForExit(60000), "the player did not quit");
+			using Process player = PlayerProcess.Start(_endpoint, Path.Combine(_dir, "play-data"), "-noBackdrop",
+				"-prefs", Path.Combine(_dir, "play-prefs.json"), "-playScript", script);
+			PlayerProcess.Quits(player, 60);
 			string log = File.ReadAllText(Path.Combine(_dir, "menu.play.txt"));
 			Assert.Equal(1, player.ExitCode);
 			Assert.Contains("click #home-join at", log);
