@@ -281,7 +281,7 @@ namespace Perimeter.Client
                 string n = (name ?? "").ToLowerInvariant();
                 bool own = n.EndsWith(".exe", StringComparison.Ordinal) || n.EndsWith(".dll", StringComparison.Ordinal)
                     || n.EndsWith("_data", StringComparison.Ordinal)
-                    || n == "d3d12" || n == "monobleedingedge" || n == "install.txt"
+                    || n == "d3d12" || n == "monobleedingedge" || n == "install.txt" || n == StampFile
                     || n.StartsWith(".perimeter-write-check-", StringComparison.Ordinal);
                 if (!own)
                 {

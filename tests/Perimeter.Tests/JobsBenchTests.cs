@@ -29,6 +29,17 @@ namespace Perimeter.Tests
 		}
 
 		[Fact]
+		public void ThePsoTourOnTheCommanderSeatPostsAValidResult()
+		{
+			using Process tour = PlayerProcess.Start(_server.Endpoint, Path.Combine(_dir, "pso"), "-bench", "-psoTour", "-runId", "pso");
+			PlayerProcess.Quits(tour, 300);
+			Assert.Equal(0, tour.ExitCode);
+			JObject result = JObject.Parse(File.ReadAllText(Path.Combine(_server.DataDir, "bench", "pso", "result.json")));
+			Assert.Equal("pso-tour.v1", result.Value<string>("schema"));
+			Assert.True(result.Value<bool>("valid"), result.ToString());
+		}
+
+		[Fact]
 		public void TheReconnectTestDropsAndResumesAndPassesItsChecks()
 		{
 			string report = Path.Combine(_dir, "rt.json");

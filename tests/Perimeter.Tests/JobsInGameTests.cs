@@ -31,5 +31,15 @@ namespace Perimeter.Tests
 			Assert.Contains("count struct:11:mine = 1", log);
 			Assert.Contains("count struct:11:mine = 0", log);
 		}
+
+		[Fact]
+		public void TheInputScriptWalksTheCameraBindingsAndPassesItsChecks()
+		{
+			using Process player = PlayerProcess.Start(_endpoint, Path.Combine(_dir, "input"), "-host", "-inputScript", Path.Combine(_dir, "input-shots"));
+			PlayerProcess.Quits(player, 120);
+			string output = PlayerProcess.Output(player);
+			Assert.True(player.ExitCode == 0, output);
+			Assert.Contains("[input script] all checks passed", output);
+		}
 	}
 }

@@ -74,5 +74,16 @@ namespace Perimeter.Tests
 			Assert.True(code == 0, log);
 			Assert.Contains("ok text 'Camera' in .tutorial-coach-title", log);
 		}
+
+		[Fact]
+		public void TheTutorialShotsWriteTheFirstStepsPictureAndQuit()
+		{
+			string shots = Path.Combine(_dir, "shots");
+			using Process player = PlayerProcess.Start(_endpoint, Path.Combine(_dir, "shots-data"), "-noBackdrop", "-tutorial", "builder",
+				"-tutorialShots", shots, "-tutorialShotsQuit");
+			PlayerProcess.Quits(player, 120);
+			Assert.Equal(0, player.ExitCode);
+			Assert.True(File.Exists(Path.Combine(shots, "builder-00-b.camera.png")));
+		}
 	}
 }

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Perimeter.Client;
 using Perimeter.Client.Hud;
@@ -200,6 +203,41 @@ namespace Perimeter.Tests
 			Assert.Contains("click #home-join at", log);
 			Assert.DoesNotContain("FAIL timed out", log);
 			Assert.Contains("FAIL not shown: #no-such-element", log);
+		}
+
+		[Fact]
+		public void APackedInstallOffersTheFeedsNewerBuildAndItsFolderCheckCountsTheStamp()
+		{
+			// A packed install: the program's folder with the release packer's stamp beside it; its feed served here.
+			string program = typeof(Player.Program).Assembly.Location, from = Path.GetDirectoryName(program), install = Path.Combine(_dir, "install");
+			foreach (string file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
+			{
+				string copy = Path.Combine(install, Path.GetRelativePath(from, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(copy));
+				File.Copy(file, copy);
+			}
+			File.WriteAllText(Path.Combine(install, Releases.StampFile), Releases.FormatStamp(1, "abc1234"));
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			string feedUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+			probe.Stop();
+			using var feed = new HttpListener();
+			feed.Prefixes.Add(feedUrl);
+			feed.Start();
+			byte[] latest = Encoding.UTF8.GetBytes("{\"windows\": {\"build\": 2, \"file\": \"Perimeter-windows-2-abc1234.zip\", \"size\": 1, \"sha256\": \""
+				+ new string('a', 64) + "\"}}");
+			_ = Task.Run(async () => { while (feed.IsListening) using (HttpListenerResponse r = (await feed.GetContextAsync()).Response) r.OutputStream.Write(latest); });
+			string prefs = Path.Combine(_dir, "update-prefs.json"), script = Path.Combine(_dir, "update.play");
+			File.WriteAllText(prefs, "{\"updateFeed\": \"" + feedUrl + "latest.json\"}");
+			File.WriteAllLines(script, new[] { "waittext .home-update-text | Build 2 is out | 30", "click text=Update",
+				"waittext .home-update-text | Other files share the game folder | 10", "quit" });
+
+			using Process player = PlayerProcess.StartFrom(Path.Combine(install, Path.GetFileName(program)), _endpoint, Path.Combine(_dir, "update-data"),
+				"-noBackdrop", "-prefs", prefs, "-playScript", script);
+			PlayerProcess.Quits(player, 90);
+			// The stand-in's folder holds more than a player's own files, so the folder check refuses it; a player's folder with its stamp passes.
+			Assert.True(player.ExitCode == 0, File.ReadAllText(Path.Combine(_dir, "update.play.txt")));
+			Assert.True(Releases.IsPlayerFolder(new[] { "Perimeter.exe", "Perimeter_Data", "UnityPlayer.dll", "MonoBleedingEdge", Releases.StampFile }));
 		}
 
 		[Fact]
