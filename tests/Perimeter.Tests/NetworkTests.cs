@@ -23,13 +23,20 @@ namespace Perimeter.Tests
 		protected LocalServer(double benchScale, string dataDir = null)
 		{
 			DataDir = dataDir ?? Directory.CreateTempSubdirectory("perimeter-server").FullName;
+			int port = FreePort();
+			_app = Perimeter.Server.Program.Build(port, DataDir, benchScale);
+			_app.StartAsync().GetAwaiter().GetResult();
+			Endpoint = "ws://127.0.0.1:" + port;
+		}
+
+		/// <summary>A port on this machine that nothing listens on now.</summary>
+		public static int FreePort()
+		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
-			_app = Perimeter.Server.Program.Build(port, DataDir, benchScale);
-			_app.StartAsync().GetAwaiter().GetResult();
-			Endpoint = "ws://127.0.0.1:" + port;
+			return port;
 		}
 
 		public void Dispose() => _app.StopAsync().GetAwaiter().GetResult();

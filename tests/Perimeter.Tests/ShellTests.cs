@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Perimeter.Client;
@@ -217,10 +216,7 @@ namespace Perimeter.Tests
 				File.Copy(file, copy);
 			}
 			File.WriteAllText(Path.Combine(install, Releases.StampFile), Releases.FormatStamp(1, "abc1234"));
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			string feedUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-			probe.Stop();
+			string feedUrl = "http://127.0.0.1:" + LocalServer.FreePort() + "/";
 			using var feed = new HttpListener();
 			feed.Prefixes.Add(feedUrl);
 			feed.Start();
