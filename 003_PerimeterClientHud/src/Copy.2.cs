@@ -698,7 +698,7 @@ namespace Perimeter.Client.Hud
             if (card == null) return "";
             // Detail leads when present; otherwise Effect leads.
             var text = new StringBuilder(card.Detail ?? card.Effect);
-            if (card.Detail != card.Effect)
+            if (card.Detail != null && card.Detail != card.Effect)
             {
                 text.Append(' ').Append(card.Effect);
             }
