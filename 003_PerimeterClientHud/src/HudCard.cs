@@ -497,6 +497,8 @@ namespace Perimeter.Client.Hud
                 if (dealT >= 1f)
                 {
                     dealAt = -1f;
+                    fade = 1f;
+                    drop = 0f;
                 }
             }
 
