@@ -401,12 +401,31 @@ namespace Perimeter.Client.Hud
             {
                 // With no fill, the edge is a stroke on a half-pixel inset, so the one-pixel line
                 // stays inside the box on pixel centres.
-                var innerCount = Build(inset, 0.5f, 0.5f, w - 0.5f, h - 0.5f, c);
-                painter.strokeColor = edge;
-                painter.lineWidth = EdgeWidth;
-                painter.lineJoin = LineJoin.Miter;
-                Trace(painter, inset, innerCount, Vector2.zero);
-                painter.Stroke();
+                if (hasEdgeGradient)
+                {
+                    // A gradient edge is the ring between the outline and its one-pixel inset,
+                    // running left to right like the edge under a fill.
+                    painter.fillGradient = FillGradient.MakeLinearGradient(
+                        edgeGradient, new Vector2(0f, 0f), new Vector2(w, 0f), AddressMode.Clamp);
+                    var ringCount = Build(inset, EdgeWidth, EdgeWidth, w - EdgeWidth, h - EdgeWidth, inner);
+                    Trace(painter, outline, count, Vector2.zero);
+                    painter.MoveTo(inset[0]);
+                    for (var i = 1; i < ringCount; i++)
+                    {
+                        painter.LineTo(inset[i]);
+                    }
+                    painter.ClosePath();
+                    painter.Fill(FillRule.OddEven);
+                }
+                else
+                {
+                    var innerCount = Build(inset, 0.5f, 0.5f, w - 0.5f, h - 0.5f, c);
+                    painter.strokeColor = edge;
+                    painter.lineWidth = EdgeWidth;
+                    painter.lineJoin = LineJoin.Miter;
+                    Trace(painter, inset, innerCount, Vector2.zero);
+                    painter.Stroke();
+                }
             }
 
             if (bar.a > 0f && barWidth > 0f)

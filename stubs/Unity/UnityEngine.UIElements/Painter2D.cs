@@ -5,6 +5,7 @@ namespace UnityEngine.UIElements
 	public enum LineCap { Butt = 0, Round = 1 }
 	public enum ArcDirection { Clockwise = 0, CounterClockwise = 1 }
 	public enum AddressMode { Wrap = 0, Clamp = 1, Mirror = 2 }
+	public enum FillRule { NonZero = 0, OddEven = 1 }
 
 	/// <summary>A linear fill gradient: the gradient and where it runs, kept as given.</summary>
 	public struct FillGradient
@@ -34,6 +35,6 @@ namespace UnityEngine.UIElements
 		public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) { }
 		public void BezierCurveTo(Vector2 p1, Vector2 p2, Vector2 p3) { }
 		public void Stroke() { }
-		public void Fill() { }
+		public void Fill(FillRule fillRule = FillRule.NonZero) { }
 	}
 }
