@@ -191,14 +191,14 @@ namespace Perimeter.Client.Environment
                                     // Edge is a struct and the list indexer returns a copy, so the
                                     // whole element is replaced rather than its Distance edited in
                                     // place.
-                                    if (set.Edges[at].Distance > e.Distance) set.Edges[at] = e;
+                                    if (set.Edges[at].Distance > e.Distance) { set.Edges[at] = e; used = true; }
                                 }
                                 else { lookup[key] = set.Edges.Count; set.Edges.Add(e); used = true; }
                             }
                         }
                         along += seglen;
                     }
-                    // Only branches that added a hatch, a mouth or a new edge are kept. Bake's dug
+                    // Only branches that added a hatch, a mouth or a new or closer edge are kept. Bake's dug
                     // array is indexed in this list's order.
                     if (used) set.Branches.Add(branch);
                 }
