@@ -120,6 +120,7 @@ namespace Perimeter.Client.Overlays
         private void Rebuild()
         {
             _markers.Clear();
+            _hoverText = null;
             EntityTable ents = World.Entities;
             for (int i = 0; i < ents.Count; i++)
             {
