@@ -187,10 +187,10 @@ namespace Perimeter.Client.Units
             var keys = UnitsState.Scratch;
             keys.Clear();
             // Keys are copied first because writing to EmptyUntil while enumerating its keys
-            // throws. Every tube already tracked gets the same reload time as the one that fired.
-            // Scratch is shared with Couriers.Sweep.
+            // throws. Every tube still reloading gets the same reload time as the one that fired;
+            // a tube already reloaded stays loaded. Scratch is shared with Couriers.Sweep.
             foreach (int key in p.EmptyUntil.Keys) keys.Add(key);
-            for (int i = 0; i < keys.Count; i++) p.EmptyUntil[keys[i]] = until;
+            for (int i = 0; i < keys.Count; i++) if (p.EmptyUntil[keys[i]] > Clock) p.EmptyUntil[keys[i]] = until;
             p.EmptyUntil[tube] = until;
         }
 
