@@ -156,8 +156,8 @@ namespace Perimeter.Client.Units
 			{
 				return 0f;
 			}
-			float fx = worldX - 0.5f + 0.5f;
-			float fz = worldZ - 0.5f + 0.5f;
+			float fx = worldX + 0.5f;
+			float fz = worldZ + 0.5f;
 			int size = Size, verts = Verts;
 			int ix = (int)math.floor(fx), iz = (int)math.floor(fz);
 			// Only the tile index is clamped. Outside the map u and v leave 0..1, so the edge
