@@ -542,6 +542,9 @@ namespace Perimeter.Client.Structures
                 return n.World;
             }
             var own = Matrix4x4.TRS(n.T, n.R, n.S);
+            // Marked before the parent walk, so a parent cycle ends at its first repeated node.
+            n.World = own;
+            n.HasWorld = true;
             // World = parent world × local. An unknown parent name gives identity, so the node
             // acts as a root.
             n.World = string.IsNullOrEmpty(n.Parent) ? own : WorldOf(nodes, n.Parent) * own;
