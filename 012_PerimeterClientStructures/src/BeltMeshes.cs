@@ -198,8 +198,15 @@ namespace Perimeter.Client.Structures
                 AddVertex(new Vector3(p1.x, BandTop, p1.y), Vector3.up, Color.white, bandMask, uv1);
                 AddVertex(new Vector3(p2.x, BandTop, p2.y), Vector3.up, Color.white, bandMask, uv2);
                 AddVertex(new Vector3(p3.x, BandTop, p3.y), Vector3.up, Color.white, bandMask, uv3);
-                // Unlike Quad, this winding is fixed rather than tested. The side the band faces
-                // therefore follows the order of the four points passed in.
+                // Like Quad, this winding is tested so the band always faces up, whatever the
+                // order of the four points passed in.
+                Vector3 a = _pos[start], b = _pos[start + 1], c = _pos[start + 2];
+                if (Vector3.Dot(Vector3.Cross(b - a, c - a), Vector3.up) >= 0f)
+                {
+                    AddTri(_band, start, start + 1, start + 2);
+                    AddTri(_band, start, start + 2, start + 3);
+                    return;
+                }
                 AddTri(_band, start, start + 2, start + 1);
                 AddTri(_band, start, start + 3, start + 2);
             }
