@@ -128,6 +128,7 @@ namespace Perimeter.Client.Structures
         public void Shutdown()
         {
             _belts.Clear(); _splitterCells.Clear(); _facts.Clear(); _sites.Clear();
+            _factsVersion = -1;
             _splitters.Clear();
             _itemCount = _transitCount = 0;
             _fill?.Dispose(); _fill = null;
