@@ -11,8 +11,19 @@ namespace Perimeter.Client.Structures
         static readonly Dictionary<string, ModelRig> Cache = new Dictionary<string, ModelRig>();
         // One pool per source model pool, shared by every rig built from it.
         static readonly Dictionary<ModelPool, DrawPool> PoolsBySource = new Dictionary<ModelPool, DrawPool>();
-        // Band pools drawn with an override material instead of the default band.
-        static readonly Dictionary<ModelPool, DrawPool> PoolsBySourceAltBand = new Dictionary<ModelPool, DrawPool>();
+        // Band pools drawn with an override material instead of the default band, one registry per
+        // override material name.
+        static readonly Dictionary<string, Dictionary<ModelPool, DrawPool>> PoolsBySourceAltBand = new Dictionary<string, Dictionary<ModelPool, DrawPool>>();
+
+        static Dictionary<ModelPool, DrawPool> AltBandRegistry(string name)
+        {
+            if (!PoolsBySourceAltBand.TryGetValue(name, out var registry))
+            {
+                registry = new Dictionary<ModelPool, DrawPool>();
+                PoolsBySourceAltBand[name] = registry;
+            }
+            return registry;
+        }
         static readonly Dictionary<string, DrawPool> ItemPools = new Dictionary<string, DrawPool>();
 
         // null/unknown key -> null.
@@ -122,9 +133,9 @@ namespace Perimeter.Client.Structures
                 // A pool hidden at rest or without a mesh gets no draw pool at all.
                 if (!mp.visibleAtRest || mp.mesh == null) continue;
                 var painted = mp.kind == PoolKind.Band;
-                // Override band pools live in their own registry, so one source pool can have both
-                // a default-band pool and an override pool.
-                var registry = painted && bandOverride != null ? PoolsBySourceAltBand : PoolsBySource;
+                // Override band pools live in their own registry per override name, so one source
+                // pool can have both a default-band pool and an override pool.
+                var registry = painted && bandOverride != null ? AltBandRegistry(bandOverride.name) : PoolsBySource;
                 if (!registry.TryGetValue(mp, out var pool))
                 {
                     var baseMaterial = painted
