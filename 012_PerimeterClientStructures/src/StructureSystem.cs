@@ -1459,9 +1459,9 @@ namespace Perimeter.Client.Structures
                 // A site leaves out its machine parts and shows the rest pose.
                 if (inst.Site && pool.MachinePart) continue;
                 Matrix4x4 matrix;
-                if (inst.Site)
+                if (inst.Site || (pool.Part >= 0 && !inst.Posed))
                     matrix = arena[block.Rest + i];
-                else if (pool.Part < 0 || !inst.Posed)
+                else if (pool.Part < 0)
                     matrix = arena[block.Static + i];
                 else
                     matrix = (Matrix4x4)arena[block.PartNow + pool.Part]
