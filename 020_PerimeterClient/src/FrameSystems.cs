@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using Unity.Profiling;
 using UnityEngine;
@@ -310,7 +311,9 @@ namespace Perimeter.Client
         {
             // Order is read again on each sort, so a changed Order takes effect only after a
             // Register forces a new sort.
-            Slots.Sort((a, b) => a.System.Order.CompareTo(b.System.Order));
+            List<Slot> ordered = Slots.OrderBy(s => s.System.Order).ToList();
+            Slots.Clear();
+            Slots.AddRange(ordered);
             _sorted = true;
         }
 
