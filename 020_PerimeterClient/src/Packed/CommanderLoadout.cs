@@ -84,7 +84,7 @@ namespace Perimeter.Client.Packed {
       int rightArm = CommanderModuleTable.BayIndexOf("right-arm");
       int id = rightArm < 0 ? -1 : ActiveIn(rightArm);
       // This also covers a table with no "right-arm" bay.
-      if (id < 0) return 0;                         // the chassis baseline
+      if (id < 0 || Parked.Contains(id)) return 0;  // the chassis baseline
       string module = CommanderModuleTable.Id(id);
       for (int i = 0; i < CommanderContents.AcuWeaponVariants.Length; i++) if (CommanderContents.AcuWeaponVariants[i] == module) return i;
       // An active module missing from AcuWeaponVariants also falls back to 0.
