@@ -101,6 +101,8 @@ namespace Perimeter.Client.Packed
             Id = Serial = Type = Sector = X = Y = Magazine = ReserveS = Available = ForecastCapacity = DeliveredS = 0;
             HasReserveS = HasDeliveredS = false;
             Depots.Clear();
+            Demand.HasItem = false;
+            Demand.Item = Demand.ItemPerS = Demand.Capacity = Demand.Shot = Demand.MassPerS = Demand.MassShot = Demand.EnergyPerS = Demand.EnergyTick = 0;
             bool blockers = false;
             if (!r.BeginObject())
                 return;
