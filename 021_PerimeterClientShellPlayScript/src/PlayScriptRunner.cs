@@ -865,9 +865,42 @@ namespace Perimeter.Client.Shell.PlayScript
                 }
                 // Line numbers are 1-based and count blank and comment lines, so they match the
                 // script file.
-                yield return Command(line, n + 1);
+                yield return Guarded(Command(line, n + 1), n + 1);
             }
             Finish();
+        }
+
+        /// <summary>
+        /// Steps a command and the routines it yields, so an exception fails the line and the script goes on.
+        /// </summary>
+        private IEnumerator Guarded(IEnumerator routine, int number)
+        {
+            var stack = new Stack<IEnumerator>();
+            stack.Push(routine);
+            while (stack.Count > 0)
+            {
+                bool more;
+                try
+                {
+                    more = stack.Peek().MoveNext();
+                }
+                catch (Exception ex)
+                {
+                    Fail($"line {number}: {ex.GetType().Name}: {ex.Message}");
+                    break;
+                }
+                if (!more)
+                {
+                    stack.Pop();
+                    continue;
+                }
+                if (stack.Peek().Current is IEnumerator inner)
+                {
+                    stack.Push(inner);
+                    continue;
+                }
+                yield return stack.Peek().Current;
+            }
         }
 
         private void Finish()
