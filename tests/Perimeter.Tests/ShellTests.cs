@@ -193,7 +193,7 @@ namespace Perimeter.Tests
 		public void APlayScriptClicksThroughTheMenuAndAFailedCheckExitsWithOne()
 		{
 			string script = Path.Combine(_dir, "menu.play");
-			File.WriteAllLines(script, new[] { "waitui #home-join 20", "click #home-join", "waitui #slot-Join 10", "expectui #no-such-element" });
+			File.WriteAllLines(script, new[] { "waitui #home-join 20", "click #home-join", "waitui #slot-Join 10", "key", "expectui #no-such-element" });
 			using Process player = PlayerProcess.Start(_endpoint, Path.Combine(_dir, "play-data"), "-noBackdrop",
 				"-prefs", Path.Combine(_dir, "play-prefs.json"), "-playScript", script);
 			PlayerProcess.Quits(player, 60);
@@ -201,6 +201,7 @@ namespace Perimeter.Tests
 			Assert.Equal(1, player.ExitCode);
 			Assert.Contains("click #home-join at", log);
 			Assert.DoesNotContain("FAIL timed out", log);
+			Assert.Contains("FAIL line 4: IndexOutOfRangeException", log);    // a line short of its argument fails, and the script goes on
 			Assert.Contains("FAIL not shown: #no-such-element", log);
 		}
 

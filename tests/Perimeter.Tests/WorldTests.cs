@@ -211,6 +211,27 @@ namespace Perimeter.Tests
 		}
 
 		[Fact]
+		public void TheGroundGridAndTheMissileRackAnswerForTheQueriedPlaceAndTube()
+		{
+			var ground = HeightGrid.Build(8, (x, z) => x * 0.5f + z, Allocator.Persistent);
+			Assert.Equal(3.5f, ground.Surface(3f, 2f), 4);       // a plane is met exactly, at the point asked
+			Assert.Equal(3.625f, ground.Surface(4.25f, 1.5f), 4);
+			ground.Dispose();
+
+			var foundry = new FoundryState();
+			FoundryRig.Clock = 0f;
+			FoundryRig.NoteTubeFired(foundry, 0, 2f);
+			FoundryRig.NoteTubeFired(foundry, 1, 2f);
+			FoundryRig.Clock = 1f;
+			FoundryRig.NoteTubeFired(foundry, 1, 2f);
+			Assert.Equal(3f, foundry.EmptyUntil[0]);                 // a tube still reloading waits for the last shot
+			FoundryRig.Clock = 4f;
+			FoundryRig.NoteTubeFired(foundry, 2, 2f);
+			Assert.True(foundry.EmptyUntil[0] <= FoundryRig.Clock);   // a reloaded tube stays loaded
+			Assert.Equal(6f, foundry.EmptyUntil[2]);
+		}
+
+		[Fact]
 		public void BeltItemsSinkIntoTunnelsAndSplittersHandThemOn()
 		{
 			// Straight and diving: the item holds at the shaft (0.485) while it sinks, fully gone by 0.85.
