@@ -406,7 +406,7 @@ namespace Perimeter.Client.Effects
             {
                 case ArcKind.Spitter:
                     Blasts.Fire(fx, BlastKind.SpitterImpact, at, 1f);
-                    GroundMarks.Scorch(fx, at, 0.8f);
+                    GroundMarks.Scorch(fx, at, DeathPaths.SpitterScorchRadius);
                     // The Spitter's area is fixed at 1.6, but the event below still carries
                     // a.Radius.
                     area = 1.6f;

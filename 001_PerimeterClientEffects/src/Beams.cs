@@ -78,12 +78,12 @@ namespace Perimeter.Client.Effects
                 // A beam ends when it is not renewed within Hold, or when its turret or target can
                 // no longer be found.
                 if (fx.Time > b.Until || !CoreBridge.TryEntity(b.Turret, out var tx, out var tz, out var turretKind)
-                    || !CoreBridge.TryEntity(b.Target, out var vx, out var vz, out var tkind))
+                    || !CoreBridge.TryEntity(b.Target, out var vx, out var vz, out var targetType))
                 { Kill(fx, ref b); continue; }
 
                 if (!Muzzles.Posed(b.Turret, turretKind, -1, -1, out var from, out _))
                     from = Muzzles.Tower(b.Turret, turretKind, tx, tz);
-                var to = CoreBridge.AboveGround(vx, vz, TypeInfo.HitHeight(tkind));
+                var to = CoreBridge.AboveGround(vx, vz, TypeInfo.HitHeight(targetType));
                 // Retried every frame while no contact resolves.
                 if (!b.Contact.Valid) fx.Surfaces.Resolve(b.Target, from, out b.Contact);
                 var follows = b.Contact.Valid && fx.Surfaces.Follow(ref b.Contact);

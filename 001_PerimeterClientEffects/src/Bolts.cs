@@ -137,7 +137,7 @@ namespace Perimeter.Client.Effects
             // Shooter 0 and no surface contact, so the arc is never re-aimed.
             ref var b = ref Spawn(Calibre.HeavyLaser, 0, from, d / dist, dist, default,
                 PrismArcWidth, PrismArcImpact);
-            if (LaserLook.Enabled) LaserLook.Shed(fx, LaserClass.Heavy, from, to, Packed[2], PrismArcShed);
+            if (LaserLook.Enabled) LaserLook.Shed(fx, LaserClass.Heavy, from, to, Packed[(byte)Calibre.HeavyLaser], PrismArcShed);
             Impact(fx, ref b);
         }
 
@@ -246,8 +246,8 @@ namespace Perimeter.Client.Effects
             fx.Lights.Flash(in Flashes.Hit, from, LightColors[(byte)Calibre.HeavyLaser]);
             if (LaserLook.Enabled)
             {
-                LaserLook.Muzzle(fx, LaserClass.Rail, from, b.Dir, Packed[2]);
-                LaserLook.Shed(fx, LaserClass.Rail, from, to, Packed[2], (int)LaserLook.Styles[4].Shed);
+                LaserLook.Muzzle(fx, LaserClass.Rail, from, b.Dir, Packed[(byte)Calibre.HeavyLaser]);
+                LaserLook.Shed(fx, LaserClass.Rail, from, to, Packed[(byte)Calibre.HeavyLaser], (int)LaserLook.Styles[(byte)LaserClass.Rail].Shed);
             }
             else WeaponFx(fx, GunMuzzle, from, b.Dir, muzzle: true);
             // One to six sparks are spaced evenly with the ends excluded: 3 hits over 12 units

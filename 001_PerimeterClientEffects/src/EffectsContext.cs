@@ -8,7 +8,7 @@ namespace Perimeter.Client.Effects
     /// read by gameplay state.
     public sealed class EffectsContext
     {
-        /// One buffer then draws per effect class (RENDERING_WORKBENCH.md §1).
+        /// One buffer then draws per effect class.
         public static readonly bool Batched =
             Array.IndexOf(System.Environment.GetCommandLineArgs(), "-batchedEffects") >= 0;
 
@@ -21,7 +21,7 @@ namespace Perimeter.Client.Effects
         /// Always allocated, in both modes. Under -batchedEffects it is the one particle buffer
         /// that Ring hands out for every effect class.
         /// </summary>
-        public readonly ParticleRing Particles = new ParticleRing(8192, "vfxParticles");
+        public readonly ParticleRing Particles = new ParticleRing(ParticleRing.DefaultCapacity, "vfxParticles");
         public readonly StreakList Streaks;     // hits, bursts, beams, muzzle, gas
         public readonly LaserBeamList Lasers = new LaserBeamList(2048);
         public readonly FlashLights Lights = new FlashLights();
@@ -224,7 +224,7 @@ namespace Perimeter.Client.Effects
             // otherwise go to the per-pool batches.
             Projectiles.Draw(camera);
             if (Bodies != null) foreach (var b in Bodies) b.Draw(camera);
-            // Reclaim as the ordered player act (RENDERING_WORKBENCH.md §10):
+            // Reclaim as the ordered player act:
             // the dissolving body reads in the destructive amber, the scrap is
             // one work-cream cube easing from the settled corpse to the depot —
             // below the shadow JOIN's retire threshold, above the exclusive

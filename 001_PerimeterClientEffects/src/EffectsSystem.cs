@@ -136,12 +136,12 @@ namespace Perimeter.Client.Effects {
       var c = TypeInfo.CombatType(type);
       // Mounted weapons map only to gun, medium or light laser; the heavy laser comes only from
       // the unmounted branch.
-      if (mount) return type == 205 || c == 209
+      if (mount) return type == TypeInfo.SpiderExperimental || c == TypeInfo.ColossusReaper
         ? Calibre.Gun
-        : type == 223 ? Calibre.MediumLaser : Calibre.LightLaser;
-      return c == 201 || c == 220 ? Calibre.Gun
-        : c == 204 ? Calibre.HeavyLaser
-        : type == 223 ? Calibre.MediumLaser : Calibre.LightLaser;
+        : type == TypeInfo.Citadel ? Calibre.MediumLaser : Calibre.LightLaser;
+      return c == TypeInfo.Brute || c == TypeInfo.Ironclad ? Calibre.Gun
+        : c == TypeInfo.ColossusPyre ? Calibre.HeavyLaser
+        : type == TypeInfo.Citadel ? Calibre.MediumLaser : Calibre.LightLaser;
     }
 
     private static Calibre UnitCalibre(int profile, int unitType) {
@@ -151,9 +151,9 @@ namespace Perimeter.Client.Effects {
       if (profile == Keys.ProfileHeavyLaser) return Calibre.HeavyLaser;
       if (profile == Keys.ProfileHeavyCannon || profile == Keys.ProfileRapidCannon) return Calibre.Cannon;
       if (profile == Keys.ProfileGun || profile == Keys.ProfileFlak) return Calibre.Gun;
-      return unitType == 153 ? Calibre.LightLaser
-        : unitType == 157 ? Calibre.HeavyLaser
-        : unitType == 150 ? Calibre.Cannon : Calibre.Gun;
+      return unitType == TypeInfo.Picket ? Calibre.LightLaser
+        : unitType == TypeInfo.Warden ? Calibre.HeavyLaser
+        : unitType == TypeInfo.Commander ? Calibre.Cannon : Calibre.Gun;
     }
 
     private static HitClass HitOf(Calibre c) =>
@@ -173,11 +173,11 @@ namespace Perimeter.Client.Effects {
         int type = e.EnemyType;
         Vector3 from;
         Vector3 muzzle;
-        if (CoreBridge.TryEntity(e.Shooter, out var fx2, out var fy2, out int mountedType)) {
+        if (CoreBridge.TryEntity(e.Shooter, out var shooterX, out var shooterY, out int mountedType)) {
           // A type of 0 falls back to the type of the mounted entity.
           if (type == 0) type = mountedType;
           if (!Muzzles.Posed(e.Shooter, mountedType, e.HasMount ? e.Mount : -1, e.Barrel, out from, out muzzle))
-            from = Muzzles.Mover(type, fx2, fy2);
+            from = Muzzles.Mover(type, shooterX, shooterY);
         } else from = CoreBridge.AboveGround(e.FromX, e.FromY, 0.42f);
         var to = Muzzles.Target(e.Target, e.ToX, e.ToY, 0.3f);
         var calibre = EnemyCalibre(type, e.HasMount);
@@ -198,7 +198,7 @@ namespace Perimeter.Client.Effects {
         ref var e = ref turretShots.Items[i];
         if (!Muzzles.Of(e.Shooter, out var from, out int turretType)) continue;
         var to = Muzzles.Target(e.Target, e.X, e.Y, 0.3f);
-        bolts.Fire(fx, from, to, turretType == 7 ? Calibre.Gun : Calibre.LightLaser,
+        bolts.Fire(fx, from, to, turretType == TypeInfo.GunTurret ? Calibre.Gun : Calibre.LightLaser,
           e.Shooter, true, e.Target);
         KillLedger.Note(e.Target, HitClass.Light, now);
       }
@@ -273,7 +273,7 @@ namespace Perimeter.Client.Effects {
         KillLedger.Note(e.Target, HitClass.Heavy, now);
         // Type 34 beam fire is drawn as a heavy-laser bolt and its impact is recorded for prism
         // arcs; every other shooter renews a continuous beam.
-        if (CoreBridge.TryEntity(e.Shooter, out _, out _, out int shooterType) && shooterType == 34) {
+        if (CoreBridge.TryEntity(e.Shooter, out _, out _, out int shooterType) && shooterType == TypeInfo.HeavyLaserTurret) {
           if (Muzzles.Of(e.Shooter, out var leg, out _) && CoreBridge.TryEntity(e.Target, out float tx, out float ty, out _)) {
             var impact = bolts.Fire(fx, leg, Muzzles.Target(e.Target, 0, 0, 0.3f), Calibre.HeavyLaser, e.Shooter, true, e.Target);
             if (CoreBridge.TryEntity(e.Target, out float ix, out float iy, out _)) {
@@ -342,7 +342,7 @@ namespace Perimeter.Client.Effects {
         Vector3 lineOfFire = default;
         if (plasma) PlasmaMuzzles.Bore(e.Shooter, e.Barrel, muzzle, e.X, e.Y, out muzzle, out lineOfFire);
         var kind = TypeInfo.IsPlasma(type) ? ArcKind.Plasma
-                   : type == 50 ? ArcKind.SuperMortar
+                   : type == TypeInfo.SuperMortar ? ArcKind.SuperMortar
                    : ArcKind.Mortar;
         arcs.Fire(fx, kind, e.Shooter, posed, muzzle, e.X, e.Y, e.X, e.Y, e.FlightTicks * TickS, 0f,
           plasma ? PlasmaMuzzles.TierScale(type) : 1f,
@@ -352,7 +352,7 @@ namespace Perimeter.Client.Effects {
           if (StructureMuzzles.AimLog) PlasmaMuzzles.LogAim(
             e.Shooter, type, e.Barrel, muzzle, lineOfFire, arcs.LastLaunch, e.X, e.Y);
         }
-        if (posed && type == 50) muzzleSmoke.Fire(fx, e.Shooter, e.X, e.Y);
+        if (posed && type == TypeInfo.SuperMortar) muzzleSmoke.Fire(fx, e.Shooter, e.X, e.Y);
       }
       mortars.Count = 0;
       var impacts = CombatFeeds.MortarImpacts;
@@ -392,18 +392,18 @@ namespace Perimeter.Client.Effects {
         bool posed = CoreBridge.TryEntity(e.Shooter, out _, out _, out int launcherType);
         if (!posed || !Muzzles.Posed(e.Shooter, launcherType, -1, -1, out var muzzle, out _))
           muzzle = CoreBridge.AboveGround(e.FromX, e.FromY, TypeInfo.TowerMuzzleHeight(e.Type));
-        var kind = e.Type == 53 ? ArcKind.Nuclear : ArcKind.Strategic;
+        var kind = e.Type == TypeInfo.NuclearMissileLauncher ? ArcKind.Nuclear : ArcKind.Strategic;
         arcs.Fire(fx, kind, e.Shooter, posed, muzzle, e.FromX, e.FromY, e.ToX, e.ToY,
           e.FlightTicks * TickS, e.Radius, 1f, float.NaN);
         fx.Strategic.Launch(fx, CoreBridge.AboveGround(e.ToX, e.ToY, 0f), e.Radius,
           e.FlightTicks * TickS, CoreBridge.AboveGround(e.FromX, e.FromY, 0f),
-          e.Type == 53);
+          e.Type == TypeInfo.NuclearMissileLauncher);
       }
       launches.Count = 0;
       var strategicImpacts = CombatFeeds.StrategicImpacts;
       for (int i = 0; i < strategicImpacts.Count; i++) {
         ref var e = ref strategicImpacts.Items[i];
-        bool nuclear = e.Type == 53;
+        bool nuclear = e.Type == TypeInfo.NuclearMissileLauncher;
         arcs.Land(fx, e.Shooter, nuclear ? ArcKind.Nuclear : ArcKind.Strategic);
         var spot = CoreBridge.AboveGround(e.X, e.Y, 0.05f);
         // Blast scale grows with radius and never drops below 0.5. Radius 10 gives 1.25 for
@@ -578,9 +578,9 @@ namespace Perimeter.Client.Effects {
       deaths++;
       var ground = CoreBridge.AboveGround(e.X, e.Y, 0f);
       // Type 150 always plays a fixed blast and a 2.4 scorch, whatever the ledger says.
-      if (e.Type == 150) {
+      if (e.Type == TypeInfo.Commander) {
         Blasts.Fire(fx, BlastKind.CommanderDeath, CoreBridge.AboveGround(e.X, e.Y, 0.3f), 1f);
-        GroundMarks.Scorch(fx, ground, 2.4f);
+        GroundMarks.Scorch(fx, ground, DeathPaths.CommanderScorchRadius);
         return;
       }
       var cause = KillLedger.Cause(e.Id, e.Type, now);
@@ -729,9 +729,9 @@ namespace Perimeter.Client.Effects {
       middle = default;
       // Each laser class is shown from a structure type that carries it, falling back to the
       // nearest structure, aimed at the enemy nearest that shooter.
-      var shooterType = c == LaserClass.Beamer ? 20
-        : c == LaserClass.Light || c == LaserClass.Medium ? 16
-        : 34;
+      var shooterType = c == LaserClass.Beamer ? TypeInfo.BeamTurret
+        : c == LaserClass.Light || c == LaserClass.Medium ? TypeInfo.LightTurret
+        : TypeInfo.HeavyLaserTurret;
       // The first choice is the nearest structure of the carrying type; any structure is the
       // fallback.
       int shooter = NearestOfType(new Vector2(x, y), shooterType);

@@ -22,9 +22,7 @@ public sealed class EffectsUpload : IFrameSystem
         // The span covers only the upload and draw, and BusyTicks accumulates raw Stopwatch ticks,
         // not seconds or milliseconds.
         long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
-        EffectsContext context = effects.Context;
-        Camera camera = CoreBridge.Camera;
-        context.UploadAndDraw(camera);
+        effects.Context.UploadAndDraw(CoreBridge.Camera);
         effects.BusyTicks += System.Diagnostics.Stopwatch.GetTimestamp() - t0;
     }
 }

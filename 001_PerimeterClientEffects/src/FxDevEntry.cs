@@ -291,7 +291,7 @@ public sealed partial class FxDevEntry : IFrameSystem
         EntityTable entities = World.Entities;
         for (int i = 0; i < entities.Count; i++)
         {
-            if (entities[i].Type == 8)
+            if (entities[i].Type == (int)StructureType.HQ)
             {
                 return true;
             }

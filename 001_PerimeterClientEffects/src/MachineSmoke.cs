@@ -48,7 +48,7 @@ namespace Perimeter.Client.Effects
             for (int i = 0; i < entities.Count; i++)
             {
                 ref var rec = ref entities[i];
-                if (rec.Type != 3 && rec.Type != 31) continue;
+                if (rec.Type != (int)Perimeter.Sim.StructureType.Smelter && rec.Type != (int)Perimeter.Sim.StructureType.FieldTap) continue;
 
                 if (!placements.TryGetValue(rec.Id, out var p)
                     || p.Type != rec.Type || p.X != rec.X || p.Y != rec.Y || p.Rot != rec.Rot)
@@ -145,8 +145,8 @@ namespace Perimeter.Client.Effects
                 {
                     // Type 3 takes every anchor starting with "smoke.stack.". Type 31 takes only
                     // "vapour.head".
-                    bool smoke = type == 3 && a.name.StartsWith("smoke.stack.");
-                    bool vapour = type == 31 && a.name == "vapour.head";
+                    bool smoke = type == (int)Perimeter.Sim.StructureType.Smelter && a.name.StartsWith("smoke.stack.");
+                    bool vapour = type == (int)Perimeter.Sim.StructureType.FieldTap && a.name == "vapour.head";
                     if (!smoke && !vapour) continue;
                     // Anchor x is mirrored on read, for both position and normal.
                     found.Add(new Emitter

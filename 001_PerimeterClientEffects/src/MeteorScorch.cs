@@ -69,7 +69,7 @@ namespace Perimeter.Client.Effects
         {
             if (!marked.Add(id)) return;
             // The half-tile offset centres the scorch on the struck cell.
-            fx.MarkPools.Scorch(x + 0.5f, y + 0.5f, 3f);
+            fx.MarkPools.Scorch(x + 0.5f, y + 0.5f, DeathPaths.MeteorScorchRadius);
         }
     }
 }

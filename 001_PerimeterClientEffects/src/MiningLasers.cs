@@ -80,7 +80,7 @@ namespace Perimeter.Client.Effects
             for (int i = 0; i < entities.Count; i++)
             {
                 ref EntityRecord e = ref entities[i];
-                if (e.Type != 17 || e.Raw == null) continue;
+                if (e.Type != (int)StructureType.CrystalExtractor || e.Raw == null) continue;
                 // A powered structure works only with power. One that draws no power needs only
                 // the Working status.
                 bool working = RulesSession.StatusOf(e.Id) == MachineStatus.Working

@@ -223,25 +223,25 @@ namespace Perimeter.Client.Effects
 
             switch (type)
             {
-                case 163:
+                case (int)UnitType.Harvester:
                     strength = FootprintStrength;
                     return Contact.Tyre;
-                case 153:
+                case (int)UnitType.Picket:
                     strength = 0.6f;
                     return Contact.Tread;
-                case 155:
-                case 156:
+                case (int)UnitType.Dragoon:
+                case (int)UnitType.Ranger:
                     strength = 0.72f;
                     return Contact.Tread;
-                case 157:
-                case 159:
-                case 160:
+                case (int)UnitType.Warden:
+                case (int)UnitType.Skyguard:
+                case (int)UnitType.Lancer:
                     strength = FootprintStrength;
                     return Contact.Tread;
-                case 161:
+                case (int)UnitType.Aegis:
                     strength = 0.9f;
                     return Contact.Tread;
-                case 162:
+                case (int)UnitType.Bastion:
                     strength = 1f;
                     return Contact.Tread;
             }
@@ -251,32 +251,32 @@ namespace Perimeter.Client.Effects
             if (!TypeInfo.IsEnemy(type)) return Contact.None;
             switch (TypeInfo.CombatType(type))
             {
-                case 206:
-                case 226:
-                case 231:
-                case 232:
-                case 233:
-                case 234:
+                case (int)EnemyType.Stinger:
+                case (int)EnemyType.Harrier:
+                case (int)EnemyType.Rivet:
+                case (int)EnemyType.Bulwark:
+                case (int)EnemyType.Razor:
+                case (int)EnemyType.Anvil:
                     return Contact.None;
-                case 224:
+                case (int)EnemyType.Outrider:
                     strength = 0.6f;
                     return Contact.Tread;
-                case 222:
-                case 225:
+                case (int)EnemyType.Salvo:
+                case (int)EnemyType.Detonator:
                     strength = 0.72f;
                     return Contact.Tread;
-                case 220:
+                case (int)EnemyType.Ironclad:
                     strength = FootprintStrength;
                     return Contact.Tread;
-                case 221:
-                case 223:
-                case 227:
-                case 228:
-                case 229:
+                case (int)EnemyType.Howitzer:
+                case (int)EnemyType.Citadel:
+                case (int)EnemyType.CitadelPyre:
+                case (int)EnemyType.CitadelHail:
+                case (int)EnemyType.CitadelReaper:
                     strength = 0.9f;
                     return Contact.Tread;
-                case 230:
-                case 235:
+                case (int)EnemyType.Dreadnought:
+                case (int)EnemyType.Crucible:
                     strength = 1f;
                     return Contact.Tread;
                 // Any enemy combat type not listed walks, and leaves footprints.
@@ -324,7 +324,7 @@ namespace Perimeter.Client.Effects
                 float travelled = Mathf.Sqrt(sx * sx + sz * sz);
 
                 // Nothing is laid until the corner has moved at least half its width.
-                if (travelled < Mathf.Max(MinStampStep, em.Width * 0.5f)) continue;
+                if (travelled < Mathf.Max(MinStampStep, em.Width * StampStepPerWidth)) continue;
 
                 // Nothing is laid on blocked ground; the segment breaks there.
                 if (marks.IsBlocked((wx + em.LastX) / 2f, (wz + em.LastZ) / 2f))

@@ -89,7 +89,7 @@ namespace Perimeter.Client.Effects
             {
                 return;
             }
-            Bolts.WeaponFx(fx, "weapon-gun-muzzle", from, bolt.Dir, true, SparkTint, 1.6f);
+            Bolts.WeaponFx(fx, "weapon-gun-muzzle", from, bolt.Dir, true, SparkTint, MuzzleScale);
             fx.Lights.Flash(MuzzleFlash, from);
         }
         void End(EffectsContext fx, ref Bolt b)
@@ -137,7 +137,7 @@ namespace Perimeter.Client.Effects
                     {
                         continue;
                     }
-                    fx.Streaks.Add(b.From, b.To, 0.09f, 0.5f, Wake, 1.1f * e, e, e);
+                    fx.Streaks.Add(b.From, b.To, WakeRadius, WakeCore, Wake, WakeIntensity * e, e, e);
                     continue;
                 }
                 float fraction = b.Age / b.Seconds;
@@ -153,10 +153,10 @@ namespace Perimeter.Client.Effects
                 float travelled = (head - b.From).magnitude;
                 // The tail is clamped to the distance travelled, so it never reaches behind From.
                 Vector3 rear = head - b.Dir * Mathf.Min(TailLength, travelled);
-                fx.Streaks.Add(b.From, head, 0.09f, 0.5f, Wake, 1.1f, 0.4f, 1f);
-                fx.Streaks.Add(rear, head, 0.2f, 0.65f, Body, 2.2f, 0.2f, 1f);
-                fx.Streaks.Add(head, head, 0.55f, 0.01f, Halo, 0.9f, 1f, 1f);
-                fx.Streaks.Add(head, head, 0.13f, 1f, Hot, 3f, 1f, 1f);
+                fx.Streaks.Add(b.From, head, WakeRadius, WakeCore, Wake, WakeIntensity, 0.4f, 1f);
+                fx.Streaks.Add(rear, head, TailRadius, TailCore, Body, TailIntensity, 0.2f, 1f);
+                fx.Streaks.Add(head, head, HaloRadius, 0.01f, Halo, HaloIntensity, 1f, 1f);
+                fx.Streaks.Add(head, head, HeadRadius, 1f, Hot, HeadIntensity, 1f, 1f);
                 // Sparks are spaced by fx.Time, giving at most one per SparkInterval per bolt
                 // regardless of frame rate.
                 if (fx.Time < b.NextSpark)
@@ -176,10 +176,10 @@ namespace Perimeter.Client.Effects
             }
             var sim = CoreBridge.ToSim(at);
             Vector3 ground = CoreBridge.AboveGround(sim.x, sim.y, 0f);
-            Blasts.Fire(fx, BlastKind.MortarImpact, at, 0.9f);
+            Blasts.Fire(fx, BlastKind.MortarImpact, at, ImpactScale);
             Blasts.EmitAlong(fx, Blasts.HitSpark, at, dir, 0.9f, 1.4f, SparkTint);
             fx.Lights.Flash(ImpactFlash, at);
-            GroundMarks.Scorch(fx, ground, 0.9f);
+            GroundMarks.Scorch(fx, ground, ScorchRadius);
         }
     }
 }

@@ -47,8 +47,8 @@ namespace Perimeter.Client.Effects
         {
             switch (type)
             {
-                case 76: return 1.25f; // T3
-                case 74: return 0.8f;  // T1
+                case TypeInfo.PlasmaT3: return 1.25f; // T3
+                case TypeInfo.PlasmaT1: return 0.8f;  // T1
                 default: return 1f;    // T2
             }
         }
@@ -57,8 +57,8 @@ namespace Perimeter.Client.Effects
         {
             switch (type)
             {
-                case 76: return 8; // T3
-                case 74: return 4; // T1
+                case TypeInfo.PlasmaT3: return 8; // T3
+                case TypeInfo.PlasmaT1: return 4; // T1
                 default: return 6; // T2
             }
         }
@@ -67,8 +67,8 @@ namespace Perimeter.Client.Effects
         {
             switch (type)
             {
-                case 76: return Flashes.PlasmaMuzzleT3;
-                case 74: return Flashes.PlasmaMuzzleT1;
+                case TypeInfo.PlasmaT3: return Flashes.PlasmaMuzzleT3;
+                case TypeInfo.PlasmaT1: return Flashes.PlasmaMuzzleT1;
                 default: return Flashes.PlasmaMuzzleT2;
             }
         }
@@ -104,14 +104,14 @@ namespace Perimeter.Client.Effects
             float yaw = Vector3.Angle(a, l);
             // Pitch in degrees from the axis's y component. The clamp keeps Asin inside its domain
             // when rounding pushes y past ±1.
-            float bori = Mathf.Asin(Mathf.Clamp(axis.y, -1f, 1f)) * Mathf.Rad2Deg;
+            float barrelPitch = Mathf.Asin(Mathf.Clamp(axis.y, -1f, 1f)) * Mathf.Rad2Deg;
             float lob = Mathf.Asin(Mathf.Clamp(launch.y, -1f, 1f)) * Mathf.Rad2Deg;
             Vector3 ground = CoreBridge.AboveGround(toX, toY, 0f);
             float range = new Vector2(ground.x - tip.x, ground.z - tip.z).magnitude;
-            int tier = type == 76 ? 3 : type == 74 ? 1 : 2;
+            int tier = type == TypeInfo.PlasmaT3 ? 3 : type == TypeInfo.PlasmaT1 ? 1 : 2;
             Debug.Log(string.Format(CultureInfo.InvariantCulture,
                 "[plasma-aim] t{0} range {1:F1} yaw {2:F2} pitch {3:F2} barrel {4:F2} launch {5:F2} yawFixes {6} pitchFixes {7} shots {8}",
-                tier, range, yaw, bori - lob, bori, lob,
+                tier, range, yaw, barrelPitch - lob, barrelPitch, lob,
                 StructureMuzzles.YawFixes, StructureMuzzles.PitchFixes, StructureMuzzles.Shots));
         }
 

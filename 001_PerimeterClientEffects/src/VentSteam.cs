@@ -83,7 +83,7 @@ namespace Perimeter.Client.Effects
             {
                 ref var rec = ref table[i];
                 if (rec.Kind != EntityKind.Structure) continue;
-                if (rec.Type != 62 && rec.Type != 63) continue; // plants
+                if (rec.Type != (int)Perimeter.Sim.StructureType.GeothermalPlantT1 && rec.Type != (int)Perimeter.Sim.StructureType.GeothermalPlantT2) continue; // plants
                 // Plants still in site state do not cover vents.
                 if (Structures.StructureTypes.IsSite(rec.State)) continue;
 

@@ -331,17 +331,17 @@ namespace Perimeter.Client.Effects.Destruction
             {
                 // At most the two biggest components, each above a threshold
                 // scaled to the largest one and to the whole model.
-                var gs = new List<Measured>();
-                foreach (int r in roots) gs.Add(Measure(groups[r]));
-                gs.Sort((a, b) => b.Area.CompareTo(a.Area));
+                var measured = new List<Measured>();
+                foreach (int r in roots) measured.Add(Measure(groups[r]));
+                measured.Sort((a, b) => b.Area.CompareTo(a.Area));
                 // For example, a largest component of area 100 and a model area of 1000 give
                 // max(12, 15) = 15.
                 float threshold = Mathf.Max(
-                    (gs.Count > 0 ? gs[0].Area : 0f) * 0.12f,
+                    (measured.Count > 0 ? measured[0].Area : 0f) * 0.12f,
                     Measure(tris).Area * 0.015f);
 
                 var keep = new List<List<Vertex>>();
-                foreach (Measured g in gs)
+                foreach (Measured g in measured)
                 {
                     if (g.Area < threshold) continue;
                     keep.Add(g.Tris);

@@ -181,7 +181,7 @@ namespace Perimeter.Client.Effects.Destruction
             steps.Add(At(0f, (q, s) =>
             {
                 q.Flash(Flashes.Nuke, s.X, s.Y + CmdRiseFrom, s.Z);
-                q.Scorch(s.X, s.Z, 2.4f);
+                q.Scorch(s.X, s.Z, DeathPaths.CommanderScorchRadius);
             }));
 
             // At time 0, so it fires inside Play's own Advance(shot, 0).
@@ -197,7 +197,7 @@ namespace Perimeter.Client.Effects.Destruction
                 CmdFireballSoot, CmdSootDrop);
 
             // Wide flat rings at ground level, spreading outwards.
-            DustRings(steps, 0f, 0.75f, CmdDustRadius, CmdDustSteps, CmdDustPoints,
+            DustRings(steps, 0f, CmdDustSeconds, CmdDustRadius, CmdDustSteps, CmdDustPoints,
                 GroundDust.Count, 0.5f);
 
             steps.Add(At(0.22f, (q, s) =>
@@ -264,7 +264,7 @@ namespace Perimeter.Client.Effects.Destruction
             steps.Add(At(0f, (q, s) =>
             {
                 q.Flash(Flashes.GigaFlash, s.X, s.Y + HqRiseFrom, s.Z);
-                q.Scorch(s.X, s.Z, 3f);
+                q.Scorch(s.X, s.Z, DeathPaths.HqScorchRadius);
                 s.DebrisKick?.Invoke();
             }));
 
@@ -292,7 +292,7 @@ namespace Perimeter.Client.Effects.Destruction
                 q.fx?.Shockwave.Fire(Coords.WorldToUnity(s.X, s.Y, s.Z))));
 
             // The ground dust rolling outwards over the pad.
-            DustRings(build, HqShockwaveAt, 1.6f, 15f, 8, HqDustPoints,
+            DustRings(build, HqShockwaveAt, 1.6f, 15f, HqDustSteps, HqDustPoints,
                 GroundDust.Count, 0.6f);
 
             steps.Add(At(0.3f, (q, s) =>
@@ -744,7 +744,7 @@ namespace Perimeter.Client.Effects.Destruction
                         float k = point / (float)StemLinkPoints;
                         float y = s.Y + StemLinkBase + (top - StemLinkBase) * k;
                         // Straight up.
-                        q.Emit(preset, s.X, y, s.Z, 4, 0f, 1f, 0f);
+                        q.Emit(preset, s.X, y, s.Z, StemLinkCount, 0f, 1f, 0f);
                     }
                 }));
             }

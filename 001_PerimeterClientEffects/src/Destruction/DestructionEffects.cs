@@ -577,8 +577,8 @@ namespace Perimeter.Client.Effects.Destruction
         {
             // A second burst for the same id is refused until its death ages out after DeathMemory
             // seconds or a spawn with that id clears it.
-            if (!byType.TryGetValue(type, out var tr) || deaths.ContainsKey(id)) return 0;
-            var spec = tr.Spec;
+            if (!byType.TryGetValue(type, out var rig) || deaths.ContainsKey(id)) return 0;
+            var spec = rig.Spec;
             float groundY = World.HeightAt(Mathf.Floor(x), Mathf.Floor(y));
 
             // Half of (pi/2 - rot), as the quaternion below takes half-angles. rot = 0 gives a 90
@@ -596,7 +596,7 @@ namespace Perimeter.Client.Effects.Destruction
                 // Parts must list each parent before its children: a parent index that is
                 // negative, equal to the part's own index or later in the list falls back to the
                 // chassis pose, so a part would be placed as if unparented.
-                pose[i] = (p < 0 || p >= i ? chassis : pose[p]) * tr.Bind[i];
+                pose[i] = (p < 0 || p >= i ? chassis : pose[p]) * rig.Bind[i];
             }
             // Mirroring runs only after every pose is built, because children multiply their
             // parent's unmirrored pose; mirroring inside the loop above would flip a chain twice.
@@ -627,7 +627,7 @@ namespace Perimeter.Client.Effects.Destruction
             var bias = new Vector3(-velocity.z, 0f, velocity.w) * 0.65f;
 
             int inserted = 0;
-            foreach (var pool in tr.Pools)
+            foreach (var pool in rig.Pools)
             {
                 // Either cap ends the whole burst, and the rest of the pieces are dropped. A full
                 // pool below only skips that one piece.

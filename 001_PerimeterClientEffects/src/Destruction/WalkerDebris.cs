@@ -139,12 +139,12 @@ namespace Perimeter.Client.Effects.Destruction {
 
 		public void Burst(int type, float x, float groundY, float z) {
 			// Unknown types are rejected before Allow runs, so they take no place in the window.
-			if (!byType.TryGetValue(type, out var tp) || !Allow()) return;
+			if (!byType.TryGetValue(type, out var pools) || !Allow()) return;
 			Bursts++;
-			var row = tp.Spec;
+			var row = pools.Spec;
 
 			// A body chunk, always.
-			Launch(tp.Body, x, groundY + row.bodyRestY, z, Fx.Rand() * Mathf.PI * 2f,
+			Launch(pools.Body, x, groundY + row.bodyRestY, z, Fx.Rand() * Mathf.PI * 2f,
 				Fx.Range(BodySpeedMin, BodySpeedMax), Fx.Range(BodyElevationMin, BodyElevationMax), BodySpinMax,
 				1, 0, BodyRestitution);
 
@@ -156,16 +156,16 @@ namespace Perimeter.Client.Effects.Destruction {
 				// All pieces of a leg fly along one jittered angle, while their start points use
 				// the unjittered azimuth.
 				float angle = leg.azimuth + Fx.Range(-AzimuthJitter, AzimuthJitter);
-				Launch(tp.Femur, hx, hy, hz, angle, Fx.Range(SpeedMin, SpeedMax),
-					Fx.Range(ElevationMin, ElevationMax), SpinMax, leg.femurLength, 0.5f, 0.3f);
+				Launch(pools.Femur, hx, hy, hz, angle, Fx.Range(SpeedMin, SpeedMax),
+					Fx.Range(ElevationMin, ElevationMax), SpinMax, leg.femurLength, 0.5f, Restitution);
 				// The tibia starts halfway out along the reach, at 60% of the hip's height above
 				// ground: a hip 2 above ground gives 1.2.
-				Launch(tp.Tibia, hx + Mathf.Cos(leg.azimuth) * leg.reach * 0.5f, hy * 0.6f + groundY * 0.4f,
+				Launch(pools.Tibia, hx + Mathf.Cos(leg.azimuth) * leg.reach * 0.5f, hy * 0.6f + groundY * 0.4f,
 					hz + Mathf.Sin(leg.azimuth) * leg.reach * 0.5f, angle, Fx.Range(SpeedMin, SpeedMax),
-					Fx.Range(ElevationMin, ElevationMax), SpinMax, leg.tibiaLength, 0.5f, 0.3f);
-				Launch(tp.Foot, x + Mathf.Cos(leg.azimuth) * leg.reach, groundY + GroundClearance,
+					Fx.Range(ElevationMin, ElevationMax), SpinMax, leg.tibiaLength, 0.5f, Restitution);
+				Launch(pools.Foot, x + Mathf.Cos(leg.azimuth) * leg.reach, groundY + GroundClearance,
 					z + Mathf.Sin(leg.azimuth) * leg.reach, angle, Fx.Range(SpeedMin, SpeedMax),
-					Fx.Range(ElevationMin, ElevationMax), SpinMax, 1, 0, 0.3f);
+					Fx.Range(ElevationMin, ElevationMax), SpinMax, 1, 0, Restitution);
 			}
 		}
 
