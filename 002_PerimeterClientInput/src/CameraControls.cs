@@ -676,7 +676,7 @@ namespace Perimeter.Client.Input
                     "every structure picks as 1x1");
                 return table;
             }
-            var six = new int[16];
+            var corners = new int[16];
             foreach (var entry in report.Split(';'))
             {
                 var parts = entry.Split(':');
@@ -686,11 +686,11 @@ namespace Perimeter.Client.Input
                 var r = parts[2].Split(',');
                 for (int k = 0; k < 16; k++)
                 {
-                    six[k] = int.Parse(r[k], System.Globalization.CultureInfo.InvariantCulture);
+                    corners[k] = int.Parse(r[k], System.Globalization.CultureInfo.InvariantCulture);
                 }
-                // Anything but "1" in parts[1] is not a tower. six is reused across entries
+                // Anything but "1" in parts[1] is not a tower. corners is reused across entries
                 // because Set copies its values.
-                table.Set(type, parts[1] == "1", six);
+                table.Set(type, parts[1] == "1", corners);
             }
             return table;
         }

@@ -33,7 +33,7 @@ namespace Perimeter.Client.Input
         // '-inputLog' logs every new hotkey and viewport click, with the
         // ground cell under the pointer when there is one, and each change of
         // the camera view.
-        public static bool LogCamera = Array.IndexOf(System.Environment.GetCommandLineArgs(),
+        public static bool LogInput = Array.IndexOf(System.Environment.GetCommandLineArgs(),
             "-inputLog") >= 0;
 
         // Last logged focus or view, so the camera line marks change, not time.
@@ -43,7 +43,7 @@ namespace Perimeter.Client.Input
         /// </summary>
         static double _loggedAt;
 
-        private static void WriteCameraLog()
+        private static void WriteInputLog()
         {
             for (int i = 0; i < InputEvents.Hotkeys.Count; i++)
             {
@@ -98,7 +98,7 @@ namespace Perimeter.Client.Input
             CursorLock.Apply();
             CursorShapes.Apply(Pointer.OverUi);
             // Logs after the updates, so the lines describe this frame.
-            if (LogCamera) WriteCameraLog();
+            if (LogInput) WriteInputLog();
             _script?.Tick();
         }
 
