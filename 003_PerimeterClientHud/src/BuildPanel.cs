@@ -154,8 +154,8 @@ namespace Perimeter.Client.Hud
 
             // Mode 0 (role 0) hides the panel. Mode 2 (role 2 with a factory id) shows the produce
             // list. Anything else, mode 1, shows structure tiles.
-            bool pending = input.Role == 2 && input.FactoryId >= 0;
-            int mode = input.Role == 0 ? 0 : (pending ? 2 : 1);
+            bool pending = input.Role == (int)Role.Commander && input.FactoryId >= 0;
+            int mode = input.Role == (int)Role.Unassigned ? 0 : (pending ? 2 : 1);
             int category = BuildMenu.Resolve(categories, context.Ui.BuildCategory);
             bool open = context.Ui.BuildPanelOpen;
             // Mode 2 with factory type 7 gives 200000 + 7999 = 207999, so switching factory type
@@ -216,7 +216,7 @@ namespace Perimeter.Client.Hud
             railCells.Clear();
             // The rail stays visible for non-zero roles even with no categories, so the demolish
             // cell remains reachable.
-            HudText.SetDisplay(rail, categories.Count > 0 || input.Role != 0);
+            HudText.SetDisplay(rail, categories.Count > 0 || input.Role != (int)Role.Unassigned);
             for (int i = 0; i < categories.Count; i++)
             {
                 int category = categories[i];
@@ -395,7 +395,7 @@ namespace Perimeter.Client.Hud
                 // A new row every three tiles. Tier() runs only with non-empty tierEntries, so row
                 // is set before Fill().
                 if (i % 3 == 0) row = Row(grid);
-                var tile = new TileView(this, tierEntries[i], input.Role == 2);
+                var tile = new TileView(this, tierEntries[i], input.Role == (int)Role.Commander);
                 tiles.Add(tile);
                 row.Add(tile.Button);
             }

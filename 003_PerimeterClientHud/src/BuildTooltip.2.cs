@@ -54,7 +54,7 @@ namespace Perimeter.Client.Hud
             anchor = tile;
             // The role is read on every Show, but it only reaches the card when Rebuild actually
             // redresses it.
-            commander = context.Store.Local.Value.Role == 2;
+            commander = context.Store.Local.Value.Role == (int)Perimeter.Sim.Role.Commander;
             // Rebuild skips when the mask is unchanged, so a new structure must reset shownMask to
             // -1. Without the reset, hovering a different tile under the same unlocks would keep
             // the old card.

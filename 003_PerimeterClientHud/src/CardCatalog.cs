@@ -125,8 +125,8 @@ namespace Perimeter.Client.Hud
 
         /// The shell's wire role for one sim role, "" when the player has none.
         public static string RoleOf(int simRole) =>
-            simRole == 2 ? RoleCommander
-            : simRole == 1 ? RoleBuilder
+            simRole == (int)Role.Commander ? RoleCommander
+            : simRole == (int)Role.Builder ? RoleBuilder
             : "";
 
         /// How many cards a pick submits per slotted kind.

@@ -761,7 +761,7 @@ namespace Perimeter.Client.Hud
         public static string GarageBays(int assigned, int slots) { return assigned.ToString(LogiInv) + " / " + slots.ToString(LogiInv) + " bays assigned"; }
 
         // The Refinery's output row label and its conversion rate.
-        public static string RefineryOutputLabel { get { return ItemLabel(7) + " output"; } }
+        public static string RefineryOutputLabel { get { return ItemLabel((int)ItemType.TitaniteOre) + " output"; } }
         public static string RefinerySpeed(double perSecond) { return HudFormat.IntFn(perSecond) + " ore / s"; }
 
         // The Substrate panel's lines.

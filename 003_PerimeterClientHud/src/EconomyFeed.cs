@@ -7,7 +7,7 @@ namespace Perimeter.Client.Hud
     /// per frame.
     public sealed class EconomyFeed
     {
-        const int DepotType = 150;
+        const int CommanderType = (int)UnitType.Commander;
 
         readonly HudBridge bridge;
         // NegativeInfinity guarantees the first frame scans.
@@ -28,11 +28,11 @@ namespace Perimeter.Client.Hud
         }
 
         /// One pass over the table: counts the local player's generators and fabricators, sums the
-        /// engineer rating, and reports the first depot's refit contents.
+        /// engineer rating, and reports the first commander's refit contents.
         public static void Scan(EntityTable table, string localPlayerId, HudBridge bridge)
         {
             int gens = 0, facs = 0, rating = 0;
-            bool sawYard = false;
+            bool sawCommander = false;
             for (int i = 0, n = table.Count; i < n; i++)
             {
                 ref var r = ref table[i];
@@ -50,13 +50,13 @@ namespace Perimeter.Client.Hud
                 // The factory's queued units count too; the head is left out once the factory has started it.
                 rating += QueuedRating(raw.factoryQueue, started: raw.factoryBuildingId != 0);
 
-                // The local player's refit contents and in-flight exports, read off the first depot.
-                if (r.Type == DepotType && !sawYard)
+                // The local player's refit contents and in-flight exports, read off the first commander.
+                if (r.Type == CommanderType && !sawCommander)
                 {
-                    sawYard = true;
+                    sawCommander = true;
                     // Exports and amount are reported only in state 4; otherwise they go out empty
                     // and zero.
-                    bool docked = r.State == 4;
+                    bool docked = r.State == (int)StructureState.Refit;
                     bridge.SetLocalRefit(
                         raw.contents ?? "",
                         docked ? (raw.exports ?? "") : "",
@@ -64,8 +64,8 @@ namespace Perimeter.Client.Hud
                 }
             }
 
-            // With no depot, the refit is cleared so earlier values do not persist.
-            if (!sawYard) bridge.SetLocalRefit("", "", 0);
+            // With no commander, the refit is cleared so earlier values do not persist.
+            if (!sawCommander) bridge.SetLocalRefit("", "", 0);
             bridge.SetEconomyCounts(gens, facs);
             bridge.SetEngineerRating(rating);
         }

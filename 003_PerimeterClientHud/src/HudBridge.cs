@@ -416,7 +416,7 @@ namespace Perimeter.Client.Hud
             hq.Hp = hp;
             // HP is divided by 5000 and clamped to 0..1. For example, 2500 gives 0.5, 6000 gives 1
             // and -10 gives 0.
-            hq.Fraction = (float)Math.Max(0.0, Math.Min(1.0, hp / 5000.0));
+            hq.Fraction = (float)Math.Max(0.0, Math.Min(1.0, hp / Perimeter.Sim.Balance.HQ_HP));
             MarkDirty(HudStore.SliceHq);
         }
 
@@ -458,7 +458,7 @@ namespace Perimeter.Client.Hud
             // Only the local player's update reaches the local slice. Role 2 is the one treated as
             // commander.
             if (playerId != localPlayerId()) return;
-            bool isCommander = role == 2;
+            bool isCommander = role == (int)Perimeter.Sim.Role.Commander;
             // The overcharge tick is part of the comparison, so a tick change alone re-marks the
             // local slice.
             if (local.Role == role && local.IsCommander == isCommander && local.Unlocks == unlocks &&

@@ -89,8 +89,7 @@ namespace Perimeter.Client.Hud
         {
             if (lines.Count == 0) return false;
             if (defeated) { lines.Clear(); return true; }
-            int removed = lines.RemoveAll(l => l.WaveNumber <= waveNumber);
-            return removed > 0;
+            return lines.RemoveAll(l => l.WaveNumber <= waveNumber) > 0;
         }
 
         // The banner director: decides whether a wave/phase change raises a banner, and of which kind.

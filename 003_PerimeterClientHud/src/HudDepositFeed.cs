@@ -15,7 +15,7 @@ namespace Perimeter.Client.Hud
         /// <summary>How often the per-field titanium remainders refresh.</summary>
         public const double TitaniumRefreshMs = 200;
 
-        private const int CrystalChargeFieldType = 17;
+        private const int CrystalChargeFieldType = (int)StructureType.CrystalExtractor;
         private const int CrystalChargeRadiusCells = 4;
         private const double CapacityPerCrystalCell = 200;
         private const string ResourceCrystal = "crystal";

@@ -19,8 +19,8 @@ namespace Perimeter.Client.Hud
         /// Must equal HudDepositFeed's value, because the capacity is computed with that type's
         /// footprint.
         /// </summary>
-        private const int CrystalChargeFieldType = 17;
-        private const int PodType = 64;
+        private const int CrystalChargeFieldType = (int)StructureType.CrystalExtractor;
+        private const int PodType = (int)StructureType.SupplyDronePad;
 
         private readonly HudBridge bridge;
         private readonly UiStore ui;

@@ -101,7 +101,7 @@ namespace Perimeter.Client.Hud
 
     public sealed class HqSlice : IHudSliceData<HqSlice>
     {
-        public double Hp = 5000.0;
+        public double Hp = Perimeter.Sim.Balance.HQ_HP;
         public float Fraction = 1f;
         public void CopyFrom(HqSlice o) { Hp = o.Hp; Fraction = o.Fraction; }
     }

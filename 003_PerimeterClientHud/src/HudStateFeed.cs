@@ -87,7 +87,7 @@ namespace Perimeter.Client.Hud
                 if (tickChanged || deadline != lastDeadline)
                 {
                     lastDeadline = deadline;
-                    b.OnNextWaveInS(deadline > 0 ? System.Math.Max(0, (deadline - state.tick) / 15.0) : 0);
+                    b.OnNextWaveInS(deadline > 0 ? System.Math.Max(0, (deadline - state.tick) / Perimeter.Sim.Balance.TICK_RATE_HZ) : 0);
                 }
             }
 

@@ -25,7 +25,7 @@ namespace Perimeter.Client.Hud {
             GameController controller = ctx.Controller;
             // Shown only in a ready game with a controller and Role 2. Resetting the commit forces
             // a recount when the view shows again.
-            if (g == null || controller == null || !g.GameReady || g.Role != 2) {
+            if (g == null || controller == null || !g.GameReady || g.Role != (int)Perimeter.Sim.Role.Commander) {
                 countedCommit = -1;
                 view.SetShown(false);
                 return;

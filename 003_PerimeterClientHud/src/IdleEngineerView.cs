@@ -32,7 +32,7 @@ namespace Perimeter.Client.Hud {
             });
             Button.name = "idle-engineers-button";
             Button.AddToClassList("idle-engineers-button");
-            Icons.ApplyIcon(HudTree.Box(Button, "idle-engineers-icon", PickingMode.Ignore), Icons.ForType(151));
+            Icons.ApplyIcon(HudTree.Box(Button, "idle-engineers-icon", PickingMode.Ignore), Icons.ForType((int)Perimeter.Sim.UnitType.EngineerT1));
             key = HudTree.Label(Button, HudTone.Text, "idle-engineers-key");
             count = HudTree.Label(Button, HudTone.Hi, "idle-engineers-count");
             // shownCount is -1 before the first Bind, so the tooltip shows 0 instead.

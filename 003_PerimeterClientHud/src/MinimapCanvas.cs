@@ -704,7 +704,7 @@ namespace Perimeter.Client.Hud
         /// <summary>Belts, splitters and type 32 get no minimap marker.</summary>
         public static bool IsDrawnStructure(int type)
         {
-            return !Perimeter.Sim.TypeTables.IsBeltTileType(type) && !Perimeter.Sim.TypeTables.IsSplitterType(type) && type != 32;
+            return !Perimeter.Sim.TypeTables.IsBeltTileType(type) && !Perimeter.Sim.TypeTables.IsSplitterType(type) && type != (int)Perimeter.Sim.StructureType.Conduit;
         }
 
         /// <summary>Downsamples the classification and water grids: a majority of land marks mass, a quarter of water marks water.</summary>

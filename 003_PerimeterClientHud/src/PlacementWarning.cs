@@ -100,7 +100,7 @@ namespace Perimeter.Client.Hud
                     return "Geothermal Plants only stand on a Geothermal Vent";
                 case GhostReason.SubstrateSource:
                 case GhostReason.SubstrateSubstation:
-                    return structureType == 71
+                    return structureType == (int)Perimeter.Sim.StructureType.SubstrateSubstation
                         ? "Needs a revealed endpoint with your Collector"
                         : "Needs a large Substrate source";
                 case GhostReason.OnWater:

@@ -144,8 +144,7 @@ namespace Perimeter.Client.Hud
             drawnResources = resourcesSlice.Version;
             drawnOpen = open;
 
-            LocalSlice local = localSlice.Value;
-            HudText.SetDisplay(Root, local.Role != (int)Perimeter.Sim.Role.Unassigned);
+            HudText.SetDisplay(Root, localSlice.Value.Role != (int)Perimeter.Sim.Role.Unassigned);
             Button.Selected = open;
 
             if (resourceTick)

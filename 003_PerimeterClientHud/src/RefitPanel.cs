@@ -44,7 +44,7 @@ namespace Perimeter.Client.Hud
         public static bool OwnCommanderSelected(HudContext context)
         {
             // Anyone without role 2 never counts as having a commander selected.
-            if (context.Store.Local.Value.Role != 2) return false;
+            if (context.Store.Local.Value.Role != (int)Perimeter.Sim.Role.Commander) return false;
 
             GameUiState game = context.Game;
             // With game state present, only OwnUnits is checked for type 150. The store's
@@ -54,11 +54,11 @@ namespace Perimeter.Client.Hud
             {
                 var units = game.OwnUnits;
                 for (int i = 0; i < units.Count; i++)
-                    if (units[i].Type == 150) return true;
+                    if (units[i].Type == (int)Perimeter.Sim.UnitType.Commander) return true;
                 return false;
             }
             SelectionSlice selection = context.Store.Selection.Value;
-            return selection.Kind == SelectionKind.Entity && selection.Own && selection.Type == 150;
+            return selection.Kind == SelectionKind.Entity && selection.Own && selection.Type == (int)Perimeter.Sim.UnitType.Commander;
         }
 
         void Close() { ctx.Ui.RefitOpen = false; }

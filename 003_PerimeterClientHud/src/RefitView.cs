@@ -88,7 +88,7 @@ namespace Perimeter.Client.Hud
             drawnUi = ui.Version;
 
             LocalSlice local = store.Local.Value;
-            bool commander = local.Role == 2;
+            bool commander = local.Role == (int)Perimeter.Sim.Role.Commander;
             // For non-commanders the view is hidden, but the versions are already recorded. It
             // stays hidden until one of those stores changes.
             HudText.SetDisplay(Root, commander);

@@ -44,7 +44,7 @@ namespace Perimeter.Client.Hud
         {
             this.actions = actions;
 
-            Frame = new SessionDialog(parent, "session-menu", (Action)(() => actions.CloseMenu()));
+            Frame = new SessionDialog(parent, "session-menu", () => actions.CloseMenu());
             Frame.Layer.name = "session-modal";
             HudPanelStyles.Apply(Frame.Layer, "SystemMenu");
             Frame.SetTitle("Session");

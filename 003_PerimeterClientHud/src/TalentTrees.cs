@@ -138,7 +138,7 @@ namespace Perimeter.Client.Hud
                 return State(TreeNodeKind.Owned, false, Copy.NodeResearched(effectNote));
 
             // Only the two role players steer research. Everyone else watches it finish.
-            if (ctx.Role != 1 && ctx.Role != 2)
+            if (ctx.Role != (int)Perimeter.Sim.Role.Builder && ctx.Role != (int)Perimeter.Sim.Role.Commander)
                 return State(TreeNodeKind.RoleLocked, false, "Pick a role to steer research.");
 
             int cost = ctx.CostOf(node.Id), progress = ctx.ProgressOf(node.Id);

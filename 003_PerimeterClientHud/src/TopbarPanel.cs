@@ -128,8 +128,7 @@ namespace Perimeter.Client.Hud
             public StockView(VisualElement instance, int item)
             {
                 Cell = instance.Q("cell");
-                var mark = Cell.Q<ItemSwatch>("mark");
-                mark.Item = item;
+                Cell.Q<ItemSwatch>("mark").Item = item;
                 var name = instance.Q<HudLabel>("name");
                 name.Tone = HudTone.Muted;
                 name.SetUpper(Copy.ItemLabel(item));
@@ -318,7 +317,7 @@ namespace Perimeter.Client.Hud
             charge.Bind(r.Charge, r.ChargeIncome, r.ChargeExpense);
 
             // The rating cell shows only for the engineer role with a rating cap.
-            var rated = local.Role == 2 && local.EngineerRatingCap > 0;
+            var rated = local.Role == (int)Perimeter.Sim.Role.Commander && local.EngineerRatingCap > 0;
             HudText.SetDisplay(engineer, rated);
             HudText.SetDisplay(engineerRule, rated);
             if (rated)

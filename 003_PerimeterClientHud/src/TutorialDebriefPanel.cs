@@ -51,9 +51,9 @@ namespace Perimeter.Client.Hud
             var actions = HudTree.Box(card, "tutorial-debrief-actions");
             // The caption starts empty; Frame sets it once the chapter is known.
             next = TutorialCoachPanel.Button(actions, "tutorial-button primary", "", PlayNext);
-            ((VisualElement)next).name = "tutorial-play-next";
-            ((VisualElement)TutorialCoachPanel.Button(actions, "tutorial-button", "Back to menu",
-                () => TutorialHooks.Exit?.Invoke())).name = "tutorial-back-to-menu";
+            next.name = "tutorial-play-next";
+            TutorialCoachPanel.Button(actions, "tutorial-button", "Back to menu",
+                () => TutorialHooks.Exit?.Invoke()).name = "tutorial-back-to-menu";
             HudText.SetDisplay(layer, false);
         }
 

@@ -194,7 +194,7 @@ namespace Perimeter.Client.Hud
             context.Parse(local.Role, resources);
             // Only roles 1 and 2 see the tree and the queue buttons. Every other role gets the
             // pick-a-role note.
-            bool canResearch = local.Role == 1 || local.Role == 2;
+            bool canResearch = local.Role == (int)Perimeter.Sim.Role.Builder || local.Role == (int)Perimeter.Sim.Role.Commander;
 
             HudText.SetDisplay(treeScroll, canResearch);
             HudText.SetDisplay(noRole, !canResearch);

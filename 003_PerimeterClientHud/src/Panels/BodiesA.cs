@@ -122,22 +122,22 @@ namespace Perimeter.Client.Hud.Panels
         public static bool WorksField(int type) => type == (int)StructureType.CrystalExtractor;
 
         public static double NodeCapacityFor(int item, bool rich) =>
-            (item == (int)ItemType.CrystaliteOre ? 200d : 3000d) * (rich ? 2d : 1d);
+            (item == (int)ItemType.CrystaliteOre ? Balance.CRYSTAL_NODE_CAPACITY : Balance.ORE_NODE_CAPACITY) * (rich ? Balance.RICH_NODE_MULTIPLIER : 1d);
 
         /// The effective slot size the depot's capacity divides by — every depot but the
         /// earthworks pile follows the team's expanded-depots upgrade.
         public static int SlotSizeFor(int type, string teamUnlocks) =>
             type != (int)StructureType.HQ && InspectorView.HasUnlock(teamUnlocks, "expanded-depots")
-                ? 30 : (int)TypeTables.DepotSlotSize(type);
+                ? Balance.EXPANDED_DEPOTS_SLOT_SIZE : (int)TypeTables.DepotSlotSize(type);
 
         /// A depot's capacity — the earthworks pile is a flat 2000 units.
         public static int DepotCapacityFor(int type, string teamUnlocks)
         {
-            if (type == (int)StructureType.HQ) return 2000;
+            if (type == (int)StructureType.HQ) return Balance.HQ_DEPOT_CAPACITY;
             if (!TypeTables.IsDepotType(type)) return 0;
             // Divides by 20 first, giving 10 slots (or 20 for the naval yard), then multiplies by
             // slot size. At size 30 that is 300 or 600 units.
-            return (type == (int)StructureType.MediumDepot ? 400 : 200) / 20 * SlotSizeFor(type, teamUnlocks);
+            return (type == (int)StructureType.MediumDepot ? Balance.MEDIUM_DEPOT_CAPACITY : Balance.DEPOT_CAPACITY) / Balance.DEPOT_SLOT_SIZE * SlotSizeFor(type, teamUnlocks);
         }
 
         public static int DepotSlotsFor(int type, string teamUnlocks)
@@ -294,7 +294,7 @@ namespace Perimeter.Client.Hud.Panels
             // The shield generator's invoice is the same at both levels.
             if (type == (int)StructureType.ShieldGeneratorT2)
             {
-                item0 = (int)ItemType.IronBar; count0 = 45; item1 = (int)ItemType.AlloyBar; count1 = 15;
+                item0 = (int)ItemType.IronBar; count0 = Balance.SHIELD_GENERATOR_RETROFIT_IRON_BAR_COST; item1 = (int)ItemType.AlloyBar; count1 = Balance.SHIELD_GENERATOR_RETROFIT_ALLOY_BAR_COST;
             }
             else if (fromLevel == 1)
             {
@@ -310,19 +310,19 @@ namespace Perimeter.Client.Hud.Panels
         public static double ShieldMaxPool(int type, int level)
         {
             // The diversion shield has a flat pool that ignores level.
-            if (type == (int)StructureType.ShieldGeneratorT3) return 10000d;
+            if (type == (int)StructureType.ShieldGeneratorT3) return Balance.SHIELD_GENERATOR_T3_POOL;
             var mult = SimTables.SHIELD_GENERATOR_LEVEL_MULTIPLIER.items;
             var m = level >= 0 && level < mult.Length ? mult[level] : 1d;
-            return 1500d * m;
+            return Balance.SHIELD_GENERATOR_T2_POOL * m;
         }
 
         public static double ShieldRadius(int type, int level)
         {
-            if (type == (int)StructureType.ShieldGeneratorT3) return 11d;
+            if (type == (int)StructureType.ShieldGeneratorT3) return Balance.SHIELD_GENERATOR_T3_RADIUS_TILES;
             var bonus = SimTables.SHIELD_GENERATOR_LEVEL_RADIUS_BONUS_TILES.items;
             var b = level >= 0 && level < bonus.Length ? bonus[level] : 0d;
             // Base 7 tiles plus the level bonus. A level outside the table adds 0.
-            return 7d + b;
+            return Balance.SHIELD_GENERATOR_T2_RADIUS_TILES + b;
         }
 
         static void FillCost(int type, int fromLevel, ResourceSlice resources, ref RetrofitRung r)

@@ -28,11 +28,11 @@ namespace Perimeter.Client.Hud.Panels
             var power = FactoryLinePower(factoryType);
             if (ticks <= 0d) return 0d;
             if (power <= 0 || Array.IndexOf(BuildCatalog.FactoryProducts(factoryType), unitType) < 0)
-                return ticks / 15d;
-            var raw = ticks / 15d;
+                return ticks / Balance.TICK_RATE_HZ;
+            var raw = ticks / Balance.TICK_RATE_HZ;
             // Scaled, rounded to whole ticks, with a floor of one tick. 300 ticks on power 40
             // become 75 ticks, which is 5 s.
-            return Math.Max(1d, Math.Round(raw * (10d / power) * 15d)) / 15d;
+            return Math.Max(1d, Math.Round(raw * (10d / power) * Balance.TICK_RATE_HZ)) / Balance.TICK_RATE_HZ;
         }
 
         /// The mass per second the factory's current unit draws, or zero when it is stalled

@@ -11,9 +11,9 @@ namespace Perimeter.Client.Hud.Panels
     /// </summary>
     public static class BodiesBRules
     {
-        const int ItemGunAmmo = 3;
-        const int ItemBeamPods = 4;
-        const int ItemRocketMunitions = 6;
+        const int ItemGunAmmo = (int)ItemType.Ammo;
+        const int ItemBeamPods = (int)ItemType.CrystaliteCharge;
+        const int ItemRocketMunitions = (int)ItemType.Shell;
 
         /// <summary>
         /// The magazine a tower draws on, item and cell capacity; false for a
@@ -51,8 +51,8 @@ namespace Perimeter.Client.Hud.Panels
             switch ((StructureType)type)
             {
                 case StructureType.GunTurret: return 80;
-                case StructureType.BeamTurret: return 30;
-                case StructureType.HeavyLaserTurret: return 90;
+                case StructureType.BeamTurret: return Balance.BEAM_TURRET_DPS;
+                case StructureType.HeavyLaserTurret: return Balance.HEAVY_LASER_DPS;
                 case StructureType.PlasmaT1: return 20;
                 case StructureType.PlasmaT2: return 70;
                 case StructureType.PlasmaT3: return 144;
@@ -65,7 +65,7 @@ namespace Perimeter.Client.Hud.Panels
                 case StructureType.MissileTower: return 120 / 5.0;
                 // Sharing RailgunBoltsPerS with TowerBurn keeps damage and ammo use in step: 250 ×
                 // 2/9 ≈ 55.6 per second.
-                case StructureType.Railgun: return 250 * RailgunBoltsPerS();
+                case StructureType.Railgun: return Balance.RAILGUN_DAMAGE * RailgunBoltsPerS();
                 default: return 0;
             }
         }
@@ -196,14 +196,14 @@ namespace Perimeter.Client.Hud.Panels
 
         public static int NodeWorker(string resource)
         {
-            return resource == "crystal" ? 17 : 2;
+            return resource == "crystal" ? (int)StructureType.CrystalExtractor : (int)StructureType.Mine;
         }
 
         // Bill is item/count pairs.
         static readonly BodiesBLauncherProfile Strategic = new BodiesBLauncherProfile
         {
-            Store = 4, LaunchRange = 80, BlastDamage = 1800, BlastRadius = 5,
-            Bill = new[] { 10, 6, 15, 4, 9, 2 },
+            Store = Balance.STRATEGIC_ROUND_STORE, LaunchRange = Balance.STRATEGIC_LAUNCH_RANGE, BlastDamage = Balance.STRATEGIC_BLAST_DAMAGE, BlastRadius = Balance.STRATEGIC_BLAST_RADIUS_TILES,
+            Bill = new[] { (int)ItemType.FluxCell, Balance.STRATEGIC_ROUND_FLUX_CELLS, (int)ItemType.AlloyPlate, Balance.STRATEGIC_ROUND_ALLOY_PLATES, (int)ItemType.ControlModule, Balance.STRATEGIC_ROUND_CONTROL_MODULES },
         };
 
         /// <summary>
@@ -211,8 +211,8 @@ namespace Perimeter.Client.Hud.Panels
         /// </summary>
         static readonly BodiesBLauncherProfile Nuclear = new BodiesBLauncherProfile
         {
-            Store = 2, LaunchRange = 200, BlastDamage = 6000, BlastRadius = 8,
-            Bill = new[] { 10, 20, 16, 8, 9, 4 },
+            Store = Balance.NUCLEAR_ROUND_STORE, LaunchRange = Balance.NUCLEAR_LAUNCH_RANGE, BlastDamage = Balance.NUCLEAR_BLAST_DAMAGE, BlastRadius = Balance.NUCLEAR_BLAST_RADIUS_TILES,
+            Bill = new[] { (int)ItemType.FluxCell, Balance.NUCLEAR_ROUND_FLUX_CELLS, (int)ItemType.TitaniumLattice, Balance.NUCLEAR_ROUND_TITANIUM_LATTICES, (int)ItemType.ControlModule, Balance.NUCLEAR_ROUND_CONTROL_MODULES },
         };
     }
 

@@ -70,7 +70,7 @@ namespace Perimeter.Client.Hud.Panels
             Fill(selection, units, primary, local, licensed, loadout);
 
             // The per-unit toggle rides in machine_enabled; the cell reads the selected Aegis's own state.
-            if (selection.ActiveType == 161) selection.AegisShieldOn = AegisOn(units, primary);
+            if (selection.ActiveType == (int)UnitType.Aegis) selection.AegisShieldOn = AegisOn(units, primary);
 
             // Refit state and cooldown are only read for your own commander. Refresh compares
             // against these same expressions.
@@ -112,7 +112,7 @@ namespace Perimeter.Client.Hud.Panels
             // Example: ready tick 1000 against estimate 970 is 30 ticks, so 2 s. Against 969 it is
             // 31 ticks, ceil 2.07, so 3 s. A NaN estimate gives 0.
             if (double.IsNaN(tick) || readyTick <= tick) return 0;
-            return (int)Math.Ceiling((readyTick - tick) / 15.0);
+            return (int)Math.Ceiling((readyTick - tick) / Balance.TICK_RATE_HZ);
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace Perimeter.Client.Hud.Panels
         {
             g.Clear();
             // Role 2 counts as the commander; a null local never does.
-            bool commander = local != null && local.Role == 2;
+            bool commander = local != null && local.Role == (int)Role.Commander;
             // Your selected units own the grid, a factory or launcher you have selected does not.
             if (units.Types.Count > 0)
             {
@@ -135,7 +135,7 @@ namespace Perimeter.Client.Hud.Panels
                 g.Holding = units.Holding;
                 // Type 150 opens commander cells only when the local role is commander. This also
                 // keeps local non-null for RefitWaiting.
-                g.OwnCommander = g.ActiveType == 150 && commander;
+                g.OwnCommander = g.ActiveType == (int)UnitType.Commander && commander;
                 if (g.OwnCommander)
                 {
                     g.Loadout = local.RefitModules ?? "";
@@ -265,18 +265,18 @@ namespace Perimeter.Client.Hud.Panels
                 return;
             }
             // Every Aegis you own switches together.
-            if (command != GridCommand.Shield || selection.ActiveType != 161) return;
+            if (command != GridCommand.Shield || selection.ActiveType != (int)UnitType.Aegis) return;
             IReadOnlyList<SelectedUnit> own = context.Game?.OwnUnits;
             if (own == null) return;
             for (int i = 0; i < own.Count; i++)
-                if (own[i].Type == 161) commands.SetMachineEnabled(own[i].Id, on);
+                if (own[i].Type == (int)UnitType.Aegis) commands.SetMachineEnabled(own[i].Id, on);
         }
 
         /// <summary>The primary Aegis's toggle state — its own slice when it is the primary, else the first selected Aegis found in the world.</summary>
         private static bool AegisOn(InspectorUnitSource units, SelectionSlice s)
         {
             // A missing raw record or no Aegis found both read as on.
-            if (s != null && s.Kind == SelectionKind.Entity && s.Own && s.Type == 161) return s.MachineEnabled;
+            if (s != null && s.Kind == SelectionKind.Entity && s.Own && s.Type == (int)UnitType.Aegis) return s.MachineEnabled;
             for (int i = 0; i < units.Types.Count; i++)
             {
                 if (units.Types[i] != 161 || units.Ids[i] == 0) continue;
@@ -407,7 +407,7 @@ namespace Perimeter.Client.Hud.Panels
                     Overcharge(s, cells);
                 }
 
-                if (active == 161)
+                if (active == (int)UnitType.Aegis)
                 {
                     ref GridCell shield = ref Show(cells, GridCommand.Shield);
                     shield.On = s.AegisShieldOn;

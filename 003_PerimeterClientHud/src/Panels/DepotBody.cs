@@ -107,8 +107,7 @@ namespace Perimeter.Client.Hud.Panels
             // stay in the grid and are hidden below.
             while (cells.Count < SlotCount)
             {
-                int index = cells.Count;
-                Cell cell = new Cell(this, index);
+                Cell cell = new Cell(this, cells.Count);
                 cells.Add(cell);
                 grid.Add(cell.Root);
             }

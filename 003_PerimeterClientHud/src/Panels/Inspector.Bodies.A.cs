@@ -53,7 +53,7 @@ namespace Perimeter.Client.Hud.Panels
             InspectorBodies.Register(FactoryQueue, 200,
                 (InspectorView v) => v.Kind == SelectionKind.Entity && !v.Unbuilt && TypeTables.IsFactoryType(v.Type),
                 () => new FactoryQueueBody());
-            InspectorBodies.Register(ResearchLab, SelectionKind.Entity, 26,
+            InspectorBodies.Register(ResearchLab, SelectionKind.Entity, (int)StructureType.ResearchLab,
                 () => new ResearchLabBody());
             InspectorBodies.Register(Fusion, 200,
                 (InspectorView v) => v.Kind == SelectionKind.Entity

@@ -73,7 +73,7 @@ namespace Perimeter.Client.Hud.Panels
         {
             SelectionSlice s = v.Selection;
             // Type 161 is the Aegis here and in the command grid.
-            bool aegis = s.Type == 161;
+            bool aegis = s.Type == (int)UnitType.Aegis;
 
             // Aegis's own compose, not pool's.
             double maxPool;

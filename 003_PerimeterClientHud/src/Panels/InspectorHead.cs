@@ -68,7 +68,7 @@ namespace Perimeter.Client.Hud.Panels
 
             // The Aegis Shield has no output, so its only resource number is its energy cost.
             var enabled = s.MachineEnabled;
-            if (s.Type == 161)
+            if (s.Type == (int)UnitType.Aegis)
             {
                 // When switched off, the cost reads 0 and the chip takes the Off state and the
                 // ShieldOff sentence.
@@ -104,7 +104,7 @@ namespace Perimeter.Client.Hud.Panels
             else if (factory)
             {
                 // A factory shows what its bench spends in Mass; a zero reading says it is building nothing.
-                bool spends = benchMass > (double)0;
+                bool spends = benchMass > 0;
                 // The factory's Mass chip is always in the Spend state. Only the tip tells a zero
                 // reading from real spending.
                 into[count++] = new ChipSpec { Kind = ChipKind.Mass, State = ChipState.Spend, Value = benchMass, Earns = false, Tip = spends ? ChipTip.SpendsMass : ChipTip.SpendsNoMass };
@@ -122,8 +122,7 @@ namespace Perimeter.Client.Hud.Panels
             {
                 // A structure that draws power shows its draw; one that is switched off still shows the chip, as Off.
                 // A factory adds its bench's energy on top of its own draw.
-                var powerDraw = numbers.Draw > 0 || (TypeTables.StructurePowerDraw(s.Type) > 0 && !enabled);
-                if (powerDraw)
+                if (numbers.Draw > 0 || (TypeTables.StructurePowerDraw(s.Type) > 0 && !enabled))
                 {
                     var wanted = factory ? numbers.Draw + benchEnergy : numbers.Draw;
                     // The split tip needs the bench to add something. For example, own draw 4 plus

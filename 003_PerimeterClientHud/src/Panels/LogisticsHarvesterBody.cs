@@ -48,7 +48,7 @@ namespace Perimeter.Client.Hud.Panels
             var s = v.Selection;
             data.Read(s.Harvesters);
             // 72 must match the type the Garage body is registered under.
-            var garage = s.Type == 72;
+            var garage = s.Type == (int)StructureType.HarvesterGarage;
             // A garage shows one card per slot, a lone harvester shows one card, and no data shows
             // none.
             var count = data.HasSlots ? data.Slots.Count : (data.HasUnit ? 1 : 0);
@@ -208,7 +208,7 @@ namespace Perimeter.Client.Hud.Panels
                 var meters = InspectorUi.Box("logistics-meters");
                 energy = new LogisticsMeter("Energy", false);
                 meters.Add(energy.Root);
-                cargo = new LogisticsMeter(Copy.ItemLabel(7), true);
+                cargo = new LogisticsMeter(Copy.ItemLabel((int)ItemType.TitaniteOre), true);
                 HudText.SetClass(cargo.Root, "next", true);
                 meters.Add(cargo.Root);
                 Root.Add(meters);
@@ -303,7 +303,7 @@ namespace Perimeter.Client.Hud.Panels
                 // Dirty means the draft differs from the live route. It drives the Draft label,
                 // Apply and Discard.
                 var dirty = LogisticsRules.RouteChanged(draft, h);
-                var builder = role == 1;
+                var builder = role == (int)Role.Builder;
                 var editable = builder && LogisticsRules.CanEditRoute(h);
                 var complete = LogisticsRules.HasIntent(draft);
                 HudText.Set(routeState, dirty ? "Draft" : (h.HasRoute ? "Active" : "Not set"));
@@ -344,7 +344,7 @@ namespace Perimeter.Client.Hud.Panels
                 HudText.SetDisplay(cancel, builder);
                 cancel.SetEnabled(h.HasRoute && !picking);
                 // Role 2 always sees Release. In sandbox any harvester with a home sees it too.
-                var ownerActions = role == 2 || (sandbox && h.Home != 0UL);
+                var ownerActions = role == (int)Role.Commander || (sandbox && h.Home != 0UL);
                 HudText.SetDisplay(release, ownerActions);
                 HudText.SetClass(release, "next", builder);
                 // Release is allowed only for a parked harvester with no route and empty cargo.

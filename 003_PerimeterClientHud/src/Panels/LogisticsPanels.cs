@@ -31,13 +31,13 @@ namespace Perimeter.Client.Hud.Panels
         {
             // Garage and Harvester share one body class. Bind tells them apart by type 72, so this
             // registration and that check must stay in step.
-            InspectorBodies.Register(Garage, SelectionKind.Entity, 72,
+            InspectorBodies.Register(Garage, SelectionKind.Entity, (int)StructureType.HarvesterGarage,
                 () => new LogisticsHarvesterBody());
-            InspectorBodies.Register(Harvester, SelectionKind.Entity, 163,
+            InspectorBodies.Register(Harvester, SelectionKind.Entity, (int)UnitType.Harvester,
                 () => new LogisticsHarvesterBody());
-            InspectorBodies.Register(Refinery, SelectionKind.Entity, 73,
+            InspectorBodies.Register(Refinery, SelectionKind.Entity, (int)StructureType.TitaniumRefinery,
                 () => new LogisticsRefineryBody());
-            InspectorBodies.Register(DronePad, SelectionKind.Entity, 64,
+            InspectorBodies.Register(DronePad, SelectionKind.Entity, (int)StructureType.SupplyDronePad,
                 () => new LogisticsDronePadBody());
 
             // These three are matched by predicate at one shared order value rather than by a

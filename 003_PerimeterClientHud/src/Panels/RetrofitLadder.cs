@@ -115,7 +115,7 @@ namespace Perimeter.Client.Hud.Panels
             if (!single) HudText.SetUpper(headB, view.HeadB, ref headBSource);
 
             // 15 sim ticks per second.
-            int durationTicks = (int)Math.Round(view.DurationS * 15d);
+            int durationTicks = (int)Math.Round(view.DurationS * Balance.TICK_RATE_HZ);
             // Every rung gets the same EndTick and duration, but only an Installing rung draws its
             // track from them.
             for (int i = 0; i < rungs.Length; i++)
@@ -130,8 +130,7 @@ namespace Perimeter.Client.Hud.Panels
             // rung's level is still int.MinValue, returns here before any indexing.
             if (inspector == null || inspector.Id == 0) return;
             // Rung levels are 1-based; see RungCount.
-            var r = view.Rungs[rungLevel - 1];
-            if (r.Takeable)
+            if (view.Rungs[rungLevel - 1].Takeable)
                 inspector.Commands?.UpgradeStructure(inspector.Id);
         }
 
@@ -280,8 +279,7 @@ namespace Perimeter.Client.Hud.Panels
                     // changes.
                     HudText.SetClass(partRoots[i], "short", part.Short);
                 }
-                bool takeable = r.Takeable;
-                HudText.SetClass(Root, "takeable", takeable);
+                HudText.SetClass(Root, "takeable", r.Takeable);
                 // Only the Next rung receives pointer events, so clicks and tips reach nowhere
                 // else. Take still checks Takeable, because a Next rung may be short.
                 Root.pickingMode = r.State == RetrofitRungState.Next
