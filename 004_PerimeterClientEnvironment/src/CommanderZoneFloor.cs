@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Perimeter.Client.Packed;
+using Perimeter.Sim;
 
 namespace Perimeter.Client.Environment
 {
@@ -181,7 +182,7 @@ namespace Perimeter.Client.Environment
         {
             if (_trenchMaterial == null)
             {
-                const int N = 64;
+                const int N = CommanderZoneFeatures.TrenchSize;
                 Texture2D Make(string name, Color32[] px)
                 {
                     Texture2D t = new Texture2D(N, N, TextureFormat.RGBA32, true, false)
@@ -198,15 +199,15 @@ namespace Perimeter.Client.Environment
                     return t;
                 }
                 // BakeTrench fills an N * N array to match the 64-square texture.
-                Color32[] base_ = new Color32[N * N];
-                CommanderZoneFeatures.BakeTrench(base_);
+                Color32[] basePx = new Color32[N * N];
+                CommanderZoneFeatures.BakeTrench(basePx);
                 _trenchMaterial = new Material(EnvironmentState.LoadShader("GroundPatch"))
                 {
                     name = "PerimeterCommanderZoneTrench",
                     renderQueue = TrenchQueue, // one past the floor: overlays it
                 };
                 _owned.Add(_trenchMaterial);
-                _trenchMaterial.SetTexture("_Map", Make("PerimeterCommanderZoneTrench", base_));
+                _trenchMaterial.SetTexture("_Map", Make("PerimeterCommanderZoneTrench", basePx));
                 _trenchMaterial.SetFloat("_Opacity", 1f);
                 _trenchMaterial.SetFloat("_Roughness", 1f);
                 _trenchMaterial.SetFloat("_Metalness", 0f);
@@ -270,8 +271,8 @@ namespace Perimeter.Client.Environment
             const int N = MarkerSegments + 1;
             Texture2D Make(string name, Color32[] px)
             {
-                // 128 matches Tex below, and the baked arrays are sized Tex * Tex.
-                Texture2D t = new Texture2D(128, 128, TextureFormat.RGBA32, true, false)
+                // MarkerSize matches Tex below, and the baked arrays are sized Tex * Tex.
+                Texture2D t = new Texture2D(CommanderZoneFeatures.MarkerSize, CommanderZoneFeatures.MarkerSize, TextureFormat.RGBA32, true, false)
                 {
                     name = name,
                     filterMode = FilterMode.Trilinear,
@@ -283,7 +284,7 @@ namespace Perimeter.Client.Environment
                 _owned.Add(t);
                 return t;
             }
-            const int Tex = 128;
+            const int Tex = CommanderZoneFeatures.MarkerSize;
             Color32[] basePx = new Color32[Tex * Tex];
             Color32[] glowPx = new Color32[Tex * Tex];
             CommanderZoneFeatures.BakeMarker(basePx, glowPx);
@@ -306,7 +307,7 @@ namespace Perimeter.Client.Environment
             int[] tris = new int[MarkerSegments * MarkerSegments * 6];
             for (int gz = 0; gz < N; gz++)
                 for (int gx = 0; gx < N; gx++)
-                    uvs[gz * N + gx] = new Vector2(gx / 8f, gz / 8f);
+                    uvs[gz * N + gx] = new Vector2(gx / (float)MarkerSegments, gz / (float)MarkerSegments);
             int ti = 0;
             for (int cz = 0; cz < MarkerSegments; cz++)
                 for (int cx = 0; cx < MarkerSegments; cx++)
@@ -356,7 +357,7 @@ namespace Perimeter.Client.Environment
             if (field == null) return;
             var (mesh, pts, cx, cy) = _markers[n];
             const int S = MarkerSegments + 1;
-            const float Half = 1.5f;
+            const float Half = CommanderZoneFeatures.MarkerHalf;
             for (int gy = 0; gy < S; gy++)
                 for (int gx = 0; gx < S; gx++)
                 {
@@ -390,18 +391,18 @@ namespace Perimeter.Client.Environment
             CommanderZoneFeatures.Mouth mouth = d.Features.Mouths[i];
             Vector3[] pts = d.TrenchPositions[i];
             const int S = TrenchSegments + 1;
-            // (pz, px) is the outward direction turned a quarter turn, which gives the strip's
+            // (sideX, sideZ) is the outward direction turned a quarter turn, which gives the strip's
             // sideways axis.
-            float pz = -mouth.OutY, px = mouth.OutX;
+            float sideX = -mouth.OutY, sideZ = mouth.OutX;
             for (int gz = 0; gz < S; gz++)
                 for (int gx = 0; gx < S; gx++)
                 {
                     // s runs from -0.475 to 0.475 tiles across the mouth and r from 0 to 1.15
                     // tiles outward, giving a 0.95 by 1.15 tile strip.
-                    float s = (gx / (float)TrenchSegments - 0.5f) * 0.95f;
-                    float r = gz / (float)TrenchSegments * 1.15f;
-                    float wx = mouth.X + pz * s + mouth.OutX * r;
-                    float wz = mouth.Y + px * s + mouth.OutY * r;
+                    float s = (gx / (float)TrenchSegments - 0.5f) * CommanderZoneFeatures.TrenchWidth;
+                    float r = gz / (float)TrenchSegments * CommanderZoneFeatures.TrenchLength;
+                    float wx = mouth.X + sideX * s + mouth.OutX * r;
+                    float wz = mouth.Y + sideZ * s + mouth.OutY * r;
                     pts[gz * S + gx] = new Vector3(-wx, field.SurfaceHeight(wx, wz) + TrenchLift, wz);
                 }
             d.TrenchMeshes[i].SetVertices(pts);
@@ -412,7 +413,7 @@ namespace Perimeter.Client.Environment
         {
             _substations.Clear();
             EntityTable entities = World.Entities;
-            const int StationKind = 71;
+            const int StationKind = (int)StructureType.SubstrateSubstation;
             for (int i = 0; i < entities.Count; i++)
             {
                 ref EntityRecord r = ref entities[i];
@@ -666,7 +667,7 @@ namespace Perimeter.Client.Environment
             // covers a partial last cell. At 32 texels per tile, a 6-tile side gives 192 / 4 + 1 =
             // 49 cells.
             int cw = w / PadSegments + 1, ch = h / PadSegments + 1;
-            float[] scuff = new float[cw * ch], cleanliness = new float[cw * ch];
+            float[] scuff = new float[cw * ch], wear = new float[cw * ch];
             for (int j = 0; j < ch; j++)
                 for (int k = 0; k < cw; k++)
                 {
@@ -676,7 +677,7 @@ namespace Perimeter.Client.Environment
                     scuff[j * cw + k] = Mathf.Clamp01((ScuffRadius - edge) / ScuffRadius
                         + (Fbm(fx * 0.9f, fy * 0.9f, 4) - 0.55f) * 1.6f) * 0.75f;
                     // Wear appears only where the noise tops 0.62, scaled by WearBias.
-                    cleanliness[j * cw + k] = Mathf.Max(0f, Fbm(fx * 0.35f + 50f, fy * 0.35f, 3) - 0.62f) * WearBias;
+                    wear[j * cw + k] = Mathf.Max(0f, Fbm(fx * 0.35f + 50f, fy * 0.35f, 3) - 0.62f) * WearBias;
                 }
             // At 32 texels per tile, the joint is 0.0375 of a tile, the bevel 0.075 and the brace
             // 0.05.
@@ -731,14 +732,14 @@ namespace Perimeter.Client.Environment
                         }
                     }
                     int ci = (iz / PadSegments) * cw + ix / PadSegments;
-                    float sc = scuff[ci], cln = cleanliness[ci];
+                    float sc = scuff[ci], worn = wear[ci];
                     pr = pr * (1f - sc) + 104f * sc;
                     pg = pg * (1f - sc) + 100f * sc;
                     pb = pb * (1f - sc) + 70f * sc;
-                    pr *= 1f - cln * WearLift;
-                    pg *= 1f - cln * WearLift;
+                    pr *= 1f - worn * WearLift;
+                    pg *= 1f - worn * WearLift;
                     // Blue darkens less than red and green: 0.45 against 0.5 per unit of wear.
-                    pb *= 1f - cln * 0.45f;
+                    pb *= 1f - worn * 0.45f;
                     px[o] = new Color32(ToByte(pr), ToByte(pg), ToByte(pb), 0xFF);
                 }
             return px;

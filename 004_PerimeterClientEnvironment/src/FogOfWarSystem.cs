@@ -317,7 +317,7 @@ namespace Perimeter.Client.Environment
                 if (row.Kind == SourceKind.Corpse) continue;
                 int radius = row.Sight;
                 // Type 150 takes the sight of what is fitted to it when that is larger.
-                if (e.Type == 150)
+                if (e.Type == SightTable.Commander)
                 {
                     int fit = _mirror.FittedSightOf(e.Id);
                     if (fit > radius) radius = fit;
@@ -334,7 +334,7 @@ namespace Perimeter.Client.Environment
                 {
                     // Entities in state 2 or 3 cast no sight here; unit sources skip this
                     // test.
-                    if (e.State == 2 || e.State == 3) continue;
+                    if (e.State == SightTable.StateUnderConstruction || e.State == SightTable.StatePlanned) continue;
                     // Towers place their centre by the base rotation, and everything else by the
                     // body rotation.
                     int r = VisionMirror.RotSteps(row.Tower ? e.BaseRot : e.Rot);

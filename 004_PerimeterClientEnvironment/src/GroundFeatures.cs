@@ -45,9 +45,9 @@ namespace Perimeter.Client.Environment
                         node.resource == "crystal" ? CrystalHex : OreHex, 0.85f);
 
             if (extra.titaniumFields != null)
-                foreach (var field2 in extra.titaniumFields)
-                    if (field2 != null && field2.cells != null)
-                        foreach (var cell in field2.cells)
+                foreach (var titaniumField in extra.titaniumFields)
+                    if (titaniumField != null && titaniumField.cells != null)
+                        foreach (var cell in titaniumField.cells)
                             Stamp(colors, field, cell.x + 0.5, cell.y + 0.5, 1.1,
                                 TitaniumHex, 0.7f);
 

@@ -34,7 +34,7 @@ namespace Perimeter.Client.Environment
         private readonly List<UnityEngine.Object> _owned = new List<UnityEngine.Object>();
         private readonly SubstrateDiscoveryView _discovery = new SubstrateDiscoveryView();
         private readonly StringBuilder _key = new StringBuilder();
-        private readonly List<(int j, int i, float height)> _edits =
+        private readonly List<(int i, int j, float height)> _edits =
             new List<(int, int, float)>();
 
         private GameObject _root;
@@ -157,12 +157,12 @@ namespace Perimeter.Client.Environment
             _reflection = MineralReflection();
             _owned.Add(_reflection);
 
-            var sh = EnvironmentState.LoadShader("GroundPatch");
+            var shader = EnvironmentState.LoadShader("GroundPatch");
 
             foreach (var data in ground.Patches)
             {
                 if (OnZoneVent(data)) continue; // the vent's cut read stays local
-                _drawn.Add(BuildPatch(data, sh));
+                _drawn.Add(BuildPatch(data, shader));
             }
 
             foreach (var data in ground.Sites)

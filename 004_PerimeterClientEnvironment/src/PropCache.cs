@@ -22,16 +22,16 @@ namespace Perimeter.Client.Environment
         public const int KeepFiles = 4;
 
         private const uint Version = 1;
-        private static List<PathFilePair> EnumCands(string dir) {
-            var list = new List<PathFilePair>();
+        private static List<CachedFile> CachedFiles(string dir) {
+            var list = new List<CachedFile>();
             foreach (var f in Directory.GetFiles(dir, Prefix + "*"))
-                list.Add(new PathFilePair(f, File.GetLastWriteTimeUtc(f)));
+                list.Add(new CachedFile(f, File.GetLastWriteTimeUtc(f)));
             return list;
         }
-        private struct PathFilePair {
+        private struct CachedFile {
             public string Path;
             public DateTime Time;
-            public PathFilePair(string p, DateTime t) { Path = p; Time = t; }
+            public CachedFile(string p, DateTime t) { Path = p; Time = t; }
         }
 
         /// <summary>Where the cached pass for this seed and the current rules lives.</summary>
@@ -159,8 +159,8 @@ namespace Perimeter.Client.Environment
 
         private static void Prune(string dir)
         {
-            var all = EnumCands(dir);
-            all.Sort(delegate(PathFilePair a, PathFilePair b) { return b.Time.CompareTo(a.Time); });
+            var all = CachedFiles(dir);
+            all.Sort(delegate(CachedFile a, CachedFile b) { return b.Time.CompareTo(a.Time); });
             var layouts = 0;
             // An hour is well past any launch that could still be racing a write.
             var settled = DateTime.UtcNow - TimeSpan.FromHours(1);

@@ -324,7 +324,7 @@ namespace Perimeter.Client.Environment
             finally
             {
                 // The host is disposed on every exit.
-                try { ((IDisposable)host).Dispose(); }
+                try { host.Dispose(); }
                 catch (Exception e) { Debug.LogWarning("Environment: prop scatter engine dispose: " + e.Message); }
             }
             result.TotalMs = total.Elapsed.TotalMilliseconds;

@@ -361,7 +361,7 @@ namespace Perimeter.Client.Environment
             {
                 return;
             }
-            int best = 0;
+            int spentCount = 0;
             for (int n = 0; n < _crystals.Count; n++)
             {
                 Crystal c = _crystals[n];
@@ -370,10 +370,10 @@ namespace Perimeter.Client.Environment
                 c.Spent = nodes.TryGetValue(c.Key, out NodeState node) && node != null && node.remaining <= 0;
                 if (c.Spent)
                 {
-                    best++;
+                    spentCount++;
                 }
             }
-            SpentCrystals = best;
+            SpentCrystals = spentCount;
             // Rewrite the tint row of every instance whose crystal changed state.
             for (int n = 0; n < _crystalInstanceCount; n++)
             {

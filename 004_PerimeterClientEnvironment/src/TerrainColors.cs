@@ -1,3 +1,4 @@
+using Perimeter.Sim;
 using UnityEngine;
 
 namespace Perimeter.Client.Environment
@@ -27,7 +28,7 @@ namespace Perimeter.Client.Environment
                     int cx = Mathf.Min(x, size - 1), cz = Mathf.Min(z, size - 1), cell = cz * size + cx;
                     byte cls = map?.Classification != null && cell < map.Classification.Length ? map.Classification[cell] : (byte)0;
                     bool wet = map?.Water != null && cell < map.Water.Length && map.Water[cell] != 0;
-                    Color32 c = wet ? Shore : cls == 2 ? Cliff : cls == 1 ? Ridge : Plain;
+                    Color32 c = wet ? Shore : cls == SimConstants.TERRAIN_CLIFF ? Cliff : cls == SimConstants.TERRAIN_RIDGE ? Ridge : Plain;
                     float h = (field.Heights[z * n + x] - field.MinHeight) / span;
                     float shade = 0.85f + 0.3f * h + (float)mottle.Sample(x, z);
                     colors[z * n + x] = new Color32(Scale(c.r, shade), Scale(c.g, shade), Scale(c.b, shade), 255);

@@ -22,7 +22,7 @@ namespace Perimeter.Client.Environment
             var dst = new float[n * n];
             // The divisor is the window width. For r = 2 every output is the mean of 5 values per
             // pass, or 25 in total.
-            double inv = 2.0 * r + 1;
+            double width = 2.0 * r + 1;
 
             for (int y = 0; y < n; y++)
             {
@@ -38,7 +38,7 @@ namespace Perimeter.Client.Environment
                         if (xx < 0) xx = 0; else if (xx > n - 1) xx = n - 1;
                         s += src[row + xx];
                     }
-                    tmp[row + x] = (float)(s / inv);
+                    tmp[row + x] = (float)(s / width);
                 }
             }
 
@@ -52,7 +52,7 @@ namespace Perimeter.Client.Environment
                         if (yy < 0) yy = 0; else if (yy > n - 1) yy = n - 1;
                         s += tmp[yy * n + x];
                     }
-                    dst[y * n + x] = (float)(s / inv);
+                    dst[y * n + x] = (float)(s / width);
                 }
 
             return dst;
@@ -162,9 +162,9 @@ namespace Perimeter.Client.Environment
                 // This is the same fade as Smoothstep. Its slope is zero at lattice points, so
                 // adjacent cells join without creases.
                 double ux = gx * gx * (3 - 2 * gx), uz = gz * gz * (3 - 2 * gz);
-                double a = Lattice(ix, iz), bb = Lattice(ix + 1, iz);
+                double a = Lattice(ix, iz), b = Lattice(ix + 1, iz);
                 double c = Lattice(ix, iz + 1), d = Lattice(ix + 1, iz + 1);
-                double top = a + (bb - a) * ux, bottom = c + (d - c) * ux;
+                double top = a + (b - a) * ux, bottom = c + (d - c) * ux;
                 double n = top + (bottom - top) * uz;
                 // n lies in [0, 1) and is mapped to [-amplitude, amplitude).
                 return (n * 2 - 1) * _amplitude;

@@ -32,7 +32,7 @@ namespace Perimeter.Client.Environment
         {
             var rows = SightTable.Rows;
             // An unknown type still sees 6 tiles but detects nothing.
-            return type >= 0 && type < rows.Length ? rows[type].Sight : 6;
+            return type >= 0 && type < rows.Length ? rows[type].Sight : SightTable.DefaultSight;
         }
 
         public static int DetectionRange(int type, bool powered)

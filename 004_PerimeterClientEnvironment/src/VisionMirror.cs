@@ -57,7 +57,7 @@ namespace Perimeter.Client.Environment
             else
             {
                 // Structures in state 2 or 3 contribute nothing.
-                if (state == 2 || state == 3) { Remove(id); return; }
+                if (state == SightTable.StateUnderConstruction || state == SightTable.StatePlanned) { Remove(id); return; }
                 int steps = 0;
                 double px = x, py = y;
                 if (known)
@@ -72,7 +72,7 @@ namespace Perimeter.Client.Environment
             }
 
             // Only the radar type is gated on powered state.
-            bool gated = type == 22;
+            bool gated = type == SightTable.Radar;
             bool livePower = !gated || powered;
 
             // When the id is new, prev is default and is read only behind wasKnown.
@@ -81,7 +81,7 @@ namespace Perimeter.Client.Environment
             // Only a commander's content string is decoded, and only when the
             // string or the type actually changed.
             int fitted;
-            if (type != 150) fitted = 0;
+            if (type != SightTable.Commander) fitted = 0;
             else if (wasKnown && prev.Type == type && string.Equals(prev.Contents, contents, StringComparison.Ordinal))
                 fitted = prev.FittedSight;
             else fitted = CommanderSight(contents);
@@ -172,16 +172,16 @@ namespace Perimeter.Client.Environment
             {
                 string tag = parts[f];
                 // The prefix is removed before lookup, so a bare "*" or "-" looks up an empty id.
-                bool rm = tag.StartsWith("*", StringComparison.Ordinal);
+                bool starred = tag.StartsWith("*", StringComparison.Ordinal);
                 bool cancel = tag.StartsWith("-", StringComparison.Ordinal);
-                int at = ModuleIndex(rm || cancel ? tag.Substring(1) : tag);
+                int at = ModuleIndex(starred || cancel ? tag.Substring(1) : tag);
                 if (at < 0) continue; // unknown id: inert
 
                 wanted[at] = true;
                 // An exclusive module counts only if a prefixed entry made it its bay's winner. A
                 // "-" on an exclusive takes the bay and then cancels itself, which drops any
                 // earlier exclusive there. For example, "*a,*b" in one bay keeps only b.
-                if ((rm || cancel) && mods[at].Exclusive) winner[mods[at].Bay] = at;
+                if ((starred || cancel) && mods[at].Exclusive) winner[mods[at].Bay] = at;
                 if (cancel) removed[at] = true;
             }
             // Starting at 0 means an empty string, or modules without positive sight, give 0.
