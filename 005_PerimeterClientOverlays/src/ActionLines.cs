@@ -68,26 +68,26 @@ namespace Perimeter.Client.Overlays
         public void Init()
         {
             _active = new MeshBatch("ActionLinesActive",
-                Vertex("ActionLinesActive", 3009, false, CullMode.Off, true, 0f, false, false),
+                Vertex("ActionLinesActive", OverlayQueue.Lines, false, CullMode.Off, true, 0f, false, false),
                 MeshTopology.Lines);
             _queued = new MeshBatch("ActionLinesQueued",
-                Vertex("ActionLinesQueued", 3009, false, CullMode.Off, true, 0f, false, false),
+                Vertex("ActionLinesQueued", OverlayQueue.Lines, false, CullMode.Off, true, 0f, false, false),
                 MeshTopology.Lines);
             // Each ring is a 0.06 band around its radius: point 0.19–0.25, final 0.27–0.33, target
             // 0.57–0.63.
             _pointRings = new MarkPool("OrderPointRings",
                 OverlayMeshes.FlatRing("OverlayOrderPoint", 0.22f - RingBand * 0.5f, 0.22f + RingBand * 0.5f, 32, 0f),
-                Mark("OrderPointRings", 3009, false, false, false));
+                Mark("OrderPointRings", OverlayQueue.Lines, false, false, false));
             _finalRings = new MarkPool("OrderFinalRings",
                 OverlayMeshes.FlatRing("OverlayOrderFinal", 0.3f - RingBand * 0.5f, 0.3f + RingBand * 0.5f, 32, 0f),
-                Mark("OrderFinalRings", 3009, false, false, false));
+                Mark("OrderFinalRings", OverlayQueue.Lines, false, false, false));
             _targetRings = new MarkPool("OrderTargetRings",
                 OverlayMeshes.FlatRing("OverlayOrderTarget", 0.6f - RingBand * 0.5f, 0.6f + RingBand * 0.5f, 32, 0f),
-                Mark("OrderTargetRings", 3009, false, false, false));
+                Mark("OrderTargetRings", OverlayQueue.Lines, false, false, false));
             _poles = new MarkPool("RallyPoles", OverlayMeshes.Pole,
-                Mark("RallyPoles", 3010, false, false, false));
+                Mark("RallyPoles", OverlayQueue.Flags, false, false, false));
             _pennants = new MarkPool("RallyPennants", OverlayMeshes.Pennant,
-                Mark("RallyPennants", 3010, false, false, false));
+                Mark("RallyPennants", OverlayQueue.Flags, false, false, false));
         }
 
         void IOverlay.Frame(in OverlayFrame f) => Frame(in f);
@@ -158,7 +158,7 @@ namespace Perimeter.Client.Overlays
             for (int i = 0; i < _orders.Count; i++)
             {
                 ParsedOrder o = _orders[i];
-                if (o.Kind == 7) continue; // Stop clears the queue; there is nothing to draw.
+                if (o.Kind == (int)CommanderOrderKind.HoldPosition) continue; // Stop clears the queue; there is nothing to draw.
                 Color tint = Tint(o.Kind);
                 float bx, by;
                 if (IsEntityOrder(o.Kind))

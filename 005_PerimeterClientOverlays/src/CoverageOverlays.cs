@@ -108,7 +108,7 @@ namespace Perimeter.Client.Overlays
 
         public void Init()
         {
-            _build.Layer = new GroundOverlayLayer("BuildCoverage", 0.06f, 3001);
+            _build.Layer = new GroundOverlayLayer("BuildCoverage", 0.06f, OverlayQueue.Ground);
             _power.Layer = new GroundOverlayLayer("PowerCoverage", 0.08f, 3002);
             _build.Built = _power.Built = false;
             _lastCheck = double.NegativeInfinity;
@@ -118,7 +118,7 @@ namespace Perimeter.Client.Overlays
         /// region the build overlay shows.
         public static bool IsSupplySource(int type, int state)
         {
-            return (type == 6 || type == 37 || type == 8)
+            return (type == (int)StructureType.Depot || type == (int)StructureType.MediumDepot || type == (int)StructureType.HQ)
                 && OverlayGeometry.IsOperational(state);
         }
 
@@ -136,7 +136,7 @@ namespace Perimeter.Client.Overlays
             // power building still shows the overlay, while only operational structures contribute
             // coverage.
             return !OverlayGeometry.IsUnbuilt(state)
-                && (type == 11 || type == 59 || type == 10 || type == 23);
+                && (type == (int)StructureType.Pylon || type == (int)StructureType.LongRangePylon || type == (int)StructureType.SolarGeneratorT1 || type == (int)StructureType.SolarGeneratorT2);
         }
 
         public void Frame(in OverlayFrame f)

@@ -29,7 +29,7 @@ namespace Perimeter.Client.Overlays
             }
         }
 
-        /// <summary>What a structure's placement ring shows (#392). <paramref name="max"/>
+        /// <summary>What a structure's placement ring shows. <paramref name="max"/>
         /// is the weapon's reach for towers, otherwise the siting radius or the
         /// power coverage; <paramref name="min"/> is the turret deadzone or 0;
         /// <paramref name="weapon"/> says whether the structure fires.</summary>
@@ -66,7 +66,7 @@ namespace Perimeter.Client.Overlays
             return (float)TypeTables.StructurePowerCoverage(type);
         }
 
-        /// <summary>0xRRGGBB for a tile's coverage ring (#392). Weapon green when
+        /// <summary>0xRRGGBB for a tile's coverage ring. Weapon green when
         /// the structure itself fires; amber when it has power coverage but no
         /// feeder; blue otherwise.</summary>
         public static int RingHex(int type, bool weapon, int feederId)

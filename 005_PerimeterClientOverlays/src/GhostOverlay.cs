@@ -45,7 +45,7 @@ namespace Perimeter.Client.Overlays
         private MarkPool _ports;        // one arrow per port
         private MarkPool _cells;        // mining: remaining/spent nodes in reach
 
-        // Placement range (#392): a filled reach disc + the deadzone ring,
+        // Placement range: a filled reach disc + the deadzone ring,
         // both hugging the terrain.
         private GroundBand _range;
         private GroundBand _deadZone;
@@ -76,24 +76,24 @@ namespace Perimeter.Client.Overlays
 
         public void Init()
         {
-            _models = new ModelDraws("Ghost", OverlayDraw.Vertex("Ghost", 3011, true,
+            _models = new ModelDraws("Ghost", OverlayDraw.Vertex("Ghost", OverlayQueue.Cursor, true,
                 CullMode.Back, false, 0f, true));
-            _boxes = new ModelDraws("DemolishBox", OverlayDraw.Vertex("DemolishBox", 3011, true,
+            _boxes = new ModelDraws("DemolishBox", OverlayDraw.Vertex("DemolishBox", OverlayQueue.Cursor, true,
                 CullMode.Off, false, 0f, false));
-            _frames = new MeshBatch("GhostFrames", OverlayDraw.Vertex("GhostFrames", 3011,
+            _frames = new MeshBatch("GhostFrames", OverlayDraw.Vertex("GhostFrames", OverlayQueue.Cursor,
                 depthTest: true, CullMode.Off, vertexColor: true), MeshTopology.Triangles);
-            _hover = new MeshBatch("HoverPatch", OverlayDraw.Vertex("HoverPatch", 3011, depthTest: true,
+            _hover = new MeshBatch("HoverPatch", OverlayDraw.Vertex("HoverPatch", OverlayQueue.Cursor, depthTest: true,
                 CullMode.Off, vertexColor: true), MeshTopology.Triangles);
             _arrows = new MarkPool("GhostArrows", OverlayMeshes.Arrow,
-                OverlayDraw.Mark("GhostArrows", 3011, true));
+                OverlayDraw.Mark("GhostArrows", OverlayQueue.Cursor, true));
             _ports = new MarkPool("GhostPorts", DockMarks.Mark,
                 OverlayDraw.Mark("GhostPorts", 3003, true));
             _cells = new MarkPool("MiningCell", OverlayMeshes.SquareRing,
-                OverlayDraw.Mark("MiningCell", 3011, true));
+                OverlayDraw.Mark("MiningCell", OverlayQueue.Cursor, true));
             _range = new GroundBand("PlacementRange", OverlayDraw.Hex(CursorColors.Valid, 0.75f),
-                RingFloatY, 16384, 3008);
+                RingFloatY, 16384, OverlayQueue.Band);
             _deadZone = new GroundBand("PlacementDeadZone", OverlayDraw.Hex(CursorColors.Invalid, 0.6f),
-                RingFloatY, 2048, 3008);
+                RingFloatY, 2048, OverlayQueue.Band);
             // Resetting the cached versions makes the first Frame rebuild whenever any state
             // version differs from -1.
             _ghostVersion = _previewVersion = _demolishVersion = _modeVersion = -1;
@@ -195,7 +195,7 @@ namespace Perimeter.Client.Overlays
                 int boxRot = TypeTables.FootprintRotOf(demolish.StructureType, demolish.Rot, demolish.BaseRot);
                 Vector2 centre = OverlayGeometry.CentreWorld(demolish.StructureType, demolish.X, demolish.Y, boxRot);
                 Vector2Int fp = OverlayGeometry.Footprint(demolish.StructureType, boxRot);
-                float baseY = World.HeightAt((float)demolish.X, demolish.Y);
+                float baseY = World.HeightAt(demolish.X, demolish.Y);
                 Matrix4x4 box = Matrix4x4.TRS(OverlayDraw.W(centre.x, baseY, centre.y),
                     Quaternion.identity, new Vector3(fp.x, 1f, fp.y));
                 _boxes.AddMesh(OverlayMeshes.HighlightBox, in box,
@@ -211,7 +211,7 @@ namespace Perimeter.Client.Overlays
             }
         }
 
-        // --- tint (#404/#431) ----------------------------------------------
+        // --- tint ----------------------------------------------
 
         private static Color GhostColor(PlacementVerdict verdict)
             => OverlayDraw.Hex(CursorColors.Verdict(verdict), GhostOpacity);
@@ -270,16 +270,16 @@ namespace Perimeter.Client.Overlays
                 int index = 0;
                 for (int p = 0; p < ports.Length; p++)
                 {
-                    PortArrows.ArrowOf(in ports[p], x, y, out int ax, out int ay, out int rad);
+                    PortArrows.ArrowOf(in ports[p], x, y, out int ax, out int ay, out int dir);
                     Vector3 pos = OverlayDraw.W(ax + 0.5f, World.HeightAt(ax, ay) + 0.08f, ay + 0.5f);
-                    _portList.Add(Matrix4x4.TRS(pos, OverlayDraw.Facing(rad), Vector3.one));
+                    _portList.Add(Matrix4x4.TRS(pos, OverlayDraw.Facing(dir), Vector3.one));
                     _portColors.Add(DockMarks.PortColor(ports[p].Input, outs, index));
                     if (!ports[p].Input) index++;
                 }
             }
         }
 
-        /// <summary>#392 — every crystal deposit in the laser's reach, lit:
+        /// <summary>Every crystal deposit in the laser's reach, lit:
         /// remaining ones in the cell colour, spent ones muted.</summary>
         private void CrystalsInRange(Vector2 centre)
         {
@@ -334,7 +334,7 @@ namespace Perimeter.Client.Overlays
             => _frames.Quad(OverlayDraw.W(x0, y, z0), OverlayDraw.W(x1, y, z0),
                 OverlayDraw.W(x1, y, z1), OverlayDraw.W(x0, y, z1), color);
 
-        // --- #392: the placement-range ring ----------------------------------
+        // --- the placement-range ring ----------------------------------
 
         /// <summary>The ring behind the ghost — the reach circle for turrets,
         /// the siting or coverage radius otherwise. Weapon → green, unfed
@@ -368,7 +368,7 @@ namespace Perimeter.Client.Overlays
             return true;
         }
 
-        // --- #184 drag preview ----------------------------------------------
+        // --- drag preview ----------------------------------------------
 
         private void Preview(BuildPreview preview)
         {
@@ -464,7 +464,7 @@ namespace Perimeter.Client.Overlays
             }
         }
 
-        // --- hover patch under the cursor (#430) -----------------------------
+        // --- hover patch under the cursor -----------------------------
 
         /// <summary>A faint patch on the tile under the pointer, hidden in the
         /// editor.</summary>
@@ -543,7 +543,7 @@ namespace Perimeter.Client.Overlays
     }
 
     /// <summary>
-    /// The port HUD (#399): while a belt, splitter or depot is in hand, one
+    /// The port HUD: while a belt, splitter or depot is in hand, one
     /// marker outside each port of every built structure, pointing the way
     /// its items flow.
     /// </summary>
@@ -645,9 +645,9 @@ namespace Perimeter.Client.Overlays
                 int index = 0;
                 for (int p = 0; p < ports.Length; p++)
                 {
-                    PortArrows.ArrowOf(in ports[p], a.x, a.y, out int px, out int py, out int rad);
+                    PortArrows.ArrowOf(in ports[p], a.x, a.y, out int px, out int py, out int dir);
                     Vector3 p0 = OverlayDraw.W(px + 0.5f, World.HeightAt(px, py) + 0.08f, py + 0.5f);
-                    _arrows.Add(Matrix4x4.TRS(p0, OverlayDraw.Facing(rad), Vector3.one));
+                    _arrows.Add(Matrix4x4.TRS(p0, OverlayDraw.Facing(dir), Vector3.one));
                     _colors.Add(DockMarks.PortColor(ports[p].Input, outs, index));
                     if (!ports[p].Input) index++;
                 }

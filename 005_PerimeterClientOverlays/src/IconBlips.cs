@@ -36,7 +36,7 @@ namespace Perimeter.Client.Overlays
             // the halo spans 0.1325 to 0.3475.
             float hw = Line / 2f, hc = hw + Halo;
             _halo = new MarkPool("IconBlipHalo", OverlayMeshes.BillboardRing(
-                    "OverlayBlipHalo", Radius - hc, Radius + hc, 32), OverlayDraw.Mark("IconBlipHalo", 3200, true, false, false));
+                    "OverlayBlipHalo", Radius - hc, Radius + hc, 32), OverlayDraw.Mark("IconBlipHalo", OverlayQueue.IconBlips, true, false, false));
             _ring = new MarkPool("IconBlip", OverlayMeshes.BillboardRing(
                     "OverlayBlipRing", Radius - hw, Radius + hw, 32), OverlayDraw.Mark("IconBlip", 3201, true, false, false));
         }
@@ -57,11 +57,11 @@ namespace Perimeter.Client.Overlays
             {
                 ref EntityRecord rec = ref ents[i];
                 if (rec.Kind != EntityKind.Enemy) continue;
-                bool vis = World.VisibleAt(rec.X, rec.Y);
-                bool rem = World.DetectedAt(rec.X, rec.Y);
+                bool visible = World.VisibleAt(rec.X, rec.Y);
+                bool detected = World.DetectedAt(rec.X, rec.Y);
                 // Only enemies that are detected but not currently visible get a blip; a visible
                 // enemy draws as itself.
-                if (vis || !rem) continue;
+                if (visible || !detected) continue;
                 // Terrain height is sampled at the entity's floored cell, not at its exact
                 // position.
                 float h = World.HeightAt(Mathf.Floor(rec.X), Mathf.Floor(rec.Y));

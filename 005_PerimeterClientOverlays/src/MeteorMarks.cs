@@ -36,7 +36,7 @@ namespace Perimeter.Client.Overlays
             _rings = new MarkPool("MeteorRing", OverlayMeshes.FlatRing(
                     "OverlayMeteorRing", 0.72f, 0.94f, 32), OverlayDraw.Mark("MeteorRing", 3007, true, false, false));
             _beams = new MarkPool("MeteorBeam", OverlayMeshes.Cone(
-                    "OverlayMeteorBeam", 0.22f, 0.04f, 7f, 16), OverlayDraw.Mark("MeteorBeam", 3006, true, false, false));
+                    "OverlayMeteorBeam", 0.22f, 0.04f, 7f, 16), OverlayDraw.Mark("MeteorBeam", OverlayQueue.Telegraph, true, false, false));
             _telegraphs.Clear();
             _lastPoll = double.NegativeInfinity;
         }

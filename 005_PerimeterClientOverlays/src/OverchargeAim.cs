@@ -55,7 +55,7 @@ namespace Perimeter.Client.Overlays
 
             // The line is always 12 long, however near or far the pointer is. Example: from
             // (10,10) aiming at (13,14) gives len 5 and end (17.2, 19.6).
-            float extra = 12f;
+            float extra = Balance.COMMANDER_OVERCHARGE_RANGE_TILES;
             end = new Vector2(fromX + dx / len * extra, fromY + dy / len * extra);
             return true;
         }
@@ -125,7 +125,7 @@ namespace Perimeter.Client.Overlays
                 }
 
                 ref EntityRecord e = ref entities[index];
-                if (e.Kind == EntityKind.Unit && e.Type == 150 && e.Owner == localPlayer)
+                if (e.Kind == EntityKind.Unit && e.Type == (int)UnitType.Commander && e.Owner == localPlayer)
                 {
                     at = new Vector2(e.X, e.Y);
                     return true;

@@ -239,7 +239,7 @@ namespace Perimeter.Client.Overlays
         }
 
         // Build states 2 and 3 count as unbuilt; every other state is operational.
-        public static bool IsUnbuilt(int state) => state == 2 || state == 3;
+        public static bool IsUnbuilt(int state) => state == SimConstants.ENTITY_STATE_UNDER_CONSTRUCTION || state == SimConstants.ENTITY_STATE_PLANNED;
         public static bool IsOperational(int state) => !IsUnbuilt(state);
     }
 }

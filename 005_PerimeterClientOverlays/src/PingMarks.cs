@@ -94,11 +94,11 @@ namespace Perimeter.Client.Overlays
         public void Init()
         {
             _rings = new MarkPool("PingRing", OverlayMeshes.Octagon(
-                    "OverlayPingRing", RingRadius, RingStroke), OverlayDraw.Mark("PingRing", 3015, false, false, false));
+                    "OverlayPingRing", RingRadius, RingStroke), OverlayDraw.Mark("PingRing", OverlayQueue.Ping, false, false, false));
             _ticks = new MarkPool("PingTicks", OverlayMeshes.PingTicks(
-                    RingRadius, SonarStagger, RingStroke), OverlayDraw.Mark("PingTicks", 3015, false, false, false));
+                    RingRadius, SonarStagger, RingStroke), OverlayDraw.Mark("PingTicks", OverlayQueue.Ping, false, false, false));
             _sonar = new MarkPool("PingSonar", OverlayMeshes.Octagon(
-                    "OverlayPingSonar", RingRadius, GroundLift), OverlayDraw.Mark("PingSonar", 3015, false, false, false));
+                    "OverlayPingSonar", RingRadius, GroundLift), OverlayDraw.Mark("PingSonar", OverlayQueue.Ping, false, false, false));
             _pillars = new MarkPool("PingPillar", OverlayMeshes.Spike, OverlayDraw.Mark("PingPillar", 3016, false, false, false));
             _cardBacks = new MarkPool("PingCardBack", OverlayMeshes.Quad, OverlayDraw.Mark("PingCardBack", 3017, false, false, true));
             _cards = new MarkPool("PingCard", OverlayMeshes.Quad, OverlayDraw.Mark("PingCard", 3017, false, false, true));
@@ -162,7 +162,7 @@ namespace Perimeter.Client.Overlays
             Expire(f.NowMs);
             if (_live.Count == 0) return;
             // The card's size in world units.
-            float pg = CardScreenPx * Mathf.Max(0.55f, Screen.height / 1080f) * f.WorldPerPixel;
+            float cardSize = CardScreenPx * Mathf.Max(0.55f, Screen.height / 1080f) * f.WorldPerPixel;
             for (int i = 0; i < _live.Count; i++)
             {
                 PingMark m = _live[i];
@@ -200,10 +200,10 @@ namespace Perimeter.Client.Overlays
                 // A kind without a sprite still gets its ring, sonar and pillar, just no card.
                 if (card == null) continue;
                 Vector4 uv = Icons.UvScaleOffset(card);
-                float s2 = pg * PingLife.CardPop(age) * 0.828125f;
+                float s2 = cardSize * PingLife.CardPop(age) * 0.828125f;
                 // The card's centre sits half a card above the pillar top, so its bottom edge
                 // rests on the pillar.
-                var origin = at + Vector3.up * (PillarHeight + pg * 0.5f);
+                var origin = at + Vector3.up * (PillarHeight + cardSize * 0.5f);
                 // Color is a struct, so fading this copy leaves the shared static rim untouched.
                 Color stroke = CardStroke;
                 stroke.a *= fade;

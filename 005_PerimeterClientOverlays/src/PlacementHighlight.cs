@@ -41,7 +41,7 @@ namespace Perimeter.Client.Overlays
 
         public void Init()
         {
-            _layer = new GroundOverlayLayer("PlacementHighlight", 0.07f, 3003);
+            _layer = new GroundOverlayLayer("PlacementHighlight", 0.07f, OverlayQueue.GroundTiles);
             _armed = -1;
             _lit.Clear();
         }
@@ -52,7 +52,7 @@ namespace Perimeter.Client.Overlays
             if (type < 0) return null;
             // Type 71 is not a collector, so Collect lights its branch tips rather than the one-in
             // offset.
-            if (TypeTables.IsSubstrateCollector(type) || type == 71) return "substrate";
+            if (TypeTables.IsSubstrateCollector(type) || type == (int)StructureType.SubstrateSubstation) return "substrate";
             if (TypeTables.IsCoalSpotBound(type)) return "coal";
             // Metal and crystal structures both bind to node cells; the
             // resource string picks which.

@@ -75,8 +75,8 @@ namespace Perimeter.Client.Overlays
 
         public void Init()
         {
-            _pool = new MarkPool("PowerWarning", OverlayMeshes.Bolt, OverlayDraw.Mark("PowerWarning", 3018, false, false, false));
-            _unplugged = new MarkPool("PowerDisconnected", OverlayMeshes.Unplugged, OverlayDraw.Mark("PowerDisconnected", 3018, false, false, false));
+            _pool = new MarkPool("PowerWarning", OverlayMeshes.Bolt, OverlayDraw.Mark("PowerWarning", OverlayQueue.PowerWarning, false, false, false));
+            _unplugged = new MarkPool("PowerDisconnected", OverlayMeshes.Unplugged, OverlayDraw.Mark("PowerDisconnected", OverlayQueue.PowerWarning, false, false, false));
             _records.Clear();
             _lastScan = double.NegativeInfinity;
         }

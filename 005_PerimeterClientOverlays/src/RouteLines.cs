@@ -108,10 +108,10 @@ namespace Perimeter.Client.Overlays
         public void Init()
         {
             _drone = new MeshBatch("DroneRoutes",
-                OverlayDraw.Vertex("DroneRoutes", 3009, false, CullMode.Off, vertexColor: true), MeshTopology.Lines);
+                OverlayDraw.Vertex("DroneRoutes", OverlayQueue.Lines, false, CullMode.Off, vertexColor: true), MeshTopology.Lines);
 
             _harvester = new MeshBatch("HarvesterRoutes",
-                OverlayDraw.Vertex("HarvesterRoutes", 3009, true, CullMode.Off, vertexColor: true), MeshTopology.Lines);
+                OverlayDraw.Vertex("HarvesterRoutes", OverlayQueue.Lines, true, CullMode.Off, vertexColor: true), MeshTopology.Lines);
             _iconPool = new MarkPool("DroneRouteIcons", OverlayMeshes.Quad,
                 OverlayDraw.Mark("DroneRouteIcons", 3010, false, false, true));
             _selectionVersion = -1;
@@ -131,7 +131,7 @@ namespace Perimeter.Client.Overlays
                 {
                     // Drone routes are read only for type 64. Harvester routes are read for any
                     // selected entity with raw data.
-                    drones = e.Type == 64 ? e.Raw.drones : null;
+                    drones = e.Type == (int)StructureType.SupplyDronePad ? e.Raw.drones : null;
                     harvesterPacked = e.Raw.harvesters;
                 }
             }

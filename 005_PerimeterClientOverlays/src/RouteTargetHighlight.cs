@@ -27,8 +27,8 @@ namespace Perimeter.Client.Overlays
         public void Init()
         {
             _models = new ModelDraws("RouteTargets",
-                OverlayDraw.Vertex("RouteTargets", 3990, true, CullMode.Back, false, 0.01f));
-            _tiles = new GroundOverlayLayer("RouteTargetTiles", 0.07f, 3003) { Opacity = 0.30f };
+                OverlayDraw.Vertex("RouteTargets", OverlayQueue.RouteModels, true, CullMode.Back, false, 0.01f));
+            _tiles = new GroundOverlayLayer("RouteTargetTiles", 0.07f, OverlayQueue.GroundTiles) { Opacity = 0.30f };
             _version = -1;
         }
 

@@ -113,7 +113,7 @@ namespace Perimeter.Client.Overlays
             // With Height 1.4 the vertical stub is min(0.3, 0.476) = 0.3; a 0.5-wide edge gets
             // min(0.3, 0.17) = 0.17.
             float stubX = BracketRules.Stub(w), stubZ = BracketRules.Stub(h), lift = BracketRules.Stub(BracketRules.Height);
-            var c32 = new Color(1f, 1f, 1f, Opacity);
+            var color = new Color(1f, 1f, 1f, Opacity);
             // 2 x-sides x 2 levels x 2 z-sides = 8 corners, 3 lines each.
             for (int sx = -1; sx <= 1; sx += 2)
                 for (int t = 0; t <= 1; t++)
@@ -122,11 +122,11 @@ namespace Perimeter.Client.Overlays
                         float cx = x + sx * hx, cy = ground + t * BracketRules.Height, cz = z + sz * hz;
                         var post = OverlayDraw.W(cx, cy, cz);
                         // -sx and -sz point each stub inward along its edge.
-                        _lines.Line(post, OverlayDraw.W(cx - sx * stubX, cy, cz), c32);
-                        _lines.Line(post, OverlayDraw.W(cx, cy, cz - sz * stubZ), c32);
+                        _lines.Line(post, OverlayDraw.W(cx - sx * stubX, cy, cz), color);
+                        _lines.Line(post, OverlayDraw.W(cx, cy, cz - sz * stubZ), color);
                         // Ground-level stubs rise and upper-level stubs drop, so they point toward
                         // each other.
-                        _lines.Line(post, OverlayDraw.W(cx, cy + (t == 0 ? lift : -lift), cz), c32);
+                        _lines.Line(post, OverlayDraw.W(cx, cy + (t == 0 ? lift : -lift), cz), color);
                     }
         }
 

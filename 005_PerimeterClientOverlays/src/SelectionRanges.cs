@@ -20,10 +20,10 @@ namespace Perimeter.Client.Overlays
         /// <summary>The ring radius of a structure type, 0 for none.</summary>
         public static float RangeFor(int type)
         {
-            // These types have fixed radii; types 6, 8 and 37 read theirs from TypeTables.
-            if (type == 22) return 40f;
-            if (type == 6 || type == 8 || type == 37) return (float)TypeTables.DepotConstructionPayRadius(type);
-            if (type == 64) return 20f;
+            // These types have fixed radii; depots and the HQ read theirs from TypeTables.
+            if (type == (int)StructureType.Radar) return Balance.RADAR_COVERAGE_RADIUS;
+            if (type == (int)StructureType.Depot || type == (int)StructureType.HQ || type == (int)StructureType.MediumDepot) return (float)TypeTables.DepotConstructionPayRadius(type);
+            if (type == (int)StructureType.SupplyDronePad) return Balance.DRONE_PAD_RANGE_TILES;
             return 0f;
         }
 
