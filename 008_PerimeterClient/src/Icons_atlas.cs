@@ -69,7 +69,7 @@ namespace Perimeter.Client
 
         public static bool Loaded => asset != null;
         public static Texture2D Atlas { get { Load(); return asset ? asset.texture : null; } }
-        public static IReadOnlyList<IconCell> All { get { Load(); return asset ? asset.cells : (IReadOnlyList<IconCell>)Array.Empty<IconCell>(); } }
+        public static IReadOnlyList<IconCell> All { get { Load(); return asset ? asset.cells : Array.Empty<IconCell>(); } }
 
         /// <summary>The build stamp of the loaded atlas ("" before Load / when missing).</summary>
         public static string Stamp => Loaded ? asset.stamp : "";

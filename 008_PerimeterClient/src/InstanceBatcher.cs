@@ -339,7 +339,7 @@ namespace Perimeter.Client
                 };
                 // The label string is built only while auditing, so ordinary frames allocate
                 // nothing here.
-                var draw = DrawAudit.Enabled ? Name + " " + pool.modelLabel + " " + pool.node : null;
+                var label = DrawAudit.Enabled ? Name + " " + pool.modelLabel + " " + pool.node : null;
 
                 if (b.buffered)
                 {
@@ -350,7 +350,7 @@ namespace Perimeter.Client
                     b.block.SetInteger(InstanceBaseId, baseIndex);
                     rp.matProps = b.block;
                     Graphics.RenderMeshPrimitives(rp, pool.mesh, pool.submesh, total);
-                    if (DrawAudit.Enabled) DrawAudit.Note(rp, pool.mesh, pool.submesh, total, "primitives", draw);
+                    if (DrawAudit.Enabled) DrawAudit.Note(rp, pool.mesh, pool.submesh, total, "primitives", label);
                     calls++;
                 }
                 else
@@ -371,7 +371,7 @@ namespace Perimeter.Client
                         fallbackBlock.SetVectorArray(OwnerColorId, ownerChunk);
                         fallbackBlock.SetVectorArray(StateId, stateChunk);
                         Graphics.RenderMeshInstanced(rp, pool.mesh, pool.submesh, matrixChunk, n);
-                        if (DrawAudit.Enabled) DrawAudit.Note(rp, pool.mesh, pool.submesh, n, "instanced", draw);
+                        if (DrawAudit.Enabled) DrawAudit.Note(rp, pool.mesh, pool.submesh, n, "instanced", label);
                         calls++;
                     }
                 }

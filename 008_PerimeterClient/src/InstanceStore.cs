@@ -179,7 +179,7 @@ namespace Perimeter.Client
             page.Staging = new NativeArray<InstanceData>(capacity, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
             // The 80-byte stride must equal the size of InstanceData, or SetData from staging will
             // not line up.
-            page.Buffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, capacity, 80);
+            page.Buffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, capacity, InstanceData.Stride);
         }
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]

@@ -170,8 +170,7 @@ namespace Perimeter.Client
             _camera.allowMSAA = true;
             _camera.allowHDR = true;
 
-            var priority = go.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
-            priority.renderPostProcessing = true;
+            go.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>().renderPostProcessing = true;
 
             go.tag = "MainCamera";
             // Only this constructor publishes the camera and Active; the adopting constructor

@@ -217,7 +217,7 @@ namespace Perimeter.Client
 
         // --- helpers ---------------------------------------------------------------------
 
-        public static bool IsOperationalState(int state) => state != 2 && state != 3;
+        public static bool IsOperationalState(int state) => state != SimConstants.ENTITY_STATE_UNDER_CONSTRUCTION && state != SimConstants.ENTITY_STATE_PLANNED;
 
         public static float MaxHpOf(EntityKind kind, int type, float mark)
         {
@@ -241,7 +241,7 @@ namespace Perimeter.Client
             rec.OwnerSlot = _ownerSlot(row.Owner);
 
             // Unlike Apply, an owner change here does not raise StructureChanged.
-            bool matestableChange = rec.Kind == EntityKind.Structure
+            bool membershipChanged = rec.Kind == EntityKind.Structure
                 && (IsOperationalState(rec.State) != IsOperationalState(row.State)
                     || (rec.Hp > 0f) != (row.Hp > 0f));
             CopyFields(ref rec, in row);
@@ -257,7 +257,7 @@ namespace Perimeter.Client
             }
 
             Rebinds++;
-            if (matestableChange) StructureChanged?.Invoke(rec.Id);
+            if (membershipChanged) StructureChanged?.Invoke(rec.Id);
         }
 
         EntityEvent MakeEvent(in EntityRecord rec, bool resync) => new EntityEvent

@@ -43,7 +43,7 @@ namespace Perimeter.Client
             get { Scan(); return _maxHeight; }
         }
 
-        public static int Size => World.Map == null ? 512 : World.Map.Size;
+        public static int Size => World.Map == null ? Perimeter.Mapgen.MapgenConstants.MAP_SIZE : World.Map.Size;
 
         /// <summary>Forgets the scanned bounds, for a map loaded twice.</summary>
         public static void Invalidate()

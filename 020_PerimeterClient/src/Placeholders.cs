@@ -70,7 +70,7 @@ namespace Perimeter.Client
     internal sealed class PlaceholderSystem : IFrameSystem
     {
         // Instances per RenderMeshInstanced call.
-        const int Batch = 1023;
+        const int Batch = InstanceBatcher.MaxPerCall;
 
         static readonly Color[] KindColors =
         {

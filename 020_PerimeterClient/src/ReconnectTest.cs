@@ -95,10 +95,10 @@ namespace Perimeter.Client
                         ["heldBefore"] = b.Held, ["verdictBefore"] = b.Verdict,
                         ["heldAfter"] = heldNow, ["verdictAfter"] = verdict,
                     });
-                    bool stillBlocked = verdict != 2;
+                    bool tileFree = verdict != (int)Perimeter.Sim.RejectReason.Occupied;
                     // A structure counts as properly gone only if it was held before, is no longer
                     // held, and its tile's verdict is anything but 2.
-                    if (!b.Held || heldNow || !stillBlocked) allWent = false;
+                    if (!b.Held || heldNow || !tileFree) allWent = false;
                     UnityEngine.Debug.Log("[perimeter] reconnect test: structure " + pair.Key + " left while away: held before " + b.Held
                         + ", held after " + heldNow + ", verdict before " + b.Verdict + ", after " + verdict);
                 }

@@ -44,7 +44,7 @@ namespace Perimeter.Client
                 var client = new RulesClient(RulesHost.Instance.Js);
                 int facade = client.BundleFacadeVersion;
                 // On a mismatch Client stays null, so Frame does nothing until the next Init.
-                if (facade != 1)
+                if (facade != RulesClient.FacadeVersion)
                 {
                     Debug.LogError("[perimeter] rules session: bundle facade " + facade
                         + ", client reads 1");
@@ -141,12 +141,12 @@ namespace Perimeter.Client
                 // Belts, walls, splitters and type 32 answer no machine state
                 // once standing. Every other structure is asked on every pass,
                 // and so is any structure in states 2 and 3.
-                if (e.State != 2
-                    && e.State != 3
+                if (e.State != SimConstants.ENTITY_STATE_UNDER_CONSTRUCTION
+                    && e.State != SimConstants.ENTITY_STATE_PLANNED
                     && (TypeTables.IsBeltTileType(type)
                         || TypeTables.IsWallType(type)
                         || TypeTables.IsSplitterType(type)
-                        || type == 32))
+                        || type == (int)StructureType.Conduit))
                     continue;
                 var raw = e.Raw;
                 _rows.Add(new MachineRow

@@ -46,7 +46,7 @@ namespace Perimeter.Client
         public void Update(double nowMs, double lastPatchMs)
         {
             // The renderer samples this far behind the wall clock.
-            double frameNowMs = nowMs - 133.33333333333334;
+            double frameNowMs = nowMs - EntityMirror.InterpolationDelayMs;
             EntityTable items = World.Entities;
             for (int i = 0; i < items.Count; i++)
             {

@@ -62,7 +62,7 @@ namespace Perimeter.Client
 
             // Saves only while connected, at most every 2000 ms: after a claim at 4100, a tick at
             // 6000 skips and one at 6100 saves.
-            if (Holding && _session.Connected && nowMs - _lastBeatMs >= 2000)
+            if (Holding && _session.Connected && nowMs - _lastBeatMs >= SeatStore.HeartbeatMs)
             {
                 _store.Save(_session.ReconnectToken, nowMs);
                 _lastBeatMs = nowMs;

@@ -320,8 +320,8 @@ namespace Perimeter.Client
         {
             var options = new Dictionary<string, object>
             {
-                ["protocolVersion"] = 74,
-                ["rulesHash"] = "2daffa6fa04f4116",
+                ["protocolVersion"] = BuildInfo.ProtocolVersion,
+                ["rulesHash"] = BuildInfo.RulesHash,
                 ["name"] = name ?? "",
                 ["clientKey"] = ClientKey,
             };
@@ -504,9 +504,9 @@ namespace Perimeter.Client
             // Needs the ROOM_DATA byte plus at least one more. Returns false on anything else or
             // when the type cannot be read.
             if (bytes.Length < 2 || bytes[0] != Colyseus.Protocol.ROOM_DATA) return false;
-            if (!RawMessages.TryReadType(bytes, out int typeLength, out int typeStart)) return false;
+            if (!RawMessages.TryReadType(bytes, out int typeOffset, out int typeLength)) return false;
             // The last argument is the index where the payload starts, right after the type bytes.
-            return RawMessages.Dispatch(bytes, typeLength, typeStart, typeLength + typeStart);
+            return RawMessages.Dispatch(bytes, typeOffset, typeLength, typeOffset + typeLength);
         }
 
         static ReconnectionToken ParseToken(string token)

@@ -1094,7 +1094,7 @@ namespace Perimeter.Sim
         /// Derived from the geothermal T2 value, so 112.5 × 3 / 2 = 168.75. Changing
         /// GEOTHERMAL_PLANT_T1_POWER_SUPPLY moves both this and the T2 geothermal supply.
         /// </summary>
-        public const double FUSION_REACTOR_T2_POWER_SUPPLY = (double)GEOTHERMAL_PLANT_T2_POWER_SUPPLY * 3 / 2;
+        public const double FUSION_REACTOR_T2_POWER_SUPPLY = GEOTHERMAL_PLANT_T2_POWER_SUPPLY * 3 / 2;
         public const int FUSION_REACTOR_T3_POWER_SUPPLY = 500;
         public const int FUSION_REACTOR_T2_MASS_COST = 1125;
         public const int FUSION_REACTOR_T3_MASS_COST = 2500;

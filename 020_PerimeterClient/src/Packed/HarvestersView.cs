@@ -20,7 +20,7 @@ namespace Perimeter.Client.Packed {
     internal void Read(JsonReader r) {
       // The previous Phase is taken before Reset nulls it, so it can still be handed to
       // ReadString.
-      string Phase_ = Phase;
+      string phase = Phase;
       Reset();
       // A JSON null sets IsNull and leaves every other field at its reset value.
       if (r.ReadNull()) { IsNull = true; return; }
@@ -30,7 +30,7 @@ namespace Perimeter.Client.Packed {
         else if (r.KeyIs("homeSerial")) HomeSerial = r.ReadNumber();
         else if (r.KeyIs("slot")) Slot = r.ReadNumber();
         else if (r.KeyIs("activated")) Activated = r.ReadBool();
-        else if (r.KeyIs("phase")) Phase = r.ReadString(Phase_);
+        else if (r.KeyIs("phase")) Phase = r.ReadString(phase);
         else if (r.KeyIs("charge")) Charge = r.ReadNumber();
         else if (r.KeyIs("cargo")) Cargo = r.ReadNumber();
         else if (r.KeyIs("progress")) Progress = r.ReadNumber();

@@ -587,9 +587,9 @@ namespace Perimeter.Client.Packed
                 double x = double.NaN;
                 double y = double.NaN;
                 double type = double.NaN;
-                double opX = double.NaN;
-                double opY = double.NaN;
-                double opType = double.NaN;
+                double sourceX = double.NaN;
+                double sourceY = double.NaN;
+                double sourceType = double.NaN;
                 int field = 0;
                 if (movedRecord)
                 {
@@ -602,9 +602,9 @@ namespace Perimeter.Client.Packed
                             case 0: x = n; break;
                             case 1: y = n; break;
                             case 2: type = n; break;
-                            case 3: opX = n; break;
-                            case 4: opY = n; break;
-                            case 5: opType = n; break;
+                            case 3: sourceX = n; break;
+                            case 4: sourceY = n; break;
+                            case 5: sourceType = n; break;
                         }
                         field++;
                     }
@@ -621,7 +621,7 @@ namespace Perimeter.Client.Packed
                 into[slot] = new DroneStopPair
                 {
                     Target = Stop(field > 0 ? x : double.NaN, field > 1 ? y : double.NaN, field > 2 ? type : double.NaN),
-                    Source = Stop(field > 3 ? opX : double.NaN, field > 4 ? opY : double.NaN, field > 5 ? opType : double.NaN),
+                    Source = Stop(field > 3 ? sourceX : double.NaN, field > 4 ? sourceY : double.NaN, field > 5 ? sourceType : double.NaN),
                 };
             }
         }

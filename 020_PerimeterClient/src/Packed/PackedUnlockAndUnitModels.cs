@@ -69,7 +69,7 @@ namespace Perimeter.Client.Packed
         /// more than one; every other unit has exactly one shape. A unit's choice is
         /// validated against this count.</summary>
         public static int OptionCount(int unitType)
-            => unitType == 150 ? 3 : 1;
+            => unitType == (int)UnitType.Commander ? 3 : 1;
 
         public static bool IsValidChoice(int unitType, int index)
         {
