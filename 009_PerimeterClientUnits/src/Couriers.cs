@@ -96,7 +96,7 @@ namespace Perimeter.Client.Units
                     // up every frame; Clear resets the flag so the lookup is retried.
                     modelResolved = true;
                     UnitRigSpec spec = UnitRig.SpecFor("CargoDrone");
-                    model = spec != null ? new UnitRigModel(spec, 158) : null;
+                    model = spec != null ? new UnitRigModel(spec, UnitTypes.CargoDrone) : null;
                 }
                 return model;
             }
@@ -200,7 +200,7 @@ namespace Perimeter.Client.Units
                 // The first depot in entity order whose footprint contains the cell is used.
                 if (cx < minX || cx > maxX || cz < minY || cz > maxY) continue;
 
-                if (rec.Type == 8)
+                if (rec.Type == (int)StructureType.HQ)
                 {
                     var transfer = default(HqTransfer);
                     transfer.Id = rec.Id;
@@ -233,7 +233,7 @@ namespace Perimeter.Client.Units
         {
             float ground = Ground.Cell(wx, wz);
             int phase = (int)view.Phase;
-            if (phase == 2 || phase == 4)
+            if (phase == SimConstants.DronePhase.Loading || phase == SimConstants.DronePhase.Unloading)
             {
                 float rx, rz, top;
                 if (StopRoof(wx, wz, out rx, out rz, out top))
@@ -309,7 +309,7 @@ namespace Perimeter.Client.Units
                     }
                     courier.Phase += dt;
 
-                    bool parked = (int)view.Phase == 0;
+                    bool parked = (int)view.Phase == SimConstants.DronePhase.Parked;
                     Vector3 target;
                     if (parked)
                     {

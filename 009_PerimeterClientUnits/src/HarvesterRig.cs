@@ -64,7 +64,7 @@ namespace Perimeter.Client.Units {
         public static bool IsVariableSlot(UnitRigModel model, int slot) {
             // The type check comes first, so RigOf never builds a rig for other models. Slot 0 is
             // the chassis, so part p sits at slot p + 1.
-            return model.Type == 163 && slot > 0
+            return model.Type == UnitTypes.Harvester && slot > 0
                 && RigOf(model).CargoPart == slot - 1;
         }
 
@@ -94,10 +94,10 @@ namespace Perimeter.Client.Units {
             foreach (var unit in UnitsState.Units.Values) {
                 // Unbuilt or hidden units, and units not interpolated this frame, keep last
                 // frame's pose.
-                if (unit.Type != 163 || unit.Hidden
+                if (unit.Type != UnitTypes.Harvester || unit.Hidden
                     || unit.SeenFrame != frame || unit.Unbuilt) continue;
                 var model = unit.Model;
-                if (model.Type != 163 || model.PartCount == 0) continue;
+                if (model.Type != UnitTypes.Harvester || model.PartCount == 0) continue;
                 var rig = RigOf(model);
                 var state = StateOf(unit.Id);
                 state.SeenFrame = frame;
@@ -106,7 +106,7 @@ namespace Perimeter.Client.Units {
                 // Without a pool slot, the unit's own part arrays are written instead. Each pool
                 // slot spans 33 entries: the chassis at the base and part p at base + 1 + p.
                 bool pooled = unit.Slot >= 0 && pool != null;
-                int baseIdx = pooled ? unit.Slot * 33 : 0;
+                int baseIdx = pooled ? unit.Slot * UnitPool.Stride : 0;
                 var chassis = pooled ? pool.Parts[baseIdx].ToMatrix() : unit.Parts[0];
                 for (int p = 0; p < model.PartCount; p++) {
                     var world = state.Local[p];

@@ -64,7 +64,7 @@ namespace Perimeter.Client.Units {
                 var emitter = EmitterOf(unit.Model);
                 if (!emitter.Hovers) continue;
                 var chassis = unit.Slot >= 0 && pool != null
-                    ? pool.Parts[unit.Slot * 33].ToMatrix()
+                    ? pool.Parts[unit.Slot * UnitPool.Stride].ToMatrix()
                     : unit.Parts[0];
                 // At the body's underside, but never closer to the ground
                 // surface than SurfaceClear.

@@ -44,7 +44,7 @@ namespace Perimeter.Client.Units{public static class RepairDrones{
     Welds.Clear();
     int c=-1;
     var ents=World.Entities;
-    for(int i=0;i<ents.Count&&c<0;i++)if(ents[i].Kind==EntityKind.Structure&&ents[i].Type==8)c=i;
+    for(int i=0;i<ents.Count&&c<0;i++)if(ents[i].Kind==EntityKind.Structure&&ents[i].Type==(int)StructureType.HQ)c=i;
     if(c<0)return;
     var r=ents[c];
     int rot=TypeTables.FootprintRotOf(r.Type,r.Rot,r.BaseRot);
@@ -91,7 +91,7 @@ namespace Perimeter.Client.Units{public static class RepairDrones{
     var p=UnitJobs.Units;
     if(u.Slot<0||p==null)return u.Parts[slot];
     // Atlas rows are 33 parts per slot: slot 2, part 4 reads index 70.
-    int i=u.Slot*33+slot;
+    int i=u.Slot*UnitPool.Stride+slot;
     return p.Parts[i].ToMatrix();
   }
   /// Where dock <paramref name="index"/> sits now, mirrored into the game's own web space so the
@@ -108,7 +108,7 @@ namespace Perimeter.Client.Units{public static class RepairDrones{
       // Anchor parts are shifted by one; index 0 is the root entry.
       int part=1+a.part;
       // Pooled units are bounded by the 33-part stride, others by their own array.
-      if(u.Slot>=0?part>=33:u.Parts==null||part>=u.Parts.Length)return false;
+      if(u.Slot>=0?part>=UnitPool.Stride:u.Parts==null||part>=u.Parts.Length)return false;
       var p=a.position;
       // X is negated into the part's space and negated back, so the result stays in web space.
       var v=PartWorld(u,part).MultiplyPoint3x4(new Vector3(-p.x,p.y,p.z));
@@ -122,7 +122,7 @@ namespace Perimeter.Client.Units{public static class RepairDrones{
     RepairLathe lathe=default;
     foreach(var kv in UnitsState.Units){
       var u=kv.Value;
-      if(u.Type!=150||u.Hidden||u.Unbuilt||u.SeenFrame!=frame)continue;
+      if(u.Type!=UnitTypes.Commander||u.Hidden||u.Unbuilt||u.SeenFrame!=frame)continue;
       if(!Record(u.Id,out var rec))continue;
       var contents=DevContents??rec.Raw?.contents;
       if(!CommanderContents.TryGetRepairLathe(contents,out lathe))continue;

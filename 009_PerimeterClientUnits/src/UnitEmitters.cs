@@ -58,8 +58,8 @@ namespace Perimeter.Client.Units{
       if(u.Slot>=0&&UnitJobs.Units!=null){
         // A tip past the pooled stride has no matrix there -- decline rather than read the next
         // hull's parts.
-        if(part>=33)return false;
-        m=UnitJobs.Units.Parts[u.Slot*33+part].ToMatrix();
+        if(part>=UnitPool.Stride)return false;
+        m=UnitJobs.Units.Parts[u.Slot*UnitPool.Stride+part].ToMatrix();
       }else{
         if(u.Parts==null||part>=u.Parts.Length)return false;
         m=u.Parts[part];

@@ -98,8 +98,8 @@ namespace Perimeter.Client.Units
 		/// <summary>워커 상태를 만들고 풀 슬롯을 잡는다. 유형이 등록되지 않았으면 null.</summary>
 		public static WalkerState CreateWalker(int id, WalkerLayout layout, float x, float groundY, float z, float yaw, float fade)
 		{
-			int type = Walkers.Table.IndexOf(layout.Spec.type);
-			if (type < 0)
+			int typeIndex = Walkers.Table.IndexOf(layout.Spec.type);
+			if (typeIndex < 0)
 			{
 				return null; // 등록되지 않은 유형
 			}
@@ -114,7 +114,7 @@ namespace Perimeter.Client.Units
 				state.TubesLoaded[i] = true;
 				state.TubeRise[i] = 1f;
 			}
-			state.Slot = Walkers.Create(type, x, groundY, z, yaw, fade, Ground);
+			state.Slot = Walkers.Create(typeIndex, x, groundY, z, yaw, fade, Ground);
 			return state;
 		}
 
@@ -176,9 +176,9 @@ namespace Perimeter.Client.Units
 
 		public static void AttachFoundry(FoundryState p)
 		{
-			int type = Foundry.Table.IndexOf(p.Model);
+			int typeIndex = Foundry.Table.IndexOf(p.Model);
 			// An unknown model gets slot -1 and falls back to the managed state.
-			p.Slot = type < 0 ? -1 : Foundry.Create(type, p.Id);
+			p.Slot = typeIndex < 0 ? -1 : Foundry.Create(typeIndex, p.Id);
 		}
 
 		public static bool FoundryHasSample(FoundryState p) => p.Slot < 0 ? p.HasSample : Foundry.HasSample(p.Slot);

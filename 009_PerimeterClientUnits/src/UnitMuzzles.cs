@@ -135,8 +135,8 @@ namespace Perimeter.Client.Units
             {
                 // The pool holds 33 matrices per unit: the root plus 32 parts. Parts beyond that
                 // cannot be addressed.
-                if (part >= 33) return false;
-                m = UnitJobs.Units.Parts[u.Slot * 33 + part].ToMatrix();
+                if (part >= UnitPool.Stride) return false;
+                m = UnitJobs.Units.Parts[u.Slot * UnitPool.Stride + part].ToMatrix();
             }
             else
             {

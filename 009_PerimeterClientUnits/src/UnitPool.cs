@@ -604,8 +604,8 @@ namespace Perimeter.Client.Units {
     // Rise 0.05 s, fall 0.42 s.
     static float RecoilFraction(float t) {
       if (t < 0f) return 0f;
-      if (t < 0.05f) return t / 0.05f;
-      return RigBurst.Max(0f, 1f - (t - 0.05f) / 0.42f);
+      if (t < UnitRig.RecoilKickS) return t / UnitRig.RecoilKickS;
+      return RigBurst.Max(0f, 1f - (t - UnitRig.RecoilKickS) / UnitRig.RecoilReturnS);
     }
 
     static float3 Sub(float3 a, float3 b) { return new float3(a.x - b.x, a.y - b.y, a.z - b.z); }
@@ -638,9 +638,9 @@ namespace Perimeter.Client.Units {
 
       // Phase offsets the hover clock per unit, so units do not bob in step.
       float now = Elapsed + u.Phase;
-      float bob = t.HoverBob * RigBurst.Sin(now * 1.6f);
-      float roll = t.HoverRoll * RigBurst.Sin(now * 0.87f);
-      float pitch = t.HoverPitch * RigBurst.Sin(now * 1.31f + 1f);
+      float bob = t.HoverBob * RigBurst.Sin(now * UnitRig.BobRate);
+      float roll = t.HoverRoll * RigBurst.Sin(now * UnitRig.RollRate);
+      float pitch = t.HoverPitch * RigBurst.Sin(now * UnitRig.PitchRate + UnitRig.PitchPhase);
 
       Quat q = RigBurst.Axis(1, u.Yaw + t.YawOffset);
       q = RigBurst.QMul(q, RigBurst.Axis(2, roll));
@@ -668,14 +668,14 @@ namespace Perimeter.Client.Units {
             if (t.PitchRestAxisX) {
               // the launcher's pattern: the hull's azimuthal arc, and elevation
               // straight off the lifted barrel.
-              float lim = t.GunGimbal ? 0.7853982f : math.PI;
+              float lim = t.GunGimbal ? UnitRig.TurretArcHalfRad : math.PI;
               wantYaw = RigBurst.Clamp(RigBurst.Atan2(-l.z, l.x), -lim, lim);
               wantPitch = RigBurst.Asin(RigBurst.Clamp(l.y, -1f, 1f));
             } else { wantYaw = RigBurst.Atan2(l.x, l.z); wantPitch = RigBurst.Acos(RigBurst.Clamp(l.y, -1f, 1f)); }
           }
         }
         // At dt = 1/60 the fixed rate gives about 0.0838 rad per frame.
-        float step = (t.GunGimbal ? t.TurretRate : 5.0265484f) * dt;
+        float step = (t.GunGimbal ? t.TurretRate : UnitRig.BeamerSlewRadPerS) * dt;
         u.BeamerYaw = StepAngle(u.BeamerYaw, wantYaw, step);
         u.BeamerPitch = StepAngle(u.BeamerPitch, wantPitch, step);
       }
@@ -725,7 +725,7 @@ namespace Perimeter.Client.Units {
             float3 l = RigBurst.MulPoint(inv, d);
             want = p.Axis == 1 ? RigBurst.Atan2(l.x, l.z) : RigBurst.Atan2(-l.y, l.z);
             // A gun-targeted yaw joint keeps to a quarter turn each way.
-            float limit = (p.Axis == 1 && p.TargetIsGun) ? 0.7853982f : math.PI;
+            float limit = (p.Axis == 1 && p.TargetIsGun) ? UnitRig.TurretArcHalfRad : math.PI;
             // An explicit Min or Max replaces the default limit on that side.
             want = RigBurst.Clamp(want,
                 p.HasMin ? p.Min : -limit, p.HasMax ? p.Max : limit);
@@ -739,7 +739,7 @@ namespace Perimeter.Client.Units {
 
       // Lamps: building, engines always, otherwise firing. The explicit state
       // overrides whatever the gate decided.
-      bool firing = u.SinceShot <= 0.06f;
+      bool firing = u.SinceShot <= UnitRig.MuzzleLitS;
       // The body's own lamp flag is always on.
       Lit[base_] = true;
       for (int i = 0; i < t.PartCount; i++) {
@@ -747,8 +747,8 @@ namespace Perimeter.Client.Units {
         bool l = g == LampGate.Building ? u.HasBuildTarget
                : g == LampGate.Engines ? true
                : firing;
-        byte inc = LitOverride[pb + i];
-        if (inc != 0) l = inc == 1;
+        byte litOverride = LitOverride[pb + i];
+        if (litOverride != 0) l = litOverride == 1;
         Lit[base_ + 1 + i] = l;
       }
 
@@ -807,7 +807,7 @@ namespace Perimeter.Client.Units {
       }
       // RotateTowards takes degrees, and 57.29578 converts radians to degrees. At dt = 1/60 this
       // is about 4.8 degrees per frame.
-      float maxStep = 5.0265484f * dt * 57.29578f;
+      float maxStep = UnitRig.BeamerSlewRadPerS * dt * 57.29578f;
       for (int i = 0; i < t.PartCount; i++) {
         UnitPartData p = PartSpecs[t.PartStart + i];
         if (p.Kind != DriveKind.Aim) continue;

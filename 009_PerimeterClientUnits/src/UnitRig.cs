@@ -535,13 +535,13 @@ namespace Perimeter.Client.Units
         {
             UnitRigModel model = u.Model;
             UnitRigSpec spec = model.Spec;
-            Vector3 game = Vector3.zero;
+            Vector3 local = Vector3.zero;
             if (hasTarget)
             {
                 // The target goes into body space to meet the body-space seat; the current poses
                 // of parent parts don't enter.
-                Matrix4x4 world = RigMath.InverseAffine(body);
-                game = RigMath.MulPoint(world, target);
+                Matrix4x4 inv = RigMath.InverseAffine(body);
+                local = RigMath.MulPoint(inv, target);
             }
             // RotateTowards takes degrees; at dt 1/60 this is about 4.8 degrees a frame. Aim parts
             // always use the beamer slew, never the model's turret rate.
@@ -554,12 +554,12 @@ namespace Perimeter.Client.Units
                 // Without a target, an axisDir fallback gives identity, so the part eases back to
                 // its unturned pose.
                 Vector3 dir = hasTarget
-                    ? (game - part.seat)
+                    ? (local - part.seat)
                     : (part.hasRestDir ? part.restDir : axisDir);
                 // A zero direction or axis leaves the part's aim where it was.
                 if (dir.sqrMagnitude < 1e-8f || axisDir.sqrMagnitude < 1e-8f) { continue; }
-                Quaternion target2 = Quaternion.FromToRotation(axisDir.normalized, dir.normalized);
-                u.AimQuats[i] = Quaternion.RotateTowards(u.AimQuats[i], target2, stepDeg);
+                Quaternion want = Quaternion.FromToRotation(axisDir.normalized, dir.normalized);
+                u.AimQuats[i] = Quaternion.RotateTowards(u.AimQuats[i], want, stepDeg);
             }
         }
 
@@ -596,10 +596,10 @@ namespace Perimeter.Client.Units
             u.SampleZ = u.Z;
             u.SampleSpeed = speed;
 
-            float g = elapsed + u.Phase;
-            float bob = spec.hoverBob * Mathf.Sin(g * BobRate);
-            float roll = spec.hoverRoll * Mathf.Sin(g * RollRate);
-            float pitch = spec.hoverPitch * Mathf.Sin(g * PitchRate + PitchPhase);
+            float now = elapsed + u.Phase;
+            float bob = spec.hoverBob * Mathf.Sin(now * BobRate);
+            float roll = spec.hoverRoll * Mathf.Sin(now * RollRate);
+            float pitch = spec.hoverPitch * Mathf.Sin(now * PitchRate + PitchPhase);
 
             // Yaw is outermost, so roll and pitch tilt about the unit's own yawed axes.
             Quaternion q = AxisAngle(1, u.Yaw + spec.yawOffset)
@@ -620,8 +620,8 @@ namespace Perimeter.Client.Units
                 {
                     // Both angles are measured from the yaw part's seat.
                     Vector3 seat = spec.parts[model.YawPart].seat;
-                    Matrix4x4 world = RigMath.InverseAffine(body);
-                    Vector3 dir = RigMath.MulPoint(world, point) - seat;
+                    Matrix4x4 inv = RigMath.InverseAffine(body);
+                    Vector3 dir = RigMath.MulPoint(inv, point) - seat;
                     // A target on the seat leaves the rest angles.
                     if (dir.sqrMagnitude > 1e-8f)
                     {
@@ -716,8 +716,8 @@ namespace Perimeter.Client.Units
                         // JointAngles.
                         Matrix4x4 bone = RigMath.Mul(body, parentMatrix);
                         Matrix4x4 bindWorld = RigMath.Mul(bone, model.Rest[i]);
-                        Matrix4x4 world = RigMath.InverseAffine(bindWorld);
-                        Vector3 dir = RigMath.MulPoint(world, t);
+                        Matrix4x4 inv = RigMath.InverseAffine(bindWorld);
+                        Vector3 dir = RigMath.MulPoint(inv, t);
                         // About Y, the angle is measured from +Z toward +X; every other axis uses
                         // -y over z.
                         want = model.Axis[i] == 1 ? Mathf.Atan2(dir.x, dir.z) : Mathf.Atan2(-dir.y, dir.z);

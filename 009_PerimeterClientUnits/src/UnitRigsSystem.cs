@@ -111,7 +111,7 @@ namespace Perimeter.Client.Units
                 {
                     PlaceCorpse(ref rec, frame);
                 }
-                else if (rec.Type == 64)
+                else if (rec.Type == (int)Perimeter.Sim.StructureType.SupplyDronePad)
                 {
                     Couriers.SetPad(ref rec, frame);
                 }
@@ -344,7 +344,7 @@ namespace Perimeter.Client.Units
             UnitsState.Units.TryGetValue(rec.Id, out UnitState state);
             int weapon = 0;
             string contents = null;
-            if (rec.Type == 150)
+            if (rec.Type == UnitTypes.Commander)
             {
                 contents = rec.Raw?.contents;
                 // This is a reference comparison. The same string instance reuses the cached
@@ -405,23 +405,23 @@ namespace Perimeter.Client.Units
             state.GroundY = Ground.Cell(rec.X, rec.Y);
             state.Yaw = -rec.Rot;
             state.OwnerSlot = rec.OwnerSlot;
-            state.Unbuilt = rec.State == 2 || rec.State == 3;
+            state.Unbuilt = rec.State == (int)StructureState.UnderConstruction || rec.State == (int)StructureState.Ghost;
             // Amount is clamped from a 0..100 range: Amount 45 gives 0.45, and anything above 100
             // gives 1. Built units always show 1.
             state.BuildProgress = state.Unbuilt ? Mathf.Clamp01(rec.Amount / 100f) : 1f;
             // Charge shows only for type 157 with a nonzero weapon target; otherwise it is 0.
-            state.Charge = rec.Type == 157 && rec.Raw != null && rec.Raw.weaponTarget != 0
+            state.Charge = rec.Type == (int)Perimeter.Sim.UnitType.Warden && rec.Raw != null && rec.Raw.weaponTarget != 0
                 ? Mathf.Clamp01((float)rec.Raw.charge / 100f) : 0f;
-            if (rec.Type == 156)
+            if (rec.Type == UnitTypes.Ranger)
             {
                 RangerRack(state, rec.Raw?.contents);
             }
-            else if (rec.Type == 150)
+            else if (rec.Type == UnitTypes.Commander)
             {
                 // A non-null DevContents overrides the record's contents.
                 CommanderModules(state, RepairDrones.DevContents ?? rec.Raw?.contents);
             }
-            else if (rec.Type == 163)
+            else if (rec.Type == UnitTypes.Harvester)
             {
                 HarvesterDeck(state, rec.Raw?.harvesters);
             }

@@ -82,24 +82,24 @@ namespace Perimeter.Client.Units
             switch (type)
             {
                 case CargoDrone:
-                case 206:
-                case 226:
-                case 231:
-                case 232:
-                case 233:
-                case 234:
+                case (int)EnemyType.Stinger:
+                case (int)EnemyType.Harrier:
+                case (int)EnemyType.Rivet:
+                case (int)EnemyType.Bulwark:
+                case (int)EnemyType.Razor:
+                case (int)EnemyType.Anvil:
                     return 1;
-                case 162:
-                case 204:
-                case 205:
-                case 208:
-                case 209:
-                case 223:
-                case 227:
-                case 228:
-                case 229:
-                case 230:
-                case 235:
+                case (int)UnitType.Bastion:
+                case (int)EnemyType.ColossusPyre:
+                case (int)EnemyType.SpiderExperimental:
+                case (int)EnemyType.ColossusHail:
+                case (int)EnemyType.ColossusReaper:
+                case (int)EnemyType.Citadel:
+                case (int)EnemyType.CitadelPyre:
+                case (int)EnemyType.CitadelHail:
+                case (int)EnemyType.CitadelReaper:
+                case (int)EnemyType.Dreadnought:
+                case (int)EnemyType.Crucible:
                     return 2;
                 default:
                     return 0;
@@ -112,36 +112,36 @@ namespace Perimeter.Client.Units
             // Types not listed get 0 pips.
             switch (type)
             {
-                case 151:
-                case 153:
-                case 155:
+                case (int)UnitType.EngineerT1:
+                case (int)UnitType.Picket:
+                case (int)UnitType.Dragoon:
                 case Ranger:
-                case EnemyBase:
-                case 203:
-                case 224:
-                case 225:
-                case 231:
+                case (int)EnemyType.Runner:
+                case (int)EnemyType.Burster:
+                case (int)EnemyType.Outrider:
+                case (int)EnemyType.Detonator:
+                case (int)EnemyType.Rivet:
                     return 1;
-                case 152:
-                case 157:
+                case (int)UnitType.EngineerT2:
+                case (int)UnitType.Warden:
                 case CargoDrone:
-                case 159:
-                case 160:
+                case (int)UnitType.Skyguard:
+                case (int)UnitType.Lancer:
                 case Harvester:
-                case 201:
-                case 202:
-                case 206:
-                case 207:
-                case 220:
-                case 221:
-                case 226:
-                case 232:
-                case 233:
+                case (int)EnemyType.Brute:
+                case (int)EnemyType.Spitter:
+                case (int)EnemyType.Stinger:
+                case (int)EnemyType.Lancer:
+                case (int)EnemyType.Ironclad:
+                case (int)EnemyType.Howitzer:
+                case (int)EnemyType.Harrier:
+                case (int)EnemyType.Bulwark:
+                case (int)EnemyType.Razor:
                     return 2;
-                case 154:
-                case 161:
-                case 222:
-                case 234:
+                case (int)UnitType.EngineerT3:
+                case (int)UnitType.Aegis:
+                case (int)EnemyType.Salvo:
+                case (int)EnemyType.Anvil:
                     return 3;
             }
             return 0;

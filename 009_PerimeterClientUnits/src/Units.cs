@@ -166,8 +166,8 @@ namespace Perimeter.Client.Units
                         else if (UnitsState.Foundry.TryGetValue(r.Id, out var f))
                         {
                             // -1 means the main gun. A non-numeric mount name is dropped.
-                            int h = gun ? -1 : ParseMount(aim.Mount);
-                            if (gun || h != int.MinValue) FoundryRig.AimAt(f, h, target.X, target.Y);
+                            int mount = gun ? -1 : ParseMount(aim.Mount);
+                            if (gun || mount != int.MinValue) FoundryRig.AimAt(f, mount, target.X, target.Y);
                         }
                         continue;
                     }

@@ -71,7 +71,7 @@ namespace Perimeter.Client.Units
                 Vector4 o = OwnerOf(u.OwnerSlot);
                 var owner = new float4(o.x, o.y, o.z, u.Unbuilt ? u.BuildProgress : 1f);
                 // The warden's cannon reads its charge from the lit state.
-                var lit = u.Type == 157 ? new float4(1f, u.Charge, 1f, 1f) : LitState;
+                var lit = u.Type == (int)Perimeter.Sim.UnitType.Warden ? new float4(1f, u.Charge, 1f, 1f) : LitState;
                 if (u.Slot >= 0)
                     fill.Add(pooledUnitBatch, type, u.Slot * UnitPool.Stride, up.Visible, owner, lit, DarkState);
                 else if (u.Parts != null && u.PartVisible != null)

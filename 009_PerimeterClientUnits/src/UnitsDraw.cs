@@ -123,7 +123,7 @@ namespace Perimeter.Client.Units
                     var piece = modelDraw != null
                         ? EnemyPiece(modelDraw)
                         : Fallback(WalkerPiece.Weapon, spec);
-                    foreach (var smallPool in piece.Pools) smallPool.castShadow = false;
+                    foreach (var pool in piece.Pools) pool.castShadow = false;
                     pieces[WalkerLayout.HardpointPieceIndex(m, leftSide)] = piece;
                 }
             WalkerPieces[spec.type] = pieces;
@@ -144,7 +144,7 @@ namespace Perimeter.Client.Units
             pieces[0] = Resolve(key, "body")
                 ?? FallbackBox(new Vector3(-0.3f, 0f, -0.3f), new Vector3(0.3f, height * 0.6f, 0.3f), true);
             // The warden gets its own cannon.
-            var range = model.Type == 157 ? UnitRigData.WardenCharge : null;
+            var range = model.Type == (int)Perimeter.Sim.UnitType.Warden ? UnitRigData.WardenCharge : null;
             for (var p = 0; p < model.PartCount; p++)
             {
                 var name = model.Spec.parts[p].name;
@@ -181,7 +181,7 @@ namespace Perimeter.Client.Units
                     : modelDraw;
                 // Only the body casts shadows.
                 if (p != 0 && pieces[p] != null)
-                    foreach (var stubPool in pieces[p].Pools) stubPool.castShadow = false;
+                    foreach (var pool in pieces[p].Pools) pool.castShadow = false;
             }
             FoundryPieces[model.Type] = pieces;
             return pieces;
@@ -498,9 +498,9 @@ namespace Perimeter.Client.Units
 
         static Mesh Box(Vector3 min, Vector3 max)
         {
-            var name = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            var mesh = name.GetComponent<MeshFilter>().sharedMesh;
-            Object.Destroy(name);
+            var primitive = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            var mesh = primitive.GetComponent<MeshFilter>().sharedMesh;
+            Object.Destroy(primitive);
             // A copy, so the shared primitive mesh is never changed. The mesh is taken before the
             // primitive is destroyed.
             var m = Object.Instantiate(mesh);
@@ -517,7 +517,7 @@ namespace Perimeter.Client.Units
         static DrawPiece FallbackPiece(Mesh mesh, bool shadows)
         {
             // Ids past the library's own cannot collide with a library pool.
-            var pools = new ModelPool
+            var pool = new ModelPool
             {
                 node = mesh.name,
                 mesh = mesh,
@@ -527,9 +527,9 @@ namespace Perimeter.Client.Units
             };
             // Every call adds a new pool, even for the shared bone and box meshes. Each fallback
             // piece therefore has its own id and is listed here for the bounds and ghost checks.
-            FallbackPools.Add(pools);
+            FallbackPools.Add(pool);
             var piece = new DrawPiece();
-            piece.Pools = new[] { pools };
+            piece.Pools = new[] { pool };
             piece.Offsets = new[] { Matrix4x4.identity };
             piece.Identity = new[] { true };
 
@@ -597,7 +597,7 @@ namespace Perimeter.Client.Units
                 if (m.Slot >= 0)
                 {
                     var up = UnitJobs.Units;
-                    AddLanes(type, up.Parts, up.Visible, null, null, m.Slot * 33, into);
+                    AddLanes(type, up.Parts, up.Visible, null, null, m.Slot * UnitPool.Stride, into);
                 }
                 else if (m.Parts != null)
                     AddLanes(type, default, default, m.Parts, m.PartVisible, 0, into);
@@ -667,8 +667,7 @@ namespace Perimeter.Client.Units
                 Matrix4x4 dst;
                 if (managedParts == null)
                 {
-                    var p = parts[part];
-                    dst = p.ToMatrix();
+                    dst = parts[part].ToMatrix();
                 }
                 else dst = managedParts[part];
                 var world = dst;

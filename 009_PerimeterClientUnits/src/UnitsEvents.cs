@@ -165,11 +165,11 @@ namespace Perimeter.Client.Units
         {
             switch (type)
             {
-                case 208:
-                case 228: return 4.5f;
+                case (int)Perimeter.Sim.EnemyType.ColossusHail:
+                case (int)Perimeter.Sim.EnemyType.CitadelHail: return 4.5f;
                 // About 3.33 s.
-                case 222: return 10f / 3f;
-                case 223: return 5f;
+                case (int)Perimeter.Sim.EnemyType.Salvo: return 10f / 3f;
+                case (int)Perimeter.Sim.EnemyType.Citadel: return 5f;
                 default: return LancerRackRefillS;
             }
         }

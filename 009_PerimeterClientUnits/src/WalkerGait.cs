@@ -530,11 +530,11 @@ namespace Perimeter.Client.Units
                     {
                         float lux = Mathf.Cos(legs[i].azimuth) * legs[i].reach - meanX;
                         float luz = Mathf.Sin(legs[i].azimuth) * legs[i].reach - meanZ;
-                        float lhtt = p.Legs[i].PlantY - baseH;
+                        float dh = p.Legs[i].PlantY - baseH;
                         sxx += lux * lux;
-                        sxh += lux * lhtt;
+                        sxh += lux * dh;
                         szz += luz * luz;
-                        szh += luz * lhtt;
+                        szh += luz * dh;
                     }
                 }
                 // When all planted rest spots share one local X (or Z), the spread is near zero.
@@ -605,8 +605,8 @@ namespace Perimeter.Client.Units
             {
                 if (!p.Legs[i].WasSwinging) grounded++;
             }
-            float gch = Mathf.Cos(p.Yaw);
-            float gsn = Mathf.Sin(p.Yaw);
+            float cosYaw = Mathf.Cos(p.Yaw);
+            float sinYaw = Mathf.Sin(p.Yaw);
             float cpX = Mathf.Cos(p.RotX);
             float spX = Mathf.Sin(p.RotX);
             float cpZ = Mathf.Cos(p.RotZ);
@@ -637,11 +637,11 @@ namespace Perimeter.Client.Units
                     else
                     {
                         float px = reachX + stride * 0.5f;
-                        float pbx = p.X + px * gch + reachZ * gsn;
-                        float pbz = p.Z - px * gsn + reachZ * gch;
-                        st.PlantWorldX = pbx;
-                        st.PlantWorldZ = pbz;
-                        st.PlantY = SurfaceHeight(pbx, pbz);
+                        float plantX = p.X + px * cosYaw + reachZ * sinYaw;
+                        float plantZ = p.Z - px * sinYaw + reachZ * cosYaw;
+                        st.PlantWorldX = plantX;
+                        st.PlantWorldZ = plantZ;
+                        st.PlantY = SurfaceHeight(plantX, plantZ);
                     }
                     st.WasSwinging = swinging;
                 }
@@ -653,8 +653,8 @@ namespace Perimeter.Client.Units
                 {
                     float local = st.PlantWorldX - p.X;
                     float localZ = st.PlantWorldZ - p.Z;
-                    fx = local * gch - localZ * gsn;
-                    fz = local * gsn + localZ * gch;
+                    fx = local * cosYaw - localZ * sinYaw;
+                    fz = local * sinYaw + localZ * cosYaw;
                     // Resampled every frame, so a planted foot follows changes in the ground under
                     // it.
                     st.PlantY = SurfaceHeight(st.PlantWorldX, st.PlantWorldZ);
@@ -686,20 +686,20 @@ namespace Perimeter.Client.Units
                     float lx = reachX + stride * 0.5f;
                     // The landing spot is recomputed each frame from the current pose, so a swing
                     // tracks a moving, turning body.
-                    float lBx = p.X + lx * gch + reachZ * gsn;
-                    float lZz = p.Z - lx * gsn + reachZ * gch;
+                    float landX = p.X + lx * cosYaw + reachZ * sinYaw;
+                    float landZ = p.Z - lx * sinYaw + reachZ * cosYaw;
                     float smooth = Smoothstep(swingFrac);
 
                     float curX = st.LiftWorldX
-                                 + (lBx - st.LiftWorldX) * smooth;
+                                 + (landX - st.LiftWorldX) * smooth;
                     float curZ = st.LiftWorldZ
-                                 + (lZz - st.LiftWorldZ) * smooth;
+                                 + (landZ - st.LiftWorldZ) * smooth;
                     float offX = curX - p.X;
                     float offZ = curZ - p.Z;
-                    fx = offX * gch - offZ * gsn;
-                    fz = offX * gsn + offZ * gch;
+                    fx = offX * cosYaw - offZ * sinYaw;
+                    fz = offX * sinYaw + offZ * cosYaw;
 
-                    st.LandY = SurfaceHeight(lBx, lZz);
+                    st.LandY = SurfaceHeight(landX, landZ);
                     // The arc peaks mid-swing at 0.34 × strideBase above the straight path between
                     // lift and land heights.
                     float fLift = st.LiftY + (st.LandY - st.LiftY) * smooth
@@ -715,12 +715,12 @@ namespace Perimeter.Client.Units
                 // Into the body's frame: height relative to the body, then
                 // the body's pitch and roll.
                 float ly = fy - p.BodyWorldY;
-                float sZX = ly * cpX + fz * spX;
-                float sZY = -ly * spX + fz * cpX;
+                float ry = ly * cpX + fz * spX;
+                float rz = -ly * spX + fz * cpX;
                 Vector3 target = new Vector3(
-                    fx * cpZ + sZX * spZ,
-                    -fx * spZ + sZX * cpZ,
-                    sZY);
+                    fx * cpZ + ry * spZ,
+                    -fx * spZ + ry * cpZ,
+                    rz);
 
                 var hipVec = new Vector3(leg.hipX, leg.hipY, leg.hipZ);
                 Vector3 toTarget = target - hipVec;
@@ -1033,7 +1033,7 @@ namespace Perimeter.Client.Units
 
             // Rack shells on the gun take a quarter turn about Z, which is why their rise runs
             // along X.
-            Quaternion yaw = rackOnWeapon
+            Quaternion flip = rackOnWeapon
                 ? AxisZ(-(float)Math.PI / 2f)
                 : Quaternion.identity;
             for (int i = 0; i < seats.Length; i++)
@@ -1072,7 +1072,7 @@ namespace Perimeter.Client.Units
                 }
 
                 WriteSlot(p, slot, RigMath.Mul(parent,
-                    RigMath.Compose(lift, yaw)));
+                    RigMath.Compose(lift, flip)));
             }
         }
 

@@ -79,10 +79,10 @@ namespace Perimeter.Client.Units
 
             // The body scales from 0.72 at Fade 0 to full size at Fade 1. For example, Fade 0.5
             // gives 0.86.
-            float scale = 0.72f + (1f - 0.72f) * p.Fade;
-            var unit = RigBurst.Compose(pivot, rot);
+            float scale = WalkerStep.FadeMinScale + (1f - WalkerStep.FadeMinScale) * p.Fade;
+            var unscaled = RigBurst.Compose(pivot, rot);
             // The scaling matrix is skipped only when the scale comes out as exactly 1.
-            if (scale == 1f) return unit;
+            if (scale == 1f) return unscaled;
 
             // The scale is about the ground point under the body, not the body pivot, so a
             // shrinking body sinks toward the ground. With scale 0.72, ground at 10 and body at
@@ -93,7 +93,7 @@ namespace Perimeter.Client.Units
             anchor.m03 = o.x - scale * o.x;
             anchor.m13 = o.y - scale * o.y;
             anchor.m23 = o.z - scale * o.z;
-            return RigBurst.Mul(anchor, unit);
+            return RigBurst.Mul(anchor, unscaled);
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Perimeter.Client.Units
         bool AllFeetDown(in WalkerCore p, in WalkerTypeData t, int legBase)
         {
             for (int i = 0; i < t.LegCount; i++)
-                if (((p.Gait + Legs[legBase + i].Phase) % 1f) >= 0.68f) return false;
+                if (((p.Gait + Legs[legBase + i].Phase) % 1f) >= WalkerStep.DutyFactor) return false;
             return true;
         }
 
@@ -118,25 +118,25 @@ namespace Perimeter.Client.Units
             // The first leg's stride sets the pace for all legs. The factor 0.62 matches the
             // stride used in SolveAndWriteLegs. With no legs the step length is 0.4 × 0.62 =
             // 0.248.
-            float stepLen = (t.LegCount > 0 ? LegSpecs[t.LegStart].strideBase : 0.4f) * 0.62f;
+            float stepLen = (t.LegCount > 0 ? LegSpecs[t.LegStart].strideBase : 0.4f) * WalkerStep.Stride;
             float advance;
             // One stance, 0.68 of a cycle, covers one step length. With strideBase 1 the step is
             // 0.62, so moving 0.062 advances the gait by 0.068.
-            if (frameD > 0.0001f) advance = frameD * 0.68f / stepLen;
+            if (frameD > WalkerStep.MoveEpsilon) advance = frameD * WalkerStep.DutyFactor / stepLen;
             else if (AllFeetDown(p, t, legBase)) advance = 0f;
-            else advance = 0.75f * dt;
+            else advance = WalkerStep.Cadence * dt;
             p.Gait = (p.Gait + advance) % 1f;
 
             p.PrevX = p.X;
             p.PrevZ = p.Z;
             // This is the per-frame yaw change, wrapped so a turn across ±π does not read as a
             // near-full turn.
-            float yawRate = WalkerStep.WrapAngle(p.Yaw - p.PrevYaw);
+            float dYaw = WalkerStep.WrapAngle(p.Yaw - p.PrevYaw);
             p.PrevYaw = p.Yaw;
 
             // A turn faster than 0.5 rad in one frame, or a jump longer than three steps, replants
             // every foot instead of walking there.
-            if (math.abs(yawRate) > 0.5f || frameD > stepLen * 3f)
+            if (math.abs(dYaw) > WalkerStep.HeadingSnapRad || frameD > stepLen * WalkerStep.TeleportStrides)
                 WalkerStep.ReplantFeet(ref p, t, LegSpecs, Legs, legBase, Ground);
 
             // These averages use each planted leg's nominal layout offset, not where the foot
@@ -174,19 +174,19 @@ namespace Perimeter.Client.Units
                 }
                 // When the planted legs share one x (or one z), for example a single planted leg,
                 // that slope stays 0.
-                if (sxx > 0.0001f) rampX = sxy / sxx;
-                if (szz > 0.0001f) rampZ = szy / szz;
+                if (sxx > WalkerStep.MoveEpsilon) rampX = sxy / sxx;
+                if (szz > WalkerStep.MoveEpsilon) rampZ = szy / szz;
             }
             // Pitch and roll are each held within ±0.26 rad.
-            float pitch = RigBurst.Clamp(RigBurst.Atan(rampX), -0.26f, 0.26f);
-            float roll = RigBurst.Clamp(RigBurst.Atan(rampZ), -0.26f, 0.26f);
+            float pitch = RigBurst.Clamp(RigBurst.Atan(rampX), -WalkerStep.MaxTilt, WalkerStep.MaxTilt);
+            float roll = RigBurst.Clamp(RigBurst.Atan(rampZ), -WalkerStep.MaxTilt, WalkerStep.MaxTilt);
 
             float bob = t.BobAmp;
             // The bob term runs two cycles per gait cycle.
             float restY = patchY + t.BodyRestY + bob * RigBurst.Sin(p.Gait * math.PI * 4f);
             // The body closes 8 × dt of the gap each frame, about 0.13 at 60 fps. It is capped at
             // 1 so a long frame lands on the target rather than past it.
-            float rate = RigBurst.Min(1f, dt * 8f);
+            float rate = RigBurst.Min(1f, dt * WalkerStep.BodyFollowPerS);
             p.BodyRideY += (restY - p.BodyRideY) * rate;
             float recoilDip = 0f;
             // A negative age means no recoil. Once the dip returns 0, the age is parked at -1 so
@@ -197,7 +197,7 @@ namespace Perimeter.Client.Units
                 recoilDip = WalkerStep.RecoilDip(p.RecoilAge);
                 if (recoilDip == 0f) p.RecoilAge = -1f;
             }
-            p.BodyWorldY = p.BodyRideY - recoilDip * t.BodyRestY * 0.2f;
+            p.BodyWorldY = p.BodyRideY - recoilDip * t.BodyRestY * WalkerStep.RecoilDipFraction;
             // Slope pitch drives RotZ and slope roll drives RotX. The sway terms run once per gait
             // cycle.
             float wantZ = -pitch + bob * 0.7f * RigBurst.Sin(p.Gait * math.PI * 2f);
@@ -232,8 +232,8 @@ namespace Perimeter.Client.Units
                 var leg = LegSpecs[t.LegStart + k];
                 var s = Legs[legBase + k];
                 float phase = (p.Gait + s.Phase) % 1f;
-                float stride = leg.strideBase * 0.62f;
-                bool wantsSwing = phase >= 0.68f;
+                float stride = leg.strideBase * WalkerStep.Stride;
+                bool wantsSwing = phase >= WalkerStep.DutyFactor;
                 float hipReachX = RigBurst.Cos(leg.azimuth) * leg.reach;
                 float hipReachZ = RigBurst.Sin(leg.azimuth) * leg.reach;
 
@@ -281,13 +281,13 @@ namespace Perimeter.Client.Units
                     // keeps the sign of the dividend.
                     if (RigBurst.Sqrt(rx * rx + rz * rz) > stride * 0.72f && planted > t.LegCount / 2f)
                     {
-                        s.Phase = (0.68f - p.Gait + 1f) % 1f;
+                        s.Phase = (WalkerStep.DutyFactor - p.Gait + 1f) % 1f;
                         planted -= 1;
                     }
                 }
                 else
                 {
-                    float u = (phase - 0.68f) / (1f - 0.68f);
+                    float u = (phase - WalkerStep.DutyFactor) / (1f - WalkerStep.DutyFactor);
                     // The landing target is recomputed each frame from the current body position,
                     // so the swing follows a moving body.
                     float landReach = hipReachX + stride * 0.5f;
@@ -303,11 +303,11 @@ namespace Perimeter.Client.Units
                     s.LandY = Ground.Surface(lx, lz);
                     // The arc peaks mid-swing at 0.34 × strideBase; with strideBase 1 that is 0.34
                     // above the straight path.
-                    float groundY = s.LiftY + (s.LandY - s.LiftY) * e + RigBurst.Sin(math.PI * u) * leg.strideBase * 0.34f;
+                    float arcY = s.LiftY + (s.LandY - s.LiftY) * e + RigBurst.Sin(math.PI * u) * leg.strideBase * WalkerStep.StepHeight;
                     // The foot is kept at least 4% of strideBase above the ground under it, so the
                     // arc clears a rise between the lift and landing spots.
-                    float bodyY = Ground.Surface(wx, wz) + leg.strideBase * 0.04f;
-                    footY = RigBurst.Max(groundY, bodyY);
+                    float floorY = Ground.Surface(wx, wz) + leg.strideBase * 0.04f;
+                    footY = RigBurst.Max(arcY, floorY);
                 }
                 Legs[legBase + k] = s;
 
@@ -362,8 +362,8 @@ namespace Perimeter.Client.Units
 
                 // The knee joint's Y axis lies along the hinge, perpendicular to both the line and
                 // the bend direction.
-                var boot = RigBurst.Normalized(RigBurst.Cross(fwd, plane));
-                Write(slot, b0 + 3, RigBurst.Mul(body, RigBurst.Compose(knee, WalkerStep.FromY(boot))));
+                var hinge = RigBurst.Normalized(RigBurst.Cross(fwd, plane));
+                Write(slot, b0 + 3, RigBurst.Mul(body, RigBurst.Compose(knee, WalkerStep.FromY(hinge))));
 
                 float ankleDrop = a * 0.08f;
                 float3 mid = RigBurst.Lerp(hip, knee, 0.5f);
@@ -409,25 +409,25 @@ namespace Perimeter.Client.Units
                 if (t.HasLaunchPitch) {
                     targetPitch = t.LaunchPitchRad;
                 } else if (p.HasAimY) {
-                    float lx = p.AimY - (p.BodyWorldY + t.WeaponMount.y);
-                    float lax = p.AimX - p.X, lax2 = p.AimZ - p.Z;
+                    float rise = p.AimY - (p.BodyWorldY + t.WeaponMount.y);
+                    float dx = p.AimX - p.X, dz = p.AimZ - p.Z;
                     // The horizontal distance is floored at 0.1 so a target directly under the
                     // mount does not snap the pitch to ±90°.
-                    float werte = RigBurst.Max(RigBurst.Sqrt(lax * lax + lax2 * lax2), 0.1f);
-                    targetPitch = RigBurst.Atan2(lx, werte);
+                    float horiz = RigBurst.Max(RigBurst.Sqrt(dx * dx + dz * dz), 0.1f);
+                    targetPitch = RigBurst.Atan2(rise, horiz);
                 }
             }
             // Yaw is held within ±0.5585 rad, and pitch goes no lower than −π/4.
-            targetYaw = RigBurst.Clamp(targetYaw, -0.55850536f, 0.55850536f);
+            targetYaw = RigBurst.Clamp(targetYaw, -WalkerStep.TurretArcRad, WalkerStep.TurretArcRad);
             // The upward limit is 0.5 rad or the launch pitch, whichever is larger, so a fixed
             // launch pitch is never clipped.
-            float up = RigBurst.Max(0.5f, t.HasLaunchPitch ? t.LaunchPitchRad : 0f);
-            targetPitch = RigBurst.Clamp(targetPitch, -0.7853982f, up);
+            float up = RigBurst.Max(WalkerStep.TurretMaxElevationRad, t.HasLaunchPitch ? t.LaunchPitchRad : 0f);
+            targetPitch = RigBurst.Clamp(targetPitch, -WalkerStep.MaxDepressionRad, up);
 
             // Both axes slew at no more than 3.2 rad/s. Only yaw takes the wrapped difference.
-            float maxStep = 3.2f * dt;
-            float dy = WalkerStep.WrapAngle(targetYaw - p.TurretYaw);
-            p.TurretYaw += RigBurst.Clamp(dy, -maxStep, maxStep);
+            float maxStep = WalkerStep.TurretTraverseRadPerS * dt;
+            float deltaYaw = WalkerStep.WrapAngle(targetYaw - p.TurretYaw);
+            p.TurretYaw += RigBurst.Clamp(deltaYaw, -maxStep, maxStep);
             p.TurretPitch += RigBurst.Clamp(targetPitch - p.TurretPitch, -maxStep, maxStep);
 
             var barrelRot = RigBurst.QMul(RigBurst.AxisY(p.TurretYaw), RigBurst.AxisZ(p.TurretPitch));
@@ -442,8 +442,8 @@ namespace Perimeter.Client.Units
             if (t.SpinnerSlot >= 0)
             {
                 p.SpinHold = RigBurst.Max(0f, p.SpinHold - dt);
-                float want = p.SpinHold > 0f ? 18f : 0f;
-                float accel = 30f * dt;
+                float want = p.SpinHold > 0f ? WalkerStep.GatlingSpinRadPerS : 0f;
+                float accel = WalkerStep.GatlingSpinAccelRadPerS2 * dt;
                 p.SpinRate += RigBurst.Clamp(want - p.SpinRate, -accel, accel);
                 p.Spin = (p.Spin + p.SpinRate * dt) % (2f * math.PI);
                 Write(slot, t.SpinnerSlot,
@@ -461,13 +461,13 @@ namespace Perimeter.Client.Units
             if (t.SpinnerSlot < 0)
             {
                 p.SpinHold = RigBurst.Max(0f, p.SpinHold - dt);
-                float want = p.SpinHold > 0f ? 18f : 0f;
-                float accel = 30f * dt;
+                float want = p.SpinHold > 0f ? WalkerStep.GatlingSpinRadPerS : 0f;
+                float accel = WalkerStep.GatlingSpinAccelRadPerS2 * dt;
                 p.SpinRate += RigBurst.Clamp(want - p.SpinRate, -accel, accel);
                 p.Spin = (p.Spin + p.SpinRate * dt) % (2f * math.PI);
             }
 
-            float maxStep = 3.2f * dt;
+            float maxStep = WalkerStep.TurretTraverseRadPerS * dt;
             int mountBase = slot * MaxMounts;
             for (int m = 0; m < t.HardpointCount; m++)
             {
@@ -479,16 +479,16 @@ namespace Perimeter.Client.Units
                 {
                     targetYaw = WalkerStep.WrapAngle(-RigBurst.Atan2(s.AimZ - p.Z, s.AimX - p.X) - p.Yaw);
                     // The aim height is the ground at the aim point plus 0.3.
-                    float ly = (Ground.Surface(s.AimX, s.AimZ) + 0.3f) - (p.BodyWorldY + h.Mount.y);
+                    float ly = (Ground.Surface(s.AimX, s.AimZ) + WalkerStep.HardpointTargetLift) - (p.BodyWorldY + h.Mount.y);
                     float lx = s.AimX - p.X, lz = s.AimZ - p.Z;
-                    float werte = RigBurst.Max(RigBurst.Sqrt(lx * lx + lz * lz), 0.1f);
-                    targetPitch = RigBurst.Atan2(ly, werte);
+                    float horiz = RigBurst.Max(RigBurst.Sqrt(lx * lx + lz * lz), 0.1f);
+                    targetPitch = RigBurst.Atan2(ly, horiz);
                 }
                 // Each pod has its own pitch limits, and yaw is unclamped.
                 targetPitch = RigBurst.Clamp(targetPitch, -h.MaxDepressionRad, h.MaxElevationRad);
 
-                float dy = WalkerStep.WrapAngle(targetYaw - s.Yaw);
-                s.Yaw += RigBurst.Clamp(dy, -maxStep, maxStep);
+                float deltaYaw = WalkerStep.WrapAngle(targetYaw - s.Yaw);
+                s.Yaw += RigBurst.Clamp(deltaYaw, -maxStep, maxStep);
                 s.Pitch += RigBurst.Clamp(targetPitch - s.Pitch, -maxStep, maxStep);
                 Mounts[mountBase + m] = s;
 
@@ -537,19 +537,19 @@ namespace Perimeter.Client.Units
             p.AirClock += dt;
             p.RotorSpin += t.RotorSpinRadPerS * dt;
             float mdx = p.X - p.PrevX, mdz = p.Z - p.PrevZ;
-            float forward = RigBurst.Sqrt(mdx * mdx + mdz * mdz);
+            float dist = RigBurst.Sqrt(mdx * mdx + mdz * mdz);
             // These are rates per second. A zero dt reads as no motion.
-            float rate = dt > 0f ? forward / dt : 0f;
-            float yawRate = WalkerStep.WrapAngle(p.Yaw - p.PrevYaw);
-            float yawAngular = dt > 0f ? yawRate / dt : 0f;
+            float speed = dt > 0f ? dist / dt : 0f;
+            float dYaw = WalkerStep.WrapAngle(p.Yaw - p.PrevYaw);
+            float yawAngular = dt > 0f ? dYaw / dt : 0f;
             p.PrevX = p.X; p.PrevZ = p.Z; p.PrevYaw = p.Yaw;
 
             // One full bob every BobPeriodS seconds, hovering Altitude above the ground directly
             // below.
             float bobWave = t.AirBobAmp * RigBurst.Sin(p.AirClock / t.BobPeriodS * math.PI * 2f);
             float wantY = Ground.Surface(p.X, p.Z) + t.Altitude + bobWave;
-            float rate2 = RigBurst.Min(1f, dt * 8f);
-            p.BodyRideY += (wantY - p.BodyRideY) * rate2;
+            float follow = RigBurst.Min(1f, dt * WalkerStep.BodyFollowPerS);
+            p.BodyRideY += (wantY - p.BodyRideY) * follow;
             float recoilDip = 0f;
             if (p.RecoilAge >= 0f)
             {
@@ -557,13 +557,13 @@ namespace Perimeter.Client.Units
                 recoilDip = WalkerStep.RecoilDip(p.RecoilAge);
                 if (recoilDip == 0f) p.RecoilAge = -1f;
             }
-            p.BodyWorldY = p.BodyRideY - recoilDip * t.Altitude * 0.2f;
+            p.BodyWorldY = p.BodyRideY - recoilDip * t.Altitude * WalkerStep.RecoilDipFraction;
             // Forward speed tilts the body about Z, and turn rate tilts it about X at twice the
             // factor. Both are clamped to MaxTiltRad.
-            float wantTiltZ = RigBurst.Clamp(-rate * t.TiltPerSpeed, -t.MaxTiltRad, t.MaxTiltRad);
+            float wantTiltZ = RigBurst.Clamp(-speed * t.TiltPerSpeed, -t.MaxTiltRad, t.MaxTiltRad);
             float wantTiltX = RigBurst.Clamp(yawAngular * t.TiltPerSpeed * 2f, -t.MaxTiltRad, t.MaxTiltRad);
-            p.RotZ += (wantTiltZ - p.RotZ) * rate2;
-            p.RotX += (wantTiltX - p.RotX) * rate2;
+            p.RotZ += (wantTiltZ - p.RotZ) * follow;
+            p.RotX += (wantTiltX - p.RotX) * follow;
 
             var body = ComposeBody(p);
 
