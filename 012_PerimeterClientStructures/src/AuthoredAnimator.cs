@@ -284,11 +284,10 @@ namespace Perimeter.Client.Structures
                         if (_clipName == "Charge" && _clip != null)
                             _time = Charge * Mathf.Max(0, _clip.Duration - 1e-6f);
                     }
-                    float cdur = Duration;
                     // Fire clips are stretched to fill the reload. A 0.5 s clip with a 2 s reload
                     // advances at 0.25x and ends as the next shot is due. The charge pose is set
                     // directly above, so it does not advance.
-                    Advance(_clipName == "Charge" ? 0f : dt * (_clipName.StartsWith("Fire") ? cdur / _reload : 1f));
+                    Advance(_clipName == "Charge" ? 0f : dt * (_clipName.StartsWith("Fire") ? Duration / _reload : 1f));
                     break;
                 }
                 case Kind.Converter:
@@ -470,8 +469,8 @@ namespace Perimeter.Client.Structures
                 {
                     // Path 0 is translation, 1 is rotation, anything else is scale. The Vector4 to
                     // Vector3 conversion drops w.
-                    case 0: _t[i] = v; break;
-                    case 1: _r[i] = new Quaternion(v.x, v.y, v.z, v.w); break;
+                    case ClipTrack.Position: _t[i] = v; break;
+                    case ClipTrack.Rotation: _r[i] = new Quaternion(v.x, v.y, v.z, v.w); break;
                     default: _s[i] = v; break;
                 }
                 _moved[i] = true;

@@ -307,7 +307,7 @@ namespace Perimeter.Client.Structures
             {
                 // For 2500 instances the runs are 1023, 1023 and 454.
                 int run = Mathf.Min(Batch, _instancedCount - i);
-                var back = new RenderParams(Material)
+                var batchParams = new RenderParams(Material)
                 {
                     camera = camera,
                     shadowCastingMode = Shadows,
@@ -323,10 +323,10 @@ namespace Perimeter.Client.Structures
                     // always passed, so it stays at Batch.
                     block.SetVectorArray(OwnerColorId, _owner[batch]);
                     block.SetVectorArray(StateId, _state[batch]);
-                    back.matProps = block;
+                    batchParams.matProps = block;
                 }
-                Graphics.RenderMeshInstanced(in back, Mesh, Submesh, _matrices[calls], run, 0);
-                DrawAudit.Note(in back, Mesh, Submesh, run, "instanced", Name);
+                Graphics.RenderMeshInstanced(in batchParams, Mesh, Submesh, _matrices[calls], run, 0);
+                DrawAudit.Note(in batchParams, Mesh, Submesh, run, "instanced", Name);
                 calls++;
             }
             return calls;

@@ -104,9 +104,9 @@ namespace Perimeter.Client.Structures
         public void Init() { }
         public void Frame(float dt)
         {
-            var _tm = StructureTimings.Start();
+            var started = StructureTimings.Start();
             try { PoolRegistry.SubmitAll(World.Camera); }
-            finally { StructureTimings.Stop(3, _tm); }
+            finally { StructureTimings.Stop(StructureTimings.Uploads, started); }
         }
         public void Shutdown() { PoolRegistry.Clear(); }
     }

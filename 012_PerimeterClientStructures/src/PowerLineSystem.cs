@@ -233,7 +233,7 @@ namespace Perimeter.Client.Structures
                 for (int i = 0; i < _deadBeamGlows.Count; i++) _deadBeamGlow.Add(_deadBeamGlows[i], _deadGlowColor, clip);
                 for (int i = 0; i < _deadBeamCores.Count; i++) _deadBeamCore.Add(_deadBeamCores[i], _deadCoreColor, clip);
             }
-            finally { StructureTimings.Stop(2, t); }
+            finally { StructureTimings.Stop(StructureTimings.Overlays, t); }
         }
 
         /// <summary>
@@ -358,11 +358,11 @@ namespace Perimeter.Client.Structures
                     || !_centerById.TryGetValue(fid, out Vector2 to)) continue;
                 // A structure that supplies power is drawn orange even while it is wired as a
                 // hook-up.
-                bool transforming = Perimeter.Sim.TypeTables.StructurePowerSupply(rec.Type) > 0;
+                bool supplying = Perimeter.Sim.TypeTables.StructurePowerSupply(rec.Type) > 0;
                 bool fed = Powered(fid);
                 // Hook-up quads are baked at a fixed width and change only on the next Rebuild.
                 Route(from, to, LineLift, LineWidth,
-                    !fed ? _deadLineSegs : (transforming ? _supplySegs : _blueSegs));
+                    !fed ? _deadLineSegs : (supplying ? _supplySegs : _blueSegs));
             }
         }
 

@@ -141,7 +141,7 @@ namespace Perimeter.Client.Structures {
       foreach (var entry in _records) {
         float dx = entry.Value.X - _focusX, dz = entry.Value.Z - _focusZ;
         float d = (float)Math.Sqrt(dx * dx + dz * dz);
-        _order[n++] = new Ordered { Id = entry.Key, Key = _held.Contains(entry.Key) ? d - 6f : d };
+        _order[n++] = new Ordered { Id = entry.Key, Key = _held.Contains(entry.Key) ? d - ShieldLook.SlotHysteresisTiles : d };
       }
       // Equal keys fall back to id order, so the result never depends on dictionary order.
       Array.Sort(_order, 0, n, Comparer);
@@ -149,7 +149,7 @@ namespace Perimeter.Client.Structures {
 
       FieldLobes.Clear(); MeshLobes.Clear(); Occluders.Clear(); _nextHeld.Clear();
       // At low quality every generator goes to MeshLobes.
-      int perFragment = _high ? 32 : 0;
+      int perFragment = _high ? ShieldLook.GeneratorSlots : 0;
       for (int i = 0; i < n; i++) {
         var lobe = LobeOf(_records[_order[i].Id]);
         Occluders.Add(lobe);

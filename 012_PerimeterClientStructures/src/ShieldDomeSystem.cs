@@ -20,10 +20,10 @@ namespace Perimeter.Client.Structures
         /// Entity type ids that get a dome. A structure or unit of any other type is skipped by
         /// ReadEntities.
         /// </summary>
-        private const int ShieldGenerator = 47;
-        private const int AdvancedShieldGenerator = 48;
-        private const int AegisTank = 161;
-        private const int CommanderTank = 150;
+        private const int ShieldGenerator = (int)StructureType.ShieldGeneratorT2;
+        private const int AdvancedShieldGenerator = (int)StructureType.ShieldGeneratorT3;
+        private const int AegisTank = (int)UnitType.Aegis;
+        private const int CommanderTank = (int)UnitType.Commander;
 
         private Mesh _hemisphere;
         private Mesh _box;

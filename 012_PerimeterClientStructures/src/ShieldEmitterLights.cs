@@ -19,7 +19,7 @@ namespace Perimeter.Client.Structures
     public sealed class ShieldEmitterLights
     {
         /// <summary>The emitter colour: the shield hue.</summary>
-        private const int ColorHex = 0x5fc8ff;
+        private const int ColorHex = ShieldLook.ColorHex;
         /// <summary>
         /// Applied as this divided by π, about 2.55.
         /// </summary>

@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 namespace Perimeter.Client.Structures
 {
     // Structure meshes and materials, built once. Everything built here follows
-    // one contract (steering §8.2): no per-instance colour setter anywhere — a
+    // one contract: no per-instance colour setter anywhere — a
     // part's colour lives in its mesh vertices, and the single dynamic colour is
     // the ownership tint through the per-instance MaterialPropertyBlock. That is
     // what makes the whole settlement one batch per part mesh and one per belt.
@@ -28,7 +28,7 @@ namespace Perimeter.Client.Structures
         }
 
         // The belt surface has its own shader: one pair of vertices per curve
-        // point, the authored model never projects onto a curve (steering §6.1).
+        // point, the authored model never projects onto a curve.
         private static Material _band;
         public static Material Band
         {
@@ -134,8 +134,8 @@ namespace Perimeter.Client.Structures
         }
 
         // The shared part material as structure rendering wants it: the same
-        // authored table, with the authored self-emission switched on (steering
-        // §8.8 — night-readable without a baked light, mines the empty §38.14
+        // authored table, with the authored self-emission switched on
+        // (night-readable without a baked light, mines the empty
         // slot) and the leaves held rigid. One swap here instead of parallel
         // model keys, per the "no duplicated mesh pipeline" rule.
         private static readonly Dictionary<Material, Material> KitClones = new Dictionary<Material, Material>();
@@ -163,7 +163,7 @@ namespace Perimeter.Client.Structures
             return clone;
         }
 
-        // Paint / construction overlay (implementation §14.12): each paint mode is
+        // Paint / construction overlay: each paint mode is
         // its own variant of the kit material.
         //   0 Normal    — the placed appearance (the baked lamp mask per team)
         //   1 Fade      — the clip fade above the cap (_PaintMode 1)
@@ -300,7 +300,7 @@ namespace Perimeter.Client.Structures
             }
         }
 
-        // The only authored placeable part (implementation §19–20): one neutral cube,
+        // The only authored placeable part: one neutral cube,
         // everything - area, spans, turret heights - multiplies it, and team
         // colour comes from the shared ownership tint, never from here.
         private static Mesh _placeable;
@@ -384,7 +384,7 @@ namespace Perimeter.Client.Structures
             return mesh;
         }
 
-        // The overlays' quad (§9.3 planes, indicators): one plane in the unit
+        // The overlays' quad (planes, indicators): one plane in the unit
         // XY square, shared by every overlay instance. Vertical position is the
         // caller's, as with every other part set.
         public static Mesh Quad
@@ -417,7 +417,7 @@ namespace Perimeter.Client.Structures
             var t = new int[36];
             // Every face is wound to its stated direction, whatever the size signs
             // (mirrors negate sy; a negative sz once inverted the bottom face and
-            // the pads went back-face-culled — steering Phase D lesson).
+            // the pads went back-face-culled).
             int vi = 0, ti = 0;
             void Face(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 normal)
             {

@@ -9,14 +9,14 @@ namespace Perimeter.Client.Structures
         public static void Fill(StructureTypeInfo info)
         {
             // An unknown type leaves the info exactly as it came in.
-            var type = Catalog.Get(info.Type);
-            if (type == null) return;
-            if (string.IsNullOrEmpty(info.Name)) info.Name = type.name ?? "";
-            if (info.Kind == EntityKind.Unknown) info.Kind = type.entityKind;
+            var entry = Catalog.Get(info.Type);
+            if (entry == null) return;
+            if (string.IsNullOrEmpty(info.Name)) info.Name = entry.name ?? "";
+            if (info.Kind == EntityKind.Unknown) info.Kind = entry.entityKind;
             // A zero or negative catalog height keeps the runtime height.
-            if (type.height > 0) info.Height = type.height;
+            if (entry.height > 0) info.Height = entry.height;
             // Unlike the fields above, the model key always takes the catalog's value.
-            info.ModelKey = type.model;
+            info.ModelKey = entry.model;
         }
         public static string VariantKey(int type, string shape)
         {

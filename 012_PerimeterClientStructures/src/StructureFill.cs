@@ -278,7 +278,7 @@ namespace Perimeter.Client.Structures
                          float4 owner, float4 state, int motion)
         {
             // One output element per pool, so this is the rig's pool count, not the block's Cells.
-            int cells = _rigs[rig].PoolCount;
+            int pools = _rigs[rig].PoolCount;
             _ops.Add(new BuildingOp
             {
                 Kind = kind,
@@ -298,7 +298,7 @@ namespace Perimeter.Client.Structures
             // at most one ghost per pool. Example: floors 2, pedestals 3, 4 pools reserves 10
             // entries; a static or animated building uses 9, and the unused entry is never
             // written.
-            _outUpper += floors + pedestals + 1 + cells;
+            _outUpper += floors + pedestals + 1 + pools;
         }
 
         /// <summary>Runs the serial count pass, reserves every touched slot once, and schedules the
@@ -544,7 +544,7 @@ namespace Perimeter.Client.Structures
 
                 // Base + 1 is the block's Static run. Static buildings and unbound pools take
                 // their matrices from there.
-                int rest = op.Base + 1;
+                int staticAt = op.Base + 1;
                 // This is the PartNow offset computed from the rig's pool count. The block must
                 // have been allocated with Pools and Parts equal to the rig's counts, or these
                 // reads land in the wrong run.
@@ -573,7 +573,7 @@ namespace Perimeter.Client.Structures
                     if (op.Kind == KindStatic || pool.Part < 0)
                     {
                         // Static, or a pool not bound to a part: taken as staged.
-                        m = Arena[rest + p];
+                        m = Arena[staticAt + p];
                     }
                     else
                     {

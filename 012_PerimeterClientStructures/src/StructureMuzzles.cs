@@ -79,7 +79,7 @@ namespace Perimeter.Client.Structures
             }
             // For type 45, when an animator is given, the animator's barrel wins over the shot
             // count.
-            if (type == 45 && anim != null)
+            if (type == (int)Perimeter.Sim.StructureType.MissileTower && anim != null)
             {
                 return anim.Barrel;
             }

@@ -1,7 +1,7 @@
 namespace Perimeter.Client.Structures
 {
     /// <summary>
-    /// Coverage timings (steering Phase D): rigs, belts and overlays each
+    /// Coverage timings: rigs, belts and overlays each
     /// accumulate cpu milliseconds from their Present frame; the overlay
     /// system asks once per frame and gets the line the coverage gate logs.
     /// </summary>

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Perimeter.Client.Structures
 {
     /// <summary>
-    /// One structure type's content (implementation §14.2): kind, family, gate, appearance
+    /// One structure type's content: kind, family, gate, appearance
     /// keys, audio, strategic-icon class. NO_DATA-resolved by the existing
     /// invariants; this is the render-side reading of World + TypeTables.
     /// </summary>
@@ -16,7 +16,7 @@ namespace Perimeter.Client.Structures
         public float Height = 1f;
         public float MaxHp = 100f;
         public string ModelKey;
-        public bool Tower;            // armed author (implementation §5, turret column)
+        public bool Tower;            // armed author (turret column)
         public float TraverseRate = 5f;
         public bool FixedPitch;       // mortar / Koster rise only
         public bool TurretGlow;       // lamps track the turret
@@ -31,7 +31,7 @@ namespace Perimeter.Client.Structures
 
     /// <summary>The structures' type table, built once at world build — part sets, content
     /// verdicts, rotation and centring. Values are C# literals transcribed from defs.toml
-    /// under the invariant tests (steering §8.1, the TowerDeploy.CodeProfileUnits rule).</summary>
+    /// under the invariant tests (the TowerDeploy.CodeProfileUnits rule).</summary>
     public static class StructureTypes
     {
         /// <summary>
@@ -40,7 +40,7 @@ namespace Perimeter.Client.Structures
         static StructureTypeInfo[] _byType = new StructureTypeInfo[0];
 
         /// <summary>null past the table's end: a type with no content (vanilla,
-        /// ungenned) renders through the provisional crate (steering §8.1).</summary>
+        /// ungenned) renders through the provisional crate.</summary>
         public static StructureTypeInfo Get(int type)
             => type < 0 || type >= _byType.Length ? null : _byType[type];
 
@@ -67,7 +67,7 @@ namespace Perimeter.Client.Structures
             }
         }
 
-        // The authored appearance verdict (implementation §5 structure table, the part set
+        // The authored appearance verdict (the structure table, the part set
         // columns): illumination gates follow only the authored PowerNode part.
         static bool PowerGatedModel(string modelKey)
         {
@@ -87,28 +87,28 @@ namespace Perimeter.Client.Structures
             double traverse = TypeTables.TurretTraverseRate(t);
             // A zero or negative table rate falls back to 5.
             info.TraverseRate = traverse > 0.0 ? (float)traverse : 5f;
-            info.FixedPitch = t == 21 || t == 50;
+            info.FixedPitch = t == (int)StructureType.Mortar || t == (int)StructureType.SuperMortar;
             info.TurretGlow = info.Tower || TypeTables.IsStrategicLauncherType(t);
             info.WallFamily = TypeTables.IsWallType(t);
             info.Belt = TypeTables.IsBeltTileType(t);
             info.Splitter = TypeTables.IsSplitterType(t);
-            info.Conduit = t == 32;
-            info.NoFloor = info.WallFamily || info.Belt || info.Splitter || t == 2
-                || t == 17 || TypeTables.IsSubstrateCollector(t) || t == 71;
+            info.Conduit = t == (int)StructureType.Conduit;
+            info.NoFloor = info.WallFamily || info.Belt || info.Splitter || t == (int)StructureType.Mine
+                || t == (int)StructureType.CrystalExtractor || TypeTables.IsSubstrateCollector(t) || t == (int)StructureType.SubstrateSubstation;
             // Precedence is Machine, then Shield, then Powered. A powered type whose model is not
             // gated gets None.
             info.Gate = TypeTables.IsMachineType(t) || TypeTables.IsExtractorType(t) || TypeTables.IsFactoryType(t)
                 ? WorkGate.Machine
-                : t == 47 || t == 48 ? WorkGate.Shield
+                : t == (int)StructureType.ShieldGeneratorT2 || t == (int)StructureType.ShieldGeneratorT3 ? WorkGate.Shield
                 : (TypeTables.StructurePowerDraw(t) > 0.0 || TypeTables.IsPowerNodeType(t)) && PowerGatedModel(info.ModelKey)
                     ? WorkGate.Powered
                     : WorkGate.None;
-            info.AmmoDim = t == 7 || t == 20 || t == 21;
+            info.AmmoDim = t == (int)StructureType.GunTurret || t == (int)StructureType.BeamTurret || t == (int)StructureType.Mortar;
         }
 
-        // Kind + spin in one place (implementation §12.2): anchors awaiting their first tick
+        // Kind + spin in one place: anchors awaiting their first tick
         // spin by their own Rot; placed things read the persisted BaseRot lane
-        // (steering P5.17, the exact SpawnAnchorPose contract — MM_SetRot into Base).
+        // (the exact SpawnAnchorPose contract — MM_SetRot into Base).
         public static int FootprintRot(StructureTypeInfo info, in EntityRecord rec)
             => TypeTables.FootprintRotOf(info.Type, rec.Rot, rec.BaseRot);
 
@@ -122,6 +122,6 @@ namespace Perimeter.Client.Structures
             return new Vector2(cx, cy);
         }
 
-        public static bool IsSite(int state) => state == 2 || state == 3;
+        public static bool IsSite(int state) => state == (int)StructureState.UnderConstruction || state == (int)StructureState.Ghost;
     }
 }

@@ -5,7 +5,7 @@ using UnityEngine.Profiling;
 namespace Perimeter.Client.Structures
 {
     /// <summary>
-    /// Coverage screenshots (steering Phase D), -structuresShot folder: the
+    /// Coverage screenshots, -structuresShot folder: the
     /// gate waits for a 1000-entity map, holds it, and shots at the HQ,
     /// one base, two bases and the zoomed-out world — the geometry's
     /// screenshots, each with its perf line.
@@ -74,7 +74,7 @@ namespace Perimeter.Client.Structures
                 ScreenCapture.CaptureScreenshot(System.IO.Path.Combine(_folder, "station-" + s.Id + ".png"));
                 // Everything this station's single frame submitted and rendered
                 // (after the first settled frame, so setup's atlas uploads and
-                // build-time batches are out — steering §8.8 coverage gate).
+                // build-time batches are out — the coverage gate).
                 _log.AppendLine(s.Id + ": entities=" + World.Entities.Count +
                     " structurePools=" + PoolRegistry.LastCalls + " structureInstances=" + PoolRegistry.LastInstances +
                     " drawCalls=" + _draws.LastValue + " triangles=" + _tris.LastValue + " icons=" + World.StrategicIcons +
