@@ -230,7 +230,7 @@ namespace Perimeter.Client.Shell.Backdrop
         {
             ModelEntry cached;
             if (pieceModels.TryGetValue(shape, out cached)) return cached;
-            TypeInfo type = Catalog.Get(5);
+            TypeInfo type = Catalog.Get((int)Perimeter.Sim.StructureType.Belt);
             string key = type != null ? type.Variant(shape) : "";
             // A shape with no variant falls back to the base model.
             if (string.IsNullOrEmpty(key) && type != null) key = type.model;

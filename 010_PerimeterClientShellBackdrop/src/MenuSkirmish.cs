@@ -140,10 +140,9 @@ namespace Perimeter.Client.Shell.Backdrop
 			// The HQ goes where the map's own spot sits, without the placement
 			// rule, like the map's pre-placed bases. Everything around it falls
 			// back to nearby spots that satisfy the rule.
-			int hqType = (int)StructureType.HQ;
 			// The HQ is null when its type has no model, and the centre then falls back to the
 			// map's spot.
-			Building hqBuilding = Add(hqType, map.HqX, map.HqY, owner, false, default);
+			Building hqBuilding = Add((int)StructureType.HQ, map.HqX, map.HqY, owner, false, default);
 			Vector2 centre = hqBuilding != null
 				? hqBuilding.Point
 				: new Vector2(map.HqX + 0.5f, map.HqY + 0.5f);
@@ -180,9 +179,9 @@ namespace Perimeter.Client.Shell.Backdrop
 			// one nearest the crystals is used.
 			Building field = crystals != null ? Find(StructureType.BeamTurret, crystals.Point) : null;
 			var hqCell = new Vector2Int((int)Math.Floor(hq.x), (int)Math.Floor(hq.y));
-			if (core != null && crystals != null) belts.Lay(core.Cells, crystals.Cells, hqCell, 2);
-			if (crystals != null && field != null) belts.Lay(crystals.Cells, field.Cells, hqCell, 3);
-			if (core != null && metal != null) belts.Lay(core.Cells, metal.Cells, hqCell, 2);
+			if (core != null && crystals != null) belts.Lay(core.Cells, crystals.Cells, hqCell, (int)ItemType.IronBar);
+			if (crystals != null && field != null) belts.Lay(crystals.Cells, field.Cells, hqCell, (int)ItemType.Ammo);
+			if (core != null && metal != null) belts.Lay(core.Cells, metal.Cells, hqCell, (int)ItemType.IronBar);
 			Debug.Log($"[backdrop] belts: {belts.Count} runs");
 		}
 

@@ -455,7 +455,7 @@ namespace Perimeter.Client.Shell
             {
                 ref var e = ref entities[i];
                 // Only a unit of this type owned by this session qualifies. The first match wins.
-                if (e.Kind != EntityKind.Unit || e.Type != 150 || e.Owner != session) continue;
+                if (e.Kind != EntityKind.Unit || e.Type != (int)Perimeter.Sim.UnitType.Commander || e.Owner != session) continue;
                 _rig.PanTo(e.X + 0.5f, e.Y + 0.5f);
                 _focusCommanderPending = false;
                 Debug.Log($"[shell] camera on own Commander {e.Id} at {e.X:F1},{e.Y:F1}");

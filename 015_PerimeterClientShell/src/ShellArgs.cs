@@ -16,7 +16,7 @@ namespace Perimeter.Client.Shell
         // -smokeType: the structure type to place or watch for.
         public string Smoke = "";
         public string Shot = "";
-        public int SmokeType = 11;
+        public int SmokeType = (int)Perimeter.Sim.StructureType.Pylon;
         public string ServerOverride;
         public string PrefsPath = "";
         public string RelaunchArgs = "";

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Perimeter.Client.Shell
 {
-    // <summary>The shell's seat at the flow described in docs/name-profile-flow.md §4: menu → host/join → lobby → loading → game,
+    // <summary>The shell's seat at the flow: menu → host/join → lobby → loading → game,
     // plus leaving and the resume prompt. It starts networking, fires the scene loader, owns the socket, and tells the menu which
     // panel to show; nothing else makes a transition.
     // Published as <see cref="Current"/> because the scene-local screens live in other assemblies (Hud, Game) and reach it that
@@ -410,7 +410,7 @@ namespace Perimeter.Client.Shell
             Bump();
         }
 
-        // ---- main-menu shell feed (docs/name-profile-flow.md §3.9 — view-only, owns no game state) ----
+        // ---- main-menu shell feed (view-only, owns no game state) ----
 
         public ShellFeed Feed { get; private set; }
         public bool FeedFailed { get; private set; }
@@ -573,7 +573,7 @@ namespace Perimeter.Client.Shell
             if (State.Screen == AppScreen.Loading && _game.Ready && !sessionState.waitingForPlayers && state.tick > 0.0 && State.LoadError == ""
                 // Nothing may paint over the loading scene: every behaviour has entered its assets, the view has drawn them, and the
                 // hold has held for its minimum time (Unity reports readiness the moment the scene activates, which left an empty frame
-                // on screen — docs/loading-timeline.md).
+                // on screen).
                 && _game.Settled)
             {
                 Set(AppTransitions.LoadFinished(State));
@@ -685,8 +685,7 @@ namespace Perimeter.Client.Shell
                     return; // the room ended while the scene was loading
                 }
                 Debug.LogException(e);
-                var reason = "Failed to start: " + e.Message;
-                Set(AppTransitions.LoadFailed(State, reason));
+                Set(AppTransitions.LoadFailed(State, "Failed to start: " + e.Message));
                 // The session is told about the failure only when it is still the current room.
                 session.LoadFailed();
             }

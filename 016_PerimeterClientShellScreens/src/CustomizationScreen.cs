@@ -79,9 +79,9 @@ namespace Perimeter.Client.Shell.Screens
             var badge = ShellUi.El(title, "custom-head-badge");
             badgeChip = ShellUi.El(badge, "custom-head-chip");
             badgeName = ShellUi.Text(badge, "custom-head-name");
-            var close2 = ShellUi.El(head, "custom-head-close", pickable: true);
-            ShellUi.Text(close2, "custom-esc", "ESC");
-            ShellUi.Button(close2, "custom-back", () => this.close?.Invoke(), "Back to lobby");
+            var closeBox = ShellUi.El(head, "custom-head-close", pickable: true);
+            ShellUi.Text(closeBox, "custom-esc", "ESC");
+            ShellUi.Button(closeBox, "custom-back", () => this.close?.Invoke(), "Back to lobby");
 
             var body = ShellUi.El(Root, "custom-body", pickable: true);
 
@@ -141,10 +141,10 @@ namespace Perimeter.Client.Shell.Screens
             note = ShellUi.Text(modelBody, "custom-note", "Models are per player. Everyone sees the hulls you picked, in your colour.");
 
             detail = Panel(choice, null, "custom-detail-panel", out detailHead);
-            var body2 = ShellUi.El(detail, "custom-panel-body", pickable: true);
-            blurb = ShellUi.Text(body2, "custom-blurb");
-            statUnit = Stat(body2, "Unit", false);
-            statModels = Stat(body2, "Models", true);
+            var detailBody = ShellUi.El(detail, "custom-panel-body", pickable: true);
+            blurb = ShellUi.Text(detailBody, "custom-blurb");
+            statUnit = Stat(detailBody, "Unit", false);
+            statModels = Stat(detailBody, "Models", true);
             promise = ShellUi.Text(choice, "custom-promise", "Cosmetic only. Every model has the same stats.");
 
             var footer = ShellUi.El(choice, "custom-footer", pickable: true);

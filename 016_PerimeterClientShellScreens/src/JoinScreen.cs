@@ -301,7 +301,7 @@ namespace Perimeter.Client.Shell.Screens
             if (appeared) codeField.Focus();
             // With a last list at 10000 ms, a call at 13999 ms does nothing and one at 14000 ms
             // re-lists.
-            if (appeared || nowMs - lastListMs >= 4000.0)
+            if (appeared || nowMs - lastListMs >= ShellRules.RoomListRefreshMs)
             {
                 lastListMs = nowMs;
                 roomsTask = Flow.RefreshRooms();

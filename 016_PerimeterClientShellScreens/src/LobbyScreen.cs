@@ -143,10 +143,10 @@ namespace Perimeter.Client.Shell.Screens
 
             firstWave = StepperRow(sector, "First wave",
                 "Time until the first enemy wave, counted from when loading completes. Only the host can change it.",
-                () => StepFirstWave(-30), () => StepFirstWave(30));
+                () => StepFirstWave(-ShellRules.FirstWaveStepS), () => StepFirstWave(ShellRules.FirstWaveStepS));
             // The tooltips name 30 seconds to match the step passed above.
-            firstWave.Less.SetTooltip(Copy.LobbyEarlier(30));
-            firstWave.More.SetTooltip(Copy.LobbyLater(30));
+            firstWave.Less.SetTooltip(Copy.LobbyEarlier(ShellRules.FirstWaveStepS));
+            firstWave.More.SetTooltip(Copy.LobbyLater(ShellRules.FirstWaveStepS));
             firstWave.Value.AddToClassList("lobby-stat-mono");
 
             enemy = StepperRow(sector, "Enemy",
@@ -174,13 +174,13 @@ namespace Perimeter.Client.Shell.Screens
             // Builder production caps — per player, counting under-construction.
             generators = CapRow(sector, "Generators",
                 "Maximum Generators per player, counting ones under construction. Unlimited removes the cap.",
-                0, 1, 50);
+                0, 1, ShellRules.EconomyCapMax);
             fabricators = CapRow(sector, "Fabricators",
                 "Maximum Fabricators per player, counting ones under construction. Unlimited removes the cap.",
-                1, 1, 50);
+                1, 1, ShellRules.EconomyCapMax);
             engineers = CapRow(sector, "Engineer rating",
                 "Engineer budget per player: T1 costs 1, T2 costs 3 and T3 costs 5. Unlimited removes the cap.",
-                2, 5, 100);
+                2, ShellRules.EngineerRatingStep, ShellRules.EngineerRatingMax);
         }
 
         private void BuildLaunch(VisualElement right)
@@ -261,7 +261,7 @@ namespace Perimeter.Client.Shell.Screens
 
             // A null member list is treated as an empty room.
             LobbyMember[] members = s.Members ?? System.Array.Empty<LobbyMember>();
-            count.Set(Copy.LobbyCount(members.Length, 6));
+            count.Set(Copy.LobbyCount(members.Length, ShellRules.RoomMaxPlayers));
             BindRows(s, members, isPublic);
 
             // When the local player is not seated, local is left at its default, so every use
@@ -430,7 +430,7 @@ namespace Perimeter.Client.Shell.Screens
 
             // The room seats six. Max guards a member count above six, which gives no open rows
             // instead of a negative count.
-            int openCount = System.Math.Max(0, 6 - members.Length);
+            int openCount = System.Math.Max(0, ShellRules.RoomMaxPlayers - members.Length);
             while (openRows.Count < openCount) openRows.Add(NewOpenRow());
             for (int i = 0; i < openRows.Count; i++)
             {
@@ -511,7 +511,7 @@ namespace Perimeter.Client.Shell.Screens
             firstWave.Value.Set(Copy.LobbyMinutes(s.FirstWaveSeconds));
             // The buttons enable between 30 and 600 seconds and follow the pending value. The
             // label still shows the committed FirstWaveSeconds.
-            BindStepper(firstWave, host, shown > 30, shown < 600);
+            BindStepper(firstWave, host, shown > ShellRules.FirstWaveMinS, shown < ShellRules.FirstWaveMaxS);
         }
 
         private void BindFaction(AppState s, bool host)
@@ -542,9 +542,9 @@ namespace Perimeter.Client.Shell.Screens
                 pendingCaps = null;
             }
 
-            BindCap(generators, s, host, 0, 50);
-            BindCap(fabricators, s, host, 1, 50);
-            BindCap(engineers, s, host, 2, 100);
+            BindCap(generators, s, host, 0, ShellRules.EconomyCapMax);
+            BindCap(fabricators, s, host, 1, ShellRules.EconomyCapMax);
+            BindCap(engineers, s, host, 2, ShellRules.EngineerRatingMax);
         }
 
         private void BindCap(Stepper stepper, AppState s, bool host, int key, int ceiling)
@@ -636,7 +636,7 @@ namespace Perimeter.Client.Shell.Screens
             // A second click inside the 1400 ms window cancels the pending reset, so the label is
             // not flipped back early.
             copyReset?.Pause();
-            copyReset = copy.schedule.Execute(() => copy.SetUpper("Copy")).StartingIn(1400);
+            copyReset = copy.schedule.Execute(() => copy.SetUpper("Copy")).StartingIn(ShellRules.CopyFeedbackMs);
         }
 
         // ── host-owned fields ─────────────

@@ -104,7 +104,7 @@ namespace Perimeter.Client.Shell.Screens
         // ---- Lobby -------------------------------------------------------
 
         /// <summary>Roles a player can pick (1 and 2).</summary>
-        public static bool IsSelectableRole(int role) => role == 1 || role == 2;
+        public static bool IsSelectableRole(int role) => role == (int)Role.Builder || role == (int)Role.Commander;
 
         /// <summary>Role gate first, then readiness.</summary>
         public static string LaunchStatus(LobbyMember[] members, out bool blocked)

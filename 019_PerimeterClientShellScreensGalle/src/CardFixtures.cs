@@ -119,25 +119,25 @@ namespace Perimeter.Client.Shell.Screens.Gallery
             }
 
             var screen = ShellFixtures.Mount(stage, new LobbyScreen());
-            Perimeter.Client.Shell.AppState app2;
+            Perimeter.Client.Shell.AppState lobbyState;
             switch (state)
             {
-                case "deck-builder": app2 = CardFixtures.Lobby(1, CardFixtures.BuilderLoadout); break;
+                case "deck-builder": lobbyState = CardFixtures.Lobby((int)Perimeter.Sim.Role.Builder, CardFixtures.BuilderLoadout); break;
                 case "deck-offline":
-                    app2 = CardFixtures.Lobby(2, "*");
+                    lobbyState = CardFixtures.Lobby((int)Perimeter.Sim.Role.Commander, "*");
                     // The deck opens with no profile and the offline flag set.
-                    app2.Profile = null;
-                    app2.ProfileOffline = true;
+                    lobbyState.Profile = null;
+                    lobbyState.ProfileOffline = true;
                     break;
                 // The lobby, pick and rewards states all use role 2 with the commander loadout.
-                default: app2 = CardFixtures.Lobby(2, CardFixtures.CommanderLoadout); break;
+                default: lobbyState = CardFixtures.Lobby((int)Perimeter.Sim.Role.Commander, CardFixtures.CommanderLoadout); break;
             }
             // Pick states need offers, so the profile is replaced by one that has them.
-            if (state.StartsWith("pick", StringComparison.Ordinal)) app2.Profile = CardFixtures.Profile(2, true);
+            if (state.StartsWith("pick", StringComparison.Ordinal)) lobbyState.Profile = CardFixtures.Profile(2, true);
             if (state == "rewards")
-                app2.Profile = CardFixtures.Profile(2, true, new[] { "super-mortar", "railgun" });
+                lobbyState.Profile = CardFixtures.Profile(2, true, new[] { "super-mortar", "railgun" });
 
-            screen.Bind(app2, new ShellData());
+            screen.Bind(lobbyState, new ShellData());
 
             if (state.StartsWith("deck", StringComparison.Ordinal)) screen.Deck.Open();
             // Rewards also opens the pick view.

@@ -37,9 +37,9 @@ namespace Perimeter.Client.Shell.Screens.Gallery
                 case "list-open": c.ToggleList(); break;
                 // Check expects this unit to have a single model, so its picker must come out
                 // disabled.
-                case "single-hull": c.SelectUnit(151); break;
+                case "single-hull": c.SelectUnit((int)Perimeter.Sim.UnitType.EngineerT1); break;
                 case "controls":
-                    c.RowButton(155).ForceHover = true;
+                    c.RowButton((int)Perimeter.Sim.UnitType.Dragoon).ForceHover = true;
                     c.Select.ForceFocus = true;
                     break;
             }

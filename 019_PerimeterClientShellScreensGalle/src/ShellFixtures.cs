@@ -66,9 +66,9 @@ namespace Perimeter.Client.Shell.Screens.Gallery
             app.SectorSeed = 1834220917;
             app.RoomVisibility = "public";
             app.Members = new[] {
-                Member("a", "Ada", 2, true, 5, "150:1"),
-                Member("b", "Nora", 1, false, 1),
-                Member("c", "Emil", 0, false, 3),
+                Member("a", "Ada", (int)Perimeter.Sim.Role.Commander, true, 5, "150:1"),
+                Member("b", "Nora", (int)Perimeter.Sim.Role.Builder, false, 1),
+                Member("c", "Emil", (int)Perimeter.Sim.Role.Unassigned, false, 3),
             };
             return app;
         }
@@ -102,7 +102,7 @@ namespace Perimeter.Client.Shell.Screens.Gallery
             if (state == "busy-error")
             {
                 app.Busy = true;
-                app.Error = Copy.JoinRefusal(4001, null);
+                app.Error = Copy.JoinRefusal(Copy.JoinRoomFull, null);
                 data.FeedFailed = true;
                 data.Feed.fieldLog = new FieldLogEntry[0];
             }
@@ -156,7 +156,7 @@ namespace Perimeter.Client.Shell.Screens.Gallery
                     // four-character code typed.
                     data.RoomsFailed = true;
                     app.CodeInput = "KX7P";
-                    app.Error = Copy.JoinRefusal(4003, null);
+                    app.Error = Copy.JoinRefusal(Copy.JoinCodeInvalid, null);
                     break;
                 case "connecting":
                     data.Rooms = new RoomListing[0];
@@ -188,8 +188,8 @@ namespace Perimeter.Client.Shell.Screens.Gallery
                 case "all-ready":
                     // Two members, both ready, replace the default three.
                     app.Members = new[] {
-                        ShellFixtures.Member("a", "Ada", 2, true, 5, "150:1"),
-                        ShellFixtures.Member("b", "Nora", 1, true, 1)
+                        ShellFixtures.Member("a", "Ada", (int)Perimeter.Sim.Role.Commander, true, 5, "150:1"),
+                        ShellFixtures.Member("b", "Nora", (int)Perimeter.Sim.Role.Builder, true, 1)
                     };
                     app.EnemyFaction = "weave";
                     break;
