@@ -12,7 +12,7 @@ namespace Perimeter.Client.Hud.Gallery
         protected override void Fill(string state, SelectionSlice s, ResourceSlice r, LocalSlice local)
         {
             // A foreign wreck at 1 Hp.
-            s.Type = 301;
+            s.Type = (int)Perimeter.Sim.CorpseType.Brute;
             s.Hp = 1;
             s.Own = false;
             // Must match the 120 passed to WreckLeftText in BodyCheck.

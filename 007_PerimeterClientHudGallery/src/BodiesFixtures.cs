@@ -5,7 +5,7 @@ using UnityEngine.UIElements;
 
 namespace Perimeter.Client.Hud.Gallery
 {
-    // ADR-041: an extractor is a rate column beside the shared retrofit ladder.
+    // An extractor is a rate column beside the shared retrofit ladder.
     internal sealed class ExtractorFixture : BodiesAFixture
     {
         /// <summary>
@@ -106,7 +106,7 @@ namespace Perimeter.Client.Hud.Gallery
         }
     }
 
-    // ADR-041: the depot grid and its export axis. The corner lights only for a
+    // The depot grid and its export axis. The corner lights only for a
     // held slot whose item an export-dock on the team ships.
     internal sealed class DepotFixture : BodiesAFixture
     {
@@ -201,7 +201,7 @@ namespace Perimeter.Client.Hud.Gallery
         }
     }
 
-    // ADR-041: the factory strip renders the snapshot's queue as runs.
+    // The factory strip renders the snapshot's queue as runs.
     internal sealed class FactoryFixture : BodiesAFixture
     {
         public override string Name

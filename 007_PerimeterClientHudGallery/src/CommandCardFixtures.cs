@@ -137,19 +137,19 @@ namespace Perimeter.Client.Hud.Gallery
                     selection.Type = gridActive;
                     break;
                 case "factory":
-                    selection.Type = 24;
+                    selection.Type = (int)Perimeter.Sim.StructureType.FactoryT1;
                     selection.Hp = Types.StructureHp(selection.Type);
                     // Ties the grid's structure to the selected id, 7.
                     gridStructure = selection.Id;
                     break;
                 case "launcher":
-                    selection.Type = 52;
+                    selection.Type = (int)Perimeter.Sim.StructureType.StrategicMissileLauncher;
                     selection.Hp = Types.StructureHp(selection.Type);
                     // One round loaded; Check requires Launch shown and not disabled.
                     selection.Amount = 1d;
                     break;
                 default:
-                    selection.Type = 150;
+                    selection.Type = (int)Perimeter.Sim.UnitType.Commander;
                     selection.Contents = CommandCardFixtures.Loadout;
                     selected = CommandCardFixtures.Commander;
                     break;
@@ -163,7 +163,7 @@ namespace Perimeter.Client.Hud.Gallery
             }
 
             panel = new InspectorPanel { PollGame = false };
-            ((IHudPanel)panel).Mount(ctx);
+            panel.Mount(ctx);
             // Mount must come first so the Dock is forked. Rebind comes last so it reads both the
             // committed selection and the hand-set units.
             store.Selection.Commit(selection);

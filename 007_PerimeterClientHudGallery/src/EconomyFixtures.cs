@@ -233,9 +233,9 @@ namespace Perimeter.Client.Hud.Gallery
             // The InputSource lambda captures this variable, so the edits in the switch below are
             // what the panel reads.
             var input = BuildInput.None;
-            input.Role = commander ? 2 : 1;
+            input.Role = commander ? (int)Perimeter.Sim.Role.Commander : (int)Perimeter.Sim.Role.Builder;
             input.Enabled = state != "disabled";
-            input.BuildUnitType = 151;
+            input.BuildUnitType = (int)Perimeter.Sim.UnitType.EngineerT1;
 
             var ui = stage.Context.Ui;
             // Only folded closes the panel; Cleanup reopens it for the next state.
@@ -260,7 +260,7 @@ namespace Perimeter.Client.Hud.Gallery
                 case "commander-defense-armed":
                     ui.BuildCategory = Category("defense");
                     input.ArmedType = (int)Perimeter.Sim.StructureType.LightTurret;
-                    input.BuildUnitType = 150;
+                    input.BuildUnitType = (int)Perimeter.Sim.UnitType.Commander;
                     break;
                 case "locked-tier-research":
                     ui.BuildCategory = Category("defense");

@@ -116,7 +116,7 @@ internal sealed class SpendFixture : GalleryFixture {
 	public override bool Translucent => true;
 
 	public override void Build(GalleryStage stage, string state) {
-		var bridge = (HudBridge)stage.Context.Bridge;
+		var bridge = stage.Context.Bridge;
 		// Every state but "commander" builds the economy as Builder. "unassigned" sets role None
 		// only in the local slice below.
 		var role = state == "commander" ? (int)Role.Commander : (int)Role.Builder;
@@ -168,7 +168,7 @@ internal sealed class ResearchGroupFixture : GalleryFixture {
 		// Only "builder" and "upgrades-tip" use Builder. Every other state is Commander, with an
 		// engineer cap of 20 below.
 		var role = state == "builder" || state == "upgrades-tip" ? (int)Role.Builder : (int)Role.Commander;
-		var bridge = (HudBridge)stage.Context.Bridge;
+		var bridge = stage.Context.Bridge;
 		EconomyFixtures.Economy(bridge, role);
 		WaveFixtures.BuildState(stage, "between");
 		var ctx = EconomyFixtures.On(stage);
@@ -321,7 +321,7 @@ internal sealed class RefitFixture : GalleryFixture {
 		var ui = new UiStore { RefitAllOptions = state != "closed" && state != "none-in-loadout" };
 		ctx.Ui = ui;
 		inspector = new Panels.InspectorPanel { PollGame = false };
-		((IHudPanel)inspector).Mount(ctx);
+		inspector.Mount(ctx);
 		const int id = 7;
 		var slice = new SelectionSlice { Kind = SelectionKind.Entity, Id = id, Own = true, Type = (int)UnitType.Commander, Hp = 1000, Mark = 1, Count = 1 };
 		store.Selection.Commit(slice);

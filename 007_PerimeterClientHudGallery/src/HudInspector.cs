@@ -67,7 +67,7 @@ namespace Perimeter.Client.Hud.Gallery
             // Polling is turned off before Mount. The panel is then fed by hand: the slices are
             // committed and Rebind is called at the end of Build.
             panel = new InspectorPanel { PollGame = false };
-            ((IHudPanel)panel).Mount(ctx);
+            panel.Mount(ctx);
             // Baseline shared by every state: an owned, fully powered, enabled, working selection
             // of one. Each case overrides only the fields it tests.
             SelectionSlice sel = new SelectionSlice
@@ -117,21 +117,21 @@ namespace Perimeter.Client.Hud.Gallery
                 case "picking":
                     // A unit, not a structure, so Entity is skipped and Hp comes from the unit
                     // table. For example, a max of 200 gives Hp 140.
-                    sel.Type = 157;
+                    sel.Type = (int)UnitType.Warden;
                     sel.Hp = TypeTables.UnitMaxHp(sel.Type) * 0.7;
                     sel.Count = 5;
                     // Five units of two types.
-                    keys = new[] { 157, 157, 157, 155, 155 };
+                    keys = new[] { (int)UnitType.Warden, (int)UnitType.Warden, (int)UnitType.Warden, (int)UnitType.Dragoon, (int)UnitType.Dragoon };
                     keyCount = 1;
                     break;
                 case "disabled":
-                    sel.Type = 150;
+                    sel.Type = (int)UnitType.Commander;
                     sel.Hp = TypeTables.UnitMaxHp(sel.Type);
                     sel.Contents = "*repair-lathe,shield-bubble";
-                    local.Role = 2;
+                    local.Role = (int)Role.Commander;
                     // The local refit list mirrors the selection's contents, so both slices agree.
                     local.RefitModules = sel.Contents;
-                    keys = new[] { 150 };
+                    keys = new[] { (int)UnitType.Commander };
                     keyed = true;
                     break;
                 case "unpowered":

@@ -42,7 +42,7 @@ namespace Perimeter.Client.Hud.Gallery
             // has to be set on them, not on the root.
             stage.Root.pickingMode = PickingMode.Position;
             Panel = new InspectorPanel { PollGame = false };
-            ((IHudPanel)Panel).Mount(ctx);
+            Panel.Mount(ctx);
 
             // Defaults for every state: an owned, enabled structure powered at 100; Fill changes
             // only what its state needs.

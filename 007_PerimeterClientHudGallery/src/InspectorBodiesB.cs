@@ -8,7 +8,7 @@ using UnityEngine.UIElements;
 
 namespace Perimeter.Client.Hud.Gallery
 {
-    // ADR-042: the gallery states record the ammo and queue wiring at the Tower,
+    // The gallery states record the ammo and queue wiring at the Tower,
     // launcher, ACU, underground-mouth and ground bodies.
     public static class InspectorBodiesBFixtures
     {
@@ -64,7 +64,7 @@ namespace Perimeter.Client.Hud.Gallery
             stage.Root.pickingMode = PickingMode.Position;
             // With polling off, the panel shows only what the store commits below.
             Panel = new InspectorPanel { PollGame = false };
-            ((IHudPanel)Panel).Mount(context);
+            Panel.Mount(context);
 
             // Every fixture starts from these defaults: our own powered structure at level 1,
             // enabled and working. Fill changes only what its state needs.
@@ -194,7 +194,7 @@ namespace Perimeter.Client.Hud.Gallery
         }
     }
 
-    // ADR-042: the Tower body — the magazine draws by capability, and the head
+    // The Tower body — the magazine draws by capability, and the head
     // keeps the combat stats.
     internal sealed class BodiesBTowerFixture : BodiesBFixture
     {
@@ -256,7 +256,7 @@ namespace Perimeter.Client.Hud.Gallery
         }
     }
 
-    // ADR-042: the launcher body — one item bill, furnished to LAUNCH only on our
+    // The launcher body — one item bill, furnished to LAUNCH only on our
     // own silo; the round bar carries the reload and warns while empty.
     internal sealed class BodiesBLauncherFixture : BodiesBFixture
     {
@@ -333,7 +333,7 @@ namespace Perimeter.Client.Hud.Gallery
         }
     }
 
-    // ADR-042: the anti-missile battery's ready count is the body's whole line.
+    // The anti-missile battery's ready count is the body's whole line.
     internal sealed class BodiesBAntiMissileFixture : BodiesBFixture
     {
         public override string Name
@@ -368,7 +368,7 @@ namespace Perimeter.Client.Hud.Gallery
         }
     }
 
-    // ADR-042: the shield body — the dome pool, the Flux Cell slot only for a
+    // The shield body — the dome pool, the Flux Cell slot only for a
     // dome, and the type's own ladder while retrofits remain.
     internal sealed class BodiesBShieldFixture : BodiesBFixture
     {
@@ -441,7 +441,7 @@ namespace Perimeter.Client.Hud.Gallery
         }
     }
 
-    // ADR-042: the constructor while it fits — the bar labels the module it is
+    // The constructor while it fits — the bar labels the module it is
     // fitting and is drawn as a build bar.
     internal sealed class BodiesBFittingFixture : BodiesBFixture
     {
@@ -476,7 +476,7 @@ namespace Perimeter.Client.Hud.Gallery
         }
     }
 
-    // ADR-042: the underground-mouth body — the empty-exit alert, the button
+    // The underground-mouth body — the empty-exit alert, the button
     // and the tunnel range.
     internal sealed class BodiesBUndergroundFixture : BodiesBFixture
     {

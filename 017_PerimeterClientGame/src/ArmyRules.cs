@@ -10,15 +10,15 @@ namespace Perimeter.Client.Game
         public static bool IsEngineer(int type)
         {
             // The engineer set is exactly these three type codes. IsArmyType excludes them.
-            return type == 151 || type == 152 || type == 154;
+            return type == (int)UnitType.EngineerT1 || type == (int)UnitType.EngineerT2 || type == (int)UnitType.EngineerT3;
         }
 
         public static bool IsBusyState(int state)
         {
             // States 2, 3 and 4 count as busy. They disqualify a unit both as an idle engineer and
             // as an army unit.
-            return state == 2
-                || state == 3 || state == 4;
+            return state == SimConstants.ENTITY_STATE_UNDER_CONSTRUCTION
+                || state == SimConstants.ENTITY_STATE_PLANNED || state == SimConstants.ENTITY_STATE_UPGRADING;
         }
 
         public static bool IsIdleEngineer(in RosterUnit unit)
@@ -33,7 +33,7 @@ namespace Perimeter.Client.Game
             // An army unit is any unit type known to TypeTables, minus engineers and three further
             // type codes.
             return TypeTables.IsUnitType(type) && !IsEngineer(type)
-                && type != 150 && type != 158 && type != 163;
+                && type != (int)UnitType.Commander && type != (int)UnitType.CargoDrone && type != (int)UnitType.Harvester;
         }
 
         public static bool IsArmyUnit(in RosterUnit unit)

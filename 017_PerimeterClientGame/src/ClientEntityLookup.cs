@@ -73,7 +73,7 @@ namespace Perimeter.Client.Game
         /// <summary>
         /// Whether this entity is unbuilt (2) or constructing (3).
         /// </summary>
-        public bool IsUnbuilt => State == 2 || State == 3;
+        public bool IsUnbuilt => State == SimConstants.ENTITY_STATE_UNDER_CONSTRUCTION || State == SimConstants.ENTITY_STATE_PLANNED;
 
         /// <summary>
         /// Whether this entity is a standing structure rather than unbuilt construction.

@@ -35,13 +35,13 @@ namespace Perimeter.Client.Game
                     return new ContextOrder { Action = ContextAction.Attack, TargetId = t.Id };
                 }
                 // Completed dock towers: dock verb when matching owned units are selected.
-                if (t.Type == 64 || t.Type == 72)
+                if (t.Type == (int)StructureType.SupplyDronePad || t.Type == (int)StructureType.HarvesterGarage)
                 {
                     // An unbuilt dock tower, or a built one with no matching owned units, falls
                     // through to the reclaim, build and repair checks.
                     if (!t.IsUnbuilt)
                     {
-                        int matching = t.Type == 72 ? 163 : 158; // HARVESTER / CARGO_DRONE
+                        int matching = t.Type == (int)StructureType.HarvesterGarage ? (int)UnitType.Harvester : (int)UnitType.CargoDrone;
                         _game.Query.OwnUnitsOfType(matching, _ids);
                         if (_ids.Count > 0)
                         {
@@ -85,9 +85,9 @@ namespace Perimeter.Client.Game
                 _game.Lookup.TryGet(order.TargetId, out EntityFacts dt);
                 // Classify has just resolved this id, so dt holds the tower the dock order was
                 // made for.
-                if (dt.Type == 72)
+                if (dt.Type == (int)StructureType.HarvesterGarage)
                 {
-                    _game.Query.OwnUnitsOfType(163, _ids);
+                    _game.Query.OwnUnitsOfType((int)UnitType.Harvester, _ids);
                     for (int i = 0; i < _ids.Count; i++)
                     {
                         c.HarvesterAssign(_ids[i], order.TargetId);
@@ -95,7 +95,7 @@ namespace Perimeter.Client.Game
                     // This branch returns without raising a cell press.
                     return _ids.Count > 0;
                 }
-                _game.Query.OwnUnitsOfType(158, _ids);
+                _game.Query.OwnUnitsOfType((int)UnitType.CargoDrone, _ids);
                 for (int i = 0; i < _ids.Count; i++)
                 {
                     c.DockCargoDrone(_ids[i], order.TargetId);
@@ -111,7 +111,7 @@ namespace Perimeter.Client.Game
             {
                 // A move needs a cell and aims at its centre: cell (3, 7) is sent as (3.5, 7.5).
                 // With no cell, nothing is sent and the result is false.
-                issued = hasCell && c.IssueCommanderOrder(1, x + 0.5, y + 0.5, 0, queue, false);
+                issued = hasCell && c.IssueCommanderOrder((int)CommanderOrderKind.Move, x + 0.5, y + 0.5, 0, queue, false);
             }
             else
             {
@@ -137,11 +137,11 @@ namespace Perimeter.Client.Game
         {
             switch (action)
             {
-                case ContextAction.Attack: return 2;
-                case ContextAction.Build: return 4;
-                case ContextAction.Repair: return 3;
-                case ContextAction.Reclaim: return 5;
-                default: return 1;
+                case ContextAction.Attack: return (int)CommanderOrderKind.Attack;
+                case ContextAction.Build: return (int)CommanderOrderKind.Build;
+                case ContextAction.Repair: return (int)CommanderOrderKind.Repair;
+                case ContextAction.Reclaim: return (int)CommanderOrderKind.Reclaim;
+                default: return (int)CommanderOrderKind.Move;
             }
         }
     }

@@ -309,7 +309,7 @@ namespace Perimeter.Client.Game
 
             // Values from the game state win only when positive. For example, mapSeed 0 with a map
             // seed of 42 seeds with 42.
-            double seed = state != null && state.mapSeed > 0 ? (double)state.mapSeed : map.Seed;
+            double seed = state != null && state.mapSeed > 0 ? state.mapSeed : map.Seed;
             int players = state != null && state.mapPlayers > 0 ? (int)state.mapPlayers : map.Players;
 
             // Recorded before the seed call, so a throwing seed still counts as this world and is

@@ -324,7 +324,7 @@ namespace Perimeter.Client.Game
             IReadOnlyList<double> builderIds = null;
             // Builders are attached only when the role is 2. Any other role sends both builder
             // fields as null.
-            if (_ui.Role == 2)
+            if (_ui.Role == (int)Role.Commander)
             {
                 int firstEngineer = _query.FirstOwnUnit();
                 // A negative result means no own unit exists, so the placement goes out with no
@@ -393,7 +393,7 @@ namespace Perimeter.Client.Game
             }
             // Every order except codes 7 and 8 ends any hold-position hold; those two
             // leave the current hold state to the server echo.
-            if (order != 7 && order != 8)
+            if (order != (int)CommanderOrderKind.HoldPosition && order != (int)CommanderOrderKind.Overcharge)
             {
                 _ui.SetHoldPosition(false);
             }
@@ -401,7 +401,7 @@ namespace Perimeter.Client.Game
             // the same view tick.
             MessageSender sender = Stamp();
             // Only order codes 1 and 6 are fanned out across per-unit slots.
-            bool fan = order == 1 || order == 6;
+            bool fan = order == (int)CommanderOrderKind.Move || order == (int)CommanderOrderKind.AttackMove;
             _slots.Clear();
             // Without a live session, _slots stays empty and every unit receives the shared x/y.
             if (fan && Session != null)

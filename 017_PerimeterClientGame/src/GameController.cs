@@ -26,7 +26,7 @@ namespace Perimeter.Client.Game
         private const int UndergroundEntranceType = 55;
         private const int UndergroundExitType = 56;
         private const int DropPadType = 64;
-        private const int LaserTankType = 150;
+        private const int CommanderType = 150;
         private const int TerrainHarvesterType = 163;
 
         private const int OrderMove = 1;
@@ -622,7 +622,7 @@ namespace Perimeter.Client.Game
                     return type >= 0 && TypeTables.UnitCanBuild(type);
                 case UnitCommand.Overcharge:
                     // Exact match, so -1 never qualifies.
-                    return type == LaserTankType;
+                    return type == CommanderType;
                 default:
                     return true;
                 }

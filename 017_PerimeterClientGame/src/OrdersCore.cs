@@ -52,7 +52,7 @@ namespace Perimeter.Client.Game
         private GameUiState State => _game.State;
         public GameController Game => _game;
 
-        // Pointer events (docs/design-client-port.md §7): one right-click path, and one left-click path gated
+        // Pointer events: one right-click path, and one left-click path gated
         // on each consumer's own arming.
         public bool PointerDown(in WorldPointerEvent e)
         {
@@ -421,7 +421,7 @@ namespace Perimeter.Client.Game
                     // paired stop.
                     paired = RouteRules.OppositeDroneStop(_world.DronesOf(drone.Id), mode.Slot, mode.StopRole);
                 }
-                else if (mode.Kind == ModeKind.Build && mode.StructureType == 64 && hasHoverCell)
+                else if (mode.Kind == ModeKind.Build && mode.StructureType == (int)StructureType.SupplyDronePad && hasHoverCell)
                 {
                     candidates = true;
                     anchor = RouteRules.Center(mode.StructureType, hoverX, hoverY, mode.Rot, 0);
@@ -458,7 +458,7 @@ namespace Perimeter.Client.Game
                 // This must cover every mode RefreshRouteTargets fills; Frame clears the targets
                 // whenever this is false.
                 return mode.Kind == ModeKind.PickDroneStop || mode.Kind == ModeKind.PickHarvesterRoute
-                    || (mode.Kind == ModeKind.Build && mode.StructureType == 64);
+                    || (mode.Kind == ModeKind.Build && mode.StructureType == (int)StructureType.SupplyDronePad);
             }
         }
 
@@ -579,9 +579,8 @@ namespace Perimeter.Client.Game
         // changes.
         public void ClearHover()
         {
-            // The current cursor is kept in era and passed back unchanged.
-            CursorKind era = Cursor;
-            SetHover(era, new HoverTarget { Kind = HoverKind.None, Id = -1 });
+            // The current cursor is passed back unchanged.
+            SetHover(Cursor, new HoverTarget { Kind = HoverKind.None, Id = -1 });
         }
 
         public void Reset()
@@ -626,7 +625,7 @@ namespace Perimeter.Client.Game
         /// <summary>The slow refresh cadence of the pool check and the route targets: ~4 Hz.</summary>
         private const double SlowRefreshMs = 250d;
 
-        /// <summary>The hover cadence, docs/design-client-port.md §7: ~10 Hz renderer-input upkeep.</summary>
+        /// <summary>The hover cadence: ~10 Hz renderer-input upkeep.</summary>
         private const double HoverRefreshMs = 100d;
 
         public static OrderInput Initialize(GameController controller, IOrderWorld world = null)
@@ -713,18 +712,18 @@ namespace Perimeter.Client.Game
             }
             if (now - _poolCheckAt >= SlowRefreshMs) { _poolCheckAt = now; input.CheckSelectedPool(); }
             Vector2Int routeCell = default;
-            bool place = PerimeterInput.PointerCell(out routeCell);
+            bool hasCell = PerimeterInput.PointerCell(out routeCell);
             if (input.RouteModeActive)
             {
                 // Off the world the cell becomes (MinValue, MinValue), the same sentinel
                 // ResetTimers stores, so a real cell always compares unequal to it.
-                if (!place) routeCell = new Vector2Int(int.MinValue, int.MinValue);
+                if (!hasCell) routeCell = new Vector2Int(int.MinValue, int.MinValue);
                 // Refresh when the mode, the pointer cell or the entity count changes, or on the slow cadence.
                 if (state.ModeVersion != _routeModeVersion || routeCell != _routeCell || World.Entities.Count != _routeEntities || now - _routeAt >= SlowRefreshMs)
                 {
                     _routeModeVersion = state.ModeVersion; _routeCell = routeCell; _routeEntities = World.Entities.Count;
                     _routeAt = now;
-                    input.RefreshRouteTargets(place, routeCell.x, routeCell.y);
+                    input.RefreshRouteTargets(hasCell, routeCell.x, routeCell.y);
                 }
             }
             else if (!input.Routes.Empty || input.Routes.HoverKind != RouteHoverKind.None)

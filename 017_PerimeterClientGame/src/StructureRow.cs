@@ -40,7 +40,7 @@ namespace Perimeter.Client.Game
         /// <summary>
         /// Operational unless the wire state is unbuilt (2) or constructing (3).
         /// </summary>
-        public bool Operational => State != 2 && State != 3;
+        public bool Operational => State != SimConstants.ENTITY_STATE_UNDER_CONSTRUCTION && State != SimConstants.ENTITY_STATE_PLANNED;
 
         /// <summary>
         /// Hp of exactly zero counts as dead.

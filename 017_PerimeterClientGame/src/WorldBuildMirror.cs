@@ -56,7 +56,7 @@ namespace Perimeter.Client.Game
     public sealed class BuildTool
     {
         const int BeltType = 5;
-        const int SpliceType = 57;
+        const int BeltT2Type = 57;
         const int UndergroundEntryType = 55;
         const int UndergroundExitType = 56;
         const int RelocateGhostType = 28;
@@ -278,7 +278,7 @@ namespace Perimeter.Client.Game
         /// </summary>
         static bool IsBeltFamily(int type)
         {
-            return type == BeltType || type == SpliceType
+            return type == BeltType || type == BeltT2Type
                 || type == UndergroundEntryType || TypeTables.IsWallType(type);
         }
 
@@ -317,7 +317,7 @@ namespace Perimeter.Client.Game
             {
                 // Every tile is drawn with the run's rotation; the per-tile Valid flag sets each
                 // verdict.
-                int rot = s.UndergroundRun(ax, ay, px, py, _tiles, out bool valid);
+                int rot = s.UndergroundRun(ax, ay, px, py, _tiles, out bool hasExit);
                 AddTiles(rot);
                 Preview.Set(PreviewKind.Underground, type, rot, _preview);
                 return;
@@ -424,7 +424,7 @@ namespace Perimeter.Client.Game
 
         void CommitUnderground(RulesClient s, int ax, int ay, int px, int py, bool shift)
         {
-            int rot = s.UndergroundRun(ax, ay, px, py, _tiles, out bool sayEnd);
+            int rot = s.UndergroundRun(ax, ay, px, py, _tiles, out bool hasExit);
             // An empty run sends nothing.
             if (_tiles.Count == 0) return;
             DragTile entry = _tiles[0], last = _tiles[_tiles.Count - 1];
@@ -434,7 +434,7 @@ namespace Perimeter.Client.Game
             if (entry.Valid && SendPlace(s, UndergroundEntryType, entry.X, entry.Y, rot, queue))
                 queue = true;
             // The exit is sent only when the run says an end belongs there and that tile is valid.
-            if (sayEnd && last.Valid) SendPlace(s, UndergroundExitType, last.X, last.Y, rot, queue);
+            if (hasExit && last.Valid) SendPlace(s, UndergroundExitType, last.X, last.Y, rot, queue);
         }
 
         /// <summary>Space during a belt drag: rotate a still preview, or turn the end of
@@ -444,7 +444,7 @@ namespace Perimeter.Client.Game
             int type = _belt.Type;
             // Only belt and splice rotate; for other belt-family types Space falls through to the
             // controller.
-            if (type != BeltType && type != SpliceType) return false;
+            if (type != BeltType && type != BeltT2Type) return false;
             GameMode mode = State.Mode;
             if (mode.Kind != ModeKind.Build) return false;
             RulesClient s = Session;
