@@ -64,8 +64,8 @@ namespace Perimeter.Client.Audio
             // elapsed adds back the overshoot past zero, so the power timer gets the real time
             // since the last scan. With 0.05 s left and a 0.1 s frame, _scanIn reaches -0.05 and
             // elapsed is 0.25.
-            float elapsed = 0.2f - _scanIn;
-            _scanIn = 0.2f;
+            float elapsed = AudioPolicy.AlertScanSeconds - _scanIn;
+            _scanIn = AudioPolicy.AlertScanSeconds;
             Scan(elapsed);
         }
 
@@ -84,7 +84,7 @@ namespace Perimeter.Client.Audio
                 // Ticks are limited to the final five seconds. Going from 3.1 to 2.9 crosses 3 and
                 // plays once. Reaching exactly zero plays nothing, because until must stay above
                 // zero.
-                for (int n = 5; n >= 1; n--)
+                for (int n = AudioPolicy.CountdownTicks; n >= 1; n--)
                     if (_lastUntil > n && until <= n)
                         _sink.PlayFlat(Cues.WaveCountdown);
             }
@@ -126,8 +126,8 @@ namespace Perimeter.Client.Audio
                     int need = _world.NeedOf(id);
                     // Only needs of 2 and 4 are read here. Three or more structures with need 2
                     // count as power down.
-                    if (need == 2) staffed++;
-                    else if (need == 4)
+                    if (need == (int)NeedCode.NoPower) staffed++;
+                    else if (need == (int)NeedCode.AmmoShort)
                     {
                         _ammoScratch.Add(id);
                         // The cue plays only when a structure enters the empty set. Structures
@@ -139,7 +139,7 @@ namespace Perimeter.Client.Audio
 
                     // Only type 8 has its health tracked. Its first reading is stored without a
                     // cue.
-                    if (type == 8 && _world.TryGetHp(id, out float hp))
+                    if (type == (int)Perimeter.Sim.StructureType.HQ && _world.TryGetHp(id, out float hp))
                     {
                         // Each reading is compared with the previous scan's reading, not with a
                         // starting value. From 100, a reading of 99.6 stays silent and 99 plays. A
@@ -159,7 +159,7 @@ namespace Perimeter.Client.Audio
 
             // The first scan takes the power state as it finds it. Later
             // changes must hold before they are announced.
-            bool down = staffed >= 3;
+            bool down = staffed >= AudioPolicy.BrownoutStructures;
             if (!_scanned)
                 _brownout = down;
             _scanned = true;
@@ -173,7 +173,7 @@ namespace Perimeter.Client.Audio
             // Time adds up only across consecutive scans that disagree, because any agreeing scan
             // clears it at the early return above. At 0.2 s per scan that is ten scans in a row.
             _powerHeld += elapsed;
-            if (_powerHeld < 2f) return;
+            if (_powerHeld < AudioPolicy.BrownoutHoldSeconds) return;
             _powerHeld = 0f;
 
             _brownout = down;

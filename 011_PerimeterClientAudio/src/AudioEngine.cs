@@ -199,7 +199,7 @@ namespace Perimeter.Client.Audio
                 {
                     // Loop sources follow the first bus entry and take the same scale and cutoff
                     // as SFX voices.
-                    _loops[loop].Source.volume = _bus[0] * master * scale;
+                    _loops[loop].Source.volume = _bus[(int)AudioBus.Sfx] * master * scale;
                     _loops[loop].Filter.cutoffFrequency = _zoomCutoff;
                 }
         }

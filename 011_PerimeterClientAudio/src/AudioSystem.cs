@@ -610,25 +610,25 @@ namespace Perimeter.Client.Audio
             {
                 // The first argument is the beam channel: 0 build, 1 reclaim, 2 lathe, 3 repair,
                 // matching the queue each loop reads.
-                _triggers.OnWorkBeams(0, buildBeams[i]);
+                _triggers.OnWorkBeams(AudioTriggers.BuildFeed, buildBeams[i]);
             }
 
             // Reclaim work beams reuse the reclaim queue read above.
             for (var i = 0; i < reclaims.Count; i++)
             {
-                _triggers.OnWorkBeams(1, reclaims[i]);
+                _triggers.OnWorkBeams(AudioTriggers.ReclaimFeed, reclaims[i]);
             }
 
             var latheBeams = GameEvents.RepairLatheBeams;
             for (var i = 0; i < latheBeams.Count; i++)
             {
-                _triggers.OnWorkBeams(2, latheBeams[i]);
+                _triggers.OnWorkBeams(AudioTriggers.RepairLatheFeed, latheBeams[i]);
             }
 
             var repairBeams = GameEvents.RepairBeams;
             for (var i = 0; i < repairBeams.Count; i++)
             {
-                _triggers.OnWorkBeams(3, repairBeams[i]);
+                _triggers.OnWorkBeams(AudioTriggers.RepairFeed, repairBeams[i]);
             }
 
             _triggers.EndFrame();

@@ -175,19 +175,19 @@ namespace Perimeter.Client.Audio
             // Without a loop sink the beam sets are still gathered but never committed.
             if (_loops == null) return;
             // Channel 0: turret beams, each at its source's current position.
-            _loops.LoopClear(0);
+            _loops.LoopClear(AudioLoops.TurretBeam);
             // Positions are re-read every frame so loops follow moving sources; a source no longer
             // in the view is skipped without disturbing the held set.
             for (int i = 0; i < _turretBeams.Count; i++)
             {
                 float x, y; EntityKind kind; int type;
                 if (_world.TryGet(_turretBeams[i].Id, out kind, out type, out x, out y))
-                    _loops.LoopAdd(0, x, y, _turretBeams[i].Strength);
+                    _loops.LoopAdd(AudioLoops.TurretBeam, x, y, _turretBeams[i].Strength);
             }
-            _loops.LoopCommit(0);
+            _loops.LoopCommit(AudioLoops.TurretBeam);
             // All four work feeds share channel 1 at one fixed strength. A unit listed in two
             // feeds adds two loop points.
-            _loops.LoopClear(1);
+            _loops.LoopClear(AudioLoops.WorkBeam);
             for (int f = 0; f < WorkBeamFeeds; f++)
             {
                 List<int> list = _workUnits[f];
@@ -197,10 +197,10 @@ namespace Perimeter.Client.Audio
                     if (!_world.TryGet(list[i], out kind, out type, out x, out y))
                         continue;
                     // One fixed-strength channel: any construction, reclaim or repair is work.
-                    _loops.LoopAdd(1, x, y, WorkBeamStrength);
+                    _loops.LoopAdd(AudioLoops.WorkBeam, x, y, WorkBeamStrength);
                 }
             }
-            _loops.LoopCommit(1);
+            _loops.LoopCommit(AudioLoops.WorkBeam);
         }
 
         /// <summary>Match lifecycle: clears every map so stale ids do not survive into the
@@ -707,7 +707,7 @@ namespace Perimeter.Client.Audio
                 // Harvesters may match anywhere inside the 4-tile radius; every other emitter must
                 // also lie within 2 tiles (4 is RunnerMatchTiles squared). A harvester 3 tiles
                 // away (distance squared 9) can win, but a runner at that distance cannot.
-                if (m.Type != (int)EnemyType.SpiderExperimental && dx * dx + dy * dy > 4f) continue;
+                if (m.Type != (int)EnemyType.SpiderExperimental && dx * dx + dy * dy > RunnerMatchTiles * RunnerMatchTiles) continue;
                 if (dx * dx + dy * dy >= bestDist) continue; // strict < keeps the earliest emitter on ties
                 bestDist = dx * dx + dy * dy;
                 bestType = m.Type;

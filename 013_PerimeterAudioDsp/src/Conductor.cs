@@ -49,9 +49,9 @@ public struct Conductor
 	int _openMask;
 	int _fillMask;
 	unsafe fixed sbyte _pluckShape[8];
-	unsafe fixed sbyte _riff[16];
-	unsafe fixed sbyte _leadNotes[16];
-	unsafe fixed sbyte _pluck[16];
+	unsafe fixed sbyte _riff[Steps];
+	unsafe fixed sbyte _leadNotes[Steps];
+	unsafe fixed sbyte _pluck[Steps];
 
 	public int Bar => _bar;
 	public int BarInSection => _bar % SectionBars;
@@ -113,8 +113,8 @@ public struct Conductor
 		return (int)((_stingRng >> 8) % (uint)count);
 	}
 
-	unsafe fixed sbyte _sting[48];
-	unsafe fixed byte _stingSnare[48];
+	unsafe fixed sbyte _sting[StingerSteps];
+	unsafe fixed byte _stingSnare[StingerSteps];
 
 	public bool RiffOpen(int step) => (_openMask >> step & 1) != 0;
 
@@ -536,7 +536,7 @@ public struct Conductor
 				break;
 			case MusicScore.StingerDefeat:
 				// Falling a chord a half bar down to the tonic.
-				for (var i = 0; i < 4; i++) _sting[8 * i] = (sbyte)(i switch { 0 => 7, 1 => 5, 2 => 3, _ => 0 });
+				for (var i = 0; i < 4; i++) _sting[8 * i] = i switch { 0 => 7, 1 => 5, 2 => 3, _ => 0 };
 				_stingLast = 24;
 				_stingLength = 32;
 				break;

@@ -5,8 +5,8 @@ namespace Perimeter.Audio.Dsp;
 /// <summary>TPT (Zavalishin) state-variable filter, stable up to Nyquist.</summary>
 public struct Svf
 {
-	float _a;
-	float _b;
+	float _bandState;
+	float _lowState;
 
 	public float Low, Band, High;
 
@@ -16,12 +16,12 @@ public struct Svf
 		var a = 1 / (1 + g * (g + k));
 		var b = g * a;
 		var c = g * b;
-		var v3 = x - _b;
-		var v1 = a * _a + b * v3;
-		var v2 = _b + b * _a + c * v3;
+		var v3 = x - _lowState;
+		var v1 = a * _bandState + b * v3;
+		var v2 = _lowState + b * _bandState + c * v3;
 		// Trapezoidal integrator update: the new state is 2v minus the old state.
-		_a = 2 * v1 - _a;
-		_b = 2 * v2 - _b;
+		_bandState = 2 * v1 - _bandState;
+		_lowState = 2 * v2 - _lowState;
 		Low = v2;
 		Band = v1;
 		// Low + k * Band + High always equals x.

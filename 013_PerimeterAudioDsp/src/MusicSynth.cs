@@ -267,17 +267,17 @@ public unsafe struct MusicSynth
     private void Chord(ref PluckString root, ref PluckString fifth, ref PluckString octave,
                        int note, float tune, float level, float open)
     {
-        // open runs from 0 (gain 0.13, damping 0.5, brightness 0.3) to 1 (gain 2.43, damping 0.22,
-        // brightness 0.8).
-        float gain = 0.13f + 2.3f * open;
+        // open runs from 0 (ringSeconds 0.13, damping 0.5, brightness 0.3) to 1 (ringSeconds 2.43,
+        // damping 0.22, brightness 0.8).
+        float ringSeconds = 0.13f + 2.3f * open;
         float damping = 0.5f - 0.28f * open;
         float brightness = 0.3f + 0.5f * open;
         float hz = Dsp.Hz(LowE + note) * tune;
-        root.Pluck(hz, _rate, level * Human(), gain, damping, brightness);
+        root.Pluck(hz, _rate, level * Human(), ringSeconds, damping, brightness);
         // 1.4983 is the equal-tempered fifth, 2^(7/12).
-        fifth.Pluck(hz * 1.4983f, _rate, level * 0.85f * Human(), gain, damping, brightness);
+        fifth.Pluck(hz * 1.4983f, _rate, level * 0.85f * Human(), ringSeconds, damping, brightness);
         // The octave string's level rises from 0.35 to 0.75 of level as open goes from 0 to 1.
-        octave.Pluck(hz * 2f, _rate, level * (0.35f + 0.4f * open) * Human(), gain, damping, brightness);
+        octave.Pluck(hz * 2f, _rate, level * (0.35f + 0.4f * open) * Human(), ringSeconds, damping, brightness);
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using Perimeter.Sim;
 
 namespace Perimeter.Client.Bench
 {
@@ -27,7 +28,7 @@ namespace Perimeter.Client.Bench
 
         /// <summary>The server tick now, extrapolated from the last report.</summary>
         public static double EstimatedServerTick =>
-            StatusTick + (Clock.NowMs - StatusAtMs) * 15.0 / 1000.0;
+            StatusTick + (Clock.NowMs - StatusAtMs) * Balance.TICK_RATE_HZ / 1000.0;
 
         /// <summary>Fires once, when the server first reports the fixture ready.</summary>
         public static event Action BenchBecameReady;

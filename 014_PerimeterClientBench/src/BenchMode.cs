@@ -155,7 +155,7 @@ namespace Perimeter.Client.Bench
             int rulesProtocol = (int)rules.EvalNumber("PerimeterRules.protocol.PROTOCOL_VERSION");
             // Fixed protocol for the generated code. A different rules bundle only logs a warning
             // and does not stop the boot.
-            ProtocolVersion = 74;
+            ProtocolVersion = Perimeter.Protocol.BuildInfo.ProtocolVersion;
             if (rulesProtocol != ProtocolVersion)
                 UnityEngine.Debug.LogWarning($"[perimeter] the rules bundle has protocol "
                     + $"{rulesProtocol}, the generated code {ProtocolVersion}");

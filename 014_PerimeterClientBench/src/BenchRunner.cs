@@ -92,7 +92,7 @@ namespace Perimeter.Client.Bench {
                     ViewHeight = s.Value<float>("viewHeight"),
                     AzimuthDeg = s.Value<float>("azimuthDeg"),
                     StrategicIcons = s.Value<string>("strategicIcons") ?? "auto",
-                    Path = (s["path"] as JArray) is JArray p ? ToPath(p) : null,
+                    Path = s["path"] is JArray p ? ToPath(p) : null,
                     Raw = s,
                 });
             }
@@ -302,10 +302,9 @@ namespace Perimeter.Client.Bench {
             if (png != null) await PostFile(boot, file, png, "image/png");
 
             var n = FrameProbe.Frames;
-            var ft = FrameProbe.FrameInterval;
             // How much of the measured scene actually drew this window; null when the client cannot say.
             var drawAudit = DrawAuditReport.EndWindow(n, BenchStats.Avg(FrameProbe.DrawCalls, n));
-            BenchStats.FrameSummary(ft, n, out var frameMs, out var fpsAvg, out var fps1, out var hitchN, out var hitchMax);
+            BenchStats.FrameSummary(FrameProbe.FrameInterval, n, out var frameMs, out var fpsAvg, out var fps1, out var hitchN, out var hitchMax);
             var server = ServerSummary();
 
             // patches the server should have sent during the window at its reported tick rate
@@ -348,7 +347,7 @@ namespace Perimeter.Client.Bench {
                 ["durationMs"] = FrameProbe.DurationMs, ["frames"] = n, ["droppedSamples"] = FrameProbe.DroppedFrames,
                 ["frameMs"] = frameMs,
                 ["fps"] = new JObject { ["avg"] = fpsAvg, ["low1"] = fps1 },
-                ["hitches"] = new JObject { ["overMs"] = 50.0, ["count"] = hitchN, ["maxMs"] = hitchMax },
+                ["hitches"] = new JObject { ["overMs"] = BenchStats.HitchMs, ["count"] = hitchN, ["maxMs"] = hitchMax },
                 // GPU time in ms, from FrameTimingManager.
                 ["gpuMs"] = new JObject {
                     ["render"] = gpu,
