@@ -37,7 +37,7 @@ namespace Perimeter.Client.Hud
         public static string UnitModelName(int unitType, int index)
         {
             // Only type 150 has a model choice; every other type gets the one "Standard" name.
-            if (unitType != 150) return "Standard";
+            if (unitType != (int)UnitType.Commander) return "Standard";
             switch (index)
             {
                 case 1: return "Gunship";
@@ -51,7 +51,7 @@ namespace Perimeter.Client.Hud
         {
             // The indexes must stay in step with UnitModelName so the name and the blurb describe
             // the same hull.
-            if (unitType != 150) return "The only hull this unit has.";
+            if (unitType != (int)UnitType.Commander) return "The only hull this unit has.";
             switch (index)
             {
                 case 1: return "Narrow, twin pontoons, chin gun.";
@@ -92,7 +92,7 @@ namespace Perimeter.Client.Hud
         {
             // The tick is divided by 15, so there are 15 ticks per game second, rounded down. Tick
             // 1830 is 122 s, which prints "02:02". Minutes do not wrap, so an hour reads "60:00".
-            int totalSeconds = (int)Math.Floor(tick / 15d);
+            int totalSeconds = (int)Math.Floor(tick / Balance.TICK_RATE_HZ);
             return (totalSeconds / 60).ToString("00", Inv) + ":" + (totalSeconds % 60).ToString("00", Inv);
         }
         // The stats panel's window length, shared with the sums and averages

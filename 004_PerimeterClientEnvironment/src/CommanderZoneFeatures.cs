@@ -247,10 +247,10 @@ namespace Perimeter.Client.Environment
             {
                 // dug is indexed like Set.Branches and open like Set.Hatches. plates, albedo,
                 // emission and trimCut are all z.W*t by z.H*t, row-major, with t pixels per metre.
-                float dug_ = dug[set.Branches.IndexOf(e.Branch)];
+                float dugLength = dug[set.Branches.IndexOf(e.Branch)];
                 // The 0.001 margin lets an edge at exactly the dug length light despite float
                 // rounding.
-                if (e.Distance > dug_ + 0.001f) continue;
+                if (e.Distance > dugLength + 0.001f) continue;
                 float lx = (e.X - z.X) * t, ly = (e.Y - z.Y) * t;
                 // lx, ly and the seam distances are in pixels, so SeamReach and SeamCore are pixel
                 // widths whatever t is.

@@ -42,9 +42,9 @@ namespace Perimeter.Client.Overlays
 
         public void Init()
         {
-            _glyphs = new MarkPool("StatusGlyph", OverlayMeshes.Diamond, Mark("StatusGlyph", 3012, false, false, false));
-            _plates = new MarkPool("NeedPlate", OverlayMeshes.Plate, Mark("NeedPlate", 3013, false, false, false));
-            _symbols = new MarkPool("NeedSymbol", OverlayMeshes.Quad, Mark("NeedSymbol", 3014, false, false, true));
+            _glyphs = new MarkPool("StatusGlyph", OverlayMeshes.Diamond, Mark("StatusGlyph", OverlayQueue.Glyph, false, false, false));
+            _plates = new MarkPool("NeedPlate", OverlayMeshes.Plate, Mark("NeedPlate", OverlayQueue.NeedPlate, false, false, false));
+            _symbols = new MarkPool("NeedSymbol", OverlayMeshes.Quad, Mark("NeedSymbol", OverlayQueue.NeedSymbol, false, false, true));
             // Forces a Rebuild on the next active frame unless the session version is itself -1.
             _statesVersion = -1;
             _markers.Clear();
@@ -150,7 +150,7 @@ namespace Perimeter.Client.Overlays
             }
         }
 
-        private static bool IsSite(int state) => state == 2 || state == 3;
+        private static bool IsSite(int state) => state == SimConstants.ENTITY_STATE_UNDER_CONSTRUCTION || state == SimConstants.ENTITY_STATE_PLANNED;
 
         /// <summary>
         /// Codes not listed map to Item. Frame then tints a mask symbol with the item colour when

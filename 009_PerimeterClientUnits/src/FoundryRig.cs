@@ -140,14 +140,13 @@ namespace Perimeter.Client.Units
         public static FoundryState Create(int id, FoundryModel model)
         {
             int n = model.PartCount;
-            var p = new FoundryState
+            return new FoundryState
             {
                 Id = id, Model = model,
                 Angles = new float[n], Local = new Matrix4x4[n],
                 Parts = new Matrix4x4[n], PartVisible = new bool[n],
-                Flight = PackedFlight.Read((string)null),
+                Flight = PackedFlight.Read(null),
             };
-            return p;
         }
 
         // Apply a snapshot's FLIGHT field, skipping the parse when the wire
@@ -237,10 +236,10 @@ namespace Perimeter.Client.Units
             bool airborne = spec.airborne;
             // Cruise altitude: simulated FLIGHT when the snapshot carries it,
             // else the model's default altitude.
-            float stand = p.Flight.Count > 0 ? (float)p.Flight.Altitude : model.DefaultAltitude;
+            float altitude = p.Flight.Count > 0 ? (float)p.Flight.Altitude : model.DefaultAltitude;
             // Offsetting by Id keeps neighbouring aircraft from bobbing in step.
             float bob = airborne ? Mathf.Sin(Clock * AirBobRate + p.Id) * AirBobAmp : 0f;
-            var root = new Vector3(p.X, p.Y + stand + bob, p.Z);
+            var root = new Vector3(p.X, p.Y + altitude + bob, p.Z);
 
             // Flight fields are read only up to Count: altitude needs 1, bank 2, phase 3, bombs 4.
             float banked = p.Flight.Count > 1 ? (float)p.Flight.Bank : 0f;
@@ -250,11 +249,11 @@ namespace Perimeter.Client.Units
             var yaw = RigMath.AxisY(p.Yaw + Mathf.PI * 0.5f);
             var pitch = RigMath.AxisX(p.Pitch);
             var bank = RigMath.AxisZ(-p.Bank);
-            var so = RigMath.QMul(RigMath.QMul(yaw, pitch), bank);
+            var rotation = RigMath.QMul(RigMath.QMul(yaw, pitch), bank);
             // Fade 0 draws at 0.72 of full size, Fade 0.5 at 0.86, Fade 1 at full size.
             float scale = FadeMinScale + (1f - FadeMinScale) * p.Fade;
             var bodyScale = Vector3.one * (spec.scale * scale);
-            var body = RigMath.Compose(root, so, bodyScale);
+            var body = RigMath.Compose(root, rotation, bodyScale);
 
             // A Cruise phase opens the doors.
             bool cruise = p.Flight.Count > 2 && p.Flight.Phase == 1;
@@ -299,7 +298,7 @@ namespace Perimeter.Client.Units
                 }
                 else if (drive == FoundryDrive.Door)
                 {
-                    p.Angles[i] = Damp(p.Angles[i], cruise ? (float)part.openAngle : 0f, DoorDamp, dt);
+                    p.Angles[i] = Damp(p.Angles[i], cruise ? part.openAngle : 0f, DoorDamp, dt);
                 }
                 else if (drive == FoundryDrive.Spin)
                 {
@@ -333,7 +332,7 @@ namespace Perimeter.Client.Units
                 p.PartVisible[i] = !((part.bomb >= 0 && part.bomb < BombRack - bombs) ||
                     (part.missile >= 0 && p.EmptyUntil.TryGetValue(part.missile, out float reload) && reload > Clock));
 
-                var pose = i == 0 ? RigMath.Compose(root, so, Vector3.one * scale) : art;
+                var pose = i == 0 ? RigMath.Compose(root, rotation, Vector3.one * scale) : art;
                 RigMath.Mirror(ref pose);
                 p.Parts[i] = pose;
             }

@@ -601,8 +601,7 @@ namespace Perimeter.Client.Structures
                     int reused = -1;
                     for (int k = 0; k < _vacated.Count; k++)
                         if (_vacated[k].ItemType == t) { reused = k; break; }
-                    IntakeMouth(v, out float fmx, out float fmy);
-                    float fromX = fmx, fromY = fmy;
+                    IntakeMouth(v, out float fromX, out float fromY);
                     if (reused >= 0)
                     {
                         fromX = _vacated[reused].X; fromY = _vacated[reused].Y;

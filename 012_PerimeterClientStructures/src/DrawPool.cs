@@ -3,16 +3,15 @@ using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityStrings = UnityEngine.Shader;
 
 namespace Perimeter.Client.Structures
 {
     public sealed partial class DrawPool
     {
-        private static readonly int OwnerColorId = UnityStrings.PropertyToID("_OwnerColor");
-        private static readonly int StateId = UnityStrings.PropertyToID("_State");
-        private static readonly int StructInstId = UnityStrings.PropertyToID("_StructInst");
-        private static readonly int StructInstBaseId = UnityStrings.PropertyToID("_StructInstBase");
+        private static readonly int OwnerColorId = Shader.PropertyToID("_OwnerColor");
+        private static readonly int StateId = Shader.PropertyToID("_State");
+        private static readonly int StructInstId = Shader.PropertyToID("_StructInst");
+        private static readonly int StructInstBaseId = Shader.PropertyToID("_StructInstBase");
         /// <summary>
         /// Bounds this large keep culling from dropping the draw.
         /// </summary>

@@ -216,7 +216,7 @@ namespace Perimeter.Client.Structures
             }
             _fill.Schedule(_slots, _floorSlot, _pedestalSlot, _padSlot);
             }
-            finally { StructureTimings.Stop(0, structureStart); }
+            finally { StructureTimings.Stop(StructureTimings.Rigs, structureStart); }
         }
 
         Inst Create(ref EntityRecord rec, StructureTypeInfo info, double serial)
@@ -1203,7 +1203,7 @@ namespace Perimeter.Client.Structures
             float level = state != null ? Mathf.Max(0f, (float)state.machineLevel - 1f) : 0f;
             float dim = 1f;
             // Ammo-dim types in state 1 draw almost dark.
-            if (info.AmmoDim && rec.State == 1)
+            if (info.AmmoDim && rec.State == (int)StructureState.OutOfAmmo)
                 dim = 0.006f;
             else if (info.Type == (int)GenStructureType.Watchtower && !rec.Powered)
                 dim = 0.102f;

@@ -215,12 +215,12 @@ namespace Perimeter.Client
 
         internal static void FramePreMirror(float dt)
         {
-            RunRange(dt, int.MinValue, 100);
+            RunRange(dt, int.MinValue, FrameOrder.PreMirrorEnd);
         }
 
         internal static void FrameAll(float dt)
         {
-            RunRange(dt, 100, int.MaxValue);
+            RunRange(dt, FrameOrder.PreMirrorEnd, int.MaxValue);
         }
 
         /// <summary>

@@ -565,7 +565,7 @@ namespace Perimeter.Client.Shell.PlayScript
             }
             if (reference == "hero")
             {
-                int heroEntity = FindEntity("unit:" + 150 + ":mine");
+                int heroEntity = FindEntity("unit:" + (int)UnitType.Commander + ":mine");
                 if (heroEntity < 0)
                 {
                     return false;
@@ -692,7 +692,7 @@ namespace Perimeter.Client.Shell.PlayScript
 
         /// <summary>
         /// The resource node nearest the hq, taken from the node list in the map's extra data, as a cell
-        /// at the node where structure type 2 validates.
+        /// at the node where a mine validates.
         /// </summary>
         private bool FindNode(string resource, out Vector2Int cell)
         {
@@ -705,7 +705,7 @@ namespace Perimeter.Client.Shell.PlayScript
             }
             int hq = World.Map.HqX, hqy = World.Map.HqY;
             int best = int.MaxValue;
-            int harvesterType = 2;
+            int mineType = (int)StructureType.Mine;
             foreach (var node in extra.nodes)
             {
                 // Resource names must match exactly, including case.
@@ -725,7 +725,7 @@ namespace Perimeter.Client.Shell.PlayScript
                 {
                     for (int dx = 0; dx >= -1; dx--)
                     {
-                        if (d < best && Valid(harvesterType, node.x + dx, node.y + dy))
+                        if (d < best && Valid(mineType, node.x + dx, node.y + dy))
                         {
                             best = d;
                             cell = new Vector2Int(node.x + dx, node.y + dy);

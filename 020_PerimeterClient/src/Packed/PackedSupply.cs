@@ -247,10 +247,9 @@ namespace Perimeter.Client.Packed
         /// </summary>
         public bool Read(string packed)
         {
-            SupplyReadinessView target = this;
             // Saved before Clear nulls it, because ReadString receives the old match id.
-            string matchId = target.MatchId;
-            target.Clear();
+            string matchId = MatchId;
+            Clear();
             if (string.IsNullOrEmpty(packed))
                 return true;
             JsonReader r = PackedJson.Begin(packed);
@@ -267,37 +266,37 @@ namespace Perimeter.Client.Packed
                         // Add() returns recycled elements, and each element's Read zeroes its
                         // fields first.
                         while (r.NextItem())
-                            target.Activity.Add().Read(r);
+                            Activity.Add().Read(r);
                     }
-                    else if (r.KeyIs("matchId")) target.MatchId = r.ReadString(matchId);
-                    else if (r.KeyIs("tick")) target.Tick = r.ReadNumber();
-                    else if (r.KeyIs("collecting")) target.Collecting = r.ReadBool();
+                    else if (r.KeyIs("matchId")) MatchId = r.ReadString(matchId);
+                    else if (r.KeyIs("tick")) Tick = r.ReadNumber();
+                    else if (r.KeyIs("collecting")) Collecting = r.ReadBool();
                     else if (r.KeyIs("consumers"))
                     {
                         if (!r.BeginArray())
                             break;
                         while (r.NextItem())
-                            target.Consumers.Add().Read(r);
+                            Consumers.Add().Read(r);
                     }
                     else if (r.KeyIs("groups"))
                     {
                         if (!r.BeginArray())
                             break;
                         while (r.NextItem())
-                            target.Groups.Add().Read(r);
+                            Groups.Add().Read(r);
                     }
-                    else if (r.KeyIs("mass")) target.Mass.Read(r);
-                    else if (r.KeyIs("energy")) target.Energy.Read(r);
+                    else if (r.KeyIs("mass")) Mass.Read(r);
+                    else if (r.KeyIs("energy")) Energy.Read(r);
                     else r.Skip();
                 }
             // Pooled lists may already hold partly read elements. Clear resets their counts so the
             // failure shows nothing.
             if (!r.End())
             {
-                target.Clear();
+                Clear();
                 return false;
             }
-            target.Present = true;
+            Present = true;
             return true;
         }
     }
