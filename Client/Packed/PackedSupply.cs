@@ -48,10 +48,15 @@ namespace Perimeter.Client.Packed
         /// HasItem separates a null item from item 0. Every field is reset because pooled instances
         /// are reused.
         /// </summary>
-        internal void Read(JsonReader r)
+        internal void Reset()
         {
             HasItem = false;
             Item = ItemPerS = Capacity = Shot = MassPerS = MassShot = EnergyPerS = EnergyTick = 0;
+        }
+
+        internal void Read(JsonReader r)
+        {
+            Reset();
             if (r.BeginObject())
                 while (r.NextKey())
                 {
@@ -101,8 +106,7 @@ namespace Perimeter.Client.Packed
             Id = Serial = Type = Sector = X = Y = Magazine = ReserveS = Available = ForecastCapacity = DeliveredS = 0;
             HasReserveS = HasDeliveredS = false;
             Depots.Clear();
-            Demand.HasItem = false;
-            Demand.Item = Demand.ItemPerS = Demand.Capacity = Demand.Shot = Demand.MassPerS = Demand.MassShot = Demand.EnergyPerS = Demand.EnergyTick = 0;
+            Demand.Reset();
             bool blockers = false;
             if (!r.BeginObject())
                 return;
