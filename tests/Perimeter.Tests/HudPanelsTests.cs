@@ -98,6 +98,12 @@ namespace Perimeter.Tests
 			store.Selection.Commit(new SelectionSlice { Kind = SelectionKind.Node, NodeResource = "crystal", NodeRemaining = 200, X = 4, Y = 5 });
 			panel.Rebind();
 			Assert.IsType<ResourceNodeBody>(panel.Body);
+
+			// A count that grows long under the same capacity marks the slot's plate long.
+			var slot = new ItemSlot();
+			slot.Bind(1, 5, 100);
+			slot.Bind(1, 12345, 100);
+			Assert.True(slot.Root.Q(null, "inspector-slot-count-text").ClassListContains("long"));
 		}
 
 		[Fact]

@@ -142,10 +142,10 @@ namespace Perimeter.Client.Hud.Panels
                 // The default cap of -1 hides the capacity text.
                 this.capacity.SetDisplay(cap >= 0);
                 if (cap >= 0) this.capacity.text = "/" + HudFormat.IntFn(cap);
-                // Counts the slash once for both texts. For example, "120" with "/4000" gives 3 +
-                // 4 = 7, which is over 5, so "long" is set.
-                this.count.SetClass("long", this.count.text.Length + (cap >= 0 ? this.capacity.text.Length - 1 : 0) > 5);
             }
+            // Counts the slash once for both texts. For example, "120" with "/4000" gives 3 +
+            // 4 = 7, which is over 5, so "long" is set.
+            this.count.SetClass("long", this.count.text.Length + (cap >= 0 ? this.capacity.text.Length - 1 : 0) > 5);
             if (multiplier != lastMult)
             {
                 lastMult = multiplier;
