@@ -176,6 +176,8 @@ namespace Perimeter.Client.Units
 
 		public static void AttachFoundry(FoundryState p)
 		{
+			// IndexOf may add to the type lists the running foundry job reads, so the job finishes first.
+			Foundry.Pending.Complete();
 			int typeIndex = Foundry.Table.IndexOf(p.Model);
 			// An unknown model gets slot -1 and falls back to the managed state.
 			p.Slot = typeIndex < 0 ? -1 : Foundry.Create(typeIndex, p.Id);

@@ -415,11 +415,11 @@ namespace Perimeter.Client.Units {
     static float3 V(UnityEngine.Vector3 v) { return new float3(v.x, v.y, v.z); }
 
     public int Create(UnitState u) {
+      // Create may grow the arrays, and Grow disposes the arrays a scheduled job still holds, and
+      // TypeIndex may add to the type lists the job reads, so the job must finish before any write.
+      Pending.Complete();
       int ti = TypeIndex(u.Model);
       if (ti < 0) return -1;   // too many parts to pool
-      // Create may grow the arrays, and Grow disposes the arrays a scheduled job still holds, so
-      // the job must finish before any write.
-      Pending.Complete();
 
       int slot;
       if (free.Count > 0) slot = free.Pop();
