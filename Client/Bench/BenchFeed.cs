@@ -87,7 +87,7 @@ namespace Perimeter.Client.Bench
                 switch (Encoding.ASCII.GetString(b, sOff, sLen))
                 {
                     case "ready":
-                        ready = r.PeekKind() == MsgPackKind.Bool ? r.ReadBool() : false;
+                        if (r.PeekKind() == MsgPackKind.Bool) ready = r.ReadBool(); else r.Skip();
                         break;
                     case "seed": BenchSeed = r.ReadDouble(); break;
                     case "scale": BenchScale = r.ReadDouble(); break;

@@ -31,6 +31,12 @@ namespace Perimeter.Tests
 			using var http = new HttpClient();
 			BenchFeed.Register();
 			BenchFeed.Reset();
+			// A report whose ready is nil is not ready, and the keys after it still read.
+			var w = new MsgPackWriter();
+			w.WriteMapHeader(2); w.WriteString("ready"); w.WriteNil(); w.WriteString("seed"); w.WriteNumber(7);
+			Assert.True(GameSession.DispatchRoomData(CoreTests.Frame("benchStatus", w.ToArray())));
+			Assert.Equal((false, 7.0), (BenchFeed.BenchReady, BenchFeed.BenchSeed));
+			BenchFeed.Reset();
 			var session = new GameSession(_server.Endpoint);
 			_frames.Await(session.Host("Bench"));
 			session.SendLobbyCommanderReady();

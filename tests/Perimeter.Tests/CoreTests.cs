@@ -145,7 +145,7 @@ globalThis.PerimeterRules = {
 			GameEvents.ClearFrame();
 		}
 
-		static byte[] Frame(string type, byte[] payload)
+		internal static byte[] Frame(string type, byte[] payload)
 		{
 			byte[] head = GameSession.TypeHeader(type);
 			var frame = new byte[head.Length + payload.Length];
