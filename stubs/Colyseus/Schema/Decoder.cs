@@ -147,7 +147,7 @@ namespace Colyseus.Schema
 					o[f.Key] = m;
 				}
 				else if (f.Type.Type == "ref") o[f.Key] = Encode(v);
-				else o[f.Key] = JToken.FromObject(v);
+				else o[f.Key] = new JValue(v);
 			}
 			return o;
 		}
